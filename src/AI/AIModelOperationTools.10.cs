@@ -1,0 +1,486 @@
+using ElveBex.GeneralObjects;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Windows.Forms;
+
+namespace ElveBex.AI
+{
+    public sealed partial class AIModelOperationTools
+    {
+        /// <summary>
+        /// Prepares one model operation from tool arguments. Checks, argument merging and
+        /// normalization run under planSync. Prepare and Execute run outside it. If the operation
+        /// needs no confirmation it is executed at once; otherwise it is queued. Either way the
+        /// operation is stored as a workflow step of the active plan.
+        /// </summary>
+        private object PrepareFromToolInternal(JObject args, string userRole, AIModelContext modelContext, bool consumeOperationInputTicket)
+        {
+            string text = GetOptionalString(args, "operation_input_id");
+            string text2 = GetOptionalString(args, "operation_code");
+            // At least one of operation_input_id or operation_code is required. With only
+            // operation_code, the operation is built from operation_code plus target, and no
+            // ticket is involved.
+            if (string.IsNullOrWhiteSpace(text) && string.IsNullOrWhiteSpace(text2))
+            {
+                throw new AIModelOperationValidationException("operation_input_id", "идентификатор из model_get_operation_input", null, "Передай operation_input_id. Устаревший путь operation_code+target допускается только для обратной совместимости.");
+            }
+            string optionalString = GetOptionalString(args, "step_id");
+            List<string> dependencies = GetDependencies(args);
+            AIExecutionPlan aIExecutionPlan;
+            AIExecutionStageState aIExecutionStageState;
+            AIOperationInputTicket aIOperationInputTicket;
+            JToken value2;
+            JObject jObject2;
+            Dictionary<string, AIPreparedModelOperation> workflowSteps;
+            MShOperationTarget mShOperationTarget;
+            JObject model;
+            string text3;
+            string text4 = null;
+            string text5;
+            AIOperationDescriptor descriptor;
+            List<string> list = new List<string>();
+            lock (planSync)
+            {
+                aIExecutionPlan = GetActivePlanUnsafe();
+                aIExecutionStageState = GetCurrentStageUnsafe(aIExecutionPlan);
+                aIOperationInputTicket = null;
+                if (!string.IsNullOrWhiteSpace(text))
+                {
+                    if (!operationInputTickets.TryGetValue(text, out aIOperationInputTicket) || aIOperationInputTicket == null)
+                    {
+                        throw new AIModelOperationValidationException("operation_input_id", "действующий идентификатор текущего этапа", new JValue(text), "Сначала вызови model_get_operation_input для этой операции и используй возвращенный operation_input_id.");
+                    }
+                    // A ticket is valid only for the plan and stage it was issued in. The plan id
+                    // is compared case-sensitively and the stage id ignoring case. A null current
+                    // stage matches only a ticket whose StageId is also null.
+                    if (!string.Equals(aIOperationInputTicket.PlanId, aIExecutionPlan.Id, StringComparison.Ordinal) || !string.Equals(aIOperationInputTicket.StageId, (aIExecutionStageState != null) ? aIExecutionStageState.StageId : null, StringComparison.OrdinalIgnoreCase))
+                    {
+                        throw new AIModelOperationValidationException("operation_input_id", "идентификатор текущего плана и этапа", new JValue(text), "operation_input_id нельзя переносить между запросами или этапами.");
+                    }
+                    // With a ticket, the target always comes from the ticket. A caller-supplied
+                    // target is dropped and reported back in ignored_arguments.
+                    if (args["target"] != null && args["target"].Type != JTokenType.Null)
+                    {
+                        list.Add("target");
+                        args.Remove("target");
+                    }
+                    // Repeating operation_code is allowed only if it equals the ticket's code,
+                    // ignoring case.
+                    if (!string.IsNullOrWhiteSpace(text2) && !string.Equals(text2, aIOperationInputTicket.OperationCode, StringComparison.OrdinalIgnoreCase))
+                    {
+                        throw new AIModelOperationValidationException("operation_code", aIOperationInputTicket.OperationCode, new JValue(text2), "operation_code нельзя изменять после model_get_operation_input.");
+                    }
+                    text2 = aIOperationInputTicket.OperationCode;
+                }
+                // The catalog check runs twice. ResolveCanonicalOperationCode can change the code,
+                // so the check is repeated after it.
+                ValidateOperationInCurrentStageCatalog(aIExecutionPlan, text2);
+                if (IsMutationForbiddenStage(aIExecutionPlan, aIExecutionStageState))
+                {
+                    throw new AIModelOperationValidationException("operation_code", "read-only этап без операций", new JValue(text2), "Текущий этап '" + ((aIExecutionStageState != null) ? aIExecutionStageState.StageId : string.Empty) + "' не разрешает mutation текущего execution package.");
+                }
+                workflowSteps = GetWorkflowStepsUnsafe(aIExecutionPlan.Id);
+                // A step_id can be reused only to retry a step that is Failed or
+                // SkippedByDependency. This throws InvalidOperationException, not a validation
+                // exception, so in a batch it is reported as a technical failure.
+                if (!string.IsNullOrWhiteSpace(optionalString) && workflowSteps.TryGetValue(optionalString, out var value) && value != null && value.State != AIOperationPlanItemState.Failed && value.State != AIOperationPlanItemState.SkippedByDependency)
+                {
+                    throw new InvalidOperationException("Шаг workflow '" + optionalString + "' уже существует и не является неуспешной попыткой. Повтор того же step_id разрешен только для исправления Failed/SkippedByDependency.");
+                }
+                EnsureDependenciesSucceeded(dependencies, workflowSteps);
+                value2 = ResolvePlaceholders(args["arguments"], workflowSteps);
+                // A missing "arguments" field also ends here. The batch path passes an explicit
+                // null in that case.
+                if (value2 == null || value2.Type != JTokenType.Object)
+                {
+                    throw new InvalidOperationException("Аргументы операции должны передаваться в поле arguments как JSON-объект.");
+                }
+                JObject jObject = (JObject)value2;
+                if (aIOperationInputTicket != null)
+                {
+                    // The target and template are deep-cloned so per-call changes cannot reach the
+                    // ticket. In a batch the same ticket serves every item.
+                    mShOperationTarget = ((aIOperationInputTicket.ExecutionTarget != null) ? aIOperationInputTicket.ExecutionTarget.DeepClone() : null);
+                    jObject2 = ((aIOperationInputTicket.ArgumentTemplate != null) ? ((JObject)((JToken)aIOperationInputTicket.ArgumentTemplate).DeepClone()) : new JObject());
+                    // Caller arguments override the template. Arrays are replaced whole, and an
+                    // explicit null overwrites the template value. Example: template
+                    // {"a":[1,2],"b":1} merged with {"a":[3],"b":null} gives {"a":[3],"b":null}.
+                    jObject2.Merge(jObject, new JsonMergeSettings
+                    {
+                        MergeArrayHandling = MergeArrayHandling.Replace,
+                        MergeNullValueHandling = MergeNullValueHandling.Merge
+                    });
+                }
+                else
+                {
+                    mShOperationTarget = ParseTarget(ResolvePlaceholders(args["target"], workflowSteps));
+                    // On the path without a ticket, jObject2 is the resolved argument object
+                    // itself, not a copy.
+                    jObject2 = jObject;
+                }
+                ValidateResolvedOperationTarget(mShOperationTarget);
+                text2 = ResolveCanonicalOperationCode(text2, mShOperationTarget, userRole);
+                EnsureAreaDisplayedFieldReplacementDefaults(text2, jObject2);
+                ValidateOperationInCurrentStageCatalog(aIExecutionPlan, text2);
+                MShOperationTarget target;
+                // Service operations get a canonical target. Any supplied target must agree with
+                // it and is then replaced. Only targets of other operations go through the
+                // per-object availability check.
+                if (TryCreateCanonicalServiceOperationTarget(text2, out target))
+                {
+                    ValidateSuppliedCanonicalServiceTarget(text2, mShOperationTarget, target);
+                    mShOperationTarget = target;
+                }
+                else if (mShOperationTarget != null && !string.IsNullOrWhiteSpace(mShOperationTarget.ObjectId))
+                {
+                    ValidateObjectAvailableForCurrentStage(aIExecutionPlan, mShOperationTarget.ObjectId, "target.objectId");
+                }
+                // model and jObject2 are the same object. The normalizations below therefore also
+                // change the arguments later passed to RegisterMutationVerificationRequirements.
+                model = jObject2;
+                text3 = GetOptionalStrictString(model, "parentCode");
+                if (!string.IsNullOrWhiteSpace(text3))
+                {
+                    ValidateObjectAvailableForCurrentStage(aIExecutionPlan, text3, "arguments.parentCode");
+                }
+                descriptor = operationHost.GetOperation(text2, mShOperationTarget, userRole);
+                ValidateOperationForInterface(aIExecutionPlan, descriptor);
+                JObject jObject4 = BuildEffectiveOperationSchema(text2, (descriptor != null) ? descriptor.JsonSchema : null);
+                // Names of removed arguments accumulate in list. The same list is returned to the
+                // caller as ignored_arguments.
+                RemoveUnusedTopLevelOperationArguments(model, jObject4, list);
+                RemoveUnusedArgumentsBySchema(model, jObject4, "arguments", list);
+                RegisterIgnoredArguments(list);
+                ValidateCreatePermission(aIExecutionPlan, text2);
+                ValidateResolvedAreaDictionaryCodes(text2, model);
+                NormalizeDictionaryCreateParent(text2, model);
+                NormalizeDictionaryValuesTarget(text2, mShOperationTarget, model);
+                NormalizeAndValidateDictionaryValueAttributeKeysBeforeValues(text2, mShOperationTarget, model);
+                ValidateHighLevelArchitectureScope(aIExecutionPlan, text2, mShOperationTarget);
+                text4 = ResolveExplicitOperationObjectType(text2, mShOperationTarget);
+                ValidateExplicitOperationScope(aIExecutionPlan, text2, text4);
+                ValidateExplicitOperationSequenceOrder(aIExecutionPlan, text4);
+                ValidateSelectionRulesFromAiCommand(ResolveCanonicalScopeOperationObjectType(text2, aIExecutionPlan.InterfaceRole), model, list);
+                RegisterIgnoredArguments(list);
+                ValidateTimePeriodsDynamicSelection(aIExecutionPlan, aIExecutionStageState, text2, model);
+                ValidateDictionaryDisplayNameAttributeBeforeValues(aIExecutionPlan, text2, mShOperationTarget, model);
+                ValidateDictionaryTableColumnCoverageBeforeValues(aIExecutionPlan, text2, mShOperationTarget, model);
+                // This string is what Prepare receives. Any change to model after this point does
+                // not reach the operation.
+                text5 = model.ToString(Newtonsoft.Json.Formatting.None);
+            }
+            AIPreparedModelOperation aIPreparedModelOperation2 = operationHost.Prepare(text2, mShOperationTarget, text5, userRole);
+            // The ticket is consumed only after Prepare returns. If Prepare throws, the ticket
+            // stays usable for a retry. The batch passes false so that one ticket serves all
+            // items.
+            if (consumeOperationInputTicket && !string.IsNullOrWhiteSpace(text))
+            {
+                lock (planSync)
+                {
+                    operationInputTickets.Remove(text);
+                }
+            }
+            // This checks the prepared result, in addition to the descriptor checked earlier. A
+            // rejection here throws after the ticket has already been consumed.
+            if (!IsPreparedOperationAllowedForInterface(aIExecutionPlan, aIPreparedModelOperation2))
+            {
+                throw new AIModelOperationValidationException("operation_code", (aIExecutionPlan.InterfaceRole == AIRoleGroup.Administration) ? "административная операция" : "операция разработки модели", new JValue(text2), "Подготовленная операция не соответствует режиму интерфейса текущего запроса.");
+            }
+            aIPreparedModelOperation2.StepId = optionalString;
+            // Maps each depends_on step id to the Id of that step's operation. A step id missing
+            // from workflowSteps would throw KeyNotFoundException here.
+            aIPreparedModelOperation2.DependsOnOperationIds = dependencies.Select((string x) => workflowSteps[x].Id).ToList();
+            // Operations that need no confirmation run now. They pass through Executing and end as
+            // Completed or Failed.
+            if (!aIPreparedModelOperation2.RequiresConfirmation)
+            {
+                aIPreparedModelOperation2.IsConfirmed = true;
+                aIPreparedModelOperation2.State = AIOperationPlanItemState.Executing;
+                aIPreparedModelOperation2.ExecutionResult = operationHost.Execute(aIPreparedModelOperation2, userRole);
+                aIPreparedModelOperation2.State = ((!aIPreparedModelOperation2.ExecutionResult.Success) ? AIOperationPlanItemState.Failed : AIOperationPlanItemState.Completed);
+                lock (planSync)
+                {
+                    // The operation is stored even when execution failed, so the same step_id can
+                    // later be retried under the rule above.
+                    GetRequestOperationsUnsafe(aIExecutionPlan.Id).Add(aIPreparedModelOperation2);
+                    StoreWorkflowStepUnsafe(aIExecutionPlan.Id, optionalString, aIPreparedModelOperation2);
+                    if (aIPreparedModelOperation2.ExecutionResult.Success)
+                    {
+                        // An explicit object type is recorded only after a successful run. It is
+                        // recorded once, compared ignoring case.
+                        if (!string.IsNullOrWhiteSpace(text4))
+                        {
+                            if (aIExecutionPlan.CompletedExplicitObjectTypes == null)
+                            {
+                                aIExecutionPlan.CompletedExplicitObjectTypes = new List<string>();
+                            }
+                            if (!aIExecutionPlan.CompletedExplicitObjectTypes.Contains(text4, StringComparer.OrdinalIgnoreCase))
+                            {
+                                aIExecutionPlan.CompletedExplicitObjectTypes.Add(text4);
+                            }
+                        }
+                        // A successful mutation clears the last verification read on both plan and
+                        // stage. A read made before this change no longer counts.
+                        aIExecutionPlan.LastMutationUtc = DateTime.UtcNow;
+                        aIExecutionPlan.LastVerificationReadUtc = null;
+                        AIExecutionStageState currentStageUnsafe = GetCurrentStageUnsafe(aIExecutionPlan);
+                        if (currentStageUnsafe != null)
+                        {
+                            currentStageUnsafe.LastMutationUtc = aIExecutionPlan.LastMutationUtc;
+                            currentStageUnsafe.LastVerificationReadUtc = null;
+                        }
+                        RegisterMutationVerificationRequirements(aIExecutionPlan, currentStageUnsafe, aIPreparedModelOperation2, jObject2);
+                    }
+                }
+                // A failed execution is returned as a result with success=false, not thrown.
+                return aIPreparedModelOperation2.ExecutionResult.Success ? ((object)new
+                {
+                    success = true,
+                    executed_immediately = true,
+                    step_id = optionalString,
+                    prepared_operation = ClonePrepared(aIPreparedModelOperation2),
+                    execution_result = aIPreparedModelOperation2.ExecutionResult,
+                    result_payload = ParseOutput(aIPreparedModelOperation2.ExecutionResult),
+                    ignored_arguments = list,
+                    validation_warnings = BuildIgnoredOperationArgumentWarnings(list),
+                    message = aIPreparedModelOperation2.IsAdministratorOperation ? "Административная операция выполнена сразу и сохранена без создания Undo." : ((aIPreparedModelOperation2.PersistsImmediately && !aIPreparedModelOperation2.AllowRollback) ? "Операция разработки выполнена сразу, сохранена и не имеет Undo." : "Операция разработки выполнена и добавлена в список несохраненных операций АЭТ.")
+                }) : ((object)new
+                {
+                    success = false,
+                    error_code = "operation_execution_failed",
+                    operation_code = text2,
+                    executed_immediately = true,
+                    step_id = optionalString,
+                    prepared_operation = ClonePrepared(aIPreparedModelOperation2),
+                    execution_result = aIPreparedModelOperation2.ExecutionResult,
+                    error = (!string.IsNullOrWhiteSpace(aIPreparedModelOperation2.ExecutionResult.ErrorText)) ? aIPreparedModelOperation2.ExecutionResult.ErrorText : aIPreparedModelOperation2.ExecutionResult.Message,
+                    pending_user_confirmation = false,
+                    ignored_arguments = list,
+                    validation_warnings = BuildIgnoredOperationArgumentWarnings(list),
+                    next_step = string.Equals(text2, MShGnOperationsRegistrar.GetEditValuesOperationCode(), StringComparison.OrdinalIgnoreCase) ? "GnEditValues_8 не открывает DicDVValuesEditor. Проверь target.objectType=8, target.objectId/arguments.gnCode; ключ attributes должен быть фактическим FormulaIdent/ObjCode/ObjName/ObjFullName конкретного DicAttribute, а не литералом с названием метаполя." : (string.Equals(text2, MShGnOperationsRegistrar.GetConfigureReportOperationCode(), StringComparison.OrdinalIgnoreCase) ? "GnConfigureReport_27 не открывает MSHRepConstructor. Перечитай relatedData.reportConfiguration, проверь target.objectType=27, target.objectId/arguments.gnCode и semantic report patch по живой схеме." : "Проверь живую схему операции, target и аргументы.")
+                });
+            }
+            // Operations that need confirmation are only queued. They are not executed here, and
+            // their state stays as Prepare left it.
+            lock (planSync)
+            {
+                GetRequestOperationsUnsafe(aIExecutionPlan.Id).Add(aIPreparedModelOperation2);
+                StoreWorkflowStepUnsafe(aIExecutionPlan.Id, optionalString, aIPreparedModelOperation2);
+            }
+
+            return new
+            {
+                success = true,
+                executed_immediately = false,
+                pending_user_confirmation = true,
+                step_id = optionalString,
+                prepared_operation = ClonePrepared(aIPreparedModelOperation2),
+                ignored_arguments = list,
+                validation_warnings = BuildIgnoredOperationArgumentWarnings(list),
+                message = "Операция добавлена в видимый пользователю план и ожидает подтверждения."
+            };
+        }
+        /// <summary>
+        /// Runs 2 to 50 items of the same operation, all under one ticket. Each item goes through
+        /// PrepareFromToolInternal without consuming the ticket. The ticket is removed in the
+        /// finally block even if the loop throws, so any further batch needs a new ticket.
+        /// </summary>
+        private object PrepareBatchFromTool(JObject args, string userRole, AIModelContext modelContext)
+        {
+            string text = GetRequiredString(args, "operation_input_id");
+            JArray jArray = args["items"] as JArray;
+            if (jArray == null || jArray.Count < 2)
+            {
+                throw new AIModelOperationValidationException("items", "массив минимум из двух однотипных операций", args["items"], "Для одного изменения используй model_prepare_operation; batch предназначен для двух и более items.");
+            }
+            if (jArray.Count > 50)
+            {
+                throw new AIModelOperationValidationException("items", "не более 50 элементов", new JValue(jArray.Count), "Разбей слишком большой пакет на несколько последовательных batch-вызовов.");
+            }
+            // stop_on_error defaults to true.
+            bool optionalBoolean = GetOptionalBoolean(args, "stop_on_error", defaultValue: true);
+            string text2;
+            JArray jArray2;
+            string item;
+            int num;
+            int num2;
+            int num3;
+            bool value;
+            bool value2;
+            bool value3;
+            lock (planSync)
+            {
+                AIExecutionPlan activePlanUnsafe = GetActivePlanUnsafe();
+                AIExecutionStageState currentStageUnsafe = GetCurrentStageUnsafe(activePlanUnsafe);
+                // The stage id is captured here. It later decides the verification mode of the
+                // whole batch.
+                item = ((currentStageUnsafe != null) ? currentStageUnsafe.StageId : null);
+                if (!operationInputTickets.TryGetValue(text, out var value4) || value4 == null)
+                {
+                    throw new AIModelOperationValidationException("operation_input_id", "действующий идентификатор текущего этапа", new JValue(text), "Сначала вызови model_get_operation_input один раз для операции пакета.");
+                }
+                if (!string.Equals(value4.PlanId, activePlanUnsafe.Id, StringComparison.Ordinal) || !string.Equals(value4.StageId, (currentStageUnsafe != null) ? currentStageUnsafe.StageId : null, StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new AIModelOperationValidationException("operation_input_id", "идентификатор текущего плана и этапа", new JValue(text), "operation_input_id нельзя переносить между запросами или этапами.");
+                }
+                text2 = value4.OperationCode;
+            }
+
+            jArray2 = new JArray();
+            num = 0;
+            num2 = 0;
+            num3 = 0;
+            value = false;
+            value2 = false;
+            value3 = false;
+            try
+            {
+                for (int i = 0; i < jArray.Count; i++)
+                {
+                    // An item that is not an object counts as both processed and failed.
+                    if (!(jArray[i] is JObject jObject))
+                    {
+                        num2++;
+                        num++;
+                        jArray2.Add(new JObject
+                        {
+                            ["index"] = i,
+                            ["success"] = false,
+                            ["error_code"] = "batch_item_invalid",
+                            ["error"] = "Элемент batch должен быть JSON-объектом с полем arguments."
+                        });
+                        if (optionalBoolean)
+                        {
+                            value3 = true;
+                            break;
+                        }
+                        continue;
+                    }
+                    List<string> list = new List<string>();
+                    // Only arguments, step_id and depends_on are kept. Anything else, including a
+                    // per-item target or operation_code, is removed from the caller's item and
+                    // reported as "items[i].name". The operation always comes from the ticket.
+                    HashSet<string> allowed = new HashSet<string>(new string[3] { "arguments", "step_id", "depends_on" }, StringComparer.OrdinalIgnoreCase);
+                    // The properties are copied to a list so they can be removed while iterating.
+                    foreach (JProperty item2 in jObject.Properties().ToList())
+                    {
+                        if (allowed.Contains(item2.Name))
+                        {
+                            continue;
+                        }
+                        list.Add("items[" + i + "]." + item2.Name);
+                        item2.Remove();
+                    }
+                    RegisterIgnoredArguments(list);
+                    JObject jObject2 = new JObject
+                    {
+                        ["operation_input_id"] = text,
+                        ["arguments"] = ((jObject["arguments"] == null) ? ((JToken)JValue.CreateNull()) : jObject["arguments"].DeepClone())
+                    };
+                    if (jObject["step_id"] != null)
+                    {
+                        jObject2["step_id"] = jObject["step_id"].DeepClone();
+                    }
+                    if (jObject["depends_on"] != null)
+                    {
+                        jObject2["depends_on"] = jObject["depends_on"].DeepClone();
+                    }
+                    JObject jsonificationSource;
+                    try
+                    {
+                        // Exceptions are turned into per-item results. A failing item then follows
+                        // the same stop_on_error rule as an item whose result reports failure.
+                        object value5 = PrepareFromToolInternal(jObject2, userRole, modelContext, consumeOperationInputTicket: false);
+                        jsonificationSource = ((value5 == null) ? new JObject() : JObject.FromObject(value5));
+                    }
+                    catch (AIModelOperationValidationException validation)
+                    {
+                        jsonificationSource = BuildValidationErrorResponse(validation, "model_prepare_operations_batch", jObject2, userRole);
+                    }
+                    catch (Exception ex3)
+                    {
+                        jsonificationSource = BuildTechnicalFailureResponse(ex3, "model_prepare_operations_batch", jObject2);
+                    }
+                    if (list.Count > 0)
+                    {
+                        jsonificationSource = (JObject)AttachIgnoredArgumentWarnings(jsonificationSource, list);
+                    }
+                    num++;
+                    // Success is read strictly from the item result. A missing value counts as
+                    // false.
+                    bool value6 = ReadInternalBooleanStrict(jsonificationSource.GetValue("success", StringComparison.OrdinalIgnoreCase), "batch.result.success", false);
+                    if (value6)
+                    {
+                        num3++;
+                        // Each flag is set if any successful item reported it.
+                        value = value || ReadInternalBooleanStrict(jsonificationSource.GetValue("executed_immediately", StringComparison.OrdinalIgnoreCase), "batch.result.executed_immediately", false);
+                        value2 = value2 || ReadInternalBooleanStrict(jsonificationSource.GetValue("pending_user_confirmation", StringComparison.OrdinalIgnoreCase), "batch.result.pending_user_confirmation", false);
+                    }
+                    else
+                    {
+                        num2++;
+                    }
+                    JObject item3 = new JObject
+                    {
+                        ["index"] = i,
+                        ["step_id"] = ((jObject["step_id"] == null) ? ((JToken)JValue.CreateNull()) : jObject["step_id"].DeepClone()),
+                        ["success"] = value6,
+                        ["result"] = jsonificationSource
+                    };
+                    jArray2.Add(item3);
+                    if (!value6 && optionalBoolean)
+                    {
+                        value3 = true;
+                        break;
+                    }
+                }
+            }
+            finally
+            {
+                lock (planSync)
+                {
+                    operationInputTickets.Remove(text);
+                }
+            }
+
+            // The batch succeeds only if no item failed and every item was processed. Example: 3
+            // items with stop_on_error, where item 2 fails, gives processed 2, successful 1,
+            // failed 1, and success false.
+            bool flag = num2 == 0 && num == jArray.Count;
+            // Stages whose id starts with "execution_" (any case) use stage-specific verification.
+            // Verification is then required only if at least one item succeeded.
+            bool value7 = !string.IsNullOrWhiteSpace(item) && item.StartsWith("execution_", StringComparison.OrdinalIgnoreCase);
+            // executed_immediately and pending_user_confirmation are fixed values at batch level.
+            // Items that were queued show up in has_pending_operations and
+            // all_processed_operations_executed_immediately.
+            return new
+            {
+                success = flag,
+                error_code = flag ? null : "batch_item_failed",
+                validation_revision = RuntimeValidationRevision,
+                operation_input_id = text,
+                executed_immediately = true,
+                operation_code = text2,
+                batch_processed = true,
+                pending_user_confirmation = false,
+                stop_on_error = optionalBoolean,
+                contains_successful_changes = value3,
+                total_items = jArray.Count,
+                processed_items = num,
+                successful_items = num3,
+                failed_items = num2,
+                all_processed_operations_executed_immediately = value && !value2,
+                has_pending_operations = value2,
+                results = jArray2,
+                mutation_verification_required = value7 && num3 > 0,
+                verification_mode = (!value7) ? "direct_native_success_no_mandatory_post_read" : "stage_specific_runtime_evidence_and_optional_ai_review",
+                next_step = (num3 <= 0) ? null : (value7 ? "Runtime автоматически подготовит verification evidence согласно policy текущего execution-stage. Не перечитывай цель только из-за результата batch; следуй следующему authoritative EXECUTION_STAGE_STATE." : "DIRECT: successful native result является техническим completion evidence explicit target_id. Post-read выполняй только если фактическое состояние нужно следующему решению/операции; обязательного semantic reread нет."),
+                message = flag ? "Пакет однотипных операций обработан полностью." : "Пакет обработан частично; уже успешные операции не откатывались автоматически. Исправь ошибочный item и сформируй новый ticket для продолжения."
+            };
+        }
+    }
+}

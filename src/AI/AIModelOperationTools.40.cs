@@ -1,0 +1,6 @@
+namespace ElveBex.AI
+{
+    public sealed partial class AIModelOperationTools
+    {
+    }
+}
