@@ -17,7 +17,7 @@ using Microsoft.Data.Sqlite;
 
 namespace ElveBex
 {
-    namespace MSHNavigator.GnArea
+    namespace ZENVIVONavigator.GnArea
     {
         public partial class AreaTabControl : UserControl
         {
@@ -736,10 +736,10 @@ namespace ElveBex
             private static void ShowFormulaHeaderValidationError()
             {
                 // Shows a fixed validation message with error code -1.
-                ElveBex.DraroTro.MShError E = new ElveBex.DraroTro.MShError();
+                MShError E = new MShError();
                 E.ErrCode = -1;
                 E.ErrMessage = "Индекс заголовка формулы должен быть целым числом или пустым значением.";
-                ElveBex.DraroTro.MShMessage.MShError(E, "ERROR");
+                MShMessage.MShError(E, "ERROR");
             }
 
             private MShDicValue GetSelectedFormMeasure()

@@ -11,11 +11,11 @@ namespace ElveBex
     {
         public DraroTro.DicSelFrm ResDicSlFrm;
         DraroTro.MShSelection DicSel;
-        DraroTro.MShArDicFormat DicFrm;
+        MShArDicFormat DicFrm;
         DraroTro.MShDimAddValuesParameters DicAddValues;
         DraroTro.MShFullModel FModel = null;
         DraroTro.MShDictionary Dic;
-        List<DraroTro.MShData> DataComboBoxLst = new List<DraroTro.MShData>();
+        List<MShData> DataComboBoxLst = new List<MShData>();
         public bool IsUpdated = false;
         public Selector(DraroTro.MShFullModel FMdl, DraroTro.DicSelFrm DicSlFrm)
         {
@@ -129,7 +129,7 @@ namespace ElveBex
                 // Keeps DicFrm.DicFields aligned with grid rows by index. Editing a new row pads
                 // the list. Example: with 2 fields, editing row 3 adds fields 2 and 3.
                 if (iRow >= iDFCnt)
-                    for (int i = iDFCnt; i <= iRow; i++) DicFrm.DicFields.Add(new DraroTro.MShDicField());
+                    for (int i = iDFCnt; i <= iRow; i++) DicFrm.DicFields.Add(new MShDicField());
                 string sAttrInd = (string)DimFieldsDataGridView.Rows[iRow].Cells[1].Value;
                 // The attribute cell holds an ObjCode and is stored as an index into Dic.AttrList.
                 // A blank cell gives -1, and so does an unknown code through FindIndex.
@@ -307,12 +307,12 @@ namespace ElveBex
         /// </summary>
         private void DefValueDataComboBox_SelectedIndexChanged(object sender, EventArgs e)
         {
-            DraroTro.MShData selData=null;
+            MShData selData=null;
             int hierInx = HierarchyListBox.SelectedIndex;
             if (DefValueDataRadioButton.Checked && hierInx >= 0 && DicAddValues.IsAddDV && DefValueDataRadioButton.Checked)
             {
                 int inx = DefValueDataComboBox.SelectedIndex;
-                if (inx >= 0) selData = (DraroTro.MShData)DefValueDataComboBox.SelectedItem; 
+                if (inx >= 0) selData = (MShData)DefValueDataComboBox.SelectedItem; 
                 if (DicAddValues.HierParents.TryGetValue(Dic.HierList[hierInx].ObjCode, out var HierPar))
                     DicAddValues.HierParents[Dic.HierList[hierInx].ObjCode] = (HierPar.Item1, (-1, null), selData);
                 else DicAddValues.HierParents[Dic.HierList[hierInx].ObjCode] = (false, (-1, null), selData);

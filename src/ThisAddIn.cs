@@ -52,20 +52,20 @@ namespace ElveBex
         private AddinAutomation _automation;
         private readonly Dictionary<int, AiWindowPane> aiPanes = new Dictionary<int, AiWindowPane>();
         private bool aiPanesUpdating;
-        internal DraroTro.MSHRepository RepositoryDev;//Модель в процессе разработки
+        internal MSHRepository RepositoryDev;//Модель в процессе разработки
         internal DraroTro.MShFullModel RepositoryAdmin;//Модель, предназначенная для администратрования
-        internal DraroTro.MShWorkBooks WorkBooks;//Все открытые рабочие книги
+        internal MShWorkBooks WorkBooks;//Все открытые рабочие книги
         internal DraroTro.MShActiveWorkBook ActiveWrkBook;
-        internal DraroTro.MShActiveSheet ActiveSheet;
-        public MSHRepModel.ModelPanel2 ModelPanel2; //создание панели
+        internal MShActiveSheet ActiveSheet;
+        public ZENVIVORepModel.ModelPanel2 ModelPanel2; //создание панели
         readonly AIWorkspace aiWorkspace = new AIWorkspace();
 
         public AIController aiController;
-        internal DraroTro.MShParameters ClntParameters;
+        internal MShParameters ClntParameters;
         internal DraroTro.MShLoader Loader;
-        internal DraroTro.MShExternalDB ExternalDB;
+        internal MShExternalDB ExternalDB;
         internal Excel.Range TargetCell; //AreaMainCellChange
-        internal MSHData.MSHExcelDna ExcelDna;
+        internal MSHExcelDna ExcelDna;
         private AIRuntime aiRuntime;
         private int CTPWndHwnd2; //Керманента панели справочника ModelPanel2
 
@@ -141,7 +141,7 @@ namespace ElveBex
             }
             catch (Exception ex)
             {
-                DraroTro.MShMessage.MShError(1000, "Ошибка инициализации ИИ: " + ex.Message, "ERROR");
+                MShMessage.MShError(1000, "Ошибка инициализации ИИ: " + ex.Message, "ERROR");
             }
         }
 
@@ -640,7 +640,7 @@ namespace ElveBex
             }
             catch (Exception ex)
             {
-                DraroTro.MShMessage.MShError(9999, ex.Message, "ERROR");
+                MShMessage.MShError(9999, ex.Message, "ERROR");
             }
         }
 
@@ -684,7 +684,7 @@ namespace ElveBex
             }
             catch (Exception ex)
             {
-                DraroTro.MShMessage.MShError(99999, ex.Message, "ERROR");
+                MShMessage.MShError(99999, ex.Message, "ERROR");
             }
         }
 
@@ -709,7 +709,7 @@ namespace ElveBex
             Cancel = false;
             Microsoft.Office.Interop.Excel.Worksheet ExcelWorksheet = (Microsoft.Office.Interop.Excel.Worksheet)Sh;
             ResetContextMenu().Reset();
-            (DraroTro.MShSheet, int) ActiveSheet = default;
+            (MShSheet, int) ActiveSheet = default;
 
             if (ActiveWrkBook != null && ActiveWrkBook.WrkBook != null && ActiveWrkBook.ExcelWorkBook != null && this.ActiveSheet.Sheet != null)
             {
@@ -735,7 +735,7 @@ namespace ElveBex
 
         //Универсальный поиск, загрузка листа и его инициализация 
         // Если подали неправильное имя листов, то возвращает как есть. Таблицы группы данных проинициализируются в последующих методах GetMeasAreaFromMeasCode(Mode, Mes.Item1, AreasWithSheet, Allows);
-        public int GetSheetByIdnt(int Mode, string ShtIdnt, string ShtDicValCode, string WrkBkDicValCode, out (DraroTro.MShSheet, int) Sht_i, out string ErrMessage)
+        public int GetSheetByIdnt(int Mode, string ShtIdnt, string ShtDicValCode, string WrkBkDicValCode, out (MShSheet, int) Sht_i, out string ErrMessage)
         {
             int FErr = 0; ErrMessage = null; Sht_i = (null, -1); string ShtCode; bool FCheckDic = true;
             //Ищем в версии разработчика
@@ -825,7 +825,7 @@ namespace ElveBex
             Area = null;
             MShFullModel FModel = (Mode > 1) ? (MShFullModel)ActiveWrkBook.WrkBook : (MShFullModel)RepositoryDev;
             {
-                int FErr, Ind; (DraroTro.MShSheet, int) Sht_i; 
+                int FErr, Ind; (MShSheet, int) Sht_i; 
                 string ShtName = FModel.Model.GetGnIdntByCode(ShtCode);
                 if ((FErr = GetSheetByIdnt(Mode, ShtName, ShtDicValCode, WrkBkDicValCode, out Sht_i, out ErrMessage)) == 0 && Sht_i.Item1 != null && (Ind = Sht_i.Item1.Areas.FindIndex((a) => a.ObjCode.Equals(AreaCode))) >= 0)
                     Area = Sht_i.Item1.Areas[Ind];
@@ -1152,14 +1152,14 @@ namespace ElveBex
             return (FReport, IndProp);
         }
 
-        public List<(Excel.Worksheet, MSHData.MSHReport)> GetReportSheetForPivots(Excel.Worksheet ExlSht)
+        public List<(Excel.Worksheet, MSHReport)> GetReportSheetForPivots(Excel.Worksheet ExlSht)
         {
-            List<(Excel.Worksheet, MSHData.MSHReport)> excelReports = new List<(Excel.Worksheet, MSHData.MSHReport)>();
+            List<(Excel.Worksheet, MSHReport)> excelReports = new List<(Excel.Worksheet, MSHReport)>();
             // Получаем сводные таблицы, которые используют заданную таблицу данных
             foreach (Excel.PivotTable Piv in ExlSht.PivotTables())
             {
                 string dt = Piv.SourceData as string;
-                MSHData.MSHReport wsTable = null;
+                MSHReport wsTable = null;
 
                 foreach (Excel.Worksheet WS in ExlSht.Parent.Worksheets)
                 {
@@ -1529,15 +1529,15 @@ namespace ElveBex
         [System.Diagnostics.DebuggerNonUserCode, System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
         public ThisAddIn(Microsoft.Office.Tools.Excel.ApplicationFactory factory, System.IServiceProvider serviceProvider) : base(factory, serviceProvider, "AddIn", "ThisAddIn")
         {
-            RepositoryDev = new DraroTro.MSHRepository();
+            RepositoryDev = new MSHRepository();
             RepositoryAdmin = new DraroTro.MShFullModel();
-            WorkBooks = new DraroTro.MShWorkBooks();
+            WorkBooks = new MShWorkBooks();
             ActiveWrkBook = new DraroTro.MShActiveWorkBook();
-            ActiveSheet = new DraroTro.MShActiveSheet();
-            ClntParameters = new DraroTro.MShParameters();
+            ActiveSheet = new MShActiveSheet();
+            ClntParameters = new MShParameters();
             Loader = new DraroTro.MShLoader();
-            ExternalDB = new DraroTro.MShExternalDB();
-            ExcelDna = new MSHData.MSHExcelDna();
+            ExternalDB = new MShExternalDB();
+            ExcelDna = new MSHExcelDna();
             CTP2 = null; CTPWndHwnd2 = -1; ModelPanel2 = null;
             CTP_AI = null; CTPWndHwnd_AI = -1; AIPanel = null;
             Globals.Factory = factory;

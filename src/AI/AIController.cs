@@ -514,7 +514,7 @@ namespace ElveBex.AI
             RaiseVisibilityRequested(null, false);
         }
 
-        public bool SwitchOpenDialogMode(AIDialogMode mode, ElveBex.MSHRepModel.ModelPanel2 modelPanel = null)
+        public bool SwitchOpenDialogMode(AIDialogMode mode, ElveBex.ZENVIVORepModel.ModelPanel2 modelPanel = null)
         {
             if (isSwitchingAIMode)
                 return false;

@@ -238,13 +238,13 @@ namespace ElveBex.AI
             }
 
             var measures = new JArray();
-            ElveBex.DraroTro.MShModelMeasuresPage measurePage = operationTools.GetCurrentModelMeasuresForDesign(role);
+            MShModelMeasuresPage measurePage = operationTools.GetCurrentModelMeasuresForDesign(role);
             // A page with a non-empty Error counts as unavailable. The measures array then stays
             // empty instead of holding partial data.
             bool measuresAvailable = measurePage != null && string.IsNullOrWhiteSpace(measurePage.Error);
             if (measuresAvailable)
             {
-                foreach (ElveBex.DraroTro.MShModelMeasureInfo measure in measurePage.Values ?? new List<ElveBex.DraroTro.MShModelMeasureInfo>())
+                foreach (MShModelMeasureInfo measure in measurePage.Values ?? new List<MShModelMeasureInfo>())
                 {
                     if (measure == null || measure.IsDeleted)
                     {

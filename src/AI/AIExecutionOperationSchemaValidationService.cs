@@ -30,5 +30,7 @@ namespace ElveBex.AI
 
         [JsonProperty("issues")]
         public List<AICommonExecutionValidationIssue> Issues { get; set; } = new List<AICommonExecutionValidationIssue>();
+
+        public bool HasIssues => Issues?.Count > 0;
     }
 }

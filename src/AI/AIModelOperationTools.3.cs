@@ -277,7 +277,7 @@ namespace ElveBex.AI
                     + operationCode + "' требуется явный object_id изменяемого объекта из AI package.");
             }
 
-            DraroTro.MShGnObjectInfo info = operationHost.GetObject(
+            MShGnObjectInfo info = operationHost.GetObject(
                 objectId,
                 false,
                 false,

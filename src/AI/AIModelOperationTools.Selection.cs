@@ -152,12 +152,6 @@ namespace ElveBex.AI
                     candidate.SelectionObject, candidate.Path, ignoredArguments);
         }
 
-        private sealed class AISelectionObjectCandidate
-        {
-            public JObject SelectionObject;
-            public string Path;
-        }
-
         private static IEnumerable<AISelectionObjectCandidate> FindSelectionObjects(
             JToken token,
             string path,

@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 
 using ElveBex.GeneralObjects;
-using ElveBex.MSHRepModel;
+using ElveBex.ZENVIVORepModel;
 
 namespace ElveBex.AI
 {

@@ -6,7 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using ElveBex.GeneralObjects;
-using ElveBex.MSHGeneralObjects;
+using ElveBex.GeneralObjects;
 using ElveBex.DraroTro;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -5,8 +5,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ElveBex.GeneralObjects;
 using ElveBex.DraroTro;
-using ElveBex.MSHNavigator.GnDescription;
-using ElveBex.MSHRepModel;
+using ElveBex.ZENVIVONavigator.GnDescription;
+using ElveBex.ZENVIVORepModel;
 
 namespace ElveBex.AI
 {

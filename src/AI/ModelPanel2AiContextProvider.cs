@@ -1,5 +1,5 @@
 using System;
-using ElveBex.MSHRepModel;
+using ElveBex.ZENVIVORepModel;
 
 namespace ElveBex.AI
 {

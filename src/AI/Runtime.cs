@@ -6,24 +6,6 @@ using System.Text.RegularExpressions;
 
 namespace ElveBex.AI
 {
-    /// <summary>
-    /// Allowed is null, a single value or an array, depending on the issue code.
-    /// </summary>
-    public sealed class AICommonExecutionValidationIssue
-    {
-        public string Code { get; set; }
-        public string Path { get; set; }
-        public string Message { get; set; }
-        public JToken Allowed { get; set; }
-    }
-
-    public sealed class AICommonExecutionValidationResult
-    {
-        public List<AICommonExecutionValidationIssue> Issues { get; } = new List<AICommonExecutionValidationIssue>();
-
-        public bool HasIssues => Issues.Count > 0;
-    }
-
 
     public static class AICommonExecutionRuntime
     {

@@ -10,8 +10,8 @@ namespace ElveBex.Dictionary
 {
     class DicValuesTable2 : DataGridView
     {
-        private DraroTro.ZenviVoFullModel FModel;
-        private DraroTro.ZenviVoDictionary Dic;
+        private ZenviVoFullModel FModel;
+        private ZenviVoDictionary Dic;
 
         //*********** Дополнительные данные для обработки информации в DataGridView
 
@@ -41,13 +41,13 @@ namespace ElveBex.Dictionary
 
         //*********** Переменные для редактирования комбобоксов
 
-        private Dictionary<int, List<DraroTro.ZenviVoDicValue>> CmbsSource =
-            new Dictionary<int, List<DraroTro.ZenviVoDicValue>>();
+        private Dictionary<int, List<ZenviVoDicValue>> CmbsSource =
+            new Dictionary<int, List<ZenviVoDicValue>>();
 
         //*********** Дополнительные процедуры для обработки информации в DataGridView
 
         public bool IsEvent = false;
-        public List<DraroTro.ZenviVoDicValue> OldValues { get; private set; } = new List<DraroTro.ZenviVoDicValue>(); // Исходные словарные значения, которые мы модифицируем в таблице
+        public List<ZenviVoDicValue> OldValues { get; private set; } = new List<ZenviVoDicValue>(); // Исходные словарные значения, которые мы модифицируем в таблице
         public List<string> NewValuesCode { get; private set; } = new List<string>(); // Код только для новых значений
 
         // Скрытые системные колонки
@@ -61,7 +61,7 @@ namespace ElveBex.Dictionary
         int NAttr, NHier, NWebRes;
 
         //******** Словарные значения
-        public List<DraroTro.ZenviVoDicValue> DicValuesWrk = null; // Могут быть только DicValues
+        public List<ZenviVoDicValue> DicValuesWrk = null; // Могут быть только DicValues
         private int FirstTextAttr = -1;
 
         bool ShowAllValues = true; // Флаг показа всех легких элементов
@@ -289,7 +289,7 @@ namespace ElveBex.Dictionary
         {
             if (!IsEvent || e.RowIndex < 0 || e.ColumnIndex < 0 || e.ColumnIndex >= NWrkColumns) return;
 
-            DraroTro.ZenviVoDicValue dv = GetRowDicValue(e.RowIndex);
+            ZenviVoDicValue dv = GetRowDicValue(e.RowIndex);
             if (dv == null) return;
 
             object normalizedValue;
@@ -333,7 +333,7 @@ namespace ElveBex.Dictionary
             {
                 if (e.Exception is ArgumentException)
                 {
-                    DraroTro.ZenviVoDicValue dv = GetRowDicValue(e.RowIndex);
+                    ZenviVoDicValue dv = GetRowDicValue(e.RowIndex);
                     if (dv != null)
                     {
                         bool prevIsEvent = IsEvent;
@@ -366,7 +366,7 @@ namespace ElveBex.Dictionary
         /// describe the same column, so i moves on once for every column added. The final column,
         /// ListItemRef, has no ColumnIndexes entry and holds the bound item.
         /// </summary>
-        public void DicValuesTable_FormatSet(DraroTro.ZenviVoFullModel FModel, DraroTro.ZenviVoDictionary Dic, DraroTro.ZenviVoDimAddValuesParameters DicShwValues, bool IsRelDimRfresh = false)
+        public void DicValuesTable_FormatSet(ZenviVoFullModel FModel, ZenviVoDictionary Dic, ZenviVoDimAddValuesParameters DicShwValues, bool IsRelDimRfresh = false)
         {
             int ErrCode = 0;
             string ErrMessage = null;
@@ -386,13 +386,13 @@ namespace ElveBex.Dictionary
 
             /* Формирование всех колонок и задание свойств колонок */
 
-            DraroTro.ZenviVoDictionary d;
+            ZenviVoDictionary d;
             int i = 0; // счетчик прочитанных данных
             
             // Arrays are padded to the new counts before the sort maxima are computed, since that
             // loop indexes HierLinks.
             EnsureDictionaryStructure();
-            OldValues = new List<DraroTro.ZenviVoDicValue>();
+            OldValues = new List<ZenviVoDicValue>();
             NewValuesCode = new List<string>();
 
             // Handlers check IsEvent; it stays off while columns are rebuilt so no change is taken
@@ -425,7 +425,7 @@ namespace ElveBex.Dictionary
                 // codes are generated with a null prefix.
                 if ((DicShwValues != null) && DicShwValues.IsAutoCode && DicShwValues.AutoCodePrefix != null)
                 {
-                    DraroTro.ZenviVoSelection Sel = new DraroTro.ZenviVoSelection(Dic.ObjCode, new SelectionRule());
+                    ZenviVoSelection Sel = new ZenviVoSelection(Dic.ObjCode, new SelectionRule());
                     Sel.limit(FModel, true, null);
                     DicShwValues.AutoCodePrefix.FilterExpressionInit(FModel, new ZENVIVOData.ZENVIVOIncomeDics(FModel, new List<ZenviVoSelection> { Sel }, (null, null), (null, null)), Err, true);
                     AutoCodePrefix = Err.ErrCode == 0
@@ -506,7 +506,7 @@ namespace ElveBex.Dictionary
                 if (AttributeInfo.Filter != null )
                 {
                     Err.ErrCode = 0;
-                    AttributeInfo.Filter.FilterExpressionInit(FModel, new ZENVIVOData.ZENVIVOIncomeDics(FModel, new List<DraroTro.ZenviVoSelection>(), (null, null), (null, null)), Err, true);
+                    AttributeInfo.Filter.FilterExpressionInit(FModel, new ZENVIVOData.ZENVIVOIncomeDics(FModel, new List<ZenviVoSelection>(), (null, null), (null, null)), Err, true);
                     object ob = AttributeInfo.Filter.Result();
                     if (Err.ErrCode == 0 && ob != null) DefFixedValues["ATTR_" + Attr.ObjCode] = (Convert.ToString(ob), i);
                 }
@@ -534,7 +534,7 @@ namespace ElveBex.Dictionary
                     // A default parent given by index wins over a default expression.
                     if (Info.Dflt.Item1 >= 0)
                     {
-                        DraroTro.ZenviVoDicValue dv = Dic.GetDicVal(Info.Dflt);
+                        ZenviVoDicValue dv = Dic.GetDicVal(Info.Dflt);
                         if (dv != null) DefFixedValues["HIER_" + Attr.ObjCode] = (dv.ValCode, i);
                     }
                     else if (Info.Expr != null)
@@ -587,7 +587,7 @@ namespace ElveBex.Dictionary
         public void DicValuesTable_DVSet(List<int> DValInds)
         {
             int row;
-            DraroTro.ZenviVoDicValue dv;
+            ZenviVoDicValue dv;
 
             // A null index list shows every active item. Otherwise only the listed indices are
             // shown, and indices out of range are skipped. Listed deleted items are remembered in
@@ -618,7 +618,7 @@ namespace ElveBex.Dictionary
 
             Rows.Clear();
 
-            foreach (DraroTro.ZenviVoDicValue d in DicValuesWrk)
+            foreach (ZenviVoDicValue d in DicValuesWrk)
             {
                 row = Rows.Add();
                 SetRowDicValue(row, d);
@@ -807,7 +807,7 @@ namespace ElveBex.Dictionary
             // Hidden cells are not applied to items.
             if (!this[e.ColumnIndex, e.RowIndex].Visible) return;
 
-            DraroTro.ZenviVoDicValue dv = GetRowDicValue(e.RowIndex);
+            ZenviVoDicValue dv = GetRowDicValue(e.RowIndex);
             if (dv == null) return;
 
             try
@@ -832,7 +832,7 @@ namespace ElveBex.Dictionary
 
         private void ApplyGridCellValue(int row, int col)
         {
-            DraroTro.ZenviVoDicValue dv = GetRowDicValue(row);
+            ZenviVoDicValue dv = GetRowDicValue(row);
             if (dv == null) return;
 
             object normalizedValue;
@@ -848,7 +848,7 @@ namespace ElveBex.Dictionary
         /// (defaults for a new item), so nothing is written back to the grid. Parent and sort
         /// columns each rebuild the whole link and keep the other half.
         /// </summary>
-        private void ApplyStoredValue(DraroTro.ZenviVoDicValue dv, int row, int col, object normalizedValue)
+        private void ApplyStoredValue(ZenviVoDicValue dv, int row, int col, object normalizedValue)
         {
             int groupIndex = ColumnIndexes[col].Item1;
             int colIndex = ColumnIndexes[col].Item2;
@@ -937,8 +937,8 @@ namespace ElveBex.Dictionary
             if (!ValidateCodeCandidate(dv, newCode, out validationError))
                 throw new InvalidOperationException(validationError);
 
-            DraroTro.ZenviVoDicValue currentValue = dv;
-            DraroTro.ZenviVoDicValue deletedTarget = FindValueByCode(newCode, true, dv);
+            ZenviVoDicValue currentValue = dv;
+            ZenviVoDicValue deletedTarget = FindValueByCode(newCode, true, dv);
             // A new row given the code of a deleted item takes that item over. Its non-empty
             // attributes are copied onto the deleted item, and the temporary item is dropped from
             // every list. The row is then rebound to the restored item, which is edited instead of
@@ -980,12 +980,12 @@ namespace ElveBex.Dictionary
         /// case-sensitively. A code owned by a deleted item is accepted only for a new row, which
         /// then restores that item in ApplyCodeValue.
         /// </summary>
-        private bool ValidateCodeCandidate(DraroTro.ZenviVoDicValue currentValue, string newCode, out string errorMessage)
+        private bool ValidateCodeCandidate(ZenviVoDicValue currentValue, string newCode, out string errorMessage)
         {
             errorMessage = null;
             if (string.IsNullOrWhiteSpace(newCode)) return true;
 
-            DraroTro.ZenviVoDicValue activeDuplicate = Dic.Values
+            ZenviVoDicValue activeDuplicate = Dic.Values
                 .FirstOrDefault(v => !ReferenceEquals(v, currentValue) && v.State != 2
                                      && string.Equals(v.ValCode, newCode, StringComparison.Ordinal));
             if (activeDuplicate != null)
@@ -996,7 +996,7 @@ namespace ElveBex.Dictionary
 
             if (!IsTransientNewValue(currentValue))
             {
-                DraroTro.ZenviVoDicValue deletedDuplicate = FindValueByCode(newCode, true, currentValue);
+                ZenviVoDicValue deletedDuplicate = FindValueByCode(newCode, true, currentValue);
                 if (deletedDuplicate != null)
                 {
                     errorMessage = "Код '" + newCode + "' уже принадлежит удаленному элементу. Такой код допускается только для новой строки, чтобы восстановить удаленный элемент как редактирование.";
@@ -1011,7 +1011,7 @@ namespace ElveBex.Dictionary
         /// Only non-null attributes and a non-blank name overwrite the deleted item; its code and
         /// hierarchy links stay as they were.
         /// </summary>
-        private void MergeTransientValueIntoDeleted(DraroTro.ZenviVoDicValue transientValue, DraroTro.ZenviVoDicValue deletedValue)
+        private void MergeTransientValueIntoDeleted(ZenviVoDicValue transientValue, ZenviVoDicValue deletedValue)
         {
             EnsureDicValueStructure(transientValue, false);
             EnsureDicValueStructure(deletedValue, false);
@@ -1028,7 +1028,7 @@ namespace ElveBex.Dictionary
         /// New (1) and deleted (2) items keep their state; only unchanged or already changed items
         /// get the change mark.
         /// </summary>
-        private void MarkValueChanged(DraroTro.ZenviVoDicValue dv, int tableIndex)
+        private void MarkValueChanged(ZenviVoDicValue dv, int tableIndex)
         {
             if (dv == null || dv.State == 1 || dv.State == 2) return;
 
@@ -1039,7 +1039,7 @@ namespace ElveBex.Dictionary
         /// A restored item is first put back to state 0 so it can be marked changed against table
         /// 0; a new item (state 1) stays new.
         /// </summary>
-        private void MarkDeletedValueRestoredAsChanged(DraroTro.ZenviVoDicValue dv)
+        private void MarkDeletedValueRestoredAsChanged(ZenviVoDicValue dv)
         {
             if (dv == null) return;
             if (dv.State == 2) dv.State = 0;
@@ -1048,7 +1048,7 @@ namespace ElveBex.Dictionary
             MarkValueChangedCore(dv, 0);
         }
 
-        private void MarkValueChangedCore(DraroTro.ZenviVoDicValue dv, int tableIndex)
+        private void MarkValueChangedCore(ZenviVoDicValue dv, int tableIndex)
         {
             if (dv == null) return;
             if (tableIndex < 0) tableIndex = 0;
@@ -1408,7 +1408,7 @@ namespace ElveBex.Dictionary
                 for (int r = 0; r < Rows.Count; r++)
                 {
                     if (Rows[r].IsNewRow) continue;
-                    DraroTro.ZenviVoDicValue dv = GetRowDicValue(r);
+                    ZenviVoDicValue dv = GetRowDicValue(r);
                     if (dv == null) continue;
 
                     for (int i = 0; i < NColumnIndexes; i++)
@@ -1719,7 +1719,7 @@ namespace ElveBex.Dictionary
         /// Runs only when the display-name attribute has a value; a failed synchronization is
         /// ignored.
         /// </summary>
-        private void SynchronizeDisplayNameAfterImport(DraroTro.ZenviVoDicValue dv)
+        private void SynchronizeDisplayNameAfterImport(ZenviVoDicValue dv)
         {
             if (dv == null || Dic == null || !Dic.HasDisplayNameAttribute()) return;
 
@@ -1741,7 +1741,7 @@ namespace ElveBex.Dictionary
             errorMessage = null;
             if (Dic == null || Dic.Values == null) return true;
 
-            foreach (DraroTro.ZenviVoDicValue dv in Dic.Values)
+            foreach (ZenviVoDicValue dv in Dic.Values)
             {
                 if (dv == null || dv.State == 2) continue;
                 EnsureDicValueStructure(dv, false);
@@ -1796,7 +1796,7 @@ namespace ElveBex.Dictionary
                 long maxSortNumb = 0;
                 if (Dic.Values != null)
                 {
-                    foreach (DraroTro.ZenviVoDicValue dv in Dic.Values)
+                    foreach (ZenviVoDicValue dv in Dic.Values)
                     {
                         EnsureDicValueStructure(dv, false);
                         if (dv.HierLinks.Length > hierarchyIndex)
@@ -1867,7 +1867,7 @@ namespace ElveBex.Dictionary
         /// matched ignoring case here. Example: A's parent is B and B's parent is C; giving C the
         /// parent A walks A, then B, then C, which is the child, so the change is refused.
         /// </summary>
-        private bool ValidateHierarchyParent(DraroTro.ZenviVoDicValue childValue, int hierarchyIndex, string newParentCode, out string errorMessage)
+        private bool ValidateHierarchyParent(ZenviVoDicValue childValue, int hierarchyIndex, string newParentCode, out string errorMessage)
         {
             errorMessage = null;
             newParentCode = NormalizeHierarchyParentCode(newParentCode);
@@ -1885,7 +1885,7 @@ namespace ElveBex.Dictionary
                 return false;
             }
 
-            DraroTro.ZenviVoDicValue parentValue = Dic.Values.FirstOrDefault(v => v != null && v.State != 2
+            ZenviVoDicValue parentValue = Dic.Values.FirstOrDefault(v => v != null && v.State != 2
                 && string.Equals(v.ValCode, newParentCode, StringComparison.OrdinalIgnoreCase));
             if (parentValue == null)
             {
@@ -1909,7 +1909,7 @@ namespace ElveBex.Dictionary
             }
 
             HashSet<string> visitedCodes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            DraroTro.ZenviVoDicValue currentValue = parentValue;
+            ZenviVoDicValue currentValue = parentValue;
             // Bounds the walk: a chain without repeats cannot be longer than the number of values,
             // so reaching count + 1 steps means a loop that the visited set did not catch.
             int maxIterations = Dic.Values.Count + 1;
@@ -1960,9 +1960,9 @@ namespace ElveBex.Dictionary
         /// New items start in state 1 and belong to every hierarchy with fresh sort numbers. The
         /// arrays must exist before defaults are applied, because ApplyStoredValue indexes them.
         /// </summary>
-        private DraroTro.ZenviVoDicValue CreateNewDicValue()
+        private ZenviVoDicValue CreateNewDicValue()
         {
-            ZenviVoDicValue dv = new DraroTro.ZenviVoDicValue
+            ZenviVoDicValue dv = new ZenviVoDicValue
             {
                 State = 1,
                 LastValCode = null
@@ -1981,7 +1981,7 @@ namespace ElveBex.Dictionary
         /// The CODE entry is skipped, since the code comes from auto-code or from the user. A
         /// default that fails conversion is skipped without a message.
         /// </summary>
-        private void ApplyDefaultValuesToNewValue(DraroTro.ZenviVoDicValue dv)
+        private void ApplyDefaultValuesToNewValue(ZenviVoDicValue dv)
         {
             if (dv == null) return;
 
@@ -2002,10 +2002,10 @@ namespace ElveBex.Dictionary
         private void EnsureDictionaryStructure()
         {
             if (Dic == null) return;
-            if (Dic.Values == null) Dic.Values = new List<DraroTro.ZenviVoDicValue>();
+            if (Dic.Values == null) Dic.Values = new List<ZenviVoDicValue>();
             if (Dic.RefKeyToCode == null) Dic.CodeByRefKeyInit();
 
-            foreach (DraroTro.ZenviVoDicValue dv in Dic.Values)
+            foreach (ZenviVoDicValue dv in Dic.Values)
             {
                 EnsureDicValueStructure(dv, false);
             }
@@ -2017,7 +2017,7 @@ namespace ElveBex.Dictionary
         /// do not see later writes. For a new item every hierarchy gets the next free sort number
         /// and no parent.
         /// </summary>
-        private void EnsureDicValueStructure(DraroTro.ZenviVoDicValue dv, bool initializeAsNew)
+        private void EnsureDicValueStructure(ZenviVoDicValue dv, bool initializeAsNew)
         {
             if (dv == null) return;
 
@@ -2051,7 +2051,7 @@ namespace ElveBex.Dictionary
             dv.HierLinks = hierLinks;
         }
 
-        private bool ShouldDisplayValue(DraroTro.ZenviVoDicValue dv)
+        private bool ShouldDisplayValue(ZenviVoDicValue dv)
         {
             return dv != null && dv.State != 2 && (ShowAllValues || SelectedValues.Contains(dv));
         }
@@ -2101,9 +2101,9 @@ namespace ElveBex.Dictionary
                     if (storedValue == null) return null;
 
                     DateTime dateValue;
-                    if (!DraroTro.ZenviVoDicValue.TryGetDateAttributeDateTime(storedValue, out dateValue)) return null;
+                    if (!ZenviVoDicValue.TryGetDateAttributeDateTime(storedValue, out dateValue)) return null;
 
-                    return dateValue == DraroTro.ZenviVoConstants.NullDate
+                    return dateValue == ZenviVoConstants.NullDate
                         ? null
                         : dateValue.ToString(ElveBex.Properties.Settings.Default.DateFormat);
                 }
@@ -2254,7 +2254,7 @@ namespace ElveBex.Dictionary
                         // untrimmed input.
                         if (attrConn.ObjectValType != null && attrConn.ObjectValType.Equals("DATE", StringComparison.OrdinalIgnoreCase))
                         {
-                            return DraroTro.ZenviVoDicValue.TryNormalizeDateAttributeValue(inputValue, out normalizedValue, out errorMessage);
+                            return ZenviVoDicValue.TryNormalizeDateAttributeValue(inputValue, out normalizedValue, out errorMessage);
                         }
                         if (attrConn.DicCode != null)
                         {

@@ -1,5 +1,5 @@
 using ElveBex.MSHData;
-using ElveBex.MSHGeneralObjects;
+using ElveBex.GeneralObjects;
 using System;
 using System.Collections.Generic;
 using System.Data;

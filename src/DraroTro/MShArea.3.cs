@@ -85,7 +85,7 @@ namespace ElveBex.DraroTro
                             {
                                 Err.ErrCode = 0;
                                 ExtXHdr.Expression.FilterExpressionInit(FModel,
-                                                                        new MSHData.MSHIncomeDics(FModel, Ax.Dics.Select(d => d.Selection).ToList(), WrkBkDic, ShtDic),
+                                                                        new MSHIncomeDics(FModel, Ax.Dics.Select(d => d.Selection).ToList(), WrkBkDic, ShtDic),
                                                                         Err,
                                                                         true);
                             }

@@ -384,7 +384,7 @@ namespace ElveBex.DraroTro
                                         object obj = null;
                                         MShSelection SlTemp = new MShSelection(__Dic.ObjCode);
                                         SlTemp.Status = __Dic.Values.Select((dv, index) => (index, dv.ValCode)).ToList();
-                                        sr.FltrExpression.FilterExpressionInit(FModel, new MSHData.MSHIncomeDics(FModel, new List<MShSelection> { SlTemp }, (null, null), (null, null)), FirstError, false);
+                                        sr.FltrExpression.FilterExpressionInit(FModel, new MSHIncomeDics(FModel, new List<MShSelection> { SlTemp }, (null, null), (null, null)), FirstError, false);
                                         try
                                         {
                                             val = __Dic.Values.Select((dv, index) => (index, dv)).Where(dv2 => dv2.dv.State != 2 && (obj = sr.FltrExpression.Result(new int[] { dv2.index })) != null && obj is bool && (bool)obj).Select(dv3 => dv3.index);

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace ElveBex.DraroTro
 {
-    public partial class ZenviVoArea : ZenviVoObject
+    public partial class MShArea : ZenviVoObject
     {
         // Проверка соответствия набора справочников
         private int AreaRedraw_ReLocation_Check(bool IsX, ZenviVoDataTable OldDataTable, out string ErrMessage)

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace ElveBex.DraroTro
 {
-    public partial class ZenviVoArea : ZenviVoObject
+    public partial class MShArea : ZenviVoObject
     {
         /// <summary>
         /// Rebuilds one axis in three steps: insert NElem blank entries, move blocks, delete

@@ -11,7 +11,7 @@ using ElveBex.Code.ZenviVoSqLiteFunctions;
 namespace ElveBex.DraroTro
 
 {
-    public partial class ZenviVoArea : ZenviVoObject
+    public partial class MShArea : ZenviVoObject
     {
         #region Функции
         // ---------------------- Функции -----------------------------

@@ -58,7 +58,7 @@ namespace ElveBex.DraroTro
                 ZenviVoSelection Sel, SelTbl;
                 ZenviVoDicValue v;
                 ZenviVoFilterExpression expr;
-                (List<ZENVIVOData.ZenviVoMeasFormula>, ZenviVoMeasDataFormat, int) w;
+                (List<ZenviVoMeasFormula>, ZenviVoMeasDataFormat, int) w;
 
                 int p = 0;
                 int o;

@@ -400,7 +400,7 @@ namespace ElveBex.DraroTro
 
         public ZenviVoSheet PreviewSht { get; set; } = new ZenviVoSheet();
 
-        public ElveBex.GeneralObjects.ZenviVoOperationRegistry registryOperations = new ElveBex.GeneralObjects.ZenviVoOperationRegistry();
+        public ZenviVoOperationRegistry registryOperations = new ZenviVoOperationRegistry();
 
         public ZENVIVORepository() {}
 

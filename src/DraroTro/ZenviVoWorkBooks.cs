@@ -1,4 +1,4 @@
-using ElveBex.ZENVIVOGeneralObjects;
+using ElveBex.GeneralObjects;
 using ElveBex.Properties;
 using Microsoft.Office.Interop.Excel;
 using System;
@@ -14,7 +14,7 @@ namespace ElveBex.DraroTro {
 		// параметры открытых excel-файлов
 		public Dictionary<string, (ZenviVoWrkBook, int)> WrkBooks { get; set; } = new Dictionary<string, (ZenviVoWrkBook, int)>();  // <FileName, ZenviVoWrkBook>
 		// Данные для ИИ-модели
-		public ZENVIVOGeneralObjects.ZenviVoDataForAI DataForAI = new ZENVIVOGeneralObjects.ZenviVoDataForAI();
+		public ZenviVoDataForAI DataForAI = new ZENVIVOGeneralObjects.ZenviVoDataForAI();
 
 		public ZenviVoWorkBooks() {
 		}

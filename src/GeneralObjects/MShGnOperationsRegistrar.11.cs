@@ -59,10 +59,10 @@ namespace ElveBex.GeneralObjects
                     || gnType.Value == MSHGnTypes.Worksheet
                     || gnType.Value == MSHGnTypes.WorksheetWithDic)
                 {
-                    List<DraroTro.MShSheet> sheets = gnValue.GetGnSheets();
+                    List<MShSheet> sheets = gnValue.GetGnSheets();
                     if (sheets != null)
                     {
-                        foreach (DraroTro.MShSheet sheet in sheets)
+                        foreach (MShSheet sheet in sheets)
                         {
                             if (sheet == null || string.IsNullOrWhiteSpace(sheet.ObjCode) || !addedSheetObjCodes.Add(sheet.ObjCode))
                                 continue;
@@ -191,7 +191,7 @@ namespace ElveBex.GeneralObjects
             updatedDictionary.ObjCode = gnCode;
             updatedDictionary.Copy(dictionary);
 
-            DraroTro.MShError syncError = host.Model.General.SyncDictionaryPropertyToGeneral(dictionary);
+            MShError syncError = host.Model.General.SyncDictionaryPropertyToGeneral(dictionary);
             if (syncError != null && syncError.ErrCode != 0)
                 return MShOperationResult.Fail(syncError.ErrMessage, "Не удалось перенести свойства справочника в General.");
 
@@ -381,7 +381,7 @@ namespace ElveBex.GeneralObjects
 
                     for (int attrIndex = 0; attrIndex < dictionary.AttrList.Count; attrIndex++)
                     {
-                        DraroTro.MShObjectAttributeHierarchy attr = dictionary.AttrList[attrIndex];
+                        MShObjectAttributeHierarchy attr = dictionary.AttrList[attrIndex];
                         if (attr == null || !string.Equals(attr.ObjectValType, "DATE", StringComparison.OrdinalIgnoreCase))
                             continue;
 

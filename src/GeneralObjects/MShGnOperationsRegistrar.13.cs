@@ -1,5 +1,5 @@
 using ElveBex.DraroTro;
-using ElveBex.MSHNavigator.GnArea;
+using ElveBex.ZENVIVONavigator.GnArea;
 using Microsoft.Office.Tools.Ribbon;
 using Newtonsoft.Json.Linq;
 using RestSharp;

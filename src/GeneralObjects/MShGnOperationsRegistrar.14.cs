@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using ElveBex.MSHData;
 using ElveBex.DraroTro;
 using ElveBex.MSHNavigator;
-using ElveBex.MSHNavigator.GnArea;
+using ElveBex.ZENVIVONavigator.GnArea;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -294,7 +294,7 @@ namespace ElveBex.GeneralObjects
                         return false;
                     }
 
-                    DraroTro.MShObjectAttributeHierarchy relationAttribute = dictionary.AttrList[attributeIndex];
+                    MShObjectAttributeHierarchy relationAttribute = dictionary.AttrList[attributeIndex];
                     string relatedDictionaryCode = relationAttribute != null ? relationAttribute.DicCode : null;
                     DraroTro.MShDictionary relatedDictionary;
                     if (string.IsNullOrWhiteSpace(relatedDictionaryCode) ||
@@ -467,7 +467,7 @@ namespace ElveBex.GeneralObjects
             // to an ordinal search by ArgCode.
             if (rule.ArgInd >= 0 && rule.ArgInd < dictionary.AttrList.Count)
             {
-                DraroTro.MShObjectAttributeHierarchy attributeByIndex = dictionary.AttrList[rule.ArgInd];
+                MShObjectAttributeHierarchy attributeByIndex = dictionary.AttrList[rule.ArgInd];
                 if (attributeByIndex != null && (string.IsNullOrWhiteSpace(rule.ArgCode) || string.Equals(attributeByIndex.ObjCode, rule.ArgCode, StringComparison.Ordinal)))
                     attributeIndex = rule.ArgInd;
             }
@@ -481,7 +481,7 @@ namespace ElveBex.GeneralObjects
                 return false;
             }
 
-            DraroTro.MShObjectAttributeHierarchy relationAttribute = dictionary.AttrList[attributeIndex];
+            MShObjectAttributeHierarchy relationAttribute = dictionary.AttrList[attributeIndex];
             if (relationAttribute == null || string.IsNullOrWhiteSpace(relationAttribute.DicCode))
             {
                 errorMessage = "атрибут '" + (relationAttribute == null ? string.Empty : relationAttribute.ObjCode) + "' не содержит ссылки DicCode на связанный справочник.";

@@ -24,7 +24,7 @@ namespace ElveBex.GeneralObjects
                 return MShOperationResult.Fail("Не передан объект objectProperties.", "Некорректные аргументы операции.");
 
             string editedGnCode = null;
-            DraroTro.MShError error;
+            MShError error;
             if (IsTaskActionEditPropertiesType(gnType))
             {
                 if (!(context != null && context.Request != null && context.Request.Source == MShOperationLaunchSource.UI))
@@ -109,7 +109,7 @@ namespace ElveBex.GeneralObjects
             taskAction.ObjCode = gnCode;
             taskAction.GnType = Convert.ToInt16(gnType);
 
-            DraroTro.MShError error = Globals.ThisAddIn.RepositoryDev.Model.General.GnValueEditTaskActionProperties(taskAction);
+            MShError error = Globals.ThisAddIn.RepositoryDev.Model.General.GnValueEditTaskActionProperties(taskAction);
             if (error != null && error.ErrCode != 0)
                 return BuildErrorResult(
                     context,
@@ -168,7 +168,7 @@ namespace ElveBex.GeneralObjects
             if (copyProfile == null)
                 return MShOperationResult.Cancelled("Настройка профиля копирования отменена пользователем.");
 
-            DraroTro.MShError error = Globals.ThisAddIn.RepositoryDev.Model.General
+            MShError error = Globals.ThisAddIn.RepositoryDev.Model.General
                 .GnValueEditMeasCopyProperties(gnCode, copyProfile);
 
             if (error != null && error.ErrCode != 0)
@@ -184,7 +184,7 @@ namespace ElveBex.GeneralObjects
         }
 
         private static void SetReportGeneralObjectIdentity(
-            MSHData.MSHReport report,
+            MSHReport report,
             DraroTro.MShDicValue gnValue)
         {
             if (report == null || gnValue == null)
@@ -246,19 +246,19 @@ namespace ElveBex.GeneralObjects
                 && context.Request != null
                 && context.Request.Source == MShOperationLaunchSource.UI;
 
-            MSHData.MSHReport currentReport = gnValue.AttrVals != null && gnValue.AttrVals.Length > 10
+            MSHReport currentReport = gnValue.AttrVals != null && gnValue.AttrVals.Length > 10
                 && gnValue.AttrVals[10] != null
                     ? gnValue.Report
-                    : new MSHData.MSHReport();
+                    : new MSHReport();
 
             SetReportGeneralObjectIdentity(currentReport, gnValue);
 
-            MSHData.MSHReport patchedReport;
+            MSHReport patchedReport;
             if (isUiSource && IsInternalReportSnapshot(reportInput))
             {
                 try
                 {
-                    patchedReport = reportInput.ToObject<MSHData.MSHReport>();
+                    patchedReport = reportInput.ToObject<MSHReport>();
                 }
                 catch (Exception ex)
                 {
@@ -276,13 +276,13 @@ namespace ElveBex.GeneralObjects
             {
                 try
                 {
-                    patchedReport = JsonConvert.DeserializeObject<MSHData.MSHReport>(
+                    patchedReport = JsonConvert.DeserializeObject<MSHReport>(
                         JsonConvert.SerializeObject(currentReport))
-                        ?? new MSHData.MSHReport();
+                        ?? new MSHReport();
                 }
                 catch
                 {
-                    patchedReport = new MSHData.MSHReport();
+                    patchedReport = new MSHReport();
                     currentReport.Copy(null, patchedReport);
                 }
 
@@ -338,7 +338,7 @@ namespace ElveBex.GeneralObjects
 
         private static bool TryApplyReportConfigurationPatch(
             DraroTro.MShFullModel repository,
-            MSHData.MSHReport report,
+            MSHReport report,
             JObject patch,
             out string errorMessage)
         {
@@ -355,7 +355,7 @@ namespace ElveBex.GeneralObjects
             if (report.RepMeasures == null)
                 report.RepMeasures = new List<DraroTro.MShDicValue>();
             if (report.MeasDicsFields == null)
-                report.MeasDicsFields = new Dictionary<string, List<DraroTro.MShDicField>>();
+                report.MeasDicsFields = new Dictionary<string, List<MShDicField>>();
             if (report.ReplSelection == null)
                 report.ReplSelection = new Dictionary<string, DraroTro.MShSelection>();
 
@@ -505,10 +505,10 @@ namespace ElveBex.GeneralObjects
                         return false;
                     }
 
-                    List<DraroTro.MShDicField> nextFields = new List<DraroTro.MShDicField>();
+                    List<MShDicField> nextFields = new List<MShDicField>();
                     for (int fieldIndex = 0; fieldIndex < fields.Count; fieldIndex++)
                     {
-                        DraroTro.MShDicField dictionaryField;
+                        MShDicField dictionaryField;
                         string fieldMessage;
                         if (!TryParseReportDictionaryField(
                                 dictionary,
@@ -612,7 +612,7 @@ namespace ElveBex.GeneralObjects
 
         private static DraroTro.MShDicValue FindReportMeasure(
             DraroTro.MShFullModel repository,
-            MSHData.MSHReport currentReport,
+            MSHReport currentReport,
             string measureCode)
         {
             if (string.IsNullOrWhiteSpace(measureCode))
@@ -650,7 +650,7 @@ namespace ElveBex.GeneralObjects
         private static bool TryParseReportDictionaryField(
             DraroTro.MShDictionary dictionary,
             JObject fieldObject,
-            out DraroTro.MShDicField field,
+            out MShDicField field,
             out string errorMessage)
         {
             field = null;
@@ -671,7 +671,7 @@ namespace ElveBex.GeneralObjects
                 return false;
             }
 
-            field = new DraroTro.MShDicField();
+            field = new MShDicField();
             field.FieldType = fieldType.ToUpperInvariant();
             field.ReplacementStr = fieldObject["replacementStr"] != null
                 && fieldObject["replacementStr"].Type != JTokenType.Null

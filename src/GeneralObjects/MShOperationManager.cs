@@ -110,7 +110,7 @@ namespace ElveBex.GeneralObjects
                     MShGnOperationsRegistrar.GetDefineAreaDictionariesOperationCode(),
                     StringComparison.OrdinalIgnoreCase))
             {
-                bool confirmed = DraroTro.MShMessage.Question(
+                bool confirmed = MShMessage.Question(
                     "Вы уверены в необходимости изменения состава справочников",
                     "Подтверждение операции");
                 if (!confirmed)
@@ -1880,7 +1880,7 @@ namespace ElveBex.GeneralObjects
                     return null;
                 }
 
-                List<DraroTro.MShDicField> fields = CloneAreaDicFields(FindAreaDicFields(area, dicCode));
+                List<MShDicField> fields = CloneAreaDicFields(FindAreaDicFields(area, dicCode));
 
                 JObject item = new JObject();
                 // The Item1/Item2 names follow the tuple shape the restore expects.
@@ -1977,7 +1977,7 @@ namespace ElveBex.GeneralObjects
                 JObject state = new JObject();
                 state["StateType"] = "AreaDictionaryFormat";
                 state["DicCode"] = dicCode;
-                DraroTro.MShArDicFormat sourceFormat = CloneAreaDictionaryFormat(area.GetDicFormat(dicCode));
+                MShArDicFormat sourceFormat = CloneAreaDictionaryFormat(area.GetDicFormat(dicCode));
                 state["DicFormat"] = sourceFormat != null ? JToken.FromObject(sourceFormat) : JValue.CreateNull();
                 return state.ToString(Formatting.None);
             }
@@ -2726,7 +2726,7 @@ namespace ElveBex.GeneralObjects
             return frm != null ? frm.Selection : null;
         }
 
-        private static List<DraroTro.MShDicField> FindAreaDicFields(
+        private static List<MShDicField> FindAreaDicFields(
             DraroTro.MShArea area,
             string dicCode)
         {
@@ -2748,7 +2748,7 @@ namespace ElveBex.GeneralObjects
                 GetMemberValue(dicFormat, "DicFields") ??
                 GetMemberValue(frm, "DicFields");
 
-            return fields as List<DraroTro.MShDicField>;
+            return fields as List<MShDicField>;
         }
 
         private static DraroTro.DicSelFrm FindAreaDicSelFrm(
@@ -2784,8 +2784,8 @@ namespace ElveBex.GeneralObjects
             return null;
         }
 
-        private static List<DraroTro.MShDicField> CloneAreaDicFields(
-            List<DraroTro.MShDicField> source)
+        private static List<MShDicField> CloneAreaDicFields(
+            List<MShDicField> source)
         {
             if (source == null)
             {
@@ -2794,11 +2794,11 @@ namespace ElveBex.GeneralObjects
 
             // A JSON round trip copies only what Json.NET serializes.
             string json = JsonConvert.SerializeObject(source);
-            return JsonConvert.DeserializeObject<List<DraroTro.MShDicField>>(json);
+            return JsonConvert.DeserializeObject<List<MShDicField>>(json);
         }
 
-        private static DraroTro.MShArDicFormat CloneAreaDictionaryFormat(
-            DraroTro.MShArDicFormat source)
+        private static MShArDicFormat CloneAreaDictionaryFormat(
+            MShArDicFormat source)
         {
             if (source == null)
             {
@@ -2806,7 +2806,7 @@ namespace ElveBex.GeneralObjects
             }
 
             string json = JsonConvert.SerializeObject(source);
-            return JsonConvert.DeserializeObject<DraroTro.MShArDicFormat>(json);
+            return JsonConvert.DeserializeObject<MShArDicFormat>(json);
         }
 
         private static DraroTro.MShAreaParameters CloneAreaFormatParameters(

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using ElveBex.MSHGeneralObjects;
+using ElveBex.GeneralObjects;
 using Newtonsoft.Json.Linq;
 
 namespace ElveBex.GeneralObjects

@@ -7,7 +7,7 @@ using Excel = Microsoft.Office.Interop.Excel;
 
 using ElveBex.DraroTro;
 
-namespace ElveBex.MSHGeneralObjects
+namespace ElveBex.GeneralObjects
 {
     /// <summary>
     /// Lets an assistant write and read measure data and list active measures with their areas'

@@ -19,7 +19,7 @@ using ElveBex.Properties;
 using ElveBex.GeneralObjects;
 using ElveBex.AI;
 
-namespace ElveBex.MSHRepModel
+namespace ElveBex.ZENVIVORepModel
 {
     public partial class ModelPanel2 : UserControl
     {
@@ -161,10 +161,10 @@ namespace ElveBex.MSHRepModel
                     string.Equals(GetCurrentDevelopmentGnCode(), openedGnCode, StringComparison.OrdinalIgnoreCase))
                 {
                     developmentGnValue = FindGeneralValueByCode(openedGnCode);
-                    DraroTro.MShError err;
+                    MShError err;
                     ShowDevelopmentObjectControl(out err);
                     if (err != null && err.ErrCode != 0)
-                        DraroTro.MShMessage.MShError(err, "ERROR");
+                        MShMessage.MShError(err, "ERROR");
                 }
                 RefreshDevelopmentExecutedOperationsView();
                 RefreshDevelopmentUndoToolStripButtonState();
@@ -189,10 +189,10 @@ namespace ElveBex.MSHRepModel
                     if (!selectedCreatedNode)
                     {
                         developmentGnValue = FindGeneralValueByCode(createdGnCode);
-                        DraroTro.MShError err;
+                        MShError err;
                         ShowDevelopmentObjectControl(out err);
                         if (err != null && err.ErrCode != 0)
-                            DraroTro.MShMessage.MShError(err, "ERROR");
+                            MShMessage.MShError(err, "ERROR");
                     }
                 }
                 else if (IsDeleteOperationCode(operationCode))
@@ -216,10 +216,10 @@ namespace ElveBex.MSHRepModel
                         developmentGnValue = !string.IsNullOrWhiteSpace(parentGnCode)
                             ? FindGeneralValueByCode(parentGnCode)
                             : null;
-                        DraroTro.MShError err;
+                        MShError err;
                         ShowDevelopmentObjectControl(out err);
                         if (err != null && err.ErrCode != 0)
-                            DraroTro.MShMessage.MShError(err, "ERROR");
+                            MShMessage.MShError(err, "ERROR");
                     }
                 }
                 else if (IsMoveOperationCode(operationCode))
@@ -272,10 +272,10 @@ namespace ElveBex.MSHRepModel
                             && string.Equals(GetCurrentDevelopmentGnCode(), editedGnCode, StringComparison.OrdinalIgnoreCase))
                         {
                             developmentGnValue = FindGeneralValueByCode(editedGnCode);
-                            DraroTro.MShError err;
+                            MShError err;
                             ShowDevelopmentObjectControl(out err);
                             if (err != null && err.ErrCode != 0)
-                                DraroTro.MShMessage.MShError(err, "ERROR");
+                                MShMessage.MShError(err, "ERROR");
                         }
                     }
                 }
@@ -446,10 +446,10 @@ namespace ElveBex.MSHRepModel
             if (!string.Equals(GetCurrentDevelopmentGnCode(), gnCode, StringComparison.OrdinalIgnoreCase)) return;
 
             developmentGnValue = FindGeneralValueByCode(gnCode);
-            DraroTro.MShError err;
+            MShError err;
             ShowDevelopmentObjectControl(out err);
             if (err != null && err.ErrCode != 0)
-                DraroTro.MShMessage.MShError(err, "ERROR");
+                MShMessage.MShError(err, "ERROR");
         }
 
         private static string GetResultObjectCode(MShOperationResult result, string propertyName)
@@ -525,10 +525,10 @@ namespace ElveBex.MSHRepModel
             // Cancellation ends silently.
             if (!result.Success && !result.IsCancelled)
             {
-                DraroTro.MShError err = new DraroTro.MShError();
+                MShError err = new MShError();
                 err.ErrCode = -1;
                 err.ErrMessage = !string.IsNullOrWhiteSpace(result.ErrorText) ? result.ErrorText : result.Message;
-                DraroTro.MShMessage.MShError(err, "ERROR");
+                MShMessage.MShError(err, "ERROR");
                 return;
             }
             if (result.IsCancelled) return;
@@ -584,7 +584,7 @@ namespace ElveBex.MSHRepModel
 
             // The existing report is passed only when AttrVals has an entry at index 10. Otherwise
             // the constructor opens with no report.
-            MSHData.MSHReport currentReport = gnValue.AttrVals != null
+            MSHReport currentReport = gnValue.AttrVals != null
                 && gnValue.AttrVals.Length > 10
                 && gnValue.AttrVals[10] != null
                 ? gnValue.Report
@@ -694,7 +694,7 @@ namespace ElveBex.MSHRepModel
 
         private static JObject BuildDevelopmentTreeObjectDescriptionJson(DraroTro.MShDicValue currentGnValue)
         {
-            DraroTro.MShObject description = BuildDevelopmentTreeOperationObject(currentGnValue);
+            MShObject description = BuildDevelopmentTreeOperationObject(currentGnValue);
             return new JObject
             {
                 ["objCode"] = description != null ? description.ObjCode : null,
@@ -705,7 +705,7 @@ namespace ElveBex.MSHRepModel
             };
         }
 
-        private static DraroTro.MShObject BuildDevelopmentTreeOperationObject(DraroTro.MShDicValue currentGnValue)
+        private static MShObject BuildDevelopmentTreeOperationObject(DraroTro.MShDicValue currentGnValue)
         {
             if (currentGnValue == null) return null;
 
@@ -716,7 +716,7 @@ namespace ElveBex.MSHRepModel
             if (gnType == DraroTro.MSHGnTypes.UserDictionary) dicCode = currentGnValue.ValCode;
             if (string.IsNullOrWhiteSpace(dicCode)) dicCode = currentGnValue.ValCode;
 
-            return new DraroTro.MShObject
+            return new MShObject
             {
                 ObjCode = currentGnValue.ValCode,
                 ObjName = !string.IsNullOrWhiteSpace(currentGnValue.ValName)

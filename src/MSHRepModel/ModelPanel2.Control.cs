@@ -15,7 +15,7 @@ using System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace ElveBex.MSHRepModel
+namespace ElveBex.ZENVIVORepModel
 {
     public partial class ModelPanel2 : UserControl
     {

@@ -1,7 +1,7 @@
 using ElveBex.DraroTro;
 using ElveBex.MSHNavigator;
-using ElveBex.MSHNavigator.GnArea;
-using ElveBex.MSHNavigator.GnDescription;
+using ElveBex.ZENVIVONavigator.GnArea;
+using ElveBex.ZENVIVONavigator.GnDescription;
 using ElveBex.MSHNavigator.GnDictionary;
 using ElveBex.MSHNavigator.GnReport;
 using ElveBex.MSHNavigator.GnSheet;
@@ -15,7 +15,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
-namespace ElveBex.MSHRepModel
+namespace ElveBex.ZENVIVORepModel
 {
     public partial class ModelPanel2 : System.Windows.Forms.UserControl
     {

@@ -13,14 +13,14 @@ namespace ElveBex.ZENVIVOData
     /// </summary>
     class MeasTreeView : TreeView
     {
-        private DraroTro.ZenviVoFullModel FModel = null;
+        private ZenviVoFullModel FModel = null;
         private bool IsRepModel = true;
 
-        Dictionary<string, (TreeNode Nd, int ObjType, DraroTro.ZenviVoDicValue DV)> TrNodes = null;
+        Dictionary<string, (TreeNode Nd, int ObjType, ZenviVoDicValue DV)> TrNodes = null;
 
-        private DraroTro.ZenviVoSelection MeasSel;
+        private ZenviVoSelection MeasSel;
         private bool IsMeasView;
-        public void MeasTreeViewSet(DraroTro.ZenviVoFullModel FMdl, DraroTro.ZenviVoSelection MeasSel, bool IsMeasView)
+        public void MeasTreeViewSet(ZenviVoFullModel FMdl, ZenviVoSelection MeasSel, bool IsMeasView)
         {
             FModel = FMdl;                                                         // Опорная модель
             IsRepModel = FMdl == Globals.ThisAddIn.RepositoryDev;
@@ -42,7 +42,7 @@ namespace ElveBex.ZENVIVOData
 
         public void MTVRefresh()
         {
-            DraroTro.ZenviVoDictionary AllSheets = FModel.Model.General;
+            ZenviVoDictionary AllSheets = FModel.Model.General;
 
             // Привязка к категориям
             int ilevel = AllSheets.HierList.FindIndex(x => x.ObjCode.Equals(Settings.Default.GnHierCode));
@@ -50,19 +50,19 @@ namespace ElveBex.ZENVIVOData
             SuspendLayout();
             Nodes.Clear();
 
-            if (TrNodes == null) TrNodes = new Dictionary<string, (TreeNode Nd, int ObjType, DraroTro.ZenviVoDicValue DV)>();
+            if (TrNodes == null) TrNodes = new Dictionary<string, (TreeNode Nd, int ObjType, ZenviVoDicValue DV)>();
 
             if (AllSheets != null && AllSheets.Values.Count() > 0 && ilevel >= 0 && MeasSel != null)
             {
                 // Формируем выборку
                 MeasSel.limit(FModel, true);
 
-                (TreeNode Nd, int ObjType, DraroTro.ZenviVoDicValue DV) P;
-                DraroTro.ZenviVoDicValue GV;
+                (TreeNode Nd, int ObjType, ZenviVoDicValue DV) P;
+                ZenviVoDicValue GV;
                 string mch;
                 TreeNode CurNode;
                 int dTp;
-                DraroTro.ZenviVoDictionary Dic_;
+                ZenviVoDictionary Dic_;
                 foreach ((int Id, string Code) in MeasSel.Status)
                 {
                     GV = AllSheets.Values[Id];
@@ -131,7 +131,7 @@ namespace ElveBex.ZENVIVOData
                 //  Добавляем меры
                 if (IsMeasView)
                 {
-                    foreach (DraroTro.ZenviVoDicValue V in FModel.Model.Measures.Values)
+                    foreach (ZenviVoDicValue V in FModel.Model.Measures.Values)
                     {
                         // Привязка к категории / раздел Справочники
                         if (TrNodes.TryGetValue(System.Convert.ToString(V.AttrVals[2]), out P))
@@ -158,10 +158,10 @@ namespace ElveBex.ZENVIVOData
         /// are of the same kind, the upper one wins because it is assigned last. Kinds that are not
         /// found stay null.
         /// </summary>
-        public void GetNodeVals(TreeNode nd, out TreeNode WrkBkNd, out TreeNode SheetNd, out TreeNode AreaNd, out DraroTro.ZenviVoDicValue DV)
+        public void GetNodeVals(TreeNode nd, out TreeNode WrkBkNd, out TreeNode SheetNd, out TreeNode AreaNd, out ZenviVoDicValue DV)
         {
             WrkBkNd = null; SheetNd = null; AreaNd = null; DV = null;
-            while (nd != null && TrNodes != null && TrNodes.TryGetValue(nd.Name, out (TreeNode Nd, int ObjType, DraroTro.ZenviVoDicValue DV) P))
+            while (nd != null && TrNodes != null && TrNodes.TryGetValue(nd.Name, out (TreeNode Nd, int ObjType, ZenviVoDicValue DV) P))
             {
                 switch (P.ObjType)
                 {
@@ -194,18 +194,18 @@ namespace ElveBex.ZENVIVOData
                 nd = nd.Parent;
             }
         }
-        public DraroTro.ZenviVoDicValue GetMeasDV()
+        public ZenviVoDicValue GetMeasDV()
         {
-            DraroTro.ZenviVoDicValue R = null;
+            ZenviVoDicValue R = null;
             // Null unless the selected node is a measure.
-            if (SelectedNode != null && TrNodes.TryGetValue(SelectedNode.Name, out (TreeNode Nd, int ObjType, DraroTro.ZenviVoDicValue DV) P) && P.ObjType == (int)ObjType.Measures) R = P.DV;
+            if (SelectedNode != null && TrNodes.TryGetValue(SelectedNode.Name, out (TreeNode Nd, int ObjType, ZenviVoDicValue DV) P) && P.ObjType == (int)ObjType.Measures) R = P.DV;
             return R;
         }
 
         public void SelectedNodeSet(string MeasCode)
         {
             // A null or unknown code leaves the selection unchanged.
-            if (MeasCode != null && TrNodes.TryGetValue("#ZENVIVOMeas#" + MeasCode, out (TreeNode Nd, int ObjType, DraroTro.ZenviVoDicValue DV) P) && P.ObjType == (int)ObjType.Measures) SelectedNode = P.Nd;
+            if (MeasCode != null && TrNodes.TryGetValue("#ZENVIVOMeas#" + MeasCode, out (TreeNode Nd, int ObjType, ZenviVoDicValue DV) P) && P.ObjType == (int)ObjType.Measures) SelectedNode = P.Nd;
         }
 
         /// <summary>
@@ -217,7 +217,7 @@ namespace ElveBex.ZENVIVOData
         {
             if (!string.IsNullOrEmpty(SearchText))
             {
-                (TreeNode Nd, int ObjType, DraroTro.ZenviVoDicValue DV) P;
+                (TreeNode Nd, int ObjType, ZenviVoDicValue DV) P;
                 foreach (TreeNode N in AllNodes(Nodes))
                     if (N.Text != null && N.Name != null && TrNodes.TryGetValue(N.Name, out P) && P.ObjType == (int)ObjType.Measures &&
                           (N.Text.Contains(SearchText) || P.DV.AttrVals[6] != null && System.Convert.ToString(P.DV.AttrVals[6]).Contains(SearchText)))

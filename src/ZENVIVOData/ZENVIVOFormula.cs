@@ -16,7 +16,7 @@ namespace ElveBex.ZENVIVOData
     [Serializable]
     public class ZENVIVOComFormula : DraroTro.ZenviVoObject
     {
-        public DraroTro.ZenviVoFilterExpression Expr = new DraroTro.ZenviVoFilterExpression();
+        public ZenviVoFilterExpression Expr = new ZenviVoFilterExpression();
 
         /// <summary>
         /// Expr is cloned so the two formulas never share one filter expression; a null Expr stays

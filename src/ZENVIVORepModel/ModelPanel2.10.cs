@@ -299,8 +299,8 @@ namespace ElveBex.ZENVIVORepModel
         private void ClearAllPendingDevelopmentOperations()
         {
             /* После успешного сохранения всей модели очищаем все pending-операции. */
-            ElveBex.GeneralObjects.ZenviVoOperationManager operationManager =
-                new ElveBex.GeneralObjects.ZenviVoOperationManager(registryOperations, null, RepositoryDev);
+            ZenviVoOperationManager operationManager =
+                new ZenviVoOperationManager(registryOperations, null, RepositoryDev);
 
             operationManager.ClearAllPendingOperations();
         }
@@ -382,8 +382,8 @@ namespace ElveBex.ZENVIVORepModel
             string requestedObjectType,
             Dictionary<string, string> gnMapping)
         {
-            ElveBex.GeneralObjects.ZenviVoOperationManager operationManager =
-                new ElveBex.GeneralObjects.ZenviVoOperationManager(registryOperations, null, RepositoryDev);
+            ZenviVoOperationManager operationManager =
+                new ZenviVoOperationManager(registryOperations, null, RepositoryDev);
 
             HashSet<string> processedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             Dictionary<string, string> generalValueTypesByCode = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -400,8 +400,8 @@ namespace ElveBex.ZENVIVORepModel
                     if (string.IsNullOrWhiteSpace(gnCode))
                         continue;
 
-                    string objectType = ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetObjectTypeKey(
-                        (ElveBex.DraroTro.ZENVIVOGnTypes)generalValue.GetGnType());
+                    string objectType = ZenviVoGnOperationsRegistrar.GetObjectTypeKey(
+                        (ZENVIVOGnTypes)generalValue.GetGnType());
 
                     // If gnObjects contains the same code twice in different case or with
                     // different types, the first type seen is kept for the mapping lookup.
@@ -439,7 +439,7 @@ namespace ElveBex.ZENVIVORepModel
         }
 
         private void ClearPendingDevelopmentOperationsAfterSave(
-            ElveBex.GeneralObjects.ZenviVoOperationManager operationManager,
+            ZenviVoOperationManager operationManager,
             string objectType,
             string gnCode,
             HashSet<string> processedKeys)
@@ -705,8 +705,8 @@ namespace ElveBex.ZENVIVORepModel
 
             GnEditMode.Clear();
 
-            ElveBex.GeneralObjects.ZenviVoOperationManager operationManager =
-                new ElveBex.GeneralObjects.ZenviVoOperationManager(registryOperations, null, RepositoryDev);
+            ZenviVoOperationManager operationManager =
+                new ZenviVoOperationManager(registryOperations, null, RepositoryDev);
 
             operationManager.ClearAllPendingOperations();
 
@@ -801,7 +801,7 @@ namespace ElveBex.ZENVIVORepModel
             // The type key is taken before saving, while developmentGnValue still refers to the
             // object that was requested.
             string requestedObjectType = developmentGnValue != null
-                ? ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetObjectTypeKey((ElveBex.DraroTro.ZENVIVOGnTypes)developmentGnValue.GetGnType())
+                ? ZenviVoGnOperationsRegistrar.GetObjectTypeKey((ZENVIVOGnTypes)developmentGnValue.GetGnType())
                 : string.Empty;
 
             string message;
@@ -1066,7 +1066,7 @@ namespace ElveBex.ZENVIVORepModel
             return null;
         }
 
-        private static string GetCreatedGnCode(ElveBex.GeneralObjects.ZenviVoOperationResult result)
+        private static string GetCreatedGnCode(ZenviVoOperationResult result)
         {
             if (result == null || result.OutputData == null)
                 return null;

@@ -11,7 +11,7 @@ namespace ElveBex.ZENVIVORepModel
 {
     public partial class ModelPanel2 : UserControl
     {
-        private GeneralObjects.ZenviVoOperationResult ExecuteAdminVersionParametersEditFromAi(GeneralObjects.ZenviVoOperationExecutionContext context)
+        private ZenviVoOperationResult ExecuteAdminVersionParametersEditFromAi(ZenviVoOperationExecutionContext context)
         {
             string versionCode = context == null || context.InputData == null
                 ? null
@@ -20,20 +20,20 @@ namespace ElveBex.ZENVIVORepModel
                 ? null
                 : context.InputData["values"] as Newtonsoft.Json.Linq.JArray;
             if (string.IsNullOrWhiteSpace(versionCode))
-                return GeneralObjects.ZenviVoOperationResult.Fail("Не задан versionCode выбранной версии.");
+                return ZenviVoOperationResult.Fail("Не задан versionCode выбранной версии.");
             if (values == null || values.Count == 0)
-                return GeneralObjects.ZenviVoOperationResult.Fail("Не задан массив values параметров версии.");
+                return ZenviVoOperationResult.Fail("Не задан массив values параметров версии.");
 
             ZENVIVOVersions versions = GetRepositoryVersionsForManagement();
             if (versions == null || versions.Values == null)
-                return GeneralObjects.ZenviVoOperationResult.Fail("Не найден список версий Repository.Versions");
+                return ZenviVoOperationResult.Fail("Не найден список версий Repository.Versions");
 
             ZenviVoDicValue version = versions.Values.FirstOrDefault(item =>
                 item != null
                 && (string.Equals(item.ValCode, versionCode, StringComparison.OrdinalIgnoreCase)
                     || string.Equals(item.LoadedValCode, versionCode, StringComparison.OrdinalIgnoreCase)));
             if (version == null)
-                return GeneralObjects.ZenviVoOperationResult.Fail("Версия не найдена: " + versionCode);
+                return ZenviVoOperationResult.Fail("Версия не найдена: " + versionCode);
 
             ZenviVoDicValue versionBeforeEdit = version.Clone();
             EnsureManagementVersionValueStructure(versions, version);
@@ -44,7 +44,7 @@ namespace ElveBex.ZENVIVORepModel
                 if (item == null)
                 {
                     versionBeforeEdit.Copy(version);
-                    return GeneralObjects.ZenviVoOperationResult.Fail("Каждый элемент values должен быть JSON-объектом.");
+                    return ZenviVoOperationResult.Fail("Каждый элемент values должен быть JSON-объектом.");
                 }
 
                 string parameterCode = NormalizeAdminParameterText(item.Value<string>("parameterCode"));
@@ -61,7 +61,7 @@ namespace ElveBex.ZENVIVORepModel
                 if (attribute == null)
                 {
                     versionBeforeEdit.Copy(version);
-                    return GeneralObjects.ZenviVoOperationResult.Fail("Активный общий параметр не найден: " + (parameterCode ?? formulaIdent ?? string.Empty));
+                    return ZenviVoOperationResult.Fail("Активный общий параметр не найден: " + (parameterCode ?? formulaIdent ?? string.Empty));
                 }
 
                 int attrIndex = versions.AttrList.IndexOf(attribute);
@@ -83,7 +83,7 @@ namespace ElveBex.ZENVIVORepModel
                 if (typedValue != null && normalizedValue == null)
                 {
                     versionBeforeEdit.Copy(version);
-                    return GeneralObjects.ZenviVoOperationResult.Fail("Не удалось преобразовать значение параметра " + attribute.ObjCode + " к типу " + attribute.ObjectValType + ": " + conversionError);
+                    return ZenviVoOperationResult.Fail("Не удалось преобразовать значение параметра " + attribute.ObjCode + " к типу " + attribute.ObjectValType + ": " + conversionError);
                 }
 
                 version.AttrVals[attrIndex] = normalizedValue;
@@ -100,7 +100,7 @@ namespace ElveBex.ZENVIVORepModel
             if (string.IsNullOrWhiteSpace(storageValCode) || string.IsNullOrWhiteSpace(version.ValCode))
             {
                 versionBeforeEdit.Copy(version);
-                return GeneralObjects.ZenviVoOperationResult.Fail("У выбранной версии не задан код.");
+                return ZenviVoOperationResult.Fail("У выбранной версии не задан код.");
             }
 
             Dictionary<string, string> changedVersionCodes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -109,14 +109,14 @@ namespace ElveBex.ZENVIVORepModel
             if (saveErrorCode != 0)
             {
                 versionBeforeEdit.Copy(version);
-                return GeneralObjects.ZenviVoOperationResult.Fail(saveErrorCode + ": " + saveError, saveError);
+                return ZenviVoOperationResult.Fail(saveErrorCode + ": " + saveError, saveError);
             }
 
             version.State = 0;
             version.LoadedValCode = version.ValCode;
             int syncErrorCode = SyncManagementVersionsToStorage(out string syncError);
             if (syncErrorCode != 0)
-                return GeneralObjects.ZenviVoOperationResult.Fail(
+                return ZenviVoOperationResult.Fail(
                     "Параметры версии сохранены в репозитории, но синхронизация хранилища не выполнена: " + syncErrorCode + ": " + syncError,
                     syncError);
 
@@ -130,7 +130,7 @@ namespace ElveBex.ZENVIVORepModel
             result["versionCode"] = version.ValCode;
             result["versionName"] = version.ValName;
             result["appliedValues"] = appliedValues;
-            return GeneralObjects.ZenviVoOperationResult.Ok(string.Empty, result);
+            return ZenviVoOperationResult.Ok(string.Empty, result);
         }
 
         private static string NormalizeAdminParameterText(string value)
@@ -145,27 +145,27 @@ namespace ElveBex.ZENVIVORepModel
             return int.TryParse(attribute.ObjCode.Substring(3), out int parameterIndex) && parameterIndex >= 1 && parameterIndex <= 12;
         }
 
-        public GeneralObjects.ZenviVoOperationResult ExecuteAdminVersionsListEditOperation(GeneralObjects.ZenviVoOperationExecutionContext context)
+        public ZenviVoOperationResult ExecuteAdminVersionsListEditOperation(ZenviVoOperationExecutionContext context)
         {
             if (context != null
                 && context.Request != null
-                && context.Request.Source == GeneralObjects.ZenviVoOperationLaunchSource.AI)
+                && context.Request.Source == ZenviVoOperationLaunchSource.AI)
             {
-                return GeneralObjects.ZenviVoOperationResult.Fail(
+                return ZenviVoOperationResult.Fail(
                     "Для ADMIN_VERSIONS_LIST_EDIT пока не реализован прямой AI-контракт данных. "
                     + "Форма VersionsEditor2 не открыта. Добавьте JSON Schema и прямой обработчик изменений списка версий.");
             }
 
             ZENVIVOVersions versions = GetRepositoryVersionsForManagement();
             if (versions == null)
-                return GeneralObjects.ZenviVoOperationResult.Fail("Не найден список версий Repository.Versions");
+                return ZenviVoOperationResult.Fail("Не найден список версий Repository.Versions");
 
             using (ZENVIVONavigator.Versions.VersionsEditor2 editor = new ZENVIVONavigator.Versions.VersionsEditor2(versions))
             {
                 editor.StartPosition = FormStartPosition.CenterParent;
                 DialogResult result = editor.ShowDialog(this);
                 if (result != DialogResult.OK)
-                    return GeneralObjects.ZenviVoOperationResult.Cancelled("Редактирование списка версий отменено пользователем.");
+                    return ZenviVoOperationResult.Cancelled("Редактирование списка версий отменено пользователем.");
 
                 string selectedVersionCode = !string.IsNullOrWhiteSpace(editor.SelectedVersionCode)
                     ? editor.SelectedVersionCode
@@ -175,7 +175,7 @@ namespace ElveBex.ZENVIVORepModel
                 value["objectType"] = "ADMIN_VERSIONS";
                 value["objectId"] = "Versions";
                 value["selectedVersionCode"] = selectedVersionCode;
-                return GeneralObjects.ZenviVoOperationResult.Ok(string.Empty, value);
+                return ZenviVoOperationResult.Ok(string.Empty, value);
             }
         }
 
@@ -588,7 +588,7 @@ namespace ElveBex.ZENVIVORepModel
                 if (errorCode != 0)
                     return errorCode;
 
-                ZENVIVOData.ZENVIVOStorage storage;
+                ZENVIVOStorage storage;
                 string storageMessage;
                 int storageErrorCode = Globals.ThisAddIn.TryGetStorage(Globals.ThisAddIn.RepositoryAdmin, out storage, out storageMessage);
                 if (storageErrorCode == 0 && storage != null && storage.IsStorage()
@@ -654,7 +654,7 @@ namespace ElveBex.ZENVIVORepModel
                 return 9124;
             }
 
-            ZENVIVOData.ZENVIVOStorage storage;
+            ZENVIVOStorage storage;
             int errorCode = Globals.ThisAddIn.TryGetStorage(repositoryAdmin, out storage, out errMessage);
             if (errorCode != 0)
                 return errorCode;
@@ -673,7 +673,7 @@ namespace ElveBex.ZENVIVORepModel
 
         private int SyncManagementVersionsToStorage(out string errMessage)
         {
-            return ZENVIVOData.ZENVIVOStorage.SyncRepositoryAdminVersionsIfConfigured(out errMessage, null);
+            return ZENVIVOStorage.SyncRepositoryAdminVersionsIfConfigured(out errMessage, null);
         }
 
         private int SaveVersionParameters(ZenviVoDicValue version, out string errMessage)

@@ -28,7 +28,7 @@ namespace ElveBex.ZENVIVORepModel
         /// Возвращает true, если операция выполнена успешно.
         /// </summary>
         private bool UndoEditDescriptionOperation(
-            ElveBex.GeneralObjects.ZenviVoExecutedOperation operation,
+            ZenviVoExecutedOperation operation,
             JObject state)
         {
             if (operation == null || state == null)
@@ -41,9 +41,9 @@ namespace ElveBex.ZENVIVORepModel
             if (string.IsNullOrWhiteSpace(code))
                 code = GetOperationRestoreObjectCode(operation);
 
-            DraroTro.ZenviVoDicValue oldTarget;
-            List<DraroTro.ZenviVoDicValue> oldRelated;
-            DraroTro.ZenviVoDictionary oldDictionary = null;
+            ZenviVoDicValue oldTarget;
+            List<ZenviVoDicValue> oldRelated;
+            ZenviVoDictionary oldDictionary = null;
 
             string dictionaryCode = Convert.ToString(state["DictionaryCode"]);
 
@@ -55,7 +55,7 @@ namespace ElveBex.ZENVIVORepModel
 
                 oldTarget =
                     token != null && token.Type != JTokenType.Null
-                        ? token.ToObject<DraroTro.ZenviVoDicValue>()
+                        ? token.ToObject<ZenviVoDicValue>()
                         : null;
 
                 token = state["RelatedGeneralValues"];
@@ -64,14 +64,14 @@ namespace ElveBex.ZENVIVORepModel
                 // simply does nothing.
                 oldRelated =
                     token != null && token.Type != JTokenType.Null
-                        ? token.ToObject<List<DraroTro.ZenviVoDicValue>>()
-                          ?? new List<DraroTro.ZenviVoDicValue>()
-                        : new List<DraroTro.ZenviVoDicValue>();
+                        ? token.ToObject<List<ZenviVoDicValue>>()
+                          ?? new List<ZenviVoDicValue>()
+                        : new List<ZenviVoDicValue>();
 
                 token = state["Dictionary"];
 
                 if (token != null && token.Type != JTokenType.Null)
-                    oldDictionary = token.ToObject<DraroTro.ZenviVoDictionary>();
+                    oldDictionary = token.ToObject<ZenviVoDictionary>();
             }
             catch (Exception ex)
             {
@@ -98,7 +98,7 @@ namespace ElveBex.ZENVIVORepModel
                 return false;
             }
 
-            DraroTro.ZenviVoDicValue currentTarget = FindGeneralValueByCode(code);
+            ZenviVoDicValue currentTarget = FindGeneralValueByCode(code);
 
             if (currentTarget == null)
             {
@@ -116,7 +116,7 @@ namespace ElveBex.ZENVIVORepModel
             // not replaced, and currentTarget is what the registrar synchronizes below.
             oldTarget.Copy(currentTarget);
 
-            foreach (DraroTro.ZenviVoDicValue oldValue in oldRelated)
+            foreach (ZenviVoDicValue oldValue in oldRelated)
             {
                 if (oldValue == null
                     || string.IsNullOrWhiteSpace(oldValue.ValCode))
@@ -124,7 +124,7 @@ namespace ElveBex.ZENVIVORepModel
                     continue;
                 }
 
-                DraroTro.ZenviVoDicValue currentValue =
+                ZenviVoDicValue currentValue =
                     FindGeneralValueByCode(oldValue.ValCode);
 
                 if (currentValue != null)
@@ -148,7 +148,7 @@ namespace ElveBex.ZENVIVORepModel
             {
                 if (RepositoryDev.Model.Dictionaries.TryGetValue(
                     dictionaryCode,
-                    out DraroTro.ZenviVoDictionary currentDictionary)
+                    out ZenviVoDictionary currentDictionary)
                     && currentDictionary != null)
                 {
                     oldDictionary.Copy(currentDictionary);
@@ -162,7 +162,7 @@ namespace ElveBex.ZENVIVORepModel
 
             // The loaded description is synchronized before validation, so the check sees the
             // restored target.
-            ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar
+            ZenviVoGnOperationsRegistrar
                 .SynchronizeLoadedObjectDescription(currentTarget);
 
             // Validation runs after all changes are applied. If it fails, the operation stays
@@ -171,7 +171,7 @@ namespace ElveBex.ZENVIVORepModel
                 return false;
 
             // The operation is removed from the pending list only after the hierarchy validates.
-            ElveBex.GeneralObjects.ZenviVoOperationManager
+            ZenviVoOperationManager
                 .RemovePendingOperation(operation.ExecutionId);
 
             RefreshDevelopmentObjectAfterUndo(code);
@@ -275,15 +275,15 @@ namespace ElveBex.ZENVIVORepModel
             // only if a registrar getter returns null.
             return string.Equals(
                        operationCode,
-                       ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetAddSavedSelectionOperationCode(),
+                       ZenviVoGnOperationsRegistrar.GetAddSavedSelectionOperationCode(),
                        StringComparison.OrdinalIgnoreCase)
                    || string.Equals(
                        operationCode,
-                       ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetEditSavedSelectionOperationCode(),
+                       ZenviVoGnOperationsRegistrar.GetEditSavedSelectionOperationCode(),
                        StringComparison.OrdinalIgnoreCase)
                    || string.Equals(
                        operationCode,
-                       ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetDeleteSavedSelectionOperationCode(),
+                       ZenviVoGnOperationsRegistrar.GetDeleteSavedSelectionOperationCode(),
                        StringComparison.OrdinalIgnoreCase);
         }
 
@@ -342,7 +342,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             return string.Equals(
                 operationCode,
-                ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetEditAreaSelectionOperationCode(),
+                ZenviVoGnOperationsRegistrar.GetEditAreaSelectionOperationCode(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -353,7 +353,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             return string.Equals(
                 operationCode,
-                ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetEditAreaDisplayedFieldsOperationCode(),
+                ZenviVoGnOperationsRegistrar.GetEditAreaDisplayedFieldsOperationCode(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -377,7 +377,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             return string.Equals(
                 operationCode,
-                ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetDefineAreaDictionariesOperationCode(),
+                ZenviVoGnOperationsRegistrar.GetDefineAreaDictionariesOperationCode(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -388,7 +388,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             return string.Equals(
                 operationCode,
-                ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetEditAreaMeasuresOperationCode(),
+                ZenviVoGnOperationsRegistrar.GetEditAreaMeasuresOperationCode(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -399,7 +399,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             return string.Equals(
                 operationCode,
-                ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetMoveAreaDictionaryOperationCode(),
+                ZenviVoGnOperationsRegistrar.GetMoveAreaDictionaryOperationCode(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -410,7 +410,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             return string.Equals(
                 operationCode,
-                ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetSetAreaHorizontalFilterOperationCode(),
+                ZenviVoGnOperationsRegistrar.GetSetAreaHorizontalFilterOperationCode(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -421,7 +421,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             return string.Equals(
                 operationCode,
-                ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetSetAreaVerticalFilterOperationCode(),
+                ZenviVoGnOperationsRegistrar.GetSetAreaVerticalFilterOperationCode(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -432,7 +432,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             return string.Equals(
                 operationCode,
-                ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetSetAreaDictionaryFormatOperationCode(),
+                ZenviVoGnOperationsRegistrar.GetSetAreaDictionaryFormatOperationCode(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -443,7 +443,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             return string.Equals(
                 operationCode,
-                ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetEditAreaFormatParametersOperationCode(),
+                ZenviVoGnOperationsRegistrar.GetEditAreaFormatParametersOperationCode(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -454,7 +454,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             return string.Equals(
                 operationCode,
-                ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetCreateAreaAxisFormatRuleOperationCode(),
+                ZenviVoGnOperationsRegistrar.GetCreateAreaAxisFormatRuleOperationCode(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -465,7 +465,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             return string.Equals(
                 operationCode,
-                ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetEditAreaAxisFormatRuleOperationCode(),
+                ZenviVoGnOperationsRegistrar.GetEditAreaAxisFormatRuleOperationCode(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -476,7 +476,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             return string.Equals(
                 operationCode,
-                ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetDeleteAreaAxisFormatRuleOperationCode(),
+                ZenviVoGnOperationsRegistrar.GetDeleteAreaAxisFormatRuleOperationCode(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -487,7 +487,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             return string.Equals(
                 operationCode,
-                ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetMoveAreaAxisFormatRuleOperationCode(),
+                ZenviVoGnOperationsRegistrar.GetMoveAreaAxisFormatRuleOperationCode(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -498,7 +498,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             return string.Equals(
                 operationCode,
-                ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetDefineAreaMeasureDataFormatOperationCode(),
+                ZenviVoGnOperationsRegistrar.GetDefineAreaMeasureDataFormatOperationCode(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -509,7 +509,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             return string.Equals(
                 operationCode,
-                ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetSetAreaMeasureHeaderLevelOperationCode(),
+                ZenviVoGnOperationsRegistrar.GetSetAreaMeasureHeaderLevelOperationCode(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -520,7 +520,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             return string.Equals(
                 operationCode,
-                ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetCreateAreaMeasureFormulaOperationCode(),
+                ZenviVoGnOperationsRegistrar.GetCreateAreaMeasureFormulaOperationCode(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -531,7 +531,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             return string.Equals(
                 operationCode,
-                ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetEditAreaMeasureFormulaOperationCode(),
+                ZenviVoGnOperationsRegistrar.GetEditAreaMeasureFormulaOperationCode(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -542,7 +542,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             return string.Equals(
                 operationCode,
-                ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetDeleteAreaMeasureFormulaOperationCode(),
+                ZenviVoGnOperationsRegistrar.GetDeleteAreaMeasureFormulaOperationCode(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -553,7 +553,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             return string.Equals(
                 operationCode,
-                ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetMoveAreaMeasureFormulaOperationCode(),
+                ZenviVoGnOperationsRegistrar.GetMoveAreaMeasureFormulaOperationCode(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -564,7 +564,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             return string.Equals(
                 operationCode,
-                ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetSetAreaMeasureFormulaSelectionsOperationCode(),
+                ZenviVoGnOperationsRegistrar.GetSetAreaMeasureFormulaSelectionsOperationCode(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -575,7 +575,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             return string.Equals(
                 operationCode,
-                ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar.GetToggleAreaMeasureFormulaHierarchyCalculationOperationCode(),
+                ZenviVoGnOperationsRegistrar.GetToggleAreaMeasureFormulaHierarchyCalculationOperationCode(),
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -618,7 +618,7 @@ namespace ElveBex.ZENVIVORepModel
         /// <summary>
         /// Откатывает создание объекта, удаляя созданный объект и всё, что каскадно привязано к нему.
         /// </summary>
-        private bool UndoCreateOperation(ElveBex.GeneralObjects.ZenviVoExecutedOperation operation)
+        private bool UndoCreateOperation(ZenviVoExecutedOperation operation)
         {
             // A null operation or Target yields a null code through the null-conditional chain and
             // returns false.
@@ -630,7 +630,7 @@ namespace ElveBex.ZENVIVORepModel
             // The created object is looked up before the cascade delete because it can no longer
             // be found afterwards. Its parent code is captured now so the tree can select the
             // parent once the object is gone.
-            DraroTro.ZenviVoDicValue created = FindGeneralValueByCode(objectCode);
+            ZenviVoDicValue created = FindGeneralValueByCode(objectCode);
 
             // The parent is taken from Item2 of the first HierLinks entry. If the object has no
             // links, or was not found, parentCode stays null and no parent is selected later.
@@ -639,7 +639,7 @@ namespace ElveBex.ZENVIVORepModel
                 : null;
 
             DraroTro.ZenviVoError error;
-            List<DraroTro.ZenviVoDicValue> removed =
+            List<ZenviVoDicValue> removed =
                 RepositoryDev.Model.General.GnValueDeleteCascade(objectCode, out error, true);
 
             if (error != null && error.ErrCode != 0)
@@ -649,7 +649,7 @@ namespace ElveBex.ZENVIVORepModel
             }
 
             // A null result from the cascade delete is treated as nothing removed.
-            foreach (DraroTro.ZenviVoDicValue item in removed ?? new List<DraroTro.ZenviVoDicValue>())
+            foreach (ZenviVoDicValue item in removed ?? new List<ZenviVoDicValue>())
             {
                 // Removed values whose GetGnType() is 8 also have an entry in Dictionaries under
                 // the same ValCode, and that entry is dropped too. Dictionary.Remove returns false
@@ -663,7 +663,7 @@ namespace ElveBex.ZENVIVORepModel
             if (!ValidateGeneralHierarchyAfterUndo())
                 return false;
 
-            ElveBex.GeneralObjects.ZenviVoOperationManager.RemovePendingOperation(operation.ExecutionId);
+            ZenviVoOperationManager.RemovePendingOperation(operation.ExecutionId);
             // The deleted object's edit-mode entry is dropped together with the pending operation.
             GnEditMode.Remove(objectCode);
 
@@ -703,7 +703,7 @@ namespace ElveBex.ZENVIVORepModel
         /// <summary>
         /// Откатывает каскадное удаление по сохраненному снимку.
         /// </summary>
-        private bool UndoDeleteOperation(ElveBex.GeneralObjects.ZenviVoExecutedOperation operation)
+        private bool UndoDeleteOperation(ZenviVoExecutedOperation operation)
         {
             if (operation == null)
                 return false;
@@ -732,7 +732,7 @@ namespace ElveBex.ZENVIVORepModel
                 return false;
             }
 
-            List<DraroTro.ZenviVoDicValue> deletedValues;
+            List<ZenviVoDicValue> deletedValues;
 
             // A malformed DeletedGnValues list is treated the same as a missing one: the exception
             // is swallowed and the empty-list check below reports it.
@@ -742,7 +742,7 @@ namespace ElveBex.ZENVIVORepModel
 
                 deletedValues =
                     token != null && token.Type != JTokenType.Null
-                        ? token.ToObject<List<DraroTro.ZenviVoDicValue>>()
+                        ? token.ToObject<List<ZenviVoDicValue>>()
                         : null;
             }
             catch
@@ -764,12 +764,12 @@ namespace ElveBex.ZENVIVORepModel
             // Deleted values that still exist in General are updated in place through Copy.
             // Missing ones are added as clones, so the snapshot instances themselves never enter
             // the model. Entries without ValCode are skipped.
-            foreach (DraroTro.ZenviVoDicValue oldValue in deletedValues)
+            foreach (ZenviVoDicValue oldValue in deletedValues)
             {
                 if (oldValue == null || string.IsNullOrWhiteSpace(oldValue.ValCode))
                     continue;
 
-                DraroTro.ZenviVoDicValue currentValue =
+                ZenviVoDicValue currentValue =
                     FindGeneralValueByCode(oldValue.ValCode);
 
                 if (currentValue != null)
@@ -798,15 +798,15 @@ namespace ElveBex.ZENVIVORepModel
                         || dictionaryToken.Type == JTokenType.Null)
                         continue;
 
-                    DraroTro.ZenviVoDictionary oldDictionary =
-                        dictionaryToken.ToObject<DraroTro.ZenviVoDictionary>();
+                    ZenviVoDictionary oldDictionary =
+                        dictionaryToken.ToObject<ZenviVoDictionary>();
 
                     if (oldDictionary == null)
                         continue;
 
                     if (RepositoryDev.Model.Dictionaries.TryGetValue(
                             dictionaryCode,
-                            out DraroTro.ZenviVoDictionary currentDictionary)
+                            out ZenviVoDictionary currentDictionary)
                         && currentDictionary != null)
                     {
                         oldDictionary.Copy(currentDictionary);
@@ -850,8 +850,8 @@ namespace ElveBex.ZENVIVORepModel
             {
                 var restoredAreaMembers =
                     new List<(
-                        DraroTro.ZenviVoDicValue Member,
-                        DraroTro.ZenviVoArea Area,
+                        ZenviVoDicValue Member,
+                        ZenviVoArea Area,
                         string NextAreaCode)>();
 
                 foreach (JToken item in areaArray)
@@ -869,11 +869,11 @@ namespace ElveBex.ZENVIVORepModel
                         continue;
                     }
 
-                    DraroTro.ZenviVoDicValue currentValue =
+                    ZenviVoDicValue currentValue =
                         FindGeneralValueByCode(areaCode);
 
-                    DraroTro.ZenviVoArea oldArea =
-                        areaToken.ToObject<DraroTro.ZenviVoArea>();
+                    ZenviVoArea oldArea =
+                        areaToken.ToObject<ZenviVoArea>();
 
                     string nextAreaCode =
                         snapshot["NextAreaCode"] == null
@@ -906,7 +906,7 @@ namespace ElveBex.ZENVIVORepModel
 
             // Measure snapshots are optional as well, and parse failures are ignored. Existing
             // measures are matched by ValCode ignoring case.
-            List<DraroTro.ZenviVoDicValue> oldMeasures = null;
+            List<ZenviVoDicValue> oldMeasures = null;
 
             try
             {
@@ -916,7 +916,7 @@ namespace ElveBex.ZENVIVORepModel
                     && measuresToken.Type != JTokenType.Null)
                 {
                     oldMeasures =
-                        measuresToken.ToObject<List<DraroTro.ZenviVoDicValue>>();
+                        measuresToken.ToObject<List<ZenviVoDicValue>>();
                 }
             }
             catch
@@ -925,7 +925,7 @@ namespace ElveBex.ZENVIVORepModel
 
             if (oldMeasures != null)
             {
-                foreach (DraroTro.ZenviVoDicValue oldMeasure in oldMeasures)
+                foreach (ZenviVoDicValue oldMeasure in oldMeasures)
                 {
                     if (oldMeasure == null
                         || string.IsNullOrWhiteSpace(oldMeasure.ValCode))
@@ -933,7 +933,7 @@ namespace ElveBex.ZENVIVORepModel
                         continue;
                     }
 
-                    DraroTro.ZenviVoDicValue currentMeasure =
+                    ZenviVoDicValue currentMeasure =
                         RepositoryDev.Model.Measures.Values.Find(
                             value => value != null
                             && string.Equals(
@@ -952,7 +952,7 @@ namespace ElveBex.ZENVIVORepModel
             if (!ValidateGeneralHierarchyAfterUndo())
                 return false;
 
-            ElveBex.GeneralObjects.ZenviVoOperationManager.RemovePendingOperation(operation.ExecutionId);
+            ZenviVoOperationManager.RemovePendingOperation(operation.ExecutionId);
             DevelopmentGnTreeView.GTVRefresh(true);
 
             // The refresh targets RootGnCode from the snapshot when it is present, otherwise the
@@ -969,7 +969,7 @@ namespace ElveBex.ZENVIVORepModel
         /// Восстанавливает свойства справочника по сохраненному перед операцией словарю.
         /// </summary>
         private bool UndoEditDictionaryPropertiesOperation(
-    ElveBex.GeneralObjects.ZenviVoExecutedOperation operation)
+    ZenviVoExecutedOperation operation)
         {
             string objectCode = GetOperationRestoreObjectCode(operation);
 
@@ -991,7 +991,7 @@ namespace ElveBex.ZENVIVORepModel
             // missing dictionary is not recreated here.
             if (!RepositoryDev.Model.Dictionaries.TryGetValue(
                 objectCode,
-                out DraroTro.ZenviVoDictionary currentDictionary)
+                out ZenviVoDictionary currentDictionary)
                 || currentDictionary == null)
             {
                 MessageBox.Show(
@@ -1025,12 +1025,12 @@ namespace ElveBex.ZENVIVORepModel
                 generalValueJson = state.Value<string>("GeneralValueJson");
             }
 
-            DraroTro.ZenviVoDictionary oldDictionary;
+            ZenviVoDictionary oldDictionary;
 
             try
             {
                 oldDictionary =
-                    JsonConvert.DeserializeObject<DraroTro.ZenviVoDictionary>(
+                    JsonConvert.DeserializeObject<ZenviVoDictionary>(
                         dictionaryJson);
             }
             catch
@@ -1058,7 +1058,7 @@ namespace ElveBex.ZENVIVORepModel
             // с полями словаря.
             if (!string.IsNullOrWhiteSpace(generalValueJson))
             {
-                DraroTro.ZenviVoDicValue currentGeneralValue =
+                ZenviVoDicValue currentGeneralValue =
                     FindGeneralValueByCode(objectCode);
 
                 if (currentGeneralValue == null)
@@ -1092,7 +1092,7 @@ namespace ElveBex.ZENVIVORepModel
             if (!ValidateGeneralHierarchyAfterUndo())
                 return false;
 
-            ElveBex.GeneralObjects.ZenviVoOperationManager.RemovePendingOperation(operation.ExecutionId);
+            ZenviVoOperationManager.RemovePendingOperation(operation.ExecutionId);
 
             RefreshDevelopmentObjectAfterUndo(objectCode);
 

@@ -22,7 +22,6 @@ using System.Windows.Forms;
 using EXCEL = Microsoft.Office.Interop.Excel;
 using Label = System.Windows.Forms.Label;
 using ListViewItem = System.Windows.Forms.ListViewItem;
-using ZenviVoGnOperationsRegistrar = ElveBex.GeneralObjects.ZenviVoGnOperationsRegistrar;
 using Panel = System.Windows.Forms.Panel;
 using SFile = System.IO.File;
 using Workbook = Microsoft.Office.Interop.Excel.Workbook;
@@ -313,7 +312,6 @@ namespace ElveBex.ZENVIVORepModel
         private ToolStripMenuItem tableDataSaveToolStripMenuItem = null;
         private ContextMenuStrip dictionaryContextMenuStrip = null;
         private ToolStripMenuItem dictionaryEditToolStripMenuItem = null;
-        private IContainer components = null;
 
         public ModelPanel2()
         {

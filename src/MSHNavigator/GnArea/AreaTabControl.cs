@@ -8,7 +8,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows.Forms;
 
-namespace ElveBex.MSHNavigator.GnArea
+namespace ElveBex.ZENVIVONavigator.GnArea
 {
     public partial class AreaTabControl : UserControl
     {

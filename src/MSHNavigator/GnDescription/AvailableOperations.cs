@@ -9,7 +9,7 @@ using ElveBex.MSHData;
 using Newtonsoft.Json.Linq;
 using ElveBex.MSHNavigator.GnDictionary;
 
-namespace ElveBex.MSHNavigator.GnDescription
+namespace ElveBex.ZENVIVONavigator.GnDescription
 {
     public class AvailableOperations : UserControl
     {

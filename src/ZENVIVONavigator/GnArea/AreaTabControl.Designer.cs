@@ -371,7 +371,7 @@ namespace ElveBex.ZENVIVONavigator.GnArea
             // AxisXareaDictionariesControl
             // 
             this.AxisXareaDictionariesControl.AreaGnCode = null;
-            this.AxisXareaDictionariesControl.AreaLikeGnType = DraroTro.ZENVIVOGnTypes.Area;
+            this.AxisXareaDictionariesControl.AreaLikeGnType = ZENVIVOGnTypes.Area;
             this.AxisXareaDictionariesControl.AxisKey = null;
             this.AxisXareaDictionariesControl.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
             this.AxisXareaDictionariesControl.ColumnHeadersVisible = false;
@@ -435,7 +435,7 @@ namespace ElveBex.ZENVIVONavigator.GnArea
             // AxisYareaDictionariesControl
             // 
             this.AxisYareaDictionariesControl.AreaGnCode = null;
-            this.AxisYareaDictionariesControl.AreaLikeGnType = DraroTro.ZENVIVOGnTypes.Area;
+            this.AxisYareaDictionariesControl.AreaLikeGnType = ZENVIVOGnTypes.Area;
             this.AxisYareaDictionariesControl.AxisKey = null;
             this.AxisYareaDictionariesControl.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
             this.AxisYareaDictionariesControl.ColumnHeadersVisible = false;

@@ -46,7 +46,7 @@ namespace ElveBex.ZENVIVONavigator.GnArea
         /// Тип отображаемого объекта области в Navigator.
         /// Обычные ZENVIVO-области используют ZENVIVOGnTypes.Area; таблицы данных EDIT используют ZENVIVOGnTypes.TableData.
         /// </summary>
-        private DraroTro.ZENVIVOGnTypes areaLikeGnType = DraroTro.ZENVIVOGnTypes.Area;
+        private ZENVIVOGnTypes areaLikeGnType = ZENVIVOGnTypes.Area;
 
         /// <summary>
         /// Признак режима редактирования, переданный из панели навигатора.
@@ -91,7 +91,7 @@ namespace ElveBex.ZENVIVONavigator.GnArea
         /// <summary>
         /// Текущий словарь, отображаемый на панели полей измерения.
         /// </summary>
-        private ElveBex.DraroTro.ZenviVoDictionary currentDimFieldsDictionary;
+        private ZenviVoDictionary currentDimFieldsDictionary;
 
         /// <summary>
         /// Код измерения, к которому привязаны текущие ZenviVoDicField.
@@ -121,7 +121,7 @@ namespace ElveBex.ZENVIVONavigator.GnArea
         /// <summary>
         /// Словарь текущего отложенного сохранения полей.
         /// </summary>
-        private ElveBex.DraroTro.ZenviVoDictionary pendingDimFieldsDictionary;
+        private ZenviVoDictionary pendingDimFieldsDictionary;
 
         /// <summary>
         /// Контекстное меню таблицы полей измерений.
@@ -191,7 +191,7 @@ namespace ElveBex.ZENVIVONavigator.GnArea
         /// <summary>
         /// Формат данных выбранного показателя.
         /// </summary>
-        private ElveBex.DraroTro.ZenviVoMeasDataFormat currentMeasureDataFormat;
+        private ZenviVoMeasDataFormat currentMeasureDataFormat;
 
         /// <summary>
         /// Уровень заголовка выбранного показателя.
@@ -291,7 +291,7 @@ namespace ElveBex.ZENVIVONavigator.GnArea
         /// <summary>
         /// Копия сохранённых параметров области.
         /// </summary>
-        private ElveBex.DraroTro.ZenviVoAreaParameters currentAreaParameters;
+        private ZenviVoAreaParameters currentAreaParameters;
 
         /// <summary>
         /// Контекстное меню списка правил форматирования осей.
@@ -999,19 +999,19 @@ namespace ElveBex.ZENVIVONavigator.GnArea
         /// </summary>
         /// <param name="sourceObject">Объект области или таблицы данных.</param>
         /// <returns>TableData для таблицы данных EDIT; иначе Area.</returns>
-        private static DraroTro.ZENVIVOGnTypes ResolveAreaLikeGnType(DraroTro.ZenviVoObject sourceObject)
+        private static ZENVIVOGnTypes ResolveAreaLikeGnType(DraroTro.ZenviVoObject sourceObject)
         {
             if (sourceObject != null)
             {
                 // GnType is converted to int and cast to the enum. Only TableData maps to
                 // TableData; every other value, including one outside the enum, gives Area.
-                DraroTro.ZENVIVOGnTypes actualType = (DraroTro.ZENVIVOGnTypes)Convert.ToInt32(sourceObject.GnType);
-                if (actualType == DraroTro.ZENVIVOGnTypes.TableData)
-                    return DraroTro.ZENVIVOGnTypes.TableData;
+                ZENVIVOGnTypes actualType = (ZENVIVOGnTypes)Convert.ToInt32(sourceObject.GnType);
+                if (actualType == ZENVIVOGnTypes.TableData)
+                    return ZENVIVOGnTypes.TableData;
             }
 
             // A null source also gives Area.
-            return DraroTro.ZENVIVOGnTypes.Area;
+            return ZENVIVOGnTypes.Area;
         }
 
         /// <summary>

@@ -11,12 +11,12 @@ namespace ElveBex.ZENVIVONavigator.GnArea
     public class MeasValueEditor : Form
     {
         private ZenviVoFullModel FModel = Globals.ThisAddIn.RepositoryDev;
-        private DraroTro.ZenviVoArea Area;
-        private DraroTro.ZenviVoDictionary MeasDicCopy = Globals.ThisAddIn.RepositoryDev.Model.Measures.Clone();
+        private ZenviVoArea Area;
+        private ZenviVoDictionary MeasDicCopy = Globals.ThisAddIn.RepositoryDev.Model.Measures.Clone();
 
         private string Lang = Properties.Settings.Default.Language;
 
-        public List<DraroTro.ZenviVoDicValue> ResultValues = null;
+        public List<ZenviVoDicValue> ResultValues = null;
         public bool IsEnter = false;
 
         private Panel TopPanel;
@@ -29,7 +29,7 @@ namespace ElveBex.ZENVIVONavigator.GnArea
 
         #region Конструктор
 
-        public MeasValueEditor(DraroTro.ZenviVoArea Area)
+        public MeasValueEditor(ZenviVoArea Area)
         {
             InitializeComponent();
 
@@ -48,7 +48,7 @@ namespace ElveBex.ZENVIVONavigator.GnArea
 
         private void SetTableFormat()
         {
-            DraroTro.ZenviVoDimAddValuesParameters Fmt = new DraroTro.ZenviVoDimAddValuesParameters();
+            ZenviVoDimAddValuesParameters Fmt = new ZenviVoDimAddValuesParameters();
             Fmt.IsCodeVisible = false;
             Fmt.AttrValues["ShName"] = (true, null);
             Fmt.AttrValues["LngName"] = (true, null);

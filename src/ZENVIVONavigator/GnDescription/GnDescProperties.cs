@@ -12,7 +12,7 @@ namespace ElveBex.ZENVIVONavigator.GnDescription
 {
     public class GnDescProperties : UserControl
     {
-        private ElveBex.DraroTro.ZenviVoFullModel FModel;
+        private ZenviVoFullModel FModel;
         private AvailableOperations DescPropertiesAvailableOperations;
         private GnDescriptionControl DescPropertiesGnDescriptionControl;
         private SplitContainer GnOperPropSplitContainer;
@@ -32,7 +32,7 @@ namespace ElveBex.ZENVIVONavigator.GnDescription
             }
         }
 
-        private ElveBex.DraroTro.ZenviVoDicValue GnDV = null;
+        private ZenviVoDicValue GnDV = null;
         private bool _editMode = false;
         private bool _isUpdatingPropertyGrid = false;
         private bool _isSavingPropertyChanges = false;

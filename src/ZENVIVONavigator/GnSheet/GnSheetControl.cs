@@ -284,23 +284,23 @@ namespace ElveBex.ZENVIVONavigator.GnSheet
                 return;
 
             int gnType = GnDV.GetGnType();
-            string? editOperationCode = GeneralObjects.ZenviVoGnOperationsRegistrar.GetEditPropertiesOperationCode((ZENVIVOGnTypes)gnType);
+            string? editOperationCode = ZenviVoGnOperationsRegistrar.GetEditPropertiesOperationCode((ZENVIVOGnTypes)gnType);
 
             // Set before starting the operation so focus events raised while it runs cannot start
             // a second save of the same sheet.
             _isSavingSheetProperties = true;
             try
             {
-                var operationManager = new GeneralObjects.ZenviVoOperationManager(
+                var operationManager = new ZenviVoOperationManager(
                     Globals.ThisAddIn.RepositoryDev.registryOperations,
                     null,
                     Globals.ThisAddIn.RepositoryDev);
 
-                var target = new GeneralObjects.ZenviVoOperationTarget
+                var target = new ZenviVoOperationTarget
                 {
-                    ObjectType = GeneralObjects.ZenviVoGnOperationsRegistrar.GetObjectTypeKey((ZENVIVOGnTypes)gnType),
+                    ObjectType = ZenviVoGnOperationsRegistrar.GetObjectTypeKey((ZENVIVOGnTypes)gnType),
                     ObjectId = oGnSheet.ObjCode,
-                    Scope = GeneralObjects.ZenviVoOperationTargetScope.WholeObject
+                    Scope = ZenviVoOperationTargetScope.WholeObject
                 };
 
                 // Json.NET serializes the whole sheet under "objectProperties", including
@@ -365,7 +365,7 @@ namespace ElveBex.ZENVIVONavigator.GnSheet
 
 
 
-        private bool NotifyDevelopmentOperationUiResult(string operationCode, GeneralObjects.ZenviVoOperationResult result)
+        private bool NotifyDevelopmentOperationUiResult(string operationCode, ZenviVoOperationResult result)
         {
             if (result == null || IsDisposed)
                 return false;
@@ -381,7 +381,7 @@ namespace ElveBex.ZENVIVONavigator.GnSheet
             return false;
         }
 
-        private static bool TryInvokeDevelopmentOperationUiResult(object target, string operationCode, GeneralObjects.ZenviVoOperationResult result)
+        private static bool TryInvokeDevelopmentOperationUiResult(object target, string operationCode, ZenviVoOperationResult result)
         {
             if (target == null || string.IsNullOrWhiteSpace(operationCode) || result == null)
                 return false;
@@ -392,7 +392,7 @@ namespace ElveBex.ZENVIVONavigator.GnSheet
                 "HandleDevelopmentOperationUiResult",
                 System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic,
                 null,
-                new[] { typeof(string), typeof(GeneralObjects.ZenviVoOperationResult) },
+                new[] { typeof(string), typeof(ZenviVoOperationResult) },
                 null);
 
             if (method == null)

@@ -1,0 +1,1 @@
+namespace Microsoft.Office.Interop.Excel { public class Application {} }
