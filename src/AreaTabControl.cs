@@ -50,7 +50,7 @@ namespace ElveBex
 
                 // Values are limited against the model only when a model is loaded.
                 if (fModel != null)
-                    filterSelection.limit(fModel, limitVals: true);
+                    filterSelection.limit(fModel, true);
 
                 if (selectionIndex >= 0)
                     selections[selectionIndex] = filterSelection;
@@ -890,7 +890,8 @@ namespace ElveBex
                         operationCode,
                         target,
                         inputData ?? new JObject(),
-                        source: "UI");
+                        "UI",
+                        null);
                 }
             }
 
@@ -1066,7 +1067,8 @@ namespace ElveBex
                         operationCode,
                         target,
                         new JObject(),
-                        source: "UI");
+                        "UI",
+                        null);
 
                 if (result != null && result.Success && !result.IsCancelled)
                 {

@@ -7,10 +7,10 @@ using System.Linq;
 using System.Runtime.Remoting.Messaging;
 using System.Windows.Forms;
 using ElveBex.MSHData;
-using ElveBex.MSHReporting;
+using ElveBex.ZENVIVOReporting;
 using ElveBex.OthForms;
 using ElveBex.DraroTro;
-using ElveBex.MShSetup;
+using ElveBex.ZenviVoSetup;
 using Microsoft.Office.Interop.Excel;
 using Excel = Microsoft.Office.Interop.Excel;
 using Microsoft.Office.Tools.Ribbon;
@@ -415,6 +415,23 @@ namespace ElveBex
         internal RibbonMenu VerEdParametersMenu;
         internal RibbonMenu CopyLoadMenu;
         internal RibbonGroup AIGroup;
+        internal RibbonButton SyncButton;
+        internal RibbonButton SheetTaskButton;
+        internal RibbonButton DtExportButton;
+        internal RibbonButton DtExportRefreshButton;
+        internal RibbonButton RepRefreshButton;
+        internal RibbonButton ImpDataButton;
+        internal RibbonButton SelectorButton;
+        internal RibbonButton ModPanelButton;
+        internal RibbonButton RepFileButton;
+        internal RibbonButton PathButton;
+        internal RibbonButton StorageManagerButton;
+        internal RibbonButton PeriodsSetupButton;
+        internal RibbonButton ExportImportObjectsButton;
+        internal RibbonToggleButton AIToggleButton;
+        internal RibbonButton InfoButton;
+        internal RibbonButton LogsButton;
+        internal RibbonButton HelpButton;
 
         ///Настройка ленты для рабочей книги
         /// ==========================================================================

@@ -13,6 +13,7 @@ using Tools = Microsoft.Office.Tools;
 using NLog;
 using ElveBex.DraroTro;
 using ElveBex.MSHRepModel;
+using ElveBex.ZENVIVORepModel;
 using ElveBex.MSHData;
 using System.Data.Odbc;
 using System.Data.OleDb;
@@ -21,7 +22,6 @@ using RestSharp.Serializers;
 using ElveBex.GeneralObjects;
 using System.CodeDom;
 using ElveBex.AI;
-using ElveBex.AI.Operations;
 
 namespace ElveBex
 {
@@ -1130,7 +1130,7 @@ namespace ElveBex
         /// <param name="ExlSht">Объект Excel-листа</param>
         /// <param name="IndProp">Индекс CustomProperty свойства репозитория. Если индекс свойства не указан(отрицательный) то она будет найдена в этом методе</param>
         /// <returns>Объект отчёта и индекс свойства</returns>
-        public (MSHReport, int) LoadReportFromProperties(Excel.Worksheet ExlSht, int IndProp)
+        public (MSHReport, int) LoadReportFromProperties(Excel.Worksheet ExlSht, int IndProp = -1)
         {
             var FProps = ExlSht.CustomProperties;
             MSHReport FReport = null;

@@ -67,6 +67,12 @@ namespace ElveBex.AI
         [JsonProperty("is_deleted")]
         public bool IsDeleted { get; set; }
 
+        [JsonIgnore]
+        public string LifecycleState
+        {
+            get { return IsDeleted ? "deleted" : "active"; }
+        }
+
         [JsonProperty("active_child_count")]
         public int ActiveChildCount { get; set; }
 

@@ -289,6 +289,21 @@ namespace ElveBex.AI
         public event EventHandler<AIPanelVisibilityEventArgs> VisibilityRequested;
         public event EventHandler<AIWindowModeChangedEventArgs> WindowModeChanged;
         public event EventHandler LLMSetupRequested;
+        public event EventHandler<AIKnowledgeBaseUsageEventArgs> AiKnowledgeBaseUsed;
+        public event EventHandler<AITaskProgressEventArgs> AiTaskProgress;
+        public event EventHandler<AIProgressStatusEventArgs> AiProgressStatusChanged;
+
+        /// <summary>
+        /// The agent is the role the user chose for the request.
+        /// </summary>
+        public AIRoleDescription Agent
+        {
+            get { return AIRoleCatalog.GetRole(Workspace.CurrentRole); }
+        }
+
+        public void RaiseAiKnowledgeBaseUsed(AIKnowledgeBaseUsageEventArgs e) { AiKnowledgeBaseUsed?.Invoke(this, e); }
+        public void RaiseAiTaskProgress(AITaskProgressEventArgs e) { AiTaskProgress?.Invoke(this, e); }
+        public void RaiseAiProgressStatusChanged(AIProgressStatusEventArgs e) { AiProgressStatusChanged?.Invoke(this, e); }
 
         public AI_Panel CreatePanel()
         {

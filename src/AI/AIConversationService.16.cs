@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ElveBex.Localization;
 
 namespace ElveBex.AI
 {
@@ -292,6 +291,8 @@ namespace ElveBex.AI
             public string DataContextStamp { get; set; }
             public string ReferencedDataContextStamp { get; set; }
             public string PlanningQuestion { get; set; }
+            public long TokensUsed { get; set; }
+            public int RequestsUsed { get; set; }
         }
 
         private sealed class AIUserDataTaskProgress

@@ -9,7 +9,7 @@ namespace ElveBex.AI
 {
     public sealed partial class AIConversationService : IDisposable
     {
-        private async Task<AIInformationRoutingDecision> ClassifyInformationRouteAsync(
+        private async Task<AIInformationRoutingDecision> AnalyzeInformationRoutingAsync(
             AIPanelHistoryEntry entry,
             AIConversationRelationResult relation,
             AIResolvedObjectContext lastWorkingObject,

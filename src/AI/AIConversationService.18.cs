@@ -1,6 +1,3 @@
-using ElveBex.Data.SelectData;
-using ElveBex.Service;
-using ElveBex.Service.SelectData;
 using Microsoft.Data.Sqlite;
 using Microsoft.Office.Tools.Excel;
 using Newtonsoft.Json;
@@ -20,13 +17,13 @@ namespace ElveBex.AI
     public sealed partial class AIConversationService : IDisposable
     {
         private async Task<AIAdvancedChatResult> ExecuteCommonExecutionManifestAsync(
-            string planId,
             AIConversationEntry entry,
-            AICommonExecutionManifest manifest,
-            IReadOnlyList<AIExecutedToolCall> initialCalls,
-            AIHighLevelTaskState progressState,
+            string planId,
             AIHighLevelTaskClassification classification,
+            AICommonExecutionManifest manifest,
+            AIHighLevelTaskState progressState,
             AIHighLevelTaskStateRepository progressStateRepository,
+            IReadOnlyList<AIExecutedToolCall> initialCalls,
             CancellationToken cancellationToken)
         {
             // Design mode only changes message texts and the flag passed to generation. Execution
@@ -227,7 +224,7 @@ namespace ElveBex.AI
                     AIHighLevelTaskProgressEventType.OperationStarted,
                     "ИИ формирует native package по подготовленным фактам и схемам.");
 
-                string correctionContext = null;
+                JObject correctionContext = null;
                 JArray previousItems = new JArray();
                 JObject previousPackageJson = null;
                 string previousErrorSignature = null;

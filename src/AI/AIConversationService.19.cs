@@ -13,14 +13,13 @@ namespace ElveBex.AI
 {
     public sealed partial class AIConversationService : IDisposable
     {
-        public async Task<AIAdvancedChatResult> ContinueHighLevelTaskAsync(
+        private async Task<AIAdvancedChatResult> ExecuteModelObjectDesignByStagesAsync(
             AIActiveConversationEntry entry,
             string planId,
-            AIHighLevelTaskStageDefinition internalScope,
-            string intent,
-            AIRequestClassificationResult classification,
             AIKnowledgeBaseSearchResult initialKnowledge,
-            string relationWorkingObject,
+            AIRequestClassificationResult classification,
+            string intent,
+            AIResolvedObjectContext relationWorkingObject,
             CancellationToken cancellationToken)
         {
             // A blank intent is detected again from the prompt, and a null classification is

@@ -16,7 +16,7 @@ namespace ElveBex.AI
         /// second call also carries the failed reply and a correction message. If both replies fail
         /// validation, it throws with the last validation message.
         /// </summary>
-        private async Task<AICombinedRequestDecision> ClassifyRequestContextAndTypeAsync(
+        private async Task<AICombinedRequestDecision> SendCombinedRequestAttemptAsync(
             AIPanelHistoryEntry currentEntry, string systemPrompt, string userPrompt,
             int firstRound, CancellationToken cancellationToken)
         {

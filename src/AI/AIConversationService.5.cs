@@ -1,4 +1,3 @@
-using ElveBex.AI.SessionHistory;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -8,8 +8,6 @@ using System.Threading.Tasks;
 using Excel = Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ElveBex._System;
-using ElveBex._Logging;
 namespace ElveBex.AI {
     public sealed partial class AIConversationService : IDisposable {
 

@@ -17,7 +17,7 @@ namespace ElveBex.AI
         /// run in plan order, and each step that changes progress is saved, so the run can stop for
         /// clarification and continue later.
         /// </summary>
-        private async Task<AIUserDataWorkflowOutcome> ExecuteUserDataManagementAsync(
+        private async Task<AIUserDataWorkflowOutcome> ExecuteUserDataWorkflowAsync(
             AIPanelHistoryEntry entry,
             AIPanelHistoryEntry historyEntry,
             AIUserDataWorkflowState restoredState,

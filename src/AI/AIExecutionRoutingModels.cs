@@ -145,7 +145,7 @@ namespace ElveBex.AI
 
     public sealed class AIInformationRoutingDecision
     {
-        [JsonProperty("aet_knowledge_required")]
+        [JsonProperty("lanmero_knowledge_required")]
         public bool AetKnowledgeRequired { get; set; }
 
         [JsonProperty("internet_required")]

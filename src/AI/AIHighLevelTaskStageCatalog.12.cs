@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ElveBex.SQL;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 #endregion

@@ -9,7 +9,6 @@ using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using NLog;
 using Npgsql;
-using ScintillaNET;
 
 namespace ElveBex.AI {
     public sealed partial class AIModelOperationTools {

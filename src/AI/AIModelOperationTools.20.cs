@@ -4,7 +4,6 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using ElveBex.DraroTro;
 using ElveBex.GeneralObjects;
-using ElveBex.GnBase;
 
 namespace ElveBex.AI
 {

@@ -180,8 +180,8 @@ namespace ElveBex.AI
                             missingCriteria.Select(name => "Не подтвержден обязательный критерий '" + name + "'.").ToList(),
                             "missing_criteria",
                             currentUserRole,
-                            entityType: null,
-                            objectId: null),
+                            null,
+                            null),
                         message = "Не подтверждены обязательные критерии завершения задачи. Исправь все перечисленные критерии одновременно."
                     };
 

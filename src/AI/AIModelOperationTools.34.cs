@@ -2,11 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using ElveBex.Core.Backend.Operations;
 using ElveBex.GeneralObjects;
-using ElveBex.MZ.Data;
-using ElveBex.MZ.Dictionaries;
-using ElveBex.Services.MSh;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

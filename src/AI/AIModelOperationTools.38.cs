@@ -182,7 +182,7 @@ namespace ElveBex.AI
         /// No additionalProperties is set, so under JSON Schema these read tools accept extra
         /// properties.
         /// </summary>
-        static AIToolDefinition CreateReadToolDefinition(string name, string description, Dictionary<string, object> properties, string[] required)
+        static AIToolDefinition CreateReadToolDefinition(string name, string description, Dictionary<string, object> properties, params string[] required)
         {
             return new AIToolDefinition
             {

@@ -168,7 +168,7 @@ namespace ElveBex.AI
         /// the kind of object they apply to as a prefix, while undotted ones such as "properties"
         /// have none.
         /// </summary>
-        private static readonly HashSet<string> ModelGetObjectSupportedSections = new HashSet<string>(new[]
+        internal static readonly HashSet<string> ModelGetObjectSupportedSections = new HashSet<string>(new[]
         {
             "description",
             "properties",

@@ -4,11 +4,9 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Windows.Forms;
-using Microsoft.Office.Tools.Excel.TaskPanes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp;
-using ScintillaNET;
 
 namespace ElveBex.AI
 {

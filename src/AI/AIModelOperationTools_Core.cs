@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ElveBex.DraroTro;
 using ElveBex.GeneralObjects;
-using ElveBex.GeneralObjects.Reverse;
 using ExcelApp = Microsoft.Office.Interop.Excel.Application;
 
 namespace ElveBex.AI

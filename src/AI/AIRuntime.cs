@@ -2,10 +2,7 @@ using System;
 using System.Linq;
 using System.Windows.Forms;
 using ElveBex.AI;
-using ElveBex.AI.UI;
 using System.IO;
-using ElveBex.Operation;
-using ElveBex.Util;
 
 namespace ElveBex.AI
 {

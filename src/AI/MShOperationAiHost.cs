@@ -529,12 +529,12 @@ namespace ElveBex.AI
                     {
                         currentObject = GetGeneralObjects().GetGnObjectInfoForAi(
                             target.ObjectId,
-                            includeChildren: false,
-                            includeAncestors: false,
-                            includeProperties: false,
-                            includeDictionaryStructure: false,
-                            childrenLimit: 1,
-                            loadDetails: false);
+                            false,
+                            false,
+                            false,
+                            false,
+                            1,
+                            false);
                         // When the object is found, its live GnType replaces the type passed by
                         // the caller. This lets a string alias such as a business dictionary
                         // resolve to its exact type for the rule lookup.
@@ -668,12 +668,12 @@ namespace ElveBex.AI
                         {
                             var objectInfo = GetGeneralObjects().GetGnObjectInfoForAi(
                                 target.ObjectId,
-                                includeChildren: false,
-                                includeAncestors: false,
-                                includeProperties: false,
-                                includeDictionaryStructure: false,
-                                childrenLimit: 1,
-                                loadDetails: false);
+                                false,
+                                false,
+                                false,
+                                false,
+                                1,
+                                false);
                             if (objectInfo?.Object != null) actualObjectType = objectInfo.Object.ObjectType;
                         }
                     }

@@ -707,7 +707,7 @@ namespace ElveBex.AI
         /// <summary>
         /// A null result is ignored, so callers may pass one without a check.
         /// </summary>
-        public static void AddIssue(AICommonExecutionValidationResult result, string code, string path, string message, JToken allowed)
+        public static void AddIssue(AICommonExecutionValidationResult result, string code, string path, string message, JToken allowed = null)
         {
             if (result == null) return;
             result.Issues.Add(new AICommonExecutionValidationIssue

@@ -445,7 +445,7 @@ namespace ElveBex.Dictionary
             {
                 DraroTro.ZenviVoObjectAttributeHierarchy Attr = Dic.AttrList[j];
 
-                if (DicShwValues == null || !DicShwValues.AttrValues.TryGetValue(Attr.ObjCode, out var AttributeInfo)) AttributeInfo = (false, null);
+                if (DicShwValues == null || !DicShwValues.AttrValues.TryGetValue(Attr.ObjCode, out (bool Edit, ZenviVoFilterExpression Filter) AttributeInfo)) AttributeInfo = (false, null);
 
                 if (Attr.DicCode != null && FModel.Model.Dictionaries.TryGetValue(Attr.DicCode, out d)) // Это таблица
                 {
@@ -518,7 +518,7 @@ namespace ElveBex.Dictionary
             {
                 DraroTro.ZenviVoObjectAttributeHierarchy Attr = Dic.HierList[j];
 
-                if (DicShwValues == null || !DicShwValues.HierParents.TryGetValue(Attr.ObjCode, out var Info)) Info = (false, (-1,null),null);
+                if (DicShwValues == null || !DicShwValues.HierParents.TryGetValue(Attr.ObjCode, out (bool Edt, (int, string) Dflt, ZenviVoData Expr) Info)) Info = (false, (-1,null),null);
 
                 AttrCol = new System.Windows.Forms.DataGridViewComboBoxColumn();
                 {
@@ -1172,9 +1172,9 @@ namespace ElveBex.Dictionary
                 if (left.HierLinks.Length != right.HierLinks.Length) return false;
                 for (int i = 0; i < left.HierLinks.Length; i++)
                 {
-                    if (left.HierLinks[i].Use != right.HierLinks[i].Use) return false;
-                    if (!string.Equals(left.HierLinks[i].Parent, right.HierLinks[i].Parent, StringComparison.Ordinal)) return false;
-                    if (left.HierLinks[i].SortNumb != right.HierLinks[i].SortNumb) return false;
+                    if (left.HierLinks[i].Item1 != right.HierLinks[i].Item1) return false;
+                    if (!string.Equals(left.HierLinks[i].Item2, right.HierLinks[i].Item2, StringComparison.Ordinal)) return false;
+                    if (left.HierLinks[i].Item3 != right.HierLinks[i].Item3) return false;
                 }
             }
 
@@ -1748,7 +1748,7 @@ namespace ElveBex.Dictionary
 
                 for (int hierarchyIndex = 0; hierarchyIndex < NHier; hierarchyIndex++)
                 {
-                    string parentCode = NormalizeHierarchyParentCode(dv.HierLinks[hierarchyIndex].Parent);
+                    string parentCode = NormalizeHierarchyParentCode(dv.HierLinks[hierarchyIndex].Item2);
                     if (string.IsNullOrEmpty(parentCode)) continue;
                     if (!ValidateHierarchyParent(dv, hierarchyIndex, parentCode, out errorMessage)) return false;
                 }
@@ -1778,7 +1778,7 @@ namespace ElveBex.Dictionary
             {
                 if (dv == null || dv.State == 2) continue;
                 EnsureDicValueStructure(dv, false);
-                if (dv.HierLinks.Length > hierIndex && dv.HierLinks[hierIndex].SortNumb >= 0) Cmb.Add(dv);
+                if (dv.HierLinks.Length > hierIndex && dv.HierLinks[hierIndex].Item3 >= 0) Cmb.Add(dv);
             }
 
             return Cmb;
@@ -1800,7 +1800,7 @@ namespace ElveBex.Dictionary
                     {
                         EnsureDicValueStructure(dv, false);
                         if (dv.HierLinks.Length > hierarchyIndex)
-                            maxSortNumb = Math.Max(maxSortNumb, dv.HierLinks[hierarchyIndex].SortNumb);
+                            maxSortNumb = Math.Max(maxSortNumb, dv.HierLinks[hierarchyIndex].Item3);
                     }
                 }
 
@@ -1895,7 +1895,7 @@ namespace ElveBex.Dictionary
 
             EnsureDicValueStructure(parentValue, false);
             if (parentValue.HierLinks == null || hierarchyIndex >= parentValue.HierLinks.Length ||
-                parentValue.HierLinks[hierarchyIndex].SortNumb < 0)
+                parentValue.HierLinks[hierarchyIndex].Item3 < 0)
             {
                 errorMessage = "Родительский элемент '" + newParentCode + "' не входит в выбранную иерархию.";
                 return false;
@@ -1932,7 +1932,7 @@ namespace ElveBex.Dictionary
                 }
 
                 EnsureDicValueStructure(currentValue, false);
-                string currentParentCode = NormalizeHierarchyParentCode(currentValue.HierLinks[hierarchyIndex].Parent);
+                string currentParentCode = NormalizeHierarchyParentCode(currentValue.HierLinks[hierarchyIndex].Item2);
                 if (string.IsNullOrEmpty(currentParentCode)) return true;
 
                 currentValue = Dic.Values.FirstOrDefault(v => v != null && v.State != 2
@@ -1945,7 +1945,7 @@ namespace ElveBex.Dictionary
 
                 EnsureDicValueStructure(currentValue, false);
                 if (currentValue.HierLinks == null || hierarchyIndex >= currentValue.HierLinks.Length ||
-                    currentValue.HierLinks[hierarchyIndex].SortNumb < 0)
+                    currentValue.HierLinks[hierarchyIndex].Item3 < 0)
                 {
                     errorMessage = "Элемент '" + currentParentCode + "' из цепочки родителей не входит в выбранную иерархию.";
                     return false;
@@ -2072,9 +2072,9 @@ namespace ElveBex.Dictionary
                 case 5:
                     return dv.AttrVals[colIndex];
                 case 3:
-                    return NormalizeHierarchyParentCode(dv.HierLinks[colIndex].Parent);
+                    return NormalizeHierarchyParentCode(dv.HierLinks[colIndex].Item2);
                 case 4:
-                    return dv.HierLinks[colIndex].SortNumb;
+                    return dv.HierLinks[colIndex].Item3;
                 default:
                     return null;
             }

@@ -800,5 +800,31 @@ namespace ElveBex.DraroTro
             }
             else return JTok.ToString();
         }
+
+        /// <summary>
+        /// Все фрагменты строки между Start и End (без вложенности): текст внутри, позиция Start и позиция End.
+        /// Пример: "a{X}b{Y[p]}" с "{", "}" дает ("X", 1, 3) и ("Y[p]", 5, 10).
+        /// </summary>
+        public static List<(string subString, int start, int end)> getBetween(string Source, string Start, string End)
+        {
+            var res = new List<(string subString, int start, int end)>();
+            int from = 0, s, e;
+            while (Source != null && (s = Source.IndexOf(Start, from, StringComparison.Ordinal)) >= 0 &&
+                   (e = Source.IndexOf(End, s + Start.Length, StringComparison.Ordinal)) >= 0)
+            {
+                res.Add((Source.Substring(s + Start.Length, e - s - Start.Length), s, e + End.Length - 1));
+                from = e + End.Length;
+            }
+            return res;
+        }
+
+        /// <summary>
+        /// Фрагмент с номером Index из getBetween; (null, -1, -1), если его нет.
+        /// </summary>
+        public static (string, int, int) getBetween(string Source, string Start, string End, int Index)
+        {
+            var all = getBetween(Source, Start, End);
+            return Index >= 0 && Index < all.Count ? all[Index] : (null, -1, -1);
+        }
     }
 }

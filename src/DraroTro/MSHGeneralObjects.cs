@@ -2694,7 +2694,7 @@ namespace ElveBex.DraroTro
                         foreach (var area in areas)
                         {
                             MShAreaBriefInfo info = area.AreaBriefInfo;
-                            info.MShAreaBriefInfo_SetWrkBkShtDictionary(shtcode.Item2, WbCode);
+                            info.ZenviVoAreaBriefInfo_SetWrkBkShtDictionary(shtcode.Item2, WbCode);
                             area.AreaBriefInfo = info;
 
                             ObjectUpdates.Add(area);

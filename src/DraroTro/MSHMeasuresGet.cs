@@ -898,7 +898,7 @@ namespace ElveBex.DraroTro
           // Codes of the same dictionary from several measures of one area are merged without
           // repeats.
           if (codesIndex < 0) areaParameters.DicsValueCodes.Add((dicCode, valueCodes));
-          else areaParameters.DicsValueCodes[codesIndex] = (dicCode, areaParameters.DicsValueCodes[codesIndex].Values.Union(valueCodes, StringComparer.Ordinal).ToList());
+          else areaParameters.DicsValueCodes[codesIndex] = (dicCode, areaParameters.DicsValueCodes[codesIndex].DicValueCodes.Union(valueCodes, StringComparer.Ordinal).ToList());
 
           if (!dicsValuesParameters.TryGetValue(dicCode, out DicValuesForAI dicValuesForAI))
           {

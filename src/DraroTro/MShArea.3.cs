@@ -9,7 +9,6 @@ using System.Drawing;
 using System.Linq;
 using System.Net.Security;
 using System.Runtime.CompilerServices;
-using static ElveBex.MSHData.MShFormulaItem;
 using Taks = System.Threading.Tasks;
 
 namespace ElveBex.DraroTro
@@ -210,7 +209,7 @@ namespace ElveBex.DraroTro
                 if (Ax != null)
                     for (int i = 0; i < Ax.Dics[j].Selection.Status.Count; i++)
                     {
-                        string FormulaCode = (string)FModel.Model.Measures.Values[Ax.Dics[j].Selection.Status[i].Id].AttrVals[6];
+                        string FormulaCode = (string)FModel.Model.Measures.Values[Ax.Dics[j].Selection.Status[i].Item1].AttrVals[6];
 
                         // Measures with no selection text, no entry for their formula code, or no
                         // data format are skipped.
@@ -220,10 +219,10 @@ namespace ElveBex.DraroTro
                         {
                             if (FModel == Globals.ThisAddIn.RepositoryDev || FModel == Globals.ThisAddIn.RepositoryAdmin)
                                 Axx.MeasFormatSelText[i].SpanFormatApply(IsX, ExlSht, ExecData.Rng, 2, "DataFormat", null, res.Item2, ObjCode,
-                                    FModel.Model.Measures.Values[Ax.Dics[j].Selection.Status[i].Id].ValCode);
+                                    FModel.Model.Measures.Values[Ax.Dics[j].Selection.Status[i].Item1].ValCode);
                             else
                                 Axx.MeasFormatSelText[i].SpanFormatApply(IsX, ExlSht, ExecData.Rng, 2, "DataFormat", Globals.ThisAddIn.ActiveWrkBook, res.Item2, ObjCode,
-                                    FModel.Model.Measures.Values[Ax.Dics[j].Selection.Status[i].Id].ValCode);
+                                    FModel.Model.Measures.Values[Ax.Dics[j].Selection.Status[i].Item1].ValCode);
                         }
                     }
             }

@@ -4,9 +4,7 @@ using ElveBex.MSHData;
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
 using System.Linq;
-using ElveBex.DefDataContext;
 using ElveBex.Properties;
-using CommonLib.Function;
 using static System.Windows.Forms.LinkLabel;
 using Microsoft.Office.Core;
 
@@ -153,12 +151,12 @@ namespace ElveBex.DraroTro
                 {
                     var sttls = AxisX.Dics[dt.MeasInd.Item2].Selection.Status;
 
-                    DicVal = sttls[(dt.MeasInd.Item2 == 0 ? dt.Data_XHead[_x].ind1 : dt.MeasInd.Item2 == 1 ? dt.Data_XHead[_x].ind2 : dt.MeasInd.Item2 == 2 ? dt.Data_XHead[_x].ind3 : dt.MeasInd.Item2 == 3 ? dt.Data_XHead[_x].ind4 : dt.Data_XHead[_x].ind5)].ValCode;
+                    DicVal = sttls[(dt.MeasInd.Item2 == 0 ? dt.Data_XHead[_x].Item1 : dt.MeasInd.Item2 == 1 ? dt.Data_XHead[_x].Item2 : dt.MeasInd.Item2 == 2 ? dt.Data_XHead[_x].Item3 : dt.MeasInd.Item2 == 3 ? dt.Data_XHead[_x].Item4 : dt.Data_XHead[_x].Item5)].ValCode;
                 }
                 else
                 {
                     var sttls = AxisY.Dics[dt.MeasInd.Item2].Selection.Status;
-                    DicVal = sttls[(dt.MeasInd.Item2 == 0 ? dt.Data_YHead[_y].ind1 : dt.MeasInd.Item2 == 1 ? dt.Data_YHead[_y].ind2 : dt.MeasInd.Item2 == 2 ? dt.Data_YHead[_y].ind3 : dt.MeasInd.Item2 == 3 ? dt.Data_YHead[_y].ind4 : dt.Data_YHead[_y].ind5)].ValCode;
+                    DicVal = sttls[(dt.MeasInd.Item2 == 0 ? dt.Data_YHead[_y].Item1 : dt.MeasInd.Item2 == 1 ? dt.Data_YHead[_y].Item2 : dt.MeasInd.Item2 == 2 ? dt.Data_YHead[_y].Item3 : dt.MeasInd.Item2 == 3 ? dt.Data_YHead[_y].Item4 : dt.Data_YHead[_y].Item5)].ValCode;
                 }
                 
                 string MShId = FModel.Model.GetMeasIdntByCode(DicVal);
@@ -184,7 +182,7 @@ namespace ElveBex.DraroTro
                                 Qualifier += "; ";
                             else
                                 Qualifier += (Qualifier[Qualifier.Length - 1] == '{' ? "" : ", ") + FModel.Model.Dictionaries[sl.DicCode].FormulaIdent + " ";
-                            Qualifier += $"{Quote}{sl.Status[(i == 0 ? dt.Data_XHead[_x].ind1 : i == 1 ? dt.Data_XHead[_x].ind2 : i == 2 ? dt.Data_XHead[_x].ind3 : i == 3 ? dt.Data_XHead[_x].ind4 : dt.Data_XHead[_x].ind5)].ValCode}{Quote}";
+                            Qualifier += $"{Quote}{sl.Status[(i == 0 ? dt.Data_XHead[_x].Item1 : i == 1 ? dt.Data_XHead[_x].Item2 : i == 2 ? dt.Data_XHead[_x].Item3 : i == 3 ? dt.Data_XHead[_x].Item4 : dt.Data_XHead[_x].Item5)].ValCode}{Quote}";
                         }
                     }
                     for (int i = 0; i < AxisY.Dics.Count; i++)
@@ -196,7 +194,7 @@ namespace ElveBex.DraroTro
                                 Qualifier += "; ";
                             else
                                 Qualifier += (Qualifier[Qualifier.Length - 1] == '{' ? "" : ", ") + FModel.Model.Dictionaries[sl.DicCode].FormulaIdent + " ";
-                            Qualifier += $"{Quote}{sl.Status[(i == 0 ? dt.Data_YHead[_y].ind1 : i == 1 ? dt.Data_YHead[_y].ind2 : i == 2 ? dt.Data_YHead[_y].ind3 : i == 3 ? dt.Data_YHead[_y].ind4 : dt.Data_YHead[_y].ind5)].ValCode}{Quote}";
+                            Qualifier += $"{Quote}{sl.Status[(i == 0 ? dt.Data_YHead[_y].Item1 : i == 1 ? dt.Data_YHead[_y].Item2 : i == 2 ? dt.Data_YHead[_y].Item3 : i == 3 ? dt.Data_YHead[_y].Item4 : dt.Data_YHead[_y].Item5)].ValCode}{Quote}";
                         }
                     }
                     // A sheet or workbook value is appended only when both its dictionary code and

@@ -4,18 +4,14 @@ using Newtonsoft.Json;
 using RestSharp;
 using System.Collections.Generic;
 
-using Optimization;
 
 using Microsoft.Office.Interop.Excel;
 using System.Linq;
 
 using System.Windows.Forms;
 
-using Updater;
 
-using MDAppServer.Protocol;
 
-using static ElveBex.MShGlobals;
 
 namespace ElveBex.DraroTro
 {
@@ -25,7 +21,7 @@ namespace ElveBex.DraroTro
 
     public static class MShSelectionDataExtensions
     {
-        public static string[] GetSelectionData(this MShSelection selection, MShFullModel FModel, string[] parameters)
+        public static string[] GetSelectionData(this MShSelection selection, MShFullModel FModel, params string[] parameters)
         {
             if (parameters == null) return new string[0];
 

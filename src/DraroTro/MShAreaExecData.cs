@@ -2,7 +2,7 @@ using Microsoft.Office.Interop.Excel;
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using static ElveBex.MSHData;
+using ElveBex.MSHData;
 
 namespace ElveBex.DraroTro
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Msh = MShConstants;
+using Msh = ElveBex.DraroTro.MShConstants;
 using Excel = Microsoft.Office.Interop.Excel;
 using System.Windows.Forms;
 using System.Drawing;
@@ -110,13 +110,13 @@ namespace ElveBex.DraroTro
                 }
                 foreach (var sel in DSelList)
                 {
-                    iDicInd = GetDicId12(sel.DicCode);
+                    iDicInd = GetDicId12(sel.DicCode, null, null);
                     // Selections whose dictionary code gives no slot are ignored.
                     if ( iDicInd < 0) continue;
                     DicFilters[iDicInd] = new Dictionary<string, bool>();
                     int iste = sel.Status.Count();
                     for (int ist = 0; ist < iste; ist ++)
-                        DicFilters[iDicInd][sel.Status[ist].Status] = true;
+                        DicFilters[iDicInd][sel.Status[ist].Item2] = true;
                 }
             }
             bool b;
@@ -125,16 +125,16 @@ namespace ElveBex.DraroTro
             // cell's header. Data is 1-based, so ii = 0, jj = 0 clears Data[1, 1].
             for (ii = 0; ii < DTable.NElemX; ii++)
                 for (jj = 0; jj < DTable.NElemY; jj ++)
-                    if ((DicFilters[0] == null || DicFilters[0].TryGetValue(AxisX.Dics[0].Selection.Status[DTable.Data_XHead[ii].Item1].Status, out b))
-                    && (DicFilters[1] == null || DicFilters[1].TryGetValue(AxisX.Dics[1].Selection.Status[DTable.Data_XHead[ii].Item2].Status, out b))
-                    && (DicFilters[2] == null || DicFilters[2].TryGetValue(AxisX.Dics[2].Selection.Status[DTable.Data_XHead[ii].Item3].Status, out b))
-                    && (DicFilters[3] == null || DicFilters[3].TryGetValue(AxisX.Dics[3].Selection.Status[DTable.Data_XHead[ii].Item4].Status, out b))
-                    && (DicFilters[4] == null || DicFilters[4].TryGetValue(AxisX.Dics[4].Selection.Status[DTable.Data_XHead[ii].Item5].Status, out b))
-                    && (DicFilters[5] == null || DicFilters[5].TryGetValue(AxisY.Dics[0].Selection.Status[DTable.Data_YHead[jj].Item1].Status, out b))
-                    && (DicFilters[6] == null || DicFilters[6].TryGetValue(AxisY.Dics[1].Selection.Status[DTable.Data_YHead[jj].Item2].Status, out b))
-                    && (DicFilters[7] == null || DicFilters[7].TryGetValue(AxisY.Dics[2].Selection.Status[DTable.Data_YHead[jj].Item3].Status, out b))
-                    && (DicFilters[8] == null || DicFilters[8].TryGetValue(AxisY.Dics[3].Selection.Status[DTable.Data_YHead[jj].Item4].Status, out b))
-                    && (DicFilters[9] == null || DicFilters[9].TryGetValue(AxisY.Dics[4].Selection.Status[DTable.Data_YHead[jj].Item5].Status, out b))
+                    if ((DicFilters[0] == null || DicFilters[0].TryGetValue(AxisX.Dics[0].Selection.Status[DTable.Data_XHead[ii].Item1].Item2, out b))
+                    && (DicFilters[1] == null || DicFilters[1].TryGetValue(AxisX.Dics[1].Selection.Status[DTable.Data_XHead[ii].Item2].Item2, out b))
+                    && (DicFilters[2] == null || DicFilters[2].TryGetValue(AxisX.Dics[2].Selection.Status[DTable.Data_XHead[ii].Item3].Item2, out b))
+                    && (DicFilters[3] == null || DicFilters[3].TryGetValue(AxisX.Dics[3].Selection.Status[DTable.Data_XHead[ii].Item4].Item2, out b))
+                    && (DicFilters[4] == null || DicFilters[4].TryGetValue(AxisX.Dics[4].Selection.Status[DTable.Data_XHead[ii].Item5].Item2, out b))
+                    && (DicFilters[5] == null || DicFilters[5].TryGetValue(AxisY.Dics[0].Selection.Status[DTable.Data_YHead[jj].Item1].Item2, out b))
+                    && (DicFilters[6] == null || DicFilters[6].TryGetValue(AxisY.Dics[1].Selection.Status[DTable.Data_YHead[jj].Item2].Item2, out b))
+                    && (DicFilters[7] == null || DicFilters[7].TryGetValue(AxisY.Dics[2].Selection.Status[DTable.Data_YHead[jj].Item3].Item2, out b))
+                    && (DicFilters[8] == null || DicFilters[8].TryGetValue(AxisY.Dics[3].Selection.Status[DTable.Data_YHead[jj].Item4].Item2, out b))
+                    && (DicFilters[9] == null || DicFilters[9].TryGetValue(AxisY.Dics[4].Selection.Status[DTable.Data_YHead[jj].Item5].Item2, out b))
                     ) Data[ii + 1, jj + 1] = null;
         }
 

@@ -78,6 +78,9 @@ namespace ElveBex.DraroTro
         // Maximum amount of messages
         public static int MaxLogErrors = 100000;
 
+        // Return code of a method that ended without errors
+        public static int MshNoErrorCode = 0;
+
         // Storage Database code string
         public static string StorageDBCode = "MSH_StorageSQLIte";
         // Storage Database file name

@@ -13,7 +13,7 @@ namespace ElveBex.DraroTro
         /// <summary>
         /// Флаг показателя
         /// </summary>
-        public (bool, int) MeasInd { get; set; }
+        public (bool X, int ind) MeasInd { get; set; }
         /// <summary>
         /// Количество измерений по оси Х
         /// </summary>
@@ -38,13 +38,13 @@ namespace ElveBex.DraroTro
         /// Each entry holds, per dimension, an index into that dimension's status list. Slots
         /// beyond the axis's dimension count are -1.
         /// </summary>
-        public List<(int, int, int, int, int)> Data_XHead { get; set; } = new List<(int, int, int, int, int)>();
+        public List<(int Col1, int Col2, int Col3, int Col4, int Col5)> Data_XHead { get; set; } = new List<(int Col1, int Col2, int Col3, int Col4, int Col5)>();
         /// <summary>
         /// Maps a tuple of status codes to the entry's position in Data_XHead, which is also its
         /// row in Data.
         /// </summary>
         public Dictionary<(string, string, string, string, string), int> Data_XInd { get; set; } = new Dictionary<(string, string, string, string, string), int>();
-        public List<(int, int, int, int, int)> Data_YHead { get; set; } = new List<(int, int, int, int, int)>();
+        public List<(int Col1, int Col2, int Col3, int Col4, int Col5)> Data_YHead { get; set; } = new List<(int Col1, int Col2, int Col3, int Col4, int Col5)>();
         public Dictionary<(string, string, string, string, string), int> Data_YInd { get; set; } = new Dictionary<(string, string, string, string, string), int>();
         public List<(int, int)> IsMshFormula { get; set; } = new List<(int, int)>();
         /// <summary>
@@ -157,7 +157,7 @@ namespace ElveBex.DraroTro
                 MShError error = new MShError();
                 
                 if (Axis.FilterExpression != null)
-                   Axis.FilterExpression.FilterExpressionInit(Area.FModel, dics, error, isNewInic: true);
+                   Axis.FilterExpression.FilterExpressionInit(Area.FModel, dics, error, StopAfterErrors: true);
 
                 // A filter error stops the walk and keeps only the entries accepted so far.
                 while (areStas && (error.ErrCode == 0))
@@ -569,7 +569,7 @@ namespace ElveBex.DraroTro
         /// Returns the status codes of entry _i on its axis with null in unused slots, the same
         /// shape as the Data_XInd and Data_YInd keys.
         /// </summary>
-        public (string, string, string, string, string) GetElementTuple(int _i, MShArea Area, bool IsX)
+        public (string, string, string, string, string) GetElementTuple(int _i, MShArea Area, bool IsX = true)
         {
                
             var Dics = IsX ? Area.AxisX.Dics : Area.AxisY.Dics;
@@ -713,6 +713,15 @@ namespace ElveBex.DraroTro
             MShDataTable Res = new MShDataTable();
             Copy(Res);
             return Res;
+        }
+
+        /// <summary>
+        /// Значение пустой ячейки области при выгрузке: у арифметической области пустая ячейка
+        /// остается пустой (null), и выгрузить ли ее, решает IsNullValue задания.
+        /// </summary>
+        public static object DefValueForFixed(ArType ArTp, int DataType)
+        {
+            return null;
         }
     }
 }

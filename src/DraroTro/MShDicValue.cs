@@ -1,7 +1,5 @@
 using Microsoft.Office.Interop.Excel;
 using ElveBex.MSHData;
-using ElveBex.MSHDialogs;
-using ElveBex.MSHTable;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -9,7 +7,6 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
-using ScintillaNET;
 using Newtonsoft.Json.Linq;
 
 namespace ElveBex.DraroTro
@@ -27,6 +24,20 @@ namespace ElveBex.DraroTro
         private bool tableDataDataBeforeSaveCaptured = false;
         [NonSerialized]
         private string tableDataDataBeforeSaveStoredValue = null;
+
+        /// <summary>
+        /// Значения State: 0 - без изменений, 1 - новое, 2 - удалено (10 и больше - изменено).
+        /// </summary>
+        public static class DicValueState
+        {
+            public const int Normal = 0;
+            public const int New = 1;
+            public const int Deleted = 2;
+        }
+        public static class MSGStates
+        {
+            public const int sDeleted = DicValueState.Deleted;
+        }
 
         /// <summary>
         /// Состояние объекта
@@ -1735,7 +1746,7 @@ namespace ElveBex.DraroTro
         /// <summary>
         /// Связи элемента: Корректность-Код связанного элемента-Сортировочный номер
         /// </summary>
-        public (bool, string, long)[] HierLinks { get; set; }
+        public (bool HierLink, string Parent, long Sort)[] HierLinks { get; set; }
         /// <summary>
         /// Вывод имени
         /// </summary>

@@ -1,6 +1,4 @@
-using ElveBex.DataLoad;
 using ElveBex.ResourcesLang;
-using LanguageXml.LanguageXmlReader;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -6,8 +6,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using ElveBex.ResourcesLang;
 using Microsoft.Office.Interop.Excel;
-using static ElveBex.DefaultFunctions;
-using static ElveBex.GeneralModule;
+using static ElveBex.DraroTro.DefaultFunctions;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace ElveBex.DraroTro

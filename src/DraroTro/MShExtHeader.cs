@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml.Serialization;
-using static ElveBex.DefaultFunctions;
-using static ElveBex.GeneralModule;
+using static ElveBex.DraroTro.DefaultFunctions;
 using System.ComponentModel;
 using ElveBex.ResourcesLang;
 

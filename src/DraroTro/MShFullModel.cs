@@ -7,7 +7,7 @@ using Microsoft.Data.Sqlite;
 using ElveBex;
 using ElveBex.SelectorElem;
 using ElveBex.MSHData;
-using static ElveBex.MShConstants;
+using static ElveBex.DraroTro.MShConstants;
 using ElveBex.DraroTro;
 
 namespace ElveBex.DraroTro

@@ -1,4 +1,3 @@
-using ElveBex.SelectionForm;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -73,12 +72,12 @@ namespace ElveBex.DraroTro
                     // A value whose parent is not exported goes in as a clone hung under the part
                     // root for its DType, e.g. DType 9 takes GnToParts[9]; the source value keeps
                     // its parent. Every value must have HierLinks[0].
-                    if (dv.HierLinks[0].Code != null && !GnDVs.TryGetValue(dv.HierLinks[0].Code, out _))
+                    if (dv.HierLinks[0].Item2 != null && !GnDVs.TryGetValue(dv.HierLinks[0].Item2, out _))
                     {
                         MShDicValue cdv = dv.Clone();
                         ExpGeneral.Values.Add(cdv);
-                        ChndHierLinkOrigParentCode[dv.ValCode] = dv.HierLinks[0].Code;
-                        cdv.HierLinks[0].Code = MShConstants.GnToParts[Convert.ToInt32(dv.AttrVals[2])];
+                        ChndHierLinkOrigParentCode[dv.ValCode] = dv.HierLinks[0].Item2;
+                        cdv.HierLinks[0].Item2 = MShConstants.GnToParts[Convert.ToInt32(dv.AttrVals[2])];
                     }
                     else ExpGeneral.Values.Add(dv);
                 }
@@ -114,7 +113,7 @@ namespace ElveBex.DraroTro
             {
                 if (!gn.ValCode.Equals(ElveBex.Properties.Settings.Default.ModelCode) && !gn.ValCode.Equals(ElveBex.Properties.Settings.Default.DictionaryCode) && !gn.ValCode.Equals(ElveBex.Properties.Settings.Default.TaskCode) && !gn.ValCode.Equals(ElveBex.Properties.Settings.Default.GnTableDataGroupCode) && !gn.ValCode.Equals(ElveBex.Properties.Settings.Default.DictionaryCode))//Первые 3 уже добавлены или будут далее в AddObjectsForExport, 4-ая - не создается. 5-я - при сущностном подходе не создается.
                 {
-                    i = Model.General.Values.FindIndex(gnp => gn.HierLinks[0].Item1 && gn.HierLinks[0].Code != null && gn.HierLinks[0].Code.Equals(gnp.ValCode));
+                    i = Model.General.Values.FindIndex(gnp => gn.HierLinks[0].Item1 && gn.HierLinks[0].Item2 != null && gn.HierLinks[0].Item2.Equals(gnp.ValCode));
                     // When i is negative the left operand is already true and || stops, so
                     // Values[i] is never read with index -1.
                     if (!(i >= 0 && !Model.General.Values[i].ValCode.Equals(ElveBex.Properties.Settings.Default.ModelCode)) || Model.General.Values[i].ValCode.Equals(ElveBex.Properties.Settings.Default.TaskCode))//Проверяем, что это объект ссылается на Модель (его нет в сцепленной части). В настроящее время такое возможно для Группы отображений для таблицы данных
@@ -205,13 +204,13 @@ namespace ElveBex.DraroTro
                     {
                         if (!(MShConstants.GnToParts.Any<string>(p => p != null && p.Equals(gn.ValCode))) && gn.AttrVals[2] != null)//Эти элементы должны оставаться без изменений
                         {
-                            gnh = gn.HierLinks[0].Code;
+                            gnh = gn.HierLinks[0].Item2;
                             gn.State = InitGeneralState;
                             if (GnMapping.TryGetValue(gn.ValCode, out GnMp))
                             {
                                 if (!GnMp.Item1) gn.ValCode = GnMp.Item4;
                                 if (gnl != null)
-                                    gn.HierLinks[0] = (gn.HierLinks[0].IsSys, gnl.ValCode, gn.HierLinks[0].Pos);
+                                    gn.HierLinks[0] = (gn.HierLinks[0].Item1, gnl.ValCode, gn.HierLinks[0].Item3);
                                 else if (gnh != null)
                                 {
                                     // A parent mapped as equated takes the mapped code, and one
@@ -220,9 +219,9 @@ namespace ElveBex.DraroTro
                                     // GnToParts must have an index for every DType used.
                                     if (GnMapping.TryGetValue(gnh, out gnp))
                                     {
-                                        if (!gnp.Item1) gn.HierLinks[0] = (gn.HierLinks[0].IsSys, gnp.Item4, gn.HierLinks[0].Pos);
+                                        if (!gnp.Item1) gn.HierLinks[0] = (gn.HierLinks[0].Item1, gnp.Item4, gn.HierLinks[0].Item3);
                                     }
-                                    else gn.HierLinks[0] = (gn.HierLinks[0].IsSys, MShConstants.GnToParts[Convert.ToInt32(gn.AttrVals[2])], gn.HierLinks[0].Pos);
+                                    else gn.HierLinks[0] = (gn.HierLinks[0].Item1, MShConstants.GnToParts[Convert.ToInt32(gn.AttrVals[2])], gn.HierLinks[0].Item3);
                                 }
                                 if (gn.AttrVals[4] != null)
                                 {
@@ -623,7 +622,7 @@ namespace ElveBex.DraroTro
                             {
                                 // The parent is queued as false, so its own dependencies are
                                 // expanded in a later round.
-                                if ((fdv = gdvl.HierLinks[0].Code == null ? null : ModGeneral.Values.Find(gdv => gdv.ValCode.Equals(gdvl.HierLinks[0].Code))) != null && !GnDVs.TryGetValue(fdv.ValCode, out GnDV)) GnDVs[fdv.ValCode] = (fdv, false);
+                                if ((fdv = gdvl.HierLinks[0].Item2 == null ? null : ModGeneral.Values.Find(gdv => gdv.ValCode.Equals(gdvl.HierLinks[0].Item2))) != null && !GnDVs.TryGetValue(fdv.ValCode, out GnDV)) GnDVs[fdv.ValCode] = (fdv, false);
                                 fdv = ModGeneral.Values.Find(gdv => gdv.ValCode.Equals(ElveBex.Properties.Settings.Default.DictionaryCode));//Под Справочник Отображений
                                 if (fdv != null && !GnDVs.TryGetValue(fdv.ValCode, out GnDV)) GnDVs[fdv.ValCode] = (fdv, true);
                             }
@@ -631,7 +630,7 @@ namespace ElveBex.DraroTro
                         case "15":
                             if (!OnlyUnder)
                             {
-                                if ((fdv = gdvl.HierLinks[0].Code == null ? null : ModGeneral.Values.Find(gdv => gdv.ValCode.Equals(gdvl.HierLinks[0].Code))) != null && !GnDVs.TryGetValue(fdv.ValCode, out GnDV)) GnDVs[fdv.ValCode] = (fdv, false);
+                                if ((fdv = gdvl.HierLinks[0].Item2 == null ? null : ModGeneral.Values.Find(gdv => gdv.ValCode.Equals(gdvl.HierLinks[0].Item2))) != null && !GnDVs.TryGetValue(fdv.ValCode, out GnDV)) GnDVs[fdv.ValCode] = (fdv, false);
                                 fdv = ModGeneral.Values.Find(gdv => gdv.ValCode.Equals(Convert.ToString(gdvl.AttrVals[4])));
                                 if (fdv != null && !GnDVs.TryGetValue(fdv.ValCode, out GnDV)) GnDVs[fdv.ValCode] = (fdv, false);
                                 fdv = ModGeneral.Values.Find(gdv => gdv.ValCode.Equals(ElveBex.Properties.Settings.Default.DictionaryCode));//Под Справочник Отображений
@@ -735,7 +734,7 @@ namespace ElveBex.DraroTro
                         case "25":
                             if (!OnlyUnder)
                             {
-                                if ((gdvm = gdvl.HierLinks[0].Code == null ? null : ModGeneral.Values.Find(gdv => gdv.ValCode.Equals(gdvl.HierLinks[0].Code))) != null && !GnDVs.TryGetValue(gdvm.ValCode, out GnDV)) GnDVs[gdvm.ValCode] = (gdvm, false);
+                                if ((gdvm = gdvl.HierLinks[0].Item2 == null ? null : ModGeneral.Values.Find(gdv => gdv.ValCode.Equals(gdvl.HierLinks[0].Item2))) != null && !GnDVs.TryGetValue(gdvm.ValCode, out GnDV)) GnDVs[gdvm.ValCode] = (gdvm, false);
                                 fdv = ModGeneral.Values.Find(gdv => gdv.ValCode.Equals(ElveBex.Properties.Settings.Default.DictionaryCode));//Под Справочник Отображений
                                 if (fdv != null && !GnDVs.TryGetValue(fdv.ValCode, out GnDV)) GnDVs[fdv.ValCode] = (fdv, true);
                             }

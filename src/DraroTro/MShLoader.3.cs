@@ -436,7 +436,7 @@ namespace ElveBex.DraroTro
 
             // Only numbers parsed above and rewritten with InvariantCulture go into the SQL text,
             // so it holds digits and at most a minus sign.
-            string DataCommand = "SELECT top 1 DtTablesValsData FROM MSHDataTablesValuesLD WHERE VrCode=" + VrCodeNum.ToString(CultureInfo.InvariantCulture) + " and DtTablesValsGnRef=" + GnCodeNum.ToString(CultureInfo.InvariantCulture);
+            string DataCommand = "SELECT DtTablesValsData FROM MSHDataTablesValuesLD WHERE VrCode=" + VrCodeNum.ToString(CultureInfo.InvariantCulture) + " and DtTablesValsGnRef=" + GnCodeNum.ToString(CultureInfo.InvariantCulture);
             if (Globals.ThisAddIn.Loader.IsOpen == false)
             {
                 // When the database is closed, it is opened just for this query and closed again.

@@ -5,9 +5,6 @@ using System.Data.OleDb;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.Excel;
-using Microsoft.Vbe.Interop;
-using MSHView;
-using MSHWorkModel;
 
 namespace ElveBex.DraroTro
 {

@@ -13,7 +13,6 @@ using RestSharp;
 using Newtonsoft.Json.Linq;
 using ElveBex.Properties;
 using Newtonsoft.Json;
-using ElveBex.model;
 
 namespace ElveBex.DraroTro
 {

@@ -1,4 +1,3 @@
-using ElveBex.Forms;
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.IO;
-using ScintillaNET;
 using System.Linq.Expressions;
 using Newtonsoft.Json.Linq;
 using Microsoft.Data.Sqlite;

@@ -92,8 +92,8 @@ namespace ElveBex.DraroTro
                     // The sender sheet list is narrowed by three selections: the sheet selection,
                     // the extra selection of the first mapping on that dictionary that has one,
                     // and the group selection when it is on the same dictionary.
-                    int SndDsrInd = MsCopy.DicSender_DicReciever.FindIndex(dsr => dsr.SndDicCode.Equals(MsCopy.CopySndRec.SndShtDicCode) && dsr.SndAdditionalSelection != null);
-                    if (SndDsrInd >= 0) SndPreSel = MsCopy.DicSender_DicReciever[SndDsrInd].SndAdditionalSelection;
+                    int SndDsrInd = MsCopy.DicSender_DicReciever.FindIndex(dsr => dsr.Item2.Equals(MsCopy.CopySndRec.SndShtDicCode) && dsr.Item6 != null);
+                    if (SndDsrInd >= 0) SndPreSel = MsCopy.DicSender_DicReciever[SndDsrInd].Item6;
                     SndShtNames = MsCopy.GetListWSNames(this.FModel, MsCopy.CopySndRec.SndShtIdnt, 
                                                     new List<MShSelection> { MsCopy.CopySndRec.SndShtSel,
                                                                              SndPreSel,
@@ -103,8 +103,8 @@ namespace ElveBex.DraroTro
                 else SndShtNames = MsCopy.GetListWSNames(this.FModel, MsCopy.CopySndRec.SndShtIdnt, null, null);
                 if (MsCopy.CopySndRec.RecShtDicCode != null)
                 {
-                    int RecDsrInd = MsCopy.DicSender_DicReciever.FindIndex(dsr => dsr.RecDicCode.Equals(MsCopy.CopySndRec.RecShtDicCode) && dsr.RecAdditionalSelection != null);
-                    if (RecDsrInd >= 0) RecPreSel = MsCopy.DicSender_DicReciever[RecDsrInd].RecAdditionalSelection;
+                    int RecDsrInd = MsCopy.DicSender_DicReciever.FindIndex(dsr => dsr.Item3.Equals(MsCopy.CopySndRec.RecShtDicCode) && dsr.Item7 != null);
+                    if (RecDsrInd >= 0) RecPreSel = MsCopy.DicSender_DicReciever[RecDsrInd].Item7;
                     RecShtNames = MsCopy.GetListWSNames(this.FModel, MsCopy.CopySndRec.RecShtIdnt,
                                                     new List<MShSelection> { MsCopy.CopySndRec.RecShtSel,
                                                                              RecPreSel,
@@ -320,7 +320,7 @@ namespace ElveBex.DraroTro
                                                         case 3:
                                                             foreach (string[] Ref in RecDataPos)
                                                                 Ref[RecRedirectMethodInd[col]] = Convert.ToString(SndDics[col].Values[SndDicValue.Ind].
-                                                                                                        HierLinks[SndRedirectMethodInd[col]].Unit);
+                                                                                                        HierLinks[SndRedirectMethodInd[col]].Item2);
                                                             break;
                                                         case 4:
                                                             if (col < 10)
@@ -338,7 +338,7 @@ namespace ElveBex.DraroTro
                                                                     // Method 4 takes the values of the sender axis
                                                                     // selection whose hierarchy link unit equals the
                                                                     // current value.
-                                                                    rti = s.Where(sd => SndDics[col].Values[sd.Ind].HierLinks[SndRedirectMethodInd[col]].Unit.Equals(SndDicValue.Value)).ToList();
+                                                                    rti = s.Where(sd => SndDics[col].Values[sd.Ind].HierLinks[SndRedirectMethodInd[col]].Item2.Equals(SndDicValue.Value)).ToList();
                                                                     SndToARec[col][(SndDicValue.Value, SndShtName)] = rti;
                                                                 }
                                                                 // Fan-out: every current row is copied once per
@@ -442,7 +442,7 @@ namespace ElveBex.DraroTro
                                             // The sender cell's value in the group dictionary, so
                                             // the copy can skip cells belonging to another group
                                             // value.
-                                            string SVal = SndForGroupDicId >= 0 ? SndArea.GetAreaDicDV(x, y, SndForGroupDicId).Value : null;
+                                            string SVal = SndForGroupDicId >= 0 ? SndArea.GetAreaDicDV(x, y, SndForGroupDicId).Item2 : null;
                                             TO[x, y] = (RecDataPos, RecDataPos.Count, SVal);
                                         }
                                         else TO[x, y] = (null, 0, null);
@@ -480,7 +480,7 @@ namespace ElveBex.DraroTro
                         this.ListSelsForDataClear = new List<MShSelection> { new MShSelection(Settings.Default.MeasuresCode, new SelectionRule
                             {
                                 OperationType = "LIST",
-                                Values = MsCopy.MeasSender_MeasReceiver.Select(sr => sr.MeasReceiver).ToList()
+                                Values = MsCopy.MeasSender_MeasReceiver.Select(sr => sr.Item2).ToList()
                             })};
                         this.ListSelsForDataClear[0].limit(this.FModel, true);
                         if (GroupDicSel != null)
@@ -597,7 +597,7 @@ namespace ElveBex.DraroTro
                                         // Writes the buffer after each sender area and gives the
                                         // tuple fresh, all-false used flags. Without the refresh
                                         // flag the values stay only in the buffered array.
-                                        RecArea.ExecData.Rng.SetFormulasToDataRange(RecSht, Data, RowsUsed, ColumnsUsed);
+                                        RecArea.ExecData.Rng.SetFormulasToDataRange(RecSht, Data, RowsUsed, ColumnsUsed, 0, false);
                                         AreaData = (true, AreaData.Area, Data, 
                                             Enumerable.Repeat(false, RecArea.ExecData.ArData.NElemX).ToArray(), 
                                             Enumerable.Repeat(false, RecArea.ExecData.ArData.NElemY).ToArray());

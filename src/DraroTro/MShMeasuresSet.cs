@@ -471,8 +471,8 @@ namespace ElveBex.DraroTro
                         // null without WrkBook. If the two diverge, the grouped rows are never
                         // found.
                         if (IncDataByArea.TryGetValue((Area.ObjCode,
-                                                       Sheet == null || WrkBook == null ? null : Sheet.GetShtDic(WrkBook).ValCode,
-                                                       WrkBook == null ? null : WrkBook.GetWrkBkDic().ValCode),
+                                                       Sheet == null || WrkBook == null ? null : Sheet.GetShtDic(WrkBook).Item2,
+                                                       WrkBook == null ? null : WrkBook.GetWrkBkDic().Item2),
                                                       out (List<object[]> MeasData,
                                                            List<(object DimCode, MShDicValue Meas)> DimCmbDataMapping) Data))
                         {

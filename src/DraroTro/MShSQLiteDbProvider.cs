@@ -14,7 +14,37 @@ namespace ElveBex.DraroTro
     public class MShSQLiteDbProvider : MShIDbProvider
     {
         public DbConnection CreateConnection(string connectionString)
-            => new SqliteConnection(connectionString);
+            => new PositionalSqliteConnection(connectionString);
+
+        /// <summary>
+        /// Microsoft.Data.Sqlite binds parameters by name only, while the loader's SQL marks them
+        /// with "?" and adds unnamed parameters in order. Commands of this connection number the
+        /// marks (?1, ?2 ...) and name the unnamed parameters the same way before they run.
+        /// </summary>
+        private class PositionalSqliteConnection : SqliteConnection
+        {
+            public PositionalSqliteConnection(string connectionString) : base(connectionString) { }
+
+            public override SqliteCommand CreateCommand()
+            {
+                SqliteCommand cmd = base.CreateCommand();
+                return new PositionalSqliteCommand { Connection = this, CommandTimeout = cmd.CommandTimeout, Transaction = cmd.Transaction };
+            }
+        }
+
+        private class PositionalSqliteCommand : SqliteCommand
+        {
+            public override SqliteDataReader ExecuteReader(CommandBehavior behavior)
+            {
+                int n = 0;
+                string sql = Regex.Replace(CommandText ?? string.Empty, @"'[^']*'|\?(?!\d)", m => m.Value == "?" ? "?" + (++n) : m.Value);
+                if (sql != CommandText) CommandText = sql;
+                n = 0;
+                foreach (SqliteParameter p in Parameters)
+                    if (string.IsNullOrEmpty(p.ParameterName)) p.ParameterName = "?" + (++n); else ++n;
+                return base.ExecuteReader(behavior);
+            }
+        }
 
         public DbParameter CreateParameter()
             => new SqliteParameter();

@@ -20,7 +20,7 @@ namespace ElveBex.DraroTro
         /// <summary>Список правил формирования отбора</summary>
         public List<SelectionRule> Rules { get; set; } = new List<SelectionRule>();
         /// <summary>Список отобранных значений справочника (Item1=индекс значения в справочнике Item2=код значения в справочнике)</summary>
-        public List<(int, string)> Status { get; set; } = new List<(int, string)>();
+        public List<(int index, string ValCode)> Status { get; set; } = new List<(int index, string ValCode)>();
         /// <summary>Код иерархии для финальной сортировки. Если HierCode=null - сортировка не применяется при окончательном формировании отбора</summary>
         public string HierCode { get; set; } = null;
         /// <summary>Вид финальной сортировки. -1 - сортировка не применяется при окончательном формировании отбора; 0 - по кодам значений по возрастанию; 1 - по кодам значений по убыванию; [1001-...] - по атрибутам;</summary>

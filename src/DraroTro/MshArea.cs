@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using static ElveBex.MSHAccessDataLoader;
 using System.Linq;
 using ElveBex.MSHData;
 using Npgsql;

@@ -9,11 +9,10 @@ using System.Data;
 using System.Text;
 using System.Data.Common;
 using ElveBex.OthForms;
-using static ElveBex.DefaultFunctions;
+using static ElveBex.DraroTro.DefaultFunctions;
+using static ElveBex.DraroTro.APIClient;
 using Microsoft.Data.Sqlite;
 using System.IO;
-using ElveBex.IisAPIConfiguration;
-using static ElveBex.IisAPIConfiguration.APIClient;
 using System.Globalization;
 namespace ElveBex.DraroTro
 {
@@ -913,7 +912,7 @@ namespace ElveBex.DraroTro
                                                             // limit is applied to the selection before its
                                                             // Status is read for the intersection.
                                                             vSel.limit(FModel);
-                                                            suitableFromIds = suitableFromIds.Union(suitableFrom.Select(d => d.Id).Intersect(vSel.Status.Select(r => r.Id))).ToList();
+                                                            suitableFromIds = suitableFromIds.Union(suitableFrom.Select(d => d.Item1).Intersect(vSel.Status.Select(r => r.Item1))).ToList();
                                                         }
                                                         else suitableFromIds = suitableFromIds.Union(suitableFrom.Select(d => d.Id)).ToList();
                                                     }

@@ -163,6 +163,9 @@ namespace ElveBex.DraroTro
         /// </summary>
         /// <param name="IsReload"></param>
         /// <returns></returns>
+        public bool MSHInitSheet(bool IsReload) { return ZENVIVOInitSheet(IsReload); }
+        public bool MSHInitSheet(Workbook ExclWrkBk, string SheetName, bool IsReload) { return ZENVIVOInitSheet(ExclWrkBk, SheetName, IsReload); }
+        public bool MSHInitSheet(Worksheet ActSht, int IndPr = -1, bool IsReload = false) { return ZENVIVOInitSheet(ActSht, IndPr, IsReload); }
         public bool ZENVIVOInitSheet( bool IsReload)
         {
             return ZENVIVOInitSheet(ActSheet, IndProp, IsReload);
@@ -197,7 +200,7 @@ namespace ElveBex.DraroTro
         /// <param name="IndPr"></param>
         /// <param name="IsReload"></param>
         /// <returns></returns>
-        public bool ZENVIVOInitSheet(Worksheet ActSht, int IndPr, bool IsReload)
+        public bool ZENVIVOInitSheet(Worksheet ActSht, int IndPr = -1, bool IsReload = false)
         {
             ActSheet = ActSht;
             IndProp = IndPr;

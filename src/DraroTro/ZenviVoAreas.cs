@@ -3,10 +3,8 @@ using System;
 using Microsoft.Office.Interop.Excel;
 using System.Windows.Forms;
 
-using MSHDLL;
 using Microsoft.Office.Core;
 using Microsoft.Data.Sqlite;
-using ElveBex.Code.ZenviVoSqLiteFunctions;
 
 namespace ElveBex.DraroTro
 

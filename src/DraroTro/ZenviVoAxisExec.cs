@@ -148,9 +148,9 @@ namespace ElveBex.DraroTro
                                 foreach (var item in Sel.Status)
                                 {
                                     v = Tbl.Values[item.index];
-                                    if (v.HierLinks[hier_ind].isLink && !dic.TryGetValue(v.ValCode, out t))
+                                    if (v.HierLinks[hier_ind].Item1 && !dic.TryGetValue(v.ValCode, out t))
                                     {
-                                        string pr = v.HierLinks[hier_ind].ParValCode;
+                                        string pr = v.HierLinks[hier_ind].Item2;
                                         if (pr != null && dic.TryGetValue(pr, out st))
                                         {
                                             dic[v.ValCode] = (st.Lev + 1, -1);
@@ -443,7 +443,7 @@ namespace ElveBex.DraroTro
             int stind = iDic == 0 ? Data_Head[jHeadElem].XMeas : iDic == 1 ? Data_Head[jHeadElem].XDic :
                 iDic == 2 ? Data_Head[jHeadElem].XHier : iDic == 3 ? Data_Head[jHeadElem].YDic :
                 iDic == 4 ? Data_Head[jHeadElem].YHier : 0;
-            string cv = StatusLst[stind].val;
+            string cv = StatusLst[stind].Item2;
             int hier_ind = IsNodeDic[iDic][jHeadElem];
 
             int jb = jHeadElem;

@@ -1,6 +1,3 @@
-using CloudImportTools.Abstractions.Primitives;
-using ElveBex.OrgStructService;
-using ElveBex.ScriptClasses;
 using Microsoft.Data.Sqlite;
 using RestSharp;
 using System;
@@ -972,11 +969,11 @@ namespace ElveBex.DraroTro
                         if (TskActn.TskActnFieldScenId != null && (TskActn.TskActnFieldScenId.Trim()).Count() > 0)
                             FldsFilt = FldsFilt + " and " + QuoteIdentifier(TskActn.TskActnFieldScenId) + " = " + ScenCode;
                         // Код области в части
-                        if (par1AtName != null && AreaSet.AreaAttr1 != null && TskActn.DimsMapping.TryGetValue(par1AtName, out var mInf) && mInf.ColName != null)
-                            FldsFilt = FldsFilt + " and " + QuoteIdentifier(mInf.ColName) + " = '" + AreaSet.AreaAttr1.Replace("'", "''") + "'";
+                        if (par1AtName != null && AreaSet.AreaAttr1 != null && TskActn.DimsMapping.TryGetValue(par1AtName, out var mInf) && mInf.FieldName != null)
+                            FldsFilt = FldsFilt + " and " + QuoteIdentifier(mInf.FieldName) + " = '" + AreaSet.AreaAttr1.Replace("'", "''") + "'";
                         // Код области в секции
-                        if (par2AtName != null && AreaSet.AreaAttr2 != null && TskActn.DimsMapping.TryGetValue(par2AtName, out mInf) && mInf.ColName != null)
-                            FldsFilt = FldsFilt + " and " + QuoteIdentifier(mInf.ColName) + " = '" + AreaSet.AreaAttr2.Replace("'", "''") + "'";
+                        if (par2AtName != null && AreaSet.AreaAttr2 != null && TskActn.DimsMapping.TryGetValue(par2AtName, out mInf) && mInf.FieldName != null)
+                            FldsFilt = FldsFilt + " and " + QuoteIdentifier(mInf.FieldName) + " = '" + AreaSet.AreaAttr2.Replace("'", "''") + "'";
 
                         Rez = RunSQL("DELETE FROM " + QuoteTableName(TskActn.TableName) + " WHERE " + QuoteIdentifier(TskActn.AreaFieldName) + " = '" + AreaSet.AreaCode.Replace("'", "''") + "'" + FldsFilt, out ErrMessage);
                     }
@@ -1403,8 +1400,8 @@ namespace ElveBex.DraroTro
             if (TskActn.IsMeasMapping)
             {
                 foreach (var MapRow in TskActn.AreaMeasDataMapping)
-                    if (MapRow.MeasCode != null && MapRow.MeasCol != null)
-                        FldDataNames = FldDataNames == null ? QuoteIdentifier(MapRow.MeasCol) : FldDataNames + ", " + QuoteIdentifier(MapRow.MeasCol);
+                    if (MapRow.Item2 != null && MapRow.Item4 != null)
+                        FldDataNames = FldDataNames == null ? QuoteIdentifier(MapRow.Item4) : FldDataNames + ", " + QuoteIdentifier(MapRow.Item4);
             }
             else
                 FldDataNames = String.IsNullOrEmpty(TskActn.DataField) ? TskActn.DataField : QuoteIdentifier(TskActn.DataField);
@@ -1416,8 +1413,8 @@ namespace ElveBex.DraroTro
             {
                 // добавление остальныз полей измерений
                 foreach (var Di in TskActn.DimsMapping)
-                    if (Di.Value.ColName != null)
-                        FldDataNames = FldDataNames + ", " + QuoteIdentifier(Di.Value.ColName);
+                    if (Di.Value.FieldName != null)
+                        FldDataNames = FldDataNames + ", " + QuoteIdentifier(Di.Value.FieldName);
 
                 // К какому полю таблицы добавить условие по рабочей книге
                 String WrkBkFltFld = null;
@@ -1425,8 +1422,8 @@ namespace ElveBex.DraroTro
                 // value is quoted, with single quotes doubled.
                 if(WrkBkDimVal.Code != null && WrkBkDimVal.Value != null)
                 {
-                    if (TskActn.DimsMapping.TryGetValue(WrkBkDimVal.Code, out var mapInf) && String.IsNullOrEmpty(mapInf.ColName) == false)
-                        WrkBkFltFld = QuoteIdentifier(mapInf.ColName) + "='" + WrkBkDimVal.Value.Replace("'", "''") + "'";
+                    if (TskActn.DimsMapping.TryGetValue(WrkBkDimVal.Code, out var mapInf) && String.IsNullOrEmpty(mapInf.FieldName) == false)
+                        WrkBkFltFld = QuoteIdentifier(mapInf.FieldName) + "='" + WrkBkDimVal.Value.Replace("'", "''") + "'";
                     else
                     {
                         Rez = 1010;

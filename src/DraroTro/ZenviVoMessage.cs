@@ -20,6 +20,8 @@ namespace ElveBex.DraroTro {
         // выдача предупреждений, ошибок, информационных сообщений
         // в плагинах
         public static void ZenviVoError(ZenviVoError Err, string ErrType = "ERROR") { ZenviVoError(Err.ErrCode, Err.ErrMessage, ErrType); }
+        public static void MShError(ZenviVoError Err, string ErrType = "ERROR") { ZenviVoError(Err, ErrType); }
+        public static void MShError(int ErrCode, string ErrMessage, string ErrType = "ERROR") { ZenviVoError(ErrCode, ErrMessage, ErrType); }
 
         /// <summary>
         /// Any ErrType other than ERROR, TASKERROR or WARNING shows nothing.
@@ -77,7 +79,7 @@ namespace ElveBex.DraroTro {
         /// A null argument is skipped, so each counter equals the number of lines appended to its
         /// buffer.
         /// </summary>
-        public static void MessageAdd(string InfoMessage, string ErrMessage) {
+        public static void MessageAdd(string InfoMessage, string ErrMessage = null) {
             if (InfoMessage != null) {
                 InfoMessages.AppendLine(InfoMessage);
                 NInfo++;

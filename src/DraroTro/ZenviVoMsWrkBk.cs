@@ -6,10 +6,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Forms;
-using ElveBex.Defs;
 using ElveBex.DraroTro;
-using ElveBex.ZENVIVOClientServer.Defs;
-using ElveBex.ZENVIVOClientServer.Clnt;
 
 namespace ElveBex.DraroTro
 {

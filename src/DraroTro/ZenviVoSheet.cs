@@ -207,7 +207,7 @@ namespace ElveBex.DraroTro {
                             // получить выбранные значения
                             sh.limit(FModel, true, null);
                             // Only the first value left by limit is used.
-                            ShtDicDVCode = (sh.Status.Count() > 0) ? sh.Status[0].Name : null;
+                            ShtDicDVCode = (sh.Status.Count() > 0) ? sh.Status[0].Item2 : null;
                         }
                     }
                     else {

@@ -4,7 +4,6 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ElveBex.DraroTro;
-using ElveBex.MSHAIMessaging.Execution;
 
 namespace ElveBex.GeneralObjects
 {

@@ -120,9 +120,9 @@ namespace ElveBex.GeneralObjects
                     // The existing link is the starting point, so fields omitted from the JSON
                     // keep their current values. HierIndex is always in range because
                     // NormalizeInputDictionaryValue has already sized HierLinks to HierList.
-                    bool IsIncluded = value.HierLinks[HierIndex].isIncluded;
-                    string ParentCode = value.HierLinks[HierIndex].parentCode;
-                    long SortNumber = value.HierLinks[HierIndex].sortNumber;
+                    bool IsIncluded = value.HierLinks[HierIndex].HierLink;
+                    string ParentCode = value.HierLinks[HierIndex].Parent;
+                    long SortNumber = value.HierLinks[HierIndex].Sort;
                     JObject HierObject = PropertyItem.Value as JObject;
                     if (HierObject != null)
                     {
@@ -447,9 +447,9 @@ namespace ElveBex.GeneralObjects
             {
                 var OldLink = oldValue.HierLinks != null && HierarchyIndex < oldValue.HierLinks.Length ? oldValue.HierLinks[HierarchyIndex] : (isIncluded: false, parentCode: null, sortNumber: -1L);
                 var NewLink = newValue.HierLinks != null && HierarchyIndex < newValue.HierLinks.Length ? newValue.HierLinks[HierarchyIndex] : (isIncluded: false, parentCode: null, sortNumber: -1L);
-                if (OldLink.isIncluded == NewLink.isIncluded &&
-                    string.Equals(OldLink.parentCode, NewLink.parentCode, StringComparison.OrdinalIgnoreCase) &&
-                    OldLink.sortNumber == NewLink.sortNumber)
+                if (OldLink.HierLink == NewLink.HierLink &&
+                    string.Equals(OldLink.Parent, NewLink.Parent, StringComparison.OrdinalIgnoreCase) &&
+                    OldLink.Sort == NewLink.Sort)
                     continue;
 
                 string TableName = dictionary.HierList[HierarchyIndex] != null ? dictionary.HierList[HierarchyIndex].ObjTableName : null;
@@ -556,9 +556,9 @@ namespace ElveBex.GeneralObjects
 
             for (int LinkIndex = 0; LinkIndex < LeftLinkCount; LinkIndex++)
             {
-                if (left.HierLinks[LinkIndex].isIncluded != right.HierLinks[LinkIndex].isIncluded ||
-                    !string.Equals(left.HierLinks[LinkIndex].parentCode, right.HierLinks[LinkIndex].parentCode, StringComparison.OrdinalIgnoreCase) ||
-                    left.HierLinks[LinkIndex].sortNumber != right.HierLinks[LinkIndex].sortNumber)
+                if (left.HierLinks[LinkIndex].HierLink != right.HierLinks[LinkIndex].HierLink ||
+                    !string.Equals(left.HierLinks[LinkIndex].Parent, right.HierLinks[LinkIndex].Parent, StringComparison.OrdinalIgnoreCase) ||
+                    left.HierLinks[LinkIndex].Sort != right.HierLinks[LinkIndex].Sort)
                     return false;
             }
 
@@ -601,10 +601,10 @@ namespace ElveBex.GeneralObjects
                 foreach (MShDicValue value in requestedValues)
                 {
                     if (value == null || value.State == 2 ||
-                        value.HierLinks == null || HierarchyIndex >= value.HierLinks.Length || !value.HierLinks[HierarchyIndex].isIncluded)
+                        value.HierLinks == null || HierarchyIndex >= value.HierLinks.Length || !value.HierLinks[HierarchyIndex].HierLink)
                         continue;
 
-                    string parentCode = value.HierLinks[HierarchyIndex].parentCode;
+                    string parentCode = value.HierLinks[HierarchyIndex].Parent;
                     if (string.IsNullOrWhiteSpace(parentCode) || RequestedParentScopeCodes.Contains(parentCode))
                         continue;
 
@@ -639,7 +639,7 @@ namespace ElveBex.GeneralObjects
             {
                 foreach (MShDicValue value in ActiveValues.Values)
                 {
-                    if (value.HierLinks == null || HierarchyIndex >= value.HierLinks.Length || !value.HierLinks[HierarchyIndex].isIncluded)
+                    if (value.HierLinks == null || HierarchyIndex >= value.HierLinks.Length || !value.HierLinks[HierarchyIndex].HierLink)
                         continue;
 
                     var Visited = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -650,7 +650,7 @@ namespace ElveBex.GeneralObjects
                     while (Current != null &&
                            Current.HierLinks != null &&
                            HierarchyIndex < Current.HierLinks.Length &&
-                           Current.HierLinks[HierarchyIndex].isIncluded)
+                           Current.HierLinks[HierarchyIndex].HierLink)
                     {
                         if (!Visited.Add(Current.ValCode))
                         {
@@ -658,7 +658,7 @@ namespace ElveBex.GeneralObjects
                             return false;
                         }
 
-                        string ParentCode = Current.HierLinks[HierarchyIndex].parentCode;
+                        string ParentCode = Current.HierLinks[HierarchyIndex].Parent;
                         if (string.IsNullOrWhiteSpace(ParentCode))
                             break;
 

@@ -3,15 +3,11 @@ using System.Data;
 using System.Linq;
 using System.Reflection;
 
-using ElveBex.Custom;
 using ElveBex.MSHData;
-using ElveBex.MSHMenu;
-using ElveBex.StaticMethods;
 using Excel = Microsoft.Office.Interop.Excel;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ElveBex.ApplicationService;
 
 namespace ElveBex.GeneralObjects
 {

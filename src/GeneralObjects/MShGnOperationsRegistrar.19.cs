@@ -347,7 +347,7 @@ namespace ElveBex.GeneralObjects
 
             List<string> senderDims = model.GetDimListAreaGn(senderAreaId) ?? new List<string>();
             List<string> receiverDims = model.GetDimListAreaGn(receiverAreaId) ?? new List<string>();
-            string[] measuresCode = Properties.Settings.Default.MeasuresCode;
+            string[] measuresCode = { Properties.Settings.Default.MeasuresCode };
             List<(bool, string, string, string, int, MShSelection, MShSelection)> old = measCopy.DicSender_DicReciever ?? new List<(bool, string, string, string, int, MShSelection, MShSelection)>();
             List<(bool, string, string, string, int, MShSelection, MShSelection)> result = new List<(bool, string, string, string, int, MShSelection, MShSelection)>();
 

@@ -4,9 +4,6 @@ using Newtonsoft.Json.Linq;
 using System.Data.Common;
 using ElveBex;
 using ElveBex.DraroTro;
-using ElveBex.Models;
-using ElveBex.ModelPanelParts;
-using ElveBex.Objects;
 
 namespace ElveBex.GeneralObjects
 {

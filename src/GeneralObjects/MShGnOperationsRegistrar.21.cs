@@ -1,4 +1,3 @@
-using ElveBex.MShOperations.NodeInfo;
 using ElveBex.SelectorElem;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

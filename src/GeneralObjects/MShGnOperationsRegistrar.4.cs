@@ -1,13 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ElveBex.DraroTro;
-using ElveBex.DraroTro.Common;
-using ElveBex.DraroTro.Databank;
-using ElveBex.DraroTro.Model;
-using ElveBex.MShForms;
-using ElveBex.MShForms.FiMap;
-using ElveBex.MShForms.OpsDelegates;
-using ElveBex.MShForms.OpsDelegates.OpStat;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

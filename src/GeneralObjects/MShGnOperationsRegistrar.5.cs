@@ -1,7 +1,4 @@
-using ElveBex.GeneralOperations.Nn;
 using ElveBex.DraroTro;
-using ElveBex.DraroTro.Enums;
-using ElveBex.Models.AI.Operations;
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json.Linq;
 using System;

@@ -1,5 +1,4 @@
 using ElveBex.DraroTro;
-using ElveBex.MShForms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -3,7 +3,7 @@ namespace ElveBex.GeneralObjects
 	using System;
 	using System.Collections.Generic;
 	using System.Linq;
-	using static ElveBex.DraroTro;
+	using ElveBex.DraroTro;
 
 	/// <summary>
 	/// Allowed operation codes for one node type, optionally narrowed to one node code. Codes are

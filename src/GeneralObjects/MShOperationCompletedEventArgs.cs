@@ -3,7 +3,6 @@ namespace ElveBex.GeneralObjects
 	using System;
 	using Newtonsoft.Json;
 	using Newtonsoft.Json.Linq;
-	using static ElveBex.DraroTro;
 
 	/// <summary>
 	/// Every property defaults to null. Host is typed as object, so a reader has to cast it.

@@ -4,7 +4,6 @@ namespace ElveBex.GeneralObjects
 	using Newtonsoft.Json;
 	using System.Windows.Forms;
 	using Microsoft.Office.Interop.Excel;
-	using static ElveBex.DraroTro;
 
 	/// <summary>
 	/// Adapts a delegate to IMShOperationHandler. The executor is checked once here, so Execute

@@ -88,7 +88,7 @@ namespace ElveBex.GeneralObjects
             registry.AddBinding(new MShOperationBinding { OperationCode = ReadDataOperationCode, ObjectType = ObjectType, AllowWholeObject = true, AllowObjectPart = false });
         }
 
-        public static MSHGeneralObjects.MShDataForAI GetDataForAI()
+        public static MShDataForAI GetDataForAI()
         {
             // Throws if the add-in or its DataForAI is not created yet, so callers never get null.
             if (Globals.ThisAddIn == null || Globals.ThisAddIn.WorkBooks == null || Globals.ThisAddIn.WorkBooks.DataForAI == null)
@@ -100,13 +100,13 @@ namespace ElveBex.GeneralObjects
         /// An initialization failure throws. The operation handlers catch it and turn it into a
         /// failed result.
         /// </summary>
-        public static MSHGeneralObjects.MShDataForAI GetInitializedDataForAI(bool administrationMode)
+        public static MShDataForAI GetInitializedDataForAI(bool administrationMode)
         { var data = GetDataForAI(); if (!data.MShDataForAIInit(administrationMode)) throw new InvalidOperationException(administrationMode ? "Не открыта панель управления моделью или версия администратора не загружена." : "Нет открытой пользовательской книги с загруженной моделью."); return data; }
 
         /// <summary>
         /// Uses the initialization overload without a role flag and has its own failure message.
         /// </summary>
-        public static MSHGeneralObjects.MShDataForAI GetInitializedDataForAI()
+        public static MShDataForAI GetInitializedDataForAI()
         { var data = GetDataForAI(); if (!data.MShDataForAIInit()) throw new InvalidOperationException("Не найдена загруженная книга или версия модели."); return data; }
 
         private static MShOperationResult ExecuteReadData(MShOperationExecutionContext context)

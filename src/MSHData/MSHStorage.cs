@@ -261,7 +261,7 @@ namespace ElveBex.MSHData
                 // storage setup still points at the previous connection and nothing else has
                 // changed.
                 Globals.ThisAddIn.ClntParameters.IsUpd = true;
-                Globals.ThisAddIn.ClntParameters.MShParametersSave();
+                Globals.ThisAddIn.ClntParameters.ZenviVoParametersSave();
             }
             catch (Exception E)
             {
@@ -2228,7 +2228,7 @@ namespace ElveBex.MSHData
 
             List<(MShArea Area, MShSheet AreaSheet, MShWrkBook WrkBook, Worksheet WrkSheet, Workbook ExcelWrkBook)> WrkBkAreas = new List<(MShArea Area, MShSheet AreaSheet, MShWrkBook WrkBook, Worksheet WrkSheet, Workbook ExcelWrkBook)>();
             Globals.ThisAddIn.ActiveWrkBook.GetWrkBkArea(ref WrkBkAreas);
-            Globals.ThisAddIn.ExcelReactionOff();
+            Globals.ThisAddIn.ExcelReactionOff(true);
             foreach (MShDicValue Gn in WrkBook.Model.General.Values)
             {
                 if (Convert.ToInt32(Gn.AttrVals[2]) == 9) //9 - вкладка области трансформации
@@ -2246,7 +2246,7 @@ namespace ElveBex.MSHData
                     }
                 }
             }
-            Globals.ThisAddIn.ExcelReactionOn();
+            Globals.ThisAddIn.ExcelReactionOn(false);
 
             return RC;
         }

@@ -472,7 +472,7 @@ namespace ElveBex.MSHData
         private object GetAddress(ref MShError Err, params int[] SelStInd)
         {
             object Res = null;
-            int o;
+            int o = -1;
             MShDataTable ArData = FrmlArea.ExecData.ArData;
             MShRange Rng = FrmlArea.ExecData.Rng;
             if (DicInd >= 0)

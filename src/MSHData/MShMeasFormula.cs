@@ -425,7 +425,7 @@ namespace ElveBex.MSHData
                                 // dictionary items are attached to the entry just added, so these
                                 // two lines must stay together.
                                 Formulas.Add((2, new MShAggrFormula(FrmlArea, lt2, 2, s1, mStatus, mErrDef)));
-                                ((MShAggrFormula)Formulas[Formulas.Count - 1].formula).MShAggrFormulaAdd(lt2[0], nickname, mnsl, IncomeDics);
+                                ((MShAggrFormula)Formulas[Formulas.Count - 1].formula).ZenviVoAggrFormulaAdd(lt2[0], nickname, mnsl, IncomeDics);
                                 
                                 TokenScan = false; IsToken = true;
                                 break;
@@ -708,11 +708,11 @@ namespace ElveBex.MSHData
             // AggrHierarchies
             for (int ii = FrmlArea.AxisY.Dics.Count() - 1; ii >= 0; ii--)
                 if (IsAggregate != null && IsAggregate.TryGetValue(FrmlArea.AxisY.Dics[ii].Selection.DicCode, out arg_HD) && arg_HD)
-                    AggrFrml.MShAggrFormulaAdd(FrmlArea.AxisY.Dics[ii].Selection.DicCode, FrmlArea.AxisY.Dics[ii].Selection.HierCode, 1, ii);
+                    AggrFrml.ZenviVoAggrFormulaAdd(FrmlArea.AxisY.Dics[ii].Selection.DicCode, FrmlArea.AxisY.Dics[ii].Selection.HierCode, 1, ii);
 
             for (int ii = FrmlArea.AxisX.Dics.Count() - 1; ii >= 0; ii--)
                 if (IsAggregate != null && IsAggregate.TryGetValue(FrmlArea.AxisX.Dics[ii].Selection.DicCode, out arg_HD) && arg_HD)
-                    AggrFrml.MShAggrFormulaAdd(FrmlArea.AxisX.Dics[ii].Selection.DicCode, FrmlArea.AxisX.Dics[ii].Selection.HierCode, 0, ii);
+                    AggrFrml.ZenviVoAggrFormulaAdd(FrmlArea.AxisX.Dics[ii].Selection.DicCode, FrmlArea.AxisX.Dics[ii].Selection.HierCode, 0, ii);
         }
 
         // **********************************

@@ -389,7 +389,7 @@ namespace ElveBex.GeneralObjects
                             MShSelection ShtSel;
                             // A sheet selection is used only when the sheet has a dictionary. It
                             // is limited before its Status is read.
-                            if (!string.IsNullOrEmpty(AreasRefs[AreaIndex].Sheet.GetShtDic(FModel).ShtDic))
+                            if (!string.IsNullOrEmpty(AreasRefs[AreaIndex].Sheet.GetShtDic(FModel).Item1))
                             {
                                 MShDicValue ShtDV = FModel.Model.GetGnByCode(AreasRefs[AreaIndex].Sheet.ObjCode);
                                 ShtSel = ShtDV.GnSelection;
@@ -401,7 +401,7 @@ namespace ElveBex.GeneralObjects
 
                             MShSelection WrkBkSel;
                             // The workbook selection follows the same rule as the sheet selection.
-                            if (!string.IsNullOrEmpty(AreasRefs[AreaIndex].WrkBook.GetWrkBkDic().WrkBkDic))
+                            if (!string.IsNullOrEmpty(AreasRefs[AreaIndex].WrkBook.GetWrkBkDic().Item1))
                             {
                                 MShDicValue WrkBkDV = FModel.Model.GetGnByCode(AreasRefs[AreaIndex].WrkBook.WrkBookCode);
                                 WrkBkSel = WrkBkDV.GnSelection;
@@ -443,7 +443,7 @@ namespace ElveBex.GeneralObjects
                                 }
                                 // Each Status entry's Ind indexes into Dic.Values, so the
                                 // selection must belong to this dictionary.
-                                DicValues[DicInd].DicValuesSet(ShtSel.Status.Select(st => Dic.Values[st.Ind]).ToList());
+                                DicValues[DicInd].DicValuesSet(ShtSel.Status.Select(st => Dic.Values[st.Item1]).ToList());
                             }
 
                             if (WrkBkSel != null)
@@ -455,7 +455,7 @@ namespace ElveBex.GeneralObjects
                                     DicValues.Add(new DicValuesForAI(Dic));
                                     DicInd = DicValues.Count - 1;
                                 }
-                                DicValues[DicInd].DicValuesSet(WrkBkSel.Status.Select(st => Dic.Values[st.Ind]).ToList());
+                                DicValues[DicInd].DicValuesSet(WrkBkSel.Status.Select(st => Dic.Values[st.Item1]).ToList());
                             }
                         }
                     }
@@ -511,7 +511,7 @@ namespace ElveBex.GeneralObjects
                 Sel.limit(FModel);
                 Dic = FModel.Model.Dictionaries[Sel.DicCode];
                 DicsValueCodes.Add((Sel.DicCode, Sel.Status.Select((st) => st.ValCode).ToList()));
-                Result.Add((Sel.DicCode, Sel.Status.Select(st => Dic.Values[st.Ind]).ToList()));
+                Result.Add((Sel.DicCode, Sel.Status.Select(st => Dic.Values[st.Item1]).ToList()));
             }
             foreach (DicSelFrm DsF in Area.AxisY.Dics)
             {
@@ -519,7 +519,7 @@ namespace ElveBex.GeneralObjects
                 Sel.limit(FModel);
                 Dic = FModel.Model.Dictionaries[Sel.DicCode];
                 DicsValueCodes.Add((Sel.DicCode, Sel.Status.Select((st) => st.ValCode).ToList()));
-                Result.Add((Sel.DicCode, Sel.Status.Select(st => Dic.Values[st.Ind]).ToList()));
+                Result.Add((Sel.DicCode, Sel.Status.Select(st => Dic.Values[st.Item1]).ToList()));
             }
 
             // A (null, null) tuple means the sheet or workbook has no dictionary, and nothing is

@@ -1,13 +1,6 @@
 using ElveBex.GeneralObjects;
-using ElveBex.MSHRepActionItems;
 using ElveBex.DraroTro;
-using ElveBex.MSHNavigator.GnDictionary;
-using ElveBex.MSHNavigator.Legend;
-using ElveBex.MSHNavigator.MShElements;
-using ElveBex.MSHNavigator.MShObject;
-using ElveBex.MShServices;
-using ElveBex.MShServices.Data;
-using ElveBex.MSHTables;
+using ElveBex.ZENVIVONavigator.GnDictionary;
 using System;
 using System.Collections.Generic;
 using System.Linq;

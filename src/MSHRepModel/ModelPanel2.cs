@@ -2,10 +2,10 @@ using ElveBex.DraroTro;
 using ElveBex.MSHNavigator;
 using ElveBex.ZENVIVONavigator.GnArea;
 using ElveBex.ZENVIVONavigator.GnDescription;
-using ElveBex.MSHNavigator.GnDictionary;
-using ElveBex.MSHNavigator.GnReport;
-using ElveBex.MSHNavigator.GnSheet;
-using ElveBex.MSHNavigator.GnTask;
+using ElveBex.ZENVIVONavigator.GnDictionary;
+using ElveBex.ZENVIVONavigator.GnReport;
+using ElveBex.ZENVIVONavigator.GnSheet;
+using ElveBex.ZENVIVONavigator.GnTask;
 using ElveBex.GeneralObjects;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -143,7 +143,7 @@ namespace ElveBex.ZENVIVORepModel
             string parentCode = value.HierLinks[0].Item2;
             List<MShDicValue> siblings = RepositoryDev.Model.General.Values
                 .Where(sibling => sibling != null &&
-                    sibling.State != MShObject.EditState.Deleted &&
+                    sibling.State != MShDicValue.DicValueState.Deleted &&
                     sibling.HierLinks != null &&
                     sibling.HierLinks.Length > 0 &&
                     string.Equals(sibling.HierLinks[0].Item2, parentCode, StringComparison.OrdinalIgnoreCase))

@@ -13,7 +13,7 @@ namespace ElveBex.MSHRepModel
         private string AreaCodeForMeas;
         private CheckBox IsMeasMappingCheckBox;
         private Panel RightTopPanel;
-        private ElveBex.MSHData.MeasTreeView MeasTreeView;
+        private ElveBex.ZENVIVOData.MeasTreeView MeasTreeView;
         private Panel LeftPanel;
         private Button RemoveButton;
         private Button AddButton;
@@ -891,7 +891,7 @@ namespace ElveBex.MSHRepModel
             this.SvdSelName = new ColumnHeader();
             this.SvdSel1label = new Label();
             this.DtFlDicMappingLabel = new Label();
-            this.MeasTreeView = new ElveBex.MSHData.MeasTreeView();
+            this.MeasTreeView = new ElveBex.ZENVIVOData.MeasTreeView();
             this.RightTopPanel.SuspendLayout();
             this.LeftPanel.SuspendLayout();
             this.RightPanel.SuspendLayout();

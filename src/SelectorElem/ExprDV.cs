@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 
 using ElveBex.DraroTro;
 using ElveBex.MSHData;
-using ElveBex.MSHDB;
+using ElveBex.ZENVIVONavigator.GnArea;
 
 namespace ElveBex.SelectorElem
 {
@@ -121,7 +121,7 @@ namespace ElveBex.SelectorElem
                     SelLst.Add(Sel);
                 }
 
-                TopExpr.FilterExpressionInit(FModel, new MSHIncomeDics(FModel, SelLst), null);
+                TopExpr.FilterExpressionInit(FModel, new MSHIncomeDics(FModel, SelLst, (null, null), (null, null)), null);
             }
 
             ExprTreeView.Nodes.Clear();
@@ -650,7 +650,7 @@ namespace ElveBex.SelectorElem
                 SelLst.Add(Sel);
             }
 
-            NewExpr.FilterExpressionInit(FModel, new MSHIncomeDics(FModel, SelLst), null);
+            NewExpr.FilterExpressionInit(FModel, new MSHIncomeDics(FModel, SelLst, (null, null), (null, null)), null);
 
             // The expression gets a GUID and joins the tree only if the controls passed validation
             // (return 0).
@@ -711,7 +711,7 @@ namespace ElveBex.SelectorElem
                     SelLst.Add(Sel);
                 }
 
-                NewExpr.FilterExpressionInit(FModel, new MSHIncomeDics(FModel, SelLst), null);
+                NewExpr.FilterExpressionInit(FModel, new MSHIncomeDics(FModel, SelLst, (null, null), (null, null)), null);
 
                 if (FltrExpressionUpdate(NewExpr) == 0) 
                 {
@@ -902,7 +902,7 @@ namespace ElveBex.SelectorElem
                 int Er;
                 string ErStr;
                 // CheckArgs returns 0 when no errors are found.
-                if ((Er=TopExpr.CheckArgs(out ErStr))==0) System.Windows.Forms.MessageBox.Show ("Ошибки не найдены");
+                if ((Er=TopExpr.CheckArgs(out ErStr, true))==0) System.Windows.Forms.MessageBox.Show ("Ошибки не найдены");
                 else MShMessage.MShError(Er, ErStr); 
             }
             else MShMessage.MShError(3008, "Выражение не задано");

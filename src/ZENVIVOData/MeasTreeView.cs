@@ -11,7 +11,7 @@ namespace ElveBex.ZENVIVOData
     /// is the object code, or "#ZENVIVOMeas#" plus the measure code. TrNodes maps that name to the
     /// node, its type and, for measures, the value.
     /// </summary>
-    class MeasTreeView : TreeView
+    partial class MeasTreeView : TreeView
     {
         private ZenviVoFullModel FModel = null;
         private bool IsRepModel = true;
@@ -68,7 +68,7 @@ namespace ElveBex.ZENVIVOData
                     GV = AllSheets.Values[Id];
                     // A parent must come before its children in MeasSel.Status. A child whose
                     // parent code is null or not yet added goes to the root.
-                    if ((mch = GV.HierLinks[ilevel].Code) == null || !TrNodes.TryGetValue(GV.HierLinks[ilevel].Code, out P))
+                    if ((mch = GV.HierLinks[ilevel].Item2) == null || !TrNodes.TryGetValue(GV.HierLinks[ilevel].Item2, out P))
                         TrNodes[Code] = ((Nodes.Add(System.Convert.ToString(Code), GV.ValName)), System.Convert.ToInt32(GV.AttrVals[2]), null);
                     else
                         TrNodes[Code] = ((P.Nd.Nodes.Add(System.Convert.ToString(Code), GV.ValName)), System.Convert.ToInt32(GV.AttrVals[2]), null);

@@ -336,7 +336,7 @@ namespace ElveBex.ZENVIVOData
                     if (ind_1 >= 0 && (ind_2 = DVPar_str.IndexOf('}')) >= 0 && (ind_2 - ind_1) > 1)
                         MD = new ZenviVoMeasDims(FrmlArea, DicVal.ValCode, DVPar_str.Substring(ind_1 + 1, ind_2 - ind_1 - 1), IncomeDics, err);
                     if (ind_1 < 0)
-                        MD = new ZenviVoMeasDims(FrmlArea, DicVal.ValCode, null, IncomeDics, err);
+                        MD = new ZenviVoMeasDims(FrmlArea, DicVal.ValCode, (string)null, IncomeDics, err);
                     if (MD != null && MD.AreaTemplate != null)
                     {
                         ZenviVoSelection stat_sel = MD.AreaTemplate.GetAreaSelection(Dic.ObjCode);

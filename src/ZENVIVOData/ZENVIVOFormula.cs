@@ -4,12 +4,8 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ElveBex;
-using static ElveBex.ZENVIVOData.ZENVIVOData;
-using static ElveBex.ZENVIVOFuncs;
 using ElveBex.ZENVIVOData;
-using ElveBex.DraroTro.Forms;
 using MSEx = Microsoft.Office.Interop.Excel;
-using ElveBex.ZENVIVOData.FormulaProcessFuncs;
 
 namespace ElveBex.ZENVIVOData
 {

@@ -66,7 +66,7 @@ namespace ElveBex.ZENVIVOData
                 Ret = Globals.ThisAddIn.NewSheet(ExcelWrkBk, SheetName, null,out ExcelSheet, out ErrMessage);
               else  if (!ExcelSheet.Name.Equals(SheetName))  ExcelSheet.Name = SheetName;
             }
-          if (Ret == 0 && ExcelSheet != null) Globals.ThisAddIn.SaveReportToProperties(ExcelSheet, this);
+          if (Ret == 0 && ExcelSheet != null) Globals.ThisAddIn.SaveReportToProperties(ExcelSheet, this, -1);
           // Visible is written only when it differs from the state IsHide asks for.
           if (Ret == 0 && ExcelSheet != null && ExcelSheet.Visible != (SheetTable.IsHide ? Excel.XlSheetVisibility.xlSheetHidden : Excel.XlSheetVisibility.xlSheetVisible))
                 ExcelSheet.Visible = SheetTable.IsHide ? Excel.XlSheetVisibility.xlSheetHidden : Excel.XlSheetVisibility.xlSheetVisible;
@@ -99,7 +99,7 @@ namespace ElveBex.ZENVIVOData
                  {      PivotSourceData = RepTable;
                  }
             }
-          if (Ret == 0 && SheetPivot == null && ExcelSheet != null) Globals.ThisAddIn.SaveReportToProperties(ExcelSheet, this);
+          if (Ret == 0 && SheetPivot == null && ExcelSheet != null) Globals.ThisAddIn.SaveReportToProperties(ExcelSheet, this, -1);
           return Ret;
         }
 
@@ -200,11 +200,11 @@ namespace ElveBex.ZENVIVOData
             // is used.
             SheetPivot.PivotTableName = String.IsNullOrWhiteSpace(FormulaIdent) ? "ZENVIVOPivot" : FormulaIdent + "_Pivot";
             int Ret = SheetPivot.SetPivot(OldReport == null ? null : OldReport.SheetPivot, PivotSourceData, out Excel.Worksheet Sheet, out ErrMessage);
-            if (Ret == 0 && Sheet != null) Globals.ThisAddIn.SaveReportToProperties(Sheet, this);
+            if (Ret == 0 && Sheet != null) Globals.ThisAddIn.SaveReportToProperties(Sheet, this, -1);
             Excel.Worksheet ChartSheet = null;
             // The chart is built only when IsChart is set and the pivot sheet came back.
             if (Ret == 0 && SheetPivot.IsChart && Sheet != null) Ret = SheetPivot.SetChart(Sheet, out ChartSheet,out ErrMessage);
-            if (Ret == 0 && ChartSheet != null) Globals.ThisAddIn.SaveReportToProperties(ChartSheet, this);
+            if (Ret == 0 && ChartSheet != null) Globals.ThisAddIn.SaveReportToProperties(ChartSheet, this, -1);
             // The data are cleared even after a failure, so another call needs a fresh load.
             PivotSourceData = null;
             return Ret;
@@ -229,7 +229,7 @@ namespace ElveBex.ZENVIVOData
             // rewritten on their sheet.
             if (SheetPivot != null)
             {   Ret = SheetPivot.UpdatePivotData(RepTable, out Excel.Worksheet PivotSheet, out ErrMessage);
-                if (Ret == 0 && PivotSheet != null) Globals.ThisAddIn.SaveReportToProperties(PivotSheet, this);
+                if (Ret == 0 && PivotSheet != null) Globals.ThisAddIn.SaveReportToProperties(PivotSheet, this, -1);
             }
             else
             {
@@ -246,7 +246,7 @@ namespace ElveBex.ZENVIVOData
                 if (Sheet == null)
                 {   Ret = 9045; ErrMessage = "Лист таблицы данных '" + SheetTable.SheetName + "' не найден"; return Ret; }
                 Ret = SetExcelTable(Sheet, RepTable, out ErrMessage);
-                if (Ret == 0) Globals.ThisAddIn.SaveReportToProperties(Sheet, this);
+                if (Ret == 0) Globals.ThisAddIn.SaveReportToProperties(Sheet, this, -1);
             }
             return Ret;
         }
@@ -261,8 +261,8 @@ namespace ElveBex.ZENVIVOData
             // Only pivot reports have an image to refresh.
             if (SheetPivot == null) return 0;
             int Ret = SheetPivot.UpdatePivotImage(out Excel.Worksheet Sheet, out  Excel.Worksheet ChartSheet, out ErrMessage);
-            if (Ret == 0 && Sheet != null) Globals.ThisAddIn.SaveReportToProperties(Sheet, this);
-            if (Ret == 0 && ChartSheet != null) Globals.ThisAddIn.SaveReportToProperties(ChartSheet, this);
+            if (Ret == 0 && Sheet != null) Globals.ThisAddIn.SaveReportToProperties(Sheet, this, -1);
+            if (Ret == 0 && ChartSheet != null) Globals.ThisAddIn.SaveReportToProperties(ChartSheet, this, -1);
                return Ret;
         }
         /// <summary>
@@ -375,7 +375,7 @@ namespace ElveBex.ZENVIVOData
               Dictionary<string, bool> QueryDics = new Dictionary<string, bool>();
               FieldFormats.Clear();
               List<ZenviVoDicField> ListDims;
-              ZenviVoDictionary Measure, Dim;
+              ZenviVoDicValue Measure; ZenviVoDictionary Dim;
               ZenviVoSelection Selection;
               // Result column index of the next dictionary field. The first four columns are
               // version code, version name, scenario id and scenario name from SrtSQL.

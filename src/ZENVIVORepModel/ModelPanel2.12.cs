@@ -1,8 +1,6 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using ElveBex.ZENVIVORepModel.PGQuery;
-using ElveBex.ZENVIVORepModel.QueryComponents;
 using ElveBex.ZENVIVORepModel;
 using ElveBex.DraroTro;
 using ElveBex.GeneralObjects;
@@ -12,15 +10,11 @@ using Excel = Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json.Linq;
 using System.Net.WebSockets;
 using Npgsql;
-using ElveBex.ServiceConnections;
 using System.Security.Cryptography;
-using static ElveBex.ZENVIVORepModel.QueryComponents.MainConnectionManager;
 using static ElveBex.ZENVIVORepModel.ModelPanel2;
 
-using ElveBex.RestApiClasses;
 using RestSharp;
 using System.Net.Http;
-using static ElveBex.ZENVIVORepModel.PGQuery.FormsQueryConnectionService;
 
 namespace ElveBex.ZENVIVORepModel
 {

@@ -288,7 +288,7 @@ namespace ElveBex.ZENVIVORepModel
                     if (data == null)
                         continue;
 
-                    string status = GetManagementFileStatus(data.FullFilePath);
+                    ManagementFileStatus status = GetManagementFileStatus(data.FullFilePath);
                     item.SubItems[2].Text = GetManagementFileStatusText(status);
                 }
             }

@@ -1,4 +1,3 @@
-using ElveBex.FormSupport;
 using ElveBex.DraroTro;
 using ElveBex.GeneralObjects;
 using System;
@@ -7,7 +6,6 @@ using System.Data;
 using System.Linq;
 using System.Windows.Forms;
 using System.IO;
-using static ElveBex.FormSupport.modelPanelUIType1;
 using Microsoft.Office.Interop.Excel;
 
 namespace ElveBex.ZENVIVORepModel {

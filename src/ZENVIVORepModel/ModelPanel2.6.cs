@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ElveBex.DraroTro;
 using ElveBex.GeneralObjects;
-using ElveBex.ZENVIVONavigator.GnDictionary;
+using ElveBex.MSHNavigator.GnDictionary;
 
 namespace ElveBex.ZENVIVORepModel
 {
@@ -300,7 +300,7 @@ namespace ElveBex.ZENVIVORepModel
             if (dictionary == null)
                 return ZenviVoOperationResult.Fail("Не выбран справочник для редактирования значений");
 
-            if (dictionary.State == ZenviVoDicValue.cZenviVoDObValueStates.NewValue)
+            if (dictionary.State == ZenviVoDicValue.DicValueState.New)
                 return ZenviVoOperationResult.Fail(
                     "Новый справочник нельзя редактировать административной операцией: она немедленно вызывает DicValueSave2. Используйте операцию разработчика «Редактировать значения» и общее сохранение объекта.");
 
@@ -342,7 +342,7 @@ namespace ElveBex.ZENVIVORepModel
 
             using (DicDVValuesEditor dialog = new DicDVValuesEditor())
             {
-                dialog.DicDVValuesEditor_Init(Globals.ThisAddIn.RepositoryDev, dictionary);
+                dialog.DicDVValuesEditor_Init(Globals.ThisAddIn.RepositoryDev, dictionaryObject);
                 System.Windows.Forms.DialogResult dialogResult = dialog.ShowDialog();
 
                 if (dialogResult != System.Windows.Forms.DialogResult.OK ||
@@ -446,7 +446,7 @@ namespace ElveBex.ZENVIVORepModel
                     $"Код '{dictionaryCode}' не соответствует существующему пользовательскому справочнику.");
             }
 
-            if (dictionaryGnValue.State == ZenviVoDicValue.cZenviVoDObValueStates.NewValue)
+            if (dictionaryGnValue.State == ZenviVoDicValue.DicValueState.New)
             {
                 return ZenviVoOperationResult.Fail(
                     "Новый справочник нельзя загружать административной операцией до общего сохранения структуры.");
@@ -515,7 +515,7 @@ namespace ElveBex.ZENVIVORepModel
             int changedValuesCount = System.Linq.Enumerable.Count(
                 loadedValues,
                 value => value != null &&
-                    value.State != ZenviVoDicValue.cZenviVoDObValueStates.NotChanged);
+                    value.State != ZenviVoDicValue.DicValueState.Normal);
 
             if (changedValuesCount == 0)
             {

@@ -1,4 +1,3 @@
-using ADOX;
 using Microsoft.Data.Sqlite;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Excel;
@@ -11,7 +10,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using CheckBox = System.Windows.Forms.CheckBox;
 using MessageBox = System.Windows.Forms.MessageBox;
-using ZenviVoFldLinq = ElveBex.DraroTro.ZenviVoFld;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace ElveBex.ZENVIVORepModel

@@ -1,10 +1,6 @@
-using ElveBex.ZENVIVORepModel.Properties;
-using ElveBex.Database;
-using ElveBex.Function;
 using ElveBex.GeneralObjects;
 using ElveBex.DraroTro;
 using ElveBex.ZENVIVOData;
-using ElveBex.Query;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -15,7 +11,6 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Windows.Forms;
 using Excel = Microsoft.Office.Interop.Excel;
-using ScintillaNET;
 using System.Data;
 using RestSharp;
 using Microsoft.Data.Sqlite;
@@ -23,8 +18,6 @@ using Npgsql;
 
 using static System.Windows.Forms.Padding;
 using NLog.LayoutRenderers;
-using ElveBex.ZenviVoExchange;
-using NameChange;
 
 
 

@@ -684,7 +684,7 @@ namespace ElveBex.ZENVIVORepModel
             this.ExecuteButton.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
             this.ExecuteButton.Location = new System.Drawing.Point(4, 8);
             this.ExecuteButton.Name = "ExecuteButton";
-            this.ExecuteButton.Size = new System.Drawing.Size(this.ExecuteButtonImageSize, this.ExecuteButtonImageSize);
+            this.ExecuteButton.Size = new System.Drawing.Size(ExecuteButtonImageSize, ExecuteButtonImageSize);
             this.ExecuteButton.TabIndex = 8;
             this.ExecuteButton.TabStop = false;
             this.ExecuteButtonToolTip.SetToolTip(this.ExecuteButton, "Выполнить действия с выделенными модулями");

@@ -1,14 +1,11 @@
 using ElveBex.GeneralObjects;
 using ElveBex.ZENVIVOData;
 using ElveBex.DraroTro;
-using ElveBex.DraroTro.Scripting;
-using ElveBex.ZENVIVODatabase;
 using ElveBex.ZENVIVONavigator;
 using ElveBex.SelectorElem;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 using NLog;
-using ScintillaNET;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,12 +1,6 @@
 using ElveBex.GeneralObjects;
-using ElveBex.ZENVIVOContragents;
-using ElveBex.ZENVIVOEntries;
-using ElveBex.ZENVIVOMeasures;
 using ElveBex.ZENVIVONavigator;
-using ElveBex.ZenviVoBlocksInNavigator;
 using ElveBex.DraroTro;
-using ElveBex.ZENVIVONavigator.GnFiltres;
-using ElveBex.ZENVIVONavigator.GnFormat;
 using Newtonsoft.Json;
 using System;
 using System.Collections;

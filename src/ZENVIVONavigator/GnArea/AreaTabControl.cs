@@ -1408,11 +1408,11 @@ namespace ElveBex.ZENVIVONavigator.GnArea
 
             // The baseline and the grid object come from two separate calls. The save compares the
             // grid object against this baseline to decide whether anything needs sending.
-            this.currentAreaDictionaryFormat = this.CloneAreaDictionaryFormat(format);
+            this.currentAreaDictionaryFormat = CloneAreaDictionaryFormat(format);
 
             if (this.ArDicPropertyGrid != null)
             {
-                this.ArDicPropertyGrid.SelectedObject = this.CloneAreaDictionaryFormat(format);
+                this.ArDicPropertyGrid.SelectedObject = CloneAreaDictionaryFormat(format);
             }
 
             // Loading a format is not an edit, so any pending change to the previously shown
@@ -1433,11 +1433,11 @@ namespace ElveBex.ZENVIVONavigator.GnArea
 
             // The baseline is kept apart from the object the grid edits; it comes from a separate
             // call.
-            this.currentAreaParameters = this.CloneAreaFormatParameters(parameters);
+            this.currentAreaParameters = CloneAreaFormatParameters(parameters);
 
             if (this.AreaPropertyGrid != null)
             {
-                this.AreaPropertyGrid.SelectedObject = this.CloneAreaFormatParameters(parameters);
+                this.AreaPropertyGrid.SelectedObject = CloneAreaFormatParameters(parameters);
             }
 
             this.hasPendingAreaParametersChanges = false;
@@ -1561,11 +1561,11 @@ namespace ElveBex.ZENVIVONavigator.GnArea
             ZenviVoArDicFormat editedDictionaryFormat = this.ArDicPropertyGrid.SelectedObject as ZenviVoArDicFormat;
             // The comparison is against the baseline taken when the format was loaded. If the user
             // changed a value and then changed it back, nothing is sent.
-            if (this.AreAreaDictionaryFormatsEqual(this.currentAreaDictionaryFormat, editedDictionaryFormat))
+            if (AreAreaDictionaryFormatsEqual(this.currentAreaDictionaryFormat, editedDictionaryFormat))
             {
                 // When nothing differs, the grid object becomes the new baseline and the flag is
                 // cleared without a server call.
-                this.currentAreaDictionaryFormat = this.CloneAreaDictionaryFormat(editedDictionaryFormat);
+                this.currentAreaDictionaryFormat = CloneAreaDictionaryFormat(editedDictionaryFormat);
                 this.hasPendingAreaDictionaryFormatChanges = false;
                 return;
             }
@@ -1584,14 +1584,14 @@ namespace ElveBex.ZENVIVONavigator.GnArea
             // grid, so the edit is not kept. A null result changes nothing and shows no message.
             if (operationResult != null && operationResult.Success && !operationResult.IsCancelled)
             {
-                this.currentAreaDictionaryFormat = this.CloneAreaDictionaryFormat(editedDictionaryFormat);
+                this.currentAreaDictionaryFormat = CloneAreaDictionaryFormat(editedDictionaryFormat);
                 this.hasPendingAreaDictionaryFormatChanges = false;
                 this.NotifyDevelopmentOperationUiResult(operationCode, operationResult);
             }
             else if (operationResult != null && !operationResult.IsCancelled)
             {
                 // A cancelled operation is never reported as an error.
-                this.ShowOperationError(operationResult);
+                ShowOperationError(operationResult);
             }
         }
     }

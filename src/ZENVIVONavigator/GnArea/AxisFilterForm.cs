@@ -1,4 +1,3 @@
-using ManagerWrkBk.ZenviVoServerComponents;
 using ElveBex.DraroTro;
 using ElveBex.SelectorElem;
 using System;

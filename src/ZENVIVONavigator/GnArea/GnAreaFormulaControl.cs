@@ -1,11 +1,8 @@
-using ManagerWrkBk.ZenviVoFin;
 using ElveBex.DraroTro;
 using Npgsql;
-using ScintillaNET;
 using System.Collections.Generic;
 using System.Data;
 using System.Windows.Forms;
-using ExcelFin.ZenviVoInput;
 
 #pragma warning disable CS8602, 8629, 8600, 8618, 8603, 8604, 8618, 8625
 

@@ -4,8 +4,6 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
-using ManagerWrkBk.ZenviVoServerComponents;
-using ManagImportExport;
 using ElveBex.SelectorElem;
 using ElveBex.DraroTro;
 

@@ -85,7 +85,7 @@ namespace ElveBex.ZENVIVONavigator.GnArea
         private void EnterButton_Click(object sender, EventArgs e)
         {
             List<string> EmptyIdntChecks = MeasDicCopy.Values
-                .Where(w => w != null && w.State != ZenviVoDicValue.STATENUM.DELETED && string.IsNullOrWhiteSpace(w.GetMeasIdnt()))
+                .Where(w => w != null && w.State != ZenviVoDicValue.DicValueState.Deleted && string.IsNullOrWhiteSpace(w.GetMeasIdnt()))
                 .Select(w => w.ValName)
                 .ToList();
 
@@ -93,7 +93,7 @@ namespace ElveBex.ZENVIVONavigator.GnArea
             // as duplicates. Blank identifiers are left out here because they are reported
             // separately.
             List<string> DulicatedIdntChecks = MeasDicCopy.Values
-                .Where(w => w != null && w.State != ZenviVoDicValue.STATENUM.DELETED && !string.IsNullOrWhiteSpace(w.GetMeasIdnt()))
+                .Where(w => w != null && w.State != ZenviVoDicValue.DicValueState.Deleted && !string.IsNullOrWhiteSpace(w.GetMeasIdnt()))
                 .GroupBy(m => m.GetMeasIdnt().Trim(), StringComparer.OrdinalIgnoreCase)
                 .Where(g => g.Count() > 1)
                 .Select(g => g.Key)

@@ -1222,11 +1222,11 @@ public class DictionaryControl : UserControl
         }
 
         var link = dicValue.HierLinks[hierInd];
-        if (!link.hlsAttrCode || string.IsNullOrWhiteSpace(link.hlsAttrValue))
+        if (!link.HierLink || string.IsNullOrWhiteSpace(link.Parent))
             return null;
 
-        return availableCodes.Contains(link.hlsAttrValue)
-            ? link.hlsAttrValue
+        return availableCodes.Contains(link.Parent)
+            ? link.Parent
             : null;
     }
 

@@ -197,10 +197,10 @@ namespace ElveBex.ZENVIVONavigator.GnSheet
 
                 foreach (var AreaInfo in listInfoAreas)
                 {
-                    var item = new ListViewItem(AreaInfo.FormulaIdent ?? string.Empty);
-                    item.SubItems.Add(AreaInfo.Presentation ?? string.Empty);
-                    item.SubItems.Add(Convert.ToString(AreaInfo.CountVariable));
-                    item.SubItems.Add(AreaInfo.JSDicLst ?? string.Empty);
+                    var item = new ListViewItem(AreaInfo.Item1 ?? string.Empty);
+                    item.SubItems.Add(AreaInfo.Item2 ?? string.Empty);
+                    item.SubItems.Add(Convert.ToString(AreaInfo.Item3));
+                    item.SubItems.Add(AreaInfo.Item4 ?? string.Empty);
                     
 
                     AreasListView.Items.Add(item);

@@ -548,7 +548,7 @@ namespace ElveBex.ZENVIVONavigator.GnTask
 					editOperationCode,
 					operationTarget,
 					operationParams,
-					"UI");
+					"UI",null);
 
 				if(result!=null && result.Success && !result.IsCancelled)
 				{

@@ -159,7 +159,7 @@ namespace ElveBex.ZENVIVONavigator.Versions
             return Versions;
         }
 
-        private static bool IsEditableVersionParameter(ZenviVoObjectAttributeHierarchy attr)
+        internal static bool IsEditableVersionParameter(ZenviVoObjectAttributeHierarchy attr)
         {
             if (attr == null || string.IsNullOrWhiteSpace(attr.ObjCode))
                 return false;
@@ -633,7 +633,7 @@ namespace ElveBex.ZENVIVONavigator.Versions
             return string.IsNullOrWhiteSpace(value) ? null : value.Trim();
         }
 
-        private static bool IsAllowedVersionParameterType(string valueType)
+        internal static bool IsAllowedVersionParameterType(string valueType)
         {
             string normalized = NormalizeOptionalText(valueType);
             if (normalized == null)
@@ -687,7 +687,7 @@ namespace ElveBex.ZENVIVONavigator.Versions
                 : null;
         }
 
-        private static void SynchronizeVersionParameterTableFieldType(
+        internal static void SynchronizeVersionParameterTableFieldType(
             ZENVIVOVersions versions,
             ZenviVoObjectAttributeHierarchy attribute)
         {

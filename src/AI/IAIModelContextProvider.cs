@@ -1,0 +1,10 @@
+namespace ElveBex.AI
+{
+    /// <summary>
+    /// Источник текущего контекста модели (выбранный объект ModelPanel2) для ИИ.
+    /// </summary>
+    public interface IAIModelContextProvider
+    {
+        AIModelContext GetCurrentContext();
+    }
+}

@@ -1,1 +1,0 @@
-namespace Microsoft.Office.Interop.Excel { public class Application {} }

@@ -1,0 +1,158 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Linq;
+using ElveBex.DraroTro;
+using ElveBex.MSHData;
+using ElveBex.ZENVIVOData;
+using Xunit;
+
+namespace ElveBex.Tests
+{
+    /// <summary>
+    /// Rules of the core model: selections, filter expressions, the formula argument parser,
+    /// the version structure and the SQLite repository provider.
+    /// </summary>
+    public class CoreModelTests
+    {
+        /// <summary>
+        /// Dictionary REG with attribute Pop and hierarchy H: A (A1 (A11), A2), B; stored out of order.
+        /// </summary>
+        private static MShFullModel RegModel()
+        {
+            var dic = new MShDictionary { ObjCode = "REG", ObjName = "Регионы", IsLoaded = true };
+            dic.AttrList.Add(new ZenviVoObjectAttributeHierarchy { ObjCode = "Pop", ObjName = "Население", ObjectValType = "INTEGER" });
+            dic.HierList.Add(new ZenviVoObjectAttributeHierarchy { ObjCode = "H", ObjName = "Иерархия" });
+            MShDicValue Val(string code, string parent, long sort, int pop) =>
+                new MShDicValue { ValCode = code, ValName = "n" + code, AttrVals = new object[] { pop }, HierLinks = new[] { (true, parent, sort) } };
+            dic.Values.AddRange(new[] { Val("B", null, 2, 50), Val("A1", "A", 1, 300), Val("A", null, 1, 500), Val("A2", "A", 2, 150), Val("A11", "A1", 1, 120) });
+            var model = new MShFullModel();
+            model.Model.Dictionaries["REG"] = dic;
+            return model;
+        }
+
+        private static List<string> Limit(MShFullModel model, params SelectionRule[] rules)
+        {
+            var sel = new MShSelection("REG") { Rules = rules.ToList() };
+            sel.limit(model);
+            return sel.Status.Select(s => s.Item2).ToList();
+        }
+
+        [Fact]
+        public void Selection_RulesChainOverHierarchy()
+        {
+            var model = RegModel();
+            Assert.Equal(new[] { "A", "A1", "A11", "A2", "B" }, Limit(model,
+                new SelectionRule { OperationType = "DESCENDANTS", HierCode = "H", IsIcl = true, Values = new List<string> { "A" } },
+                new SelectionRule { Action = "ADD", OperationType = "LIST", Values = new List<string> { "B" } }));
+            Assert.Equal(new[] { "A", "A1", "A2" }, Limit(model,
+                new SelectionRule { OperationType = "DESCENDANTS", HierCode = "H", IsIcl = true, Values = new List<string> { "A" } },
+                new SelectionRule { Action = "REMOVE", OperationType = "CHILDS", HierCode = "H", Values = new List<string> { "A1" } }));
+            Assert.Equal(new[] { "A11", "A2" }, Limit(model,
+                new SelectionRule { OperationType = "BOTTOMDESCENDANTS", HierCode = "H", Values = new List<string> { "A" } }));
+            Assert.Equal(new[] { "A1", "A" }, Limit(model,
+                new SelectionRule { OperationType = "LIST", Values = new List<string> { "A11", "A2" } },
+                new SelectionRule { OperationType = "PARENTS", HierCode = "H" }));
+            Assert.Equal(new[] { "A1" }, Limit(model,
+                new SelectionRule { OperationType = "LIST", Values = new List<string> { "A11", "B" } },
+                new SelectionRule { OperationType = "ANCESTORS", HierCode = "H" },
+                new SelectionRule { Action = "KEEP", OperationType = "LIST", Values = new List<string> { "A1", "A2" } }));
+            Assert.Empty(Limit(model, new SelectionRule { OperationType = "CHILDS", HierCode = "NOHIER", Values = new List<string> { "A" } }));
+        }
+
+        private static MShFilterExpression Op(string op, params MShFilterExpression[] args) =>
+            new MShFilterExpression { ExprType = 0, OperationID = op, ExprArg = args.ToList() };
+        private static MShFilterExpression Const(string v) => new MShFilterExpression { ExprType = 1, Value = v };
+        private static MShFilterExpression Dim(int par) => new MShFilterExpression { ExprType = 2, DicCode = "REG", DimValParInd = par };
+
+        [Fact]
+        public void FilterExpression_SelectsByAttributeCodeAndHierarchy()
+        {
+            var model = RegModel();
+            // Leaves (not a parent in H, 3000) with Pop (attribute 0, 1000) above 100.
+            var leaves = Op("AND", Op("GT", Dim(1000), Const("100")), Op("NOT", Dim(3000)));
+            Assert.Equal(new[] { "A2", "A11" }, Limit(model, new SelectionRule { OperationType = "EXPRESSION", FltrExpression = leaves }));
+            // Code (0) starting with "B" or parent in H (4000) equal to "A1".
+            var either = Op("OR", Op("STARTWITH", Dim(0), Const("B")), Op("IDENTICAL", Dim(4000), Const("A1")));
+            Assert.Equal(new[] { "B", "A11" }, Limit(model, new SelectionRule { OperationType = "EXPRESSION", FltrExpression = either }));
+
+            // Arithmetic on the element: (Pop - 100) * 2 >= 400 holds for A (500) only.
+            var sel = new MShSelection("REG") { Status = model.Model.Dictionaries["REG"].Values.Select((v, i) => (i, v.ValCode)).ToList() };
+            var err = new ZenviVoError();
+            var calc = Op("GE", Op("MULTIPLY", Op("MINUS", Dim(1000), Const("100")), Const("2")), Const("400"));
+            calc.FilterExpressionInit(model, new ZENVIVOIncomeDics(model, new List<MShSelection> { sel }, (null, null), (null, null)), err);
+            Assert.Equal(new object[] { false, false, true, false, false }, Enumerable.Range(0, 5).Select(i => calc.Result(i)));
+            Assert.Equal(0, err.ErrCode);
+        }
+
+        [Fact]
+        public void FormulaParser_SplitsArgumentsKeepingQuotesAndBraces()
+        {
+            int rc = new MShMeasFormula().GetArguments("REG 'A1', Year {2020;2021};\"x y\"", out List<List<string>> args, out string err);
+            Assert.Equal(0, rc);
+            Assert.Null(err);
+            Assert.Equal(3, args.Count);
+            Assert.Equal(new[] { "REG", "'A1'" }, args[0]);
+            Assert.Equal(new[] { "Year", "{2020;2021}" }, args[1]);
+            Assert.Equal(new[] { "\"x y\"" }, args[2]);
+        }
+
+        [Fact]
+        public void Versions_StructureAndDateParameters()
+        {
+            var versions = new MSHVersions(new MShFullModel());
+            versions.MSHVersions_DefStructure();
+            Assert.Equal(15, versions.AttrList.Count);
+            Assert.Equal("ParametersJson", versions.AttrList[14].ObjCode);
+            Assert.Equal(new[] { 1, 2, 3, 6, 7 }, versions.AttrList.Select((a, i) => (a, i)).Where(x => x.a.ObjectValType == "DATE").Select(x => x.i));
+
+            var value = new MShDicValue { ValCode = "1", AttrVals = new object[15] };
+            value.AttrVals[0] = "План";
+            value.AttrVals[1] = new DateTime(2024, 3, 1);
+            value.AttrVals[2] = "45000";
+            value.AttrVals[4] = "45000";
+            Assert.True(versions.NormalizeValueDateAttributes(value, out string err));
+            Assert.Null(err);
+            Assert.Equal(new DateTime(2024, 3, 1).ToOADate(), value.AttrVals[1]);
+            Assert.Equal(45000d, value.AttrVals[2]);
+            Assert.Equal("45000", value.AttrVals[4]);
+
+            value.AttrVals[3] = "не дата";
+            Assert.False(versions.NormalizeValueDateAttributes(value, out err));
+            Assert.Contains("Параметр 2 (дата)", err);
+        }
+
+        [Fact]
+        public void SQLiteProvider_BindsPositionalParameters()
+        {
+            MShIDbProvider provider = ZenviVoDbProviderFactory.Create(MShDbEngine.SQLite);
+            using (DbConnection conn = provider.CreateConnection(provider.BuildConnectionString(":memory:")))
+            {
+                conn.Open();
+                using (DbCommand cmd = conn.CreateCommand())
+                {
+                    cmd.CommandText = provider.TransformSql("CREATE TABLE T (Code COUNTER, Name TEXT(255))");
+                    cmd.ExecuteNonQuery();
+                    cmd.CommandText = "INSERT INTO T (Code, Name) VALUES (?, ?)";
+                    foreach (object v in new object[] { 7, "a?b" })
+                    {
+                        DbParameter p = provider.CreateParameter();
+                        p.Value = v;
+                        cmd.Parameters.Add(p);
+                    }
+                    cmd.ExecuteNonQuery();
+                    cmd.Parameters.Clear();
+                    cmd.CommandText = "SELECT Name || '?' FROM T WHERE Code = ?";
+                    DbParameter c = provider.CreateParameter();
+                    c.Value = 7;
+                    cmd.Parameters.Add(c);
+                    Assert.Equal("a?b?", cmd.ExecuteScalar());
+                }
+                var table = new DataTable();
+                Assert.Equal(0, provider.FillDataTable(conn, "SELECT Code, Name FROM T", table, out string err));
+                Assert.Equal("a?b", table.Rows[0]["Name"]);
+            }
+        }
+    }
+}
