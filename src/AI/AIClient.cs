@@ -452,7 +452,8 @@ namespace ElveBex.AI
                 ["messages"] = messages
             };
             if (request.Temperature != null) body["temperature"] = request.Temperature;
-            if (!TokenMinimizationEnabled) body["max_tokens"] = MaximumGenerationTokens;
+            if (request.MaxTokens.HasValue) body["max_tokens"] = request.MaxTokens.Value;
+            else if (!TokenMinimizationEnabled) body["max_tokens"] = MaximumGenerationTokens;
             if (!string.IsNullOrWhiteSpace(request.ReasoningEffort)) body["reasoning_effort"] = request.ReasoningEffort;
             if (ThinkingEnabled) body["thinking"] = new JObject { ["type"] = "enabled" };
             if (request.Tools != null && request.Tools.Count > 0)
@@ -509,7 +510,7 @@ namespace ElveBex.AI
 
         private Task<WireCompletion> SendCompletionAsync(AIChatRequest request, JArray messages, CancellationToken cancellationToken)
         {
-            return SendCompletionAsync(request, messages, cancellationToken, config.PreferStreamingResponses);
+            return SendCompletionAsync(request, messages, cancellationToken, config.PreferStreamingResponses || request.Stream);
         }
 
         /// <summary>

@@ -86,12 +86,10 @@ namespace ElveBex.AI
         {
             box.SelectionStart = position;
             box.SelectionLength = 0;
-            using (var font = new Font(box.Font, style))
-            {
-                box.SelectionFont = font;
-                box.SelectionColor = color;
-                box.SelectedText = text;
-            }
+            // Not disposed: the box may keep using the font object for the inserted text.
+            box.SelectionFont = new Font(box.Font, style);
+            box.SelectionColor = color;
+            box.SelectedText = text;
             // The caret ends after the inserted text; the box may store a line break as one char.
             int end = box.SelectionStart;
             box.SelectionFont = box.Font;
@@ -162,12 +160,9 @@ namespace ElveBex.AI
         {
             box.SelectionStart = box.TextLength;
             box.SelectionLength = 0;
-            using (var font = new Font(FontFamily.GenericMonospace, box.Font.Size))
-            {
-                box.SelectionFont = font;
-                box.SelectionColor = color;
-                box.SelectedText = text;
-            }
+            box.SelectionFont = new Font(FontFamily.GenericMonospace, box.Font.Size);
+            box.SelectionColor = color;
+            box.SelectedText = text;
             box.SelectionFont = box.Font;
             box.SelectionColor = box.ForeColor;
         }

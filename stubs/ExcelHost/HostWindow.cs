@@ -94,8 +94,8 @@ namespace ExcelHost
         {
             Excel.Range cell = Cell(row, col);
             if (cell == null) return;
-            if (!host.Application.RaiseSheetBeforeDoubleClick(cell)) grid.BeginEdit(true);
-            RefreshAll();
+            if (host.Application.RaiseSheetBeforeDoubleClick(cell)) RefreshAll();
+            else grid.BeginEdit(true);
         }
 
         /// <summary>Right-click: Excel raises SheetBeforeRightClick, then shows the "Cell" context menu the add-in built.</summary>

@@ -7,6 +7,7 @@ using ElveBex.DraroTro;
 using ElveBex.MSHData;
 using ElveBex.ZENVIVOData;
 using Xunit;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace ElveBex.Tests
 {
@@ -77,13 +78,52 @@ namespace ElveBex.Tests
             var either = Op("OR", Op("STARTWITH", Dim(0), Const("B")), Op("IDENTICAL", Dim(4000), Const("A1")));
             Assert.Equal(new[] { "B", "A11" }, Limit(model, new SelectionRule { OperationType = "EXPRESSION", FltrExpression = either }));
 
-            // Arithmetic on the element: (Pop - 100) * 2 >= 400 holds for A (500) only.
+            // Arithmetic on the element: (Pop - 100) * 2 >= 400 holds for A1 (300) and A (500).
             var sel = new MShSelection("REG") { Status = model.Model.Dictionaries["REG"].Values.Select((v, i) => (i, v.ValCode)).ToList() };
             var err = new ZenviVoError();
             var calc = Op("GE", Op("MULTIPLY", Op("MINUS", Dim(1000), Const("100")), Const("2")), Const("400"));
             calc.FilterExpressionInit(model, new ZENVIVOIncomeDics(model, new List<MShSelection> { sel }, (null, null), (null, null)), err);
-            Assert.Equal(new object[] { false, false, true, false, false }, Enumerable.Range(0, 5).Select(i => calc.Result(i)));
+            Assert.Equal(new object[] { false, true, true, false, false }, Enumerable.Range(0, 5).Select(i => calc.Result(i)));
             Assert.Equal(0, err.ErrCode);
+        }
+
+        [Fact]
+        public void AreaDataLoad_WritesRowsIntoCells_AndCountsRejectedRows()
+        {
+            var model = RegModel();
+            string measCode = Properties.Settings.Default.MeasuresCode;
+            var meas = new MShDictionary { ObjCode = measCode, IsLoaded = true };
+            foreach (var m in new[] { "1", "2" })
+                meas.Values.Add(new MShDicValue { ValCode = "m" + m, AttrVals = new object[] { null, null, "AR", null, null, null, "P" + m }, HierLinks = new (bool, string, long)[0] });
+            model.Model.Measures = meas;
+            model.Model.Dictionaries[measCode] = meas;
+            var area = new MShArea { ObjCode = "AR", ObjName = "Area", FModel = model };
+            area.AxisX.Dics.Add(new DicSelFrm { Selection = new MShSelection("REG", new SelectionRule { OperationType = "LIST", Values = new List<string> { "A", "B" } }) });
+            area.AxisY.Dics.Add(new DicSelFrm { Selection = new MShSelection(measCode, new SelectionRule()) });
+            foreach (var d in area.AxisX.Dics.Concat(area.AxisY.Dics)) d.Selection.limit(model);
+            area.ExecData = new MShAreaExecData();
+            area.ExecData.ArData = new MShDataTable(area);
+            area.ExecData.Rng = new MShRange(area, 0, false);
+
+            Excel.Workbook book = new Excel.Application().Workbooks.Add();
+            Excel.Worksheet ws = book.Sheets[1];
+            ws.Cells[1, 1].Value = 1;        // A / m1
+            ws.Cells[1, 2].Formula = "=1+1"; // A / m2
+            ws.Cells[2, 1].Value = 99;       // B / m1
+            var rows = new List<object[]> {
+                new object[] { "A", "P1", 10 }, new object[] { "A", "P2", 7 }, new object[] { "B", "P1", 20 },
+                new object[] { "C", "P1", 5 }, new object[] { "A", "P3", 1 } };
+            var onlyA = new Dictionary<(string, string), MShSelection> { { ("AR", "REG"), new MShSelection("REG", "A") } };
+            var missing = new List<object[]>();
+            var res = area.SetMeasureData(ws, true, onlyA, (rows, null), new List<string> { "REG", measCode, "#MSHDataField#" },
+                false, out string err, missing, new List<object[]>(), new List<object[]>());
+
+            Assert.Equal((2, 1, 1, 1), res);
+            Assert.NotNull(err);
+            Assert.Equal(new[] { rows[3], rows[4] }, missing);
+            Assert.Equal(10d, Convert.ToDouble(ws.Cells[1, 1].Value));
+            Assert.Equal("=1+1", ws.Cells[1, 2].Formula);
+            Assert.Equal(99d, Convert.ToDouble(ws.Cells[2, 1].Value));
         }
 
         [Fact]

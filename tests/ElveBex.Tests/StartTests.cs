@@ -15,8 +15,11 @@ namespace ElveBex.Tests
         [Fact]
         public void AddIn_StartsInHost_LoadsParameters_SetsRibbon_AndHandlesExcelEvents()
         {
-            string savedRole = Properties.Settings.Default.Role;
-            Properties.Settings.Default.Role = "Modeller";
+            var settings = Properties.Settings.Default;
+            string savedRole = settings.Role, savedPathLog = settings.PathLog;
+            string logDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ElveBexStartLogs");
+            settings.Role = "Modeller";
+            settings.PathLog = logDir; // a set PathLog is not saved back at start
             try
             {
                 var app = new Excel.Application();
@@ -33,8 +36,8 @@ namespace ElveBex.Tests
                 Assert.Equal(app.Version, addIn.OfficeVersion);
                 // parameters loaded from the settings, logging configured
                 Assert.Equal("Modeller", addIn.ClntParameters.Role);
-                Assert.False(string.IsNullOrEmpty(addIn.ClntParameters.PathLog));
-                Assert.Equal(addIn.ClntParameters.PathLog, NLog.LogManager.Configuration.Variables["ZENVIVOLogDir"].Render(NLog.LogEventInfo.CreateNullEvent()));
+                Assert.Equal(logDir, addIn.ClntParameters.PathLog);
+                Assert.Equal(logDir, NLog.LogManager.Configuration.Variables["ZENVIVOLogDir"].Render(NLog.LogEventInfo.CreateNullEvent()));
                 Assert.NotNull(addIn.RepositoryDev.Model);
                 // ribbon: labels from MShRibbon.resx, sub-menus built at start, groups set for a Modeller without a model workbook
                 Assert.Equal("Навигатор", ribbon.ModPanelButton.Label);
@@ -56,7 +59,8 @@ namespace ElveBex.Tests
             }
             finally
             {
-                Properties.Settings.Default.Role = savedRole;
+                settings.Role = savedRole;
+                settings.PathLog = savedPathLog;
             }
         }
     }

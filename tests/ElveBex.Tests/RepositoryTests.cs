@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.IO;
+using System.Linq;
+using ElveBex.DraroTro;
+using Microsoft.Office.Tools.Excel;
+using Xunit;
+using Excel = Microsoft.Office.Interop.Excel;
+using MShError = ElveBex.DraroTro.ZenviVoError;
+using MShObject = ElveBex.DraroTro.ZenviVoObject;
+using MShSheet = ElveBex.DraroTro.ZenviVoSheet;
+using MSHRepository = ElveBex.DraroTro.ZENVIVORepository;
+
+namespace ElveBex.Tests
+{
+    /// <summary>
+    /// The one add-in of the test process (VSTO allows one per process, Globals): started once, the way
+    /// StartTests starts it, and pointed at the test's repository and servers by its client parameters.
+    /// </summary>
+    internal static class TestAddIn
+    {
+        private static readonly object Gate = new object();
+
+        public static ThisAddIn Get()
+        {
+            lock (Gate)
+            {
+                if (Globals.ThisAddIn == null)
+                {
+                    var app = new Excel.Application();
+                    app.Workbooks.Add();
+                    var addIn = new ThisAddIn(new ApplicationFactory(app), null);
+                    addIn.RunInitialize();
+                    addIn.RunInitializeDataBindings();
+                    new MShRibbon();
+                    addIn.RunFinishInitialization();
+                }
+                return Globals.ThisAddIn;
+            }
+        }
+
+        public static string RepoRoot()
+        {
+            var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(TestAddIn).Assembly.Location));
+            while (!File.Exists(Path.Combine(dir.FullName, "ElveBex.sln"))) dir = dir.Parent;
+            return dir.FullName;
+        }
+
+        /// <summary>A new repository made from src/Repository/Repository.sql, set as the add-in's repository.</summary>
+        public static ThisAddIn WithNewRepository()
+        {
+            ThisAddIn addIn = Get();
+            string file = Path.Combine(Path.GetTempPath(), "ElveBexRepo_" + Guid.NewGuid().ToString("N") + ".sqlite");
+            using (DbConnection con = new MShSQLiteDbProvider().CreateConnection("Data Source=" + file))
+            {
+                con.Open();
+                using (DbCommand cmd = con.CreateCommand())
+                {
+                    cmd.CommandText = File.ReadAllText(Path.Combine(RepoRoot(), "src", "Repository", "Repository.sql"));
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            string err = null;
+            addIn.Loader.CloseDB(ref err);
+            addIn.ClntParameters.RepositoryDBType = "SQLite";
+            addIn.ClntParameters.RepositoryFile = file;
+            addIn.Loader.ConnectionsSet();
+            addIn.RepositoryStructureSet();
+            return addIn;
+        }
+    }
+
+    /// <summary>The repository job: the schema shipped as SQL carries a model through the program's own loader.</summary>
+    [Collection("ThisAddIn")]
+    public class RepositoryTests
+    {
+        private static List<string> Describe(MShFullModel model)
+            => model.Model.General.Values.Select(v => string.Join("|", v.AttrVals[0], v.AttrVals[1], v.GetGnType(), v.GetGnIdnt(),
+                   model.Model.GetGnIdntByCode(v.GetGnParent()))).OrderBy(s => s).ToList();
+
+        [Fact]
+        public void EmptyRepository_LoadsVersionsAndRootObjects()
+        {
+            ThisAddIn addIn = TestAddIn.WithNewRepository();
+
+            Assert.Equal(0, addIn.RepositoryAdmin.Versions.VersionsLoad("RUS", out string err));
+            Assert.Null(err);
+            MShDicValue dev = Assert.Single(addIn.RepositoryAdmin.Versions.Values);
+            Assert.Equal(("0", "Базовая версия"), (dev.ValCode, dev.ValName));
+
+            Assert.Equal(0, addIn.RepositoryDev.Repository_ReLoad(out err));
+            List<MShDicValue> general = addIn.RepositoryDev.Model.General.Values;
+            Assert.Equal(new[] { "1", "2", "3", "4", "5" }, general.Select(v => v.ValCode).OrderBy(c => c));
+            Assert.All(general, v => Assert.Null(v.GetGnParent()));
+            Assert.Equal((int)MSHGnTypes.SystemFolder, general.Single(v => v.ValCode == Properties.Settings.Default.ModelCode).GetGnType());
+            Assert.Equal("Показатели", addIn.RepositoryDev.Model.Measures.ObjName);
+            Assert.Empty(addIn.RepositoryDev.Model.Measures.Values);
+        }
+
+        /// <summary>A workbook BOOK with sheet SHEET holding area AREA, made as the navigator makes them (not saved).</summary>
+        internal static (MShDicValue Sheet, MShDicValue Area) NewSheetWithArea(MSHRepository repo)
+        {
+            MSHGeneralObjects general = repo.Model.General;
+            MShDicValue book = general.GnValueCreate(MSHGnTypes.Workbook, out MShError e);
+            Assert.Equal(0, e.ErrCode);
+            MShDicValue sheet = general.GnValueCreate(MSHGnTypes.Worksheet, out e, book.ValCode);
+            Assert.Equal(0, e.ErrCode);
+            MShDicValue area = general.GnValueCreate(MSHGnTypes.Area, out e, sheet.ValCode);
+            Assert.Equal(0, e.ErrCode);
+            foreach ((MShDicValue v, string name) in new[] { (book, "BOOK"), (sheet, "SHEET"), (area, "AREA") })
+                Assert.Equal(0, general.GnValueEditDescription(new MShObject { ObjCode = v.ValCode, ObjName = name.ToLower(), ObjFullName = name + " плана", FormulaIdent = name }, out _).ErrCode);
+            return (sheet, area);
+        }
+
+        [Fact]
+        public void ModelSavedByTheProgram_ReloadsTheSame()
+        {
+            ThisAddIn addIn = TestAddIn.WithNewRepository();
+            MSHRepository repo = addIn.RepositoryDev;
+            Assert.Equal(0, repo.Repository_ReLoad(out string err));
+            (MShDicValue sheet, MShDicValue area) = NewSheetWithArea(repo);
+
+            Assert.True(0 == repo.Model.General.SaveAllGnObjectsOpn(out err), err);
+            Assert.True(long.Parse(area.ValCode) < 1000, "the repository gives saved objects their codes");
+            List<string> saved = Describe(repo);
+
+            Assert.Equal(0, repo.Repository_ReLoad(out err));
+            Assert.Equal(saved, Describe(repo));
+            Assert.Contains("book|BOOK плана|2|BOOK|MODEL", saved);
+            Assert.Contains("sheet|SHEET плана|4|SHEET|BOOK", saved);
+            Assert.Contains("area|AREA плана|9|AREA|SHEET", saved);
+
+            // the sheet loads with its area and the area's dictionaries (the measures on X) that the save wrote
+            Assert.True(0 == addIn.Loader.LoadSheetOpn2(repo, sheet.ValCode, out MShSheet loaded, out err), err);
+            MShArea loadedArea = Assert.Single(loaded.Areas);
+            Assert.Equal(area.ValCode, loadedArea.ObjCode);
+            Assert.Equal(Properties.Settings.Default.MeasuresCode, Assert.Single(loadedArea.AxisX.Dics).Selection.DicCode);
+        }
+    }
+}

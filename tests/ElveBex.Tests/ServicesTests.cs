@@ -1,0 +1,182 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using ElveBex.DraroTro;
+using ElveBex.Manuals;
+using Newtonsoft.Json.Linq;
+using Npgsql;
+using Xunit;
+using MSHRepository = ElveBex.DraroTro.ZENVIVORepository;
+
+namespace ElveBex.Tests
+{
+    /// <summary>
+    /// The services the jobs talk to: the storage on the PostgreSQL named by ELVEBEX_PG, and each client
+    /// against its stand-in server (stubs/*/server.py) started here on a free 127.0.0.1 port.
+    /// </summary>
+    [Collection("ThisAddIn")]
+    public class ServicesTests
+    {
+        private sealed class Server : IDisposable
+        {
+            private readonly Process process;
+            public readonly string Url;
+
+            public Server(string stub, string args)
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                Url = "http://127.0.0.1:" + port;
+                process = Process.Start(new ProcessStartInfo("python3",
+                    "\"" + Path.Combine(TestAddIn.RepoRoot(), "stubs", stub, "server.py") + "\" " + port + " " + args)
+                { UseShellExecute = false });
+                for (int i = 0; i < 100; i++, Thread.Sleep(100))
+                    try { using (new TcpClient("127.0.0.1", port)) return; } catch (SocketException) { }
+                throw new TimeoutException(stub + " did not start");
+            }
+
+            public void Dispose()
+            {
+                if (!process.HasExited) process.Kill();
+                process.Dispose();
+            }
+        }
+
+        [Fact]
+        public void WebService_TableSentByApiClient_ComesBackThroughGetDataCascade()
+        {
+            TestAddIn.Get();
+            using (var server = new Server("WebService", "--user planner --password secret"))
+            {
+                APIClient.SetLoginParameters(server.Url, "planner", "secret");
+                var table = new DataTable();
+                table.Columns.Add("Region");
+                table.Columns.Add("Sales", typeof(int));
+                table.Rows.Add("North", 15);
+                table.Rows.Add("South", 20);
+
+                Assert.Equal(0, APIClient.SendTable("plan/sales", "Rows", "{\"Source\":\"ElveBex\"}",
+                    new List<(string, string)> { ("VrCode", "3"), ("TaskCode", "T1") }, out JObject answer, table, out string err));
+                Assert.NotNull(answer);
+
+                var columns = new List<(string Name, MShDictionary Dict, bool IsRefKey, string ExclPref)> { ("Region", null, false, null), ("Sales", null, false, null) };
+                var data = new List<object[]>();
+                Assert.Equal(0, APIClient.GetDataCascade("plan/sales", ("VrCode", "3"), "Rows", ref columns, null, data, out err));
+                Assert.Equal(new[] { "North|15", "South|20" }, data.Select(r => string.Join("|", r)));
+
+                // the answer belongs to another version: refused
+                Assert.Equal(9009, APIClient.GetDataCascade("plan/sales", ("VrCode", "4"), "Rows", ref columns, null, new List<object[]>(), out err));
+                // a path never posted is an empty table
+                Assert.Equal(0, APIClient.GetJArray("plan/other", out JArray empty, out err));
+                Assert.Empty(empty);
+            }
+        }
+
+        [Fact]
+        public void PyWebService_RunsTheNamedProgramOnTheData_AndReturnsItsResult()
+        {
+            ThisAddIn addIn = TestAddIn.Get();
+            using (var server = new Server("PyWebService", ""))
+            {
+                addIn.ClntParameters.baseUrlPython = server.Url;
+                addIn.ClntParameters.IsReqUsrNmPsswPy = false;
+                var body = new { PyData = "{\"SALES\":{\"North\":1.5}}", PySels = "{}", PyAxisElem = "{}", PyPrgText = (string)null };
+
+                Assert.Equal(0, RestAPIWebPy.RestPostContent("newtask/echo", body, out JToken task, out string err));
+                JToken result = Result(task.Value<string>("TaskID"));
+                Assert.Equal(1, result.Value<int>("Status"));
+                Assert.Equal(1.5, (double)result["Result"]["SALES"]["North"]);
+
+                Assert.Equal(0, RestAPIWebPy.RestPostContent("newtask/nosuchprogram", body, out task, out err));
+                Assert.Equal(-4, Result(task.Value<string>("TaskID")).Value<int>("Status"));
+            }
+        }
+
+        private static JToken Result(string taskId)
+        {
+            for (int i = 0; i < 100; i++, Thread.Sleep(100))
+            {
+                Assert.Equal(0, RestAPIWebPy.RestGetContent("gettaskresult/" + taskId, out object content, out string err, "JSON"));
+                if (((JToken)content).Value<int>("Status") != 0) return (JToken)content;
+            }
+            throw new TimeoutException("task " + taskId);
+        }
+
+        [Fact]
+        public void WikiJs_ListsSearchesAndOpensPages()
+        {
+            string pages = Path.Combine(Path.GetTempPath(), "ElveBexWiki_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(pages, "guide"));
+            File.WriteAllText(Path.Combine(pages, "guide", "areas.md"), "# Области\nКак строить области данных\nОбласть держит показатели.");
+            File.WriteAllText(Path.Combine(pages, "start.md"), "# Начало работы\nПервые шаги\nОткройте навигатор.");
+            using (var server = new Server("WikiJs", "--pages \"" + pages + "\" --token t0k"))
+            {
+                var wiki = new WikijsConnection { BaseUrl = server.Url, ApiToken = "t0k" };
+                List<WikiPageListItem> list = wiki.GetPagesAsync("ru").GetAwaiter().GetResult();
+                Assert.Equal(new[] { "Начало работы", "Области" }, list.Select(p => p.Title));
+
+                WikiPageListItem hit = Assert.Single(wiki.SearchPagesAsync("показатели", "ru").GetAwaiter().GetResult());
+                Assert.Equal("guide/areas", hit.Path);
+                WikiPageDetail page = wiki.GetPageAsync(hit, "ru").GetAwaiter().GetResult();
+                Assert.Contains("Область держит показатели.", page.Content);
+
+                var stranger = new WikijsConnection { BaseUrl = server.Url, ApiToken = "wrong" };
+                Assert.ThrowsAny<Exception>(() => stranger.GetPagesAsync("ru").GetAwaiter().GetResult());
+            }
+        }
+
+        [Fact]
+        public void Storage_OnPostgreSql_WritesAndReadsBackAnAreasValues()
+        {
+            string pg = Environment.GetEnvironmentVariable("ELVEBEX_PG");
+            if (string.IsNullOrEmpty(pg)) return; // CI sets it (.ci/run)
+            using (var con = new NpgsqlConnection(pg))
+            {
+                con.Open();
+                using (var cmd = new NpgsqlCommand("DROP SCHEMA IF EXISTS elvebex_test CASCADE; CREATE SCHEMA elvebex_test", con))
+                    cmd.ExecuteNonQuery();
+            }
+            ThisAddIn addIn = TestAddIn.WithNewRepository();
+            addIn.ClntParameters.DBConParameters.RemoveAll(c => c.DBCode == "PG");
+            addIn.ClntParameters.DBConParameters.Add(new ZenviVoBDConnectParameters { DBCode = "PG", TypeDB = "PostgreSQL", ConString = pg + ";Search Path=elvebex_test" });
+            MSHRepository repo = addIn.RepositoryDev;
+            Assert.Equal(0, repo.Repository_ReLoad(out string err));
+            (MShDicValue sheet, MShDicValue area) = RepositoryTests.NewSheetWithArea(repo);
+            repo.Model.Measures.Values.Add(new MShDicValue
+            {
+                ValCode = "77", ValName = "Продажи", HierLinks = new (bool, string, long)[0],
+                AttrVals = new object[] { "Продажи", "Продажи", area.ValCode, sheet.ValCode, "BOOK", "SHEET", "SALES", "DOUBLE", 10, null, null }
+            });
+            repo.Storage.DBCode = "PG";
+            Assert.Equal(0, repo.Storage.SaveStorageSetup(out err));
+
+            Assert.True(0 == repo.Storage.UpdateStorageStructureOpn(repo, out err), err);
+            using (addIn.ExternalDB.OpenDB("PG", null, out int rc, out err))
+            {
+                Assert.Equal(0, rc);
+                var values = new DataTable();
+                values.Columns.Add("VrCode", typeof(int));
+                values.Columns.Add("ScenCode", typeof(int));
+                values.Columns.Add("AreaCode");
+                values.Columns.Add("SALES", typeof(double));
+                values.Rows.Add(0, 1, area.ValCode, 12.5);
+                values.Rows.Add(0, 2, area.ValCode, 7.0);
+                Assert.True(0 == addIn.ExternalDB.DtSaveDB("PG", "MSHAREA", "select VrCode, ScenCode, AreaCode, SALES from MSHAREA where 0 = 1", values, out err), err);
+                string close = null;
+                addIn.ExternalDB.CloseDB("PG", ref close);
+            }
+
+            Assert.True(0 == repo.Storage.LoadStorageMeasData(repo, "1", "SALES", out DataTable back, out err), err);
+            Assert.Equal(1, back.Rows.Count);
+            Assert.Equal(12.5, Convert.ToDouble(back.Rows[0]["SALES"]));
+        }
+    }
+}
