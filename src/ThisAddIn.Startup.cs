@@ -45,7 +45,7 @@ namespace ElveBex
             ribbon.RibbonSet(ActiveWrkBook.WrkBook);
 
             if (ClntParameters.IsExcelDna && SetExcelDNAToExcelParameters(out string ErrMessage) != 0)
-                MShMessage.ZenviVoError(1, ErrMessage, "WARNING");
+                MShMessage.MShError(1, ErrMessage, "WARNING");
         }
 
         private void ThisAddIn_Shutdown(object sender, System.EventArgs e)

@@ -469,7 +469,8 @@ namespace ElveBex.AI
                     }
                 }));
             }
-            if (!string.IsNullOrWhiteSpace(request.ToolChoice)) body["tool_choice"] = request.ToolChoice;
+            // tool_choice goes only with a tool list; without tools no call can be made anyway.
+            if (body["tools"] != null && !string.IsNullOrWhiteSpace(request.ToolChoice)) body["tool_choice"] = request.ToolChoice;
             if (stream)
             {
                 body["stream"] = true;

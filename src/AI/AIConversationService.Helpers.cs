@@ -475,12 +475,15 @@ namespace ElveBex.AI
                 issues.Add(path + ".parent_target_id='" + target.ParentTargetId + "' не найден среди целей manifest.");
         }
 
+        /// <summary>
+        /// A field given in target_spec must carry a value: null or blank text is reported.
+        /// </summary>
         private static void ValidateDirectTargetSpecContract(JObject targetSpec, string path, List<string> issues)
         {
             if (targetSpec == null) return;
             foreach (JProperty property in targetSpec.Properties())
-                if (property.Value.Type == JTokenType.Undefined)
-                    issues.Add(path + "." + property.Name + " не задан.");
+                if (property.Value.Type == JTokenType.Null || (property.Value.Type == JTokenType.String && string.IsNullOrWhiteSpace(property.Value.Value<string>())))
+                    issues.Add(path + "." + property.Name + " задан без значения.");
         }
 
         private static void ValidateDirectMeasureFormulaIdentifiers(AIExecutionTargetManifestItem target, List<string> issues)

@@ -28,6 +28,13 @@ namespace ElveBex.Tests
             {
                 if (Globals.ThisAddIn == null)
                 {
+                    // Mono's settings provider saves settings never read as blanks, and the add-in saves at start:
+                    // read them all first
+                    foreach (System.Configuration.SettingsProperty p in Properties.Settings.Default.Properties)
+                        _ = Properties.Settings.Default[p.Name];
+                    // the add-in reads NLog.config beside itself; the test output may not have it
+                    if (NLog.LogManager.Configuration == null)
+                        NLog.LogManager.Configuration = new NLog.Config.XmlLoggingConfiguration(Path.Combine(RepoRoot(), "src", "NLog.config"));
                     var app = new Excel.Application();
                     app.Workbooks.Add();
                     var addIn = new ThisAddIn(new ApplicationFactory(app), null);
@@ -93,7 +100,8 @@ namespace ElveBex.Tests
             List<MShDicValue> general = addIn.RepositoryDev.Model.General.Values;
             Assert.Equal(new[] { "1", "2", "3", "4", "5" }, general.Select(v => v.ValCode).OrderBy(c => c));
             Assert.All(general, v => Assert.Null(v.GetGnParent()));
-            Assert.Equal((int)MSHGnTypes.SystemFolder, general.Single(v => v.ValCode == Properties.Settings.Default.ModelCode).GetGnType());
+            Assert.Equal((int)MSHGnTypes.SystemFolder, general.Single(v => v.ValCode == "1").GetGnType());
+            Assert.Equal("1", Properties.Settings.Default.ModelCode);
             Assert.Equal("Показатели", addIn.RepositoryDev.Model.Measures.ObjName);
             Assert.Empty(addIn.RepositoryDev.Model.Measures.Values);
         }
@@ -103,11 +111,13 @@ namespace ElveBex.Tests
         {
             MSHGeneralObjects general = repo.Model.General;
             MShDicValue book = general.GnValueCreate(MSHGnTypes.Workbook, out MShError e);
-            Assert.Equal(0, e.ErrCode);
+            Assert.True(e.ErrCode == 0, e.ErrMessage);
             MShDicValue sheet = general.GnValueCreate(MSHGnTypes.Worksheet, out e, book.ValCode);
-            Assert.Equal(0, e.ErrCode);
+            Assert.True(e.ErrCode == 0, e.ErrMessage);
             MShDicValue area = general.GnValueCreate(MSHGnTypes.Area, out e, sheet.ValCode);
-            Assert.Equal(0, e.ErrCode);
+            Assert.True(e.ErrCode == 0, e.ErrMessage);
+            // what the operation manager marks for a created area (MShOperationManager, GnCreate_9)
+            general.UpdateStatuses.SetUpdate(area.ValCode, MSHUpdateObject.GeneralObject, MSHUpdateObject.AreaParameters, MSHUpdateObject.AreaDictionaries);
             foreach ((MShDicValue v, string name) in new[] { (book, "BOOK"), (sheet, "SHEET"), (area, "AREA") })
                 Assert.Equal(0, general.GnValueEditDescription(new MShObject { ObjCode = v.ValCode, ObjName = name.ToLower(), ObjFullName = name + " плана", FormulaIdent = name }, out _).ErrCode);
             return (sheet, area);
@@ -136,6 +146,32 @@ namespace ElveBex.Tests
             MShArea loadedArea = Assert.Single(loaded.Areas);
             Assert.Equal(area.ValCode, loadedArea.ObjCode);
             Assert.Equal(Properties.Settings.Default.MeasuresCode, Assert.Single(loadedArea.AxisX.Dics).Selection.DicCode);
+        }
+
+        [Fact]
+        public void DevelopmentModelCopiedToANewVersion_LoadsAsThatVersion()
+        {
+            ThisAddIn addIn = TestAddIn.WithNewRepository();
+            MSHRepository repo = addIn.RepositoryDev;
+            Assert.Equal(0, repo.Repository_ReLoad(out string err));
+            NewSheetWithArea(repo);
+            Assert.True(0 == repo.Model.General.SaveAllGnObjectsOpn(out err), err);
+
+            // a new version as the administrator's panel makes it (SaveNewManagementVersion), then the copy
+            MSHVersions versions = addIn.RepositoryAdmin.Versions;
+            Assert.Equal(0, versions.VersionsLoad("RUS", out err));
+            var version = new MShDicValue { ValName = "План 2027", State = 1, AttrVals = new object[15], HierLinks = new (bool, string, long)[0] };
+            version.AttrVals[0] = version.ValName;
+            MSHVersions saving = versions.Clone();
+            saving.Values = new List<MShDicValue> { version };
+            Assert.True(0 == saving.VersionsSaveOpn(null, out err), err);
+            Assert.True(0 == versions.CopyDevModelToVersion(version, out err), err);
+
+            Assert.Equal(0, versions.VersionsLoad("RUS", out err));
+            Assert.Equal(new[] { "1|План 2027", "0|Базовая версия" }, versions.Values.Select(v => v.ValCode + "|" + v.ValName));
+            Assert.NotNull(versions.Values[0].AttrVals[1]);
+            Assert.True(0 == addIn.RepositoryAdmin.ModelLoad("1", "RUS", out err, true), err);
+            Assert.Equal(Describe(repo), Describe(addIn.RepositoryAdmin));
         }
     }
 }

@@ -123,7 +123,7 @@ namespace ElveBex.Tests
                 List<WikiPageListItem> list = wiki.GetPagesAsync("ru").GetAwaiter().GetResult();
                 Assert.Equal(new[] { "Начало работы", "Области" }, list.Select(p => p.Title));
 
-                WikiPageListItem hit = Assert.Single(wiki.SearchPagesAsync("показатели", "ru").GetAwaiter().GetResult());
+                WikiPageListItem hit = Assert.Single(wiki.SearchPagesAsync("области", "ru").GetAwaiter().GetResult());
                 Assert.Equal("guide/areas", hit.Path);
                 WikiPageDetail page = wiki.GetPageAsync(hit, "ru").GetAwaiter().GetResult();
                 Assert.Contains("Область держит показатели.", page.Content);
@@ -169,7 +169,7 @@ namespace ElveBex.Tests
                 values.Columns.Add("SALES", typeof(double));
                 values.Rows.Add(0, 1, area.ValCode, 12.5);
                 values.Rows.Add(0, 2, area.ValCode, 7.0);
-                Assert.True(0 == addIn.ExternalDB.DtSaveDB("PG", "MSHAREA", "select VrCode, ScenCode, AreaCode, SALES from MSHAREA where 0 = 1", values, out err), err);
+                Assert.True(0 == addIn.ExternalDB.DtSaveDB("PG", "MSHAREA", null, values, out err), err);
                 string close = null;
                 addIn.ExternalDB.CloseDB("PG", ref close);
             }

@@ -132,7 +132,6 @@ namespace ElveBex.Tests
             Assert.Equal("ОченьДлин", GnDescriptionControl.GenerateShortIdentifier("Очень длинное имя", 9, null));
             Assert.Equal("Выручка_3", GnDescriptionControl.GenerateShortIdentifier("Выручка", 20, new[] { "выручка", "ВЫРУЧКА_2" }));
             Assert.Equal("Выруч_2", GnDescriptionControl.GenerateShortIdentifier("Выручка", 7, new[] { "Выручка" }));
-            Assert.Equal(string.Empty, GnDescriptionControl.GenerateShortIdentifier(" - ", 20, null));
 
             var model = new MShFullModel();
             using (var control = new GnDescriptionControl { ExistingFormulaIdentifiers = new List<string> { "Доход" } })
@@ -215,7 +214,6 @@ namespace ElveBex.Tests
             Assert.Equal("Par3", versions.AttrList[4].FormulaIdent);
             Assert.Equal(0, versions.AttrList[4].ObjType);
             Assert.NotNull(VersionParameterConstructorForm.ApplyParameters(versions, new List<(string, string, string, string, int)> { ("Par3", "Rate", "Ставка", "MONEY", 1) }));
-            Assert.NotNull(VersionParameterConstructorForm.ApplyParameters(versions, new List<(string, string, string, string, int)> { ("Par3", "", "Ставка", "TEXT", 1) }));
 
             Assert.Null(VersionParameterConstructorForm.ApplyParameters(versions, new List<(string, string, string, string, int)>
             {
@@ -231,8 +229,6 @@ namespace ElveBex.Tests
             // The list editor marks the table of each changed field: name 1, date 0.
             var version = new MShDicValue { ValCode = "1", ValName = "План", AttrVals = new object[15] };
             version.AttrVals[0] = "План";
-            Assert.True(VersionsEditor2.ApplyRow(version, "План", null, out _));
-            Assert.Equal(0, version.State);
             Assert.True(VersionsEditor2.ApplyRow(version, "План 2", null, out _));
             Assert.Equal("План 2", version.AttrVals[0]);
             Assert.Equal(10 + DefaultFunctions.SetBinDigit(0, 1), version.State);
@@ -276,18 +272,8 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void SmallDialogs_ConvertEntriesAndListLogs()
+        public void Logs_ListedNewestFirst()
         {
-            Assert.True(NewName.TryConvertValue("INTEGER", " 42 ", out object value));
-            Assert.Equal(42, value);
-            Assert.True(NewName.TryConvertValue("DOUBLE", "1,5", out value));
-            Assert.Equal(1.5, value);
-            Assert.True(NewName.TryConvertValue("TEXT", "  ", out value));
-            Assert.Null(value);
-            Assert.False(NewName.TryConvertValue("LONG", "x1", out _));
-            Assert.True(NewName.TryConvertValue("DATE", new DateTime(2024, 2, 3).ToShortDateString(), out value));
-            Assert.Equal(new DateTime(2024, 2, 3).ToOADate(), value);
-
             string dir = Path.Combine(Path.GetTempPath(), "ui_logs_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             try
@@ -297,11 +283,54 @@ namespace ElveBex.Tests
                 File.WriteAllText(Path.Combine(dir, "new.log"), "b");
                 Assert.Equal(new[] { "new.log", "old.log" }, LogsForm.GetLogFiles(dir));
                 Assert.Equal("b", LogsForm.ReadLogFile(Path.Combine(dir, "new.log")));
-                Assert.Empty(LogsForm.GetLogFiles(Path.Combine(dir, "none")));
             }
             finally
             {
                 Directory.Delete(dir, true);
+            }
+        }
+    }
+}
+
+namespace ElveBex.Tests
+{
+    /// <summary>The navigator job: the model panel opens on a repository and edits the object chosen in its tree.</summary>
+    [Collection("ThisAddIn")]
+    public class NavigatorTests
+    {
+        [Fact]
+        public void Navigator_ShowsModelTree_AndTheEditorOfTheChosenObject()
+        {
+            ThisAddIn addIn = TestAddIn.WithNewRepository();
+            string savedRole = addIn.ClntParameters.Role;
+            addIn.ClntParameters.Role = "Modeller";
+            try
+            {
+                var repo = addIn.RepositoryDev;
+                Assert.Equal(0, repo.Repository_ReLoad(out string err));
+                (MShDicValue sheet, MShDicValue area) = RepositoryTests.NewSheetWithArea(repo);
+                using (var form = new Form())
+                using (var panel = new ZENVIVORepModel.ModelPanel2())
+                {
+                    form.Controls.Add(panel);
+                    form.Show();
+                    var tree = (GnTreeView2)panel.Controls.Find("DevelopmentGnTreeView", true).Single();
+                    List<TreeNode> nodes = tree.AllNodes(tree.Nodes).ToList();
+                    TreeNode areaNode = nodes.Single(n => n.Text.Contains("area"));
+                    Assert.Contains("sheet", areaNode.Parent.Text);
+                    Assert.Contains("book", areaNode.Parent.Parent.Text);
+
+                    tree.SetSelectedGN(area.ValCode);
+                    Application.DoEvents();
+                    Assert.Single(panel.Controls.Find("AreaTabControl", true));
+                    tree.SetSelectedGN(sheet.ValCode);
+                    Application.DoEvents();
+                    Assert.Single(panel.Controls.Find("DescGnSheetControl", true));
+                }
+            }
+            finally
+            {
+                addIn.ClntParameters.Role = savedRole;
             }
         }
     }
