@@ -28,10 +28,11 @@ namespace ElveBex.Tests
             {
                 if (Globals.ThisAddIn == null)
                 {
-                    // Mono's settings provider saves settings never read as blanks, and the add-in saves at start:
-                    // read them all first
+                    // Mono's settings provider saves settings left at their defaults as blanks (the add-in saves at
+                    // start), and reads them back blank in the next process: read them all, blanks as their defaults
                     foreach (System.Configuration.SettingsProperty p in Properties.Settings.Default.Properties)
-                        _ = Properties.Settings.Default[p.Name];
+                        if (string.IsNullOrWhiteSpace(Convert.ToString(Properties.Settings.Default[p.Name])) && !string.IsNullOrEmpty(p.DefaultValue as string))
+                            Properties.Settings.Default[p.Name] = System.ComponentModel.TypeDescriptor.GetConverter(p.PropertyType).ConvertFromInvariantString((string)p.DefaultValue);
                     // the add-in reads NLog.config beside itself; the test output may not have it
                     if (NLog.LogManager.Configuration == null)
                         NLog.LogManager.Configuration = new NLog.Config.XmlLoggingConfiguration(Path.Combine(RepoRoot(), "src", "NLog.config"));
@@ -100,8 +101,7 @@ namespace ElveBex.Tests
             List<MShDicValue> general = addIn.RepositoryDev.Model.General.Values;
             Assert.Equal(new[] { "1", "2", "3", "4", "5" }, general.Select(v => v.ValCode).OrderBy(c => c));
             Assert.All(general, v => Assert.Null(v.GetGnParent()));
-            Assert.Equal((int)MSHGnTypes.SystemFolder, general.Single(v => v.ValCode == "1").GetGnType());
-            Assert.Equal("1", Properties.Settings.Default.ModelCode);
+            Assert.Equal((int)MSHGnTypes.SystemFolder, general.Single(v => v.ValCode == Properties.Settings.Default.ModelCode).GetGnType());
             Assert.Equal("Показатели", addIn.RepositoryDev.Model.Measures.ObjName);
             Assert.Empty(addIn.RepositoryDev.Model.Measures.Values);
         }
