@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.Serialization;
 using ElveBex.DraroTro;
 using ElveBex.GeneralObjects;
 using Newtonsoft.Json.Linq;
@@ -16,17 +14,14 @@ namespace ElveBex.Tests
     [Collection("ThisAddIn")]
     public class OperationsTests
     {
-        private static readonly FieldInfo AddInField = typeof(Globals).GetField("_ThisAddIn", BindingFlags.NonPublic | BindingFlags.Static);
-
         /// <summary>
-        /// Handlers read the development model from Globals.ThisAddIn.RepositoryDev: a fresh repository
-        /// (its registry filled by the registrars) with folder F1 and user dictionary D1 is put there
-        /// for the call and the previous state is restored after it.
+        /// Handlers read the development model from Globals.ThisAddIn.RepositoryDev: the started add-in gets a
+        /// fresh repository (its registry filled by the registrars) with folder F1 and user dictionary D1 for the
+        /// call, and its own repository back after it.
         /// </summary>
         private static void WithModel(Action<ZENVIVORepository> run)
         {
-            ThisAddIn previous = Globals.ThisAddIn;
-            ThisAddIn addIn = previous ?? (ThisAddIn)FormatterServices.GetUninitializedObject(typeof(ThisAddIn));
+            ThisAddIn addIn = TestAddIn.Get();
             ZENVIVORepository previousRepository = addIn.RepositoryDev;
             var repository = new ZENVIVORepository { Model = new MShModel() };
             repository.Model.MShModel_DefStructue();
@@ -35,13 +30,8 @@ namespace ElveBex.Tests
             repository.Model.General.Values.Add(GeneralValue(repository, "D1", MSHGnTypes.UserDictionary));
             repository.Model.Dictionaries["D1"] = new MShDictionary { ObjCode = "D1", IsLoaded = true };
             addIn.RepositoryDev = repository;
-            AddInField.SetValue(null, addIn);
             try { run(repository); }
-            finally
-            {
-                addIn.RepositoryDev = previousRepository;
-                AddInField.SetValue(null, previous);
-            }
+            finally { addIn.RepositoryDev = previousRepository; }
         }
 
         private static MShDicValue GeneralValue(ZENVIVORepository repository, string code, MSHGnTypes type)

@@ -130,6 +130,13 @@ namespace ElveBex.Tests
             MSHRepository repo = addIn.RepositoryDev;
             Assert.Equal(0, repo.Repository_ReLoad(out string err));
             (MShDicValue sheet, MShDicValue area) = NewSheetWithArea(repo);
+            // a measure of the area, as the measures editor adds it (MShGnOperationsRegistrar, ADD)
+            repo.Model.Measures.Values.Add(new MShDicValue
+            {
+                ValCode = addIn.GetTemporySequenceForObject().ToString(), ValName = "Продажи", State = 1, HierLinks = new (bool, string, long)[0],
+                AttrVals = new object[] { "Продажи", "Продажи, тыс.", area.ValCode, sheet.ValCode, "BOOK", "SHEET", "SALES", "DOUBLE", 10L, "тыс.", null }
+            });
+            repo.Model.General.UpdateStatuses.SetUpdate(area.ValCode, MSHUpdateObject.Measures);
 
             Assert.True(0 == repo.Model.General.SaveAllGnObjectsOpn(out err), err);
             Assert.True(long.Parse(area.ValCode) < 1000, "the repository gives saved objects their codes");
@@ -146,6 +153,9 @@ namespace ElveBex.Tests
             MShArea loadedArea = Assert.Single(loaded.Areas);
             Assert.Equal(area.ValCode, loadedArea.ObjCode);
             Assert.Equal(Properties.Settings.Default.MeasuresCode, Assert.Single(loadedArea.AxisX.Dics).Selection.DicCode);
+            MShDicValue measure = Assert.Single(repo.Model.Measures.Values);
+            Assert.Equal(new[] { "Продажи", "Продажи, тыс.", area.ValCode, sheet.ValCode, "BOOK", "SHEET", "SALES", "DOUBLE", "10", "тыс.", "" },
+                measure.AttrVals.Select(Convert.ToString));
         }
 
         [Fact]

@@ -157,6 +157,9 @@ namespace ElveBex.Tests
             });
             repo.Storage.DBCode = "PG";
             Assert.Equal(0, repo.Storage.SaveStorageSetup(out err));
+            repo.Storage.DBCode = null;
+            Assert.Equal(0, repo.Storage.MSHStorageParametersLoadOpn(out err)); // the setup is kept in the repository
+            Assert.Equal("PG", repo.Storage.DBCode);
 
             Assert.True(0 == repo.Storage.UpdateStorageStructureOpn(repo, out err), err);
             using (addIn.ExternalDB.OpenDB("PG", null, out int rc, out err))

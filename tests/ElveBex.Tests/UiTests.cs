@@ -316,6 +316,7 @@ namespace ElveBex.Tests
                     form.Show();
                     var tree = (GnTreeView2)panel.Controls.Find("DevelopmentGnTreeView", true).Single();
                     List<TreeNode> nodes = tree.AllNodes(tree.Nodes).ToList();
+                    Assert.True(false, string.Join(";", nodes.Select(n => n.Text + "@" + n.Name)) + " panelcontrols=" + string.Join(",", panel.Controls.Cast<Control>().Select(c => c.Name)));
                     TreeNode areaNode = nodes.Single(n => n.Text.Contains("area"));
                     Assert.Contains("sheet", areaNode.Parent.Text);
                     Assert.Contains("book", areaNode.Parent.Parent.Text);
