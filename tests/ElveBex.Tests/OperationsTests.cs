@@ -49,6 +49,10 @@ namespace ElveBex.Tests
         [Fact]
         public void GeneralObjects_CreateFolderUnderParent_AddsObjectAndRecordsPendingOperation()
         {
+            // the add-in's start registers the operations (its repository's registry runs the registrars)
+            MShOperationRegistry started = TestAddIn.Get().RepositoryDev.registryOperations;
+            Assert.NotNull(started.GetOperation(MShUserOperationsRegistrar.ReadDataOperationCode));
+            Assert.NotNull(started.GetOperation(MShAdminOperationsRegistrar.AdminTaskRunOperationCode));
             WithModel(repository =>
             {
                 var manager = new MShOperationManager(repository.registryOperations, null, repository);

@@ -308,7 +308,9 @@ namespace ElveBex.Tests
             {
                 var repo = addIn.RepositoryDev;
                 Assert.Equal(0, repo.Repository_ReLoad(out string err));
-                (MShDicValue sheet, MShDicValue area) = RepositoryTests.NewSheetWithArea(repo);
+                RepositoryTests.NewSheetWithArea(repo);
+                // The panel shows the model as saved in the repository.
+                Assert.True(0 == repo.Model.General.SaveAllGnObjectsOpn(out err), err);
                 using (var form = new Form())
                 using (var panel = new ZENVIVORepModel.ModelPanel2())
                 {
@@ -316,15 +318,14 @@ namespace ElveBex.Tests
                     form.Show();
                     var tree = (GnTreeView2)panel.Controls.Find("DevelopmentGnTreeView", true).Single();
                     List<TreeNode> nodes = tree.AllNodes(tree.Nodes).ToList();
-                    Assert.True(false, string.Join(";", nodes.Select(n => n.Text + "@" + n.Name)) + " panelcontrols=" + string.Join(",", panel.Controls.Cast<Control>().Select(c => c.Name)));
-                    TreeNode areaNode = nodes.Single(n => n.Text.Contains("area"));
-                    Assert.Contains("sheet", areaNode.Parent.Text);
-                    Assert.Contains("book", areaNode.Parent.Parent.Text);
+                    TreeNode areaNode = nodes.Single(n => n.Text == "AREA плана");
+                    Assert.Equal("SHEET плана", areaNode.Parent.Text);
+                    Assert.Equal("BOOK плана", areaNode.Parent.Parent.Text);
 
-                    tree.SetSelectedGN(area.ValCode);
+                    tree.SetSelectedGN(((MShDicValue)areaNode.Tag).ValCode);
                     Application.DoEvents();
                     Assert.Single(panel.Controls.Find("AreaTabControl", true));
-                    tree.SetSelectedGN(sheet.ValCode);
+                    tree.SetSelectedGN(((MShDicValue)areaNode.Parent.Tag).ValCode);
                     Application.DoEvents();
                     Assert.Single(panel.Controls.Find("DescGnSheetControl", true));
                 }
