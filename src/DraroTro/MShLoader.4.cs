@@ -542,7 +542,7 @@ namespace ElveBex.DraroTro
                 {
                     // All link rows for the area are replaced together, X-axis dictionaries first
                     // and then Y.
-                    cmd2.CommandText = "Delete from MSHShtArLinks Where ShtArLinkRef = ?";
+                    cmd2.CommandText = "Delete from MSHShtArLinks Where VersionCode=0 and ShtArLinkRef = ?";
                     var pAreaParam = CreateParameter();
                     pAreaParam.Value = Convert.ToInt32(Ar.ObjCode);
                     cmd2.Parameters.Add(pAreaParam);
@@ -650,7 +650,7 @@ namespace ElveBex.DraroTro
             {
                 try
                 {
-                    cmd.CommandText = "Delete from MSHShtArLinks Where ShtArLinkRef = ?";
+                    cmd.CommandText = "Delete from MSHShtArLinks Where VersionCode=0 and ShtArLinkRef = ?";
                     var pAreaRef = CreateParameter();
                     pAreaRef.Value = Convert.ToInt32(AreaCode);
                     cmd.Parameters.Add(pAreaRef);

@@ -407,10 +407,10 @@ namespace ElveBex.DraroTro
         public List<ZenviVoDicValue> GetDataTables()
         {
             // Selects the children of the group whose code is set in settings, within the
-            // ZenviVoGenHier hierarchy.
+            // MShGenHier hierarchy.
             ZenviVoSelection Sel = new ZenviVoSelection (Model.General.ObjCode,
                 new SelectionRule()
-                    { Action = "TO", OperationType = "CHILDS", IsIcl = false, HierCode = "ZenviVoGenHier",
+                    { Action = "TO", OperationType = "CHILDS", IsIcl = false, HierCode = "MShGenHier",
                       Values = new List<string> { Properties.Settings.Default.GnTableDataGroupCode }
                 });
             Sel.limit(this);

@@ -546,13 +546,13 @@ namespace ElveBex.DraroTro {
 		/// Выдать список наименованных словарных значени из Задания
 		/// </summary>
 		public List<ZenviVoDicValue> GetTaskList(ZenviVoFullModel FModel) {
-			// Selects the children of the task code from settings in the ZenviVoGenHier hierarchy
+			// Selects the children of the task code from settings in the MShGenHier hierarchy
 			// of the General dictionary.
 			var sl = new ZenviVoSelection(FModel.Model.General.ObjCode, new SelectionRule() {
 				Action = "TO",
 				OperationType = "CHILDS",
 				IsIcl = false,
-				HierCode = "ZenviVoGenHier",
+				HierCode = "MShGenHier",
 				Values = new List<string>() { Settings.Default.TaskCode }
 			});
 

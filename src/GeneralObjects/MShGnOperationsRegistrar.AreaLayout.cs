@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using ElveBex.DraroTro;
 using Newtonsoft.Json.Linq;
 
@@ -239,7 +240,8 @@ namespace ElveBex.GeneralObjects
         }
 
         /// <summary>
-        /// Расчетное выражение начинается с '=' и должно иметь сбалансированные скобки и кавычки;
+        /// Расчетное выражение начинается с '=', ссылается на переменные точными идентификаторами (без
+        /// фигурных скобок) и должно иметь сбалансированные скобки и кавычки;
         /// постоянное значение и конструкция HIERARCHY/ИЕРАРХИЯ передаются без '='. Текст
         /// нормализуется обрезкой пробелов по краям.
         /// </summary>
@@ -265,6 +267,13 @@ namespace ElveBex.GeneralObjects
             if (normalizedFormula.Length == 1)
             {
                 errorMessage = "после '=' отсутствует выражение.";
+                return false;
+            }
+
+            Match wrappedVariable = AreaFormulaWrappedVariableRegex.Match(normalizedFormula);
+            if (wrappedVariable.Success)
+            {
+                errorMessage = "переменная задается точным идентификатором без фигурных скобок: '" + wrappedVariable.Value + "'.";
                 return false;
             }
 

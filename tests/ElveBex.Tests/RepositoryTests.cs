@@ -28,14 +28,6 @@ namespace ElveBex.Tests
             {
                 if (Globals.ThisAddIn == null)
                 {
-                    // Mono's settings provider saves settings left at their defaults as blanks (the add-in saves at
-                    // start), and reads them back blank in the next process: read them all, blanks as their defaults
-                    foreach (System.Configuration.SettingsProperty p in Properties.Settings.Default.Properties)
-                        if (string.IsNullOrWhiteSpace(Convert.ToString(Properties.Settings.Default[p.Name])) && !string.IsNullOrEmpty(p.DefaultValue as string))
-                            Properties.Settings.Default[p.Name] = System.ComponentModel.TypeDescriptor.GetConverter(p.PropertyType).ConvertFromInvariantString((string)p.DefaultValue);
-                    // the add-in reads NLog.config beside itself; the test output may not have it
-                    if (NLog.LogManager.Configuration == null)
-                        NLog.LogManager.Configuration = new NLog.Config.XmlLoggingConfiguration(Path.Combine(RepoRoot(), "src", "NLog.config"));
                     var app = new Excel.Application();
                     app.Workbooks.Add();
                     var addIn = new ThisAddIn(new ApplicationFactory(app), null);

@@ -322,12 +322,13 @@ namespace ElveBex.Tests
                     Assert.Equal("SHEET плана", areaNode.Parent.Text);
                     Assert.Equal("BOOK плана", areaNode.Parent.Parent.Text);
 
+                    var editor = (SplitContainer)panel.Controls.Find("DevelopmentSplitContainer", true).Single();
                     tree.SetSelectedGN(((MShDicValue)areaNode.Tag).ValCode);
                     Application.DoEvents();
-                    Assert.Single(panel.Controls.Find("AreaTabControl", true));
+                    Assert.IsType<ZENVIVORepModel.GnAreaControl>(editor.Panel1.Controls.Cast<Control>().Single());
                     tree.SetSelectedGN(((MShDicValue)areaNode.Parent.Tag).ValCode);
                     Application.DoEvents();
-                    Assert.Single(panel.Controls.Find("DescGnSheetControl", true));
+                    Assert.IsType<ZENVIVONavigator.GnSheet.GnSheetControl>(editor.Panel1.Controls.Cast<Control>().Single());
                 }
             }
             finally
