@@ -1,0 +1,117 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using ElveBex.AI;
+using Xunit;
+
+namespace ElveBex.Tests
+{
+    /// <summary>
+    /// The AI jobs from the ribbon: the add-in's one AI runtime talks to the LLM stand-in (stubs/LLM/server.py)
+    /// and reads a knowledge base built from a small source folder; both are made once for the test process.
+    /// </summary>
+    [Collection("ThisAddIn")]
+    public class AiJobsTests
+    {
+        private static Process llm;
+        private static string llmUrl, kbPath, savedAIParameters;
+
+        /// <summary>The add-in on a new repository, its AI settings pointed at the stand-in and the test knowledge base.</summary>
+        internal static ThisAddIn WithAi()
+        {
+            ThisAddIn addIn = TestAddIn.WithNewRepository();
+            if (llm != null) return addIn;
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            llm = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(TestAddIn.RepoRoot(), "stubs", "LLM", "server.py") + "\" " + port) { UseShellExecute = false });
+            llmUrl = "http://127.0.0.1:" + port;
+            for (int i = 0; i < 100; i++)
+            {
+                try { using (new TcpClient("127.0.0.1", port)) break; }
+                catch (SocketException) { Thread.Sleep(50); }
+            }
+
+            string folder = Path.Combine(Path.GetTempPath(), "ebaikb_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(folder, "ai", "contracts"));
+            Directory.CreateDirectory(Path.Combine(folder, "docs"));
+            File.WriteAllText(Path.Combine(folder, "ai", "contracts", "contract_registry.json"),
+                "{\"registry_version\":\"1\",\"contracts\":[{\"contract_id\":\"guide\",\"document_id\":\"docs_guide\"}]}");
+            File.WriteAllText(Path.Combine(folder, "docs", "guide.md"),
+                "# Справочники\n\nСправочник хранит значения измерения. Ключевое слово: квазиоборот.\n\n# Области\n\nОбласть связывает справочники и переменные.\n");
+            Assert.True(SQLiteAIKnowledgeBase.RebuildIndex(folder, "gpt37_20260623", out string err), err);
+            kbPath = Path.Combine(folder, "kb.sqlite");
+
+            savedAIParameters = Properties.Settings.Default.AIParameters;
+            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+            {
+                try { llm.Kill(); } catch (InvalidOperationException) { }
+                Properties.Settings.Default.AIParameters = savedAIParameters;
+                Properties.Settings.Default.Save();
+            };
+            var store = new LLMProfileStore();
+            store.LoadForSetup(true);
+            store.ReplaceAll(new[] { new LLMProfile { Id = "standin", Name = "Stand-in", BaseUrl = llmUrl, ApiUrl = "chat/completions", Model = "standin-model" } }, "standin", kbPath);
+            addIn.ClntParameters.ReloadAIParameters();
+            return addIn;
+        }
+
+        internal static void Click(Control owner, string name)
+        {
+            Control control = owner.Controls.Find(name, true).Single();
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty });
+        }
+
+        internal static void WaitUntil(Func<bool> done, int seconds = 30)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!done() && DateTime.Now < end)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            Assert.True(done(), "timed out");
+        }
+
+        [Fact]
+        public void AIToggle_ShowsPanel_SwitchesToFullWindowAndBack_AndHides()
+        {
+            ThisAddIn addIn = WithAi();
+            var toggle = Globals.Ribbons.MShRibbon.AIToggleButton;
+            toggle.PerformClick();
+            try
+            {
+                Assert.True(toggle.Checked);
+                AI_Panel panel = addIn.AIPanel;
+                Assert.NotNull(panel);
+                Microsoft.Office.Tools.CustomTaskPane pane = addIn.CustomTaskPanes.Single(p => p.Control == panel);
+                Assert.True(pane.Visible);
+                Assert.Equal("ИИ-помощник", pane.Title);
+                Assert.Equal("Информационный режим", panel.Controls.Find("RoleTitleLabel", true).Single().Text);
+
+                Click(panel, "ExpandLabel");
+                AI_Panel_Form form = Application.OpenForms.OfType<AI_Panel_Form>().Single();
+                Assert.True(form.Visible);
+                Assert.False(pane.Visible);
+                Assert.Equal(AIWindowMode.Full, addIn.aiController.CurrentView);
+
+                Click(form.FullPanel, "CompactLabel");
+                Assert.False(form.Visible);
+                Assert.True(pane.Visible);
+            }
+            finally
+            {
+                toggle.PerformClick();
+            }
+            Assert.False(toggle.Checked);
+            Assert.All(addIn.CustomTaskPanes.Where(p => p.Control is AI_Panel), p => Assert.False(p.Visible));
+        }
+    }
+}
