@@ -337,7 +337,8 @@ namespace ElveBex.AI
             // Moves an empty selection to the end so the style applies only to the appended text.
             ConversationRichTextBox.SelectionStart = ConversationRichTextBox.TextLength;
             ConversationRichTextBox.SelectionLength = 0;
-            using (var font = new Font(ConversationRichTextBox.Font, style))
+            // The font stays with the box: a text box may keep the font object of its runs (Mono does).
+            var font = new Font(ConversationRichTextBox.Font, style);
             {
                 ConversationRichTextBox.SelectionFont = font;
                 ConversationRichTextBox.SelectionColor = color;

@@ -462,7 +462,8 @@ namespace ElveBex.AI
             // reset afterwards so later appends do not inherit it.
             ConversationRichTextBox.SelectionStart = ConversationRichTextBox.TextLength;
             ConversationRichTextBox.SelectionLength = 0;
-            using (Font font = new Font(ConversationRichTextBox.Font, style))
+            // The font stays with the box: a text box may keep the font object of its runs (Mono does).
+            Font font = new Font(ConversationRichTextBox.Font, style);
             {
                 ConversationRichTextBox.SelectionFont = font;
                 ConversationRichTextBox.SelectionColor = color;

@@ -45,7 +45,7 @@ namespace ElveBex.Tests
             File.WriteAllText(Path.Combine(folder, "ai", "contracts", "contract_registry.json"),
                 "{\"registry_version\":\"1\",\"contracts\":[{\"contract_id\":\"guide\",\"document_id\":\"docs_guide\"}]}");
             File.WriteAllText(Path.Combine(folder, "docs", "guide.md"),
-                "# Справочники\n\nСправочник хранит значения измерения. Ключевое слово: квазиоборот.\n\n# Области\n\nОбласть связывает справочники и переменные.\n");
+                "---\naudience: human_ai\n---\n# Справочники\n\nСправочник хранит значения измерения. Ключевое слово: квазиоборот.\n\n# Области\n\nОбласть связывает справочники и переменные.\n");
             Assert.True(SQLiteAIKnowledgeBase.RebuildIndex(folder, "gpt37_20260623", out string err), err);
             kbPath = Path.Combine(folder, "kb.sqlite");
 
@@ -112,6 +112,39 @@ namespace ElveBex.Tests
             }
             Assert.False(toggle.Checked);
             Assert.All(addIn.CustomTaskPanes.Where(p => p.Control is AI_Panel), p => Assert.False(p.Visible));
+        }
+
+        /// <summary>Sends the prompt from the panel's own prompt box and send label; waits for the answer.</summary>
+        internal static AIPanelHistoryEntry Ask(ThisAddIn addIn, string prompt)
+        {
+            AI_Panel panel = addIn.AIPanel;
+            panel.CompactPanel.SetPromptText(prompt);
+            Click(panel, "SendLabel");
+            AIPanelHistoryEntry entry = addIn.aiController.Workspace.GetCurrentEntries().Last();
+            Assert.Equal(prompt, entry.Prompt);
+            WaitUntil(() => entry.State != AIRequestState.Thinking && !addIn.aiController.IsRequestRunning);
+            return entry;
+        }
+
+        [Fact]
+        public void InformationQuestion_IsAnsweredFromTheKnowledgeBase()
+        {
+            ThisAddIn addIn = WithAi();
+            var toggle = Globals.Ribbons.MShRibbon.AIToggleButton;
+            toggle.PerformClick();
+            try
+            {
+                AIPanelHistoryEntry entry = Ask(addIn, "Что такое квазиоборот? {\"relation\":\"new_request\",\"request_type\":\"information\",\"history_required\":false,\"history_query\":\"\",\"context_request\":\"none\"," +
+                    "\"lanmero_knowledge_required\":true,\"internet_required\":false,\"required_read\":\"none\",\"concept_ids\":[],\"kb_queries\":[\"квазиоборот\"],\"kb_document_ids\":[]}");
+                Assert.True(entry.State == AIRequestState.Completed, entry.State + ": " + entry.ErrorText);
+                // the stand-in quotes the material the program put before it: the chunk found in the knowledge base
+                Assert.Contains("Справочник хранит значения измерения", entry.Response);
+                Assert.Contains("Справочник хранит значения измерения", addIn.AIPanel.Controls.Find("ConversationRichTextBox", true).Single().Text);
+            }
+            finally
+            {
+                toggle.PerformClick();
+            }
         }
     }
 }

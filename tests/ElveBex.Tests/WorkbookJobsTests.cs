@@ -15,7 +15,7 @@ namespace ElveBex.Tests
     /// The program's message boxes are answered by the test (they run their own modal loop, in which a timer ticks).
     /// </summary>
     [Collection("ThisAddIn")]
-    public class WorkbookJobsTests
+    public class WorkbookJobsTests : IDisposable
     {
         /// <summary>Runs act, answering every message box it shows with answer; returns "caption|text" of each.</summary>
         internal static List<string> Answering(DialogResult answer, Action act)
@@ -37,13 +37,28 @@ namespace ElveBex.Tests
             return shown;
         }
 
-        /// <summary>
-        /// Version 1 of the model of RepositoryTests.NewSheetWithArea, its workbook BOOK_1 created in a new folder
-        /// (as the navigator's "Создать" does) and active.
-        /// </summary>
-        internal static ThisAddIn WithModelWorkbook()
+        private readonly ThisAddIn addIn = TestAddIn.Get();
+        private readonly MShRibbon ribbon = Globals.Ribbons.MShRibbon;
+        private readonly string role = Properties.Settings.Default.Role, books = Properties.Settings.Default.PathSpreadsheets;
+
+        public WorkbookJobsTests()
         {
-            ThisAddIn addIn = TestAddIn.WithNewRepository();
+            // a user of the workbooks: the ribbon shows the workbook groups to the three roles
+            Properties.Settings.Default.Role = addIn.ClntParameters.Role = "SuperUser";
+            Properties.Settings.Default.PathSpreadsheets = Path.Combine(Path.GetTempPath(), "ElveBexBooks_" + Guid.NewGuid().ToString("N"));
+        }
+
+        public void Dispose()
+        {
+            Properties.Settings.Default.Role = addIn.ClntParameters.Role = role;
+            Properties.Settings.Default.PathSpreadsheets = books;
+            foreach (Excel.Workbook wb in addIn.Application.Workbooks.Cast<Excel.Workbook>().ToList()) if (wb.FullName.Contains("ElveBexBooks_")) wb.Close(false);
+        }
+
+        /// <summary>A new repository with version 1 of the model of RepositoryTests.NewSheetWithArea.</summary>
+        private MShDicValue WithVersion()
+        {
+            TestAddIn.WithNewRepository();
             MSHRepository repo = addIn.RepositoryDev;
             Assert.Equal(0, repo.Repository_ReLoad(out string err));
             RepositoryTests.NewSheetWithArea(repo);
@@ -57,21 +72,77 @@ namespace ElveBex.Tests
             Assert.True(0 == saving.VersionsSaveOpn(null, out err), err);
             Assert.True(0 == versions.CopyDevModelToVersion(version, out err), err);
             Assert.Equal(0, versions.VersionsLoad("RUS", out err));
-            Assert.True(0 == addIn.RepositoryAdmin.ModelLoad("1", "RUS", out err, true), err);
-            Properties.Settings.Default.PathSpreadsheets = Path.Combine(Path.GetTempPath(), "ElveBexBooks_" + Guid.NewGuid().ToString("N"));
+            return versions.Values.Single(v => v.ValCode == "1");
+        }
+
+        /// <summary>The workbook BOOK_1 of version 1, created as the navigator's "Создать" creates it (job 17), active.</summary>
+        private Excel.Workbook ModelWorkbook()
+        {
+            WithVersion();
+            Assert.True(0 == addIn.RepositoryAdmin.ModelLoad("1", "RUS", out string err, true), err);
             MShDicValue book = addIn.RepositoryAdmin.Model.General.Values.Single(v => v.GetGnIdnt() == "BOOK");
             int i = 0;
             List<string> shown = Answering(DialogResult.OK, () => i = addIn.WorkBooks.CreateWorkBooks(addIn.RepositoryAdmin, new List<(MShDicValue, MShDicValue)> { (book, null) }, out err));
             Assert.True(i == 0, i + " " + err + string.Join(";", shown));
-            return addIn;
+            return addIn.Application.ActiveWorkbook;
+        }
+
+        private static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(o);
+
+        [Fact]
+        public void Job17_NavigatorCreatesTheVersionsWorkbookFiles()
+        {
+            MShDicValue version = WithVersion();
+            ribbon.ModPanelButton.PerformClick();
+            ZENVIVORepModel.ModelPanel2 panel = addIn.ModelPanel2;
+            using (var pane = new Form()) // the host docks the task pane in Excel's window
+            {
+            pane.Controls.Add(panel);
+            pane.Show();
+            Field<TabControl>(panel, "ModelPanelTabControl").SelectedTab = Field<TabPage>(panel, "ManagmentTabPage");
+            Field<ToolStripComboBox>(panel, "VersionStripComboBox").SelectedItem = Field<ToolStripComboBox>(panel, "VersionStripComboBox").Items.Cast<MShDicValue>().Single(v => v.ValCode == "1");
+            Field<RadioButton>(panel, "FileCreateRadioButton").Checked = true;
+            ListView files = Field<ListView>(panel, "FilesListView");
+            ListViewItem file = Assert.Single(files.Items.Cast<ListViewItem>());
+            Assert.Equal(("BOOK_1.xlsx", "Файл не создан"), (file.SubItems[3].Text, file.SubItems[2].Text));
+            file.Checked = true;
+
+            List<string> shown = Answering(DialogResult.Yes, () => Field<Button>(panel, "ExecuteButton").PerformClick());
+
+            Assert.Equal(new[] { "Подтверждение|Создать файлы: BOOK_1.xlsx?", "Сообщение|Создано 1 файлов успешно!" }, shown);
+            Excel.Workbook wb = addIn.Application.ActiveWorkbook;
+            Assert.Equal(Path.Combine(Properties.Settings.Default.PathSpreadsheets, "1", "BOOK_1.xlsx"), wb.FullName);
+            Assert.True(File.Exists(wb.FullName));
+            Assert.NotNull(wb.Sheets["SHEET"]);
+            }
         }
 
         [Fact]
+        public void Job21_ActivatingAModelWorkbook_SetsRibbonAndActiveSheet()
+        {
+            Excel.Workbook model = ModelWorkbook();
+            Excel.Workbook plain = addIn.Application.Workbooks.Add();
+            Assert.False(ribbon.LayoutGroup.Visible);
+            Assert.Null(addIn.ActiveWrkBook.WrkBook);
+
+            model.Activate();
+            Assert.True(ribbon.LayoutGroup.Visible && ribbon.DataGroup.Visible && ribbon.DocumentGroup.Visible);
+            Assert.Equal("План 2027", ribbon.VValueLabel.Label);
+            Assert.Equal("BOOK", addIn.ActiveWrkBook.WrkBook.Model.GetGnIdntByCode(addIn.ActiveWrkBook.WrkBook.WrkBookCode));
+            ((Excel.Worksheet)model.Sheets["SHEET"]).Activate();
+            Assert.Equal("AREA", Assert.Single(addIn.ActiveSheet.Sheet.Areas).FormulaIdent);
+            plain.Close(false);
+        }
+    
+        [Fact]
         public void Scratch()
         {
-            ThisAddIn addIn = WithModelWorkbook();
-            Excel.Workbook wb = addIn.Application.ActiveWorkbook;
-            Assert.True(false, wb.Name + " " + wb.FullName + " sheets=" + string.Join(",", wb.Sheets.Cast<Excel.Worksheet>().Select(s => s.Name)));
+            Excel.Workbook wb = ModelWorkbook();
+            Excel.Worksheet ws = wb.Sheets["SHEET"];
+            var sb = new System.Text.StringBuilder();
+            for (int r = 1; r <= 15; r++) { for (int c = 1; c <= 10; c++) sb.Append(Convert.ToString(ws.Cells[r, c].Value2) + "\t"); sb.AppendLine(); }
+            MShArea a = addIn.ActiveSheet.Sheet.Areas[0];
+            Assert.True(false, "X=" + string.Join(",", a.AxisX.Dics.Select(d => d.Selection.DicCode)) + " Y=" + string.Join(",", a.AxisY.Dics.Select(d => d.Selection.DicCode)) + " meas=" + addIn.ActiveWrkBook.WrkBook.Model.Measures.Values.Count + " ur=" + ws.UsedRange.Address + "\n" + sb);
         }
     }
 }
