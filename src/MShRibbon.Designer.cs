@@ -595,11 +595,12 @@ namespace ElveBex
 
                 if (PathBrowserDialog.ShowDialog() == DialogResult.OK)
                 {
-                    if (PathBrowserDialog.SelectedPath != null && PathBrowserDialog.SelectedPath.Equals(Path.GetDirectoryName(Properties.Settings.Default.PathSpreadsheets)))
+                    if (PathBrowserDialog.SelectedPath != null && PathBrowserDialog.SelectedPath.Equals(Path.GetDirectoryName(Properties.Settings.Default.RepositoryFile)))
                         Properties.Settings.Default.PathSpreadsheets = null;
                     else
                         Properties.Settings.Default.PathSpreadsheets = PathBrowserDialog.SelectedPath;
 
+                    Globals.ThisAddIn.ClntParameters.PathSpreadsheets = Properties.Settings.Default.PathSpreadsheets;
                     Properties.Settings.Default.Save();
                 }
             }

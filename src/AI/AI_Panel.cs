@@ -111,6 +111,8 @@ namespace ElveBex.AI
         /// <summary>
         /// Явно записывает текущий диалог в файл истории.
         /// </summary>
+        // The workspace changes on the UI thread and on the request's thread: one save at a time (one .tmp file).
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public bool SaveActiveHistory()
         {
             // Returns false without touching LastError, so callers cannot tell this case from a

@@ -19,6 +19,26 @@ namespace ElveBex.DraroTro
         /// Глубокая копия области (для отправки на сервер)
         /// </summary>
         /// <returns>Глубокая копия области</returns>
+        /// <summary>
+        /// Копирует область в указанную (оси, формулы и форматы, параметры, данные исполнения, связь с моделью)
+        /// </summary>
+        public void Copy(MShArea Dest)
+        {
+            base.Copy(Dest);
+            Dest.ShtCode = ShtCode;
+            Dest.AxisX = AxisX?.Clone();
+            Dest.AxisY = AxisY?.Clone();
+            Dest.MeasFrmlsDtFrmts = MeasFrmlsDtFrmts?.ToDictionary(m => m.Key, m => (m.Value.MeasFormulas?.Select(f => f?.Clone()).ToList(), m.Value.MeasDataFormat?.Clone(), m.Value.iExtHeader));
+            Dest.ArParameters = ArParameters?.Clone();
+            Dest.AxisFormatRules = AxisFormatRules?.Select(r => r?.Clone()).ToList();
+            Dest.ExecData = ExecData?.Clone();
+            Dest.FModel = FModel;
+            Dest.WrkBkIdnt = WrkBkIdnt;
+            Dest.WrkBkDic = WrkBkDic;
+            Dest.ShtIdnt = ShtIdnt;
+            Dest.ShtDic = ShtDic;
+        }
+
         public MShArea Clone()
         {
             MShArea ma = new MShArea();

@@ -111,6 +111,9 @@ namespace ElveBex.DraroTro
                     else
                     { 
                         cmdDvUpd[j].CommandText = "delete from " + TableName + " Where " + Dic.AddDvTables[j].CodeFieldName + " = ?";
+                        // The model's tables hold a copy per version; the save rewrites the development one (0) only.
+                        if (Dic.ObjCode == "MShGeneral" || Dic.ObjCode == ElveBex.Properties.Settings.Default.MeasuresCode)
+                            cmdDvUpd[j].CommandText += " and VersionCode = 0";
                         if (Dic.AddDvTables[j].IsLang && Dic.AddDvTables[j].LangFieldName != null)
                             cmdDvUpd[j].CommandText += " and " + Dic.AddDvTables[j].LangFieldName + " = ?";
                         pDvUpdCode[j] = CreateParameter();SetParameterDbType(pDvUpdCode[j], Dic.AddDvTables[j].CodeFieldType, null); cmdDvUpd[j].Parameters.Add(pDvUpdCode[j]);

@@ -53,6 +53,7 @@ namespace ElveBex.Tests
             AppDomain.CurrentDomain.ProcessExit += (s, e) =>
             {
                 try { llm.Kill(); } catch (InvalidOperationException) { }
+                try { Directory.Delete(folder, true); } catch (IOException) { }
                 Properties.Settings.Default.AIParameters = savedAIParameters;
                 Properties.Settings.Default.Save();
             };
@@ -61,6 +62,12 @@ namespace ElveBex.Tests
             store.ReplaceAll(new[] { new LLMProfile { Id = "standin", Name = "Stand-in", BaseUrl = llmUrl, ApiUrl = "chat/completions", Model = "standin-model" } }, "standin", kbPath);
             addIn.ClntParameters.ReloadAIParameters();
             return addIn;
+        }
+
+        /// <summary>The user closes the navigator's task pane (if a test left it open): the AI panel leaves the model modes.</summary>
+        internal static void CloseNavigator(ThisAddIn addIn)
+        {
+            foreach (Microsoft.Office.Tools.CustomTaskPane pane in addIn.CustomTaskPanes.Where(p => p.Control is ZENVIVORepModel.ModelPanel2)) pane.Visible = false;
         }
 
         internal static void Click(Control owner, string name)
@@ -84,6 +91,7 @@ namespace ElveBex.Tests
         public void AIToggle_ShowsPanel_SwitchesToFullWindowAndBack_AndHides()
         {
             ThisAddIn addIn = WithAi();
+            CloseNavigator(addIn);
             var toggle = Globals.Ribbons.MShRibbon.AIToggleButton;
             toggle.PerformClick();
             try
@@ -130,6 +138,7 @@ namespace ElveBex.Tests
         public void InformationQuestion_IsAnsweredFromTheKnowledgeBase()
         {
             ThisAddIn addIn = WithAi();
+            CloseNavigator(addIn);
             var toggle = Globals.Ribbons.MShRibbon.AIToggleButton;
             toggle.PerformClick();
             try
@@ -144,6 +153,81 @@ namespace ElveBex.Tests
             finally
             {
                 toggle.PerformClick();
+            }
+        }
+
+        [Fact]
+        public void LLMSetup_AddedProfile_IsSavedInSettings_AndBecomesTheActiveProfile()
+        {
+            ThisAddIn addIn = WithAi();
+            string saved = Properties.Settings.Default.AIParameters;
+            try
+            {
+                // as ThisAddIn.ShowAISettings opens it (there modal)
+                var store = new LLMProfileStore();
+                store.LoadForSetup(addIn.ClntParameters.IsAI);
+                using (var setup = new LLMSetup(store))
+                {
+                    setup.Show();
+                    ((Button)setup.Controls.Find("AddProfileButton", true).Single()).PerformClick();
+                    setup.Controls.Find("NameTextBox", true).Single().Text = " Локальная ";
+                    setup.Controls.Find("BaseUrlTextBox", true).Single().Text = llmUrl;
+                    setup.Controls.Find("ModelTextBox", true).Single().Text = "local-model";
+                    setup.Controls.Find("ApiKeyEnvironmentTextBox", true).Single().Text = "";
+                    setup.AcceptButton.PerformClick();
+                    Assert.Equal(DialogResult.OK, setup.DialogResult);
+                }
+
+                addIn.ClntParameters.ReloadAIParameters();
+                Assert.True(addIn.ClntParameters.HasConfiguredAIParameters());
+                Assert.Equal(new[] { "Stand-in", "Локальная" }, addIn.ClntParameters.AIParameters.Profiles.Select(p => p.Name));
+                Assert.Equal(kbPath, addIn.ClntParameters.AIParameters.KnowledgeBasePath);
+                LLMProfile active = addIn.ClntParameters.GetActiveAIProfile();
+                Assert.Equal(("Локальная", llmUrl, "chat/completions", "local-model", ""), (active.Name, active.BaseUrl, active.ApiUrl, active.Model, active.ApiKeyEnvironmentVariable));
+            }
+            finally
+            {
+                Properties.Settings.Default.AIParameters = saved;
+                addIn.ClntParameters.ReloadAIParameters();
+            }
+        }
+
+        [Fact]
+        public void AdministrationMode_ReadsTheRepositoryModelThroughTheModelTools()
+        {
+            ThisAddIn addIn = WithAi();
+            Assert.Equal(0, addIn.RepositoryDev.Repository_ReLoad(out string err));
+            RepositoryTests.NewSheetWithArea(addIn.RepositoryDev);
+            Assert.True(0 == addIn.RepositoryDev.Model.General.SaveAllGnObjectsOpn(out err), err);
+            string role = Properties.Settings.Default.Role;
+            Properties.Settings.Default.Role = addIn.ClntParameters.Role = "Modeller";
+            var host = new Form(); // the host docks the navigator's task pane in Excel's window
+            var toggle = Globals.Ribbons.MShRibbon.AIToggleButton;
+            try
+            {
+                Globals.Ribbons.MShRibbon.ModPanelButton.PerformClick();
+                host.Controls.Add(addIn.ModelPanel2);
+                host.Show();
+                var tabs = (TabControl)addIn.ModelPanel2.Controls.Find("ModelPanelTabControl", true).Single();
+                tabs.SelectedTab = tabs.TabPages["ManagmentTabPage"];
+                toggle.PerformClick();
+                Assert.Equal("Режим администрирование", addIn.AIPanel.Controls.Find("RoleTitleLabel", true).Single().Text);
+
+                // the stand-in calls the tool the prompt names, with the JSON after it (the routing answers ride along)
+                AIPanelHistoryEntry entry = Ask(addIn, "Какие книги есть? model_search_objects {\"query\":\"BOOK\",\"relation\":\"new_request\",\"request_type\":\"information\",\"history_required\":false,\"history_query\":\"\",\"context_request\":\"none\"," +
+                    "\"lanmero_knowledge_required\":false,\"internet_required\":false,\"required_read\":\"administration\",\"concept_ids\":[],\"kb_queries\":[],\"kb_document_ids\":[]}");
+                Assert.True(entry.State == AIRequestState.Completed, entry.State + ": " + entry.ErrorText);
+                AIExecutedToolCall call = Assert.Single(entry.ToolCalls);
+                Assert.Equal("model_search_objects", call.Name);
+                Assert.Contains("\"Path\":\"Модель/BOOK плана\"", call.ResultJson);
+            }
+            finally
+            {
+                toggle.PerformClick();
+                CloseNavigator(addIn);
+                host.Controls.Clear();
+                host.Dispose();
+                Properties.Settings.Default.Role = addIn.ClntParameters.Role = role;
             }
         }
     }

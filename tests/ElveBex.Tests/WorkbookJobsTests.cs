@@ -7,6 +7,7 @@ using ElveBex.DraroTro;
 using Xunit;
 using Excel = Microsoft.Office.Interop.Excel;
 using MSHRepository = ElveBex.DraroTro.ZENVIVORepository;
+using MShSheet = ElveBex.DraroTro.ZenviVoSheet;
 
 namespace ElveBex.Tests
 {
@@ -39,7 +40,7 @@ namespace ElveBex.Tests
 
         private readonly ThisAddIn addIn = TestAddIn.Get();
         private readonly MShRibbon ribbon = Globals.Ribbons.MShRibbon;
-        private readonly string role = Properties.Settings.Default.Role, books = Properties.Settings.Default.PathSpreadsheets;
+        private readonly string role = Properties.Settings.Default.Role, books = Properties.Settings.Default.PathSpreadsheets, exchange = Properties.Settings.Default.PathExchange;
 
         public WorkbookJobsTests()
         {
@@ -52,6 +53,7 @@ namespace ElveBex.Tests
         {
             Properties.Settings.Default.Role = addIn.ClntParameters.Role = role;
             Properties.Settings.Default.PathSpreadsheets = books;
+            Properties.Settings.Default.PathExchange = exchange;
             foreach (Excel.Workbook wb in addIn.Application.Workbooks.Cast<Excel.Workbook>().ToList()) if (wb.FullName.Contains("ElveBexBooks_")) wb.Close(false);
         }
 
@@ -61,7 +63,14 @@ namespace ElveBex.Tests
             TestAddIn.WithNewRepository();
             MSHRepository repo = addIn.RepositoryDev;
             Assert.Equal(0, repo.Repository_ReLoad(out string err));
-            RepositoryTests.NewSheetWithArea(repo);
+            (MShDicValue sheet, MShDicValue area) = RepositoryTests.NewSheetWithArea(repo);
+            // measure SALES of the area, as the measures editor adds it (RepositoryTests)
+            repo.Model.Measures.Values.Add(new MShDicValue
+            {
+                ValCode = addIn.GetTemporySequenceForObject().ToString(), ValName = "Продажи", State = 1, HierLinks = new (bool, string, long)[0],
+                AttrVals = new object[] { "Продажи", "Продажи, тыс.", area.ValCode, sheet.ValCode, "BOOK", "SHEET", "SALES", "DOUBLE", 10L, "тыс.", null }
+            });
+            repo.Model.General.UpdateStatuses.SetUpdate(area.ValCode, MSHUpdateObject.Measures);
             Assert.True(0 == repo.Model.General.SaveAllGnObjectsOpn(out err), err);
             MSHVersions versions = addIn.RepositoryAdmin.Versions;
             Assert.Equal(0, versions.VersionsLoad("RUS", out err));
@@ -130,19 +139,41 @@ namespace ElveBex.Tests
             Assert.Equal("План 2027", ribbon.VValueLabel.Label);
             Assert.Equal("BOOK", addIn.ActiveWrkBook.WrkBook.Model.GetGnIdntByCode(addIn.ActiveWrkBook.WrkBook.WrkBookCode));
             ((Excel.Worksheet)model.Sheets["SHEET"]).Activate();
-            Assert.Equal("AREA", Assert.Single(addIn.ActiveSheet.Sheet.Areas).FormulaIdent);
+            MShArea area = Assert.Single(addIn.ActiveSheet.Sheet.Areas);
+            Assert.Equal("AREA", area.FormulaIdent);
+            // the area keeps its dictionaries (the measures on X) in the workbook made from the version
+            Assert.Equal(Properties.Settings.Default.MeasuresCode, Assert.Single(area.AxisX.Dics).Selection.DicCode);
             plain.Close(false);
         }
     
         [Fact]
-        public void Scratch()
+        public void Job24_RefreshMenu_RebuildsTheSheet()
         {
             Excel.Workbook wb = ModelWorkbook();
-            Excel.Worksheet ws = wb.Sheets["SHEET"];
-            var sb = new System.Text.StringBuilder();
-            for (int r = 1; r <= 15; r++) { for (int c = 1; c <= 10; c++) sb.Append(Convert.ToString(ws.Cells[r, c].Value2) + "\t"); sb.AppendLine(); }
-            MShArea a = addIn.ActiveSheet.Sheet.Areas[0];
-            Assert.True(false, "X=" + string.Join(",", a.AxisX.Dics.Select(d => d.Selection.DicCode)) + " Y=" + string.Join(",", a.AxisY.Dics.Select(d => d.Selection.DicCode)) + " meas=" + addIn.ActiveWrkBook.WrkBook.Model.Measures.Values.Count + " ur=" + ws.UsedRange.Address + "\n" + sb);
+            ((Excel.Worksheet)wb.Sheets["SHEET"]).Activate();
+            Assert.Equal(new[] { "Подтверждение|Пересоздать структуру данных листа?", "Сообщение|Пересоздание структуры листа выполнено успешно!" },
+                Answering(DialogResult.Yes, () => ribbon.RefreshMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Лист").PerformClick()));
+            Assert.Equal("AREA", Assert.Single(addIn.ActiveSheet.Sheet.Areas).FormulaIdent);
+        }
+
+        [Fact]
+        public void Job25_SyncButton_RebuildsTheWorkbookFromTheRepository()
+        {
+            Excel.Workbook wb = ModelWorkbook();
+            Assert.Equal(new[] { "Подтверждение|Установить связь с репозиторием и сихронизировать структуру данных?", "Сообщение|Синхронизация файла произведена успешно!" },
+                Answering(DialogResult.Yes, () => ribbon.SyncButton.PerformClick()));
+            Assert.Same(wb, addIn.ActiveWrkBook.GetExclWorkBook());
+            Assert.NotNull(wb.Sheets["SHEET"]);
+        }
+
+        [Fact]
+        public void Job28_CopyLoadMenu_ChecksTheExchangeFolder()
+        {
+            ModelWorkbook();
+            Properties.Settings.Default.PathExchange = Path.Combine(Properties.Settings.Default.PathSpreadsheets, "EXCHANGE");
+            Directory.CreateDirectory(Properties.Settings.Default.PathExchange);
+            Assert.Equal(new[] { "Сообщение|Нет поступления данных" },
+                Answering(DialogResult.OK, () => ribbon.CopyLoadMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Проверить поступление данных").PerformClick()));
         }
     }
 }

@@ -1,0 +1,285 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using ElveBex.DraroTro;
+using ElveBex.ZENVIVORepModel;
+using Xunit;
+
+namespace ElveBex.Tests
+{
+    /// <summary>
+    /// The model navigator jobs (jobs.md §4 B, C), started from the ribbon's ModPanelButton and driven
+    /// through the panel's own toolbar handlers, the operations they start and the editors' methods.
+    /// </summary>
+    [Collection("ThisAddIn")]
+    public class NavigatorJobsTests : IDisposable
+    {
+        private readonly ThisAddIn addIn = TestAddIn.Get();
+        private readonly string role = Properties.Settings.Default.Role;
+        private readonly Form host = new Form(); // the host docks the task pane in Excel's window
+        private ModelPanel2 panel;
+
+        public NavigatorJobsTests() => Properties.Settings.Default.Role = addIn.ClntParameters.Role = "Modeller";
+
+        public void Dispose()
+        {
+            host.Controls.Clear(); // the pane's control lives on with the add-in
+            host.Dispose();
+            Properties.Settings.Default.Role = addIn.ClntParameters.Role = role;
+        }
+
+        private static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
+        private static object Call(object o, string name, params object[] args) =>
+            o.GetType().GetMethods(BindingFlags.NonPublic | BindingFlags.Instance).Single(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(o, args);
+
+        /// <summary>A new repository (with the saved BOOK/SHEET/AREA model if asked), the navigator opened from the ribbon.</summary>
+        private ModelPanel2 Open(bool withArea = true)
+        {
+            TestAddIn.WithNewRepository();
+            if (withArea)
+            {
+                Assert.Equal(0, addIn.RepositoryDev.Repository_ReLoad(out string err));
+                (MShDicValue sheet, MShDicValue area) = RepositoryTests.NewSheetWithArea(addIn.RepositoryDev);
+                // measure SALES of the area, as the measures editor adds it
+                addIn.RepositoryDev.Model.Measures.Values.Add(new MShDicValue
+                {
+                    ValCode = addIn.GetTemporySequenceForObject().ToString(), ValName = "Продажи", State = 1, HierLinks = new (bool, string, long)[0],
+                    AttrVals = new object[] { "Продажи", "Продажи, тыс.", area.ValCode, sheet.ValCode, "BOOK", "SHEET", "SALES", "DOUBLE", 10L, "тыс.", null }
+                });
+                addIn.RepositoryDev.Model.General.UpdateStatuses.SetUpdate(area.ValCode, MSHUpdateObject.Measures);
+                Assert.True(0 == addIn.RepositoryDev.Model.General.SaveAllGnObjectsOpn(out err), err);
+            }
+            if (addIn.ModelPanel2 != null && addIn.ModelPanel2.IsDisposed) // a test that disposed the pane's control
+                typeof(ThisAddIn).GetField("CTP2", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addIn, null);
+            Globals.Ribbons.MShRibbon.ModPanelButton.PerformClick();
+            panel = addIn.ModelPanel2;
+            host.Controls.Add(panel);
+            host.Show();
+            return panel;
+        }
+
+        private void Click(string button) => F<ToolStripButton>(panel, button).PerformClick();
+
+        private GnTreeView2 Tree => F<GnTreeView2>(panel, "DevelopmentGnTreeView");
+
+        private List<string> TreeTexts => Tree.AllNodes(Tree.Nodes).Select(n => n.Text).ToList();
+
+        private MShDicValue Dev(string ident) => addIn.RepositoryDev.Model.General.Values.Single(v => v.GetGnIdnt() == ident);
+
+        private void Select(string gnCode)
+        {
+            Tree.SetSelectedGN(gnCode);
+            Application.DoEvents();
+        }
+
+        private Control Editor => F<SplitContainer>(panel, "DevelopmentSplitContainer").Panel1.Controls.Cast<Control>().Single();
+
+        [Fact]
+        public void Job05_RibbonOpensTheNavigatorPane_WithBothTabsForTheModeller()
+        {
+            Open();
+            Assert.True(addIn.ModelPanelIsOpen());
+            Assert.Contains(addIn.CustomTaskPanes, p => p.Control == panel && p.Title == "Навигатор АЭТ" && p.Visible);
+            Assert.Equal(new[] { "DevelopmentTabPage", "ManagmentTabPage" },
+                F<TabControl>(panel, "ModelPanelTabControl").TabPages.Cast<TabPage>().Select(t => t.Name));
+            Assert.Contains("AREA плана", TreeTexts);
+        }
+
+        [Fact]
+        public void Job06_AddBook_Undo_AddAgain_SaveAll_Reload()
+        {
+            Open(false);
+            int count = addIn.RepositoryDev.Model.General.Values.Count;
+            Click("DevAddBookToolStripButton");
+            MShDicValue book = addIn.RepositoryDev.Model.General.Values.Last();
+            Assert.Equal((int)MSHGnTypes.Workbook, book.GetGnType());
+            Assert.Contains(Tree.AllNodes(Tree.Nodes), n => ((MShDicValue)n.Tag)?.ValCode == book.ValCode);
+
+            Click("DevUndoOperationToolStripButton");
+            Assert.Equal(count, addIn.RepositoryDev.Model.General.Values.Count);
+
+            Click("DevAddBookToolStripButton");
+            Click("DevSaveAllToolStripButton");
+            book = addIn.RepositoryDev.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.Workbook);
+            Assert.True(long.Parse(book.ValCode) > 0, book.ValCode);
+            Assert.Empty(GeneralObjects.MShOperationManager.GetAllPendingOperations());
+
+            Click("ReloadToolStripButton");
+            Assert.Contains(Tree.AllNodes(Tree.Nodes), n => ((MShDicValue)n.Tag)?.ValCode == book.ValCode);
+        }
+
+        /// <summary>Runs a tree menu item of the object (the handler its menu item calls); returns the value it created.</summary>
+        private MShDicValue Menu(MShDicValue on, string operationCode)
+        {
+            var before = addIn.RepositoryDev.Model.General.Values.ToList();
+            Call(panel, "ExecuteDevelopmentTreeOperationFromMenu", on, operationCode);
+            return addIn.RepositoryDev.Model.General.Values.Except(before).SingleOrDefault();
+        }
+
+        /// <summary>Names of the properties a property grid shows.</summary>
+        private static List<string> GridNames(PropertyGrid grid)
+        {
+            var shown = new List<string>();
+            GridItem root = grid.SelectedGridItem;
+            while (root?.Parent != null) root = root.Parent;
+            var stack = new Stack<GridItem>(root == null ? new GridItem[0] : new[] { root });
+            while (stack.Count > 0)
+            {
+                GridItem item = stack.Pop();
+                if (item.PropertyDescriptor != null) shown.Add(item.PropertyDescriptor.Name);
+                foreach (GridItem child in item.GridItems) stack.Push(child);
+            }
+            return shown;
+        }
+
+        /// <summary>Sets a property of the object a grid shows, as an edit in the grid does.</summary>
+        private static void GridSet(PropertyGrid grid, string property, object value)
+        {
+            object shown = grid.SelectedObject is System.ComponentModel.ICustomTypeDescriptor d ? d.GetPropertyOwner(null) : grid.SelectedObject;
+            System.ComponentModel.TypeDescriptor.GetProperties(shown)[property].SetValue(shown, value);
+        }
+
+        [Fact]
+        public void Job09_TaskActionProperties_ShownByStoredType_AndSaved()
+        {
+            Open(false);
+            MShDicValue task = Menu(addIn.RepositoryDev.Model.General.Values.Single(v => v.ValCode == Properties.Settings.Default.TaskCode), MShGnOperationsRegistrarCode(MSHGnTypes.Task));
+            Assert.Equal((int)MSHGnTypes.Task, task.GetGnType());
+            MShDicValue action = Menu(task, MShGnOperationsRegistrarCode(MSHGnTypes.DBImport));
+            Assert.Equal(task.ValCode, action.GetGnParent());
+
+            Select(action.ValCode);
+            Control editor = Editor; // a new object opens in edit mode
+            Assert.IsType<ZENVIVONavigator.GnTask.GnTaskControl>(editor);
+            PropertyGrid grid = F<PropertyGrid>(editor, "TaskActionPropertyGrid");
+            List<string> shown = GridNames(grid);
+            Assert.Contains("TableName", shown);
+            Assert.Contains("TskActnFieldScenId", shown);
+            Assert.DoesNotContain("AreaFieldName", shown);
+            Assert.True(grid.Enabled);
+
+            // an edit in the grid, saved by the toolbar's save
+            GridSet(grid, "TableName", "SALES");
+            Call(editor, "TaskActionPropertyGrid_PropertyValueChanged", grid, null);
+            Click("DevEditSaveToolStripButton");
+            Click("ReloadToolStripButton");
+            action = addIn.RepositoryDev.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.DBImport);
+            Assert.Equal("SALES", action.TaskAction.TableName);
+        }
+
+        private static string MShGnOperationsRegistrarCode(MSHGnTypes type) => GeneralObjects.MShGnOperationsRegistrar.GetCreateOperationCode(type);
+
+        /// <summary>The area's editor, in edit mode, with formula "formula" typed for measure SALES (not saved).</summary>
+        private ZENVIVONavigator.GnArea.AreaTabControl AreaWithFormula(string formula)
+        {
+            Select(Dev("AREA").ValCode);
+            Click("DevEditSaveToolStripButton"); // edit mode
+            var areaTab = (ZENVIVONavigator.GnArea.AreaTabControl)Editor.Controls.Find("AreaTabControl", true).Single();
+            areaTab.SelectFormula("SALES", 0);
+            DataGridView formulas = F<DataGridView>(areaTab, "FormulasDataGridView");
+            int row = formulas.Rows.Add();
+            formulas.Rows[row].Cells["Formula"].Value = formula;
+            Call(areaTab, "SaveFormulaGridRowIfNeeded", row);
+            return areaTab;
+        }
+
+        [Fact]
+        public void Job07_AreaFormula_TypedInTheEditor_IsSavedWithTheArea()
+        {
+            Open();
+            AreaWithFormula("[SALES]*2");
+            Click("DevEditSaveToolStripButton");
+            Assert.True(0 == addIn.Loader.LoadSheetOpn2(addIn.RepositoryDev, Dev("SHEET").ValCode, out ZenviVoSheet sheet, out string err), err);
+            Assert.Equal("[SALES]*2", Assert.Single(sheet.Areas[0].MeasFrmlsDtFrmts["SALES"].MeasFormulas).Formula);
+        }
+
+        [Fact]
+        public void Job13_FormulaSearch_OpensTheAreaOnTheFoundFormula()
+        {
+            Open();
+            AreaWithFormula("[SALES]*2");
+            Click("DevEditSaveToolStripButton");
+            Select(Dev("BOOK").ValCode);
+            Click("DevFormulaSearchToolStripButton");
+            using (var search = Application.OpenForms.OfType<FrmlSrch>().Single())
+            {
+                F<TextBox>(search, "SrchTextBox").Text = "*2";
+                F<Button>(search, "SrchButton").PerformClick();
+                FrmlSchLst found = F<FrmlSchLst>(search, "FrmlSchLst");
+                Assert.Equal((Dev("AREA").ValCode, "SALES", 0), Assert.Single(found.SchResult));
+                found.Items[0].Selected = true;
+                F<Button>(search, "GoButton").PerformClick();
+            }
+            var areaTab = (ZENVIVONavigator.GnArea.AreaTabControl)Editor.Controls.Find("AreaTabControl", true).Single();
+            Assert.Equal("SALES", F<string>(areaTab, "currentFormMeasureIdnt"));
+            Assert.Equal("[SALES]*2", Assert.Single(F<DataGridView>(areaTab, "FormulasDataGridView").SelectedRows.Cast<DataGridViewRow>()).Cells["Formula"].Value);
+        }
+
+        [Fact]
+        public void Job08_NewDictionary_PropertiesEditedInItsControl_AreSaved()
+        {
+            Open(false);
+            Click("DevAddDictionaryToolStripButton");
+            MShDicValue dic = addIn.RepositoryDev.Model.General.Values.Last();
+            Assert.Equal((int)MSHGnTypes.UserDictionary, dic.GetGnType());
+            Select(dic.ValCode);
+            Control editor = Editor;
+            PropertyGrid grid = F<PropertyGrid>(editor, "DictionaryPropertyGrid");
+            Assert.IsType<ZENVIVONavigator.GnDictionary.DictionaryControl>(editor);
+            Assert.Contains("KeyCodeFieldName", GridNames(grid));
+
+            GridSet(grid, "TableName", "DicRegions");
+            Call(editor, "DictionaryPropertyGrid_PropertyValueChanged", grid, null);
+            Click("DevEditSaveToolStripButton");
+            Click("ReloadToolStripButton");
+            dic = addIn.RepositoryDev.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.UserDictionary);
+            Assert.True(long.Parse(dic.ValCode) > 0);
+            Assert.True(false, addIn.RepositoryDev.Model.Dictionaries[dic.ValCode].TableName);
+        }
+
+        [Fact]
+        public void Job12_AreaPreview_DrawsTheAreaOnTheSheetOfItsName()
+        {
+            Open();
+            Select(Dev("AREA").ValCode);
+            List<string> shown = WorkbookJobsTests.Answering(DialogResult.OK, () => Click("AreaPreviewToolStripButton"));
+            Assert.Empty(shown);
+            var sheet = (Microsoft.Office.Interop.Excel.Worksheet)addIn.Application.ActiveSheet;
+            Assert.Equal("SHEET", sheet.Name);
+            object[,] cells = (object[,])sheet.UsedRange.Value2;
+            Assert.True(false, string.Join("|", cells.Cast<object>()));
+        }
+
+        [Fact]
+        public void Job14_15_NewVersion_ThenDevelopmentEdit_ReachesTheVersionOnlyByUpdate()
+        {
+            Open();
+            F<TabControl>(panel, "ModelPanelTabControl").SelectedTab = F<TabPage>(panel, "ManagmentTabPage");
+            Click("NewVersionToolStripButton");
+            F<TextBox>(panel, "VersionNameTextBox").Text = "План 2027";
+            Click("NewVersionToolStripButton");
+            ToolStripComboBox versions = F<ToolStripComboBox>(panel, "VersionStripComboBox");
+            MShDicValue version = versions.Items.Cast<MShDicValue>().Single(v => v.ValName == "План 2027");
+            Assert.Equal("1", version.ValCode);
+            Assert.Equal("1", addIn.RepositoryAdmin.VerCodeLoaded);
+            Assert.Equal("AREA плана", addIn.RepositoryAdmin.Model.General.Values.Single(v => v.GetGnIdnt() == "AREA").ValName);
+
+            // the development model edited and saved: the version keeps its own copy
+            MShDicValue area = Dev("AREA");
+            Assert.Equal(0, addIn.RepositoryDev.Model.General.GnValueEditDescription(new ZenviVoObject { ObjCode = area.ValCode, ObjName = "area2", ObjFullName = "Область 2", FormulaIdent = "AREA" }, out _).ErrCode);
+            Click("DevSaveAllToolStripButton");
+            versions.SelectedItem = versions.Items.Cast<MShDicValue>().Single(v => v.ValCode == "0");
+            versions.SelectedItem = versions.Items.Cast<MShDicValue>().Single(v => v.ValCode == "1");
+            Assert.Equal("1", addIn.RepositoryAdmin.VerCodeLoaded);
+            Assert.Equal("AREA плана", addIn.RepositoryAdmin.Model.General.Values.Single(v => v.GetGnIdnt() == "AREA").ValName);
+
+            // "Обновление модели версии"
+            List<string> shown = WorkbookJobsTests.Answering(DialogResult.Yes, () => Click("RefreshModelToolStripButton"));
+            Assert.Equal(new[] { "Подтверждение|Обновить описание модели в версии 'План 2027'?" }, shown);
+            Assert.Equal("Область 2", addIn.RepositoryAdmin.Model.General.Values.Single(v => v.GetGnIdnt() == "AREA").ValName);
+        }
+    }
+}
