@@ -139,7 +139,7 @@ namespace ElveBex
 
         private void DictionariesButton_Click(object sender, EventArgs e)
         {
-            RunAction("Обновление справочников", storage => (storage.RefreshDictionariesOpn(Globals.ThisAddIn.RepositoryDev, out string err), err));
+            RunAction("Обновление справочников", storage => (storage.RefreshDictionariesOpn(Globals.ThisAddIn.RepositoryAdmin, out string err), err));
         }
 
         private static Button CreateButton(string Name, string Text, int Top, EventHandler Click)

@@ -43,9 +43,16 @@ namespace ElveBex.DraroTro
         /// Maps a tuple of status codes to the entry's position in Data_XHead, which is also its
         /// row in Data.
         /// </summary>
+        [Newtonsoft.Json.JsonIgnore]
         public Dictionary<(string, string, string, string, string), int> Data_XInd { get; set; } = new Dictionary<(string, string, string, string, string), int>();
         public List<(int Col1, int Col2, int Col3, int Col4, int Col5)> Data_YHead { get; set; } = new List<(int Col1, int Col2, int Col3, int Col4, int Col5)>();
+        [Newtonsoft.Json.JsonIgnore]
         public Dictionary<(string, string, string, string, string), int> Data_YInd { get; set; } = new Dictionary<(string, string, string, string, string), int>();
+        // JSON keeps the two indexes as key/value pairs: a tuple key written as a property name can't be read back
+        [Newtonsoft.Json.JsonProperty("Data_XInd")]
+        private KeyValuePair<(string, string, string, string, string), int>[] Data_XIndPairs { get => Data_XInd?.ToArray(); set => Data_XInd = value?.ToDictionary(p => p.Key, p => p.Value); }
+        [Newtonsoft.Json.JsonProperty("Data_YInd")]
+        private KeyValuePair<(string, string, string, string, string), int>[] Data_YIndPairs { get => Data_YInd?.ToArray(); set => Data_YInd = value?.ToDictionary(p => p.Key, p => p.Value); }
         public List<(int, int)> IsMshFormula { get; set; } = new List<(int, int)>();
         /// <summary>
         /// Indexed [X entry, Y entry].

@@ -716,12 +716,13 @@ namespace ElveBex.ZenviVoSetup
             // Recomputed on every page change and on every grid edit, because switching IsAI shows
             // or hides the editor at once.
             bool llmVisible = page == 1 && working.IsAI;
-            llmEditor.Visible = llmVisible;
             if (llmVisible && !llmEditorLoaded)
             {
                 var store = new LLMProfileStore(); store.LoadForSetup(true);
                 llmEditor.InitializeStore(store); llmEditorLoaded = true;
             }
+            // Shown only after loading: a visible list of no height (its row is resized below) fails under Mono.
+            llmEditor.Visible = llmVisible;
             if (llmVisible)
             {
                 // На странице LLM заголовок переносится в раскладку,

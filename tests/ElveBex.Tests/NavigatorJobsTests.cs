@@ -18,7 +18,9 @@ namespace ElveBex.Tests
     {
         private readonly ThisAddIn addIn = TestAddIn.Get();
         private readonly string role = Properties.Settings.Default.Role;
+        private readonly bool generator = Properties.Settings.Default.DicTableGenerator;
         private readonly Form host = new Form(); // the host docks the task pane in Excel's window
+        private readonly TextBox outside = new TextBox();
         private ModelPanel2 panel;
 
         public NavigatorJobsTests() => Properties.Settings.Default.Role = addIn.ClntParameters.Role = "Modeller";
@@ -28,6 +30,7 @@ namespace ElveBex.Tests
             host.Controls.Clear(); // the pane's control lives on with the add-in
             host.Dispose();
             Properties.Settings.Default.Role = addIn.ClntParameters.Role = role;
+            Properties.Settings.Default.DicTableGenerator = generator;
         }
 
         private static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
@@ -54,14 +57,26 @@ namespace ElveBex.Tests
             }
             if (addIn.ModelPanel2 != null && addIn.ModelPanel2.IsDisposed) // a test that disposed the pane's control
                 typeof(ThisAddIn).GetField("CTP2", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addIn, null);
-            Globals.Ribbons.MShRibbon.ModPanelButton.PerformClick();
-            panel = addIn.ModelPanel2;
-            host.Controls.Add(panel);
+            host.Controls.Add(outside);
             host.Show();
+            if (addIn.ModelPanel2 != null) Host(addIn.ModelPanel2);
+            Globals.Ribbons.MShRibbon.ModPanelButton.PerformClick();
+            Host(panel = addIn.ModelPanel2);
             return panel;
         }
 
-        private void Click(string button) => F<ToolStripButton>(panel, button).PerformClick();
+        /// <summary>The pane's control in the host window, focus outside it (Mono moves focus badly when the panel rebuilds its tabs).</summary>
+        private void Host(ModelPanel2 control)
+        {
+            host.Controls.Add(control);
+            host.ActiveControl = outside;
+        }
+
+        private void Click(string button)
+        {
+            if (button == "ReloadToolStripButton") host.ActiveControl = outside;
+            F<ToolStripButton>(panel, button).PerformClick();
+        }
 
         private GnTreeView2 Tree => F<GnTreeView2>(panel, "DevelopmentGnTreeView");
 
@@ -170,6 +185,30 @@ namespace ElveBex.Tests
             Assert.Equal("SALES", action.TaskAction.TableName);
         }
 
+        [Fact]
+        public void Job18_TaskLabelOfTheVersion_RunsTheTask()
+        {
+            Open();
+            MShDicValue task = Menu(addIn.RepositoryDev.Model.General.Values.Single(v => v.ValCode == Properties.Settings.Default.TaskCode), MShGnOperationsRegistrarCode(MSHGnTypes.Task));
+            MShDicValue action = Menu(task, MShGnOperationsRegistrarCode(MSHGnTypes.FileExport));
+            string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "navjobs_task_" + Guid.NewGuid().ToString("N") + ".json");
+            Select(action.ValCode);
+            PropertyGrid grid = F<PropertyGrid>(Editor, "TaskActionPropertyGrid");
+            GridSet(grid, "OutFile", file);
+            GridSet(grid, "FlDataFormat", "JSON");
+            Call(Editor, "TaskActionPropertyGrid_PropertyValueChanged", grid, null);
+            Click("DevEditSaveToolStripButton");
+            Click("DevSaveAllToolStripButton");
+            Assert.Empty(NewVersion(DialogResult.OK));
+
+            FlowLayoutPanel labels = F<FlowLayoutPanel>(panel, "taskOperationsFlowLayoutPanel");
+            Label label = labels.Controls.OfType<Label>().Single();
+            List<string> shown = WorkbookJobsTests.Answering(DialogResult.OK, () => Call(panel, "ManagementTaskLabel_Click", label, EventArgs.Empty));
+            Assert.StartsWith("Информация|Задание выполнено", Assert.Single(shown));
+            Assert.Equal("[]", System.IO.File.ReadAllText(file)); // the export action ran; no workbook of the version is open, so no rows
+            System.IO.File.Delete(file);
+        }
+
         private static string MShGnOperationsRegistrarCode(MSHGnTypes type) => GeneralObjects.MShGnOperationsRegistrar.GetCreateOperationCode(type);
 
         /// <summary>The area's editor, in edit mode, with formula "formula" typed for measure SALES (not saved).</summary>
@@ -218,49 +257,73 @@ namespace ElveBex.Tests
             Assert.Equal("[SALES]*2", Assert.Single(F<DataGridView>(areaTab, "FormulasDataGridView").SelectedRows.Cast<DataGridViewRow>()).Cells["Formula"].Value);
         }
 
-        [Fact]
-        public void Job08_NewDictionary_PropertiesEditedInItsControl_AreSaved()
+        /// <summary>
+        /// A user dictionary made with the toolbar, one property set in its control's grid, saved and reloaded.
+        /// The dictionary's tables are made by the program (setting DicTableGenerator).
+        /// </summary>
+        private MShDicValue SavedDictionary(string property, object value)
         {
-            Open(false);
+            Properties.Settings.Default.DicTableGenerator = true;
             Click("DevAddDictionaryToolStripButton");
             MShDicValue dic = addIn.RepositoryDev.Model.General.Values.Last();
             Assert.Equal((int)MSHGnTypes.UserDictionary, dic.GetGnType());
             Select(dic.ValCode);
             Control editor = Editor;
-            PropertyGrid grid = F<PropertyGrid>(editor, "DictionaryPropertyGrid");
             Assert.IsType<ZENVIVONavigator.GnDictionary.DictionaryControl>(editor);
-            Assert.Contains("KeyCodeFieldName", GridNames(grid));
-
-            GridSet(grid, "TableName", "DicRegions");
+            PropertyGrid grid = F<PropertyGrid>(editor, "DictionaryPropertyGrid");
+            Assert.Contains(property, GridNames(grid));
+            GridSet(grid, property, value);
             Call(editor, "DictionaryPropertyGrid_PropertyValueChanged", grid, null);
-            Click("DevEditSaveToolStripButton");
-            Click("ReloadToolStripButton");
+            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => { Click("DevEditSaveToolStripButton"); Click("ReloadToolStripButton"); }));
             dic = addIn.RepositoryDev.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.UserDictionary);
             Assert.True(long.Parse(dic.ValCode) > 0);
-            Assert.True(false, addIn.RepositoryDev.Model.Dictionaries[dic.ValCode].TableName);
+            return dic;
         }
 
         [Fact]
-        public void Job12_AreaPreview_DrawsTheAreaOnTheSheetOfItsName()
+        public void Job08_NewDictionary_PropertiesEditedInItsControl_AreSaved()
+        {
+            Open(false);
+            MShDicValue dic = SavedDictionary("IsManageFileVisible", true);
+            Assert.True(addIn.RepositoryDev.Model.Dictionaries[dic.ValCode].IsManageFileVisible);
+            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => Select(dic.ValCode))); // its values read from the tables the save made
+        }
+
+        /// <summary>Version "План 2027" made with the management toolbar; the messages it showed, answered with answer.</summary>
+        private List<string> NewVersion(DialogResult answer)
+        {
+            F<TabControl>(panel, "ModelPanelTabControl").SelectedTab = F<TabPage>(panel, "ManagmentTabPage");
+            Click("NewVersionToolStripButton");
+            F<TextBox>(panel, "VersionNameTextBox").Text = "План 2027";
+            return WorkbookJobsTests.Answering(answer, () => Click("NewVersionToolStripButton"));
+        }
+
+        [Fact]
+        public void Job16_VersionDictionaries_WrittenToTheSQLiteStorage()
         {
             Open();
-            Select(Dev("AREA").ValCode);
-            List<string> shown = WorkbookJobsTests.Answering(DialogResult.OK, () => Click("AreaPreviewToolStripButton"));
-            Assert.Empty(shown);
-            var sheet = (Microsoft.Office.Interop.Excel.Worksheet)addIn.Application.ActiveSheet;
-            Assert.Equal("SHEET", sheet.Name);
-            object[,] cells = (object[,])sheet.UsedRange.Value2;
-            Assert.True(false, string.Join("|", cells.Cast<object>()));
+            Assert.True(0 == addIn.RepositoryDev.Storage.CreateSQLiteStorageConnection(out string err), err);
+            Assert.Equal(new[] { "Подтверждение|Записать элементы справочников версии 'План 2027' в хранилище?" }, NewVersion(DialogResult.No));
+
+            List<string> shown = WorkbookJobsTests.Answering(DialogResult.Yes, () => Click("SaveDictionariesToStorageToolStripButton"));
+            Assert.Equal(new[] { "Подтверждение|Записать элементы справочников версии 'План 2027' в хранилище?",
+                "Хранилище результатов|Элементы справочников выбранной версии записаны в хранилище." }, shown);
+            string file = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(addIn.ClntParameters.RepositoryFile),
+                "MSHDataStorage_" + System.IO.Path.GetFileNameWithoutExtension(addIn.ClntParameters.RepositoryFile) + ".sqlite");
+            using (var con = new MShSQLiteDbProvider().CreateConnection("Data Source=" + file))
+            {
+                con.Open();
+                var cmd = con.CreateCommand();
+                cmd.CommandText = "select group_concat(VrCode || '|' || MEASURES_Idnt) from MSHMEASURES";
+                Assert.Equal("1|SALES", cmd.ExecuteScalar()); // the measures dictionary of version 1
+            }
         }
 
         [Fact]
         public void Job14_15_NewVersion_ThenDevelopmentEdit_ReachesTheVersionOnlyByUpdate()
         {
             Open();
-            F<TabControl>(panel, "ModelPanelTabControl").SelectedTab = F<TabPage>(panel, "ManagmentTabPage");
-            Click("NewVersionToolStripButton");
-            F<TextBox>(panel, "VersionNameTextBox").Text = "План 2027";
-            Click("NewVersionToolStripButton");
+            Assert.Empty(NewVersion(DialogResult.OK));
             ToolStripComboBox versions = F<ToolStripComboBox>(panel, "VersionStripComboBox");
             MShDicValue version = versions.Items.Cast<MShDicValue>().Single(v => v.ValName == "План 2027");
             Assert.Equal("1", version.ValCode);

@@ -28,6 +28,8 @@ namespace ElveBex.Tests
             {
                 if (Globals.ThisAddIn == null)
                 {
+                    // each run starts from the settings' defaults, whatever an earlier run saved
+                    Properties.Settings.Default.Reset();
                     var app = new Excel.Application();
                     app.Workbooks.Add();
                     var addIn = new ThisAddIn(new ApplicationFactory(app), null);

@@ -40,20 +40,21 @@ namespace ElveBex.Tests
 
         private static T Find<T>(Control owner, string name) where T : Control => (T)owner.Controls.Find(name, true).Single();
 
-        /// <summary>Runs act; answers its message boxes with answer and hands the dialogs it opens, in turn, to steps.</summary>
-        private static List<string> Driving(Action act, DialogResult answer, params Action<Form>[] steps)
+        /// <summary>Runs act; answers its message boxes with OK and hands the dialogs it opens, in turn, to steps.</summary>
+        private static List<string> Driving(Action act, params Action<Form>[] steps)
         {
             var driven = new List<Form>();
+            var seen = new HashSet<Form>(); // a dialog is driven from the tick after the one that saw it shown
             DateTime deadline = DateTime.Now.AddSeconds(30);
             var timer = new Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
                 foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal && f.GetType().Name != "MessageBoxForm").ToList())
                     if (DateTime.Now > deadline) f.DialogResult = DialogResult.Abort; // a step that did not close its dialog
-                    else if (driven.Count < steps.Length && !driven.Contains(f)) { driven.Add(f); steps[driven.Count - 1](f); }
+                    else if (!seen.Add(f) && driven.Count < steps.Length && !driven.Contains(f)) { driven.Add(f); steps[driven.Count - 1](f); }
             };
             timer.Start();
-            try { return WorkbookJobsTests.Answering(answer, act); }
+            try { return WorkbookJobsTests.Answering(DialogResult.OK, act); }
             finally { timer.Dispose(); }
         }
 
@@ -77,26 +78,46 @@ namespace ElveBex.Tests
         {
             string repository = addIn.ClntParameters.RepositoryFile;
             Properties.Settings.Default.Role = addIn.ClntParameters.Role = "";
-            addIn.ClntParameters.RepositoryFile = null;
+            addIn.ClntParameters.RepositoryFile = Properties.Settings.Default.AIParameters = null; // nothing set up yet
+            addIn.ClntParameters.ReloadAIParameters();
 
-            List<string> shown = Driving(() => ribbon.PathButton.PerformClick(), DialogResult.OK, f => Find<Button>(f, "cancel").PerformClick());
+            List<string> shown = Driving(() => ribbon.PathButton.PerformClick(), f => Find<Button>(f, "cancel").PerformClick());
             Assert.Equal(new[] { "Ошибка 7083|Не закончена настройка рабочего места!" }, shown);
             Assert.Equal("", Properties.Settings.Default.Role);
 
             // the wizard: the workplace step (the role is Modeller by default), Next, the AI step (off), Finish
-            shown = Driving(() => ribbon.PathButton.PerformClick(), DialogResult.OK, f =>
+            shown = Driving(() => ribbon.PathButton.PerformClick(), f =>
             {
                 Set(f, "RepositoryDBType", "SQLite");
                 Set(f, "RepositoryFile", repository);
                 Find<Button>(f, "next").PerformClick();
                 Find<Button>(f, "save").PerformClick();
             });
-            Assert.Empty(shown);
+            Assert.True(shown.Count == 0, string.Join("\n", shown));
             Assert.Equal(("Modeller", "SQLite", repository), (Properties.Settings.Default.Role, Properties.Settings.Default.RepositoryDB, Properties.Settings.Default.RepositoryFile));
             Assert.Equal(repository, addIn.ClntParameters.RepositoryFile);
             Assert.Equal("Разработчик модели", ribbon.RoleLabel.Label);
             Assert.True(ribbon.ToolsGroup.Visible);
             Assert.Equal(0, addIn.Loader.PrepareConnectionForModelPanelOpening(out string err));
+        }
+
+        [Fact]
+        public void Wizard_WithAIOn_IsNotFinishedWithoutAKnowledgeBase()
+        {
+            Properties.Settings.Default.Role = addIn.ClntParameters.Role = "";
+            Properties.Settings.Default.AIParameters = "{\"IsAI\":false,\"KnowledgeBasePath\":\"/nonexistent/kb.sqlite\",\"ActiveProfileId\":\"p\"," +
+                "\"Profiles\":[{\"Id\":\"p\",\"Name\":\"P\",\"BaseUrl\":\"http://127.0.0.1:9\",\"ApiUrl\":\"chat/completions\",\"Model\":\"m\"}]}";
+            addIn.ClntParameters.ReloadAIParameters();
+
+            List<string> shown = Driving(() => ribbon.PathButton.PerformClick(), f =>
+            {
+                Set(f, "IsAI", true);
+                Find<Button>(f, "next").PerformClick(); // the AI step shows the LLM profiles
+                Find<Button>(f, "save").PerformClick();
+                Find<Button>(f, "cancel").PerformClick();
+            });
+            Assert.Equal(new[] { "Настройка ИИ|Выберите существующий файл базы знаний.", "Ошибка 7083|Не закончена настройка рабочего места!" }, shown);
+            Assert.Equal("", Properties.Settings.Default.Role);
         }
 
         [Fact]
@@ -125,7 +146,7 @@ namespace ElveBex.Tests
             Properties.Settings.Default.RepositoryFile = addIn.ClntParameters.RepositoryFile = Path.Combine(Path.GetTempPath(), "old.sqlite");
             Properties.Settings.Default.PathSpreadsheets = Path.GetTempPath();
 
-            Assert.Empty(Driving(() => ribbon.RepFileButton.PerformClick(), DialogResult.OK, Choose(repository)));
+            Assert.Empty(Driving(() => ribbon.RepFileButton.PerformClick(), Choose(repository)));
             Assert.Equal(repository, Properties.Settings.Default.RepositoryFile);
             Assert.Equal(repository, addIn.ClntParameters.RepositoryFile);
             Assert.Null(Properties.Settings.Default.PathSpreadsheets);
@@ -138,20 +159,20 @@ namespace ElveBex.Tests
             string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ElveBexBooks_" + Guid.NewGuid().ToString("N"))).FullName;
             Properties.Settings.Default.RepositoryFile = addIn.ClntParameters.RepositoryFile;
             Properties.Settings.Default.PathSpreadsheets = folder;
-            Driving(() => ribbon.PathButton.PerformClick(), DialogResult.OK, Choose(null));
+            Driving(() => ribbon.PathButton.PerformClick(), Choose(null));
             Assert.Equal(folder, Properties.Settings.Default.PathSpreadsheets);
             Assert.Equal(folder, addIn.ClntParameters.PathSpreadsheets);
 
             // no folder: the dialog opens on the repository's folder, which is where the workbooks go anyway
             Properties.Settings.Default.PathSpreadsheets = null;
-            Driving(() => ribbon.PathButton.PerformClick(), DialogResult.OK, Choose(null));
+            Driving(() => ribbon.PathButton.PerformClick(), Choose(null));
             Assert.Null(Properties.Settings.Default.PathSpreadsheets);
             Assert.Equal(Path.GetDirectoryName(addIn.ClntParameters.RepositoryFile), addIn.GetSheetsPath());
             Directory.Delete(folder);
         }
 
         [Fact]
-        public void StorageManager_CreatesALocalStorage_ChecksAndDisablesIt()
+        public void StorageManager_CreatesALocalStorage_UsesIt_AndDisablesIt()
         {
             addIn.RepositoryDev.Storage.DBCode = null; // the storage cached for an earlier test's repository
             ribbon.StorageManagerButton.PerformClick();
@@ -170,6 +191,11 @@ namespace ElveBex.Tests
 
                 Find<Button>(manager, "CheckButton").PerformClick();
                 Assert.EndsWith("Проверка подключения: выполнено", Find<TextBox>(manager, "StatusTextBox").Text.TrimEnd());
+                // the dictionaries of the version loaded in the navigator's management tab
+                Assert.Equal(0, addIn.RepositoryAdmin.Versions.VersionsLoad("RUS", out err));
+                Assert.Equal(0, addIn.RepositoryAdmin.ModelLoad("0", Properties.Settings.Default.Language, out err, true));
+                Find<Button>(manager, "DictionariesButton").PerformClick();
+                Assert.EndsWith("Обновление справочников: выполнено", Find<TextBox>(manager, "StatusTextBox").Text.TrimEnd());
 
                 WorkbookJobsTests.Answering(DialogResult.Yes, () => Find<Button>(manager, "DisableButton").PerformClick());
                 Assert.Equal("Хранилище результатов не подключено", state.Text);
@@ -192,7 +218,7 @@ namespace ElveBex.Tests
         [Fact]
         public void PeriodsSetup_BuildsTheCalendarOfTheYears_AndKeepsThem()
         {
-            List<string> shown = Driving(() => ribbon.PeriodsSetupButton.PerformClick(), DialogResult.OK, f =>
+            List<string> shown = Driving(() => ribbon.PeriodsSetupButton.PerformClick(), f =>
             {
                 Find<NumericUpDown>(f, "YearFirstNumericUpDown").Value = 2024;
                 Find<NumericUpDown>(f, "YearLastNumericUpDown").Value = 2025;
@@ -207,7 +233,7 @@ namespace ElveBex.Tests
 
             // opened again, the window shows the years saved in the repository
             decimal first = 0;
-            Driving(() => ribbon.PeriodsSetupButton.PerformClick(), DialogResult.OK, f =>
+            Driving(() => ribbon.PeriodsSetupButton.PerformClick(), f =>
             {
                 first = Find<NumericUpDown>(f, "YearFirstNumericUpDown").Value;
                 Find<Button>(f, "CloseButton").PerformClick();

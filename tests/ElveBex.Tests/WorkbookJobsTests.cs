@@ -8,6 +8,7 @@ using Xunit;
 using Excel = Microsoft.Office.Interop.Excel;
 using MSHRepository = ElveBex.DraroTro.ZENVIVORepository;
 using MShSheet = ElveBex.DraroTro.ZenviVoSheet;
+using MShError = ElveBex.DraroTro.ZenviVoError;
 
 namespace ElveBex.Tests
 {
@@ -51,6 +52,8 @@ namespace ElveBex.Tests
 
         public void Dispose()
         {
+            addIn.ClntParameters.DBConParameters.RemoveAll(c => c.DBCode != null && c.DBCode.StartsWith("MSHDataStorage_ElveBexRepo_"));
+            addIn.RepositoryDev.Storage.DBCode = null;
             Properties.Settings.Default.Role = addIn.ClntParameters.Role = role;
             Properties.Settings.Default.PathSpreadsheets = books;
             Properties.Settings.Default.PathExchange = exchange;
@@ -71,7 +74,10 @@ namespace ElveBex.Tests
                 AttrVals = new object[] { "Продажи", "Продажи, тыс.", area.ValCode, sheet.ValCode, "BOOK", "SHEET", "SALES", "DOUBLE", 10L, "тыс.", null }
             });
             repo.Model.General.UpdateStatuses.SetUpdate(area.ValCode, MSHUpdateObject.Measures);
-            Assert.True(0 == repo.Model.General.SaveAllGnObjectsOpn(out err), err);
+            // the measures shown by their codes, as the area's "displayed fields" operation sets them
+            Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditAreaDisplayedFieldsOperationCode(), area, "{'dicFields':{'Item1':'" + Properties.Settings.Default.MeasuresCode + "','Item2':[{'FieldType':'CODE'}]}}");
+            MSHGeneralObjects general = repo.Model.General;
+            Assert.True(0 == general.SaveAllGnObjectsOpn(out err), err);
             MSHVersions versions = addIn.RepositoryAdmin.Versions;
             Assert.Equal(0, versions.VersionsLoad("RUS", out err));
             var version = new MShDicValue { ValName = "План 2027", State = 1, AttrVals = new object[15], HierLinks = new (bool, string, long)[0] };
@@ -85,9 +91,11 @@ namespace ElveBex.Tests
         }
 
         /// <summary>The workbook BOOK_1 of version 1, created as the navigator's "Создать" creates it (job 17), active.</summary>
-        private Excel.Workbook ModelWorkbook()
+        private Excel.Workbook ModelWorkbook(bool withStorage = false)
         {
             WithVersion();
+            // the results storage: a SQLite file beside the repository, as the storage manager makes it
+            if (withStorage) Assert.True(0 == addIn.RepositoryDev.Storage.CreateSQLiteStorageConnection(out string serr), serr);
             Assert.True(0 == addIn.RepositoryAdmin.ModelLoad("1", "RUS", out string err, true), err);
             MShDicValue book = addIn.RepositoryAdmin.Model.General.Values.Single(v => v.GetGnIdnt() == "BOOK");
             int i = 0;
@@ -147,12 +155,14 @@ namespace ElveBex.Tests
         }
     
         [Fact]
-        public void Job24_RefreshMenu_RebuildsTheSheet()
+        public void Job24_RefreshMenu_RebuildsSheetAndWorkbook()
         {
             Excel.Workbook wb = ModelWorkbook();
             ((Excel.Worksheet)wb.Sheets["SHEET"]).Activate();
             Assert.Equal(new[] { "Подтверждение|Пересоздать структуру данных листа?", "Сообщение|Пересоздание структуры листа выполнено успешно!" },
                 Answering(DialogResult.Yes, () => ribbon.RefreshMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Лист").PerformClick()));
+            Assert.Equal(new[] { "Подтверждение|Пересоздать структуру листов книги?", "Сообщение|Пересоздание структуры листов книги выполнено успешно!" },
+                Answering(DialogResult.Yes, () => ribbon.RefreshMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Книга").PerformClick()));
             Assert.Equal("AREA", Assert.Single(addIn.ActiveSheet.Sheet.Areas).FormulaIdent);
         }
 
@@ -174,6 +184,49 @@ namespace ElveBex.Tests
             Directory.CreateDirectory(Properties.Settings.Default.PathExchange);
             Assert.Equal(new[] { "Сообщение|Нет поступления данных" },
                 Answering(DialogResult.OK, () => ribbon.CopyLoadMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Проверить поступление данных").PerformClick()));
+        }
+    
+        private static void Run(MSHRepository repo, string code, MShDicValue target, string input)
+        {
+            var manager = new GeneralObjects.MShOperationManager(repo.registryOperations, null, repo);
+            GeneralObjects.MShOperationResult r = manager.StartFromAi(code, new GeneralObjects.MShOperationTarget { ObjectType = GeneralObjects.MShGnOperationsRegistrar.GetObjectTypeKey((MSHGnTypes)target.GetGnType()), ObjectId = target.ValCode }, input);
+            Assert.True(r.Success, code + ": " + r.ErrorText);
+        }
+
+        [Fact]
+        public void Job30_RightClickInTheArea_FillsTheCellMenu()
+        {
+            Excel.Workbook wb = ModelWorkbook();
+            Excel.Worksheet ws = wb.Sheets["SHEET"];
+            ws.Activate();
+            Microsoft.Office.Core.CommandBar menu = addIn.Application.CommandBars["Cell"];
+            List<string> Menu() => menu.Controls.Cast<Microsoft.Office.Core.CommandBarControl>().Select(c => c.Caption + (c.Enabled ? "" : " (-)")).ToList();
+
+            Assert.Equal("1", Convert.ToString(ws.Cells[2, 1].Value2)); // the header: the measure's code
+            Assert.False(addIn.Application.RaiseSheetBeforeRightClick(ws.Cells[2, 1]));
+            // the measures can't get new values: the items are there, disabled
+            Assert.Equal(new[] { "Добавить значение справочника (-)", "Изменить / удалить значения справочника (-)" }, Menu());
+            addIn.Application.RaiseSheetBeforeRightClick(ws.Cells[2, 2]);
+            Assert.Equal(new[] { "Копировать идентификатор ячейки", "Копировать функцию GetAETVal" }, Menu());
+            Assert.Same(ws, addIn.TargetCell.Worksheet);
+            addIn.Application.RaiseSheetBeforeRightClick(ws.Cells[9, 9]);
+            Assert.Empty(Menu());
+        }
+    
+        [Fact]
+        public void Job31_32_ExportToStorage_ThenImportBack()
+        {
+            Excel.Workbook wb = ModelWorkbook(true);
+            Assert.True(ribbon.ReportingGroup.Visible);
+            Excel.Worksheet ws = wb.Sheets["SHEET"];
+            ws.Activate();
+            ws.Cells[2, 2].Value2 = 12.5;
+            Assert.Equal(new[] { "Сообщение|Данные выгружены в хранилище расчетов успешно" }, Answering(DialogResult.OK, () => ribbon.DtExportButton.PerformClick()));
+
+            ws.Cells[2, 2].Value2 = null;
+            Assert.Equal(new[] { "Подтверждение|Загрузить данные из хранилища (существующие данные будут затерты)?", "Сообщение|Данные загружены из хранилища успешно" },
+                Answering(DialogResult.Yes, () => ribbon.ImpDataButton.PerformClick()));
+            Assert.Equal(12.5, Convert.ToDouble(ws.Cells[2, 2].Value2));
         }
     }
 }
