@@ -91,23 +91,24 @@ namespace ElveBex.DraroTro
                     // cells. With only X it yields one column, with YInd fixed at 0. With neither
                     // it yields a single cell. Each item is the cell value, with null replaced by
                     // the type default, followed by five X and five Y header positions.
+                    // A position past the axis's dictionaries is -1, as in Data_XHead/Data_YHead.
                     var AllData = ((ExecData.ArData.NDicX > 0) && (ExecData.ArData.NDicY > 0)) ?
                              Enumerable.Range(0, DataTbl.NElemX).SelectMany(XInd => Enumerable.Range(0, DataTbl.NElemY).Select(YInd =>
                        (
                                  Data[IndStart1 + (XInd * 1), IndStart1 + (YInd * 1)] ?? MDataArea.DefValueForFixed(ArType.Arithmetic, Ar.DataType),
                                  (
-                                     XInd / AxisX.Dics.Count() / 1 % AxisX.Dics[0].Selection.Status.Count(),
-                                     XInd / AxisX.Dics.Count() / 2 % AxisX.Dics[1].Selection.Status.Count(),
-                                     XInd / AxisX.Dics.Count() / 4 % AxisX.Dics[2].Selection.Status.Count(),
-                                     XInd / AxisX.Dics.Count() / 8 % AxisX.Dics[3].Selection.Status.Count(),
-                                     XInd / AxisX.Dics.Count() / 16 % AxisX.Dics[4].Selection.Status.Count()
+                                     (AxisX.Dics.Count() > 0 ? XInd / AxisX.Dics.Count() / 1 % AxisX.Dics[0].Selection.Status.Count() : -1),
+                                     (AxisX.Dics.Count() > 1 ? XInd / AxisX.Dics.Count() / 2 % AxisX.Dics[1].Selection.Status.Count() : -1),
+                                     (AxisX.Dics.Count() > 2 ? XInd / AxisX.Dics.Count() / 4 % AxisX.Dics[2].Selection.Status.Count() : -1),
+                                     (AxisX.Dics.Count() > 3 ? XInd / AxisX.Dics.Count() / 8 % AxisX.Dics[3].Selection.Status.Count() : -1),
+                                     (AxisX.Dics.Count() > 4 ? XInd / AxisX.Dics.Count() / 16 % AxisX.Dics[4].Selection.Status.Count() : -1)
                                  ),
                                  (
-                                     YInd / AxisY.Dics.Count() / 1 % AxisY.Dics[0].Selection.Status.Count(),
-                                     YInd / AxisY.Dics.Count() / 2 % AxisY.Dics[1].Selection.Status.Count(),
-                                     YInd / AxisY.Dics.Count() / 4 % AxisY.Dics[2].Selection.Status.Count(),
-                                     YInd / AxisY.Dics.Count() / 8 % AxisY.Dics[3].Selection.Status.Count(),
-                                     YInd / AxisY.Dics.Count() / 16 % AxisY.Dics[4].Selection.Status.Count()
+                                     (AxisY.Dics.Count() > 0 ? YInd / AxisY.Dics.Count() / 1 % AxisY.Dics[0].Selection.Status.Count() : -1),
+                                     (AxisY.Dics.Count() > 1 ? YInd / AxisY.Dics.Count() / 2 % AxisY.Dics[1].Selection.Status.Count() : -1),
+                                     (AxisY.Dics.Count() > 2 ? YInd / AxisY.Dics.Count() / 4 % AxisY.Dics[2].Selection.Status.Count() : -1),
+                                     (AxisY.Dics.Count() > 3 ? YInd / AxisY.Dics.Count() / 8 % AxisY.Dics[3].Selection.Status.Count() : -1),
+                                     (AxisY.Dics.Count() > 4 ? YInd / AxisY.Dics.Count() / 16 % AxisY.Dics[4].Selection.Status.Count() : -1)
                                  )
                         ))) :
                      ((ExecData.ArData.NDicX > 0) ?
@@ -115,35 +116,35 @@ namespace ElveBex.DraroTro
                        (
                                  Data[IndStart1 + (XInd * 1), IndStart1 + (YInd * 1)] ?? MDataArea.DefValueForFixed(ArType.Arithmetic, Ar.DataType),
                                  (
-                                     XInd / AxisX.Dics.Count() / 1 % AxisX.Dics[0].Selection.Status.Count(),
-                                     XInd / AxisX.Dics.Count() / 2 % AxisX.Dics[1].Selection.Status.Count(),
-                                     XInd / AxisX.Dics.Count() / 4 % AxisX.Dics[2].Selection.Status.Count(),
-                                     XInd / AxisX.Dics.Count() / 8 % AxisX.Dics[3].Selection.Status.Count(),
-                                     XInd / AxisX.Dics.Count() / 16 % AxisX.Dics[4].Selection.Status.Count()
+                                     (AxisX.Dics.Count() > 0 ? XInd / AxisX.Dics.Count() / 1 % AxisX.Dics[0].Selection.Status.Count() : -1),
+                                     (AxisX.Dics.Count() > 1 ? XInd / AxisX.Dics.Count() / 2 % AxisX.Dics[1].Selection.Status.Count() : -1),
+                                     (AxisX.Dics.Count() > 2 ? XInd / AxisX.Dics.Count() / 4 % AxisX.Dics[2].Selection.Status.Count() : -1),
+                                     (AxisX.Dics.Count() > 3 ? XInd / AxisX.Dics.Count() / 8 % AxisX.Dics[3].Selection.Status.Count() : -1),
+                                     (AxisX.Dics.Count() > 4 ? XInd / AxisX.Dics.Count() / 16 % AxisX.Dics[4].Selection.Status.Count() : -1)
                                  ),
                                  (
-                                     YInd / AxisY.Dics.Count() / 1 % AxisY.Dics[0].Selection.Status.Count(),
-                                     YInd / AxisY.Dics.Count() / 2 % AxisY.Dics[1].Selection.Status.Count(),
-                                     YInd / AxisY.Dics.Count() / 4 % AxisY.Dics[2].Selection.Status.Count(),
-                                     YInd / AxisY.Dics.Count() / 8 % AxisY.Dics[3].Selection.Status.Count(),
-                                     YInd / AxisY.Dics.Count() / 16 % AxisY.Dics[4].Selection.Status.Count()
+                                     (AxisY.Dics.Count() > 0 ? YInd / AxisY.Dics.Count() / 1 % AxisY.Dics[0].Selection.Status.Count() : -1),
+                                     (AxisY.Dics.Count() > 1 ? YInd / AxisY.Dics.Count() / 2 % AxisY.Dics[1].Selection.Status.Count() : -1),
+                                     (AxisY.Dics.Count() > 2 ? YInd / AxisY.Dics.Count() / 4 % AxisY.Dics[2].Selection.Status.Count() : -1),
+                                     (AxisY.Dics.Count() > 3 ? YInd / AxisY.Dics.Count() / 8 % AxisY.Dics[3].Selection.Status.Count() : -1),
+                                     (AxisY.Dics.Count() > 4 ? YInd / AxisY.Dics.Count() / 16 % AxisY.Dics[4].Selection.Status.Count() : -1)
                                  )
                         ))) : Enumerable.Range(0, 1).SelectMany(XInd => Enumerable.Range(0, 1).Select(YInd =>
                        (
                                  Data[IndStart1 + (XInd * 1), IndStart1 + (YInd * 1)] ?? MDataArea.DefValueForFixed(ArType.Arithmetic, Ar.DataType),
                                  (
-                                     XInd / AxisX.Dics.Count() / 1 % AxisX.Dics[0].Selection.Status.Count(),
-                                     XInd / AxisX.Dics.Count() / 2 % AxisX.Dics[1].Selection.Status.Count(),
-                                     XInd / AxisX.Dics.Count() / 4 % AxisX.Dics[2].Selection.Status.Count(),
-                                     XInd / AxisX.Dics.Count() / 8 % AxisX.Dics[3].Selection.Status.Count(),
-                                     XInd / AxisX.Dics.Count() / 16 % AxisX.Dics[4].Selection.Status.Count()
+                                     (AxisX.Dics.Count() > 0 ? XInd / AxisX.Dics.Count() / 1 % AxisX.Dics[0].Selection.Status.Count() : -1),
+                                     (AxisX.Dics.Count() > 1 ? XInd / AxisX.Dics.Count() / 2 % AxisX.Dics[1].Selection.Status.Count() : -1),
+                                     (AxisX.Dics.Count() > 2 ? XInd / AxisX.Dics.Count() / 4 % AxisX.Dics[2].Selection.Status.Count() : -1),
+                                     (AxisX.Dics.Count() > 3 ? XInd / AxisX.Dics.Count() / 8 % AxisX.Dics[3].Selection.Status.Count() : -1),
+                                     (AxisX.Dics.Count() > 4 ? XInd / AxisX.Dics.Count() / 16 % AxisX.Dics[4].Selection.Status.Count() : -1)
                                  ),
                                  (
-                                     YInd / AxisY.Dics.Count() / 1 % AxisY.Dics[0].Selection.Status.Count(),
-                                     YInd / AxisY.Dics.Count() / 2 % AxisY.Dics[1].Selection.Status.Count(),
-                                     YInd / AxisY.Dics.Count() / 4 % AxisY.Dics[2].Selection.Status.Count(),
-                                     YInd / AxisY.Dics.Count() / 8 % AxisY.Dics[3].Selection.Status.Count(),
-                                     YInd / AxisY.Dics.Count() / 16 % AxisY.Dics[4].Selection.Status.Count()
+                                     (AxisY.Dics.Count() > 0 ? YInd / AxisY.Dics.Count() / 1 % AxisY.Dics[0].Selection.Status.Count() : -1),
+                                     (AxisY.Dics.Count() > 1 ? YInd / AxisY.Dics.Count() / 2 % AxisY.Dics[1].Selection.Status.Count() : -1),
+                                     (AxisY.Dics.Count() > 2 ? YInd / AxisY.Dics.Count() / 4 % AxisY.Dics[2].Selection.Status.Count() : -1),
+                                     (AxisY.Dics.Count() > 3 ? YInd / AxisY.Dics.Count() / 8 % AxisY.Dics[3].Selection.Status.Count() : -1),
+                                     (AxisY.Dics.Count() > 4 ? YInd / AxisY.Dics.Count() / 16 % AxisY.Dics[4].Selection.Status.Count() : -1)
                                  )
                         ))));
 

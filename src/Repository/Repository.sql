@@ -121,7 +121,7 @@ INSERT INTO MSHVersions (VrCode) VALUES (0);
 INSERT INTO MSHVersionsRus (VrCodeRef, LangRef, VrName) VALUES (0, 'RUS', 'Базовая версия');
 -- GnType: 1 system folder, 6 system dictionary (MSHGnTypes).
 INSERT INTO MSHGeneral (GnCode, GnStartName, GnType) VALUES
-    (1, 'Модель', 1), (2, 'Справочники', 6), (3, 'Задания', 1), (4, 'Табличные данные', 1), (5, 'Показатели', 6);
+    (1, 'Модель', 1), (2, 'Справочники', 1), (3, 'Задания', 1), (4, 'Табличные данные', 1), (5, 'Показатели', 6);
 INSERT INTO MSHGnAttributes (GnCodeRef, GnFrmIdnt) VALUES
     (1, 'MODEL'), (2, 'DICTIONARIES'), (3, 'TASKS'), (4, 'TABLEDATA'), (5, 'MEASURES');
 INSERT INTO MSHGnAttributesLang (GnCodeRef, GnShName, GnLngName) SELECT GnCode, GnStartName, GnStartName FROM MSHGeneral;

@@ -20,18 +20,28 @@ namespace ElveBex.Tests
     public class AiJobsTests
     {
         private static Process llm;
-        private static string llmUrl, kbPath, savedAIParameters;
+        private static string llmUrl, kbPath;
 
         /// <summary>The add-in on a new repository, its AI settings pointed at the stand-in and the test knowledge base.</summary>
         internal static ThisAddIn WithAi()
         {
             ThisAddIn addIn = TestAddIn.WithNewRepository();
-            if (llm != null) return addIn;
+            if (llm == null) Start();
+            var store = new LLMProfileStore();
+            store.LoadForSetup(true);
+            store.ReplaceAll(new[] { new LLMProfile { Id = "standin", Name = "Stand-in", BaseUrl = llmUrl, ApiUrl = "chat/completions", Model = "standin-model" } }, "standin", kbPath);
+            addIn.ClntParameters.ReloadAIParameters();
+            return addIn;
+        }
+
+        private static void Start()
+        {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            llm = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(TestAddIn.RepoRoot(), "stubs", "LLM", "server.py") + "\" " + port) { UseShellExecute = false });
+            // python3 stubs/LLM/server.py PORT, ended with the test process (setpriv --pdeathsig)
+            llm = Process.Start(new ProcessStartInfo("setpriv", "--pdeathsig KILL python3 \"" + Path.Combine(TestAddIn.RepoRoot(), "stubs", "LLM", "server.py") + "\" " + port) { UseShellExecute = false });
             llmUrl = "http://127.0.0.1:" + port;
             for (int i = 0; i < 100; i++)
             {
@@ -39,7 +49,9 @@ namespace ElveBex.Tests
                 catch (SocketException) { Thread.Sleep(50); }
             }
 
-            string folder = Path.Combine(Path.GetTempPath(), "ebaikb_" + Guid.NewGuid().ToString("N"));
+            // the knowledge base's source folder, beside the tests (made anew by each run)
+            string folder = Path.Combine(Path.GetDirectoryName(typeof(AiJobsTests).Assembly.Location), "aikb");
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
             Directory.CreateDirectory(Path.Combine(folder, "ai", "contracts"));
             Directory.CreateDirectory(Path.Combine(folder, "docs"));
             File.WriteAllText(Path.Combine(folder, "ai", "contracts", "contract_registry.json"),
@@ -48,20 +60,6 @@ namespace ElveBex.Tests
                 "---\naudience: human_ai\n---\n# Справочники\n\nСправочник хранит значения измерения. Ключевое слово: квазиоборот.\n\n# Области\n\nОбласть связывает справочники и переменные.\n");
             Assert.True(SQLiteAIKnowledgeBase.RebuildIndex(folder, "gpt37_20260623", out string err), err);
             kbPath = Path.Combine(folder, "kb.sqlite");
-
-            savedAIParameters = Properties.Settings.Default.AIParameters;
-            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
-            {
-                try { llm.Kill(); } catch (InvalidOperationException) { }
-                try { Directory.Delete(folder, true); } catch (IOException) { }
-                Properties.Settings.Default.AIParameters = savedAIParameters;
-                Properties.Settings.Default.Save();
-            };
-            var store = new LLMProfileStore();
-            store.LoadForSetup(true);
-            store.ReplaceAll(new[] { new LLMProfile { Id = "standin", Name = "Stand-in", BaseUrl = llmUrl, ApiUrl = "chat/completions", Model = "standin-model" } }, "standin", kbPath);
-            addIn.ClntParameters.ReloadAIParameters();
-            return addIn;
         }
 
         /// <summary>The user closes the navigator's task pane (if a test left it open): the AI panel leaves the model modes.</summary>

@@ -59,7 +59,7 @@ namespace ElveBex.Tests
                 typeof(ThisAddIn).GetField("CTP2", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addIn, null);
             host.Controls.Add(outside);
             host.Show();
-            if (addIn.ModelPanel2 != null) Host(addIn.ModelPanel2);
+            if (addIn.ModelPanel2 != null && !addIn.ModelPanel2.IsDisposed) Host(addIn.ModelPanel2);
             Globals.Ribbons.MShRibbon.ModPanelButton.PerformClick();
             Host(panel = addIn.ModelPanel2);
             return panel;

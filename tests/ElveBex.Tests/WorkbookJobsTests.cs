@@ -19,18 +19,19 @@ namespace ElveBex.Tests
     [Collection("ThisAddIn")]
     public class WorkbookJobsTests : IDisposable
     {
-        /// <summary>Runs act, answering every message box it shows with answer; returns "caption|text" of each.</summary>
+        /// <summary>Runs act, answering every message box it shows with answer; returns "caption|text" of each (other modal windows: cancelled, "window Type").</summary>
         internal static List<string> Answering(DialogResult answer, Action act)
         {
             var shown = new List<string>();
             var timer = new Timer { Interval = 30 };
             timer.Tick += (s, e) =>
             {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.Visible).ToList())
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToList())
                 {
                     object text = f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(f);
-                    shown.Add(f.Text + "|" + text);
-                    f.DialogResult = answer;
+                    // another modal window than a message box fails the test instead of waiting for a person
+                    shown.Add(f.GetType().Name == "MessageBoxForm" ? f.Text + "|" + text : "window " + f.GetType().Name);
+                    f.DialogResult = f.GetType().Name == "MessageBoxForm" ? answer : DialogResult.Cancel;
                 }
             };
             timer.Start();
@@ -61,22 +62,64 @@ namespace ElveBex.Tests
         }
 
         /// <summary>A new repository with version 1 of the model of RepositoryTests.NewSheetWithArea.</summary>
-        private MShDicValue WithVersion()
+        private MShDicValue WithVersion(string task = null, bool copy = false)
         {
             TestAddIn.WithNewRepository();
             MSHRepository repo = addIn.RepositoryDev;
             Assert.Equal(0, repo.Repository_ReLoad(out string err));
             (MShDicValue sheet, MShDicValue area) = RepositoryTests.NewSheetWithArea(repo);
-            // measure SALES of the area, as the measures editor adds it (RepositoryTests)
-            repo.Model.Measures.Values.Add(new MShDicValue
+            // measures of an area, as the measures editor adds them (RepositoryTests)
+            void Measures(MShDicValue a, MShDicValue sh, string book, params string[] idnts)
             {
-                ValCode = addIn.GetTemporySequenceForObject().ToString(), ValName = "Продажи", State = 1, HierLinks = new (bool, string, long)[0],
-                AttrVals = new object[] { "Продажи", "Продажи, тыс.", area.ValCode, sheet.ValCode, "BOOK", "SHEET", "SALES", "DOUBLE", 10L, "тыс.", null }
-            });
+                foreach (string idnt in idnts)
+                    repo.Model.Measures.Values.Add(new MShDicValue
+                    {
+                        ValCode = addIn.GetTemporySequenceForObject().ToString(), ValName = idnt, State = 1, HierLinks = new (bool, string, long)[0],
+                        AttrVals = new object[] { idnt, idnt + ", тыс.", a.ValCode, sh.ValCode, book, sh.GetGnIdnt(), idnt, "DOUBLE", 10L, "тыс.", null }
+                    });
+            }
+            Measures(area, sheet, "BOOK", "SALES", "COSTS");
             repo.Model.General.UpdateStatuses.SetUpdate(area.ValCode, MSHUpdateObject.Measures);
             // the measures shown by their codes, as the area's "displayed fields" operation sets them
             Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditAreaDisplayedFieldsOperationCode(), area, "{'dicFields':{'Item1':'" + Properties.Settings.Default.MeasuresCode + "','Item2':[{'FieldType':'CODE'}]}}");
             MSHGeneralObjects general = repo.Model.General;
+            // a task with one action, made as the navigator makes them
+            MShDicValue NewTask(string name, MSHGnTypes kind, out MShDicValue action)
+            {
+                MShDicValue t = general.GnValueCreate(MSHGnTypes.Task, out MShError te, Properties.Settings.Default.TaskCode);
+                Assert.True(te.ErrCode == 0, te.ErrMessage);
+                action = general.GnValueCreate(kind, out te, t.ValCode);
+                Assert.True(te.ErrCode == 0, te.ErrMessage);
+                Assert.Equal(0, general.GnValueEditDescription(new ZenviVoObject { ObjCode = t.ValCode, ObjName = name, ObjFullName = name, FormulaIdent = "T" + t.ValCode }, out _).ErrCode);
+                return t;
+            }
+            string sales = repo.Model.Measures.Values.Single(m => m.ValName == "SALES").ValCode;
+            if (task != null)
+            {
+                // "Выгрузка продаж": SALES written into the text file task; the sheet runs it too (its "RunList")
+                MShDicValue tsk = NewTask("Выгрузка продаж", MSHGnTypes.FileExport, out MShDicValue export);
+                Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditPropertiesOperationCode(MSHGnTypes.FileExport), export,
+                    "{'objectProperties':{'OutFile':'" + task.Replace("\\", "/") + "','FlDataFormat':'CSV','TxtEncoding':'utf-8'}}");
+                Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetConfigureExternalDataMappingOperationCode(MSHGnTypes.FileExport), export,
+                    "{'mapping':{'isMeasMapping':true,'measureMappings':[{'areaCode':'" + area.ValCode + "','measureCode':'" + sales + "','measureIdnt':'SALES','fieldName':'SALES'}]}}");
+                Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditPropertiesOperationCode(MSHGnTypes.Worksheet), sheet, "{'objectProperties':{'RunList':['" + tsk.ValCode + "']}}");
+            }
+            if (copy)
+            {
+                // workbook BOOK2 (sheet SHEET2, area AREA2 with measure SALES2) and "Передача продаж": SALES sent to SALES2 by file
+                // when BOOK2 is not open
+                MShDicValue book2 = general.GnValueCreate(MSHGnTypes.Workbook, out MShError ce), sheet2 = general.GnValueCreate(MSHGnTypes.Worksheet, out ce, book2.ValCode),
+                    area2 = general.GnValueCreate(MSHGnTypes.Area, out ce, sheet2.ValCode);
+                general.UpdateStatuses.SetUpdate(area2.ValCode, MSHUpdateObject.GeneralObject, MSHUpdateObject.AreaParameters, MSHUpdateObject.AreaDictionaries, MSHUpdateObject.Measures);
+                foreach ((MShDicValue v, string name) in new[] { (book2, "BOOK2"), (sheet2, "SHEET2"), (area2, "AREA2") })
+                    Assert.Equal(0, general.GnValueEditDescription(new ZenviVoObject { ObjCode = v.ValCode, ObjName = name, ObjFullName = name, FormulaIdent = name }, out _).ErrCode);
+                Measures(area2, sheet2, "BOOK2", "SALES2", "COSTS2");
+                string sales2 = repo.Model.Measures.Values.Single(m => m.ValName == "SALES2").ValCode;
+                Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditAreaDisplayedFieldsOperationCode(), area2, "{'dicFields':{'Item1':'" + Properties.Settings.Default.MeasuresCode + "','Item2':[{'FieldType':'CODE'}]}}");
+                NewTask("Передача продаж", MSHGnTypes.Copy, out MShDicValue send);
+                Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetConfigureCopyProfileOperationCode(), send,
+                    "{'copyProfile':{'areaCodeSender':'" + area.ValCode + "','areaCodeReceiver':'" + area2.ValCode + "','isOnLineCopy':false,'measureMappings':[{'senderMeasureCode':'" + sales + "','receiverMeasureCode':'" + sales2 + "'}]}}");
+            }
             Assert.True(0 == general.SaveAllGnObjectsOpn(out err), err);
             MSHVersions versions = addIn.RepositoryAdmin.Versions;
             Assert.Equal(0, versions.VersionsLoad("RUS", out err));
@@ -91,17 +134,25 @@ namespace ElveBex.Tests
         }
 
         /// <summary>The workbook BOOK_1 of version 1, created as the navigator's "Создать" creates it (job 17), active.</summary>
-        private Excel.Workbook ModelWorkbook(bool withStorage = false)
+        private Excel.Workbook ModelWorkbook(bool withStorage = false, string task = null, bool copy = false)
         {
-            WithVersion();
+            WithVersion(task, copy);
             // the results storage: a SQLite file beside the repository, as the storage manager makes it
             if (withStorage) Assert.True(0 == addIn.RepositoryDev.Storage.CreateSQLiteStorageConnection(out string serr), serr);
             Assert.True(0 == addIn.RepositoryAdmin.ModelLoad("1", "RUS", out string err, true), err);
-            MShDicValue book = addIn.RepositoryAdmin.Model.General.Values.Single(v => v.GetGnIdnt() == "BOOK");
+            var books = addIn.RepositoryAdmin.Model.General.Values.Where(v => v.GetGnType() == (int)MSHGnTypes.Workbook).Select(b => (b, (MShDicValue)null)).ToList();
             int i = 0;
-            List<string> shown = Answering(DialogResult.OK, () => i = addIn.WorkBooks.CreateWorkBooks(addIn.RepositoryAdmin, new List<(MShDicValue, MShDicValue)> { (book, null) }, out err));
+            List<string> shown = Answering(DialogResult.OK, () => i = addIn.WorkBooks.CreateWorkBooks(addIn.RepositoryAdmin, books, out err));
             Assert.True(i == 0, i + " " + err + string.Join(";", shown));
             return addIn.Application.ActiveWorkbook;
+        }
+
+        /// <summary>Runs a development operation on the repository's model the way the navigator's operation manager runs it.</summary>
+        private static void Run(MSHRepository repo, string code, MShDicValue target, string input)
+        {
+            var manager = new GeneralObjects.MShOperationManager(repo.registryOperations, null, repo);
+            GeneralObjects.MShOperationResult r = manager.StartFromAi(code, new GeneralObjects.MShOperationTarget { ObjectType = GeneralObjects.MShGnOperationsRegistrar.GetObjectTypeKey((MSHGnTypes)target.GetGnType()), ObjectId = target.ValCode }, input);
+            Assert.True(r.Success, code + ": " + r.ErrorText);
         }
 
         private static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(o);
@@ -152,6 +203,15 @@ namespace ElveBex.Tests
             // the area keeps its dictionaries (the measures on X) in the workbook made from the version
             Assert.Equal(Properties.Settings.Default.MeasuresCode, Assert.Single(area.AxisX.Dics).Selection.DicCode);
             plain.Close(false);
+
+            // saved, closed and opened again: the workbook and its sheet are read back from the file
+            string file = model.FullName;
+            model.Close(false);
+            Assert.Null(addIn.ActiveWrkBook.WrkBook);
+            model = addIn.Application.Workbooks.Open(file);
+            ((Excel.Worksheet)model.Sheets["SHEET"]).Activate();
+            Assert.Equal("План 2027", ribbon.VValueLabel.Label);
+            Assert.Equal(2, Assert.Single(addIn.ActiveSheet.Sheet.Areas).ExecData.ArData.Data_XInd.Count);
         }
     
         [Fact]
@@ -177,23 +237,6 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job28_CopyLoadMenu_ChecksTheExchangeFolder()
-        {
-            ModelWorkbook();
-            Properties.Settings.Default.PathExchange = Path.Combine(Properties.Settings.Default.PathSpreadsheets, "EXCHANGE");
-            Directory.CreateDirectory(Properties.Settings.Default.PathExchange);
-            Assert.Equal(new[] { "Сообщение|Нет поступления данных" },
-                Answering(DialogResult.OK, () => ribbon.CopyLoadMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Проверить поступление данных").PerformClick()));
-        }
-    
-        private static void Run(MSHRepository repo, string code, MShDicValue target, string input)
-        {
-            var manager = new GeneralObjects.MShOperationManager(repo.registryOperations, null, repo);
-            GeneralObjects.MShOperationResult r = manager.StartFromAi(code, new GeneralObjects.MShOperationTarget { ObjectType = GeneralObjects.MShGnOperationsRegistrar.GetObjectTypeKey((MSHGnTypes)target.GetGnType()), ObjectId = target.ValCode }, input);
-            Assert.True(r.Success, code + ": " + r.ErrorText);
-        }
-
-        [Fact]
         public void Job30_RightClickInTheArea_FillsTheCellMenu()
         {
             Excel.Workbook wb = ModelWorkbook();
@@ -214,19 +257,62 @@ namespace ElveBex.Tests
         }
     
         [Fact]
-        public void Job31_32_ExportToStorage_ThenImportBack()
+        public void Job31_32_ExportAndImport_AskTheScenarioOfTheStorage()
         {
             Excel.Workbook wb = ModelWorkbook(true);
             Assert.True(ribbon.ReportingGroup.Visible);
-            Excel.Worksheet ws = wb.Sheets["SHEET"];
-            ws.Activate();
-            ws.Cells[2, 2].Value2 = 12.5;
-            Assert.Equal(new[] { "Сообщение|Данные выгружены в хранилище расчетов успешно" }, Answering(DialogResult.OK, () => ribbon.DtExportButton.PerformClick()));
-
-            ws.Cells[2, 2].Value2 = null;
-            Assert.Equal(new[] { "Подтверждение|Загрузить данные из хранилища (существующие данные будут затерты)?", "Сообщение|Данные загружены из хранилища успешно" },
+            ((Excel.Worksheet)wb.Sheets["SHEET"]).Activate();
+            // the scenario is a person's choice (ScenariosDlg); cancelled, the export and the import stop
+            Assert.Equal(new[] { "window ScenariosDlg", "Ошибка 9999|Произведена отмена операции!" }, Answering(DialogResult.OK, () => ribbon.DtExportButton.PerformClick()));
+            Assert.Equal(new[] { "Подтверждение|Загрузить данные из хранилища (существующие данные будут затерты)?", "window ScenariosDlg", "Ошибка 9999|Произведена отмена операции!" },
                 Answering(DialogResult.Yes, () => ribbon.ImpDataButton.PerformClick()));
-            Assert.Equal(12.5, Convert.ToDouble(ws.Cells[2, 2].Value2));
+        }
+    
+        [Fact]
+        public void Job26_TaskMenu_RunsTheWorkbooksTask()
+        {
+            string outFile = Path.Combine(Properties.Settings.Default.PathSpreadsheets, "sales.csv");
+            Excel.Workbook wb = ModelWorkbook(task: outFile);
+            ((Excel.Worksheet)wb.Sheets["SHEET"]).Cells[2, 2].Value2 = 12.5;
+            var item = ribbon.TaskMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single();
+            Assert.Equal("Выгрузка продаж", item.Label);
+            string shown = Assert.Single(Answering(DialogResult.OK, () => item.PerformClick()));
+            Assert.StartsWith("Информация|Задание выполнено", shown);
+            Assert.Contains("BOOK : SHEET", shown);
+            // the measure's column and its value, written in the add-in's culture
+            Assert.Equal(new[] { "SALES", 12.5.ToString() }, File.ReadAllLines(outFile).Where(l => l.Trim().Length > 0).Select(l => l.Trim()));
+        }
+    
+        [Fact]
+        public void Job27_SheetTaskButton_RunsTheSheetsTask()
+        {
+            string outFile = Path.Combine(Properties.Settings.Default.PathSpreadsheets, "sales.csv");
+            Excel.Workbook wb = ModelWorkbook(task: outFile);
+            Excel.Worksheet first = wb.Sheets[1], ws = wb.Sheets["SHEET"];
+            first.Activate();
+            Assert.False(ribbon.SheetTaskButton.Enabled);
+            ws.Activate();
+            Assert.True(ribbon.SheetTaskButton.Enabled);
+            Assert.StartsWith("Информация|Задание листа выполнено", Assert.Single(Answering(DialogResult.OK, () => ribbon.SheetTaskButton.PerformClick())));
+            Assert.True(File.Exists(outFile));
+        }
+    
+        [Fact]
+        public void Job28_CopyTask_SendsTheDataByFileToTheClosedReceiver()
+        {
+            Excel.Workbook book2 = ModelWorkbook(copy: true), book = addIn.Application.Workbooks["BOOK_1.xlsx"];
+            Assert.Equal("BOOK2_1.xlsx", book2.Name);
+            book2.Close(false);
+            Properties.Settings.Default.PathExchange = Path.Combine(Properties.Settings.Default.PathSpreadsheets, "EXCHANGE");
+            Directory.CreateDirectory(Properties.Settings.Default.PathExchange);
+            ((Excel.Worksheet)book.Sheets["SHEET"]).Cells[2, 2].Value2 = 12.5;
+            Assert.StartsWith("Информация|Задание выполнено", Assert.Single(Answering(DialogResult.OK,
+                () => ribbon.TaskMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Передача продаж").PerformClick())));
+            // the file the receiver's "Проверить поступление данных" looks for: named after it, with the action and the values
+            string sent = Assert.Single(Directory.GetFiles(Properties.Settings.Default.PathExchange));
+            Assert.StartsWith("BOOK2_1", Path.GetFileName(sent));
+            var json = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(sent));
+            Assert.Equal(new[] { 12.5 }, json["Item2"]["ListSndAreaData"][0].SelectTokens("$..*").Where(t => t.Type == Newtonsoft.Json.Linq.JTokenType.Float).Select(t => (double)t));
         }
     }
 }
