@@ -55,7 +55,8 @@ namespace ElveBex.Tests
                 addIn.RepositoryDev.Model.General.UpdateStatuses.SetUpdate(area.ValCode, MSHUpdateObject.Measures);
                 Assert.True(0 == addIn.RepositoryDev.Model.General.SaveAllGnObjectsOpn(out err), err);
             }
-            if (addIn.ModelPanel2 != null && addIn.ModelPanel2.IsDisposed) // a test that disposed the pane's control
+            // a pane left by another test in another window (or with its control disposed) is dropped, as closing its workbook does
+            if (addIn.ModelPanel2 != null && (addIn.ModelPanel2.IsDisposed || F<int>(addIn, "CTPWndHwnd2") != addIn.Application.ActiveWindow.Hwnd))
                 typeof(ThisAddIn).GetField("CTP2", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addIn, null);
             host.Controls.Add(outside);
             host.Show();

@@ -161,12 +161,17 @@ namespace ElveBex.Tests
         public void Job17_NavigatorCreatesTheVersionsWorkbookFiles()
         {
             MShDicValue version = WithVersion();
-            ribbon.ModPanelButton.PerformClick();
+            // a pane left by another test in another window (or with its control disposed) is dropped, as closing its workbook does
+            if (addIn.ModelPanel2 != null && (addIn.ModelPanel2.IsDisposed || Field<int>(addIn, "CTPWndHwnd2") != addIn.Application.ActiveWindow.Hwnd))
+                typeof(ThisAddIn).GetField("CTP2", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(addIn, null);
+            Assert.Empty(Answering(DialogResult.OK, () => ribbon.ModPanelButton.PerformClick()));
             ZENVIVORepModel.ModelPanel2 panel = addIn.ModelPanel2;
             using (var pane = new Form()) // the host docks the task pane in Excel's window
             {
             pane.Controls.Add(panel);
             pane.Show();
+            try
+            {
             Field<TabControl>(panel, "ModelPanelTabControl").SelectedTab = Field<TabPage>(panel, "ManagmentTabPage");
             Field<ToolStripComboBox>(panel, "VersionStripComboBox").SelectedItem = Field<ToolStripComboBox>(panel, "VersionStripComboBox").Items.Cast<MShDicValue>().Single(v => v.ValCode == "1");
             Field<RadioButton>(panel, "FileCreateRadioButton").Checked = true;
@@ -182,6 +187,8 @@ namespace ElveBex.Tests
             Assert.Equal(Path.Combine(Properties.Settings.Default.PathSpreadsheets, "1", "BOOK_1.xlsx"), wb.FullName);
             Assert.True(File.Exists(wb.FullName));
             Assert.NotNull(wb.Sheets["SHEET"]);
+            }
+            finally { pane.Controls.Clear(); } // the pane's control lives on with the add-in
             }
         }
 
@@ -303,6 +310,7 @@ namespace ElveBex.Tests
             Excel.Workbook book2 = ModelWorkbook(copy: true), book = addIn.Application.Workbooks["BOOK_1.xlsx"];
             Assert.Equal("BOOK2_1.xlsx", book2.Name);
             book2.Close(false);
+            book.Activate();
             Properties.Settings.Default.PathExchange = Path.Combine(Properties.Settings.Default.PathSpreadsheets, "EXCHANGE");
             Directory.CreateDirectory(Properties.Settings.Default.PathExchange);
             ((Excel.Worksheet)book.Sheets["SHEET"]).Cells[2, 2].Value2 = 12.5;
