@@ -27,10 +27,18 @@ namespace ElveBex.Tests
 
         public void Dispose()
         {
-            host.Controls.Clear(); // the pane's control lives on with the add-in
+            host.Controls.Clear();
             host.Dispose();
+            DropPane();
             Properties.Settings.Default.Role = addIn.ClntParameters.Role = role;
             Properties.Settings.Default.DicTableGenerator = generator;
+        }
+
+        /// <summary>Forgets the navigator pane as closing the workbook of its window does (ThisAddIn.Application_WorkbookBeforeClose).</summary>
+        private void DropPane()
+        {
+            typeof(ThisAddIn).GetField("CTP2", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addIn, null);
+            typeof(ThisAddIn).GetField("CTPWndHwnd2", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addIn, -1);
         }
 
         private static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
@@ -55,13 +63,12 @@ namespace ElveBex.Tests
                 addIn.RepositoryDev.Model.General.UpdateStatuses.SetUpdate(area.ValCode, MSHUpdateObject.Measures);
                 Assert.True(0 == addIn.RepositoryDev.Model.General.SaveAllGnObjectsOpn(out err), err);
             }
-            // a pane left by another test in another window (or with its control disposed) is dropped, as closing its workbook does
-            if (addIn.ModelPanel2 != null && (addIn.ModelPanel2.IsDisposed || F<int>(addIn, "CTPWndHwnd2") != addIn.Application.ActiveWindow.Hwnd))
-                typeof(ThisAddIn).GetField("CTP2", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addIn, null);
+            DropPane(); // a pane another test left (maybe in another window): this test opens its own
+            foreach (var stale in GeneralObjects.MShOperationManager.GetAllPendingOperations()) // unsaved operations other tests left
+                GeneralObjects.MShOperationManager.RemovePendingOperation(stale.ExecutionId);
             host.Controls.Add(outside);
             host.Show();
-            if (addIn.ModelPanel2 != null && !addIn.ModelPanel2.IsDisposed) Host(addIn.ModelPanel2);
-            Globals.Ribbons.MShRibbon.ModPanelButton.PerformClick();
+            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => Globals.Ribbons.MShRibbon.ModPanelButton.PerformClick()));
             Host(panel = addIn.ModelPanel2);
             return panel;
         }
@@ -287,7 +294,7 @@ namespace ElveBex.Tests
             Open(false);
             MShDicValue dic = SavedDictionary("IsManageFileVisible", true);
             Assert.True(addIn.RepositoryDev.Model.Dictionaries[dic.ValCode].IsManageFileVisible);
-            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => Select(dic.ValCode))); // its values read from the tables the save made
+            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => Select(dic.ValCode))); // shown again without an error
         }
 
         /// <summary>Version "План 2027" made with the management toolbar; the messages it showed, answered with answer.</summary>

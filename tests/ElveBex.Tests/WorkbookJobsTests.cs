@@ -19,17 +19,17 @@ namespace ElveBex.Tests
     [Collection("ThisAddIn")]
     public class WorkbookJobsTests : IDisposable
     {
-        /// <summary>Runs act, answering every message box it shows with answer; returns "caption|text" of each (other modal windows: cancelled, "window Type").</summary>
-        internal static List<string> Answering(DialogResult answer, Action act)
+        /// <summary>Runs act, answering every message box it shows with answer; returns "caption|text" of each (with cancelWindows, other modal windows too: cancelled, "window Type").</summary>
+        internal static List<string> Answering(DialogResult answer, Action act, bool cancelWindows = false)
         {
             var shown = new List<string>();
             var timer = new Timer { Interval = 30 };
             timer.Tick += (s, e) =>
             {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToList())
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && (cancelWindows || f.GetType().Name == "MessageBoxForm")).ToList())
                 {
                     object text = f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(f);
-                    // another modal window than a message box fails the test instead of waiting for a person
+                    // with cancelWindows another modal window (a person's choice) is cancelled and noted as "window Type"
                     shown.Add(f.GetType().Name == "MessageBoxForm" ? f.Text + "|" + text : "window " + f.GetType().Name);
                     f.DialogResult = f.GetType().Name == "MessageBoxForm" ? answer : DialogResult.Cancel;
                 }
@@ -270,9 +270,9 @@ namespace ElveBex.Tests
             Assert.True(ribbon.ReportingGroup.Visible);
             ((Excel.Worksheet)wb.Sheets["SHEET"]).Activate();
             // the scenario is a person's choice (ScenariosDlg); cancelled, the export and the import stop
-            Assert.Equal(new[] { "window ScenariosDlg", "Ошибка 9999|Произведена отмена операции!" }, Answering(DialogResult.OK, () => ribbon.DtExportButton.PerformClick()));
+            Assert.Equal(new[] { "window ScenariosDlg", "Ошибка 9999|Произведена отмена операции!" }, Answering(DialogResult.OK, () => ribbon.DtExportButton.PerformClick(), true));
             Assert.Equal(new[] { "Подтверждение|Загрузить данные из хранилища (существующие данные будут затерты)?", "window ScenariosDlg", "Ошибка 9999|Произведена отмена операции!" },
-                Answering(DialogResult.Yes, () => ribbon.ImpDataButton.PerformClick()));
+                Answering(DialogResult.Yes, () => ribbon.ImpDataButton.PerformClick(), true));
         }
     
         [Fact]
