@@ -11,6 +11,9 @@ using MShError = ElveBex.DraroTro.ZenviVoError;
 using MShObject = ElveBex.DraroTro.ZenviVoObject;
 using MShSheet = ElveBex.DraroTro.ZenviVoSheet;
 using MSHRepository = ElveBex.DraroTro.ZENVIVORepository;
+using Newtonsoft.Json;
+
+[assembly: ElveBex.Tests.TestAddIn.CleanStart]
 
 namespace ElveBex.Tests
 {
@@ -37,8 +40,89 @@ namespace ElveBex.Tests
                     addIn.RunInitializeDataBindings();
                     new MShRibbon();
                     addIn.RunFinishInitialization();
+                    started = Properties.Settings.Default.Properties.Cast<System.Configuration.SettingsProperty>().ToDictionary(p => p.Name, p => Properties.Settings.Default[p.Name]);
+                    connections = JsonConvert.SerializeObject(addIn.ClntParameters.DBConParameters);
                 }
+                else if (resetDue) Reset(Globals.ThisAddIn);
+                resetDue = false;
                 return Globals.ThisAddIn;
+            }
+        }
+
+        private static Dictionary<string, object> started; // the settings and connections the add-in started with
+        private static string connections;
+        private static bool resetDue; // a test has ended: the next one starts clean on its first Get()
+
+        /// <summary>
+        /// A clean start, whatever earlier tests left in the one add-in: settings and client parameters of the start,
+        /// no unsaved operations, the AI panel off, every workbook closed as the user closes it (the program then
+        /// drops its context and the navigator pane of its window) and one new blank workbook active, no storage
+        /// connection open. Message boxes this brings up are answered No, other windows cancelled.
+        /// </summary>
+        private static void Reset(ThisAddIn addIn)
+        {
+            Excel.Application app = addIn.Application;
+            app.EnableEvents = true; // a job stopped by a failure between ExcelReactionOff and ExcelReactionOn
+            WorkbookJobsTests.Answering(System.Windows.Forms.DialogResult.No, () =>
+            {
+                foreach (GeneralObjects.MShExecutedOperation op in GeneralObjects.MShOperationManager.GetAllPendingOperations())
+                    GeneralObjects.MShOperationManager.RemovePendingOperation(op.ExecutionId);
+                if (Globals.Ribbons.MShRibbon.AIToggleButton.Checked) Globals.Ribbons.MShRibbon.AIToggleButton.PerformClick();
+                foreach (var s in started) if (!Equals(Properties.Settings.Default[s.Key], s.Value)) Properties.Settings.Default[s.Key] = s.Value;
+                addIn.ClntParameters.DBConParameters = (dynamic)JsonConvert.DeserializeObject(connections, addIn.ClntParameters.DBConParameters.GetType());
+                addIn.ClntParameters.ZenviVoParametersInit();
+                foreach (Excel.Workbook wb in app.Workbooks.Cast<Excel.Workbook>().ToList())
+                {
+                    wb.Activate();
+                    wb.Close(false);
+                }
+                app.Workbooks.Add();
+            }, true);
+            // the panes of the closed windows go with them (Excel drops a window's task panes)
+            foreach (Microsoft.Office.Tools.CustomTaskPane pane in addIn.CustomTaskPanes.Where(p => p.Control is ZENVIVORepModel.ModelPanel2)) addIn.CustomTaskPanes.Remove(pane);
+            typeof(ThisAddIn).GetField("CTP2", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(addIn, null);
+            typeof(ThisAddIn).GetField("CTPWndHwnd2", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(addIn, -1);
+            addIn.ModelPanel2 = null;
+            string err = null;
+            foreach (string code in addIn.ExternalDB.DBConnections.Keys.ToList()) addIn.ExternalDB.CloseDB(code, ref err);
+        }
+
+        /// <summary>Before and after every test of the assembly: the next test starts clean; no test waits forever on a modal window.</summary>
+        [AttributeUsage(AttributeTargets.Assembly)]
+        internal sealed class CleanStartAttribute : Xunit.Sdk.BeforeAfterTestAttribute
+        {
+            private static readonly List<string> closed = new List<string>();
+            private static readonly Dictionary<System.Windows.Forms.Form, DateTime> seen = new Dictionary<System.Windows.Forms.Form, DateTime>();
+            // a modal window no test answers within 15 s is cancelled and noted, and the test fails
+            private static readonly System.Threading.Timer watchdog = new System.Threading.Timer(_ =>
+            {
+                lock (closed)
+                    try
+                    {
+                        foreach (System.Windows.Forms.Form f in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(f => f.Modal && f.Visible).ToList())
+                        {
+                            if (!seen.ContainsKey(f)) seen[f] = DateTime.Now;
+                            else if (DateTime.Now - seen[f] > TimeSpan.FromSeconds(15) && seen[f] != DateTime.MaxValue)
+                            {
+                                seen[f] = DateTime.MaxValue;
+                                closed.Add(f.GetType().Name + " '" + f.Text + "' " + f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(f));
+                                f.BeginInvoke((Action)(() => f.DialogResult = System.Windows.Forms.DialogResult.Cancel));
+                            }
+                        }
+                    }
+                    catch (InvalidOperationException) { } // the forms changed meanwhile: next time
+            }, null, 1000, 1000);
+
+            public override void After(System.Reflection.MethodInfo methodUnderTest)
+            {
+                resetDue = true;
+                lock (closed)
+                {
+                    string left = string.Join("; ", closed);
+                    closed.Clear();
+                    seen.Clear();
+                    Assert.True(left.Length == 0, "unanswered modal windows, closed after 15 s: " + left);
+                }
             }
         }
 
@@ -69,6 +153,12 @@ namespace ElveBex.Tests
             addIn.ClntParameters.RepositoryFile = file;
             addIn.Loader.ConnectionsSet();
             addIn.RepositoryStructureSet();
+            // what belonged to the former repository: its sheets, loaded version and storage (read again from the new one)
+            addIn.RepositoryDev.Sheets.Clear();
+            addIn.RepositoryAdmin.Sheets.Clear();
+            addIn.RepositoryAdmin.VerCodeLoaded = null;
+            addIn.RepositoryDev.Storage = new MSHData.MSHStorage();
+            addIn.RepositoryAdmin.Storage = new MSHData.MSHStorage();
             return addIn;
         }
     }

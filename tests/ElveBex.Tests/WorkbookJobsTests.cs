@@ -48,15 +48,16 @@ namespace ElveBex.Tests
         {
             // a user of the workbooks: the ribbon shows the workbook groups to the three roles
             Properties.Settings.Default.Role = addIn.ClntParameters.Role = "SuperUser";
-            Properties.Settings.Default.PathSpreadsheets = Path.Combine(Path.GetTempPath(), "ElveBexBooks_" + Guid.NewGuid().ToString("N"));
+            // (the client parameters too: the program saves them into the settings)
+            Properties.Settings.Default.PathSpreadsheets = addIn.ClntParameters.PathSpreadsheets = Path.Combine(Path.GetTempPath(), "ElveBexBooks_" + Guid.NewGuid().ToString("N"));
         }
 
         public void Dispose()
         {
             addIn.ClntParameters.DBConParameters.RemoveAll(c => c.DBCode != null && c.DBCode.StartsWith("MSHDataStorage_ElveBexRepo_"));
-            addIn.RepositoryDev.Storage.DBCode = null;
+            addIn.RepositoryDev.Storage.DBCode = addIn.RepositoryAdmin.Storage.DBCode = null;
             Properties.Settings.Default.Role = addIn.ClntParameters.Role = role;
-            Properties.Settings.Default.PathSpreadsheets = books;
+            Properties.Settings.Default.PathSpreadsheets = addIn.ClntParameters.PathSpreadsheets = books;
             Properties.Settings.Default.PathExchange = exchange;
             foreach (Excel.Workbook wb in addIn.Application.Workbooks.Cast<Excel.Workbook>().ToList()) if (wb.FullName.Contains("ElveBexBooks_")) wb.Close(false);
         }
@@ -188,7 +189,12 @@ namespace ElveBex.Tests
             Assert.True(File.Exists(wb.FullName));
             Assert.NotNull(wb.Sheets["SHEET"]);
             }
-            finally { pane.Controls.Clear(); } // the pane's control lives on with the add-in
+            finally
+            {
+                // the pane closed with this window: the next test opens a new one
+                typeof(ThisAddIn).GetField("CTP2", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(addIn, null);
+                addIn.ModelPanel2 = null;
+            }
             }
         }
 

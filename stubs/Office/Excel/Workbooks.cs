@@ -65,6 +65,7 @@ namespace Microsoft.Office.Interop.Excel
             if (!File.Exists(full)) throw Errors.Failed("'" + Filename + "' could not be found.");
             var wb = new Workbook(app, Errors.FileName(full)) { fullPath = full };
             WorkbookFile.Read(wb, full);
+            wb.LockFile();
             if (wb.sheets.Count == 0) wb.AddSheetAt(0, null);
             if (wb.activeSheet == null) wb.activeSheet = wb.sheets[0];
             wb.ReadOnly = !Errors.IsMissing(ReadOnly) && Convert.ToBoolean(ReadOnly);
@@ -86,6 +87,7 @@ namespace Microsoft.Office.Interop.Excel
         internal readonly Window window;
         internal string name;
         internal string fullPath;
+        private FileStream fileLock;   // like Excel, an open workbook keeps its file from being written by others
         private int nextSheet = 1;
         private int nextTable = 1;
         private int nextPivot = 1;
@@ -142,7 +144,9 @@ namespace Microsoft.Office.Interop.Excel
         {
             if (fullPath == null)
                 fullPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), name + ".xlsx");
+            fileLock?.Dispose();
             WorkbookFile.Write(this, fullPath);
+            LockFile();
             name = Errors.FileName(fullPath);
             Saved = true;
         }
@@ -173,11 +177,18 @@ namespace Microsoft.Office.Interop.Excel
             }
             int idx = app.books.IndexOf(this);
             app.books.Remove(this);
+            fileLock?.Dispose();
+            fileLock = null;
             if (app.activeBook == this)
             {
                 app.activeBook = null;
                 if (app.books.Count > 0) app.ActivateBook(app.books[Math.Min(idx, app.books.Count - 1)]);
             }
+        }
+
+        internal void LockFile()
+        {
+            fileLock = new FileStream(fullPath, FileMode.Open, FileAccess.Read, FileShare.Read);
         }
 
         internal void OnSheetWritten(Worksheet ws, Range target)
