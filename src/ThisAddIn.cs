@@ -201,7 +201,7 @@ namespace ElveBex
             return _automation ?? (_automation = new AddinAutomation());
         }
 
-        public void ExcelReactionOff(bool IsOffEvent)
+        public void ExcelReactionOff(bool IsOffEvent = true)
         {
             Globals.ThisAddIn.Application.AutoFormatAsYouTypeReplaceHyperlinks = false;
             Globals.ThisAddIn.Application.EnableAutoComplete = false;
@@ -215,7 +215,7 @@ namespace ElveBex
 
         private Stack<Microsoft.Office.Interop.Excel.XlCalculation> OldCalcMode = new Stack<Microsoft.Office.Interop.Excel.XlCalculation>();
 
-        public void ExcelReactionOn(bool IsNeedSyncActiveSht)
+        public void ExcelReactionOn(bool IsNeedSyncActiveSht = false)
         {
             Globals.ThisAddIn.Application.AutoFormatAsYouTypeReplaceHyperlinks = true;
             Globals.ThisAddIn.Application.EnableAutoComplete = true;

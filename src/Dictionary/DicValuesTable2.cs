@@ -1173,7 +1173,7 @@ namespace ElveBex.Dictionary
                 for (int i = 0; i < left.HierLinks.Length; i++)
                 {
                     if (left.HierLinks[i].Item1 != right.HierLinks[i].Item1) return false;
-                    if (!string.Equals(left.HierLinks[i].Item2, right.HierLinks[i].Item2, StringComparison.Ordinal)) return false;
+                    if (!string.Equals(left.HierLinks[i].Parent, right.HierLinks[i].Parent, StringComparison.Ordinal)) return false;
                     if (left.HierLinks[i].Item3 != right.HierLinks[i].Item3) return false;
                 }
             }
@@ -1748,7 +1748,7 @@ namespace ElveBex.Dictionary
 
                 for (int hierarchyIndex = 0; hierarchyIndex < NHier; hierarchyIndex++)
                 {
-                    string parentCode = NormalizeHierarchyParentCode(dv.HierLinks[hierarchyIndex].Item2);
+                    string parentCode = NormalizeHierarchyParentCode(dv.HierLinks[hierarchyIndex].Parent);
                     if (string.IsNullOrEmpty(parentCode)) continue;
                     if (!ValidateHierarchyParent(dv, hierarchyIndex, parentCode, out errorMessage)) return false;
                 }
@@ -1932,7 +1932,7 @@ namespace ElveBex.Dictionary
                 }
 
                 EnsureDicValueStructure(currentValue, false);
-                string currentParentCode = NormalizeHierarchyParentCode(currentValue.HierLinks[hierarchyIndex].Item2);
+                string currentParentCode = NormalizeHierarchyParentCode(currentValue.HierLinks[hierarchyIndex].Parent);
                 if (string.IsNullOrEmpty(currentParentCode)) return true;
 
                 currentValue = Dic.Values.FirstOrDefault(v => v != null && v.State != 2
@@ -2072,7 +2072,7 @@ namespace ElveBex.Dictionary
                 case 5:
                     return dv.AttrVals[colIndex];
                 case 3:
-                    return NormalizeHierarchyParentCode(dv.HierLinks[colIndex].Item2);
+                    return NormalizeHierarchyParentCode(dv.HierLinks[colIndex].Parent);
                 case 4:
                     return dv.HierLinks[colIndex].Item3;
                 default:

@@ -723,12 +723,14 @@ namespace ElveBex.DraroTro
         }
 
         /// <summary>
-        /// Значение пустой ячейки области при выгрузке: у арифметической области пустая ячейка
-        /// остается пустой (null), и выгрузить ли ее, решает IsNullValue задания.
+        /// Значение пустой ячейки области при выгрузке: значение по умолчанию типа данных ячеек
+        /// (DataType - код System.TypeCode). У ссылочного или не заданного (0) типа это null, и
+        /// выгрузить ли такую ячейку, решает IsNullValue задания.
         /// </summary>
         public static object DefValueForFixed(ArType ArTp, int DataType)
         {
-            return null;
+            Type type = Type.GetType("System." + (TypeCode)DataType);
+            return type != null && type.IsValueType ? Activator.CreateInstance(type) : null;
         }
     }
 }

@@ -543,7 +543,7 @@ namespace ElveBex.DraroTro
                 }
                 using (var cmd2 = CreateCommand())
                 {
-                    // All link rows for the area are replaced together, X-axis dictionaries first
+                    // The area's link rows of version 0 are replaced together, X-axis dictionaries first
                     // and then Y.
                     cmd2.CommandText = "Delete from MSHShtArLinks Where VersionCode=0 and ShtArLinkRef = ?";
                     var pAreaParam = CreateParameter();

@@ -106,7 +106,7 @@ namespace ElveBex.DraroTro
                             // Excel reaction is switched off for the layout and back on before
                             // activation. No try/finally covers this, so an exception in between
                             // leaves it off.
-                            Globals.ThisAddIn.ExcelReactionOff(true);
+                            Globals.ThisAddIn.ExcelReactionOff();
 
                             ZENVIVOProgressBar prbar = Globals.Ribbons.ZenviVoRibbon.PrgsBar;
                             prbar.Start(11);
@@ -123,7 +123,7 @@ namespace ElveBex.DraroTro
 
                             prbar.Stop();
 
-                            Globals.ThisAddIn.ExcelReactionOn(false);
+                            Globals.ThisAddIn.ExcelReactionOn();
 
                             activeWorksheet.Activate();
                         }
@@ -190,7 +190,7 @@ namespace ElveBex.DraroTro
                 {
                     Worksheet activeWorksheet = Globals.ThisAddIn.Application.ActiveSheet;
 
-                    Globals.ThisAddIn.ExcelReactionOff(true);
+                    Globals.ThisAddIn.ExcelReactionOff();
 
                     ZENVIVOProgressBar prbar = Globals.Ribbons.ZenviVoRibbon.PrgsBar;
                     prbar.Start(11);
@@ -219,7 +219,7 @@ namespace ElveBex.DraroTro
 
                     prbar.Stop();
 
-                    Globals.ThisAddIn.ExcelReactionOn(false);
+                    Globals.ThisAddIn.ExcelReactionOn();
 
                     activeWorksheet.Activate();
 
@@ -269,7 +269,7 @@ namespace ElveBex.DraroTro
                     }
                 }
 
-                Globals.ThisAddIn.ExcelReactionOff(true);
+                Globals.ThisAddIn.ExcelReactionOff();
                 ZenviVoMessage.StartErrorMessages();
 
                 ZENVIVOProgressBar prbar = Globals.Ribbons.ZenviVoRibbon.PrgsBar;
@@ -376,7 +376,7 @@ namespace ElveBex.DraroTro
                 }
                 ZenviVoMessage.ClearErrorMessages();
 
-                Globals.ThisAddIn.ExcelReactionOn(false);
+                Globals.ThisAddIn.ExcelReactionOn();
             }
             return zenvivoRC;
         }
@@ -452,7 +452,7 @@ namespace ElveBex.DraroTro
                         preview_sheet.Areas.Add(area);
                         string suffix = area.FormulaIdent;
 
-                        Globals.ThisAddIn.ExcelReactionOff(true);
+                        Globals.ThisAddIn.ExcelReactionOff();
 
                         ZENVIVOProgressBar prbar = Globals.Ribbons.ZenviVoRibbon.PrgsBar;
                         prbar.Start(11);
@@ -547,7 +547,7 @@ namespace ElveBex.DraroTro
 
                         prbar.Stop();
 
-                        Globals.ThisAddIn.ExcelReactionOn(false);
+                        Globals.ThisAddIn.ExcelReactionOn();
 
                         // The tuple is filled only on success. On any error the caller gets (null,
                         // null, null) together with the error code.

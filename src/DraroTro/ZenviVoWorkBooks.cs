@@ -65,7 +65,7 @@ namespace ElveBex.DraroTro {
 				// переведем режим пересчета формул в режим 'Вручную'
 				Globals.ThisAddIn.Application.Calculation = XlCalculation.xlCalculationManual;
 				// выключим события
-				Globals.ThisAddIn.ExcelReactionOff(true);
+				Globals.ThisAddIn.ExcelReactionOff();
               
 				// таймер вывода прогресса
 				var pb = Globals.Ribbons.ZenviVoRibbon.PrgsBar;
@@ -175,7 +175,7 @@ namespace ElveBex.DraroTro {
 					else ZenviVoMessage.InformationToLog("Синхронизация файлов: " + string.Join(",", usingWB) + " для версии '" + FModel.Model.Vers.ValName + "' выполнена c ошибкой (см. журнал с ошибками операций)");
 				}
 				// включим события
-				Globals.ThisAddIn.ExcelReactionOn(false);
+				Globals.ThisAddIn.ExcelReactionOn();
 				// возвращаем исходный 'Авто' режим пересчета формул 
 				if (Globals.ThisAddIn.ClntParameters.IsExcelAutoCalculation)
 					Globals.ThisAddIn.Application.Calculation = XlCalculation.xlCalculationAutomatic;
@@ -206,7 +206,7 @@ namespace ElveBex.DraroTro {
 				// переведем режим пересчета формул в режим 'Вручную'
 				Globals.ThisAddIn.Application.Calculation = XlCalculation.xlCalculationManual;
 				// выключим события
-				Globals.ThisAddIn.ExcelReactionOff(true);
+				Globals.ThisAddIn.ExcelReactionOff();
 
 				// таймер вывода прогресса
 				var pb = Globals.Ribbons.ZenviVoRibbon.PrgsBar;
@@ -282,7 +282,7 @@ namespace ElveBex.DraroTro {
 				// остановим вывод прогресса
 				pb.Stop();
 				// возвращаем исходный 'Авто' режим пересчета формул  и включим события
-				Globals.ThisAddIn.ExcelReactionOn(false);
+				Globals.ThisAddIn.ExcelReactionOn();
 				if (Globals.ThisAddIn.ClntParameters.IsExcelAutoCalculation)
 					Globals.ThisAddIn.Application.Calculation = XlCalculation.xlCalculationAutomatic;
 				else Globals.ThisAddIn.Application.Calculation = SaveAppCalculation;
@@ -350,7 +350,7 @@ namespace ElveBex.DraroTro {
 				// переведем режим пересчета формул в режим 'Вручную'
 				Globals.ThisAddIn.Application.Calculation = XlCalculation.xlCalculationManual;
 				// выключим события
-				Globals.ThisAddIn.ExcelReactionOff(true);
+				Globals.ThisAddIn.ExcelReactionOff();
 				// таймер вывода прогресса
 				var pb = Globals.Ribbons.ZenviVoRibbon.PrgsBar;
 				pb.Start(9, "Загрузка описания из репозитория");
@@ -364,7 +364,7 @@ namespace ElveBex.DraroTro {
 						if (Globals.ThisAddIn.ActiveWrkBook.SetActiveWorkBook(wb.Item2.Model.Vers, wb.Item1)) {
 							// Events are switched off again after each activation, before the
 							// save-as and generation.
-							Globals.ThisAddIn.ExcelReactionOff(true);
+							Globals.ThisAddIn.ExcelReactionOff();
 
 							// Находим словарное значение  файла modern excel-file
 							var WrkBookDicDV = FModel.Model.GetGnByCode(wb.Item2.WrkBookCode);
@@ -439,7 +439,7 @@ namespace ElveBex.DraroTro {
 				// остановим вывод прогресса
 				pb.Stop();
 				// включим события
-				Globals.ThisAddIn.ExcelReactionOn(false);
+				Globals.ThisAddIn.ExcelReactionOn();
 				// возвращаем исходный 'Авто' режим пересчета формул
 				if (Globals.ThisAddIn.ClntParameters.IsExcelAutoCalculation)
 					Globals.ThisAddIn.Application.Calculation = XlCalculation.xlCalculationAutomatic;
@@ -493,7 +493,7 @@ namespace ElveBex.DraroTro {
 
 			pb.Stop();
 			// включим события
-			Globals.ThisAddIn.ExcelReactionOn(false);
+			Globals.ThisAddIn.ExcelReactionOn();
 
 			// переинициализируем активный лист
 			if (Globals.ThisAddIn.Application.ActiveWorkbook != Globals.ThisAddIn.ActiveWrkBook.GetExclWorkBook()) { // закрыли текущую и открыли новую книгу

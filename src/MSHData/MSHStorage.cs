@@ -2228,7 +2228,7 @@ namespace ElveBex.MSHData
 
             List<(MShArea Area, MShSheet AreaSheet, MShWrkBook WrkBook, Worksheet WrkSheet, Workbook ExcelWrkBook)> WrkBkAreas = new List<(MShArea Area, MShSheet AreaSheet, MShWrkBook WrkBook, Worksheet WrkSheet, Workbook ExcelWrkBook)>();
             Globals.ThisAddIn.ActiveWrkBook.GetWrkBkArea(ref WrkBkAreas);
-            Globals.ThisAddIn.ExcelReactionOff(true);
+            Globals.ThisAddIn.ExcelReactionOff();
             foreach (MShDicValue Gn in WrkBook.Model.General.Values)
             {
                 if (Convert.ToInt32(Gn.AttrVals[2]) == 9) //9 - вкладка области трансформации
@@ -2246,7 +2246,7 @@ namespace ElveBex.MSHData
                     }
                 }
             }
-            Globals.ThisAddIn.ExcelReactionOn(false);
+            Globals.ThisAddIn.ExcelReactionOn();
 
             return RC;
         }

@@ -474,7 +474,7 @@ namespace ElveBex.ZENVIVORepModel
             DevelopmentTreeOperationAction action = BuildDevelopmentTreeOperationAction(currentGnValue, currentGnType, operationCode);
             if (action == null) return;
 
-            MShOperationManager operationManager = new MShOperationManager(registryOperations, new MShOperationUiService(), RepositoryDev);
+            MShOperationManager operationManager = new MShOperationManager(registryOperations, (IMShOperationUiService)null, RepositoryDev);
             // The action's input is cloned so the edits below never touch the action object
             // itself.
             JObject treeInputData = action.InputData != null ? (JObject)action.InputData.DeepClone() : new JObject();

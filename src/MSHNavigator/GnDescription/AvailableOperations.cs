@@ -106,7 +106,7 @@ namespace ElveBex.ZENVIVONavigator.GnDescription
             lock (sharedOperationManagerSyncRoot)
             {
                 if (sharedOperationManager == null)
-                    sharedOperationManager = new MShOperationManager(Globals.ThisAddIn.RepositoryDev.registryOperations, new MShOperationUiService(), Globals.ThisAddIn.RepositoryDev);
+                    sharedOperationManager = new MShOperationManager(Globals.ThisAddIn.RepositoryDev.registryOperations, null, Globals.ThisAddIn.RepositoryDev);
                 else if (sharedOperationManager.Host == null)
                     sharedOperationManager.Host = Globals.ThisAddIn.RepositoryDev;
 
