@@ -8,19 +8,18 @@ using System.Runtime.InteropServices;
 
 namespace Microsoft.Office.Core
 {
-    public enum MsoCTPDockPosition { msoCTPDockPositionLeft = 0, msoCTPDockPositionTop = 1, msoCTPDockPositionRight = 2, msoCTPDockPositionBottom = 3, msoCTPDockPositionFloating = 4 }
-    public enum MsoCTPDockPositionRestrict { msoCTPDockPositionRestrictNone = 0, msoCTPDockPositionRestrictNoChange = 1, msoCTPDockPositionRestrictNoHorizontal = 2, msoCTPDockPositionRestrictNoVertical = 3 }
-    public enum MsoDocProperties { msoPropertyTypeNumber = 1, msoPropertyTypeBoolean = 2, msoPropertyTypeDate = 3, msoPropertyTypeString = 4, msoPropertyTypeFloat = 5 }
-    public enum MsoControlType { msoControlButton = 1, msoControlPopup = 10 }
-    public enum RibbonControlSize { RibbonControlSizeRegular = 0, RibbonControlSizeLarge = 1 }
+    public enum MsoCTPDockPosition { msoCTPDockPositionLeft = 0, msoCTPDockPositionRight = 2 }
+    public enum MsoCTPDockPositionRestrict { msoCTPDockPositionRestrictNone = 0, msoCTPDockPositionRestrictNoChange = 1 }
+    public enum MsoDocProperties { msoPropertyTypeString = 4 }
+    public enum MsoControlType { msoControlButton = 1 }
+    public enum RibbonControlSize { RibbonControlSizeLarge = 1 }
 
     public delegate void _CommandBarButtonEvents_ClickEventHandler(CommandBarButton Ctrl, ref bool CancelDefault);
 
     /// <summary>The application's command bars; a bar is made on first use of its name (e.g. "Cell", the cell context menu).</summary>
-    public class CommandBars : IEnumerable
+    public class CommandBars
     {
         private readonly List<CommandBar> bars = new List<CommandBar>();
-        public int Count => bars.Count;
         public CommandBar this[object Index]
         {
             get
@@ -31,7 +30,6 @@ namespace Microsoft.Office.Core
                 return bar;
             }
         }
-        public IEnumerator GetEnumerator() => bars.ToList().GetEnumerator();
     }
 
     public class CommandBar
@@ -46,12 +44,10 @@ namespace Microsoft.Office.Core
     public class CommandBarControls : IEnumerable
     {
         internal readonly List<CommandBarControl> list = new List<CommandBarControl>();
-        public int Count => list.Count;
-        public CommandBarControl this[object Index] => Index is string s ? list.First(c => c.Caption == s) : list[Convert.ToInt32(Index) - 1];
         /// <summary>Adds a button (the only control type the stand-in makes) before 1-based position Before, else at the end.</summary>
         public CommandBarControl Add([Optional] object Type, [Optional] object Id, [Optional] object Parameter, [Optional] object Before, [Optional] object Temporary)
         {
-            var b = new CommandBarButton(this);
+            var b = new CommandBarButton();
             if (Before is int i && i >= 1 && i <= list.Count) list.Insert(i - 1, b); else list.Add(b);
             return b;
         }
@@ -60,10 +56,8 @@ namespace Microsoft.Office.Core
 
     public class CommandBarControl
     {
-        internal readonly CommandBarControls owner;
-        internal CommandBarControl(CommandBarControls owner) { this.owner = owner; }
+        internal CommandBarControl() { }
         public string Caption { get; set; }
-        public string Tag { get; set; }
         public bool BeginGroup { get; set; }
         public bool Enabled { get; set; } = true;
         public bool Visible { get; set; } = true;
@@ -73,7 +67,7 @@ namespace Microsoft.Office.Core
 
     public class CommandBarButton : CommandBarControl
     {
-        internal CommandBarButton(CommandBarControls owner) : base(owner) { }
+        internal CommandBarButton() { }
         public event _CommandBarButtonEvents_ClickEventHandler Click;
         /// <summary>Host: the user chose this menu entry; raises Click.</summary>
         public override void Execute()
@@ -85,11 +79,9 @@ namespace Microsoft.Office.Core
 
     public class DocumentProperty
     {
-        internal readonly DocumentProperties owner;
-        internal DocumentProperty(DocumentProperties owner) { this.owner = owner; }
+        internal DocumentProperty() { }
         public string Name { get; set; }
         public dynamic Value { get; set; }
-        internal MsoDocProperties Type;
     }
 
     /// <summary>A workbook's custom document properties (1-based, or by name).</summary>
@@ -111,11 +103,7 @@ namespace Microsoft.Office.Core
         {
             if (list.Any(p => string.Equals(p.Name, Name, StringComparison.OrdinalIgnoreCase)))
                 throw new COMException("A property with this name already exists.", unchecked((int)0x80004005));
-            var p = new DocumentProperty(this)
-            {
-                Name = Name, Value = Value is System.Reflection.Missing ? null : Value,
-                Type = Type is MsoDocProperties t ? t : MsoDocProperties.msoPropertyTypeString
-            };
+            var p = new DocumentProperty { Name = Name, Value = Value is System.Reflection.Missing ? null : Value };
             list.Add(p);
             return p;
         }
@@ -132,11 +120,9 @@ namespace Microsoft.Office.Core
     }
 
     /// <summary>A workbook's custom XML parts, each with an id "{GUID}".</summary>
-    public class CustomXMLParts : IEnumerable
+    public class CustomXMLParts
     {
         internal readonly List<CustomXMLPart> list = new List<CustomXMLPart>();
-        public int Count => list.Count;
-        public CustomXMLPart this[object Index] => list[Convert.ToInt32(Index) - 1];
         public CustomXMLPart Add([Optional] object XML, [Optional] object SchemaCollection)
         {
             string xml = XML as string ?? "";
@@ -149,6 +135,5 @@ namespace Microsoft.Office.Core
         internal void Load(string id, string xml) => list.Add(new CustomXMLPart(this, id, xml));
         /// <summary>The part with that id, or null.</summary>
         public CustomXMLPart SelectByID(string Id) => list.FirstOrDefault(p => string.Equals(p.Id, Id, StringComparison.OrdinalIgnoreCase));
-        public IEnumerator GetEnumerator() => list.ToList().GetEnumerator();
     }
 }

@@ -8,17 +8,13 @@ namespace Microsoft.Office.Interop.Excel
     public delegate void AppEvents_NewWorkbookEventHandler(Workbook Wb);
     public delegate void AppEvents_WorkbookOpenEventHandler(Workbook Wb);
     public delegate void AppEvents_WorkbookActivateEventHandler(Workbook Wb);
-    public delegate void AppEvents_WorkbookDeactivateEventHandler(Workbook Wb);
     public delegate void AppEvents_WorkbookBeforeCloseEventHandler(Workbook Wb, ref bool Cancel);
     public delegate void AppEvents_WorkbookNewSheetEventHandler(Workbook Wb, object Sh);
     public delegate void AppEvents_SheetActivateEventHandler(object Sh);
-    public delegate void AppEvents_SheetDeactivateEventHandler(object Sh);
     public delegate void AppEvents_SheetBeforeDoubleClickEventHandler(object Sh, Range Target, ref bool Cancel);
     public delegate void AppEvents_SheetBeforeRightClickEventHandler(object Sh, Range Target, ref bool Cancel);
     public delegate void AppEvents_SheetChangeEventHandler(object Sh, Range Target);
-    public delegate void AppEvents_SheetSelectionChangeEventHandler(object Sh, Range Target);
     public delegate void AppEvents_WindowActivateEventHandler(Workbook Wb, Window Wn);
-    public delegate void AppEvents_WindowDeactivateEventHandler(Workbook Wb, Window Wn);
 
     public class Application
     {
@@ -38,7 +34,6 @@ namespace Microsoft.Office.Interop.Excel
         public Workbook ActiveWorkbook => activeBook;
         public dynamic ActiveSheet => activeBook?.ActiveSheet;
         public Window ActiveWindow => activeBook?.window;
-        public Range ActiveCell => activeBook?.window.ActiveCell;
         public Windows Windows => new Windows(books.Select(b => b.window).ToList());
         public Microsoft.Office.Core.CommandBars CommandBars { get; }
 
@@ -60,20 +55,16 @@ namespace Microsoft.Office.Interop.Excel
         public event AppEvents_NewWorkbookEventHandler NewWorkbook;
         public event AppEvents_WorkbookOpenEventHandler WorkbookOpen;
         public event AppEvents_WorkbookActivateEventHandler WorkbookActivate;
-        public event AppEvents_WorkbookDeactivateEventHandler WorkbookDeactivate;
         public event AppEvents_WorkbookBeforeCloseEventHandler WorkbookBeforeClose;
         public event AppEvents_WorkbookNewSheetEventHandler WorkbookNewSheet;
         public event AppEvents_SheetActivateEventHandler SheetActivate;
-        public event AppEvents_SheetDeactivateEventHandler SheetDeactivate;
         public event AppEvents_SheetBeforeDoubleClickEventHandler SheetBeforeDoubleClick;
         public event AppEvents_SheetBeforeRightClickEventHandler SheetBeforeRightClick;
         public event AppEvents_SheetChangeEventHandler SheetChange;
-        public event AppEvents_SheetSelectionChangeEventHandler SheetSelectionChange;
         public event AppEvents_WindowActivateEventHandler WindowActivate;
-        public event AppEvents_WindowDeactivateEventHandler WindowDeactivate;
 
         // Raised by the model itself (Workbooks.Add/Open, Activate, Sheets.Add, Close, cell writes) while
-        // EnableEvents is on; the host raises the mouse events (double-click, right-click) and selection changes.
+        // EnableEvents is on; the host raises the mouse events (double-click, right-click).
         internal void OnNewWorkbook(Workbook wb) { if (EnableEvents) NewWorkbook?.Invoke(wb); }
         internal void OnWorkbookOpen(Workbook wb) { if (EnableEvents) WorkbookOpen?.Invoke(wb); }
         internal void OnWorkbookNewSheet(Workbook wb, Worksheet sh) { if (EnableEvents) WorkbookNewSheet?.Invoke(wb, sh); }
@@ -85,17 +76,10 @@ namespace Microsoft.Office.Interop.Excel
         }
         internal void OnSheetChange(Worksheet sh, Range target) { if (EnableEvents) SheetChange?.Invoke(sh, target); }
 
-        /// <summary>Makes the workbook active, raising the deactivate/activate events as Excel does.</summary>
+        /// <summary>Makes the workbook active, raising the activate events as Excel does.</summary>
         internal void ActivateBook(Workbook wb)
         {
             if (wb == activeBook) return;
-            Workbook old = activeBook;
-            if (old != null && EnableEvents)
-            {
-                if (old.activeSheet != null) SheetDeactivate?.Invoke(old.activeSheet);
-                WorkbookDeactivate?.Invoke(old);
-                WindowDeactivate?.Invoke(old, old.window);
-            }
             activeBook = wb;
             if (wb != null && EnableEvents)
             {
@@ -104,11 +88,9 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
-        internal void ActivateSheet(Worksheet old, Worksheet sh)
+        internal void ActivateSheet(Worksheet sh)
         {
-            if (!EnableEvents || sh.book != activeBook) return;
-            if (old != null) SheetDeactivate?.Invoke(old);
-            SheetActivate?.Invoke(sh);
+            if (EnableEvents && sh.book == activeBook) SheetActivate?.Invoke(sh);
         }
 
         /// <summary>Host: the user double-clicked Target; returns true when a handler cancelled Excel's own action.</summary>
@@ -127,11 +109,7 @@ namespace Microsoft.Office.Interop.Excel
             return cancel;
         }
 
-        /// <summary>Host: the user selected Target (also done by Range.Select).</summary>
-        public void RaiseSheetSelectionChange(Range Target)
-        {
-            Target.Worksheet.book.window.SetSelection(Target);
-            if (EnableEvents) SheetSelectionChange?.Invoke(Target.Worksheet, Target);
-        }
+        /// <summary>Host: the user selected Target. The add-in handles no SheetSelectionChange, so nothing follows.</summary>
+        public void RaiseSheetSelectionChange(Range Target) { }
     }
 }

@@ -40,14 +40,6 @@ namespace Microsoft.Office.Interop.Excel
         public Range Columns => new Range(ws, r1, c1, r2, c2, RangeKind.Columns);
         public Range EntireRow => new Range(ws, r1, 1, r2, Worksheet.MaxCol, RangeKind.Rows);
         public Range EntireColumn => new Range(ws, 1, c1, Worksheet.MaxRow, c2, RangeKind.Columns);
-        public Range MergeArea
-        {
-            get
-            {
-                foreach (int[] m in ws.merged) if (r1 >= m[0] && r1 <= m[2] && c1 >= m[1] && c1 <= m[3]) return new Range(ws, m[0], m[1], m[2], m[3], RangeKind.Cells);
-                return new Range(ws, r1, c1, r1, c1, RangeKind.Cells);
-            }
-        }
 
         /// <summary>Cell relative to this range's top-left cell (Cells[r,c]); late-bound as in Excel.</summary>
         public dynamic this[object RowIndex, object ColumnIndex]
@@ -80,9 +72,6 @@ namespace Microsoft.Office.Interop.Excel
             for (int r = r1; r <= r2; r++)
                 for (int c = c1; c <= c2; c++) yield return new Range(ws, r, c, r, c, RangeKind.Cells);
         }
-
-        public string Address => (WholeRows ? "" : "$" + Microsoft.Office.Interop.Excel.Address.ColumnName(c1)) + (WholeColumns ? "" : "$" + r1)
-            + (IsSingle ? "" : ":" + (WholeRows ? "" : "$" + Microsoft.Office.Interop.Excel.Address.ColumnName(c2)) + (WholeColumns ? "" : "$" + r2));
 
         // ---------------- values ----------------
         public dynamic Value
@@ -268,12 +257,6 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic IndentLevel { get => GetFmt("IndentLevel", 0); set => SetFmt("IndentLevel", value); }
         public dynamic VerticalAlignment { get => GetFmt("VerticalAlignment", XlVAlign.xlVAlignBottom); set => SetFmt("VerticalAlignment", value); }
 
-        public dynamic MergeCells
-        {
-            get { foreach (int[] m in ws.merged) if (r1 >= m[0] && r1 <= m[2] && c1 >= m[1] && c1 <= m[3]) return true; return false; }
-            set { if (value is bool b && b) Merge(); else UnMerge(); }
-        }
-
         public void Merge([Optional] object Across)
         {
             UnMerge();
@@ -352,12 +335,5 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         public dynamic Calculate() => true;
-
-        public dynamic Select()
-        {
-            ws.Activate();
-            ws.book.app.RaiseSheetSelectionChange(this);
-            return true;
-        }
     }
 }

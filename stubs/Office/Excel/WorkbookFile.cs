@@ -30,7 +30,7 @@ namespace Microsoft.Office.Interop.Excel
             sb.Append(Header).Append('\n');
             var props = (Microsoft.Office.Core.DocumentProperties)wb.CustomDocumentProperties;
             foreach (Microsoft.Office.Core.DocumentProperty p in props) Line(sb, "docprop", Esc(p.Name), Enc(p.Value));
-            foreach (Microsoft.Office.Core.CustomXMLPart x in wb.CustomXMLParts) Line(sb, "xmlpart", Esc(x.Id), Esc(x.XML));
+            foreach (Microsoft.Office.Core.CustomXMLPart x in wb.CustomXMLParts.list) Line(sb, "xmlpart", Esc(x.Id), Esc(x.XML));
             foreach (Worksheet ws in wb.sheets)
             {
                 object tab = ws.Tab.Color;

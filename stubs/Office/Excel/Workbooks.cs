@@ -1,5 +1,5 @@
 // Stand-in for Excel (Microsoft.Office.Interop.Excel): Workbooks, Workbook, Sheets, Windows, Window.
-// A workbook is saved/opened in the stand-in's own plain JSON file (see WorkbookFile.cs).
+// A workbook is saved/opened in the stand-in's own tab-separated text file (see WorkbookFile.cs).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -23,8 +23,6 @@ namespace Microsoft.Office.Interop.Excel
     {
         private readonly Application app;
         internal Workbooks(Application app) { this.app = app; }
-
-        public int Count => app.books.Count;
 
         [System.Runtime.CompilerServices.IndexerName("_Default")] public Workbook this[object Index] => Item(Index);
 
@@ -96,7 +94,7 @@ namespace Microsoft.Office.Interop.Excel
         {
             this.app = app;
             this.name = name;
-            window = new Window(this, app.NewHwnd());
+            window = new Window(app.NewHwnd());
             Sheets = new Sheets(this);
             CustomDocumentProperties = new Microsoft.Office.Core.DocumentProperties();
             CustomXMLParts = new Microsoft.Office.Core.CustomXMLParts();
@@ -104,11 +102,9 @@ namespace Microsoft.Office.Interop.Excel
 
         public string Name => name;
         public string FullName => fullPath ?? name;
-        public string Path => fullPath == null ? "" : fullPath.Substring(0, Math.Max(0, Errors.LastSeparator(fullPath)));
         public Sheets Sheets { get; }
         public Sheets Worksheets => Sheets;
         public dynamic ActiveSheet => activeSheet;
-        public Windows Windows => new Windows(new List<Window> { window });
         internal bool Saved = true;
         internal bool ReadOnly;
         /// <summary>Office DocumentProperties, late-bound in the add-in as in Excel.</summary>
@@ -247,32 +243,14 @@ namespace Microsoft.Office.Interop.Excel
     {
         private readonly List<Window> list;
         internal Windows(List<Window> list) { this.list = list; }
-        public int Count => list.Count;
-        public Window this[object Index] => list[Convert.ToInt32(Index) - 1];
         public IEnumerator GetEnumerator() => list.GetEnumerator();
     }
 
     /// <summary>The one window of a workbook; Hwnd is a number unique in the application.</summary>
     public class Window
     {
-        internal readonly Workbook book;
-        private Range selection;
-
-        internal Window(Workbook book, int hwnd) { this.book = book; Hwnd = hwnd; }
+        internal Window(int hwnd) { Hwnd = hwnd; }
 
         public int Hwnd { get; }
-        internal Range ActiveCell { get { Range s = CurrentSelection; return s == null ? null : s.Worksheet.Cells[s.Row, s.Column]; } }
-
-        private Range CurrentSelection
-        {
-            get
-            {
-                if (book.activeSheet == null) return null;
-                if (selection == null || selection.Worksheet != book.activeSheet) selection = book.activeSheet.Cells[1, 1];
-                return selection;
-            }
-        }
-
-        internal void SetSelection(Range r) { selection = r; }
     }
 }

@@ -99,7 +99,6 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
-        public int Index => book.sheets.IndexOf(this) + 1;
         public XlSheetVisibility Visible { get; set; } = XlSheetVisibility.xlSheetVisible;
         public Tab Tab { get; }
         public CustomProperties CustomProperties { get; }
@@ -157,26 +156,17 @@ namespace Microsoft.Office.Interop.Excel
         // ---- pivot tables, charts ----
         internal readonly List<PivotTable> pivotTables = new List<PivotTable>();
         internal readonly List<ChartObject> chartObjects = new List<ChartObject>();
-        public dynamic PivotTables([Optional] object Index)
-        {
-            var all = new PivotTables(pivotTables);
-            return Errors.IsMissing(Index) ? all : all.Item(Index);
-        }
-        public dynamic ChartObjects([Optional] object Index)
-        {
-            var all = new ChartObjects(this);
-            return Errors.IsMissing(Index) ? all : all.Item(Index);
-        }
+        public dynamic PivotTables() => new PivotTables(pivotTables);
+        public dynamic ChartObjects() => new ChartObjects(this);
 
         // ---- sheet actions ----
         /// <summary>Makes this the active sheet of its workbook and activates the workbook (SheetActivate).</summary>
         public void Activate()
         {
-            Worksheet old = book.activeSheet;
             if (book.app.activeBook != book) book.app.ActivateBook(book);
-            if (old == this) return;
+            if (book.activeSheet == this) return;
             book.activeSheet = this;
-            book.app.ActivateSheet(old, this);
+            book.app.ActivateSheet(this);
         }
 
         public void Delete()
@@ -354,14 +344,13 @@ namespace Microsoft.Office.Interop.Excel
 
     public class CustomProperty
     {
-        internal readonly CustomProperties owner;
-        internal CustomProperty(CustomProperties owner, string name, object value) { this.owner = owner; Name = name; Value = value; }
+        internal CustomProperty(string name, object value) { Name = name; Value = value; }
         public string Name { get; set; }
         public dynamic Value { get; set; }
     }
 
     /// <summary>Worksheet custom properties (name/value pairs kept with the sheet and saved with the workbook).</summary>
-    public class CustomProperties : IEnumerable
+    public class CustomProperties
     {
         internal readonly List<CustomProperty> list = new List<CustomProperty>();
         public int Count => list.Count;
@@ -376,10 +365,9 @@ namespace Microsoft.Office.Interop.Excel
         }
         public CustomProperty Add(string Name, object Value)
         {
-            var p = new CustomProperty(this, Name, Value);
+            var p = new CustomProperty(Name, Value);
             list.Add(p);
             return p;
         }
-        public IEnumerator GetEnumerator() => list.ToList().GetEnumerator();
     }
 }

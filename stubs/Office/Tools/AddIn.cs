@@ -71,8 +71,6 @@ namespace Microsoft.Office.Tools
         public void RunInitializeDataBindings() => InitializeDataBindings();
         public void RunFinishInitialization() => FinishInitialization();
         public void RunShutdown() => OnShutdown();
-        /// <summary>The add-in's COM automation object (what Application.COMAddIns(...).Object gives in Office).</summary>
-        public object GetAutomationObject() => RequestComAddInAutomationService();
     }
 
     /// <summary>A task pane showing a user control; the host docks it and shows it while Visible is true.</summary>
@@ -108,8 +106,6 @@ namespace Microsoft.Office.Tools
 
         /// <summary>Host: raised after a pane is added or removed.</summary>
         public event EventHandler Changed;
-
-        public CustomTaskPane Add(UserControl control, string title) => Add(control, title, null);
 
         public CustomTaskPane Add(UserControl control, string title, object window)
         {

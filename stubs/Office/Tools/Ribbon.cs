@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace Microsoft.Office.Tools.Ribbon
 {
-    public enum RibbonControlIdType { Custom = 0, Office = 1 }
+    public enum RibbonControlIdType { Office = 1 }
 
     public delegate void RibbonControlEventHandler(object sender, RibbonControlEventArgs e);
     public delegate void RibbonUIEventHandler(object sender, RibbonUIEventArgs e);
@@ -19,11 +19,7 @@ namespace Microsoft.Office.Tools.Ribbon
         public RibbonControl Control { get; }
     }
 
-    public class RibbonUIEventArgs : EventArgs
-    {
-        public RibbonUIEventArgs(object ribbonUI) { RibbonUI = ribbonUI; }
-        public object RibbonUI { get; }
-    }
+    public class RibbonUIEventArgs : EventArgs { }
 
     public class RibbonControlId
     {
@@ -157,7 +153,7 @@ namespace Microsoft.Office.Tools.Ribbon
 
         public event RibbonUIEventHandler Load;
         /// <summary>Host: the ribbon is shown (Office's Load).</summary>
-        public void PerformLoad() => Load?.Invoke(this, new RibbonUIEventArgs(null));
+        public void PerformLoad() => Load?.Invoke(this, new RibbonUIEventArgs());
 
         public void SuspendLayout() { }
         public void ResumeLayout(bool performLayout) { }
