@@ -102,7 +102,6 @@ namespace ElveBex
             LogsSplitContainer.Panel1.Controls.Add(FilesListBox);
             LogsSplitContainer.Panel1.Controls.Add(RefreshButton);
             LogsSplitContainer.Panel2.Controls.Add(LogTextBox);
-            LogsSplitContainer.SplitterDistance = 220;
             ClientSize = new Size(900, 540);
             Controls.Add(LogsSplitContainer);
             StartPosition = FormStartPosition.CenterScreen;
@@ -113,6 +112,9 @@ namespace ElveBex
             ((System.ComponentModel.ISupportInitialize)LogsSplitContainer).EndInit();
             LogsSplitContainer.ResumeLayout(false);
             ResumeLayout(false);
+            // The divider is placed once the container has the form's size: set earlier, it is scaled with it.
+            PerformLayout();
+            LogsSplitContainer.SplitterDistance = 220;
         }
     }
 }
