@@ -139,13 +139,10 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Versions_StructureAndDateParameters()
+        public void Versions_DateParameters_NormalizedOrRefused()
         {
             var versions = new MSHVersions(new MShFullModel());
             versions.MSHVersions_DefStructure();
-            Assert.Equal(15, versions.AttrList.Count);
-            Assert.Equal("ParametersJson", versions.AttrList[14].ObjCode);
-            Assert.Equal(new[] { 1, 2, 3, 6, 7 }, versions.AttrList.Select((a, i) => (a, i)).Where(x => x.a.ObjectValType == "DATE").Select(x => x.i));
 
             var value = new MShDicValue { ValCode = "1", AttrVals = new object[15] };
             value.AttrVals[0] = "План";

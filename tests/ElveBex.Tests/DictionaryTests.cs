@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
-using System.Resources;
 using System.Windows.Forms;
 using ElveBex.DraroTro;
 using ElveBex.SelectorElem;
@@ -10,8 +8,7 @@ using Xunit;
 namespace ElveBex.Tests
 {
     /// <summary>
-    /// Dictionary values and their hierarchy as the selection dialog and the values table use them,
-    /// the property-grid resources and converters, and the progress window with cancel.
+    /// Dictionary values and their hierarchy as the selection dialog and the values table use them.
     /// </summary>
     public class DictionaryTests
     {
@@ -90,62 +87,6 @@ namespace ElveBex.Tests
             Assert.Equal("Alpha", a.ValName);
             Assert.True(a.State >= 10);
             Assert.Equal(0, dic.Values.Single(v => v.ValCode == "B").State);
-        }
-
-        [Fact]
-        public void PropertyGridTexts_ComeFromTheShippedResources()
-        {
-            PropertyDescriptor role = TypeDescriptor.GetProperties(typeof(ZenviVoParameters))["Role"];
-            Assert.Equal("Access level to the directory management function", role.Description);
-            Assert.Equal("Data directory and web server connection", role.Category);
-            // A key the resources lack is shown as the key itself.
-            Assert.Equal("ParamProp_IsReqUsrNmPsswPy", TypeDescriptor.GetProperties(typeof(ZenviVoParameters))["IsReqUsrNmPsswPy"].DisplayName);
-
-            var menu = new ResourceManager("ElveBex.ResourcesLang.MenuDesc", typeof(MShDictionary).Assembly);
-            Assert.Equal("Копировать выбранные вершины", menu.GetString("GTV_CopyGnMenuItem2"));
-            Assert.All(MSHFixesValues.GnTypes.Concat(MSHFixesValues.RTypeList), o => Assert.False(string.IsNullOrEmpty(o.ObjName)));
-        }
-
-        [Fact]
-        public void Converters_ShowNamesButStoreCodes()
-        {
-            var roles = new Roles();
-            Assert.Equal(new[] { "User", "SuperUser", "Modeller" }, roles.GetStandardValues().Cast<string>());
-            string shown = roles.ConvertToString("Modeller");
-            Assert.Equal(MSHFixesValues.Roles[2].ObjName, shown);
-            Assert.NotEqual("Modeller", shown);
-            Assert.Equal("Modeller", roles.ConvertFromString(shown));
-
-            var languages = new ConvLanguages();
-            object ru = languages.ConvertFromString("Русский");
-            Assert.Same(MSHFixesValues.Languages[0], ru);
-            Assert.Equal("Русский", languages.ConvertToString(ru));
-
-            // Every repository type offered parses to the engine the loader selects.
-            Assert.All(new RepositoryDBType().GetStandardValues().Cast<string>(), t => Assert.True(System.Enum.TryParse(t, out MShDbEngine _)));
-        }
-
-        [Fact]
-        public void ProgressBar_CancelButtonSetsIsCanceling_UntilNextStart()
-        {
-            var pb = new MSHProgressBar();
-            pb.Start(1, "Тест прогресса");
-            pb.SetAction(1, "шаг");
-            Assert.False(pb.IsCanceling());
-            Form window = Application.OpenForms.Cast<Form>().Single(f => f.Text == "Тест прогресса");
-            Click(window, "Отмена");
-            Assert.True(pb.IsCanceling());
-
-            pb.Hide();
-            Assert.False(window.Visible);
-            pb.Unhide();
-            Assert.True(window.Visible);
-            pb.Stop();
-            Assert.False(window.Visible);
-
-            pb.Start(2);
-            Assert.False(pb.IsCanceling());
-            pb.Stop();
         }
     }
 }

@@ -140,11 +140,14 @@ namespace ElveBex.Tests
             Assert.Equal(!log, addIn.ClntParameters.IsOperLog);
         }
 
-        [Fact(Skip = "Flaky under Mono: its file dialog sometimes keeps the old name though OK is pressed")]
+        [Fact]
         public void RepositoryFile_ChosenInTheDialog_IsSetAndClearsTheWorkbooksFolder()
         {
-            string repository = addIn.ClntParameters.RepositoryFile;
-            Properties.Settings.Default.RepositoryFile = addIn.ClntParameters.RepositoryFile = Path.Combine(Path.GetTempPath(), "old.sqlite");
+            // a small folder of its own: Mono's file dialog, closed before it has listed a large folder, hangs
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ElveBexRepFile_" + Guid.NewGuid().ToString("N"))).FullName;
+            string repository = Path.Combine(dir, "Repository.sqlite");
+            File.Copy(addIn.ClntParameters.RepositoryFile, repository);
+            Properties.Settings.Default.RepositoryFile = addIn.ClntParameters.RepositoryFile = Path.Combine(dir, "old.sqlite");
             Properties.Settings.Default.PathSpreadsheets = Path.GetTempPath();
 
             Assert.Empty(Driving(() => ribbon.RepFileButton.PerformClick(), Choose(repository)));

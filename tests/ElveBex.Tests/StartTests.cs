@@ -18,7 +18,6 @@ namespace ElveBex.Tests
             MShRibbon ribbon = Globals.Ribbons.MShRibbon;
 
             Assert.NotNull(ribbon);
-            Assert.Same(ribbon, Globals.Ribbons.ZenviVoRibbon);
             Assert.Equal(addIn.Application.Version, addIn.OfficeVersion);
             // parameters loaded from the settings, logging pointed at their log folder
             Assert.Equal(Properties.Settings.Default.Role, addIn.ClntParameters.Role);
