@@ -31,7 +31,7 @@ namespace ElveBex
         /// Names of the files in the folder, newest first; empty when the folder is not set or
         /// does not exist.
         /// </summary>
-        public static string[] GetLogFiles(string PathLog)
+        private static string[] GetLogFiles(string PathLog)
         {
             if (string.IsNullOrWhiteSpace(PathLog) || !Directory.Exists(PathLog)) return new string[0];
             return new DirectoryInfo(PathLog).GetFiles()
@@ -40,7 +40,7 @@ namespace ElveBex
                 .ToArray();
         }
 
-        public static string ReadLogFile(string FilePath)
+        private static string ReadLogFile(string FilePath)
         {
             using (FileStream stream = new FileStream(FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             using (StreamReader reader = new StreamReader(stream, true))
