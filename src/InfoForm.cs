@@ -39,7 +39,9 @@ namespace ElveBex
             AddLine(text, "Тип репозитория", Properties.Settings.Default.RepositoryDB);
             AddLine(text, "Файл репозитория", parameters?.RepositoryFile);
             AddLine(text, "Каталог журналов", parameters?.PathLog);
-            AddLine(text, "Хранилище результатов", Globals.ThisAddIn?.RepositoryDev?.Storage?.DBCode);
+            MSHData.MSHStorage storage = null;
+            if (Globals.ThisAddIn?.RepositoryDev != null) Globals.ThisAddIn.TryGetStorage(Globals.ThisAddIn.RepositoryDev, out storage, out _);
+            AddLine(text, "Хранилище результатов", storage?.DBCode);
             return text.ToString();
         }
 

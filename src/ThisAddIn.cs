@@ -1495,6 +1495,8 @@ namespace ElveBex
             return temporySequenceOther++;
         }
 
+        private string StorageRepositoryFile; // the repository file whose storage RepositoryDev.Storage holds
+
         public int TryGetStorage(MShFullModel FModel, out MSHData.MSHStorage storage, out string errMessage)
         {
             int err = 0; errMessage = null;
@@ -1509,6 +1511,9 @@ namespace ElveBex
             }
             else
             {
+                // the storage is the repository's: read anew when the repository file is another one
+                if (StorageRepositoryFile != ClntParameters.RepositoryFile) Globals.ThisAddIn.RepositoryDev.Storage = new MSHData.MSHStorage();
+                StorageRepositoryFile = ClntParameters.RepositoryFile;
                 storage = Globals.ThisAddIn.RepositoryDev.Storage;
                 if (storage.DBCode == null)
                 {

@@ -320,13 +320,13 @@ namespace ElveBex.DraroTro
                                     }
                                     if (Rprt != null)
                                     {
-                                        if ((ret = Globals.ThisAddIn.TryGetStorage(Globals.ThisAddIn.ActiveWrkBook.WrkBook, out MSHStorage storage, out ErrMessage)) == MshNoErrorCode)
+                                        if ((ret = Globals.ThisAddIn.TryGetStorage(ShtWrkBook, out MSHStorage storage, out ErrMessage)) == MshNoErrorCode)
                                         {
                                             MSHReport Report_0;
                                             // The previous report is read from the sheet's
                                             // properties before the refresh, because the pivot
                                             // chart update needs the old definition.
-                                            if ((Sht = Globals.ThisAddIn.GetSheet(ExclWorkBook, Rprt.FormulaIdent)) != null)
+                                            if ((Sht = Globals.ThisAddIn.GetSheet(ExclWorkBook, Rprt.SheetPivot != null ? Rprt.SheetPivot.PivotSheetName : Rprt.SheetTable?.SheetName)) != null)
                                                 Report_0 = Globals.ThisAddIn.LoadReportFromProperties(Sht, -1).Item1;
                                             else
                                                 Report_0 = null;

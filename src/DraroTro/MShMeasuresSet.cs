@@ -140,7 +140,7 @@ namespace ElveBex.DraroTro
                         // The first dictionary mapped to this column wins.
                         string DimCode = null;
                         foreach (KeyValuePair<string, (string DimCode, bool IsResource, string DimHead)> DimInShtBook in DimsMapping)
-                            if (DimInShtBook.Value.DimCode != null && DimInShtBook.Value.DimCode.Equals(Data.Columns[l]))
+                            if (DimInShtBook.Value.DimCode != null && DimInShtBook.Value.DimCode.Equals(Data.Columns[l], StringComparison.OrdinalIgnoreCase))
                             {
                                 DimCode = DimInShtBook.Key;
                                 break;
@@ -204,7 +204,7 @@ namespace ElveBex.DraroTro
                                 // An empty MeasIdnt falls back to the measure's own identifier as
                                 // the column header.
                                 string IdntCol = string.IsNullOrEmpty(MeasIdnt) ? Meas.GetMeasIdnt() : MeasIdnt;
-                                int l = Data.Columns.IndexOf(IdntCol);
+                                int l = Data.Columns.FindIndex(c => IdntCol.Equals(c, StringComparison.OrdinalIgnoreCase));
                                 if (l >= 0)
                                 {
                                     ConvData.Add((Meas, IdntCol, l));

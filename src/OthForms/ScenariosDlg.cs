@@ -12,6 +12,7 @@ namespace ElveBex.OthForms
     /// Выбор сценария из таблицы сценариев внешней БД для обмена данными задания.
     /// <para>Сценарии читаются в конструкторе; если прочитать их не удалось, IsCancel = true и диалог
     /// не показывается. После ShowDialog выбранный идентификатор сценария в ScenCode (-1 - не выбран).</para>
+    /// <para>При записи в БД (IsRead = false) в диалоге можно добавить сценарий текущей версии.</para>
     /// </summary>
     public class ScenariosDlg : Form
     {
@@ -23,11 +24,17 @@ namespace ElveBex.OthForms
         private readonly List<(string VersCode, int ScenId, string ScenName)> Scenarios = new List<(string, int, string)>();
         private readonly List<(int ScenId, string ScenName)> Shown = new List<(int, string)>();
         private readonly List<MShDicValue> Versions;
+        private readonly MShDicValue Vers;
+        private readonly string DBCode;
+        private readonly MSHProgressBar PrgsBar;
+        private readonly (string TableName, string VersionField, string IdField, string NameField, string DeletedField) ScenTable;
 
         private ComboBox VersionComboBox;
         private ListBox ScenariosListBox;
         private Button EnterButton;
         private Button CancelBtn;
+        private TextBox NewScenTextBox;
+        private Button AddButton;
 
         /// <summary>
         /// Диалог выбора сценария
@@ -42,8 +49,13 @@ namespace ElveBex.OthForms
                             (string TableName, string VersionField, string IdField, string NameField, string DeletedField) ScenTable, bool IsRead)
         {
             this.Versions = Versions ?? new List<MShDicValue>();
+            this.Vers = Vers;
+            this.DBCode = DBCode;
+            this.PrgsBar = PrgsBar;
+            this.ScenTable = ScenTable;
             InitializeComponent();
             Text = IsRead ? "Выбор сценария для загрузки данных" : "Выбор сценария для выгрузки данных";
+            NewScenTextBox.Visible = AddButton.Visible = !IsRead;
 
             int ErrCode = ScenariosLoad(DBCode, PrgsBar, ScenTable, out string ErrMessage);
             if (ErrCode != 0)
@@ -104,6 +116,55 @@ namespace ElveBex.OthForms
             return Convert.ToString(Flag).Trim() is string s && s.Length > 0 && s != "0" && !s.Equals("false", StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>
+        /// Adds a scenario with the typed name for the current version (not deleted) and selects it; the
+        /// storage gives its identifier.
+        /// </summary>
+        private void AddButton_Click(object sender, EventArgs e)
+        {
+            string ScenName = NewScenTextBox.Text.Trim();
+            if (ScenName.Length == 0)
+            {
+                MessageBox.Show("Не задано наименование сценария", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            var Fields = new List<(string, string, object)> { (ScenTable.IdField, "INTEGER", null), (ScenTable.NameField, "TEXT", ScenName) };
+            if (ScenTable.VersionField != null) Fields.Add((ScenTable.VersionField, "INTEGER", Convert.ToInt32(Vers.ValCode)));
+            if (ScenTable.DeletedField != null) Fields.Add((ScenTable.DeletedField, "INTEGER", 0));
+
+            string ErrMessage = null;
+            int ErrCode = 0;
+            object Id = null;
+            bool WasOpen = Globals.ThisAddIn.ExternalDB.IsOpen(DBCode);
+            if (!WasOpen && Globals.ThisAddIn.ExternalDB.OpenDB(DBCode, PrgsBar, out ErrCode, out ErrMessage) == null && ErrCode == 0) ErrCode = 9048;
+            if (ErrCode == 0)
+            {
+                ErrCode = Globals.ThisAddIn.ExternalDB.InsertRowReturnValue(DBCode, ScenTable.TableName, Fields, out Id, out ErrMessage);
+                if (!WasOpen)
+                {
+                    int CloseErr = Globals.ThisAddIn.ExternalDB.CloseDB(DBCode, ref ErrMessage);
+                    ErrCode = ErrCode != 0 ? ErrCode : CloseErr;
+                }
+            }
+            if (ErrCode != 0 || Id == null)
+            {
+                MShMessage.MShError(ErrCode != 0 ? ErrCode : 1100, ErrMessage ?? "Сценарий не добавлен", "ERROR");
+                return;
+            }
+
+            int ScenId = Convert.ToInt32(Id);
+            Scenarios.Add((ScenTable.VersionField != null ? Vers.ValCode : null, ScenId, ScenName));
+            NewScenTextBox.Text = string.Empty;
+            VersionComboBox_SelectedIndexChanged(null, EventArgs.Empty);
+            int Ind = Shown.FindIndex(sc => sc.ScenId == ScenId);
+            if (Ind < 0) // the list shows another version: the new scenario is shown with its own
+            {
+                VersionComboBox.SelectedIndex = Versions.FindIndex(v => v.ValCode == Vers.ValCode) + 1;
+                Ind = Shown.FindIndex(sc => sc.ScenId == ScenId);
+            }
+            ScenariosListBox.SelectedIndex = Ind;
+        }
+
         private void VersionComboBox_SelectedIndexChanged(object sender, EventArgs e)
         {
             string VersCode = VersionComboBox.SelectedIndex > 0 ? Versions[VersionComboBox.SelectedIndex - 1].ValCode : null;
@@ -138,21 +199,25 @@ namespace ElveBex.OthForms
 
         private void InitializeComponent()
         {
+            // the form has its size before the anchored controls are placed in it
+            ClientSize = new Size(424, 377);
+            MinimumSize = new Size(320, 280);
             Label VersionLabel = new Label { Text = "Версия:", Location = new Point(12, 15), AutoSize = true };
             VersionComboBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(80, 12), Size = new Size(332, 24), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
             VersionComboBox.SelectedIndexChanged += VersionComboBox_SelectedIndexChanged;
-            ScenariosListBox = new ListBox { Location = new Point(12, 44), Size = new Size(400, 250), Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right, IntegralHeight = false };
+            ScenariosListBox = new ListBox { Name = "ScenariosListBox", Location = new Point(12, 44), Size = new Size(400, 250), Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right, IntegralHeight = false };
             ScenariosListBox.DoubleClick += EnterButton_Click;
-            EnterButton = new Button { Text = "ОК", Location = new Point(236, 304), Size = new Size(85, 27), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
+            NewScenTextBox = new TextBox { Name = "NewScenTextBox", Location = new Point(12, 304), Size = new Size(309, 24), Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right };
+            AddButton = new Button { Name = "AddButton", Text = "Добавить", Location = new Point(327, 303), Size = new Size(85, 27), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
+            AddButton.Click += AddButton_Click;
+            EnterButton = new Button { Text = "ОК", Location = new Point(236, 338), Size = new Size(85, 27), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
             EnterButton.Click += EnterButton_Click;
-            CancelBtn = new Button { Text = "Отмена", Location = new Point(327, 304), Size = new Size(85, 27), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
+            CancelBtn = new Button { Text = "Отмена", Location = new Point(327, 338), Size = new Size(85, 27), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
             CancelBtn.Click += CancelButton_Click;
 
-            Controls.AddRange(new Control[] { VersionLabel, VersionComboBox, ScenariosListBox, EnterButton, CancelBtn });
+            Controls.AddRange(new Control[] { VersionLabel, VersionComboBox, ScenariosListBox, NewScenTextBox, AddButton, EnterButton, CancelBtn });
             AcceptButton = EnterButton;
             CancelButton = CancelBtn;
-            ClientSize = new Size(424, 343);
-            MinimumSize = new Size(320, 250);
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterScreen;
         }

@@ -126,6 +126,9 @@ namespace ElveBex.SelectorElem
 
         private void InitializeComponent()
         {
+            // the form has its size before the anchored controls are placed in it
+            ClientSize = new Size(484, 401);
+            MinimumSize = new Size(360, 250);
             ValuesListBox = new CheckedListBox
             {
                 Location = new Point(12, 12),
@@ -150,8 +153,6 @@ namespace ElveBex.SelectorElem
             Controls.AddRange(new Control[] { ValuesListBox, AllButton, NoneButton, EnterButton, CancelBtn });
             AcceptButton = EnterButton;
             CancelButton = CancelBtn;
-            ClientSize = new Size(484, 401);
-            MinimumSize = new Size(360, 250);
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterScreen;
         }

@@ -437,7 +437,7 @@ namespace ElveBex.ZENVIVOData
                                      ZenviVoDictionary DimSrc = Dim.ObjType == 3 ? FModel.Model.Dictionaries[FModel.Model.GetGnDicCodeById(FModel.Model.GetGnIdByCode(DimPair.Item1))] : null;
                                      // The dictionary is matched on both version code and key
                                      // value.
-                                     BasePart = BasePart + Environment.NewLine + " inner join ZENVIVO" + (DimSrc ?? Dim).FormulaIdent + " as " + Dim.FormulaIdent +
+                                     BasePart = BasePart + Environment.NewLine + " inner join MSH" + (DimSrc ?? Dim).FormulaIdent + " as " + Dim.FormulaIdent +
                                      " on ("+ DefPart + "." + Storage.FieldVersCode + "=" + Dim.FormulaIdent + "." + Storage.FieldVersCode + 
                                      " and " + DefPart +"."+ Dim.FormulaIdent + "=" + Dim.FormulaIdent +"." + (DimSrc ?? Dim).KeyCodeFieldName +" )";
                                     // Marked only once joined, so a dictionary is joined at most
@@ -668,7 +668,7 @@ namespace ElveBex.ZENVIVOData
                     // spaces.
                     QBlock.Item4[0] = _R1;
                     string CttCode = FModel.Model.GetGnIdntByCode(QBlock.Item1);
-                    QBlock.Item4[1] = "from ZENVIVO" + CttCode;
+                    QBlock.Item4[1] = "from MSH" + CttCode;
                     string _R2;
                     // See ScenVerType. Any value other than 1, 2 or 3 leaves the WHERE part empty
                     // until a dimension condition starts it.

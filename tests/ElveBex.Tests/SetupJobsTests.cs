@@ -175,7 +175,6 @@ namespace ElveBex.Tests
         [Fact]
         public void StorageManager_CreatesALocalStorage_UsesIt_AndDisablesIt()
         {
-            addIn.RepositoryDev.Storage.DBCode = null; // the storage cached for an earlier test's repository
             ribbon.StorageManagerButton.PerformClick();
             using (StorageManager manager = Application.OpenForms.OfType<StorageManager>().Single())
             {

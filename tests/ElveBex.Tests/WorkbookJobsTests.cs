@@ -40,6 +40,66 @@ namespace ElveBex.Tests
             return shown;
         }
 
+        /// <summary>Runs act, answering its message boxes with answer and handing the other windows it opens, in turn, to steps; returns the message boxes as Answering does.</summary>
+        internal static List<string> Driving(DialogResult answer, Action act, params Action<Form>[] steps)
+        {
+            var driven = new List<Form>();
+            Exception failed = null;
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal && f.GetType().Name != "MessageBoxForm" && !driven.Contains(f)).ToList())
+                    if (driven.Count < steps.Length)
+                    {
+                        driven.Add(f);
+                        try { steps[driven.Count - 1](f); }
+                        catch (Exception ex) { failed = failed ?? ex; f.DialogResult = DialogResult.Cancel; }
+                    }
+            };
+            timer.Start();
+            try
+            {
+                List<string> shown = Answering(answer, act);
+                if (failed != null) throw new Exception("a step failed", failed);
+                Assert.True(driven.Count == steps.Length, "windows driven: " + driven.Count + " of " + steps.Length);
+                return shown;
+            }
+            finally { timer.Dispose(); }
+        }
+
+        internal static T F<T>(Control owner, string name) where T : Control => (T)owner.Controls.Find(name, true).Single();
+
+        /// <summary>The dialog's OK as a user reaches it: its AcceptButton, shown inside the window.</summary>
+        internal static void Ok(Form f)
+        {
+            Control ok = (Control)f.AcceptButton;
+            Assert.True(f.ClientRectangle.Contains(ok.Bounds), f.GetType().Name + ": OK at " + ok.Bounds + " outside " + f.ClientRectangle);
+            ((IButtonControl)ok).PerformClick();
+        }
+
+        /// <summary>In the scenario dialog of an export: a new scenario named name added and chosen.</summary>
+        private static Action<Form> NewScenario(string name) => f =>
+        {
+            F<TextBox>(f, "NewScenTextBox").Text = name;
+            F<Button>(f, "AddButton").PerformClick();
+            Ok(f);
+        };
+
+        /// <summary>Runs sql on the storage of the active model workbook; a query's rows as "a|b;c|d".</summary>
+        private string Storage(string sql)
+        {
+            Assert.Equal(0, addIn.TryGetStorage(addIn.ActiveWrkBook.WrkBook, out MSHData.MSHStorage storage, out string err));
+            using (addIn.ExternalDB.OpenDB(storage.DBCode, null, out int rc, out err))
+            {
+                Assert.True(rc == 0, err);
+                System.Data.DataSet rows = null;
+                rc = sql.StartsWith("select") ? addIn.ExternalDB.GetSqlTableSet(storage.DBCode, sql, "T", out rows, out err) : addIn.ExternalDB.RunSQL(storage.DBCode, sql, out err);
+                addIn.ExternalDB.CloseDB(storage.DBCode, ref err);
+                Assert.True(rc == 0, err);
+                return rows == null ? null : string.Join(";", rows.Tables[0].Rows.Cast<System.Data.DataRow>().Select(r => string.Join("|", r.ItemArray.Select(v => Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)))));
+            }
+        }
+
         private readonly ThisAddIn addIn = TestAddIn.Get();
         private readonly MShRibbon ribbon = Globals.Ribbons.MShRibbon;
         private readonly string role = Properties.Settings.Default.Role, books = Properties.Settings.Default.PathSpreadsheets, exchange = Properties.Settings.Default.PathExchange;
@@ -63,7 +123,7 @@ namespace ElveBex.Tests
         }
 
         /// <summary>A new repository with version 1 of the model of RepositoryTests.NewSheetWithArea.</summary>
-        private MShDicValue WithVersion(string task = null, bool copy = false)
+        private MShDicValue WithVersion(string task = null, bool copy = false, bool report = false)
         {
             TestAddIn.WithNewRepository();
             MSHRepository repo = addIn.RepositoryDev;
@@ -121,6 +181,17 @@ namespace ElveBex.Tests
                 Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetConfigureCopyProfileOperationCode(), send,
                     "{'copyProfile':{'areaCodeSender':'" + area.ValCode + "','areaCodeReceiver':'" + area2.ValCode + "','isOnLineCopy':false,'measureMappings':[{'senderMeasureCode':'" + sales + "','receiverMeasureCode':'" + sales2 + "'}]}}");
             }
+            if (report)
+            {
+                // report REP of the book: SALES of the current version on sheet REP, as the navigator's "Настройка отчета" saves it
+                // (made on the saved model, whose measures have their codes)
+                Assert.True(0 == general.SaveAllGnObjectsOpn(out err), err);
+                MShDicValue rep = general.GnValueCreate(MSHGnTypes.Report, out MShError re, sheet.GetGnParent());
+                Assert.True(re.ErrCode == 0, re.ErrMessage);
+                Assert.Equal(0, general.GnValueEditDescription(new ZenviVoObject { ObjCode = rep.ValCode, ObjName = "rep", ObjFullName = "rep", FormulaIdent = "REPORT" }, out _).ErrCode);
+                Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetConfigureReportOperationCode(), rep,
+                    "{'report':{'scenarioVersion':{'mode':'current_version'},'measures':[{'measureCode':'SALES'}],'output':{'mode':'table','sheetName':'REP'}}}");
+            }
             Assert.True(0 == general.SaveAllGnObjectsOpn(out err), err);
             MSHVersions versions = addIn.RepositoryAdmin.Versions;
             Assert.Equal(0, versions.VersionsLoad("RUS", out err));
@@ -135,11 +206,28 @@ namespace ElveBex.Tests
         }
 
         /// <summary>The workbook BOOK_1 of version 1, created as the navigator's "Создать" creates it (job 17), active.</summary>
-        private Excel.Workbook ModelWorkbook(bool withStorage = false, string task = null, bool copy = false)
+        private Excel.Workbook ModelWorkbook(string storage = null, string task = null, bool copy = false, bool report = false)
         {
-            WithVersion(task, copy);
+            WithVersion(task, copy, report);
             // the results storage: a SQLite file beside the repository, as the storage manager makes it
-            if (withStorage) Assert.True(0 == addIn.RepositoryDev.Storage.CreateSQLiteStorageConnection(out string serr), serr);
+            if (storage == "SQLite") Assert.True(0 == addIn.RepositoryDev.Storage.CreateSQLiteStorageConnection(out string serr), serr);
+            if (storage == "PostgreSQL")
+            {
+                // the database of ELVEBEX_PG (.ci/run sets it), in a schema of its own, connected as the storage manager connects one
+                string pg = Environment.GetEnvironmentVariable("ELVEBEX_PG");
+                Assert.False(string.IsNullOrEmpty(pg), "ELVEBEX_PG names the PostgreSQL database of the storage (README, Storage)");
+                using (var con = new Npgsql.NpgsqlConnection(pg))
+                using (var cmd = new Npgsql.NpgsqlCommand("DROP SCHEMA IF EXISTS elvebex_test CASCADE; CREATE SCHEMA elvebex_test", con))
+                {
+                    con.Open();
+                    cmd.ExecuteNonQuery();
+                }
+                addIn.ClntParameters.DBConParameters.Add(new ZenviVoBDConnectParameters { DBCode = "MSHDataStorage_ElveBexRepo_PG", TypeDB = "PostgreSQL", ConString = pg + ";Search Path=elvebex_test" });
+                MSHData.MSHStorage pgStorage = addIn.RepositoryDev.Storage;
+                pgStorage.DBCode = "MSHDataStorage_ElveBexRepo_PG";
+                Assert.True(0 == pgStorage.SaveStorageSetup(out string perr), perr);
+                Assert.True(0 == pgStorage.UpdateStorageStructureOpn(addIn.RepositoryDev, out perr), perr);
+            }
             Assert.True(0 == addIn.RepositoryAdmin.ModelLoad("1", "RUS", out string err, true), err);
             var books = addIn.RepositoryAdmin.Model.General.Values.Where(v => v.GetGnType() == (int)MSHGnTypes.Workbook).Select(b => (b, (MShDicValue)null)).ToList();
             int i = 0;
@@ -269,18 +357,86 @@ namespace ElveBex.Tests
             Assert.Empty(Menu());
         }
     
-        [Fact]
-        public void Job31_32_ExportAndImport_AskTheScenarioOfTheStorage()
+        [Theory]
+        [InlineData("SQLite")]
+        [InlineData("PostgreSQL")]
+        public void Job31_32_ExportIntoAScenarioMadeInTheDialog_ImportReadsTheStorageBack(string db)
         {
-            Excel.Workbook wb = ModelWorkbook(true);
+            Excel.Workbook wb = ModelWorkbook(db);
             Assert.True(ribbon.ReportingGroup.Visible);
-            ((Excel.Worksheet)wb.Sheets["SHEET"]).Activate();
-            // the scenario is a person's choice (ScenariosDlg); cancelled, the export and the import stop
-            Assert.Equal(new[] { "window ScenariosDlg", "Ошибка 9999|Произведена отмена операции!" }, Answering(DialogResult.OK, () => ribbon.DtExportButton.PerformClick(), true));
-            Assert.Equal(new[] { "Подтверждение|Загрузить данные из хранилища (существующие данные будут затерты)?", "window ScenariosDlg", "Ошибка 9999|Произведена отмена операции!" },
-                Answering(DialogResult.Yes, () => ribbon.ImpDataButton.PerformClick(), true));
+            Excel.Worksheet ws = wb.Sheets["SHEET"];
+            ws.Activate();
+            ws.Cells[2, 2].Value2 = 12.5; // SALES
+            ws.Cells[3, 2].Value2 = 7.5;  // COSTS
+            // the new storage has no scenario: the user adds one in the scenario dialog and exports into it
+            Assert.Equal(new[] { "Сообщение|Данные выгружены в хранилище расчетов успешно" }, Driving(DialogResult.OK, () => ribbon.DtExportButton.PerformClick(), NewScenario("План")));
+            Assert.Equal("План|1|12.5|7.5", Storage("select s.ScenName, s.VrCode, a.SALES, a.COSTS from MSHAREA a join MSHScenarios s on s.ScenCode = a.ScenCode"));
+
+            // changed in the storage: the import of the scenario chosen in the list puts the new number in the sheet
+            Storage("update MSHAREA set SALES = 20");
+            Assert.Equal(new[] { "Подтверждение|Загрузить данные из хранилища (существующие данные будут затерты)?", "Сообщение|Данные загружены из хранилища успешно" },
+                Driving(DialogResult.Yes, () => ribbon.ImpDataButton.PerformClick(), Ok));
+            Assert.Equal(20.0, Convert.ToDouble(ws.Cells[2, 2].Value2));
         }
-    
+
+        private static string Row(Excel.Worksheet ws, int row, int columns) =>
+            string.Join("|", Enumerable.Range(1, columns).Select(c => Convert.ToString(((Excel.Range)ws.Cells[row, c]).Value2, System.Globalization.CultureInfo.InvariantCulture)));
+
+        [Fact]
+        public void Job34_31_33_ReportMadeInTheConstructor_ShowsTheStorage_AndItsRefreshesShowNewNumbers()
+        {
+            Excel.Workbook wb = ModelWorkbook("SQLite");
+            Excel.Worksheet ws = wb.Sheets["SHEET"];
+            ws.Activate();
+            ws.Cells[2, 2].Value2 = 12.5;
+            ws.Cells[3, 2].Value2 = 7.5;
+            Driving(DialogResult.OK, () => ribbon.DtExportButton.PerformClick(), NewScenario("План"));
+
+            // a table report of both measures in the scenario, the measure columns named by the measures' identifiers
+            Assert.Empty(Driving(DialogResult.OK, () => ribbon.SelectorButton.PerformClick(), f =>
+            {
+                F<TextBox>(f, "NameTextBox").Text = "Итоги";
+                F<TextBox>(f, "IdentTextBox").Text = "TOTALS";
+                F<CheckedListBox>(f, "ScenVerListBox").SetItemChecked(0, true);
+                F<CheckedListBox>(f, "MeasuresListBox").SetItemChecked(0, true);
+                F<CheckedListBox>(f, "MeasuresListBox").SetItemChecked(1, true);
+                F<CheckedListBox>(f, "DicFieldsListBox").SetItemChecked(7, true); // "Показатели": attribute 6, the identifier
+                F<TextBox>(f, "SheetTextBox").Text = "REP";
+                Ok(f);
+            }));
+            Excel.Worksheet rep = wb.Sheets["REP"];
+            Assert.Equal("VrCode|VrName|ScenCode|ScenName|SALES|COSTS", Row(rep, 1, 6));
+            Assert.Equal("1|План 2027|1|План|12.5|7.5", Row(rep, 2, 6));
+            Assert.Equal("TOTALS", Assert.Single(rep.ListObjects.Cast<Excel.ListObject>()).Name);
+
+            // "Обновить отчёты" after a change in the storage (the report chosen in the refresh dialog)
+            Storage("update MSHAREA set SALES = 20");
+            Assert.Equal(new[] { "Сообщение|Отчеты обновлены успешно" }, Driving(DialogResult.OK, () => ribbon.RepRefreshButton.PerformClick(), Ok));
+            Assert.Equal("1|План 2027|1|План|20|7.5", Row(rep, 2, 6));
+
+            // typed in the sheet, exported and the report refreshed in one go
+            ws.Cells[3, 2].Value2 = 9.0;
+            Assert.Equal(new[] { "Сообщение|Данные экспортированы, отчеты обновлены успешно" }, Driving(DialogResult.OK, () => ribbon.DtExportRefreshButton.PerformClick(), Ok, Ok));
+            Assert.Equal("1|План 2027|1|План|12.5|9", Row(rep, 2, 6));
+        }
+
+        [Fact]
+        public void Job17_25_WorkbookOfAVersionWithAReport_IsCreatedWithTheReportSheet_AndSynchronised()
+        {
+            // created as the navigator's "Создать" creates it: the report's sheet made from the storage of the book being built
+            Excel.Workbook wb = ModelWorkbook("SQLite", report: true);
+            Assert.Equal("VrCode|VrName|ScenCode|ScenName|" + addIn.RepositoryAdmin.Model.GetMeasCodeByIdnt("SALES"), Row(wb.Sheets["REP"], 1, 5));
+            Excel.Worksheet ws = wb.Sheets["SHEET"];
+            ws.Activate();
+            ws.Cells[2, 2].Value2 = 12.5;
+            Driving(DialogResult.OK, () => ribbon.DtExportButton.PerformClick(), NewScenario("План"));
+
+            // synchronised again: the report sheet is found under its name and filled anew
+            Assert.Equal(new[] { "Подтверждение|Установить связь с репозиторием и сихронизировать структуру данных?", "Сообщение|Синхронизация файла произведена успешно!" },
+                Answering(DialogResult.Yes, () => ribbon.SyncButton.PerformClick()));
+            Assert.Equal("1|План 2027|1|План|12.5", Row(wb.Sheets["REP"], 2, 5));
+        }
+
         [Fact]
         public void Job26_TaskMenu_RunsTheWorkbooksTask()
         {

@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using ElveBex.DraroTro;
+using Xunit;
+using static ElveBex.Tests.WorkbookJobsTests;
+using ParametersSetup = ElveBex.ZenviVoSetup.ZenviVoParametersSetup;
+
+namespace ElveBex.Tests
+{
+    /// <summary>
+    /// The storage of the repository (storage manager, "О программе") when the repository changes, and a model
+    /// report configured in the navigator's report constructor.
+    /// </summary>
+    [Collection("ThisAddIn")]
+    public class StorageJobsTests : IDisposable
+    {
+        private readonly ThisAddIn addIn = TestAddIn.Get();
+        private readonly MShRibbon ribbon = Globals.Ribbons.MShRibbon;
+        private readonly Dictionary<string, object> settings = Properties.Settings.Default.Properties.Cast<SettingsProperty>()
+            .ToDictionary(p => p.Name, p => Properties.Settings.Default[p.Name]);
+        private readonly Form host = new Form(); // the host docks the navigator's pane in Excel's window
+
+        public StorageJobsTests() => Properties.Settings.Default.Role = addIn.ClntParameters.Role = "Modeller";
+
+        /// <summary>The setup saves the settings: put back the ones of the test run; the navigator's pane goes with its window.</summary>
+        public void Dispose()
+        {
+            foreach (var s in settings) Properties.Settings.Default[s.Key] = s.Value;
+            Properties.Settings.Default.Save();
+            addIn.ClntParameters.ZenviVoParametersInit();
+            host.Controls.Clear();
+            host.Dispose();
+            DropPane();
+        }
+
+        /// <summary>Forgets the navigator pane as closing the workbook of its window does.</summary>
+        private void DropPane()
+        {
+            typeof(ThisAddIn).GetField("CTP2", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addIn, null);
+            typeof(ThisAddIn).GetField("CTPWndHwnd2", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addIn, -1);
+        }
+
+        /// <summary>The storage manager opened from the ribbon, act done in it; what it then says of the storage.</summary>
+        private string Manager(Action<StorageManager> act = null)
+        {
+            ribbon.StorageManagerButton.PerformClick();
+            using (StorageManager manager = Application.OpenForms.OfType<StorageManager>().Single())
+            {
+                act?.Invoke(manager);
+                return F<Label>(manager, "StorageLabel").Text;
+            }
+        }
+
+        /// <summary>The repository file chosen in the common setup (Shift+"О программе" opens it so) and saved.</summary>
+        private static void ChooseRepository(string file)
+        {
+            using (var setup = new ParametersSetup())
+            {
+                setup.RegimtSet(ParametersSetup.SetupRegim.Common);
+                setup.Show();
+                PropertyGrid grid = F<PropertyGrid>(setup, "propertyGrid");
+                object owner = grid.SelectedObject is ICustomTypeDescriptor view ? view.GetPropertyOwner(null) : grid.SelectedObject;
+                TypeDescriptor.GetProperties(owner)["RepositoryFile"].SetValue(owner, file);
+                F<Button>(setup, "save").PerformClick();
+                Assert.Equal(DialogResult.OK, setup.DialogResult);
+            }
+        }
+
+        [Fact]
+        public void StorageOfTheRepository_FollowsTheRepositoryFileChosen()
+        {
+            string other = TestAddIn.WithNewRepository().ClntParameters.RepositoryFile; // a repository without storage
+            string repository = TestAddIn.WithNewRepository().ClntParameters.RepositoryFile;
+            string code = "MSHDataStorage_" + Path.GetFileNameWithoutExtension(repository);
+            Assert.Equal("Хранилище результатов: " + code, Manager(m => F<Button>(m, "CreateSQLiteButton").PerformClick()));
+
+            ChooseRepository(other);
+            Assert.Equal(other, addIn.ClntParameters.RepositoryFile);
+            Assert.Contains("Хранилище результатов: —", InfoForm.GetInfoText()); // "О программе"
+            Assert.Equal("Хранилище результатов не подключено", Manager());
+
+            ChooseRepository(repository);
+            Assert.Contains("Хранилище результатов: " + code, InfoForm.GetInfoText());
+            Assert.Equal("Хранилище результатов: " + code, Manager());
+        }
+
+        [Fact]
+        public void Job10_ModelReport_PivotAndChartSheetsSetInTheConstructor_AreSaved()
+        {
+            TestAddIn.WithNewRepository();
+            ZENVIVORepository repo = addIn.RepositoryDev;
+            Assert.Equal(0, repo.Repository_ReLoad(out string err));
+            (MShDicValue sheet, MShDicValue area) = RepositoryTests.NewSheetWithArea(repo);
+            repo.Model.Measures.Values.Add(new MShDicValue
+            {
+                ValCode = addIn.GetTemporySequenceForObject().ToString(), ValName = "Продажи", State = 1, HierLinks = new (bool, string, long)[0],
+                AttrVals = new object[] { "Продажи", "Продажи, тыс.", area.ValCode, sheet.ValCode, "BOOK", "SHEET", "SALES", "DOUBLE", 10L, "тыс.", null }
+            });
+            repo.Model.General.UpdateStatuses.SetUpdate(area.ValCode, MSHUpdateObject.Measures);
+            Assert.True(0 == repo.Model.General.SaveAllGnObjectsOpn(out err), err);
+            foreach (var stale in GeneralObjects.MShOperationManager.GetAllPendingOperations()) // unsaved operations other tests left
+                GeneralObjects.MShOperationManager.RemovePendingOperation(stale.ExecutionId);
+            DropPane(); // a pane another test left: this test opens its own
+            host.Show();
+            Assert.Empty(Answering(DialogResult.OK, () => ribbon.ModPanelButton.PerformClick()));
+            ZENVIVORepModel.ModelPanel2 panel = addIn.ModelPanel2;
+            host.Controls.Add(panel);
+            void Menu(MShDicValue on, string operation) => panel.GetType().GetMethods(BindingFlags.NonPublic | BindingFlags.Instance)
+                .Single(m => m.Name == "ExecuteDevelopmentTreeOperationFromMenu" && m.GetParameters().Length == 2).Invoke(panel, new object[] { on, operation });
+
+            // a report of the book, its pivot table and chart sheets given in the constructor ("Настройка отчета")
+            Menu(repo.Model.General.Values.Single(v => v.GetGnIdnt() == "BOOK"), GeneralObjects.MShGnOperationsRegistrar.GetCreateOperationCode(MSHGnTypes.Report));
+            MShDicValue report = repo.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.Report);
+            Assert.Empty(Driving(DialogResult.OK, () => Menu(report, GeneralObjects.MShGnOperationsRegistrar.GetConfigureReportOperationCode()), f =>
+            {
+                F<CheckedListBox>(f, "MeasuresListBox").SetItemChecked(0, true);
+                F<RadioButton>(f, "PivotRadioButton").Checked = true;
+                F<TextBox>(f, "SheetTextBox").Text = "PIV";
+                F<CheckBox>(f, "ChartCheckBox").Checked = true;
+                F<TextBox>(f, "ChartSheetTextBox").Text = "CHART";
+                Ok(f);
+            }));
+            ((ToolStripButton)panel.GetType().GetField("DevSaveAllToolStripButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(panel)).PerformClick();
+
+            Assert.Equal(0, repo.Repository_ReLoad(out err));
+            ZENVIVOData.ZENVIVOReport saved = repo.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.Report).Report;
+            Assert.Equal(("PIV", true, "CHART", "SALES"), (saved.SheetPivot.PivotSheetName, saved.SheetPivot.IsChart, saved.SheetPivot.ChartSheetName, Assert.Single(saved.RepMeasures).GetMeasIdnt()));
+        }
+    }
+}
