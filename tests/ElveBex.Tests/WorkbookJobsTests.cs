@@ -123,12 +123,29 @@ namespace ElveBex.Tests
         }
 
         /// <summary>A new repository with version 1 of the model of RepositoryTests.NewSheetWithArea.</summary>
-        private MShDicValue WithVersion(string task = null, bool copy = false, bool report = false)
+        private MShDicValue WithVersion(string task = null, bool copy = false, bool report = false, bool dims = false)
         {
             TestAddIn.WithNewRepository();
             MSHRepository repo = addIn.RepositoryDev;
             Assert.Equal(0, repo.Repository_ReLoad(out string err));
             (MShDicValue sheet, MShDicValue area) = RepositoryTests.NewSheetWithArea(repo);
+            if (dims)
+            {
+                // dictionary DEPT (D1, D2) across the area, as the navigator makes it (its tables made by the program)
+                Properties.Settings.Default.DicTableGenerator = true;
+                MShDicValue dic = repo.Model.General.GnValueCreate(MSHGnTypes.UserDictionary, out MShError de, Properties.Settings.Default.DictionaryCode);
+                Assert.Equal(0, repo.Model.General.GnValueEditDescription(new ZenviVoObject { ObjCode = dic.ValCode, ObjName = "Отделы", ObjFullName = "Отделы", FormulaIdent = "DEPT" }, out _).ErrCode);
+                Assert.True(0 == repo.Model.General.SaveAllGnObjectsOpn(out err), err);
+                Assert.Equal(0, repo.Repository_ReLoad(out err));
+                MShDicValue Gn(string idnt) => repo.Model.General.Values.Single(v => v.GetGnIdnt() == idnt);
+                (sheet, area, dic) = (Gn("SHEET"), Gn("AREA"), Gn("DEPT"));
+                Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditValuesOperationCode(), dic, "{'values':[{'valCode':'D1','valName':'Продажи'},{'valCode':'D2','valName':'Офис'}]}");
+                Assert.True(0 == repo.Model.General.SaveAllGnObjectsOpn(out err), err);
+                Assert.True(0 == addIn.Loader.LoadSheetOpn2(repo, sheet.ValCode, out MShSheet _, out err), err);
+                Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetDefineAreaDictionariesOperationCode(), area, "{'areaDictionaries':['" + dic.ValCode + "']}");
+                Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetMoveAreaDictionaryOperationCode(), area, "{'areaDictionaryMove':{'Item1':false,'Item2':'" + dic.ValCode + "','Item3':null}}");
+                Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditAreaDisplayedFieldsOperationCode(), area, "{'dicFields':{'Item1':'" + dic.ValCode + "','Item2':[{'FieldType':'CODE'}]}}");
+            }
             // measures of an area, as the measures editor adds them (RepositoryTests)
             void Measures(MShDicValue a, MShDicValue sh, string book, params string[] idnts)
             {
@@ -206,9 +223,9 @@ namespace ElveBex.Tests
         }
 
         /// <summary>The workbook BOOK_1 of version 1, created as the navigator's "Создать" creates it (job 17), active.</summary>
-        private Excel.Workbook ModelWorkbook(string storage = null, string task = null, bool copy = false, bool report = false)
+        private Excel.Workbook ModelWorkbook(string storage = null, string task = null, bool copy = false, bool report = false, bool dims = false)
         {
-            WithVersion(task, copy, report);
+            WithVersion(task, copy, report, dims);
             // the results storage: a SQLite file beside the repository, as the storage manager makes it
             if (storage == "SQLite") Assert.True(0 == addIn.RepositoryDev.Storage.CreateSQLiteStorageConnection(out string serr), serr);
             if (storage == "PostgreSQL")
@@ -360,23 +377,29 @@ namespace ElveBex.Tests
         [Theory]
         [InlineData("SQLite")]
         [InlineData("PostgreSQL")]
-        public void Job31_32_ExportIntoAScenarioMadeInTheDialog_ImportReadsTheStorageBack(string db)
+        public void Job31_32_35_ExportIntoAScenarioMadeInTheDialog_ImportAndGetValueReadTheStorage(string db)
         {
-            Excel.Workbook wb = ModelWorkbook(db);
+            Excel.Workbook wb = ModelWorkbook(db, dims: true);
             Assert.True(ribbon.ReportingGroup.Visible);
             Excel.Worksheet ws = wb.Sheets["SHEET"];
             ws.Activate();
-            ws.Cells[2, 2].Value2 = 12.5; // SALES
-            ws.Cells[3, 2].Value2 = 7.5;  // COSTS
+            Assert.Equal("|D1|D2", Row(ws, 2, 3)); // the departments across, SALES and COSTS down
+            ws.Cells[3, 2].Value2 = 12.5; // SALES, D1
+            ws.Cells[3, 3].Value2 = 30.0; // SALES, D2
+            ws.Cells[4, 2].Value2 = 7.5;  // COSTS, D1
             // the new storage has no scenario: the user adds one in the scenario dialog and exports into it
             Assert.Equal(new[] { "Сообщение|Данные выгружены в хранилище расчетов успешно" }, Driving(DialogResult.OK, () => ribbon.DtExportButton.PerformClick(), NewScenario("План")));
-            Assert.Equal("План|1|12.5|7.5", Storage("select s.ScenName, s.VrCode, a.SALES, a.COSTS from MSHAREA a join MSHScenarios s on s.ScenCode = a.ScenCode"));
+            Assert.Equal("План|1|D1|12.5|7.5;План|1|D2|30|", Storage("select s.ScenName, s.VrCode, a.DEPT, a.SALES, a.COSTS from MSHAREA a join MSHScenarios s on s.ScenCode = a.ScenCode order by a.DEPT"));
 
-            // changed in the storage: the import of the scenario chosen in the list puts the new number in the sheet
-            Storage("update MSHAREA set SALES = 20");
+            // changed in the storage: the import of the scenario chosen in the list puts the new number in its cell
+            Storage("update MSHAREA set SALES = 20 where DEPT = 'D1'");
             Assert.Equal(new[] { "Подтверждение|Загрузить данные из хранилища (существующие данные будут затерты)?", "Сообщение|Данные загружены из хранилища успешно" },
                 Driving(DialogResult.Yes, () => ribbon.ImpDataButton.PerformClick(), Ok));
-            Assert.Equal(20.0, Convert.ToDouble(ws.Cells[2, 2].Value2));
+            Assert.Equal("1|20|30", Row(ws, 3, 3));
+
+            // the cell function GetAETVal asks the add-in's automation object (Excel-DNA on)
+            addIn.ClntParameters.IsExcelDna = true;
+            Assert.Equal(new object[] { "OK", 20.0 }, new AddinAutomation().GetValue(wb.Name, "1", "SALES", "D1").Select(v => v is string ? v : Convert.ToDouble(v)));
         }
 
         private static string Row(Excel.Worksheet ws, int row, int columns) =>
