@@ -2340,7 +2340,8 @@ namespace ElveBex.DraroTro
                     string MeasuresCode = Settings.Default.MeasuresCode;
                     MShArea MShAreaDim = DicValue.Area.Item1;
                     // The new area gets the measures dictionary on its X axis, filtered to the
-                    // measures whose area code equals this area's code.
+                    // measures whose area code equals this area's code, shown by the loader's
+                    // default field.
                     MShAreaDim.AxisX.Dics.Add(new DicSelFrm
                     {
                         Selection = new MShSelection(MeasuresCode, //Добавляем в область на ось Х реальный справочник показателей
@@ -2359,7 +2360,8 @@ namespace ElveBex.DraroTro
                                                                     new MShFilterExpression(){ExprType = 1, Value = MShAreaDim.ObjCode, ValType = "TEXT"}
                                                                 }
                                                             }
-                                                     }) { FinSort = 9 }
+                                                     }) { FinSort = 9 },
+                        DicFormat = new MShArDicFormat() { DicFields = { new MShDicField() } }
                     });
 
                     // AttrVals[10] is the objects JSON attribute; it holds the brief area

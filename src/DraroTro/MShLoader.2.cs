@@ -800,10 +800,12 @@ namespace ElveBex.DraroTro
                         }
                         else
                         {
-                            // The combined subquery is filtered by language whenever Lang is set.
+                            // The combined subquery has LangCode (and is filtered by it when Lang
+                            // is set) only when one of its tables is language-dependent or the
+                            // first is joined with MSHLanguages (GetSQLForDictionaryTables_LD0).
                             // It is aliased as the table name, so the field names resolve against
                             // it.
-                            if (Lang != null)
+                            if ((tmpBool || Dic.AddDvTables.Count > 1) && Lang != null)
                             {
                                 SelectErrStr = SelectErrStr.Equals("") ? " where LangCode=@Lang " : SelectErrStr + " and LangCode=@Lang ";
                                 AddLangParameter = true;

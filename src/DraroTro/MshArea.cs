@@ -198,7 +198,7 @@ namespace ElveBex.DraroTro
                 (bool ExstX, int IX, DicSelFrm DicSF) ExistInf = GetDicPosition(value.Code);
                 if (ExistInf.DicSF == null || ExistInf.IX < 0)
                 {
-                    DicSelFrm NewDSF = new DicSelFrm() { Selection = new MShSelection(value.Code, new SelectionRule()) };
+                    DicSelFrm NewDSF = new DicSelFrm() { Selection = new MShSelection(value.Code, new SelectionRule()), DicFormat = new MShArDicFormat() { DicFields = { new MShDicField() } } };
                     // The index is clamped so Insert cannot go out of range.
                     TInd = Math.Max(0, Math.Min(TInd, Ax.Count));
                     Ax.Insert(TInd, NewDSF);
@@ -274,11 +274,12 @@ namespace ElveBex.DraroTro
                     if (AxisX.Dics.FindIndex(ds => ds.Selection.DicCode.Equals(v.ValCode)) < 0 && AxisY.Dics.FindIndex(ds => ds.Selection.DicCode.Equals(v.ValCode)) < 0)
                     {
                         // New dictionaries fill X up to the limit, then Y. Once both axes are
-                        // full, further dictionaries are silently not added.
+                        // full, further dictionaries are silently not added. A new one shows the
+                        // one default field the loader gives a dictionary without a stored format.
                         if (AxisX.Dics.Count < MaxDictionariesPerAxis) 
-                            AxisX.Dics.Add(new DicSelFrm() { Selection = new MShSelection(v.ValCode, new SelectionRule()), DicFormat = new MShArDicFormat(), DicAddValues = new MShDimAddValuesParameters(), IsRefresh = false}); 
+                            AxisX.Dics.Add(new DicSelFrm() { Selection = new MShSelection(v.ValCode, new SelectionRule()), DicFormat = new MShArDicFormat() { DicFields = { new MShDicField() } }, DicAddValues = new MShDimAddValuesParameters(), IsRefresh = false}); 
                         else if (AxisY.Dics.Count < MaxDictionariesPerAxis)
-                            AxisY.Dics.Add(new DicSelFrm() { Selection = new MShSelection(v.ValCode, new SelectionRule()), DicFormat = new MShArDicFormat(), DicAddValues = new MShDimAddValuesParameters(), IsRefresh = false });
+                            AxisY.Dics.Add(new DicSelFrm() { Selection = new MShSelection(v.ValCode, new SelectionRule()), DicFormat = new MShArDicFormat() { DicFields = { new MShDicField() } }, DicAddValues = new MShDimAddValuesParameters(), IsRefresh = false });
                     }
                 }
                 AxisX.MeasIndSet(); // пересчет признака последнего показателя

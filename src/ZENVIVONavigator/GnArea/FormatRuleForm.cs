@@ -58,7 +58,7 @@ namespace ElveBex.ZENVIVONavigator.GnArea
             CancelButton2.Name = "CancelButton2";
             CancelButton2.DialogResult = DialogResult.Cancel;
             BottomPanel.Dock = DockStyle.Bottom;
-            BottomPanel.Height = 42;
+            BottomPanel.Size = new Size(800, 42); // the form's width before the right-anchored buttons are added
             BottomPanel.Name = "BottomPanel";
             BottomPanel.Controls.Add(OkButton);
             BottomPanel.Controls.Add(CancelButton2);

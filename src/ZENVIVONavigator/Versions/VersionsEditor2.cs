@@ -50,8 +50,9 @@ namespace ElveBex.ZENVIVONavigator.Versions
         }
 
         /// <summary>
-        /// Writes a row into its version: a changed name marks the name table (1), a changed date
-        /// the version table (0). Returns false when the date cannot be read.
+        /// Writes a row into its version: a changed name marks the name table (1) and the version
+        /// table (0), whose ParametersJson keeps the name too; a changed date the version table (0).
+        /// Returns false when the date cannot be read.
         /// </summary>
         public static bool ApplyRow(ZenviVoDicValue Version, string Name, string DateText, out string ErrMessage)
         {
@@ -77,6 +78,7 @@ namespace ElveBex.ZENVIVONavigator.Versions
                 Version.ValName = Name;
                 Version.AttrVals[0] = Name;
                 Version.SetEditionState(1);
+                Version.SetEditionState(0);
             }
             if (!Equals(FormatDate(Version.AttrVals[1]), FormatDate(date)))
             {
@@ -177,11 +179,12 @@ namespace ElveBex.ZENVIVONavigator.Versions
             CancelButton2.Name = "CancelButton2";
             CancelButton2.DialogResult = DialogResult.Cancel;
             BottomPanel.Dock = DockStyle.Bottom;
-            BottomPanel.Height = 42;
+            BottomPanel.Size = new Size(540, 42); // the form's width before the right-anchored buttons are added
             BottomPanel.Name = "BottomPanel";
             BottomPanel.Controls.Add(DeleteButton);
             BottomPanel.Controls.Add(OkButton);
             BottomPanel.Controls.Add(CancelButton2);
+            AcceptButton = OkButton;
             CancelButton = CancelButton2;
             ClientSize = new Size(540, 380);
             Controls.Add(VersionsDataGridView);

@@ -1,0 +1,194 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using ElveBex.DraroTro;
+using ElveBex.ZENVIVORepModel;
+using Xunit;
+using Excel = Microsoft.Office.Interop.Excel;
+using MShError = ElveBex.DraroTro.ZenviVoError;
+
+namespace ElveBex.Tests
+{
+    /// <summary>
+    /// The version jobs (jobs.md 14, 17) on a model whose area has a user dictionary (made by the program's
+    /// table generator, as a new user's dictionaries are): the navigator's versions editor and "Подготовка расчетных
+    /// модулей", the ribbon's "Сменить версию" and "Параметры версии".
+    /// </summary>
+    [Collection("ThisAddIn")]
+    public class VersionJobsTests : IDisposable
+    {
+        private readonly ThisAddIn addIn = TestAddIn.Get();
+        private readonly MShRibbon ribbon = Globals.Ribbons.MShRibbon;
+        private readonly Form host = new Form(); // the host docks the task pane in Excel's window
+        private ModelPanel2 panel;
+
+        public VersionJobsTests()
+        {
+            Properties.Settings.Default.Role = addIn.ClntParameters.Role = "Modeller";
+            Properties.Settings.Default.DicTableGenerator = true;
+            Properties.Settings.Default.PathSpreadsheets = addIn.ClntParameters.PathSpreadsheets = Path.Combine(Path.GetTempPath(), "ElveBexBooks_" + Guid.NewGuid().ToString("N"));
+        }
+
+        public void Dispose()
+        {
+            host.Controls.Clear();
+            host.Dispose();
+            foreach (Excel.Workbook wb in addIn.Application.Workbooks.Cast<Excel.Workbook>().ToList()) if (wb.FullName.Contains("ElveBexBooks_")) wb.Close(false);
+        }
+
+        private static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
+        /// <summary>
+        /// Runs act; a modal window whose type is named in answers is handed to its answer (once, after the window
+        /// shows), a message box is answered with box. Returns "caption|text" of each message box; an answer's failure
+        /// cancels its window and is thrown after act.
+        /// </summary>
+        private static List<string> Dialogs(Action act, DialogResult box, params (string Type, Action<Form> Answer)[] answers)
+        {
+            var shown = new List<string>();
+            var answered = new HashSet<Form>();
+            Exception failed = null;
+            var timer = new Timer { Interval = 30 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToList())
+                    if (f.GetType().Name == "MessageBoxForm")
+                    {
+                        shown.Add(f.Text + "|" + f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f));
+                        f.DialogResult = box;
+                    }
+                    else if (answered.Add(f))
+                    {
+                        Action<Form> answer = answers.FirstOrDefault(a => a.Type == f.GetType().Name).Answer;
+                        // outside the tick, so that message boxes the answer brings up are answered too
+                        f.BeginInvoke((Action)(() =>
+                        {
+                            try { if (answer != null) answer(f); else f.DialogResult = DialogResult.Cancel; }
+                            catch (Exception ex) { failed = failed ?? ex; f.DialogResult = DialogResult.Cancel; }
+                        }));
+                    }
+            };
+            timer.Start();
+            try { act(); }
+            finally { timer.Dispose(); }
+            if (failed != null) throw new Exception("answering a window", failed);
+            return shown;
+        }
+
+        /// <summary>Runs a development operation as the navigator's operation manager runs it.</summary>
+        private void Run(string code, MShDicValue target, string input)
+        {
+            var manager = new GeneralObjects.MShOperationManager(addIn.RepositoryDev.registryOperations, null, addIn.RepositoryDev);
+            GeneralObjects.MShOperationResult r = manager.StartFromAi(code, new GeneralObjects.MShOperationTarget { ObjectType = GeneralObjects.MShGnOperationsRegistrar.GetObjectTypeKey((MSHGnTypes)target.GetGnType()), ObjectId = target.ValCode }, input);
+            Assert.True(r.Success, code + ": " + r.ErrorText);
+        }
+
+        /// <summary>
+        /// A new repository with BOOK/SHEET/AREA, measure SALES and the user dictionary REG (values R1, R2) put on the
+        /// area by "Определение справочников", saved; the navigator opened from the ribbon and version 1 "План 2027"
+        /// made with its management toolbar.
+        /// </summary>
+        private void Version()
+        {
+            TestAddIn.WithNewRepository();
+            Assert.Equal(0, addIn.RepositoryDev.Repository_ReLoad(out string err));
+            MSHGeneralObjects general = addIn.RepositoryDev.Model.General;
+            (MShDicValue sheet, MShDicValue area) = RepositoryTests.NewSheetWithArea(addIn.RepositoryDev);
+            addIn.RepositoryDev.Model.Measures.Values.Add(new MShDicValue
+            {
+                ValCode = addIn.GetTemporySequenceForObject().ToString(), ValName = "Продажи", State = 1, HierLinks = new (bool, string, long)[0],
+                AttrVals = new object[] { "Продажи", "Продажи, тыс.", area.ValCode, sheet.ValCode, "BOOK", "SHEET", "SALES", "DOUBLE", 10L, "тыс.", null }
+            });
+            general.UpdateStatuses.SetUpdate(area.ValCode, MSHUpdateObject.Measures);
+            MShDicValue dic = general.GnValueCreate(MSHGnTypes.UserDictionary, out MShError e, Properties.Settings.Default.DictionaryCode);
+            Assert.True(e.ErrCode == 0, e.ErrMessage);
+            Assert.Equal(0, general.GnValueEditDescription(new ZenviVoObject { ObjCode = dic.ValCode, ObjName = "Регионы", ObjFullName = "Регионы", FormulaIdent = "REG" }, out _).ErrCode);
+            Assert.True(0 == general.SaveAllGnObjectsOpn(out err), err);
+            dic = general.Values.Single(v => v.GetGnIdnt() == "REG");
+            Run(GeneralObjects.MShGnOperationsRegistrar.GetEditValuesOperationCode(), dic, "{'values':[{'ValCode':'R1'},{'ValCode':'R2'}]}");
+            Run(GeneralObjects.MShGnOperationsRegistrar.GetDefineAreaDictionariesOperationCode(), general.Values.Single(v => v.GetGnIdnt() == "AREA"), "{'areaDictionaries':['" + dic.ValCode + "']}");
+            Assert.True(0 == general.SaveAllGnObjectsOpn(out err), err);
+
+            foreach (var saved in GeneralObjects.MShOperationManager.GetAllPendingOperations()) // saved with the model above
+                GeneralObjects.MShOperationManager.RemovePendingOperation(saved.ExecutionId);
+            typeof(ThisAddIn).GetField("CTP2", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addIn, null);
+            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => ribbon.ModPanelButton.PerformClick()));
+            host.Controls.Add(panel = addIn.ModelPanel2);
+            host.Show();
+            F<TabControl>(panel, "ModelPanelTabControl").SelectedTab = F<TabPage>(panel, "ManagmentTabPage");
+            F<ToolStripButton>(panel, "NewVersionToolStripButton").PerformClick();
+            F<TextBox>(panel, "VersionNameTextBox").Text = "План 2027";
+            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => F<ToolStripButton>(panel, "NewVersionToolStripButton").PerformClick()));
+        }
+
+        /// <summary>The version's workbook made by "Подготовка расчетных модулей" → "Создать" (job 17), active.</summary>
+        private Excel.Workbook Workbook()
+        {
+            Version();
+            F<RadioButton>(panel, "FileCreateRadioButton").Checked = true;
+            Assert.Single(F<ListView>(panel, "FilesListView").Items.Cast<ListViewItem>()).Checked = true;
+            Assert.Equal(new[] { "Подтверждение|Создать файлы: BOOK_1.xlsx?", "Сообщение|Создано 1 файлов успешно!" },
+                WorkbookJobsTests.Answering(DialogResult.Yes, () => F<Button>(panel, "ExecuteButton").PerformClick()));
+            return addIn.Application.ActiveWorkbook;
+        }
+
+        /// <summary>The texts of the sheet's first columns, row by row.</summary>
+        private static List<string> Cells(Excel.Worksheet ws) =>
+            Enumerable.Range(1, 4).Select(r => string.Join("|", Enumerable.Range(1, 3).Select(c => Convert.ToString(ws.Cells[r, c].Value2)))).ToList();
+
+        [Fact]
+        public void Job17_CreatedWorkbook_ShowsTheValuesOfTheAreasDictionary()
+        {
+            Excel.Worksheet ws = Workbook().Sheets["SHEET"];
+            // the measure's code and the regions, one row each (the dictionaries' default displayed field: the code)
+            Assert.Equal(new[] { "||", "1|R1|", "1|R2|", "||" }, Cells(ws));
+        }
+
+        [Fact]
+        public void Job14_VersionsEditor_RenamesTheVersion()
+        {
+            Version();
+            List<string> shown = Dialogs(() => F<ToolStripButton>(panel, "VersionEditorToolStripButton").PerformClick(), DialogResult.OK, ("VersionsEditor2", f =>
+            {
+                Button ok = F<Button>(f, "OkButton");
+                Assert.Same(ok, f.AcceptButton);
+                F<DataGridView>(f, "VersionsDataGridView").Rows.Cast<DataGridViewRow>().Single(r => ((MShDicValue)r.Tag).ValCode == "1").Cells[1].Value = "План 2028";
+                ok.PerformClick();
+            }));
+            Assert.Empty(shown);
+            // the version list read again from the repository: the name table and the version's parameters (its JSON)
+            Assert.Equal(0, addIn.RepositoryAdmin.Versions.VersionsLoad("RUS", out string err));
+            MShDicValue version = addIn.RepositoryAdmin.Versions.Values.Single(v => v.ValCode == "1");
+            Assert.Equal(("План 2028", "План 2028"), (version.ValName, (string)version.AttrVals[0]));
+            // the development version's dictionaries (REG among them) read for the management tab
+            ToolStripComboBox versions = F<ToolStripComboBox>(panel, "VersionStripComboBox");
+            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => versions.SelectedItem = versions.Items.Cast<MShDicValue>().Single(v => v.ValCode == "0")));
+            Assert.Equal("0", addIn.RepositoryAdmin.VerCodeLoaded);
+        }
+
+        [Fact]
+        public void AddedDialogs_ShowTheirRightAnchoredButtonsInsideTheWindow()
+        {
+            TestAddIn.WithNewRepository();
+            Assert.Equal(0, addIn.RepositoryDev.Repository_ReLoad(out string err));
+            MSHVersions versions = addIn.RepositoryAdmin.Versions;
+            Assert.Equal(0, versions.VersionsLoad("RUS", out err));
+            MShArea area = RepositoryTests.NewSheetWithArea(addIn.RepositoryDev).Area.Area.Item1;
+            foreach (Form f in new Form[] { new ZENVIVONavigator.Versions.VersionsEditor2(versions), new ZENVIVONavigator.Versions.VersionParameterConstructorForm(versions),
+                new ZENVIVONavigator.Versions.VersionParametersEditorForm(versions.AttrList, versions.Values[0]), new ZENVIVONavigator.GnArea.QDRForm(addIn.RepositoryDev),
+                new ZENVIVONavigator.GnArea.FormatRuleForm(addIn.RepositoryDev, area, null, null) })
+                using (f)
+                {
+                    f.Show();
+                    foreach (string name in new[] { "OkButton", "CancelButton2" })
+                    {
+                        Button b = F<Button>(f, name);
+                        Assert.True(f.ClientRectangle.Contains(f.RectangleToClient(b.RectangleToScreen(b.ClientRectangle))), f.Name + "." + name + " " + b.Bounds + " in " + f.ClientSize);
+                    }
+                }
+        }
+    }
+}
