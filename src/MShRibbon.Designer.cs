@@ -699,7 +699,9 @@ namespace ElveBex
 
             Globals.ThisAddIn.ExcelReactionOff(true);
 
-            i = Globals.ThisAddIn.SaveAsExclWorkBk(WrkBk.Versions.Values[FrmV.ResultVersionInd], Tsk, DicDataCode, Globals.ThisAddIn.ActiveWrkBook.GetExclWorkBook(), out Err);
+            // the book is taken before the save-as: GetExclWorkBook looks it up under the name the save-as changes
+            Excel.Workbook ExclWrkBk = Globals.ThisAddIn.ActiveWrkBook.GetExclWorkBook();
+            i = Globals.ThisAddIn.SaveAsExclWorkBk(WrkBk.Versions.Values[FrmV.ResultVersionInd], Tsk, DicDataCode, ExclWrkBk, out Err);
 
             if (i == 0)
             {
@@ -708,7 +710,7 @@ namespace ElveBex
 
                 PrgsBar.Start(9, null);
                 Err = null;
-                i = Globals.ThisAddIn.ActiveWrkBook.WrkBook.GenerateWrkBk(Globals.ThisAddIn.ActiveWrkBook.GetExclWorkBook(), PrgsBar, Tsk, DicDataCode, true, 0, out Err);
+                i = Globals.ThisAddIn.ActiveWrkBook.WrkBook.GenerateWrkBk(ExclWrkBk, PrgsBar, Tsk, DicDataCode, true, 0, out Err);
                 PrgsBar.Stop();
 
                 if (i == 0) RibbonSet(WrkBk);
@@ -899,8 +901,8 @@ namespace ElveBex
                         Button = this.Factory.CreateRibbonButton();
                         string lab;
                         if (SvVAt.ObjectValType.Equals("DATE") && WrkBk.Model.Vers.AttrVals[i] != null &&
-                            WrkBk.Model.Vers.AttrVals[i] is DateTime)
-                            lab = SvVAt.ObjName + ": " + ((DateTime)WrkBk.Model.Vers.AttrVals[i]).ToString("dd/MM/yyyy");
+                            MShDicValue.TryGetDateAttributeDateTime(WrkBk.Model.Vers.AttrVals[i], out DateTime VDate)) // a DateTime or the OLE date the versions are read with
+                            lab = SvVAt.ObjName + ": " + VDate.ToString("dd/MM/yyyy");
                         else
                             lab = SvVAt.ObjName + ": " + Convert.ToString(WrkBk.Model.Vers.AttrVals[i]);
 
@@ -956,9 +958,9 @@ namespace ElveBex
             if (Globals.ThisAddIn.ActiveWrkBook != null && 
                 (WrkBk = Globals.ThisAddIn.ActiveWrkBook.WrkBook) != null)
             {
-                int k = -1;
-                for (int i = 0; i < VerEdParametersMenu.Items.Count; i++)
-                    if (VerEdParametersMenu.Items[i].Id.Equals(e.Control.Id))
+                int k = -1, m = -1; // the parameter and its item in the menu, which has only the active parameters
+                for (int i = 0; i < WrkBk.Versions.AttrList.Count(); i++)
+                    if (WrkBk.Versions.AttrList[i].ObjType > 0 && VerEdParametersMenu.Items[++m].Id.Equals(e.Control.Id))
                     {
                         k = i;
                         break;
@@ -992,7 +994,7 @@ namespace ElveBex
 
                         if (SvVAt.ObjType >= 2) Lab = ">" + Lab + "<";
 
-                        ((RibbonButton)VerEdParametersMenu.Items[k]).Label = Lab;
+                        ((RibbonButton)VerEdParametersMenu.Items[m]).Label = Lab;
 
                         if (MShMessage.Question("Значение параметра '" + Globals.ThisAddIn.ActiveWrkBook.WrkBook.Versions.AttrList[k].ObjName + "' изменено успешно. Пересоздать книгу?", "Подтверждение"))
                             RibbonRefreshSubMenuWrkBk_ClickSub(false);

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using ElveBex.DraroTro;
 using ElveBex.ZENVIVORepModel;
+using Microsoft.Office.Tools.Ribbon;
 using Xunit;
 using Excel = Microsoft.Office.Interop.Excel;
 using MShError = ElveBex.DraroTro.ZenviVoError;
@@ -13,7 +14,7 @@ using MShError = ElveBex.DraroTro.ZenviVoError;
 namespace ElveBex.Tests
 {
     /// <summary>
-    /// The version jobs (jobs.md 14, 17) on a model whose area has a user dictionary (made by the program's
+    /// The version jobs (jobs.md 14, 17, 22, 23) on a model whose area has a user dictionary (made by the program's
     /// table generator, as a new user's dictionaries are): the navigator's versions editor and "Подготовка расчетных
     /// модулей", the ribbon's "Сменить версию" and "Параметры версии".
     /// </summary>
@@ -189,6 +190,60 @@ namespace ElveBex.Tests
                         Assert.True(f.ClientRectangle.Contains(f.RectangleToClient(b.RectangleToScreen(b.ClientRectangle))), f.Name + "." + name + " " + b.Bounds + " in " + f.ClientSize);
                     }
                 }
+        }
+
+        [Fact]
+        public void Job22_ChangeVersion_NewWorkbook_IsMadeFromTheOpenBook()
+        {
+            Excel.Workbook wb = Workbook();
+            int books = addIn.Application.Workbooks.Count;
+            List<string> shown = Dialogs(() => ribbon.ChangeVersionMenu.Items.OfType<RibbonButton>().Single(b => b.Label == "Новая книга").PerformClick(), DialogResult.OK, ("Versions", f =>
+            {
+                ListBox list = F<ListBox>(f, "VersionsListBox");
+                list.SelectedItem = list.Items.Cast<object>().Single(i => i.ToString() == "Базовая версия");
+                F<Button>(f, "OkButton").PerformClick();
+            }));
+            Assert.Equal(new[] { "Сообщение|Новая книга для версии 'Базовая версия' создана успешно!" }, shown);
+            // the book itself saved under the version's name and filled again, no other book made
+            Assert.Same(wb, addIn.Application.ActiveWorkbook);
+            Assert.Equal(Path.Combine(Properties.Settings.Default.PathSpreadsheets, "0", "BOOK_0.xlsx"), wb.FullName);
+            Assert.True(new FileInfo(wb.FullName).Length > 0);
+            Assert.Equal(books, addIn.Application.Workbooks.Count);
+            Assert.Equal("Базовая версия", ribbon.VValueLabel.Label);
+            Assert.Equal(new[] { "||", "1|R1|", "1|R2|", "||" }, Cells(wb.Sheets["SHEET"]));
+        }
+
+        [Fact]
+        public void Job23_VersionParameters_EditsTheClickedParameter_AndShowsDates()
+        {
+            Excel.Workbook wb = Workbook();
+            // "Состав" of the general parameters: parameter 2 (a date) editable, parameter 1 before it left inactive
+            Assert.Empty(Dialogs(() => typeof(ZENVIVONavigator.Versions.VersionParametersUserControl).GetMethod("StructureConstructorLabel_Click", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(F<ZENVIVONavigator.Versions.VersionParametersUserControl>(panel, "VersionParametersUserControl"), new object[] { null, EventArgs.Empty }), DialogResult.OK,
+                ("VersionParameterConstructorForm", f =>
+                {
+                    F<DataGridView>(f, "ParametersDataGridView").Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[0].Value) == "Par2").Cells[4].Value = "2";
+                    F<Button>(f, "OkButton").PerformClick();
+                })));
+            Assert.Equal(new[] { "Подтверждение|Установить связь с репозиторием и сихронизировать структуру данных?", "Сообщение|Синхронизация файла произведена успешно!" },
+                WorkbookJobsTests.Answering(DialogResult.Yes, () => ribbon.SyncButton.PerformClick()));
+            MShDicValue version = addIn.ActiveWrkBook.WrkBook.Model.Vers;
+            string Date(object oa) => DateTime.FromOADate(Convert.ToDouble(oa)).ToString("dd/MM/yyyy");
+            List<string> Menu() => ribbon.VerEdParametersMenu.Items.Select(i => i.Label).ToList();
+            Assert.Equal(new[] { "Наименование версии: План 2027", "Дата учета изменений: " + Date(version.AttrVals[1]), ">Параметр 2 (дата): <" }, Menu());
+
+            var day = new DateTime(2027, 3, 31);
+            List<string> shown = Dialogs(() => ribbon.VerEdParametersMenu.Items.OfType<RibbonButton>().Last().PerformClick(), DialogResult.No, ("NewName", f =>
+            {
+                Assert.Equal("Параметр 2 (дата)", f.Controls.OfType<Label>().Single().Text);
+                DateTimePicker picker = F<DateTimePicker>(f, "ValueDateTimePicker");
+                picker.Checked = true;
+                picker.Value = day;
+                F<Button>(f, "OkButton").PerformClick();
+            }));
+            Assert.Equal(new[] { "Подтверждение|Значение параметра 'Параметр 2 (дата)' изменено успешно. Пересоздать книгу?" }, shown);
+            Assert.Equal(new object[] { null, day }, version.AttrVals.Skip(2).Take(2));
+            Assert.Equal(">Параметр 2 (дата): " + day.ToString("dd/MM/yyyy") + "<", Menu().Last());
         }
     }
 }
