@@ -116,8 +116,11 @@ namespace ElveBex.AI
                 // when activation reports a change, so a repository switch keeps files the user
                 // already attached.
                 var pendingFiles=controller.Workspace.GetPendingFilePaths();
+                // So is the panel's mode (it follows the window), not the one stored in that history.
+                var role=controller.Workspace.CurrentRole;
                 if(history.ActivateCurrentRepository())
                 {
+                    controller.Workspace.SelectRole(role);
                     if(pendingFiles.Count>0)controller.Workspace.SetPendingFiles(pendingFiles);
                     controller.RefreshWorkspaceViews();
                 }

@@ -190,7 +190,7 @@ namespace ElveBex.Tests
             }
         }
 
-        [Fact(Skip = "Flaky under Mono: about one run in five the model tool call waits forever on the UI synchronization context")]
+        [Fact]
         public void AdministrationMode_ReadsTheRepositoryModelThroughTheModelTools()
         {
             ThisAddIn addIn = WithAi();
