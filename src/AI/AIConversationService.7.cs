@@ -170,7 +170,7 @@ namespace ElveBex.AI {
             sourceContextStamp = null;
             // Scans newest first, looking only at answered entries other than the current one. The
             // first entry holding a qualifying task wins.
-            foreach (AIPanelHistoryEntry entry in controller.Workspace.GetCurrentEntries().Where(value => value != null && (currentEntry == null || !string.Equals(value.Id, currentEntry.Id, StringComparison.Ordinal)) && value.State == AIRequestState.Completed).Reverse()) {
+            foreach (AIPanelHistoryEntry entry in controller.Workspace.GetCurrentEntries().Where(value => value != null && (currentEntry == null || !string.Equals(value.Id, currentEntry.Id, StringComparison.Ordinal)) && value.State == AIRequestState.Answer).Reverse()) {
                 AIUserDataWorkflowState state = ReadUserDataState(entry);
                 if (state == null || state.Tasks == null) continue;
                 // Within one entry the latest completed task that has either written or read data

@@ -59,7 +59,7 @@ namespace ElveBex.AI
             if (measures == null || measures.Count == 0)
                 throw new InvalidOperationException(
                     "Не найдены активные переменные в открытых файлах текущей версии.");
-            string contextStamp = catalog.Value<string>("context_stamp");
+            string contextStamp = catalog.Value<string>("data_context_stamp");
             if (string.IsNullOrWhiteSpace(contextStamp))
                 throw new InvalidOperationException(
                     "Контроллер не получил идентификатор контекста модели.");

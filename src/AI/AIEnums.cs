@@ -56,8 +56,8 @@ namespace ElveBex.AI
     {
         Ready,
         Thinking,
-        Answer,
         Completed,
+        Answer = Completed,
         Stopped,
         Error
     }
@@ -76,8 +76,8 @@ namespace ElveBex.AI
         Ready,
         Executing,
         Executed,
-        ResultChecked,
-        Completed,
+        ResultChecked = Executed, // a checked result (execution package) and a completed step are executed items
+        Completed = Executed,
         Failed,
         SkippedByDependency,
         Excluded

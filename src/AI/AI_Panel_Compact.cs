@@ -339,11 +339,9 @@ namespace ElveBex.AI
             ConversationRichTextBox.SelectionLength = 0;
             // The font stays with the box: a text box may keep the font object of its runs (Mono does).
             var font = new Font(ConversationRichTextBox.Font, style);
-            {
-                ConversationRichTextBox.SelectionFont = font;
-                ConversationRichTextBox.SelectionColor = color;
-                ConversationRichTextBox.AppendText(text ?? string.Empty);
-            }
+            ConversationRichTextBox.SelectionFont = font;
+            ConversationRichTextBox.SelectionColor = color;
+            ConversationRichTextBox.AppendText(text ?? string.Empty);
 
             // Restores the default font and color so later appends do not inherit this style.
             ConversationRichTextBox.SelectionFont = ConversationRichTextBox.Font;

@@ -464,11 +464,9 @@ namespace ElveBex.AI
             ConversationRichTextBox.SelectionLength = 0;
             // The font stays with the box: a text box may keep the font object of its runs (Mono does).
             Font font = new Font(ConversationRichTextBox.Font, style);
-            {
-                ConversationRichTextBox.SelectionFont = font;
-                ConversationRichTextBox.SelectionColor = color;
-                ConversationRichTextBox.AppendText(text ?? string.Empty);
-            }
+            ConversationRichTextBox.SelectionFont = font;
+            ConversationRichTextBox.SelectionColor = color;
+            ConversationRichTextBox.AppendText(text ?? string.Empty);
             ConversationRichTextBox.SelectionFont = ConversationRichTextBox.Font;
             ConversationRichTextBox.SelectionColor = ConversationRichTextBox.ForeColor;
         }

@@ -14,6 +14,9 @@ namespace ElveBex.AI
         public bool MinimizeTokens { get; set; }
         public bool EnableThinking { get; set; } = true;
 
+        /// <summary>The profile lists show the profile by its name.</summary>
+        public override string ToString() => Name;
+
         public LLMProfile Clone()
         {
             return (LLMProfile)MemberwiseClone();

@@ -142,7 +142,7 @@ namespace ElveBex.AI
             MainSplitContainer.Panel1.Controls.Add(ProfilesGroupBox);
             MainSplitContainer.Panel2.Controls.Add(SettingsGroupBox);
             MainSplitContainer.Size = new System.Drawing.Size(818, 464);
-            MainSplitContainer.SplitterDistance = 245;
+            MainSplitContainer.SplitterDistance = 170;
             MainSplitContainer.TabIndex = 1;
             // 
             // ProfilesGroupBox

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -8,19 +9,22 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using ElveBex.AI;
+using Newtonsoft.Json.Linq;
 using Xunit;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace ElveBex.Tests
 {
     /// <summary>
-    /// The AI jobs from the ribbon: the add-in's one AI runtime talks to the LLM stand-in (stubs/LLM/server.py)
-    /// and reads a knowledge base built from a small source folder; both are made once for the test process.
+    /// The AI jobs from the ribbon: the add-in's one AI runtime talks to the LLM stand-in (stubs/LLM/server.py, with the
+    /// answers a test scripts: llm_script.py) and reads a knowledge base built from a small source folder; both are
+    /// made once for the test process.
     /// </summary>
     [Collection("ThisAddIn")]
     public class AiJobsTests
     {
         private static Process llm;
-        private static string llmUrl, kbPath;
+        private static string llmUrl, kbPath, answers;
 
         /// <summary>The add-in on a new repository, its AI settings pointed at the stand-in and the test knowledge base.</summary>
         internal static ThisAddIn WithAi()
@@ -40,8 +44,9 @@ namespace ElveBex.Tests
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            // python3 stubs/LLM/server.py PORT, ended with the test process (setpriv --pdeathsig)
-            llm = Process.Start(new ProcessStartInfo("setpriv", "--pdeathsig KILL python3 \"" + Path.Combine(TestAddIn.RepoRoot(), "stubs", "LLM", "server.py") + "\" " + port) { UseShellExecute = false });
+            // python3 llm_script.py PORT ANSWERS (the stand-in with scripted answers), ended with the test process (setpriv --pdeathsig)
+            answers = Path.Combine(Path.GetDirectoryName(typeof(AiJobsTests).Assembly.Location), "llm_answers.json");
+            llm = Process.Start(new ProcessStartInfo("setpriv", "--pdeathsig KILL python3 \"" + Path.Combine(TestAddIn.RepoRoot(), "tests", "ElveBex.Tests", "llm_script.py") + "\" " + port + " \"" + answers + "\"") { UseShellExecute = false });
             llmUrl = "http://127.0.0.1:" + port;
             for (int i = 0; i < 100; i++)
             {
@@ -83,6 +88,14 @@ namespace ElveBex.Tests
                 Thread.Sleep(20);
             }
             Assert.True(done(), "timed out");
+        }
+
+        /// <summary>Asks from the panel, the LLM answering a stage whose system prompt contains a key of script with its JSON.</summary>
+        internal static AIPanelHistoryEntry Ask(ThisAddIn addIn, string prompt, JObject script)
+        {
+            File.WriteAllText(answers, script.ToString());
+            try { return Ask(addIn, prompt); }
+            finally { File.Delete(answers); }
         }
 
         [Fact]
@@ -191,15 +204,55 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void AdministrationMode_ReadsTheRepositoryModelThroughTheModelTools()
+        public void CommonSettings_LLMEditor_ListsProfilesByName_AndClearsTheKeyVariable()
         {
             ThisAddIn addIn = WithAi();
-            Assert.Equal(0, addIn.RepositoryDev.Repository_ReLoad(out string err));
-            RepositoryTests.NewSheetWithArea(addIn.RepositoryDev);
-            Assert.True(0 == addIn.RepositoryDev.Model.General.SaveAllGnObjectsOpn(out err), err);
+            string saved = Properties.Settings.Default.AIParameters;
+            try
+            {
+                // the profile keeps a key variable, as a new profile does
+                var store = new LLMProfileStore();
+                store.LoadForSetup(true);
+                List<LLMProfile> profiles = store.GetProfiles();
+                profiles[0].ApiKeyEnvironmentVariable = "ELVEBEX_AI_API_KEY";
+                store.ReplaceAll(profiles, profiles[0].Id);
+                // as Shift+Info opens the common settings (InfoButton_Click; there modal)
+                using (var setup = new ZenviVoSetup.ZenviVoParametersSetup())
+                {
+                    setup.RegimtSet(ZenviVoSetup.ZenviVoParametersSetup.SetupRegim.Common);
+                    setup.Show();
+                    ((ListBox)setup.Controls.Find("navigation", true).Single()).SelectedIndex = 1; // "Искусственный интеллект"
+                    var list = (ListBox)setup.Controls.Find("ProfilesListBox", true).Single();
+                    Assert.Equal(new[] { "Stand-in" }, list.Items.Cast<object>().Select(list.GetItemText));
+                    Control key = setup.Controls.Find("ApiKeyEnvironmentTextBox", true).Single();
+                    Assert.True(key.Width > 0, "the key variable box has no width");
+                    Assert.Equal("ELVEBEX_AI_API_KEY", key.Text);
+                    key.Text = "";
+                    Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () =>
+                    {
+                        ((Button)setup.Controls.Find("save", true).Single()).PerformClick();
+                        WaitUntil(() => setup.DialogResult == DialogResult.OK);
+                    }));
+                }
+                addIn.ClntParameters.ReloadAIParameters();
+                Assert.Equal("", addIn.ClntParameters.GetActiveAIProfile().ApiKeyEnvironmentVariable);
+            }
+            finally
+            {
+                Properties.Settings.Default.AIParameters = saved;
+                addIn.ClntParameters.ReloadAIParameters();
+            }
+        }
+
+        /// <summary>
+        /// The modeller opens the navigator (its pane docked in host, as Excel docks it) on the tab, then presses the AI
+        /// toggle; test runs with it, and the toggle, the navigator and the role are put back.
+        /// </summary>
+        private static void WithNavigatorAndAi(ThisAddIn addIn, string tab, Action test)
+        {
             string role = Properties.Settings.Default.Role;
             Properties.Settings.Default.Role = addIn.ClntParameters.Role = "Modeller";
-            var host = new Form(); // the host docks the navigator's task pane in Excel's window
+            var host = new Form();
             var toggle = Globals.Ribbons.MShRibbon.AIToggleButton;
             try
             {
@@ -207,8 +260,29 @@ namespace ElveBex.Tests
                 host.Controls.Add(addIn.ModelPanel2);
                 host.Show();
                 var tabs = (TabControl)addIn.ModelPanel2.Controls.Find("ModelPanelTabControl", true).Single();
-                tabs.SelectedTab = tabs.TabPages["ManagmentTabPage"];
+                tabs.SelectedTab = tabs.TabPages[tab];
                 toggle.PerformClick();
+                test();
+            }
+            finally
+            {
+                if (toggle.Checked) toggle.PerformClick();
+                CloseNavigator(addIn);
+                host.Controls.Clear();
+                host.Dispose();
+                Properties.Settings.Default.Role = addIn.ClntParameters.Role = role;
+            }
+        }
+
+        [Fact]
+        public void AdministrationMode_ReadsTheRepositoryModelThroughTheModelTools()
+        {
+            ThisAddIn addIn = WithAi();
+            Assert.Equal(0, addIn.RepositoryDev.Repository_ReLoad(out string err));
+            RepositoryTests.NewSheetWithArea(addIn.RepositoryDev);
+            Assert.True(0 == addIn.RepositoryDev.Model.General.SaveAllGnObjectsOpn(out err), err);
+            WithNavigatorAndAi(addIn, "ManagmentTabPage", () =>
+            {
                 Assert.Equal("Режим администрирование", addIn.AIPanel.Controls.Find("RoleTitleLabel", true).Single().Text);
 
                 // the stand-in calls the tool the prompt names, with the JSON after it (the routing answers ride along)
@@ -218,14 +292,80 @@ namespace ElveBex.Tests
                 AIExecutedToolCall call = Assert.Single(entry.ToolCalls);
                 Assert.Equal("model_search_objects", call.Name);
                 Assert.Contains("\"Path\":\"Модель/BOOK плана\"", call.ResultJson);
-            }
-            finally
+            });
+        }
+
+        [Fact]
+        public void EditingMode_BookCreatedThroughThePanel_ShowsInTheNavigatorTree()
+        {
+            ThisAddIn addIn = WithAi();
+            WithNavigatorAndAi(addIn, "DevelopmentTabPage", () =>
             {
+                Assert.Equal("Режим разработка", addIn.AIPanel.Controls.Find("RoleTitleLabel", true).Single().Text);
+                // the LLM's answers: a direct request, its manifest (a new book) and the group's package (create, describe)
+                var script = JObject.FromObject(new Dictionary<string, object>
+                {
+                    ["Определи связь текущего запроса"] = new { relation = "new_request", request_type = "execution", history_required = false, history_query = (string)null, context_request = "none" },
+                    ["Определи, как выполнить запрос на изменение модели"] = new
+                    {
+                        request_type = "execution", execution_kind = "DIRECT_EXECUTION", manifest = new
+                        {
+                            source = "direct", groups = new[] { new { group_id = "execution_model_structure", model_reads = new object[0], targets = new[] { new {
+                                target_id = "target_1", target_kind = "Workbook.Object", target_kind_action = "create", name = "План", formula_ident = "PLAN",
+                                parent_object_id = Properties.Settings.Default.ModelCode, target_spec = new { result = "Книга «План» в модели" } } } } }
+                        }
+                    },
+                    ["Сформируй пакет операций группы выполнения"] = new
+                    {
+                        complete_without_mutation = false, items = new object[]
+                        {
+                            new { step_id = "s1", target_id = "target_1", satisfies_target_ids = new string[0], operation_code = "GnCreate_2", temp_code = "t1", arguments = new { } },
+                            new { step_id = "s2", target_id = "target_1", satisfies_target_ids = new[] { "target_1" }, operation_code = "GnEditDescription_2", object_id = "t1", depends_on = new[] { "s1" },
+                                arguments = new { objectDescription = new { objName = "План", objFullName = "План", formulaIdent = "PLAN" } } }
+                        }
+                    }
+                });
+                AIPanelHistoryEntry entry = null;
+                // the program shows the executed operations in its plan form at the end: the user closes it
+                List<string> shown = WorkbookJobsTests.Answering(DialogResult.OK, () => entry = Ask(addIn, "Создай книгу «План»", script), true);
+                Assert.True(entry.State == AIRequestState.Completed, entry.State + ": " + entry.ErrorText);
+                Assert.Equal(new[] { "window AIOperationPlanForm" }, shown);
+                var tree = (DraroTro.GnTreeView2)addIn.ModelPanel2.Controls.Find("DevelopmentGnTreeView", true).Single();
+                Assert.Contains("План", tree.AllNodes(tree.Nodes).Select(n => n.Text));
+            });
+        }
+
+        [Fact]
+        public void DataWork_FillRequestFromThePanel_WritesTheMeasureIntoTheModelWorkbook()
+        {
+            using (var books = new WorkbookJobsTests())
+            {
+                ThisAddIn addIn = WithAi();
+                Excel.Worksheet sheet = books.ModelWorkbook().Sheets["SHEET"];
+                sheet.Activate();
+                string sales = addIn.ActiveWrkBook.WrkBook.Model.Measures.Values.Single(m => m.ValName == "SALES").ValCode;
+                var toggle = Globals.Ribbons.MShRibbon.AIToggleButton;
                 toggle.PerformClick();
-                CloseNavigator(addIn);
-                host.Controls.Clear();
-                host.Dispose();
-                Properties.Settings.Default.Role = addIn.ClntParameters.Role = role;
+                try
+                {
+                    Assert.Equal("Режим пользователя", addIn.AIPanel.Controls.Find("RoleTitleLabel", true).Single().Text);
+                    // the LLM's answers: a data request, its plan (one fill of SALES) and the table to write
+                    var script = JObject.FromObject(new Dictionary<string, object>
+                    {
+                        ["Определи связь текущего запроса"] = new { relation = "new_request", request_type = "user_data", history_required = false, history_query = (string)null, context_request = "none" },
+                        ["Составь план работы с данными"] = new { status = "ok", tasks = new[] { new {
+                            name = "Продажи", instruction = "Записать продажи 12,5", action = "fill", source = "excel", depends_on = new string[0], measure_codes = new[] { sales }, internet_required = false, internet_query = "" } } },
+                        ["Подготовь таблицу данных для записи"] = new { status = "ok", measure_codes = new[] { sales }, columns = new[] { "Value", "MEASURES" }, rows = new[] { new object[] { 12.5, sales } } }
+                    });
+                    AIPanelHistoryEntry entry = Ask(addIn, "Запиши продажи 12,5", script);
+                    Assert.True(entry.State == AIRequestState.Completed, entry.State + ": " + entry.ErrorText);
+                    Assert.Contains("УСПЕШНО", entry.Response);
+                    Assert.Equal(12.5, sheet.Cells[2, 2].Value2);
+                }
+                finally
+                {
+                    toggle.PerformClick();
+                }
             }
         }
     }

@@ -135,7 +135,7 @@ namespace ElveBex.Tests
         }
 
         /// <summary>The workbook BOOK_1 of version 1, created as the navigator's "Создать" creates it (job 17), active.</summary>
-        private Excel.Workbook ModelWorkbook(bool withStorage = false, string task = null, bool copy = false)
+        internal Excel.Workbook ModelWorkbook(bool withStorage = false, string task = null, bool copy = false)
         {
             WithVersion(task, copy);
             // the results storage: a SQLite file beside the repository, as the storage manager makes it
