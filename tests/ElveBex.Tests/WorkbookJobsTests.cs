@@ -223,7 +223,7 @@ namespace ElveBex.Tests
         }
 
         /// <summary>The workbook BOOK_1 of version 1, created as the navigator's "Создать" creates it (job 17), active.</summary>
-        private Excel.Workbook ModelWorkbook(string storage = null, string task = null, bool copy = false, bool report = false, bool dims = false)
+        internal Excel.Workbook ModelWorkbook(string storage = null, string task = null, bool copy = false, bool report = false, bool dims = false)
         {
             WithVersion(task, copy, report, dims);
             // the results storage: a SQLite file beside the repository, as the storage manager makes it
