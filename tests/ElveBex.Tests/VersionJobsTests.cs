@@ -196,7 +196,7 @@ namespace ElveBex.Tests
         public void Job22_ChangeVersion_NewWorkbook_IsMadeFromTheOpenBook()
         {
             Excel.Workbook wb = Workbook();
-            int books = addIn.Application.Workbooks.Count;
+            int books = addIn.Application.Workbooks.Cast<Excel.Workbook>().Count();
             List<string> shown = Dialogs(() => ribbon.ChangeVersionMenu.Items.OfType<RibbonButton>().Single(b => b.Label == "Новая книга").PerformClick(), DialogResult.OK, ("Versions", f =>
             {
                 ListBox list = F<ListBox>(f, "VersionsListBox");
@@ -208,7 +208,7 @@ namespace ElveBex.Tests
             Assert.Same(wb, addIn.Application.ActiveWorkbook);
             Assert.Equal(Path.Combine(Properties.Settings.Default.PathSpreadsheets, "0", "BOOK_0.xlsx"), wb.FullName);
             Assert.True(new FileInfo(wb.FullName).Length > 0);
-            Assert.Equal(books, addIn.Application.Workbooks.Count);
+            Assert.Equal(books, addIn.Application.Workbooks.Cast<Excel.Workbook>().Count());
             Assert.Equal("Базовая версия", ribbon.VValueLabel.Label);
             Assert.Equal(new[] { "||", "1|R1|", "1|R2|", "||" }, Cells(wb.Sheets["SHEET"]));
         }
