@@ -453,7 +453,7 @@ namespace ElveBex.Properties {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
         public bool DicTableGenerator {
             get {
                 return ((bool)(this["DicTableGenerator"]));

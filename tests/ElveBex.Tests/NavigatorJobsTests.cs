@@ -18,7 +18,6 @@ namespace ElveBex.Tests
     {
         private readonly ThisAddIn addIn = TestAddIn.Get();
         private readonly string role = Properties.Settings.Default.Role;
-        private readonly bool generator = Properties.Settings.Default.DicTableGenerator;
         private readonly Form host = new Form(); // the host docks the task pane in Excel's window
         private readonly TextBox outside = new TextBox();
         private ModelPanel2 panel;
@@ -31,7 +30,6 @@ namespace ElveBex.Tests
             host.Dispose();
             DropPane();
             Properties.Settings.Default.Role = addIn.ClntParameters.Role = role;
-            Properties.Settings.Default.DicTableGenerator = generator;
         }
 
         /// <summary>Forgets the navigator pane as closing the workbook of its window does (ThisAddIn.Application_WorkbookBeforeClose).</summary>
@@ -267,11 +265,10 @@ namespace ElveBex.Tests
 
         /// <summary>
         /// A user dictionary made with the toolbar, one property set in its control's grid, saved and reloaded.
-        /// The dictionary's tables are made by the program (setting DicTableGenerator).
+        /// The dictionary's tables are made by the program (the shipped setting DicTableGenerator).
         /// </summary>
         private MShDicValue SavedDictionary(string property, object value)
         {
-            Properties.Settings.Default.DicTableGenerator = true;
             Click("DevAddDictionaryToolStripButton");
             MShDicValue dic = addIn.RepositoryDev.Model.General.Values.Last();
             Assert.Equal((int)MSHGnTypes.UserDictionary, dic.GetGnType());

@@ -32,6 +32,7 @@ namespace ElveBex.Tests
                 if (Globals.ThisAddIn == null)
                 {
                     // each run starts from the settings' defaults, whatever an earlier run saved
+                    _ = Properties.Settings.Default.Role; // (Mono resets only the values it has read)
                     Properties.Settings.Default.Reset();
                     var app = new Excel.Application();
                     app.Workbooks.Add();
