@@ -260,7 +260,7 @@ namespace ElveBex.DraroTro
                                          ArgumentsIndex = 0,
                                          AddDVTableName = "MSHGnAttributesLang"
                  },
-                new MShDicTableField() { FieldName = "GnLngName",
+                new MShDicTableField() { FieldName = "GnShName",
                                          TypeValue = "TEXT",
                                          DimValue = 1 //=1 признак того,что атрибут нужно брать из таблицы Values
                  },

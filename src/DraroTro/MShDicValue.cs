@@ -1654,6 +1654,18 @@ namespace ElveBex.DraroTro
                     }
                     break;
 
+                case MSHGnTypes.Area:
+                case MSHGnTypes.TableData:
+                    // The brief info in slot 10 names the area's dictionaries by code.
+                    var abi = AreaBriefInfo;
+                    if (abi != null && abi.GetDimsList().Any(GnMp.ContainsKey))
+                    {
+                        abi.ChangeCodes(GnMp);
+                        AreaBriefInfo = abi;
+                        changed = true;
+                    }
+                    break;
+
                 case MSHGnTypes.Worksheet:
                 case MSHGnTypes.WorksheetWithDic:
                     var sht = Sheet;

@@ -1537,8 +1537,8 @@ namespace ElveBex.DraroTro
         {
             string sRes = null;
             // Index 0 is treated like a missing index and gives null, as does a dictionary code
-            // that is null or negative.
-            if (Id > 0) sRes = General.Values[Id].AttrVals[(int)MSHGnAttrs.CustomInit_DictionaryCode] == null || Convert.ToInt32(General.Values[Id].AttrVals[(int)MSHGnAttrs.CustomInit_DictionaryCode])<0 ? null :
+            // that is null, empty (an edited description without one) or negative.
+            if (Id > 0) sRes = string.IsNullOrEmpty(Convert.ToString(General.Values[Id].AttrVals[(int)MSHGnAttrs.CustomInit_DictionaryCode])) || Convert.ToInt32(General.Values[Id].AttrVals[(int)MSHGnAttrs.CustomInit_DictionaryCode])<0 ? null :
                             Convert.ToString(General.Values[Id].AttrVals[(int)MSHGnAttrs.CustomInit_DictionaryCode]);
             return sRes;
         }

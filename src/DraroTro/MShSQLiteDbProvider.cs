@@ -106,7 +106,7 @@ namespace ElveBex.DraroTro
             // [MSHGnTables](".
             transformed = Regex.Replace(
                 transformed,
-                @"CREATE\s+INDEX\s+RefIndex\s+ON\s+([A-Za-z0-9_\[\]]+)\s*\(",
+                @"CREATE\s+INDEX\s+RefIndex\s+ON\s+([\w\[\]]+)\s*\(",
                 m => $"CREATE INDEX {CleanupIdentifier(m.Groups[1].Value)}_RefIndex ON {m.Groups[1].Value}(",
                 RegexOptions.IgnoreCase);
 

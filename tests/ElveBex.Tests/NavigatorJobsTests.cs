@@ -106,7 +106,7 @@ namespace ElveBex.Tests
             Assert.Contains(addIn.CustomTaskPanes, p => p.Control == panel && p.Title == "Навигатор АЭТ" && p.Visible);
             Assert.Equal(new[] { "DevelopmentTabPage", "ManagmentTabPage" },
                 F<TabControl>(panel, "ModelPanelTabControl").TabPages.Cast<TabPage>().Select(t => t.Name));
-            Assert.Contains("AREA плана", TreeTexts);
+            Assert.Contains("area", TreeTexts);
         }
 
         [Fact]
@@ -333,7 +333,7 @@ namespace ElveBex.Tests
             MShDicValue version = versions.Items.Cast<MShDicValue>().Single(v => v.ValName == "План 2027");
             Assert.Equal("1", version.ValCode);
             Assert.Equal("1", addIn.RepositoryAdmin.VerCodeLoaded);
-            Assert.Equal("AREA плана", addIn.RepositoryAdmin.Model.General.Values.Single(v => v.GetGnIdnt() == "AREA").ValName);
+            Assert.Equal("area", addIn.RepositoryAdmin.Model.General.Values.Single(v => v.GetGnIdnt() == "AREA").ValName);
 
             // the development model edited and saved: the version keeps its own copy
             MShDicValue area = Dev("AREA");
@@ -342,12 +342,166 @@ namespace ElveBex.Tests
             versions.SelectedItem = versions.Items.Cast<MShDicValue>().Single(v => v.ValCode == "0");
             versions.SelectedItem = versions.Items.Cast<MShDicValue>().Single(v => v.ValCode == "1");
             Assert.Equal("1", addIn.RepositoryAdmin.VerCodeLoaded);
-            Assert.Equal("AREA плана", addIn.RepositoryAdmin.Model.General.Values.Single(v => v.GetGnIdnt() == "AREA").ValName);
+            Assert.Equal("area", addIn.RepositoryAdmin.Model.General.Values.Single(v => v.GetGnIdnt() == "AREA").ValName);
 
             // "Обновление модели версии"
             List<string> shown = WorkbookJobsTests.Answering(DialogResult.Yes, () => Click("RefreshModelToolStripButton"));
             Assert.Equal(new[] { "Подтверждение|Обновить описание модели в версии 'План 2027'?" }, shown);
-            Assert.Equal("Область 2", addIn.RepositoryAdmin.Model.General.Values.Single(v => v.GetGnIdnt() == "AREA").ValName);
+            Assert.Equal("area2", addIn.RepositoryAdmin.Model.General.Values.Single(v => v.GetGnIdnt() == "AREA").ValName);
+        }
+
+        /// <summary>Runs act; when it shows the modal window T, inside(window) does the person's part there.</summary>
+        private static void InModal<T>(Action act, Action<T> inside, string text = null) where T : Form
+        {
+            Exception failed = null;
+            bool shown = false;
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                T window = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && f.Modal && (text == null || f.Text == text));
+                if (window == null) return;
+                timer.Stop();
+                shown = true;
+                try { inside(window); }
+                catch (Exception ex) { failed = ex; window.DialogResult = DialogResult.Cancel; }
+            };
+            timer.Start();
+            try { act(); }
+            finally { timer.Dispose(); }
+            Assert.True(shown, typeof(T).Name + " was not shown");
+            if (failed != null) throw new Xunit.Sdk.XunitException(failed.ToString());
+        }
+
+        /// <summary>
+        /// A row typed into the grid's new-row line and then left: .NET's DataGridView raises DefaultValuesNeeded
+        /// for the new row and RowValidated when the row is left; Mono's raises neither, so they are raised here.
+        /// </summary>
+        private static void TypeRow(DataGridView grid, params (string Column, object Value)[] cells)
+        {
+            int row = grid.Rows.Add();
+            Raise(grid, "OnDefaultValuesNeeded", new DataGridViewRowEventArgs(grid.Rows[row]));
+            foreach (var (column, value) in cells)
+            {
+                Assert.True(grid.Columns[column].Visible, column);
+                grid.Rows[row].Cells[column].Value = value;
+            }
+            Raise(grid, "OnRowValidated", new DataGridViewCellEventArgs(0, row));
+        }
+
+        private static void Raise(DataGridView grid, string handler, EventArgs e) =>
+            typeof(DataGridView).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(grid, new object[] { e });
+
+        /// <summary>One value read from the repository file.</summary>
+        private object Stored(string sql)
+        {
+            using (var con = new MShSQLiteDbProvider().CreateConnection("Data Source=" + addIn.ClntParameters.RepositoryFile))
+            {
+                con.Open();
+                var cmd = con.CreateCommand();
+                cmd.CommandText = sql;
+                return cmd.ExecuteScalar();
+            }
+        }
+
+        [Fact]
+        public void Job07_MeasureTypedInTheAreaMeasuresEditor_IsSaved()
+        {
+            Open();
+            InModal<ZENVIVONavigator.GnArea.MeasValueEditor>(() => Menu(Dev("AREA"), GeneralObjects.MShGnOperationsRegistrar.GetEditAreaMeasuresOperationCode()), editor =>
+            {
+                TypeRow(F<ElveBex.Dictionary.DicValuesTable2>(editor, "MeasDicValuesTable2"),
+                    ("ATTR_ShName", "Затраты"), ("ATTR_MeasureIdnt", "COSTS"), ("ATTR_MeasType", "DOUBLE"), ("ATTR_SortNum", "20"));
+                F<Button>(editor, "EnterButton").PerformClick();
+            });
+            Click("DevSaveAllToolStripButton");
+            Assert.Equal("Затраты", Stored("select ShtFldAttrShName from MSHShtFieldsLD where VrCode = 0 and ShtFieldFrmlIdnt = 'COSTS'"));
+        }
+
+        [Fact]
+        public void Job08_DictionaryWithAHierarchy_ValuesTypedInItsEditor_AreSavedAndReloadedWithTheirNames()
+        {
+            Open(false);
+            Click("DevAddDictionaryToolStripButton");
+            MShDicValue dic = addIn.RepositoryDev.Model.General.Values.Last();
+            Describe(dic, "Регионы", ""); // its identifier and tables are named after it
+            Menu(dic, MShGnOperationsRegistrarCode(MSHGnTypes.DicAttribute)); // the values' name
+            Menu(dic, MShGnOperationsRegistrarCode(MSHGnTypes.UserHierarchy));
+            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => Click("DevSaveAllToolStripButton")));
+            dic = Dev(dic.GetGnIdnt());
+            MShDicValue attribute = addIn.RepositoryDev.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.DicAttribute);
+            string name = "ATTR_" + attribute.ValCode, parent = "HIER_" + addIn.RepositoryDev.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.UserHierarchy).ValCode;
+
+            InModal<MSHNavigator.GnDictionary.DicDVValuesEditor>(() => Menu(dic, GeneralObjects.MShGnOperationsRegistrar.GetEditValuesOperationCode()), editor =>
+            {
+                foreach (Button button in new[] { F<Button>(editor, "OkButton"), F<Button>(editor, "CancelButton2") }) // inside the window
+                    Assert.True(editor.ClientRectangle.Contains(editor.RectangleToClient(button.Parent.RectangleToScreen(button.Bounds))), button.Text);
+                var grid = F<ElveBex.Dictionary.DicValuesTable2>(editor, "ValuesTable");
+                TypeRow(grid, ("CodeDV", "N"), (name, "Север"));
+                TypeRow(grid, ("CodeDV", "N1"), (name, "Мурманск"), (parent, "N"));
+                F<Button>(editor, "OkButton").PerformClick();
+            });
+            Click("DevSaveAllToolStripButton");
+            Click("ReloadToolStripButton");
+
+            Select(dic.ValCode); // its editor loads the values
+            MShDictionary loaded = addIn.RepositoryDev.Model.Dictionaries[dic.ValCode];
+            Assert.Equal(new[] { "N|Север|", "N1|Мурманск|N" }, loaded.Values.Select(v => v.ValCode + "|" + v.ValName + "|" + v.HierLinks[0].Item2).OrderBy(t => t));
+            // the reload reads the names from the name attribute's column of the generated tables
+            string table = (string)attribute.AttrVals[11];
+            Assert.Equal(loaded.DescFieldName, attribute.AttrVals[12]);
+            Assert.Equal("Север", Stored("select [" + loaded.DescFieldName + "] from [" + table + "] where [" + loaded.AddDvTables.Single(t => t.TableName == table).CodeFieldName + "] = 'N'"));
+        }
+            /// <summary>Short and full name typed into the object's description editor, saved with the toolbar's save.</summary>
+        private void Describe(MShDicValue value, string name, string fullName)
+        {
+            Select(value.ValCode);
+            var nameBox = (TextBox)Editor.Controls.Find("NameTextBox", true).Single();
+            if (nameBox.ReadOnly) Click("DevEditSaveToolStripButton"); // edit mode
+            nameBox.Text = name;
+            ((TextBox)Editor.Controls.Find("FullNameTextBox", true).Single()).Text = fullName;
+            Click("DevEditSaveToolStripButton");
+        }
+
+        [Fact]
+        public void Job06_NamesTypedInTheDescription_AreShownTheSameAfterSaveAndReload()
+        {
+            Open(false);
+            MShDicValue folder = Menu(addIn.RepositoryDev.Model.General.Values.Single(v => v.ValCode == Properties.Settings.Default.ModelCode), MShGnOperationsRegistrarCode(MSHGnTypes.UserFolder));
+            Describe(folder, "Папка", "");
+            Click("DevAddBookToolStripButton");
+            Describe(addIn.RepositoryDev.Model.General.Values.Last(), "Бюджет", "Бюджет на год");
+            Click("DevSaveAllToolStripButton");
+            Click("ReloadToolStripButton");
+
+            Assert.Contains("Папка", TreeTexts);
+            Assert.Contains("Бюджет", TreeTexts);
+            Select(addIn.RepositoryDev.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.Workbook).ValCode);
+            Assert.Equal(("Бюджет", "Бюджет на год"), (Editor.Controls.Find("NameTextBox", true).Single().Text, Editor.Controls.Find("FullNameTextBox", true).Single().Text));
+        }
+
+        /// <summary>The area's dictionaries chosen in the define-dictionaries dialog of the area's menu.</summary>
+        private void DefineAreaDictionaries(params string[] dictionaryCodes) =>
+            InModal<Form>(() => Assert.Equal(new[] { "Подтверждение операции|Вы уверены в необходимости изменения состава справочников" },
+                WorkbookJobsTests.Answering(DialogResult.Yes, () => Menu(Dev("AREA"), GeneralObjects.MShGnOperationsRegistrar.GetDefineAreaDictionariesOperationCode()))), dialog =>
+            {
+                CheckedListBox list = dialog.Controls.OfType<CheckedListBox>().Single();
+                for (int i = 0; i < list.Items.Count; i++) list.SetItemChecked(i, dictionaryCodes.Any(c => ((string)list.Items[i]).EndsWith("(" + c + ")")));
+                dialog.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+            }, "Определение справочников");
+
+        [Fact]
+        public void Job07_AreaDictionaries_WithANewDictionary_AfterTheSheetIsRenamed_AreSavedByTheirCodes()
+        {
+            Open();
+            Describe(Dev("SHEET"), "sheet2", "Лист 2"); // the description editor passes no dictionary code
+            Click("DevAddDictionaryToolStripButton"); // a new dictionary, saved together with the area
+            MShDicValue dic = addIn.RepositoryDev.Model.General.Values.Last();
+            DefineAreaDictionaries(dic.ValCode);
+            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => Click("DevSaveAllToolStripButton")));
+
+            dic = addIn.RepositoryDev.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.UserDictionary);
+            Click("ReloadToolStripButton");
+            Assert.Contains(dic.ValCode, Dev("AREA").AreaBriefInfo.GetDimsList());
         }
     }
 }

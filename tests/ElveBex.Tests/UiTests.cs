@@ -318,9 +318,9 @@ namespace ElveBex.Tests
                     form.Show();
                     var tree = (GnTreeView2)panel.Controls.Find("DevelopmentGnTreeView", true).Single();
                     List<TreeNode> nodes = tree.AllNodes(tree.Nodes).ToList();
-                    TreeNode areaNode = nodes.Single(n => n.Text == "AREA плана");
-                    Assert.Equal("SHEET плана", areaNode.Parent.Text);
-                    Assert.Equal("BOOK плана", areaNode.Parent.Parent.Text);
+                    TreeNode areaNode = nodes.Single(n => n.Text == "area");
+                    Assert.Equal("sheet", areaNode.Parent.Text);
+                    Assert.Equal("book", areaNode.Parent.Parent.Text);
 
                     var editor = (SplitContainer)panel.Controls.Find("DevelopmentSplitContainer", true).Single();
                     tree.SetSelectedGN(((MShDicValue)areaNode.Tag).ValCode);

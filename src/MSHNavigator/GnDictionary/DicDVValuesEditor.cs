@@ -54,6 +54,8 @@ namespace ElveBex.MSHNavigator.GnDictionary
             MShDimAddValuesParameters Fmt = new MShDimAddValuesParameters();
             foreach (MShObjectAttributeHierarchy attr in DicCopy.AttrList)
                 if (attr != null && attr.ObjCode != null) Fmt.AttrValues[attr.ObjCode] = (true, null);
+            foreach (MShObjectAttributeHierarchy hier in DicCopy.HierList) // the parent and sort number columns of each hierarchy
+                if (hier != null && hier.ObjCode != null) Fmt.HierParents[hier.ObjCode] = (true, (-1, null), null);
             ValuesTable.DicValuesTable_FormatSet(FModel, DicCopy, Fmt, true);
             ValuesTable.DicValuesTable_DVSet(null);
             LoadButton.Enabled = DicCopy.WebResourcesDB != null && DicCopy.WebResourcesDB.Count > 0;
@@ -232,7 +234,7 @@ namespace ElveBex.MSHNavigator.GnDictionary
             CancelButton2.Name = "CancelButton2";
             CancelButton2.DialogResult = DialogResult.Cancel;
             BottomPanel.Dock = DockStyle.Bottom;
-            BottomPanel.Height = 42;
+            BottomPanel.Size = new Size(780, 42); // the form's width: the buttons anchored right keep their place when the panel docks
             BottomPanel.Name = "BottomPanel";
             BottomPanel.Controls.Add(LoadButton);
             BottomPanel.Controls.Add(OkButton);
