@@ -143,20 +143,20 @@ namespace ElveBex.DraroTro
                         FieldName = "ShtFieldCode",
                         AddDVTableName = "MSHShtFields",
                         TypeValue = "INTEGER",
-                        DimValue = 0
+                        DimValue = (int)MSHGnTypes.VariableCode
                 },
                 new MShDicTableField()
                 {
                         FieldName = "ShtFldAttrShName",
                         TypeValue = "TEXT",
-                        DimValue = 1
+                        DimValue = (int)MSHGnTypes.VariableName
                 },
                     new MShDicTableField()
                 {
                         FieldName = "ShtFldAttrShName",
                         AddDVTableName = "MSHShtFldAttrRus",
                         TypeValue = "TEXT",
-                        DimValue = 2,
+                        DimValue = (int)MSHGnTypes.VariableAddName,
                         ArgumentsIndex=0
                 },
                     new MShDicTableField()
@@ -164,7 +164,7 @@ namespace ElveBex.DraroTro
                         FieldName = "ShtFldAttrLngName",
                         AddDVTableName = "MSHShtFldAttrRus",
                         TypeValue = "TEXT",
-                        DimValue = 2,
+                        DimValue = (int)MSHGnTypes.VariableAddName,
                         ArgumentsIndex=1
                 } ,
                 new MShDicTableField()
@@ -172,14 +172,14 @@ namespace ElveBex.DraroTro
                         FieldName = "ShtFieldArRef",
                         AddDVTableName = "MSHShtFields",
                         TypeValue = "INTEGER",
-                        DimValue = 2,
+                        DimValue = (int)MSHGnTypes.VariableAddName,
                         ArgumentsIndex=2
                 },
                 new MShDicTableField()
                 {
                         FieldName = "ShtRef",
                         TypeValue = "INTEGER",
-                        DimValue = 2,
+                        DimValue = (int)MSHGnTypes.VariableAddName,
                         ArgumentsIndex=3
                 },
                 new MShDicTableField()
@@ -187,7 +187,7 @@ namespace ElveBex.DraroTro
                         FieldName = "ShtFieldFrmlIdnt",
                         AddDVTableName = "MSHShtFldAttr",
                         TypeValue = "TEXT",
-                        DimValue = 2,
+                        DimValue = (int)MSHGnTypes.VariableAddName,
                         ArgumentsIndex=6
                 },
                  new MShDicTableField()
@@ -195,7 +195,7 @@ namespace ElveBex.DraroTro
                         FieldName = "ShtFldAttrType",
                         AddDVTableName = "MSHShtFldAttr",
                         TypeValue = "RELATION",
-                        DimValue = 2,
+                        DimValue = (int)MSHGnTypes.VariableAddName,
                         ArgumentsIndex=7
                     },
                     new MShDicTableField()
@@ -203,7 +203,7 @@ namespace ElveBex.DraroTro
                         FieldName = "ShtFldAttrSortNumber",
                         AddDVTableName = "MSHShtFldAttr",
                         TypeValue = "INTEGER",
-                        DimValue = 2,
+                        DimValue = (int)MSHGnTypes.VariableAddName,
                         ArgumentsIndex=8
                     },
                     new MShDicTableField()
@@ -211,7 +211,7 @@ namespace ElveBex.DraroTro
                         FieldName = "ShtFldAttrUnit",
                         AddDVTableName = "MSHShtFldAttr",
                         TypeValue = "TEXT",
-                        DimValue = 2,
+                        DimValue = (int)MSHGnTypes.VariableAddName,
                         ArgumentsIndex=9
                     },
                     new MShDicTableField()
@@ -219,7 +219,7 @@ namespace ElveBex.DraroTro
                         FieldName = "ShtFldAttrFltr",
                         AddDVTableName = "MSHShtFldAttr",
                         TypeValue = "TEXT",
-                        DimValue = 2,
+                        DimValue = (int)MSHGnTypes.VariableAddName,
                         ArgumentsIndex=10
                     }
                 };
@@ -447,8 +447,8 @@ namespace ElveBex.DraroTro
                         // Only workbook and information objects with a dictionary code of 0 or
                         // more get a "current value" data entry. A negative code means no
                         // dictionary.
-                        if ((Convert.ToInt16(DV.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.WorkbookWithDic ||
-                               Convert.ToInt16(DV.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.WorksheetWithDic) &&
+                        if ((Convert.ToInt16(DV.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.WorkBook ||
+                               Convert.ToInt16(DV.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.Information) &&
                                 DV.AttrVals[(int)MSHGnAttrs.CustomInit_DictionaryCode] != null &&
                                 Convert.ToInt32(DV.AttrVals[(int)MSHGnAttrs.CustomInit_DictionaryCode]) >= 0)
                         {
@@ -487,7 +487,7 @@ namespace ElveBex.DraroTro
                             {
                                 ObjCode = "#MSH#_" + (string)DV.AttrVals[(int)MSHGnAttrs.ObjectIdnt] + "_CURVAL",
                                 FormulaIdent = "#MSH#_" + (string)DV.AttrVals[(int)MSHGnAttrs.ObjectIdnt] + "_CURVAL",
-                                ObjName = "Тек.знач.справочника " + (Convert.ToInt16(DV.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.WorkbookWithDic ? "книги" : "листа") + " - " + dicName +
+                                ObjName = "Тек.знач.справочника " + (Convert.ToInt16(DV.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.WorkBook ? "книги" : "листа") + " - " + dicName +
                                 "[" + DV.ValCode + "]",
                                 WrkBookCode = DV.ValCode,
                                 DataType = 0,
@@ -502,7 +502,7 @@ namespace ElveBex.DraroTro
                             // Area data tables have their default data loaded from the repository.
                             // The dev repository always uses version "0", and the admin repository
                             // uses the current version. For any other model nothing is requested.
-                            if (DV.GetGnType() == (int)MSHGnTypes.TableData)
+                            if (DV.GetGnType() == (int)MSHGnTypes.DataTableByArea)
                             {
                                 MShError CurError;
                                 if (FModel == Globals.ThisAddIn.RepositoryDev)
@@ -718,7 +718,7 @@ namespace ElveBex.DraroTro
                         // InformationDb dictionaries are never filtered by version. Others are
                         // filtered unless JsonParam explicitly turns it off. A missing value means
                         // filtered.
-                        if (Convert.ToInt32(CurGCGnValue.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.SystemDictionary)
+                        if (Convert.ToInt32(CurGCGnValue.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.InformationDb)
                         {
                             CurrentDic.IsFilterVers = false;
                         }
@@ -775,7 +775,7 @@ namespace ElveBex.DraroTro
                             {
                                 FieldName = CurrentDic.KeyCodeFieldName,
                                 TypeValue = CurrentDic.KeyCodeFieldType,
-                                DimValue = 0,
+                                DimValue = (int)MSHGnTypes.VariableCode,
                                 AddDVTableName = (CurrentDic.AddDvTables.Count()>0? CurrentDic.AddDvTables[0].TableName: null),
                                 HierIndList = new List<int>(),
                                 HierLinkParam = new List<int>()
@@ -787,7 +787,7 @@ namespace ElveBex.DraroTro
                                 {
                                     FieldName = CurrentDic.DescFieldName,
                                     TypeValue = "TEXT",
-                                    TableType = 0,
+                                    TableType = (int)MSHGnTypes.VariableCode,
                                     DimValue = 1,
                                     AddDVTableName = null
                                 });
@@ -801,7 +801,7 @@ namespace ElveBex.DraroTro
                         {
                             // Group objects become hierarchies of the current dictionary. Every
                             // other child type becomes an attribute.
-                            if (Convert.ToInt32(General.Values[st.Item1].AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.UserHierarchy)
+                            if (Convert.ToInt32(General.Values[st.Item1].AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.Group)
                             {
                                 hGroup = new MShObjectAttributeHierarchy()
                                 {
@@ -943,7 +943,7 @@ namespace ElveBex.DraroTro
                                 {
                                     MainDic.DicTableFields.Add(new MShDicTableField()
                                     {
-                                        DimValue = 2,
+                                        DimValue = (int)MSHGnTypes.Attr,
                                         FieldName = MainDic.AttrList[GroupInd].ObjFieldName,
                                         TypeValue = MainDic.AttrList[GroupInd].ObjectValType,
                                         AddDVTableName = (string)rqGnValue.AttrVals[(int)MSHGnAttrs.GetReferenceByIndex],
@@ -1125,7 +1125,7 @@ namespace ElveBex.DraroTro
                     OperationType = "RELATION",
                     ArgInd = 2,
                     Values = new List<string>() {
-                        ((int)MSHGnTypes.Worksheet).ToString(), ((int)MSHGnTypes.WorksheetWithDic).ToString()
+                        ((int)MSHGnTypes.Sheet).ToString(), ((int)MSHGnTypes.Information).ToString()
                     }
                 });
 
@@ -1204,8 +1204,8 @@ namespace ElveBex.DraroTro
                 // Only Dictionary, InformationDb and WEB dictionary objects match. The first match
                 // wins.
                 if ((Ind = General.Values.FindIndex(
-                          d => (Convert.ToInt32(d.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.UserDictionary
-                            || Convert.ToInt32(d.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.SystemDictionary
+                          d => (Convert.ToInt32(d.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.Dictionary
+                            || Convert.ToInt32(d.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.InformationDb
                             || Convert.ToInt32(d.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.WEBDictionary) &&
                                      ((string)d.AttrVals[(int)MSHGnAttrs.ObjectIdnt]).Equals(Idnt))) >= 0)
                     sRes = General.Values[Ind].ValCode;
@@ -1250,8 +1250,8 @@ namespace ElveBex.DraroTro
             int Ind = -1;
             if (Idnt != null)
                 Ind = General.Values.FindIndex(
-                    d => (Convert.ToInt32(d.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.Worksheet ||
-                            Convert.ToInt32(d.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.WorksheetWithDic ||
+                    d => (Convert.ToInt32(d.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.Sheet ||
+                            Convert.ToInt32(d.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.Information ||
                             Convert.ToInt32(d.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.Filter)
                          && Idnt.Equals(d.AttrVals[(int)MSHGnAttrs.ObjectIdnt]));
             return Ind;
@@ -1267,8 +1267,8 @@ namespace ElveBex.DraroTro
             int Ind = -1;
             if (Idnt != null)
                 Ind = General.Values.FindIndex(
-                    d => (Convert.ToInt32(d.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.WorkbookWithDic ||
-                            Convert.ToInt32(d.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.Workbook)
+                    d => (Convert.ToInt32(d.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.WorkBook ||
+                            Convert.ToInt32(d.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.SystemWorkBook)
                          && Idnt.Equals(d.AttrVals[(int)MSHGnAttrs.ObjectIdnt]));
             return Ind;
         }
@@ -1584,7 +1584,7 @@ namespace ElveBex.DraroTro
             {
                 // Only TaskAction objects with saved JSON produce an action. Any conversion or
                 // parse failure returns null.
-                if (Convert.ToInt32(Gn.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.Copy
+                if (Convert.ToInt32(Gn.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.TaskAction
                     && (Gn.AttrVals[(int)MSHGnAttrs.SavedJsonData] != null))
                 {
                     ta = JsonConvert.DeserializeObject<MshTaskAction>((string)Gn.AttrVals[(int)MSHGnAttrs.SavedJsonData]);
@@ -1673,7 +1673,7 @@ namespace ElveBex.DraroTro
             // An area data table reads its dimensions from the saved MShArea JSON. Other objects
             // read CustomInit_JsonIdnts. Any parse or lookup failure, and a null argument, give an
             // empty list.
-            if (AreaDV != null && Convert.ToInt32(AreaDV.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.TableData)
+            if (AreaDV != null && Convert.ToInt32(AreaDV.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.DataTableByArea)
             {
                 MShArea Area = null;
                 try
@@ -1745,7 +1745,7 @@ namespace ElveBex.DraroTro
         {
             int DicId = -1;
             var AreaDV = General.Values[AreaId];
-            if (AreaDV != null && Convert.ToInt32(AreaDV.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.TableData)
+            if (AreaDV != null && Convert.ToInt32(AreaDV.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.DataTableByArea)
             {
                 MShArea Area = null;
                 try
@@ -1820,7 +1820,7 @@ namespace ElveBex.DraroTro
         {
             var Res = (IsIndex: false, Id: -1);
             var AreaDV = General.Values[AreaId];
-            if (AreaDV != null && Convert.ToInt32(AreaDV.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.TableData)
+            if (AreaDV != null && Convert.ToInt32(AreaDV.AttrVals[(int)MSHGnAttrs.ObjectType]) == (int)MSHGnTypes.DataTableByArea)
             {
                 MShArea Area = null;
                 try
@@ -1888,8 +1888,8 @@ namespace ElveBex.DraroTro
                 // AttrVals[3] is the identifier and AttrVals[2] the object type. The type is
                 // compared as the decimal string of the type number.
                 Ind = General.Values.FindIndex(
-                      g => DimIdnt.Equals(g.AttrVals[3]) && (Convert.ToString(g.AttrVals[2]).Equals(((int)MSHGnTypes.UserDictionary).ToString())
-                                                            || Convert.ToString(g.AttrVals[2]).Equals(((int)(MSHGnTypes.SystemDictionary)).ToString())
+                      g => DimIdnt.Equals(g.AttrVals[3]) && (Convert.ToString(g.AttrVals[2]).Equals(((int)MSHGnTypes.Dictionary).ToString())
+                                                            || Convert.ToString(g.AttrVals[2]).Equals(((int)(MSHGnTypes.InformationDb)).ToString())
                                                             || Convert.ToString(g.AttrVals[2]).Equals(((int)(MSHGnTypes.WEBDictionary)).ToString())));
                 if (Ind >= 0) DicCode = General.Values[Ind].ValCode;
                 else DicCode = null;
@@ -1911,7 +1911,7 @@ namespace ElveBex.DraroTro
             {
                 // Only DataArea objects match. DataTableByArea objects are not found here.
                 Ind = General.Values.FindIndex(
-                      g => AreaIdnt.Equals(g.AttrVals[3]) && Convert.ToString(g.AttrVals[2]).Equals(((int)MSHGnTypes.Area).ToString()));
+                      g => AreaIdnt.Equals(g.AttrVals[3]) && Convert.ToString(g.AttrVals[2]).Equals(((int)MSHGnTypes.DataArea).ToString()));
                 if (Ind >= 0) AreaDV = General.Values[Ind];
                 else AreaDV = null;
             }

@@ -353,42 +353,42 @@ namespace ElveBex.ZENVIVORepModel
 
             switch (gnType)
             {
-                case (int)MSHGnTypes.SystemFolder:    // 1
-                case (int)MSHGnTypes.Workbook:     // 2
-                case (int)MSHGnTypes.WorkbookWithDic:  // 3
+                case (int)MSHGnTypes.Overall:    // 1
+                case (int)MSHGnTypes.Domain:     // 2
+                case (int)MSHGnTypes.SubDomain:  // 3
                 case (int)MSHGnTypes.UserFolder:      // 7
-                case (int)MSHGnTypes.SystemHierarchy:     // 10
-                case (int)MSHGnTypes.UserHierarchy:       // 11
-                case (int)MSHGnTypes.DicAttribute:     // 15
-                case (int)MSHGnTypes.ActionGroup: // 21
+                case (int)MSHGnTypes.Filter:     // 10
+                case (int)MSHGnTypes.Data:       // 11
+                case (int)MSHGnTypes.Period:     // 15
+                case (int)MSHGnTypes.StructElem: // 21
                     return DevelopmentObjectControlType.GnDescProperties;
 
-                case (int)MSHGnTypes.Worksheet:     // 4
+                case (int)MSHGnTypes.SubSet:     // 4
                 case (int)MSHGnTypes.WorksheetWithDic:      // 5
                     return DevelopmentObjectControlType.GnSheetControl;
 
-                case (int)MSHGnTypes.SystemDictionary:    // 6
-                case (int)MSHGnTypes.UserDictionary:// 8
-                case (int)MSHGnTypes.UserDictionaryAlias:    // 26
+                case (int)MSHGnTypes.Dictionary:    // 6
+                case (int)MSHGnTypes.AxisDictionary:// 8
+                case (int)MSHGnTypes.StructDict:    // 26
                     return DevelopmentObjectControlType.DictionaryControl;
 
-                case (int)MSHGnTypes.Area:    // 9
-                case (int)MSHGnTypes.TableData:       // 16
+                case (int)MSHGnTypes.Display:    // 9
+                case (int)MSHGnTypes.Area:       // 16
                     return DevelopmentObjectControlType.GnAreaControl;
 
                 case (int)MSHGnTypes.Report:     // 27
                     return DevelopmentObjectControlType.GnReportControl;
 
-                case (int)MSHGnTypes.DBImport:                 // 13
-                case (int)MSHGnTypes.DBExport:            // 14
-                case (int)MSHGnTypes.PythonProgramm:            // 17
-                case (int)MSHGnTypes.Task:            // 18
-                case (int)MSHGnTypes.WebImport:                 // 19
+                case (int)MSHGnTypes.Task:                 // 13
+                case (int)MSHGnTypes.TaskEvent:            // 14
+                case (int)MSHGnTypes.Condition:            // 17
+                case (int)MSHGnTypes.Parameter:            // 18
+                case (int)MSHGnTypes.User:                 // 19
                 case (int)MSHGnTypes.WebExport:                // 20
-                case (int)MSHGnTypes.Copy:             // 22
-                case (int)MSHGnTypes.FileImport:          // 23
-                case (int)MSHGnTypes.FileExport: // 24
-                case (int)MSHGnTypes.ExcelImport:           // 25
+                case (int)MSHGnTypes.TempTask:             // 22
+                case (int)MSHGnTypes.EventHandle:          // 23
+                case (int)MSHGnTypes.GlobalUpdateSettings: // 24
+                case (int)MSHGnTypes.TaskPeriod:           // 25
                     return DevelopmentObjectControlType.GnTaskControl;
 
                 default:

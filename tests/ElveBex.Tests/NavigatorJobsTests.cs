@@ -107,6 +107,14 @@ namespace ElveBex.Tests
             Assert.Equal(new[] { "DevelopmentTabPage", "ManagmentTabPage" },
                 F<TabControl>(panel, "ModelPanelTabControl").TabPages.Cast<TabPage>().Select(t => t.Name));
             Assert.Contains("area", TreeTexts);
+            // the node images of the stored types (MSHGnTypes' names of the tree's icon switch)
+            Assert.Equal(new[] { "Folder", "WorkBook", "Sheet", "Area", "Dictionary" },
+                new[] { Properties.Settings.Default.ModelCode, Dev("BOOK").ValCode, Dev("SHEET").ValCode, Dev("AREA").ValCode, Dev("MEASURES").ValCode }
+                    .Select(code => Tree.AllNodes(Tree.Nodes).Single(n => ((MShDicValue)n.Tag)?.ValCode == code).ImageKey));
+            // a stored type is named by its stored name, not an alias (the AI's type catalogs read it)
+            Assert.Equal("SystemFolder Workbook WorkbookWithDic Worksheet WorksheetWithDic SystemDictionary UserFolder UserDictionary Area SystemHierarchy UserHierarchy "
+                + "DBImport DBExport DicAttribute TableData PythonProgramm Task WebImport WebExport ActionGroup Copy FileImport FileExport UserDictionaryAlias Report",
+                string.Join(" ", DraroTro.MSHFixesValues.GnTypes.Select(t => ((MSHGnTypes)int.Parse(t.ObjCode)).ToString())));
         }
 
         [Fact]
@@ -502,6 +510,30 @@ namespace ElveBex.Tests
             dic = addIn.RepositoryDev.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.UserDictionary);
             Click("ReloadToolStripButton");
             Assert.Contains(dic.ValCode, Dev("AREA").AreaBriefInfo.GetDimsList());
+        }
+
+        [Fact]
+        public void Job08_SavedSelectionEdit_IsUndone()
+        {
+            Open(false);
+            Click("DevAddDictionaryToolStripButton");
+            Click("DevSaveAllToolStripButton");
+            MShDicValue dic = addIn.RepositoryDev.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.UserDictionary);
+            void SavedSelection(string operationCode, string name) => InModal<SelectorElem.SavedSelectionForm>(() => Menu(dic, operationCode), form =>
+            {
+                F<TextBox>(form, "IdentificatorTextBox").Text = "ALL";
+                F<TextBox>(form, "NameTextBox").Text = name;
+                F<Button>(form, "EnterButton").PerformClick();
+            });
+            SavedSelection(GeneralObjects.MShGnOperationsRegistrar.GetAddSavedSelectionOperationCode(), "Все");
+            Click("DevSaveAllToolStripButton");
+            Select(dic.ValCode);
+            F<ComboBox>(Editor, "SavedSelectionComboBox").SelectedIndex = 0; // the selection to edit
+            SavedSelection(GeneralObjects.MShGnOperationsRegistrar.GetEditSavedSelectionOperationCode(), "Все значения");
+            Assert.Equal("Все значения", addIn.RepositoryDev.Model.Dictionaries[dic.ValCode].SavedSelection.Single().ObjName);
+
+            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => Click("DevUndoOperationToolStripButton")));
+            Assert.Equal("Все", addIn.RepositoryDev.Model.Dictionaries[dic.ValCode].SavedSelection.Single().ObjName);
         }
     }
 }

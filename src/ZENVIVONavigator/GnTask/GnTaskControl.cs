@@ -73,7 +73,7 @@ namespace ElveBex.ZENVIVONavigator.GnTask
 				new Dictionary<int,HashSet<string>>
 			{
 				{
-					(int)ZENVIVOGnTypes.DBImport,CreatePropertyNameSet(new[]
+					(int)ZENVIVOGnTypes.Task_Load_BdTable,CreatePropertyNameSet(new[]
 					{
 						"TableName",
 						"DtDbConnectionCode",
@@ -90,7 +90,7 @@ namespace ElveBex.ZENVIVONavigator.GnTask
 					})
 				},
 				{
-					(int)ZENVIVOGnTypes.DBExport,CreatePropertyNameSet(new[]
+					(int)ZENVIVOGnTypes.Task_Load_BdTable_ByArea,CreatePropertyNameSet(new[]
 					{
 						"TableName",
 						"DtDbConnectionCode",
@@ -108,7 +108,7 @@ namespace ElveBex.ZENVIVONavigator.GnTask
 					})
 				},
 				{
-					(int)ZENVIVOGnTypes.PythonProgramm,CreatePropertyNameSet(new[]
+					(int)ZENVIVOGnTypes.Task_Load_XlTable,CreatePropertyNameSet(new[]
 					{
 						"IsNullValue",
 						"IsLog",
@@ -121,7 +121,7 @@ namespace ElveBex.ZENVIVONavigator.GnTask
 					})
 				},
 				{
-					(int)ZENVIVOGnTypes.WebImport,CreatePropertyNameSet(new[]
+					(int)ZENVIVOGnTypes.Task_Load_WebResource,CreatePropertyNameSet(new[]
 					{
 						"VersionFieldName",
 						"TskActnFieldName",
@@ -138,7 +138,7 @@ namespace ElveBex.ZENVIVONavigator.GnTask
 					})
 				},
 				{
-					(int)ZENVIVOGnTypes.WebExport,CreatePropertyNameSet(new[]
+					(int)ZENVIVOGnTypes.Task_Load_WebResponse,CreatePropertyNameSet(new[]
 					{
 						"VersionFieldName",
 						"TskActnFieldName",
@@ -152,14 +152,14 @@ namespace ElveBex.ZENVIVONavigator.GnTask
 					})
 				},
 				{
-					(int)ZENVIVOGnTypes.Copy,CreatePropertyNameSet(new[]
+					(int)ZENVIVOGnTypes.Task_Load_WebResLoadDataSet,CreatePropertyNameSet(new[]
 					{
 						"IsLog",
 						"IsRecalc"
 					})
 				},
 				{
-					(int)ZENVIVOGnTypes.FileImport,CreatePropertyNameSet(new[]
+					(int)ZENVIVOGnTypes.Task_Load_TxtFile,CreatePropertyNameSet(new[]
 					{
 						"IsMeasMapping",
 						"IsLog",
@@ -173,7 +173,7 @@ namespace ElveBex.ZENVIVONavigator.GnTask
 					})
 				},
 				{
-					(int)ZENVIVOGnTypes.FileExport,CreatePropertyNameSet(new[]
+					(int)ZENVIVOGnTypes.Task_Export_TxtFile,CreatePropertyNameSet(new[]
 					{
 						"IsMeasMapping",
 						"IsLog",
@@ -186,7 +186,7 @@ namespace ElveBex.ZENVIVONavigator.GnTask
 					})
 				},
 				{
-					(int)ZENVIVOGnTypes.ExcelImport,CreatePropertyNameSet(new[]
+					(int)ZENVIVOGnTypes.Task_Load_XlTableSheet,CreatePropertyNameSet(new[]
 					{
 						"IsMeasMapping",
 						"IsLog",
@@ -419,15 +419,15 @@ namespace ElveBex.ZENVIVONavigator.GnTask
 
 			switch(parsedGnType)
 			{
-				case (int)ZENVIVOGnTypes.DBImport:
-				case (int)ZENVIVOGnTypes.DBExport:
-				case (int)ZENVIVOGnTypes.PythonProgramm:
-				case (int)ZENVIVOGnTypes.WebImport:
-				case (int)ZENVIVOGnTypes.WebExport:
-				case (int)ZENVIVOGnTypes.Copy:
-				case (int)ZENVIVOGnTypes.FileImport:
-				case (int)ZENVIVOGnTypes.FileExport:
-				case (int)ZENVIVOGnTypes.ExcelImport:
+				case (int)ZENVIVOGnTypes.Task_Load_BdTable:
+				case (int)ZENVIVOGnTypes.Task_Load_BdTable_ByArea:
+				case (int)ZENVIVOGnTypes.Task_Load_XlTable:
+				case (int)ZENVIVOGnTypes.Task_Load_WebResource:
+				case (int)ZENVIVOGnTypes.Task_Load_WebResponse:
+				case (int)ZENVIVOGnTypes.Task_Load_WebResLoadDataSet:
+				case (int)ZENVIVOGnTypes.Task_Load_TxtFile:
+				case (int)ZENVIVOGnTypes.Task_Export_TxtFile:
+				case (int)ZENVIVOGnTypes.Task_Load_XlTableSheet:
 					return(true);
 				default:
 					return(false);
