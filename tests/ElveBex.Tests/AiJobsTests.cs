@@ -291,7 +291,7 @@ namespace ElveBex.Tests
                 Assert.True(entry.State == AIRequestState.Completed, entry.State + ": " + entry.ErrorText);
                 AIExecutedToolCall call = Assert.Single(entry.ToolCalls);
                 Assert.Equal("model_search_objects", call.Name);
-                Assert.Contains("\"Path\":\"Модель/BOOK плана\"", call.ResultJson);
+                Assert.Contains("\"Path\":\"Модель/book\"", call.ResultJson);
             });
         }
 
