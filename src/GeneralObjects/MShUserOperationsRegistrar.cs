@@ -330,17 +330,17 @@ namespace ElveBex.GeneralObjects
                 var data = JObject.FromObject(new
                 {
                     status = hasBlockingFailures ? "error" : "ok",
-                    hasErrors = hasNonBlockingWarnings,
-                    result,
-                    message,
-                    row_count = rows.Count,
-                    report = new
+                    has_warnings = hasNonBlockingWarnings,
+                    error_code = result,
+                    error_message = message,
+                    input_rows = rows.Count,
+                    errors = new
                     {
-                        written = new { count = writtenCount, rows = report.Item1 ?? new List<object[]>() },
-                        not_written = new { count = notWrittenCount, rows = report.Item2 ?? new List<object[]>() },
-                        exists_cells = new { count = existsCount, rows = report.Item3 ?? new List<object[]>() },
-                        formula_cells = new { count = formulaCount, rows = report.Item4 ?? new List<object[]>() },
-                        blocked_cells = new { count = blockedCount, rows = report.Item5 ?? new List<object[]>() }
+                        MeasErr = new { count = writtenCount, rows = report.Item1 ?? new List<object[]>() },
+                        DimErr = new { count = notWrittenCount, rows = report.Item2 ?? new List<object[]>() },
+                        ExistsCells = new { count = existsCount, rows = report.Item3 ?? new List<object[]>() },
+                        FrmCells = new { count = formulaCount, rows = report.Item4 ?? new List<object[]>() },
+                        SelCells = new { count = blockedCount, rows = report.Item5 ?? new List<object[]>() }
                     },
                     warning = hasBlockingFailures
                         ? "Блокирующие ошибки; возможна частичная запись без автоматического отката."

@@ -359,7 +359,7 @@ namespace ElveBex.Tests
                     });
                     AIPanelHistoryEntry entry = Ask(addIn, "Запиши продажи 12,5", script);
                     Assert.True(entry.State == AIRequestState.Completed, entry.State + ": " + entry.ErrorText);
-                    Assert.Contains("УСПЕШНО", entry.Response);
+                    Assert.Contains("УСПЕШНО. Переменные: " + sales + ". Передано строк: 1", entry.Response);
                     Assert.Equal(12.5, sheet.Cells[2, 2].Value2);
                 }
                 finally
