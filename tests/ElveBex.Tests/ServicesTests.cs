@@ -123,11 +123,13 @@ namespace ElveBex.Tests
             }
         }
 
+        /// <summary>The PostgreSQL of the storage tests: .ci/run sets ELVEBEX_PG; else the database the README's "Storage" makes.</summary>
+        internal static readonly string Pg = Environment.GetEnvironmentVariable("ELVEBEX_PG") ?? "Host=127.0.0.1;Port=5432;Database=elvebex;Username=elvebex;Password=elvebex";
+
         [Fact]
         public void Storage_OnPostgreSql_WritesAndReadsBackAnAreasValues()
         {
-            // .ci/run sets ELVEBEX_PG; else the database the README's "Storage" makes
-            string pg = Environment.GetEnvironmentVariable("ELVEBEX_PG") ?? "Host=127.0.0.1;Port=5432;Database=elvebex;Username=elvebex;Password=elvebex";
+            string pg = Pg;
             using (var con = new NpgsqlConnection(pg))
             {
                 con.Open();

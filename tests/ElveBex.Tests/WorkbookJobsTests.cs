@@ -230,9 +230,8 @@ namespace ElveBex.Tests
             if (storage == "SQLite") Assert.True(0 == addIn.RepositoryDev.Storage.CreateSQLiteStorageConnection(out string serr), serr);
             if (storage == "PostgreSQL")
             {
-                // the database of ELVEBEX_PG (.ci/run sets it), in a schema of its own, connected as the storage manager connects one
-                string pg = Environment.GetEnvironmentVariable("ELVEBEX_PG");
-                Assert.False(string.IsNullOrEmpty(pg), "ELVEBEX_PG names the PostgreSQL database of the storage (README, Storage)");
+                // the database of the storage tests, in a schema of its own, connected as the storage manager connects one
+                string pg = ServicesTests.Pg;
                 using (var con = new Npgsql.NpgsqlConnection(pg))
                 using (var cmd = new Npgsql.NpgsqlCommand("DROP SCHEMA IF EXISTS elvebex_test CASCADE; CREATE SCHEMA elvebex_test", con))
                 {
