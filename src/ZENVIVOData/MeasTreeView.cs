@@ -8,7 +8,7 @@ namespace ElveBex.ZENVIVOData
 {
     /// <summary>
     /// Tree of model objects from General, with measures hung under their category. A node's Name
-    /// is the object code, or "#ZENVIVOMeas#" plus the measure code. TrNodes maps that name to the
+    /// is the object code, or "#MSHMeas#" plus the measure code. TrNodes maps that name to the
     /// node, its type and, for measures, the value.
     /// </summary>
     partial class MeasTreeView : TreeView
@@ -139,8 +139,8 @@ namespace ElveBex.ZENVIVOData
                             // The prefix keeps measure keys apart from General codes, both in
                             // TrNodes and in node names. A measure whose AttrVals[2] matches no
                             // node is not shown.
-                            TrNodes["#ZENVIVOMeas#" + V.ValCode] = ((P.Nd.Nodes.Add("#ZENVIVOMeas#" + V.ValCode, (string)V.AttrVals[1])), (int)ObjType.Measures, V);
-                            CurNode = (TreeNode)TrNodes["#ZENVIVOMeas#" + V.ValCode].Nd;
+                            TrNodes["#MSHMeas#" + V.ValCode] = ((P.Nd.Nodes.Add("#MSHMeas#" + V.ValCode, (string)V.AttrVals[1])), (int)ObjType.Measures, V);
+                            CurNode = (TreeNode)TrNodes["#MSHMeas#" + V.ValCode].Nd;
                             CurNode.ImageKey = "Measure";
                             CurNode.SelectedImageKey = "Measure";
                         }
@@ -205,7 +205,7 @@ namespace ElveBex.ZENVIVOData
         public void SelectedNodeSet(string MeasCode)
         {
             // A null or unknown code leaves the selection unchanged.
-            if (MeasCode != null && TrNodes.TryGetValue("#ZENVIVOMeas#" + MeasCode, out (TreeNode Nd, int ObjType, ZenviVoDicValue DV) P) && P.ObjType == (int)ObjType.Measures) SelectedNode = P.Nd;
+            if (MeasCode != null && TrNodes.TryGetValue("#MSHMeas#" + MeasCode, out (TreeNode Nd, int ObjType, ZenviVoDicValue DV) P) && P.ObjType == (int)ObjType.Measures) SelectedNode = P.Nd;
         }
 
         /// <summary>
