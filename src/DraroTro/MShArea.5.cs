@@ -209,15 +209,17 @@ namespace ElveBex.DraroTro
                             if (WCounter < DataTbl.NDicX && ReplSels.TryGetValue(AxisX.Dics[WCounter].Selection.DicCode, out Sel))
                             {
                                 // limit runs on the caller's selection before Status is taken, so
-                                // the filter uses the list as it stands after limit.
+                                // the filter uses the list as it stands after limit. The rows carry
+                                // header positions, so the slot keeps the positions of the axis values
+                                // that the selection holds.
                                 Sel.limit(FModel, true, null);
-                                WhereStatus[WCounter] = Sel.Status;
+                                WhereStatus[WCounter] = AxisX.Dics[WCounter].Selection.Status.Select((s, i) => (i, s.Item2)).Where(p => Sel.Status.Any(l => l.Item2 == p.Item2)).ToList();
                             }
                             else if (WCounter >= 5 && WCounter - 5 < DataTbl.NDicY && ReplSels.TryGetValue(AxisY.Dics[WCounter - 5].Selection.DicCode, out Sel))
                             {
                                 // Same as the X branch. Y dictionary positions start at slot 5.
                                 Sel.limit(FModel, true, null);
-                                WhereStatus[WCounter] = Sel.Status;
+                                WhereStatus[WCounter] = AxisY.Dics[WCounter - 5].Selection.Status.Select((s, i) => (i, s.Item2)).Where(p => Sel.Status.Any(l => l.Item2 == p.Item2)).ToList();
                             }
                             else
                             {
