@@ -1074,9 +1074,9 @@ namespace ElveBex.DraroTro
                 #region Сохранение табличных областей данных
 
                 // The table data group sheet is taken from RepositoryDev.Sheets, not
-                // FModel.Sheets. Its codes are rewritten before TableDataArea is reassigned from
-                // each object's Area.
-                if (Res == 0 && Globals.ThisAddIn.RepositoryDev.Sheets.TryGetValue("TableDataGroup", out (MShSheet Sheet, int GnId) tableDataSheet))
+                // FModel.Sheets, under the group's identifier (the key SetDataTableSheet gives it).
+                // Its codes are rewritten before TableDataArea is reassigned from each object's Area.
+                if (Res == 0 && Globals.ThisAddIn.RepositoryDev.Sheets.TryGetValue(Globals.ThisAddIn.RepositoryDev.Model.GetGnIdntByCode(Settings.Default.GnTableDataGroupCode), out (MShSheet Sheet, int GnId) tableDataSheet))
                 {
                     tableDataSheet.Sheet.ChangeCodes(GnMapping, MeasMapping);
 

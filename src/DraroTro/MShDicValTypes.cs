@@ -21,9 +21,10 @@ namespace ElveBex.DraroTro
     {
         Dictionary = MSHGnTypes.UserDictionary,
         ptTableData = MSHGnTypes.TableData,
-        ptAlign = 101,
-        ptData,
-        ptNumer
+        // виды источников загрузки табличных данных (ModelPanel2.IsTableDataLoadSource)
+        ptAlign = MSHGnTypes.DBImport,
+        ptData = MSHGnTypes.WebImport,
+        ptNumer = MSHGnTypes.FileImport
     }
 
     /// <summary>
