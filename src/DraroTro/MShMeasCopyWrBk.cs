@@ -245,11 +245,14 @@ namespace ElveBex.DraroTro
                                 : (-1, null);
                             MShArea SndArea = ActiveSheet.Sheet.Areas[SndAreaInd];
                             MShDataTable SndAreaDataTable = SndArea.ExecData.ArData;
+                            // An axis without dictionaries is one row or column of data, with no header entry
+                            // (as MShArea.SetMeasureData counts it).
+                            int SndNX = SndAreaDataTable.NDicX > 0 ? SndAreaDataTable.NElemX : 1, SndNY = SndAreaDataTable.NDicY > 0 ? SndAreaDataTable.NElemY : 1;
                             Range SndAreaDataRng = SndArea.ExecData.Rng.DataRange(Sht);
-                            (List<string[]> Data, int Nvi, string DicDVCForGroup)[,] TO = new(List<string[]> Data, int Nvi, string DicDVCForGroup)[SndAreaDataTable.NElemX, SndAreaDataTable.NElemY];
-                            for (int x = 0; x < SndAreaDataTable.NElemX; x++)
+                            (List<string[]> Data, int Nvi, string DicDVCForGroup)[,] TO = new(List<string[]> Data, int Nvi, string DicDVCForGroup)[SndNX, SndNY];
+                            for (int x = 0; x < SndNX; x++)
                             {
-                                (int, int, int, int, int) XHead = SndAreaDataTable.Data_XHead[x];
+                                (int, int, int, int, int) XHead = SndAreaDataTable.NDicX > 0 ? SndAreaDataTable.Data_XHead[x] : (-1, -1, -1, -1, -1);
                                 // A slot passes when the cell has no header entry in it (index
                                 // below 0), when it has no filter, or when its value is in the
                                 // filter. TryGetValue also stores the mapped code in Params, which
@@ -260,9 +263,9 @@ namespace ElveBex.DraroTro
                                     (XHead.Item4 < 0 || SndAddDSel[3] == null || SndAddDSel[3].TryGetValue(SndArea.AxisX.Dics[3].Selection.Status[XHead.Item4].ValCode, out Params[3])) &&
                                     (XHead.Item5 < 0 || SndAddDSel[4] == null || SndAddDSel[4].TryGetValue(SndArea.AxisX.Dics[4].Selection.Status[XHead.Item5].ValCode, out Params[4])))
                                 {
-                                    for (int y = 0; y < SndAreaDataTable.NElemY; y++)
+                                    for (int y = 0; y < SndNY; y++)
                                     {
-                                        (int, int, int, int, int) YHead = SndAreaDataTable.Data_YHead[y];
+                                        (int, int, int, int, int) YHead = SndAreaDataTable.NDicY > 0 ? SndAreaDataTable.Data_YHead[y] : (-1, -1, -1, -1, -1);
                                         if ((YHead.Item1 < 0 || SndAddDSel[5] == null || SndAddDSel[5].TryGetValue(SndArea.AxisY.Dics[0].Selection.Status[YHead.Item1].ValCode, out Params[5])) &&
                                             (YHead.Item2 < 0 || SndAddDSel[6] == null || SndAddDSel[6].TryGetValue(SndArea.AxisY.Dics[1].Selection.Status[YHead.Item2].ValCode, out Params[6])) &&
                                             (YHead.Item3 < 0 || SndAddDSel[7] == null || SndAddDSel[7].TryGetValue(SndArea.AxisY.Dics[2].Selection.Status[YHead.Item3].ValCode, out Params[7])) &&
@@ -450,7 +453,7 @@ namespace ElveBex.DraroTro
                                 }
                                 else
                                 {
-                                    for (int YInd = 0; YInd < SndAreaDataTable.NElemY; YInd++) TO[x, YInd] = (null, 0, null);
+                                    for (int YInd = 0; YInd < SndNY; YInd++) TO[x, YInd] = (null, 0, null);
                                 }
                             }
                             // These four lists are appended together, so one index addresses the
@@ -559,8 +562,8 @@ namespace ElveBex.DraroTro
 
                                 // One flag per receiver row and column, set for every target cell
                                 // the copy writes.
-                                RowsUsed = Enumerable.Repeat(false, RecArea.ExecData.ArData.NElemX).ToArray();
-                                ColumnsUsed = Enumerable.Repeat(false, RecArea.ExecData.ArData.NElemY).ToArray();
+                                RowsUsed = Enumerable.Repeat(false, RecArea.ExecData.ArData.NDicX > 0 ? RecArea.ExecData.ArData.NElemX : 1).ToArray();
+                                ColumnsUsed = Enumerable.Repeat(false, RecArea.ExecData.ArData.NDicY > 0 ? RecArea.ExecData.ArData.NElemY : 1).ToArray();
                                 AreaData = (false, RecArea, Data, RowsUsed, ColumnsUsed);
                                 RecAreasData[(ActWrkBk.GetExclWorkBook().Name, RecShtName, RecArea.ObjCode)] = AreaData;
                             }
@@ -599,8 +602,8 @@ namespace ElveBex.DraroTro
                                         // flag the values stay only in the buffered array.
                                         RecArea.ExecData.Rng.SetFormulasToDataRange(RecSht, Data, RowsUsed, ColumnsUsed, 0, false);
                                         AreaData = (true, AreaData.Area, Data, 
-                                            Enumerable.Repeat(false, RecArea.ExecData.ArData.NElemX).ToArray(), 
-                                            Enumerable.Repeat(false, RecArea.ExecData.ArData.NElemY).ToArray());
+                                            Enumerable.Repeat(false, RecArea.ExecData.ArData.NDicX > 0 ? RecArea.ExecData.ArData.NElemX : 1).ToArray(), 
+                                            Enumerable.Repeat(false, RecArea.ExecData.ArData.NDicY > 0 ? RecArea.ExecData.ArData.NElemY : 1).ToArray());
                                     }
                                     else AreaData = (false, AreaData.Area, Data, RowsUsed, ColumnsUsed);
                                 }
