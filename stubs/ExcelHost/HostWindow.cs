@@ -25,7 +25,7 @@ namespace ExcelHost
         private readonly TabControl sheetTabs = new TabControl { Dock = DockStyle.Bottom, Height = 24, Alignment = TabAlignment.Bottom };
         private readonly Panel paneHost = new Panel { Dock = DockStyle.Right, Width = 0 };
         private readonly ToolStripDropDownButton booksButton = new ToolStripDropDownButton("Книги");
-        private bool ribbonDirty, refreshPending, syncingTabs;
+        private bool ribbonDirty, refreshPending, syncingTabs, refreshing, editAsked;
 
         public HostWindow(Host host)
         {
@@ -43,11 +43,14 @@ namespace ExcelHost
             grid.CellEndEdit += (s, e) => RefreshAll();
             grid.CellClick += (s, e) => { if (e.RowIndex >= 0 && e.ColumnIndex >= 0) host.Application.RaiseSheetSelectionChange(Cell(e.RowIndex, e.ColumnIndex)); };
             grid.CellDoubleClick += (s, e) => DoubleClickCell(e.RowIndex, e.ColumnIndex);
-            grid.KeyDown += (s, e) => { if (e.KeyCode == Keys.F2 && grid.CurrentCell != null) grid.BeginEdit(true); };
+            grid.KeyDown += (s, e) => { if (e.KeyCode == Keys.F2 && grid.CurrentCell != null) EditCurrentCell(); };
+            // a cell is edited only as Excel starts it (F2, typing, a double-click no handler took): Mono's grid would start
+            // an edit on a click in the current cell, and the edit box would then take the second click of a double-click
+            grid.CellBeginEdit += (s, e) => { e.Cancel = !editAsked; editAsked = false; };
             grid.KeyPress += (s, e) =>
             {
                 if (char.IsControl(e.KeyChar) || grid.CurrentCell == null || grid.IsCurrentCellInEditMode) return;
-                grid.BeginEdit(true);
+                EditCurrentCell();
                 if (grid.EditingControl is TextBox tb) { tb.Text = e.KeyChar.ToString(); tb.SelectionStart = 1; }
                 e.Handled = true;
             };
@@ -95,7 +98,14 @@ namespace ExcelHost
             Excel.Range cell = Cell(row, col);
             if (cell == null) return;
             if (host.Application.RaiseSheetBeforeDoubleClick(cell)) RefreshAll();
-            else grid.BeginEdit(true);
+            else EditCurrentCell();
+        }
+
+        private void EditCurrentCell()
+        {
+            editAsked = true;
+            grid.BeginEdit(true);
+            editAsked = false;
         }
 
         /// <summary>Right-click: Excel raises SheetBeforeRightClick, then shows the "Cell" context menu the add-in built.</summary>
@@ -127,6 +137,15 @@ namespace ExcelHost
                 booksButton.DropDownItems.Add(new ToolStripMenuItem(wb.Name, null, (s, e) => { book.Activate(); RefreshAll(); })
                     { Checked = wb == host.Application.ActiveWorkbook });
             }
+            Excel.Workbook active = host.Application.ActiveWorkbook;
+            if (active == null) return;
+            booksButton.DropDownItems.Add(new ToolStripSeparator());
+            // File > Close: Excel asks whether to save the book, then closes it (WorkbookBeforeClose first)
+            booksButton.DropDownItems.Add(new ToolStripMenuItem("Закрыть " + active.Name, null, (s, e) =>
+            {
+                DialogResult answer = MessageBox.Show("Сохранить изменения в книге " + active.Name + "?", "Excel", MessageBoxButtons.YesNoCancel);
+                if (answer != DialogResult.Cancel) RunClick(() => active.Close(answer == DialogResult.Yes));
+            }));
         }
 
         /// <summary>Repaints after the current event (Excel events may come in the middle of the add-in's work).</summary>
@@ -137,10 +156,21 @@ namespace ExcelHost
             BeginInvoke((Action)RefreshAll);
         }
 
+        /// <summary>
+        /// Shows the active workbook and sheet. Safe to re-enter: clearing the tabs ends a cell edit, whose end runs
+        /// the refresh again inside this one; that inner run is left out (this one does it all).
+        /// </summary>
         private void RefreshAll()
         {
             refreshPending = false;
-            if (IsDisposed) return;
+            if (IsDisposed || refreshing) return;
+            refreshing = true;
+            try { RefreshWindow(); }
+            finally { refreshing = false; }
+        }
+
+        private void RefreshWindow()
+        {
             Excel.Workbook wb = host.Application.ActiveWorkbook;
             Text = "Excel (стенд) — " + (wb?.Name ?? "нет книги");
             syncingTabs = true;
@@ -154,9 +184,30 @@ namespace ExcelHost
                     if (ws == ActiveSheet) sheetTabs.SelectedTab = page;
                 }
             syncingTabs = false;
+            ShowHiddenRowsAndColumns();
             grid.Invalidate();
             BuildRibbon();
             LayoutPanes();
+        }
+
+        /// <summary>Rows and columns the add-in hides (EntireRow / EntireColumn .Hidden) are hidden in the grid, as Excel hides them.</summary>
+        private void ShowHiddenRowsAndColumns()
+        {
+            Excel.Worksheet ws = ActiveSheet;
+            for (int r = 0; r < Rows; r++)
+            {
+                bool visible = ws == null || !Equals(((Excel.Range)ws.Cells[r + 1, 1]).EntireRow.Hidden, true);
+                if (grid.Rows[r].Visible == visible) continue;
+                if (!visible && grid.CurrentCell?.RowIndex == r) grid.CurrentCell = null;
+                grid.Rows[r].Visible = visible;
+            }
+            for (int c = 0; c < Cols; c++)
+            {
+                bool visible = ws == null || !Equals(((Excel.Range)ws.Cells[1, c + 1]).EntireColumn.Hidden, true);
+                if (grid.Columns[c].Visible == visible) continue;
+                if (!visible && grid.CurrentCell?.ColumnIndex == c) grid.CurrentCell = null;
+                grid.Columns[c].Visible = visible;
+            }
         }
 
         // ---- ribbon: tabs -> groups -> buttons, toggles, menus (items read when opened), labels ----

@@ -62,12 +62,39 @@ namespace ElveBex.Tests
             foreach (Excel.Workbook wb in addIn.Application.Workbooks.Cast<Excel.Workbook>().ToList()) if (wb.FullName.Contains("ElveBexBooks_")) wb.Close(false);
         }
 
+        /// <summary>
+        /// A user dictionary REG (its tables made by the program) with hierarchy REGH: N (children N1, N2), S;
+        /// made, filled and saved as the navigator's operations do it. Returns the dictionary and the hierarchy codes.
+        /// </summary>
+        internal static (string Dic, string Hier) Regions(MSHRepository repo)
+        {
+            Properties.Settings.Default.DicTableGenerator = true;
+            MSHGeneralObjects general = repo.Model.General;
+            MShDicValue dic = general.GnValueCreate(MSHGnTypes.UserDictionary, out MShError e, Properties.Settings.Default.DictionaryCode);
+            MShDicValue hier = general.GnValueCreate(MSHGnTypes.UserHierarchy, out e, dic.ValCode);
+            foreach ((MShDicValue v, string name) in new[] { (dic, "REG"), (hier, "REGH") })
+            {
+                general.UpdateStatuses.SetUpdate(v.ValCode, MSHUpdateObject.GeneralObject);
+                Assert.Equal(0, general.GnValueEditDescription(new ZenviVoObject { ObjCode = v.ValCode, ObjName = name, ObjFullName = name, FormulaIdent = name }, out _).ErrCode);
+            }
+            Assert.True(0 == general.SaveAllGnObjectsOpn(out string err), err);
+            Assert.Equal(0, repo.Repository_ReLoad(out err));
+            dic = repo.Model.General.Values.Single(v => v.GetGnIdnt() == "REG");
+            string h = repo.Model.Dictionaries[dic.ValCode].HierList.Single().ObjCode;
+            string Val(string code, string parent, int sort) => "{'valCode':'" + code + "','valName':'" + code + "','hierarchies':{'" + h + "':{'isIncluded':true,'parentCode':" + (parent == null ? "null" : "'" + parent + "'") + ",'sortNumber':" + sort + "}}}";
+            Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditValuesOperationCode(), dic, "{'values':[" + Val("N", null, 1) + "," + Val("N1", "N", 2) + "," + Val("N2", "N", 3) + "," + Val("S", null, 4) + "]}");
+            Assert.True(0 == repo.Model.General.SaveAllGnObjectsOpn(out err), err);
+            Assert.Equal(0, repo.Repository_ReLoad(out err));
+            return (dic.ValCode, h);
+        }
+
         /// <summary>A new repository with version 1 of the model of RepositoryTests.NewSheetWithArea.</summary>
-        private MShDicValue WithVersion(string task = null, bool copy = false)
+        private MShDicValue WithVersion(string task = null, bool copy = false, bool regions = false)
         {
             TestAddIn.WithNewRepository();
             MSHRepository repo = addIn.RepositoryDev;
             Assert.Equal(0, repo.Repository_ReLoad(out string err));
+            (string reg, string regh) = regions ? Regions(repo) : (null, null);
             (MShDicValue sheet, MShDicValue area) = RepositoryTests.NewSheetWithArea(repo);
             // measures of an area, as the measures editor adds them (RepositoryTests)
             void Measures(MShDicValue a, MShDicValue sh, string book, params string[] idnts)
@@ -121,6 +148,19 @@ namespace ElveBex.Tests
                 Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetConfigureCopyProfileOperationCode(), send,
                     "{'copyProfile':{'areaCodeSender':'" + area.ValCode + "','areaCodeReceiver':'" + area2.ValCode + "','isOnLineCopy':false,'measureMappings':[{'senderMeasureCode':'" + sales + "','receiverMeasureCode':'" + sales2 + "'}]}}");
             }
+            if (regions)
+            {
+                // area AREAH on sheet SHEETH: the regions in their hierarchy down the rows (SALESH across)
+                MShDicValue sheetH = general.GnValueCreate(MSHGnTypes.Worksheet, out MShError he, sheet.GetGnParent()), areaH = general.GnValueCreate(MSHGnTypes.Area, out he, sheetH.ValCode);
+                general.UpdateStatuses.SetUpdate(areaH.ValCode, MSHUpdateObject.GeneralObject, MSHUpdateObject.AreaParameters, MSHUpdateObject.AreaDictionaries, MSHUpdateObject.Measures);
+                foreach ((MShDicValue v, string name) in new[] { (sheetH, "SHEETH"), (areaH, "AREAH") })
+                    Assert.Equal(0, general.GnValueEditDescription(new ZenviVoObject { ObjCode = v.ValCode, ObjName = name, ObjFullName = name, FormulaIdent = name }, out _).ErrCode);
+                Measures(areaH, sheetH, "BOOK", "SALESH");
+                Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetDefineAreaDictionariesOperationCode(), areaH, "{'areaDictionaries':['" + reg + "']}");
+                Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditAreaDisplayedFieldsOperationCode(), areaH, "{'dicFields':{'Item1':'" + reg + "','Item2':[{'FieldType':'CODE'}]}}");
+                Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetMoveAreaDictionaryOperationCode(), areaH, "{'areaDictionaryMove':{'Item1':false,'Item2':'" + Properties.Settings.Default.MeasuresCode + "','Item3':null}}");
+                Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditAreaSelectionOperationCode(), areaH, "{'dicSelection':{'DicCode':'" + reg + "','HierCode':'" + regh + "','Rules':[{'Action':'TO','OperationType':'HIERARCHY','HierCode':'" + regh + "'}]}}");
+            }
             Assert.True(0 == general.SaveAllGnObjectsOpn(out err), err);
             MSHVersions versions = addIn.RepositoryAdmin.Versions;
             Assert.Equal(0, versions.VersionsLoad("RUS", out err));
@@ -135,9 +175,9 @@ namespace ElveBex.Tests
         }
 
         /// <summary>The workbook BOOK_1 of version 1, created as the navigator's "Создать" creates it (job 17), active.</summary>
-        private Excel.Workbook ModelWorkbook(bool withStorage = false, string task = null, bool copy = false)
+        private Excel.Workbook ModelWorkbook(bool withStorage = false, string task = null, bool copy = false, bool regions = false)
         {
-            WithVersion(task, copy);
+            WithVersion(task, copy, regions);
             // the results storage: a SQLite file beside the repository, as the storage manager makes it
             if (withStorage) Assert.True(0 == addIn.RepositoryDev.Storage.CreateSQLiteStorageConnection(out string serr), serr);
             Assert.True(0 == addIn.RepositoryAdmin.ModelLoad("1", "RUS", out string err, true), err);
@@ -149,7 +189,7 @@ namespace ElveBex.Tests
         }
 
         /// <summary>Runs a development operation on the repository's model the way the navigator's operation manager runs it.</summary>
-        private static void Run(MSHRepository repo, string code, MShDicValue target, string input)
+        internal static void Run(MSHRepository repo, string code, MShDicValue target, string input)
         {
             var manager = new GeneralObjects.MShOperationManager(repo.registryOperations, null, repo);
             GeneralObjects.MShOperationResult r = manager.StartFromAi(code, new GeneralObjects.MShOperationTarget { ObjectType = GeneralObjects.MShGnOperationsRegistrar.GetObjectTypeKey((MSHGnTypes)target.GetGnType()), ObjectId = target.ValCode }, input);
@@ -327,6 +367,25 @@ namespace ElveBex.Tests
             Assert.StartsWith("BOOK2_1", Path.GetFileName(sent));
             var json = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(sent));
             Assert.Equal(new[] { 12.5 }, json["Item2"]["ListSndAreaData"][0].SelectTokens("$..*").Where(t => t.Type == Newtonsoft.Json.Linq.JTokenType.Float).Select(t => (double)t));
+        }
+    
+        [Fact]
+        public void Job29_DoubleClickInTheRowHeader_CollapsesAndExpandsTheHierarchy()
+        {
+            Excel.Workbook wb = ModelWorkbook(regions: true);
+            Excel.Worksheet ws = wb.Sheets["SHEETH"];
+            ws.Activate();
+            int row = Enumerable.Range(1, 9).First(r => "N".Equals(Convert.ToString(((Excel.Range)ws.Cells[r, 1]).Value2)));
+            Excel.Range n = ws.Cells[row, 1];
+            bool[] Hidden() => new[] { 1, 2, 3 }.Select(i => (bool)((Excel.Range)ws.Cells[row + i, 1]).EntireRow.Hidden).ToArray();
+            Assert.Equal(new[] { false, false, false }, Hidden());
+            // N's children N1, N2 go; S, not under N, stays
+            Assert.True(addIn.Application.RaiseSheetBeforeDoubleClick(n));
+            Assert.Equal(new[] { true, true, false }, Hidden());
+            ((Excel.Worksheet)wb.Sheets["SHEET"]).Activate();
+            ws.Activate();
+            Assert.True(addIn.Application.RaiseSheetBeforeDoubleClick(n));
+            Assert.Equal(new[] { false, false, false }, Hidden());
         }
     }
 }
