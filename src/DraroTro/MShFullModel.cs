@@ -810,14 +810,17 @@ namespace ElveBex.DraroTro
             // The version is set before loading because the load reads Model.Vers.
             SetCurVersion(Vers);
             int ret = Model.ModelLoadOpn(this, Lang, out ErrMessage, false, NeedClean);
-            // Sheets are cleared, the data table sheet is rebuilt and VerCodeLoaded is set only on
-            // a clean load that succeeded.
+            // Sheets are cleared and VerCodeLoaded is set only on a clean load that succeeded. The
+            // data table sheet is built from the stored table-data areas on every load that
+            // succeeded; a load that keeps the sheets (the development model's reload) rebuilds it.
             if (ret == MshNoErrorCode & NeedClean)
             {
                 Sheets.Clear();
                 SetDataTableSheet(false); //Добавить лист таблиц с данными юнитов описания листов
                 VerCodeLoaded = Vers.ValCode;
             }
+            else if (ret == MshNoErrorCode)
+                SetDataTableSheet(true);
             return ret;
         }
         public void SetCurVersion(int VerInd)
