@@ -26,6 +26,8 @@ namespace ExcelHost
         private readonly Panel paneHost = new Panel { Dock = DockStyle.Right, Width = 0 };
         private readonly ToolStripDropDownButton booksButton = new ToolStripDropDownButton("Книги");
         private bool ribbonDirty, refreshPending, syncingTabs, refreshing, editAsked;
+        private Excel.Worksheet shownSheet;
+        private int? shownSheets;
 
         public HostWindow(Host host)
         {
@@ -71,6 +73,16 @@ namespace ExcelHost
             app.SheetChange += (sh, target) => grid.Invalidate();
             foreach (CustomTaskPaneCollection panes in host.Factory.TaskPaneCollections) panes.Changed += (s, e) => LayoutPanes();
             Activated += (s, e) => RequestRefresh();
+            // Excel always shows the active sheet: what the add-in opens from its task pane (outside any event the host
+            // raised, often with events off) is shown once it is done
+            var watch = new Timer { Interval = 500 };
+            watch.Tick += (s, e) =>
+            {
+                if (refreshing) return;
+                if (ActiveSheet != shownSheet || host.Application.ActiveWorkbook?.Sheets.Count != shownSheets) RequestRefresh();
+                else grid.Invalidate();
+            };
+            watch.Start();
             RefreshAll();
         }
 
@@ -184,6 +196,8 @@ namespace ExcelHost
                     if (ws == ActiveSheet) sheetTabs.SelectedTab = page;
                 }
             syncingTabs = false;
+            shownSheet = ActiveSheet;
+            shownSheets = wb?.Sheets.Count;
             ShowHiddenRowsAndColumns();
             grid.Invalidate();
             BuildRibbon();
