@@ -41,7 +41,7 @@ namespace ElveBex.Tests
         private static T Find<T>(Control owner, string name) where T : Control => (T)owner.Controls.Find(name, true).Single();
 
         /// <summary>Runs act; answers its message boxes with OK and hands the dialogs it opens, in turn, to steps.</summary>
-        private static List<string> Driving(Action act, params Action<Form>[] steps)
+        internal static List<string> Driving(Action act, params Action<Form>[] steps)
         {
             var driven = new List<Form>();
             var seen = new HashSet<Form>(); // a dialog is driven from the tick after the one that saw it shown

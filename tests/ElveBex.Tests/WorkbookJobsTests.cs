@@ -351,10 +351,11 @@ namespace ElveBex.Tests
         }
     
         [Fact]
-        public void Job28_CopyTask_SendsTheDataByFileToTheClosedReceiver()
+        public void Job28_CopyTask_SendsTheDataByFileToTheClosedReceiver_WhichReceivesItWhenOpened()
         {
             Excel.Workbook book2 = ModelWorkbook(copy: true), book = addIn.Application.Workbooks["BOOK_1.xlsx"];
             Assert.Equal("BOOK2_1.xlsx", book2.Name);
+            string path2 = book2.FullName;
             book2.Close(false);
             book.Activate();
             Properties.Settings.Default.PathExchange = Path.Combine(Properties.Settings.Default.PathSpreadsheets, "EXCHANGE");
@@ -367,6 +368,11 @@ namespace ElveBex.Tests
             Assert.StartsWith("BOOK2_1", Path.GetFileName(sent));
             var json = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(sent));
             Assert.Equal(new[] { 12.5 }, json["Item2"]["ListSndAreaData"][0].SelectTokens("$..*").Where(t => t.Type == Newtonsoft.Json.Linq.JTokenType.Float).Select(t => (double)t));
+            // the receiver opened: its "Проверить поступление данных" puts the value into AREA2 (no column dictionary: one column)
+            book2 = addIn.Application.Workbooks.Open(path2);
+            Assert.EndsWith("|Получены и загружены данные 1/1 файлов", Assert.Single(Answering(DialogResult.OK,
+                () => ribbon.CopyLoadMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Проверить поступление данных").PerformClick())));
+            Assert.Equal(12.5, ((Excel.Worksheet)book2.Sheets["SHEET2"]).Cells[2, 2].Value2);
         }
     
         [Fact]

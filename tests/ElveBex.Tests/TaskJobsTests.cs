@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using ElveBex.DraroTro;
+using ElveBex.ZENVIVORepModel;
+using Xunit;
+using Excel = Microsoft.Office.Interop.Excel;
+using MSHRepository = ElveBex.DraroTro.ZENVIVORepository;
+using Ops = ElveBex.GeneralObjects.MShGnOperationsRegistrar;
+
+namespace ElveBex.Tests
+{
+    /// <summary>
+    /// Task actions and table data (jobs.md §4 C, jobs 9 and 11) from the navigator's tree menu: the field mapping and the copy
+    /// profile dialogs the operations open by name, and table data loaded from a file.
+    /// </summary>
+    [Collection("ThisAddIn")]
+    public class TaskJobsTests : IDisposable
+    {
+        private readonly ThisAddIn addIn = TestAddIn.Get();
+        private readonly string role = Properties.Settings.Default.Role;
+        private readonly Form host = new Form(); // the host docks the task pane in Excel's window
+        private readonly string csv = Path.Combine(Path.GetTempPath(), "ElveBexRates_" + Guid.NewGuid().ToString("N") + ".csv");
+        private ModelPanel2 panel;
+        private string reg;
+
+        public TaskJobsTests() => Properties.Settings.Default.Role = addIn.ClntParameters.Role = "Modeller";
+
+        public void Dispose()
+        {
+            host.Controls.Clear();
+            host.Dispose();
+            typeof(ThisAddIn).GetField("CTP2", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addIn, null);
+            Properties.Settings.Default.Role = addIn.ClntParameters.Role = role;
+            File.Delete(csv);
+        }
+
+        private static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
+        private static void Call(object o, string name) =>
+            o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, new object[] { null, EventArgs.Empty });
+
+        private MSHRepository Repo => addIn.RepositoryDev;
+
+        private MShDicValue Dev(string ident) => Repo.Model.General.Values.Single(v => v.GetGnIdnt() == ident);
+
+        private MShDicValue Measure(string idnt) => Repo.Model.Measures.Values.Single(m => m.ValName == idnt);
+
+        /// <summary>Measures of an area, as the measures editor adds them.</summary>
+        private void Measures(MShDicValue area, params string[] idnts)
+        {
+            foreach (string idnt in idnts)
+                Repo.Model.Measures.Values.Add(new MShDicValue
+                {
+                    ValCode = addIn.GetTemporySequenceForObject().ToString(), ValName = idnt, State = 1, HierLinks = new (bool, string, long)[0],
+                    AttrVals = new object[] { idnt, idnt, area.ValCode, area.GetGnParent(), "BOOK", "SHEET", idnt, "DOUBLE", 10L, null, null }
+                });
+            Repo.Model.General.UpdateStatuses.SetUpdate(area.ValCode, MSHUpdateObject.Measures);
+        }
+
+        /// <summary>Dictionary REG on the area (or table data), its values and the measures shown by their codes.</summary>
+        private void WithRegions(MShDicValue area)
+        {
+            WorkbookJobsTests.Run(Repo, Ops.GetDefineAreaDictionariesOperationCode(), area, "{'areaDictionaries':['" + reg + "']}");
+            foreach (string dic in new[] { reg, Properties.Settings.Default.MeasuresCode })
+                WorkbookJobsTests.Run(Repo, Ops.GetEditAreaDisplayedFieldsOperationCode(), area, "{'dicFields':{'Item1':'" + dic + "','Item2':[{'FieldType':'CODE'}]}}");
+        }
+
+        /// <summary>A new repository with dictionary REG and AREA (SALES, COSTS by REG) and what more makes, saved; the navigator opened from the ribbon.</summary>
+        private void Open(Action more = null)
+        {
+            TestAddIn.WithNewRepository();
+            Assert.Equal(0, Repo.Repository_ReLoad(out string err));
+            reg = WorkbookJobsTests.Regions(Repo).Dic;
+            (MShDicValue sheet, MShDicValue area) = RepositoryTests.NewSheetWithArea(Repo);
+            Measures(area, "SALES", "COSTS");
+            WithRegions(area);
+            more?.Invoke();
+            Assert.True(0 == Repo.Model.General.SaveAllGnObjectsOpn(out err), err);
+            typeof(ThisAddIn).GetField("CTP2", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addIn, null);
+            foreach (var stale in GeneralObjects.MShOperationManager.GetAllPendingOperations())
+                GeneralObjects.MShOperationManager.RemovePendingOperation(stale.ExecutionId);
+            host.Show();
+            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => Globals.Ribbons.MShRibbon.ModPanelButton.PerformClick()));
+            host.Controls.Add(panel = addIn.ModelPanel2);
+        }
+
+        /// <summary>Runs a tree menu item of the object; returns the value it created.</summary>
+        private MShDicValue Menu(MShDicValue on, string operationCode)
+        {
+            var before = Repo.Model.General.Values.ToList();
+            panel.GetType().GetMethod("ExecuteDevelopmentTreeOperationFromMenu", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(panel, new object[] { on, operationCode });
+            return Repo.Model.General.Values.Except(before).SingleOrDefault();
+        }
+
+        /// <summary>Creates an object under parent as the navigator's create operation does (what the operation manager marks: the object).</summary>
+        private MShDicValue Create(MSHGnTypes kind, MShDicValue parent)
+        {
+            MShDicValue created = Repo.Model.General.GnValueCreate(kind, out ZenviVoError e, parent.ValCode);
+            Assert.True(e.ErrCode == 0, e.ErrMessage);
+            Repo.Model.General.UpdateStatuses.SetUpdate(created.ValCode, MSHUpdateObject.GeneralObject);
+            return created;
+        }
+
+        private void SaveAllAndReload()
+        {
+            F<ToolStripButton>(panel, "DevSaveAllToolStripButton").PerformClick();
+            host.ActiveControl = null; // (Mono moves focus badly when the panel rebuilds its tabs)
+            F<ToolStripButton>(panel, "ReloadToolStripButton").PerformClick();
+        }
+
+        private MShDicValue NewAction(MSHGnTypes kind)
+        {
+            MShDicValue task = Menu(Repo.Model.General.Values.Single(v => v.ValCode == Properties.Settings.Default.TaskCode), Ops.GetCreateOperationCode(MSHGnTypes.Task));
+            return Menu(task, Ops.GetCreateOperationCode(kind));
+        }
+
+        private static void Pick(TreeView tree, MShDicValue measure) => tree.SelectedNode = tree.Nodes.Find("#MSHMeas#" + measure.ValCode, true).Single();
+
+        [Fact]
+        public void Job09_FieldsMappingDialog_MapsAMeasureAndADictionaryToFields()
+        {
+            Open();
+            MShDicValue export = NewAction(MSHGnTypes.FileExport);
+            List<string> shown = SetupJobsTests.Driving(() => Menu(export, Ops.GetConfigureExternalDataMappingOperationCode(MSHGnTypes.FileExport)), f =>
+            {
+                // the mapping dialog's own controls: the measure picked in the tree, added, its field copied from its identifier;
+                // then the area's dictionary, its field copied too (the rows' menu items)
+                MSHRepModel.TaskFieldsMapping mapping = F<MSHRepModel.TaskFieldsMapping>(f, "Mapping");
+                Pick(F<TreeView>(mapping, "MeasTreeView"), Measure("COSTS"));
+                F<Button>(mapping, "AddButton").PerformClick();
+                F<ListView>(mapping, "AreaMeasListView").Items[0].Selected = true;
+                Call(mapping, "AreaMeasCopyFld_Click");
+                F<ListView>(mapping, "TskDimsListView").Items.Cast<ListViewItem>().Single(i => i.Text == reg).Selected = true;
+                Call(mapping, "DimsCopyFld_Click");
+                ((Button)f.AcceptButton).PerformClick();
+            });
+            Assert.Empty(shown);
+            SaveAllAndReload();
+            MshTaskAction action = Repo.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.FileExport).TaskAction;
+            Assert.Equal((Dev("AREA").ValCode, "COSTS", "COSTS"), (action.AreaMeasDataMapping.Single().Item1, action.AreaMeasDataMapping.Single().Item3, action.AreaMeasDataMapping.Single().Item4));
+            Assert.Equal("REG", action.DimsMapping[reg].Item1);
+        }
+
+        [Fact]
+        public void Job09_CopyProfileDialog_PairsMeasuresAndDictionaries_ByFile()
+        {
+            Open();
+            MShDicValue copy = NewAction(MSHGnTypes.Copy);
+            List<string> shown = SetupJobsTests.Driving(() => Menu(copy, Ops.GetConfigureCopyProfileOperationCode()), f =>
+            {
+                Pick(F<TreeView>(f, "SndTreeView"), Measure("SALES"));
+                Pick(F<TreeView>(f, "RecTreeView"), Measure("COSTS"));
+                F<Button>(f, "AddButton").PerformClick();
+                F<CheckBox>(f, "OnLineCheckBox").Checked = false; // to closed receivers by exchange file
+                ((Button)f.AcceptButton).PerformClick();
+            });
+            Assert.Empty(shown);
+            SaveAllAndReload();
+            MshMeasCopy profile = Repo.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.Copy).MeasCopy;
+            Assert.Equal((Dev("AREA").ValCode, Dev("AREA").ValCode, false), (profile.AreaCodeSender, profile.AreaCodeReceiver, profile.IsOnLineCopy));
+            Assert.Equal((Measure("SALES").ValCode, Measure("COSTS").ValCode), profile.MeasSender_MeasReceiver.Single());
+            // the areas' dictionary paired with itself, untransformed
+            Assert.Equal((true, reg, reg, "0"), profile.DicSender_DicReciever.Select(d => (d.Item1, d.Item2, d.Item3, d.Item4)).Single());
+        }
+
+        [Fact]
+        public void Job11_TableData_LoadedFromACsv_IsStoredAndShownAfterAReload()
+        {
+            // table data RATES (RATE by REG) and a CSV file import under it, mapped: made by the operations the navigator runs
+            MShDicValue rates = null, file = null;
+            Open(() =>
+            {
+                rates = Create(MSHGnTypes.TableData, Repo.Model.General.Values.Single(v => v.ValCode == Properties.Settings.Default.GnTableDataGroupCode));
+                Assert.Equal(0, Repo.Model.General.GnValueEditDescription(new ZenviVoObject { ObjCode = rates.ValCode, ObjName = "Rates", ObjFullName = "Rates", FormulaIdent = "RATES" }, out _).ErrCode);
+                Measures(rates, "RATE");
+                WithRegions(rates);
+                file = Create(MSHGnTypes.FileImport, rates);
+                Assert.Equal(0, Repo.Model.General.GnValueEditDescription(new ZenviVoObject { ObjCode = file.ValCode, ObjName = "Rates file", ObjFullName = "Rates file", FormulaIdent = "RATESFILE" }, out _).ErrCode);
+                File.WriteAllLines(csv, new[] { "REGION,RATE", "N,1.5", "N1,2.25", "N2,3", "S,4.75" });
+                WorkbookJobsTests.Run(Repo, Ops.GetEditPropertiesOperationCode(MSHGnTypes.FileImport), file,
+                    "{'objectProperties':{'InFile':'" + csv.Replace("\\", "/") + "','FlDataFormat':'CSV','TxtEncoding':'utf-8'}}");
+                WorkbookJobsTests.Run(Repo, Ops.GetConfigureExternalDataMappingOperationCode(MSHGnTypes.FileImport), file,
+                    "{'mapping':{'isMeasMapping':true,'measureMappings':[{'areaCode':'" + rates.ValCode + "','measureCode':'" + Measure("RATE").ValCode +
+                    "','measureIdnt':'RATE','fieldName':'RATE'}],'dimensions':[{'dictionaryCode':'" + reg + "','fieldName':'REGION'}]}}");
+            });
+
+            // the file import under the table data offers "Загрузить табличные данные" in its tree menu
+            file = Dev(file.GetGnIdnt());
+            string load = Ops.GetLoadTableDataValuesOperationCode(MSHGnTypes.FileImport);
+            Assert.True(F<Dictionary<MSHGnTypes, List<DraroTro.MenuItemConfig>>>(panel, "SetupGnMenu")[MSHGnTypes.FileImport].Single(m => m.OperationCode == load).IsVisibleFor(file));
+            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => Menu(file, load)));
+            SaveAllAndReload();
+
+            // opened after the reload: the values read from the file, kept in the repository
+            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => Menu(Dev("RATES"), Ops.GetOpenTableDataOperationCode())));
+            Excel.Worksheet ws = addIn.Application.ActiveSheet;
+            Assert.Equal("RATES", ws.Name);
+            object[,] cells = ws.UsedRange.Value2;
+            // a row per region: its code, then its rate
+            var shown = Enumerable.Range(1, cells.GetLength(0)).ToDictionary(r => cells[r, cells.GetLength(1) - 1] as string, r => cells[r, cells.GetLength(1)]);
+            Assert.Equal(new Dictionary<string, object> { ["N"] = 1.5, ["N1"] = 2.25, ["N2"] = 3.0, ["S"] = 4.75 }, shown);
+        }
+    }
+}
