@@ -29,7 +29,6 @@ namespace ElveBex.Tests
         public VersionJobsTests()
         {
             Properties.Settings.Default.Role = addIn.ClntParameters.Role = "Modeller";
-            Properties.Settings.Default.DicTableGenerator = true;
             Properties.Settings.Default.PathSpreadsheets = addIn.ClntParameters.PathSpreadsheets = Path.Combine(Path.GetTempPath(), "ElveBexBooks_" + Guid.NewGuid().ToString("N"));
         }
 
