@@ -43,7 +43,6 @@ namespace ExcelHost
                 new Rectangle(e.RowBounds.Left, e.RowBounds.Top, grid.RowHeadersWidth - 4, e.RowBounds.Height), Color.Black, TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
             grid.CellValuePushed += (s, e) => EditCell(Cell(e.RowIndex, e.ColumnIndex), Convert.ToString(e.Value));
             grid.CellEndEdit += (s, e) => RefreshAll();
-            grid.CellClick += (s, e) => { if (e.RowIndex >= 0 && e.ColumnIndex >= 0) host.Application.RaiseSheetSelectionChange(Cell(e.RowIndex, e.ColumnIndex)); };
             grid.CellDoubleClick += (s, e) => DoubleClickCell(e.RowIndex, e.ColumnIndex);
             grid.KeyDown += (s, e) => { if (e.KeyCode == Keys.F2 && grid.CurrentCell != null) EditCurrentCell(); };
             // a cell is edited only as Excel starts it (F2, typing, a double-click no handler took): Mono's grid would start
@@ -126,7 +125,6 @@ namespace ExcelHost
             if (e.Button != MouseButtons.Right || e.RowIndex < 0 || e.ColumnIndex < 0) return;
             grid.CurrentCell = grid[e.ColumnIndex, e.RowIndex];
             Excel.Range cell = Cell(e.RowIndex, e.ColumnIndex);
-            host.Application.RaiseSheetSelectionChange(cell);
             if (host.Application.RaiseSheetBeforeRightClick(cell)) return;
             var menu = new ContextMenuStrip();
             foreach (Office.CommandBarControl c in host.Application.CommandBars["Cell"].Controls)

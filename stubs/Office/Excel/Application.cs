@@ -108,8 +108,5 @@ namespace Microsoft.Office.Interop.Excel
             if (EnableEvents) SheetBeforeRightClick?.Invoke(Target.Worksheet, Target, ref cancel);
             return cancel;
         }
-
-        /// <summary>Host: the user selected Target. The add-in handles no SheetSelectionChange, so nothing follows.</summary>
-        public void RaiseSheetSelectionChange(Range Target) { }
     }
 }
