@@ -52,13 +52,7 @@ namespace ElveBex.Tests
             {
                 Assert.Equal(0, addIn.RepositoryDev.Repository_ReLoad(out string err));
                 (MShDicValue sheet, MShDicValue area) = RepositoryTests.NewSheetWithArea(addIn.RepositoryDev);
-                // measure SALES of the area, as the measures editor adds it
-                addIn.RepositoryDev.Model.Measures.Values.Add(new MShDicValue
-                {
-                    ValCode = addIn.GetTemporySequenceForObject().ToString(), ValName = "Продажи", State = 1, HierLinks = new (bool, string, long)[0],
-                    AttrVals = new object[] { "Продажи", "Продажи, тыс.", area.ValCode, sheet.ValCode, "BOOK", "SHEET", "SALES", "DOUBLE", 10L, "тыс.", null }
-                });
-                addIn.RepositoryDev.Model.General.UpdateStatuses.SetUpdate(area.ValCode, MSHUpdateObject.Measures);
+                RepositoryTests.AddMeasure(addIn.RepositoryDev, sheet, area);
                 Assert.True(0 == addIn.RepositoryDev.Model.General.SaveAllGnObjectsOpn(out err), err);
             }
             DropPane(); // a pane another test left (maybe in another window): this test opens its own

@@ -208,6 +208,17 @@ namespace ElveBex.Tests
             return (sheet, area);
         }
 
+        /// <summary>A measure of the area on the sheet, as the measures editor adds it (MShGnOperationsRegistrar, ADD).</summary>
+        internal static void AddMeasure(MSHRepository repo, MShDicValue sheet, MShDicValue area, string name = "Продажи", string idnt = "SALES", string book = "BOOK")
+        {
+            repo.Model.Measures.Values.Add(new MShDicValue
+            {
+                ValCode = Globals.ThisAddIn.GetTemporySequenceForObject().ToString(), ValName = name, State = 1, HierLinks = new (bool, string, long)[0],
+                AttrVals = new object[] { name, name + ", тыс.", area.ValCode, sheet.ValCode, book, sheet.GetGnIdnt(), idnt, "DOUBLE", 10L, "тыс.", null }
+            });
+            repo.Model.General.UpdateStatuses.SetUpdate(area.ValCode, MSHUpdateObject.Measures);
+        }
+
         [Fact]
         public void ModelSavedByTheProgram_ReloadsTheSame()
         {
@@ -215,13 +226,7 @@ namespace ElveBex.Tests
             MSHRepository repo = addIn.RepositoryDev;
             Assert.Equal(0, repo.Repository_ReLoad(out string err));
             (MShDicValue sheet, MShDicValue area) = NewSheetWithArea(repo);
-            // a measure of the area, as the measures editor adds it (MShGnOperationsRegistrar, ADD)
-            repo.Model.Measures.Values.Add(new MShDicValue
-            {
-                ValCode = addIn.GetTemporySequenceForObject().ToString(), ValName = "Продажи", State = 1, HierLinks = new (bool, string, long)[0],
-                AttrVals = new object[] { "Продажи", "Продажи, тыс.", area.ValCode, sheet.ValCode, "BOOK", "SHEET", "SALES", "DOUBLE", 10L, "тыс.", null }
-            });
-            repo.Model.General.UpdateStatuses.SetUpdate(area.ValCode, MSHUpdateObject.Measures);
+            AddMeasure(repo, sheet, area);
 
             Assert.True(0 == repo.Model.General.SaveAllGnObjectsOpn(out err), err);
             Assert.True(long.Parse(area.ValCode) < 1000, "the repository gives saved objects their codes");

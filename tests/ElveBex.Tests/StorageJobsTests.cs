@@ -97,12 +97,7 @@ namespace ElveBex.Tests
             ZENVIVORepository repo = addIn.RepositoryDev;
             Assert.Equal(0, repo.Repository_ReLoad(out string err));
             (MShDicValue sheet, MShDicValue area) = RepositoryTests.NewSheetWithArea(repo);
-            repo.Model.Measures.Values.Add(new MShDicValue
-            {
-                ValCode = addIn.GetTemporySequenceForObject().ToString(), ValName = "Продажи", State = 1, HierLinks = new (bool, string, long)[0],
-                AttrVals = new object[] { "Продажи", "Продажи, тыс.", area.ValCode, sheet.ValCode, "BOOK", "SHEET", "SALES", "DOUBLE", 10L, "тыс.", null }
-            });
-            repo.Model.General.UpdateStatuses.SetUpdate(area.ValCode, MSHUpdateObject.Measures);
+            RepositoryTests.AddMeasure(repo, sheet, area);
             Assert.True(0 == repo.Model.General.SaveAllGnObjectsOpn(out err), err);
             foreach (var stale in GeneralObjects.MShOperationManager.GetAllPendingOperations()) // unsaved operations other tests left
                 GeneralObjects.MShOperationManager.RemovePendingOperation(stale.ExecutionId);

@@ -52,13 +52,8 @@ namespace ElveBex.Tests
         /// <summary>Measures of an area, as the measures editor adds them.</summary>
         private void Measures(MShDicValue area, params string[] idnts)
         {
-            foreach (string idnt in idnts)
-                Repo.Model.Measures.Values.Add(new MShDicValue
-                {
-                    ValCode = addIn.GetTemporySequenceForObject().ToString(), ValName = idnt, State = 1, HierLinks = new (bool, string, long)[0],
-                    AttrVals = new object[] { idnt, idnt, area.ValCode, area.GetGnParent(), "BOOK", "SHEET", idnt, "DOUBLE", 10L, null, null }
-                });
-            Repo.Model.General.UpdateStatuses.SetUpdate(area.ValCode, MSHUpdateObject.Measures);
+            MShDicValue parent = Repo.Model.General.Values.Single(v => v.ValCode == area.GetGnParent());
+            foreach (string idnt in idnts) RepositoryTests.AddMeasure(Repo, parent, area, idnt, idnt);
         }
 
         /// <summary>Dictionary REG on the area (or table data), its values and the measures shown by their codes.</summary>

@@ -97,12 +97,7 @@ namespace ElveBex.Tests
             Assert.Equal(0, addIn.RepositoryDev.Repository_ReLoad(out string err));
             MSHGeneralObjects general = addIn.RepositoryDev.Model.General;
             (MShDicValue sheet, MShDicValue area) = RepositoryTests.NewSheetWithArea(addIn.RepositoryDev);
-            addIn.RepositoryDev.Model.Measures.Values.Add(new MShDicValue
-            {
-                ValCode = addIn.GetTemporySequenceForObject().ToString(), ValName = "Продажи", State = 1, HierLinks = new (bool, string, long)[0],
-                AttrVals = new object[] { "Продажи", "Продажи, тыс.", area.ValCode, sheet.ValCode, "BOOK", "SHEET", "SALES", "DOUBLE", 10L, "тыс.", null }
-            });
-            general.UpdateStatuses.SetUpdate(area.ValCode, MSHUpdateObject.Measures);
+            RepositoryTests.AddMeasure(addIn.RepositoryDev, sheet, area);
             MShDicValue dic = general.GnValueCreate(MSHGnTypes.UserDictionary, out MShError e, Properties.Settings.Default.DictionaryCode);
             Assert.True(e.ErrCode == 0, e.ErrMessage);
             Assert.Equal(0, general.GnValueEditDescription(new ZenviVoObject { ObjCode = dic.ValCode, ObjName = "Регионы", ObjFullName = "Регионы", FormulaIdent = "REG" }, out _).ErrCode);

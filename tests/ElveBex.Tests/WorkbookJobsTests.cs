@@ -174,15 +174,9 @@ namespace ElveBex.Tests
             // measures of an area, as the measures editor adds them (RepositoryTests)
             void Measures(MShDicValue a, MShDicValue sh, string book, params string[] idnts)
             {
-                foreach (string idnt in idnts)
-                    repo.Model.Measures.Values.Add(new MShDicValue
-                    {
-                        ValCode = addIn.GetTemporySequenceForObject().ToString(), ValName = idnt, State = 1, HierLinks = new (bool, string, long)[0],
-                        AttrVals = new object[] { idnt, idnt + ", тыс.", a.ValCode, sh.ValCode, book, sh.GetGnIdnt(), idnt, "DOUBLE", 10L, "тыс.", null }
-                    });
+                foreach (string idnt in idnts) RepositoryTests.AddMeasure(repo, sh, a, idnt, idnt, book);
             }
             Measures(area, sheet, "BOOK", "SALES", "COSTS");
-            repo.Model.General.UpdateStatuses.SetUpdate(area.ValCode, MSHUpdateObject.Measures);
             // the measures shown by their codes, as the area's "displayed fields" operation sets them
             Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditAreaDisplayedFieldsOperationCode(), area, "{'dicFields':{'Item1':'" + Properties.Settings.Default.MeasuresCode + "','Item2':[{'FieldType':'CODE'}]}}");
             MSHGeneralObjects general = repo.Model.General;
