@@ -79,28 +79,39 @@ namespace ElveBex.OthForms
         /// </summary>
         private int ScenariosLoad(string DBCode, MSHProgressBar PrgsBar, (string TableName, string VersionField, string IdField, string NameField, string DeletedField) ScenTable, out string ErrMessage)
         {
-            int ErrCode;
             List<string> Fields = new List<string> { ScenTable.IdField, ScenTable.NameField };
             if (ScenTable.VersionField != null) Fields.Add(ScenTable.VersionField);
             if (ScenTable.DeletedField != null) Fields.Add(ScenTable.DeletedField);
             string SQL = "select " + string.Join(", ", Fields) + " from " + ScenTable.TableName;
 
+            return OnDB(DBCode, PrgsBar, (out string Err) =>
+            {
+                int Code = Globals.ThisAddIn.ExternalDB.GetSqlTableSet(DBCode, SQL, ScenTable.TableName, out DataSet ResDataSet, out Err);
+                if (Code == 0 && ResDataSet != null && ResDataSet.Tables.Count > 0)
+                {
+                    foreach (DataRow Row in ResDataSet.Tables[0].Rows)
+                    {
+                        if (ScenTable.DeletedField != null && IsDeleted(Row[ScenTable.DeletedField])) continue;
+                        if (Row[ScenTable.IdField] == DBNull.Value) continue;
+                        Scenarios.Add((ScenTable.VersionField != null ? Convert.ToString(Row[ScenTable.VersionField]) : null,
+                                       Convert.ToInt32(Row[ScenTable.IdField]),
+                                       Convert.ToString(Row[ScenTable.NameField])));
+                    }
+                }
+                return Code;
+            }, out ErrMessage);
+        }
+
+        private delegate int DBWork(out string ErrMessage);
+
+        /// <summary>Does Work on the connection DBCode: opened for it and closed after when it was not open.</summary>
+        private static int OnDB(string DBCode, MSHProgressBar PrgsBar, DBWork Work, out string ErrMessage)
+        {
             bool WasOpen = Globals.ThisAddIn.ExternalDB.IsOpen(DBCode);
-            if (!WasOpen && Globals.ThisAddIn.ExternalDB.OpenDB(DBCode, PrgsBar, out ErrCode, out ErrMessage) == null)
+            if (!WasOpen && Globals.ThisAddIn.ExternalDB.OpenDB(DBCode, PrgsBar, out int ErrCode, out ErrMessage) == null)
                 return ErrCode != 0 ? ErrCode : 9048;
 
-            ErrCode = Globals.ThisAddIn.ExternalDB.GetSqlTableSet(DBCode, SQL, ScenTable.TableName, out DataSet ResDataSet, out ErrMessage);
-            if (ErrCode == 0 && ResDataSet != null && ResDataSet.Tables.Count > 0)
-            {
-                foreach (DataRow Row in ResDataSet.Tables[0].Rows)
-                {
-                    if (ScenTable.DeletedField != null && IsDeleted(Row[ScenTable.DeletedField])) continue;
-                    if (Row[ScenTable.IdField] == DBNull.Value) continue;
-                    Scenarios.Add((ScenTable.VersionField != null ? Convert.ToString(Row[ScenTable.VersionField]) : null,
-                                   Convert.ToInt32(Row[ScenTable.IdField]),
-                                   Convert.ToString(Row[ScenTable.NameField])));
-                }
-            }
+            ErrCode = Work(out ErrMessage);
             if (!WasOpen)
             {
                 int CloseErr = Globals.ThisAddIn.ExternalDB.CloseDB(DBCode, ref ErrMessage);
@@ -132,20 +143,8 @@ namespace ElveBex.OthForms
             if (ScenTable.VersionField != null) Fields.Add((ScenTable.VersionField, "INTEGER", Convert.ToInt32(Vers.ValCode)));
             if (ScenTable.DeletedField != null) Fields.Add((ScenTable.DeletedField, "INTEGER", 0));
 
-            string ErrMessage = null;
-            int ErrCode = 0;
             object Id = null;
-            bool WasOpen = Globals.ThisAddIn.ExternalDB.IsOpen(DBCode);
-            if (!WasOpen && Globals.ThisAddIn.ExternalDB.OpenDB(DBCode, PrgsBar, out ErrCode, out ErrMessage) == null && ErrCode == 0) ErrCode = 9048;
-            if (ErrCode == 0)
-            {
-                ErrCode = Globals.ThisAddIn.ExternalDB.InsertRowReturnValue(DBCode, ScenTable.TableName, Fields, out Id, out ErrMessage);
-                if (!WasOpen)
-                {
-                    int CloseErr = Globals.ThisAddIn.ExternalDB.CloseDB(DBCode, ref ErrMessage);
-                    ErrCode = ErrCode != 0 ? ErrCode : CloseErr;
-                }
-            }
+            int ErrCode = OnDB(DBCode, PrgsBar, (out string Err) => Globals.ThisAddIn.ExternalDB.InsertRowReturnValue(DBCode, ScenTable.TableName, Fields, out Id, out Err), out string ErrMessage);
             if (ErrCode != 0 || Id == null)
             {
                 MShMessage.MShError(ErrCode != 0 ? ErrCode : 1100, ErrMessage ?? "Сценарий не добавлен", "ERROR");
