@@ -228,7 +228,7 @@ namespace ElveBex.Tests
                     Assert.True(key.Width > 0, "the key variable box has no width");
                     Assert.Equal("ELVEBEX_AI_API_KEY", key.Text);
                     key.Text = "";
-                    Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () =>
+                    Assert.Empty(TestAddIn.Driving(DialogResult.OK, () =>
                     {
                         ((Button)setup.Controls.Find("save", true).Single()).PerformClick();
                         WaitUntil(() => setup.DialogResult == DialogResult.OK);
@@ -327,7 +327,7 @@ namespace ElveBex.Tests
                 });
                 AIPanelHistoryEntry entry = null;
                 // the program shows the executed operations in its plan form at the end: the user closes it
-                List<string> shown = WorkbookJobsTests.Answering(DialogResult.OK, () => entry = Ask(addIn, "Создай книгу «План»", script), true);
+                List<string> shown = TestAddIn.Driving(DialogResult.OK, () => entry = Ask(addIn, "Создай книгу «План»", script));
                 Assert.True(entry.State == AIRequestState.Completed, entry.State + ": " + entry.ErrorText);
                 Assert.Equal(new[] { "window AIOperationPlanForm" }, shown);
                 var tree = (DraroTro.GnTreeView2)addIn.ModelPanel2.Controls.Find("DevelopmentGnTreeView", true).Single();

@@ -35,23 +35,11 @@ namespace ElveBex.Tests
             }
         }
 
-        /// <summary>Clicks the button and reads the modal form it opens from that form's own modal loop (a timer ticks there), then closes it.</summary>
-        private static string ReadModal<T>(Microsoft.Office.Tools.Ribbon.RibbonButton button, Func<T, string> read) where T : Form
+        /// <summary>Clicks the button and reads the modal form it opens, then closes it.</summary>
+        private static string ReadModal(Microsoft.Office.Tools.Ribbon.RibbonButton button, Func<Form, string> read)
         {
             string text = null;
-            using (var timer = new Timer { Interval = 30 })
-            {
-                timer.Tick += (s, e) =>
-                {
-                    T form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
-                    if (form == null) return;
-                    timer.Stop();
-                    text = read(form);
-                    form.Close();
-                };
-                timer.Start();
-                button.PerformClick();
-            }
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => button.PerformClick(), f => { text = read(f); f.Close(); }));
             return text;
         }
 
@@ -62,7 +50,7 @@ namespace ElveBex.Tests
             MShMessage.InformationToLog("проверка журнала операций");
             NLog.LogManager.Flush();
             int divider = 0;
-            string shown = ReadModal<LogsForm>(Globals.Ribbons.MShRibbon.LogsButton, logs =>
+            string shown = ReadModal(Globals.Ribbons.MShRibbon.LogsButton, logs =>
             {
                 divider = ((SplitContainer)logs.Controls.Find("LogsSplitContainer", true).Single()).SplitterDistance;
                 ((ListBox)logs.Controls.Find("FilesListBox", true).Single()).SelectedItem = "Operations.log";
@@ -76,7 +64,7 @@ namespace ElveBex.Tests
         public void InfoButton_ShowsTheWorkplaceTheAddInRunsWith()
         {
             ThisAddIn addIn = TestAddIn.WithNewRepository();
-            string shown = ReadModal<InfoForm>(Globals.Ribbons.MShRibbon.InfoButton, info => info.Controls.Find("InfoTextBox", true).Single().Text);
+            string shown = ReadModal(Globals.Ribbons.MShRibbon.InfoButton, info => info.Controls.Find("InfoTextBox", true).Single().Text);
             Assert.Contains("Файл репозитория: " + addIn.ClntParameters.RepositoryFile, shown);
             Assert.Contains("Каталог журналов: " + addIn.ClntParameters.PathLog, shown);
         }

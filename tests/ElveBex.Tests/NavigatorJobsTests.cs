@@ -28,15 +28,8 @@ namespace ElveBex.Tests
         {
             host.Controls.Clear();
             host.Dispose();
-            DropPane();
+            TestAddIn.ResetTaskPanes(addIn);
             Properties.Settings.Default.Role = addIn.ClntParameters.Role = role;
-        }
-
-        /// <summary>Forgets the navigator pane as closing the workbook of its window does (ThisAddIn.Application_WorkbookBeforeClose).</summary>
-        private void DropPane()
-        {
-            typeof(ThisAddIn).GetField("CTP2", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addIn, null);
-            typeof(ThisAddIn).GetField("CTPWndHwnd2", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addIn, -1);
         }
 
         private static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
@@ -55,12 +48,11 @@ namespace ElveBex.Tests
                 RepositoryTests.AddMeasure(addIn.RepositoryDev, sheet, area);
                 Assert.True(0 == addIn.RepositoryDev.Model.General.SaveAllGnObjectsOpn(out err), err);
             }
-            DropPane(); // a pane another test left (maybe in another window): this test opens its own
-            foreach (var stale in GeneralObjects.MShOperationManager.GetAllPendingOperations()) // unsaved operations other tests left
-                GeneralObjects.MShOperationManager.RemovePendingOperation(stale.ExecutionId);
+            TestAddIn.ResetTaskPanes(addIn); // a pane another test left (maybe in another window): this test opens its own
+            TestAddIn.PurgePendingOperations();
             host.Controls.Add(outside);
             host.Show();
-            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => Globals.Ribbons.MShRibbon.ModPanelButton.PerformClick()));
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Globals.Ribbons.MShRibbon.ModPanelButton.PerformClick()));
             Host(panel = addIn.ModelPanel2);
             return panel;
         }
@@ -134,13 +126,7 @@ namespace ElveBex.Tests
             Assert.Contains(Tree.AllNodes(Tree.Nodes), n => ((MShDicValue)n.Tag)?.ValCode == book.ValCode);
         }
 
-        /// <summary>Runs a tree menu item of the object (the handler its menu item calls); returns the value it created.</summary>
-        private MShDicValue Menu(MShDicValue on, string operationCode)
-        {
-            var before = addIn.RepositoryDev.Model.General.Values.ToList();
-            Call(panel, "ExecuteDevelopmentTreeOperationFromMenu", on, operationCode);
-            return addIn.RepositoryDev.Model.General.Values.Except(before).SingleOrDefault();
-        }
+        private MShDicValue Menu(MShDicValue on, string operationCode) => TestAddIn.CallTreeMenu(panel, on, operationCode);
 
         /// <summary>Names of the properties a property grid shows.</summary>
         private static List<string> GridNames(PropertyGrid grid)
@@ -211,7 +197,7 @@ namespace ElveBex.Tests
 
             FlowLayoutPanel labels = F<FlowLayoutPanel>(panel, "taskOperationsFlowLayoutPanel");
             Label label = labels.Controls.OfType<Label>().Single();
-            List<string> shown = WorkbookJobsTests.Answering(DialogResult.OK, () => Call(panel, "ManagementTaskLabel_Click", label, EventArgs.Empty));
+            List<string> shown = TestAddIn.Driving(DialogResult.OK, () => Call(panel, "ManagementTaskLabel_Click", label, EventArgs.Empty));
             Assert.StartsWith("Информация|Задание выполнено", Assert.Single(shown));
             Assert.Equal("[]", System.IO.File.ReadAllText(file)); // the export action ran; no workbook of the version is open, so no rows
             System.IO.File.Delete(file);
@@ -281,7 +267,7 @@ namespace ElveBex.Tests
             Assert.Contains(property, GridNames(grid));
             GridSet(grid, property, value);
             Call(editor, "DictionaryPropertyGrid_PropertyValueChanged", grid, null);
-            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => { Click("DevEditSaveToolStripButton"); Click("ReloadToolStripButton"); }));
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => { Click("DevEditSaveToolStripButton"); Click("ReloadToolStripButton"); }));
             dic = addIn.RepositoryDev.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.UserDictionary);
             Assert.True(long.Parse(dic.ValCode) > 0);
             return dic;
@@ -293,7 +279,7 @@ namespace ElveBex.Tests
             Open(false);
             MShDicValue dic = SavedDictionary("IsManageFileVisible", true);
             Assert.True(addIn.RepositoryDev.Model.Dictionaries[dic.ValCode].IsManageFileVisible);
-            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => Select(dic.ValCode))); // shown again without an error
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Select(dic.ValCode))); // shown again without an error
         }
 
         /// <summary>Version "План 2027" made with the management toolbar; the messages it showed, answered with answer.</summary>
@@ -302,7 +288,7 @@ namespace ElveBex.Tests
             F<TabControl>(panel, "ModelPanelTabControl").SelectedTab = F<TabPage>(panel, "ManagmentTabPage");
             Click("NewVersionToolStripButton");
             F<TextBox>(panel, "VersionNameTextBox").Text = "План 2027";
-            return WorkbookJobsTests.Answering(answer, () => Click("NewVersionToolStripButton"));
+            return TestAddIn.Driving(answer, () => Click("NewVersionToolStripButton"));
         }
 
         [Fact]
@@ -312,7 +298,7 @@ namespace ElveBex.Tests
             Assert.True(0 == addIn.RepositoryDev.Storage.CreateSQLiteStorageConnection(out string err), err);
             Assert.Equal(new[] { "Подтверждение|Записать элементы справочников версии 'План 2027' в хранилище?" }, NewVersion(DialogResult.No));
 
-            List<string> shown = WorkbookJobsTests.Answering(DialogResult.Yes, () => Click("SaveDictionariesToStorageToolStripButton"));
+            List<string> shown = TestAddIn.Driving(DialogResult.Yes, () => Click("SaveDictionariesToStorageToolStripButton"));
             Assert.Equal(new[] { "Подтверждение|Записать элементы справочников версии 'План 2027' в хранилище?",
                 "Хранилище результатов|Элементы справочников выбранной версии записаны в хранилище." }, shown);
             string file = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(addIn.ClntParameters.RepositoryFile),
@@ -347,31 +333,9 @@ namespace ElveBex.Tests
             Assert.Equal("area", addIn.RepositoryAdmin.Model.General.Values.Single(v => v.GetGnIdnt() == "AREA").ValName);
 
             // "Обновление модели версии"
-            List<string> shown = WorkbookJobsTests.Answering(DialogResult.Yes, () => Click("RefreshModelToolStripButton"));
+            List<string> shown = TestAddIn.Driving(DialogResult.Yes, () => Click("RefreshModelToolStripButton"));
             Assert.Equal(new[] { "Подтверждение|Обновить описание модели в версии 'План 2027'?" }, shown);
             Assert.Equal("area2", addIn.RepositoryAdmin.Model.General.Values.Single(v => v.GetGnIdnt() == "AREA").ValName);
-        }
-
-        /// <summary>Runs act; when it shows the modal window T, inside(window) does the person's part there.</summary>
-        private static void InModal<T>(Action act, Action<T> inside, string text = null) where T : Form
-        {
-            Exception failed = null;
-            bool shown = false;
-            var timer = new Timer { Interval = 50 };
-            timer.Tick += (s, e) =>
-            {
-                T window = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && f.Modal && (text == null || f.Text == text));
-                if (window == null) return;
-                timer.Stop();
-                shown = true;
-                try { inside(window); }
-                catch (Exception ex) { failed = ex; window.DialogResult = DialogResult.Cancel; }
-            };
-            timer.Start();
-            try { act(); }
-            finally { timer.Dispose(); }
-            Assert.True(shown, typeof(T).Name + " was not shown");
-            if (failed != null) throw new Xunit.Sdk.XunitException(failed.ToString());
         }
 
         /// <summary>
@@ -409,12 +373,12 @@ namespace ElveBex.Tests
         public void Job07_MeasureTypedInTheAreaMeasuresEditor_IsSaved()
         {
             Open();
-            InModal<ZENVIVONavigator.GnArea.MeasValueEditor>(() => Menu(Dev("AREA"), GeneralObjects.MShGnOperationsRegistrar.GetEditAreaMeasuresOperationCode()), editor =>
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Menu(Dev("AREA"), GeneralObjects.MShGnOperationsRegistrar.GetEditAreaMeasuresOperationCode()), editor =>
             {
                 TypeRow(F<ElveBex.Dictionary.DicValuesTable2>(editor, "MeasDicValuesTable2"),
                     ("ATTR_ShName", "Затраты"), ("ATTR_MeasureIdnt", "COSTS"), ("ATTR_MeasType", "DOUBLE"), ("ATTR_SortNum", "20"));
                 F<Button>(editor, "EnterButton").PerformClick();
-            });
+            }));
             Click("DevSaveAllToolStripButton");
             Assert.Equal("Затраты", Stored("select ShtFldAttrShName from MSHShtFieldsLD where VrCode = 0 and ShtFieldFrmlIdnt = 'COSTS'"));
         }
@@ -428,12 +392,12 @@ namespace ElveBex.Tests
             Describe(dic, "Регионы", ""); // its identifier and tables are named after it
             Menu(dic, MShGnOperationsRegistrarCode(MSHGnTypes.DicAttribute)); // the values' name
             Menu(dic, MShGnOperationsRegistrarCode(MSHGnTypes.UserHierarchy));
-            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => Click("DevSaveAllToolStripButton")));
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Click("DevSaveAllToolStripButton")));
             dic = Dev(dic.GetGnIdnt());
             MShDicValue attribute = addIn.RepositoryDev.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.DicAttribute);
             string name = "ATTR_" + attribute.ValCode, parent = "HIER_" + addIn.RepositoryDev.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.UserHierarchy).ValCode;
 
-            InModal<MSHNavigator.GnDictionary.DicDVValuesEditor>(() => Menu(dic, GeneralObjects.MShGnOperationsRegistrar.GetEditValuesOperationCode()), editor =>
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Menu(dic, GeneralObjects.MShGnOperationsRegistrar.GetEditValuesOperationCode()), editor =>
             {
                 foreach (Button button in new[] { F<Button>(editor, "OkButton"), F<Button>(editor, "CancelButton2") }) // inside the window
                     Assert.True(editor.ClientRectangle.Contains(editor.RectangleToClient(button.Parent.RectangleToScreen(button.Bounds))), button.Text);
@@ -441,7 +405,7 @@ namespace ElveBex.Tests
                 TypeRow(grid, ("CodeDV", "N"), (name, "Север"));
                 TypeRow(grid, ("CodeDV", "N1"), (name, "Мурманск"), (parent, "N"));
                 F<Button>(editor, "OkButton").PerformClick();
-            });
+            }));
             Click("DevSaveAllToolStripButton");
             Click("ReloadToolStripButton");
 
@@ -483,13 +447,14 @@ namespace ElveBex.Tests
 
         /// <summary>The area's dictionaries chosen in the define-dictionaries dialog of the area's menu.</summary>
         private void DefineAreaDictionaries(params string[] dictionaryCodes) =>
-            InModal<Form>(() => Assert.Equal(new[] { "Подтверждение операции|Вы уверены в необходимости изменения состава справочников" },
-                WorkbookJobsTests.Answering(DialogResult.Yes, () => Menu(Dev("AREA"), GeneralObjects.MShGnOperationsRegistrar.GetDefineAreaDictionariesOperationCode()))), dialog =>
+            Assert.Equal(new[] { "Подтверждение операции|Вы уверены в необходимости изменения состава справочников" },
+                TestAddIn.Driving(DialogResult.Yes, () => Menu(Dev("AREA"), GeneralObjects.MShGnOperationsRegistrar.GetDefineAreaDictionariesOperationCode()), dialog =>
             {
+                Assert.Equal("Определение справочников", dialog.Text);
                 CheckedListBox list = dialog.Controls.OfType<CheckedListBox>().Single();
                 for (int i = 0; i < list.Items.Count; i++) list.SetItemChecked(i, dictionaryCodes.Any(c => ((string)list.Items[i]).EndsWith("(" + c + ")")));
                 dialog.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
-            }, "Определение справочников");
+            }));
 
         [Fact]
         public void Job07_AreaDictionaries_WithANewDictionary_AfterTheSheetIsRenamed_AreSavedByTheirCodes()
@@ -499,7 +464,7 @@ namespace ElveBex.Tests
             Click("DevAddDictionaryToolStripButton"); // a new dictionary, saved together with the area
             MShDicValue dic = addIn.RepositoryDev.Model.General.Values.Last();
             DefineAreaDictionaries(dic.ValCode);
-            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => Click("DevSaveAllToolStripButton")));
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Click("DevSaveAllToolStripButton")));
 
             dic = addIn.RepositoryDev.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.UserDictionary);
             Click("ReloadToolStripButton");
@@ -513,12 +478,12 @@ namespace ElveBex.Tests
             Click("DevAddDictionaryToolStripButton");
             Click("DevSaveAllToolStripButton");
             MShDicValue dic = addIn.RepositoryDev.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.UserDictionary);
-            void SavedSelection(string operationCode, string name) => InModal<SelectorElem.SavedSelectionForm>(() => Menu(dic, operationCode), form =>
+            void SavedSelection(string operationCode, string name) => Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Menu(dic, operationCode), form =>
             {
                 F<TextBox>(form, "IdentificatorTextBox").Text = "ALL";
                 F<TextBox>(form, "NameTextBox").Text = name;
                 F<Button>(form, "EnterButton").PerformClick();
-            });
+            }));
             SavedSelection(GeneralObjects.MShGnOperationsRegistrar.GetAddSavedSelectionOperationCode(), "Все");
             Click("DevSaveAllToolStripButton");
             Select(dic.ValCode);
@@ -526,7 +491,7 @@ namespace ElveBex.Tests
             SavedSelection(GeneralObjects.MShGnOperationsRegistrar.GetEditSavedSelectionOperationCode(), "Все значения");
             Assert.Equal("Все значения", addIn.RepositoryDev.Model.Dictionaries[dic.ValCode].SavedSelection.Single().ObjName);
 
-            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => Click("DevUndoOperationToolStripButton")));
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Click("DevUndoOperationToolStripButton")));
             Assert.Equal("Все", addIn.RepositoryDev.Model.Dictionaries[dic.ValCode].SavedSelection.Single().ObjName);
         }
     }

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using ElveBex.DraroTro;
 using Microsoft.Office.Tools.Excel;
 using Xunit;
@@ -41,7 +43,7 @@ namespace ElveBex.Tests
                     addIn.RunInitializeDataBindings();
                     new MShRibbon();
                     addIn.RunFinishInitialization();
-                    started = Properties.Settings.Default.Properties.Cast<System.Configuration.SettingsProperty>().ToDictionary(p => p.Name, p => Properties.Settings.Default[p.Name]);
+                    started = SnapshotSettings();
                     connections = JsonConvert.SerializeObject(addIn.ClntParameters.DBConParameters);
                 }
                 else if (resetDue) Reset(Globals.ThisAddIn);
@@ -64,10 +66,9 @@ namespace ElveBex.Tests
         {
             Excel.Application app = addIn.Application;
             app.EnableEvents = true; // a job stopped by a failure between ExcelReactionOff and ExcelReactionOn
-            WorkbookJobsTests.Answering(System.Windows.Forms.DialogResult.No, () =>
+            Driving(DialogResult.No, () =>
             {
-                foreach (GeneralObjects.MShExecutedOperation op in GeneralObjects.MShOperationManager.GetAllPendingOperations())
-                    GeneralObjects.MShOperationManager.RemovePendingOperation(op.ExecutionId);
+                PurgePendingOperations();
                 if (Globals.Ribbons.MShRibbon.AIToggleButton.Checked) Globals.Ribbons.MShRibbon.AIToggleButton.PerformClick();
                 foreach (var s in started) if (!Equals(Properties.Settings.Default[s.Key], s.Value)) Properties.Settings.Default[s.Key] = s.Value;
                 addIn.ClntParameters.DBConParameters = (dynamic)JsonConvert.DeserializeObject(connections, addIn.ClntParameters.DBConParameters.GetType());
@@ -78,12 +79,10 @@ namespace ElveBex.Tests
                     wb.Close(false);
                 }
                 app.Workbooks.Add();
-            }, true);
+            });
             // the panes of the closed windows go with them (Excel drops a window's task panes)
             foreach (Microsoft.Office.Tools.CustomTaskPane pane in addIn.CustomTaskPanes.Where(p => p.Control is ZENVIVORepModel.ModelPanel2)) addIn.CustomTaskPanes.Remove(pane);
-            typeof(ThisAddIn).GetField("CTP2", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(addIn, null);
-            typeof(ThisAddIn).GetField("CTPWndHwnd2", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(addIn, -1);
-            addIn.ModelPanel2 = null;
+            ResetTaskPanes(addIn);
             string err = null;
             foreach (string code in addIn.ExternalDB.DBConnections.Keys.ToList()) addIn.ExternalDB.CloseDB(code, ref err);
         }
@@ -93,28 +92,28 @@ namespace ElveBex.Tests
         internal sealed class CleanStartAttribute : Xunit.Sdk.BeforeAfterTestAttribute
         {
             private static readonly List<string> closed = new List<string>();
-            private static readonly Dictionary<System.Windows.Forms.Form, DateTime> seen = new Dictionary<System.Windows.Forms.Form, DateTime>();
+            private static readonly Dictionary<Form, DateTime> seen = new Dictionary<Form, DateTime>();
             // a modal window no test answers within 15 s is cancelled and noted, and the test fails
             private static readonly System.Threading.Timer watchdog = new System.Threading.Timer(_ =>
             {
                 lock (closed)
                     try
                     {
-                        foreach (System.Windows.Forms.Form f in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(f => f.Modal && f.Visible).ToList())
+                        foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToList())
                         {
                             if (!seen.ContainsKey(f)) seen[f] = DateTime.Now;
                             else if (DateTime.Now - seen[f] > TimeSpan.FromSeconds(15) && seen[f] != DateTime.MaxValue)
                             {
                                 seen[f] = DateTime.MaxValue;
-                                closed.Add(f.GetType().Name + " '" + f.Text + "' " + f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(f));
-                                f.BeginInvoke((Action)(() => f.DialogResult = System.Windows.Forms.DialogResult.Cancel));
+                                closed.Add(f.GetType().Name + " '" + f.Text + "' " + f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f));
+                                f.BeginInvoke((Action)(() => f.DialogResult = DialogResult.Cancel));
                             }
                         }
                     }
                     catch (InvalidOperationException) { } // the forms changed meanwhile: next time
             }, null, 1000, 1000);
 
-            public override void After(System.Reflection.MethodInfo methodUnderTest)
+            public override void After(MethodInfo methodUnderTest)
             {
                 resetDue = true;
                 lock (closed)
@@ -125,6 +124,104 @@ namespace ElveBex.Tests
                     Assert.True(left.Length == 0, "unanswered modal windows, closed after 15 s: " + left);
                 }
             }
+        }
+
+        /// <summary>
+        /// Runs act as a user answers the modal windows it opens: a message box with answer (noted "caption|text"); the other
+        /// windows, in turn, by steps (each from the tick after it shows, outside the tick, so that what a step opens is answered
+        /// too); windows beyond the steps cancelled (noted "window Type"). Returns the notes; a step's failure cancels its window
+        /// and is thrown after act; every step must have had its window.
+        /// </summary>
+        public static List<string> Driving(DialogResult answer, Action act, params Action<Form>[] steps)
+        {
+            var shown = new List<string>();
+            HashSet<Form> seen = new HashSet<Form>(), handled = new HashSet<Form>();
+            int driven = 0;
+            Exception failed = null;
+            var timer = new Timer { Interval = 30 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToList())
+                    if (f.GetType().Name == "MessageBoxForm")
+                    {
+                        shown.Add(f.Text + "|" + f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f));
+                        f.DialogResult = answer;
+                    }
+                    else if (!seen.Add(f) && handled.Add(f))
+                    {
+                        if (driven == steps.Length) { shown.Add("window " + f.GetType().Name); f.DialogResult = DialogResult.Cancel; continue; }
+                        Action<Form> step = steps[driven++];
+                        f.BeginInvoke((Action)(() =>
+                        {
+                            try { step(f); }
+                            catch (Exception ex) { failed = failed ?? ex; f.DialogResult = DialogResult.Cancel; }
+                        }));
+                    }
+            };
+            timer.Start();
+            try { act(); }
+            finally { timer.Dispose(); }
+            if (failed != null) throw new Exception("a step failed", failed);
+            Assert.True(driven == steps.Length, "windows driven: " + driven + " of " + steps.Length);
+            return shown;
+        }
+
+        /// <summary>Runs a development operation on the repository's model the way the navigator's operation manager runs it.</summary>
+        public static void Run(MSHRepository repo, string code, MShDicValue target, string input)
+        {
+            var manager = new GeneralObjects.MShOperationManager(repo.registryOperations, null, repo);
+            GeneralObjects.MShOperationResult r = manager.StartFromAi(code, new GeneralObjects.MShOperationTarget { ObjectType = GeneralObjects.MShGnOperationsRegistrar.GetObjectTypeKey((MSHGnTypes)target.GetGnType()), ObjectId = target.ValCode }, input);
+            Assert.True(r.Success, code + ": " + r.ErrorText);
+        }
+
+        /// <summary>Forgets the navigator pane as closing the workbook of its window does: the ribbon's button opens a new one.</summary>
+        public static void ResetTaskPanes(ThisAddIn addIn)
+        {
+            typeof(ThisAddIn).GetField("CTP2", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addIn, null);
+            typeof(ThisAddIn).GetField("CTPWndHwnd2", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addIn, -1);
+            addIn.ModelPanel2 = null;
+        }
+
+        /// <summary>Runs the object's item of the navigator's tree menu (the handler its menu item calls); returns the object it created, if any.</summary>
+        public static MShDicValue CallTreeMenu(ZENVIVORepModel.ModelPanel2 panel, MShDicValue on, string operationCode)
+        {
+            var before = Globals.ThisAddIn.RepositoryDev.Model.General.Values.ToList();
+            panel.GetType().GetMethod("ExecuteDevelopmentTreeOperationFromMenu", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(panel, new object[] { on, operationCode });
+            return Globals.ThisAddIn.RepositoryDev.Model.General.Values.Except(before).SingleOrDefault();
+        }
+
+        /// <summary>Drops the unsaved operations earlier tests left.</summary>
+        public static void PurgePendingOperations()
+        {
+            foreach (GeneralObjects.MShExecutedOperation op in GeneralObjects.MShOperationManager.GetAllPendingOperations())
+                GeneralObjects.MShOperationManager.RemovePendingOperation(op.ExecutionId);
+        }
+
+        public static Dictionary<string, object> SnapshotSettings() =>
+            Properties.Settings.Default.Properties.Cast<System.Configuration.SettingsProperty>().ToDictionary(p => p.Name, p => Properties.Settings.Default[p.Name]);
+
+        /// <summary>The jobs save the settings: the snapshot put back, saved and read into the client parameters.</summary>
+        public static void RestoreSettings(Dictionary<string, object> settings)
+        {
+            foreach (var s in settings) Properties.Settings.Default[s.Key] = s.Value;
+            Properties.Settings.Default.Save();
+            Globals.ThisAddIn.ClntParameters.ZenviVoParametersInit();
+        }
+
+        /// <summary>
+        /// The PostgreSQL of the storage tests (.ci/run sets ELVEBEX_PG; else the database the README's "Storage" makes) with its
+        /// schema elvebex_test made anew; returns the connection string into that schema.
+        /// </summary>
+        public static string ResetPgSchema()
+        {
+            string pg = Environment.GetEnvironmentVariable("ELVEBEX_PG") ?? "Host=127.0.0.1;Port=5432;Database=elvebex;Username=elvebex;Password=elvebex";
+            using (var con = new Npgsql.NpgsqlConnection(pg))
+            using (var cmd = new Npgsql.NpgsqlCommand("DROP SCHEMA IF EXISTS elvebex_test CASCADE; CREATE SCHEMA elvebex_test", con))
+            {
+                con.Open();
+                cmd.ExecuteNonQuery();
+            }
+            return pg + ";Search Path=elvebex_test";
         }
 
         public static string RepoRoot()

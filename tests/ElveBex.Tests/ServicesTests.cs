@@ -10,7 +10,6 @@ using System.Threading;
 using ElveBex.DraroTro;
 using ElveBex.Manuals;
 using Newtonsoft.Json.Linq;
-using Npgsql;
 using Xunit;
 using MSHRepository = ElveBex.DraroTro.ZENVIVORepository;
 
@@ -123,22 +122,13 @@ namespace ElveBex.Tests
             }
         }
 
-        /// <summary>The PostgreSQL of the storage tests: .ci/run sets ELVEBEX_PG; else the database the README's "Storage" makes.</summary>
-        internal static readonly string Pg = Environment.GetEnvironmentVariable("ELVEBEX_PG") ?? "Host=127.0.0.1;Port=5432;Database=elvebex;Username=elvebex;Password=elvebex";
-
         [Fact]
         public void Storage_OnPostgreSql_WritesAndReadsBackAnAreasValues()
         {
-            string pg = Pg;
-            using (var con = new NpgsqlConnection(pg))
-            {
-                con.Open();
-                using (var cmd = new NpgsqlCommand("DROP SCHEMA IF EXISTS elvebex_test CASCADE; CREATE SCHEMA elvebex_test", con))
-                    cmd.ExecuteNonQuery();
-            }
+            string pg = TestAddIn.ResetPgSchema();
             ThisAddIn addIn = TestAddIn.WithNewRepository();
             addIn.ClntParameters.DBConParameters.RemoveAll(c => c.DBCode == "PG");
-            addIn.ClntParameters.DBConParameters.Add(new ZenviVoBDConnectParameters { DBCode = "PG", TypeDB = "PostgreSQL", ConString = pg + ";Search Path=elvebex_test" });
+            addIn.ClntParameters.DBConParameters.Add(new ZenviVoBDConnectParameters { DBCode = "PG", TypeDB = "PostgreSQL", ConString = pg });
             MSHRepository repo = addIn.RepositoryDev;
             Assert.Equal(0, repo.Repository_ReLoad(out string err));
             (MShDicValue sheet, MShDicValue area) = RepositoryTests.NewSheetWithArea(repo);

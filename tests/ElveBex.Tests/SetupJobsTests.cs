@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Configuration;
 using System.Data.Common;
 using System.IO;
 using System.Linq;
@@ -22,41 +21,16 @@ namespace ElveBex.Tests
     {
         private readonly ThisAddIn addIn = TestAddIn.WithNewRepository();
         private readonly MShRibbon ribbon = Globals.Ribbons.MShRibbon;
-        private readonly Dictionary<string, object> settings = Properties.Settings.Default.Properties.Cast<SettingsProperty>()
-            .ToDictionary(p => p.Name, p => Properties.Settings.Default[p.Name]);
+        private readonly Dictionary<string, object> settings = TestAddIn.SnapshotSettings();
 
         public SetupJobsTests()
         {
             Properties.Settings.Default.Role = addIn.ClntParameters.Role = "Modeller";
         }
 
-        /// <summary>The jobs save the settings: put back the ones of the test run.</summary>
-        public void Dispose()
-        {
-            foreach (var s in settings) Properties.Settings.Default[s.Key] = s.Value;
-            Properties.Settings.Default.Save();
-            addIn.ClntParameters.ZenviVoParametersInit();
-        }
+        public void Dispose() => TestAddIn.RestoreSettings(settings);
 
         private static T Find<T>(Control owner, string name) where T : Control => (T)owner.Controls.Find(name, true).Single();
-
-        /// <summary>Runs act; answers its message boxes with OK and hands the dialogs it opens, in turn, to steps.</summary>
-        internal static List<string> Driving(Action act, params Action<Form>[] steps)
-        {
-            var driven = new List<Form>();
-            var seen = new HashSet<Form>(); // a dialog is driven from the tick after the one that saw it shown
-            DateTime deadline = DateTime.Now.AddSeconds(30);
-            var timer = new Timer { Interval = 50 };
-            timer.Tick += (s, e) =>
-            {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal && f.GetType().Name != "MessageBoxForm").ToList())
-                    if (DateTime.Now > deadline) f.DialogResult = DialogResult.Abort; // a step that did not close its dialog
-                    else if (!seen.Add(f) && driven.Count < steps.Length && !driven.Contains(f)) { driven.Add(f); steps[driven.Count - 1](f); }
-            };
-            timer.Start();
-            try { return WorkbookJobsTests.Answering(DialogResult.OK, act); }
-            finally { timer.Dispose(); }
-        }
 
         /// <summary>A user types text into the file name box of a file dialog (if any) and presses Enter.</summary>
         private static Action<Form> Choose(string text) => f =>
@@ -82,12 +56,12 @@ namespace ElveBex.Tests
             addIn.ClntParameters.RepositoryFile = Properties.Settings.Default.AIParameters = null; // nothing set up yet
             addIn.ClntParameters.ReloadAIParameters();
 
-            List<string> shown = Driving(() => ribbon.PathButton.PerformClick(), f => Find<Button>(f, "cancel").PerformClick());
+            List<string> shown = TestAddIn.Driving(DialogResult.OK, () => ribbon.PathButton.PerformClick(), f => Find<Button>(f, "cancel").PerformClick());
             Assert.Equal(new[] { "Ошибка 7083|Не закончена настройка рабочего места!" }, shown);
             Assert.Equal("", Properties.Settings.Default.Role);
 
             // the wizard: the workplace step (the role is Modeller by default), Next, the AI step (off), Finish
-            shown = Driving(() => ribbon.PathButton.PerformClick(), f =>
+            shown = TestAddIn.Driving(DialogResult.OK, () => ribbon.PathButton.PerformClick(), f =>
             {
                 Set(f, "RepositoryDBType", "SQLite");
                 Set(f, "RepositoryFile", repository);
@@ -110,7 +84,7 @@ namespace ElveBex.Tests
                 "\"Profiles\":[{\"Id\":\"p\",\"Name\":\"P\",\"BaseUrl\":\"http://127.0.0.1:9\",\"ApiUrl\":\"chat/completions\",\"Model\":\"m\"}]}";
             addIn.ClntParameters.ReloadAIParameters();
 
-            List<string> shown = Driving(() => ribbon.PathButton.PerformClick(), f =>
+            List<string> shown = TestAddIn.Driving(DialogResult.OK, () => ribbon.PathButton.PerformClick(), f =>
             {
                 Set(f, "IsAI", true);
                 Find<Button>(f, "next").PerformClick(); // the AI step shows the LLM profiles
@@ -150,7 +124,7 @@ namespace ElveBex.Tests
             Properties.Settings.Default.RepositoryFile = addIn.ClntParameters.RepositoryFile = Path.Combine(dir, "old.sqlite");
             Properties.Settings.Default.PathSpreadsheets = Path.GetTempPath();
 
-            Assert.Empty(Driving(() => ribbon.RepFileButton.PerformClick(), Choose(repository)));
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => ribbon.RepFileButton.PerformClick(), Choose(repository)));
             Assert.Equal(repository, Properties.Settings.Default.RepositoryFile);
             Assert.Equal(repository, addIn.ClntParameters.RepositoryFile);
             Assert.Null(Properties.Settings.Default.PathSpreadsheets);
@@ -163,13 +137,13 @@ namespace ElveBex.Tests
             string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ElveBexBooks_" + Guid.NewGuid().ToString("N"))).FullName;
             Properties.Settings.Default.RepositoryFile = addIn.ClntParameters.RepositoryFile;
             Properties.Settings.Default.PathSpreadsheets = folder;
-            Driving(() => ribbon.PathButton.PerformClick(), Choose(null));
+            TestAddIn.Driving(DialogResult.OK, () => ribbon.PathButton.PerformClick(), Choose(null));
             Assert.Equal(folder, Properties.Settings.Default.PathSpreadsheets);
             Assert.Equal(folder, addIn.ClntParameters.PathSpreadsheets);
 
             // no folder: the dialog opens on the repository's folder, which is where the workbooks go anyway
             Properties.Settings.Default.PathSpreadsheets = null;
-            Driving(() => ribbon.PathButton.PerformClick(), Choose(null));
+            TestAddIn.Driving(DialogResult.OK, () => ribbon.PathButton.PerformClick(), Choose(null));
             Assert.Null(Properties.Settings.Default.PathSpreadsheets);
             Assert.Equal(Path.GetDirectoryName(addIn.ClntParameters.RepositoryFile), addIn.GetSheetsPath());
             Directory.Delete(folder);
@@ -200,7 +174,7 @@ namespace ElveBex.Tests
                 Find<Button>(manager, "DictionariesButton").PerformClick();
                 Assert.EndsWith("Обновление справочников: выполнено", Find<TextBox>(manager, "StatusTextBox").Text.TrimEnd());
 
-                WorkbookJobsTests.Answering(DialogResult.Yes, () => Find<Button>(manager, "DisableButton").PerformClick());
+                TestAddIn.Driving(DialogResult.Yes, () => Find<Button>(manager, "DisableButton").PerformClick());
                 Assert.Equal("Хранилище результатов не подключено", state.Text);
                 Assert.Equal(0, saved.MSHStorageParametersLoadOpn(out err));
                 Assert.Null(saved.DBCode);
@@ -221,7 +195,7 @@ namespace ElveBex.Tests
         [Fact]
         public void PeriodsSetup_BuildsTheCalendarOfTheYears_AndKeepsThem()
         {
-            List<string> shown = Driving(() => ribbon.PeriodsSetupButton.PerformClick(), f =>
+            List<string> shown = TestAddIn.Driving(DialogResult.OK, () => ribbon.PeriodsSetupButton.PerformClick(), f =>
             {
                 Find<NumericUpDown>(f, "YearFirstNumericUpDown").Value = 2024;
                 Find<NumericUpDown>(f, "YearLastNumericUpDown").Value = 2025;
@@ -236,7 +210,7 @@ namespace ElveBex.Tests
 
             // opened again, the window shows the years saved in the repository
             decimal first = 0;
-            Driving(() => ribbon.PeriodsSetupButton.PerformClick(), f =>
+            TestAddIn.Driving(DialogResult.OK, () => ribbon.PeriodsSetupButton.PerformClick(), f =>
             {
                 first = Find<NumericUpDown>(f, "YearFirstNumericUpDown").Value;
                 Find<Button>(f, "CloseButton").PerformClick();

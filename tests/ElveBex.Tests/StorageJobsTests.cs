@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using ElveBex.DraroTro;
 using Xunit;
+using static ElveBex.Tests.TestAddIn;
 using static ElveBex.Tests.WorkbookJobsTests;
 using ParametersSetup = ElveBex.ZenviVoSetup.ZenviVoParametersSetup;
 
@@ -22,8 +22,7 @@ namespace ElveBex.Tests
     {
         private readonly ThisAddIn addIn = TestAddIn.Get();
         private readonly MShRibbon ribbon = Globals.Ribbons.MShRibbon;
-        private readonly Dictionary<string, object> settings = Properties.Settings.Default.Properties.Cast<SettingsProperty>()
-            .ToDictionary(p => p.Name, p => Properties.Settings.Default[p.Name]);
+        private readonly Dictionary<string, object> settings = TestAddIn.SnapshotSettings();
         private readonly Form host = new Form(); // the host docks the navigator's pane in Excel's window
 
         public StorageJobsTests() => Properties.Settings.Default.Role = addIn.ClntParameters.Role = "Modeller";
@@ -31,19 +30,10 @@ namespace ElveBex.Tests
         /// <summary>The setup saves the settings: put back the ones of the test run; the navigator's pane goes with its window.</summary>
         public void Dispose()
         {
-            foreach (var s in settings) Properties.Settings.Default[s.Key] = s.Value;
-            Properties.Settings.Default.Save();
-            addIn.ClntParameters.ZenviVoParametersInit();
+            RestoreSettings(settings);
             host.Controls.Clear();
             host.Dispose();
-            DropPane();
-        }
-
-        /// <summary>Forgets the navigator pane as closing the workbook of its window does.</summary>
-        private void DropPane()
-        {
-            typeof(ThisAddIn).GetField("CTP2", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addIn, null);
-            typeof(ThisAddIn).GetField("CTPWndHwnd2", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addIn, -1);
+            ResetTaskPanes(addIn);
         }
 
         /// <summary>The storage manager opened from the ribbon, act done in it; what it then says of the storage.</summary>
@@ -99,15 +89,13 @@ namespace ElveBex.Tests
             (MShDicValue sheet, MShDicValue area) = RepositoryTests.NewSheetWithArea(repo);
             RepositoryTests.AddMeasure(repo, sheet, area);
             Assert.True(0 == repo.Model.General.SaveAllGnObjectsOpn(out err), err);
-            foreach (var stale in GeneralObjects.MShOperationManager.GetAllPendingOperations()) // unsaved operations other tests left
-                GeneralObjects.MShOperationManager.RemovePendingOperation(stale.ExecutionId);
-            DropPane(); // a pane another test left: this test opens its own
+            PurgePendingOperations();
+            ResetTaskPanes(addIn); // a pane another test left: this test opens its own
             host.Show();
-            Assert.Empty(Answering(DialogResult.OK, () => ribbon.ModPanelButton.PerformClick()));
+            Assert.Empty(Driving(DialogResult.OK, () => ribbon.ModPanelButton.PerformClick()));
             ZENVIVORepModel.ModelPanel2 panel = addIn.ModelPanel2;
             host.Controls.Add(panel);
-            void Menu(MShDicValue on, string operation) => panel.GetType().GetMethods(BindingFlags.NonPublic | BindingFlags.Instance)
-                .Single(m => m.Name == "ExecuteDevelopmentTreeOperationFromMenu" && m.GetParameters().Length == 2).Invoke(panel, new object[] { on, operation });
+            void Menu(MShDicValue on, string operation) => CallTreeMenu(panel, on, operation);
 
             // a report of the book, its pivot table and chart sheets given in the constructor ("Настройка отчета")
             Menu(repo.Model.General.Values.Single(v => v.GetGnIdnt() == "BOOK"), GeneralObjects.MShGnOperationsRegistrar.GetCreateOperationCode(MSHGnTypes.Report));

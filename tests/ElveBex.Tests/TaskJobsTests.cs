@@ -33,7 +33,7 @@ namespace ElveBex.Tests
         {
             host.Controls.Clear();
             host.Dispose();
-            typeof(ThisAddIn).GetField("CTP2", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addIn, null);
+            TestAddIn.ResetTaskPanes(addIn);
             Properties.Settings.Default.Role = addIn.ClntParameters.Role = role;
             File.Delete(csv);
         }
@@ -59,9 +59,9 @@ namespace ElveBex.Tests
         /// <summary>Dictionary REG on the area (or table data), its values and the measures shown by their codes.</summary>
         private void WithRegions(MShDicValue area)
         {
-            WorkbookJobsTests.Run(Repo, Ops.GetDefineAreaDictionariesOperationCode(), area, "{'areaDictionaries':['" + reg + "']}");
+            TestAddIn.Run(Repo, Ops.GetDefineAreaDictionariesOperationCode(), area, "{'areaDictionaries':['" + reg + "']}");
             foreach (string dic in new[] { reg, Properties.Settings.Default.MeasuresCode })
-                WorkbookJobsTests.Run(Repo, Ops.GetEditAreaDisplayedFieldsOperationCode(), area, "{'dicFields':{'Item1':'" + dic + "','Item2':[{'FieldType':'CODE'}]}}");
+                TestAddIn.Run(Repo, Ops.GetEditAreaDisplayedFieldsOperationCode(), area, "{'dicFields':{'Item1':'" + dic + "','Item2':[{'FieldType':'CODE'}]}}");
         }
 
         /// <summary>A new repository with dictionary REG and AREA (SALES, COSTS by REG) and what more makes, saved; the navigator opened from the ribbon.</summary>
@@ -75,21 +75,14 @@ namespace ElveBex.Tests
             WithRegions(area);
             more?.Invoke();
             Assert.True(0 == Repo.Model.General.SaveAllGnObjectsOpn(out err), err);
-            typeof(ThisAddIn).GetField("CTP2", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addIn, null);
-            foreach (var stale in GeneralObjects.MShOperationManager.GetAllPendingOperations())
-                GeneralObjects.MShOperationManager.RemovePendingOperation(stale.ExecutionId);
+            TestAddIn.ResetTaskPanes(addIn);
+            TestAddIn.PurgePendingOperations();
             host.Show();
-            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => Globals.Ribbons.MShRibbon.ModPanelButton.PerformClick()));
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Globals.Ribbons.MShRibbon.ModPanelButton.PerformClick()));
             host.Controls.Add(panel = addIn.ModelPanel2);
         }
 
-        /// <summary>Runs a tree menu item of the object; returns the value it created.</summary>
-        private MShDicValue Menu(MShDicValue on, string operationCode)
-        {
-            var before = Repo.Model.General.Values.ToList();
-            panel.GetType().GetMethod("ExecuteDevelopmentTreeOperationFromMenu", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(panel, new object[] { on, operationCode });
-            return Repo.Model.General.Values.Except(before).SingleOrDefault();
-        }
+        private MShDicValue Menu(MShDicValue on, string operationCode) => TestAddIn.CallTreeMenu(panel, on, operationCode);
 
         /// <summary>Creates an object under parent as the navigator's create operation does (what the operation manager marks: the object).</summary>
         private MShDicValue Create(MSHGnTypes kind, MShDicValue parent)
@@ -120,7 +113,7 @@ namespace ElveBex.Tests
         {
             Open();
             MShDicValue export = NewAction(MSHGnTypes.FileExport);
-            List<string> shown = SetupJobsTests.Driving(() => Menu(export, Ops.GetConfigureExternalDataMappingOperationCode(MSHGnTypes.FileExport)), f =>
+            List<string> shown = TestAddIn.Driving(DialogResult.OK, () => Menu(export, Ops.GetConfigureExternalDataMappingOperationCode(MSHGnTypes.FileExport)), f =>
             {
                 // the mapping dialog's own controls: the measure picked in the tree, added, its field copied from its identifier;
                 // then the area's dictionary, its field copied too (the rows' menu items)
@@ -145,7 +138,7 @@ namespace ElveBex.Tests
         {
             Open();
             MShDicValue copy = NewAction(MSHGnTypes.Copy);
-            List<string> shown = SetupJobsTests.Driving(() => Menu(copy, Ops.GetConfigureCopyProfileOperationCode()), f =>
+            List<string> shown = TestAddIn.Driving(DialogResult.OK, () => Menu(copy, Ops.GetConfigureCopyProfileOperationCode()), f =>
             {
                 Pick(F<TreeView>(f, "SndTreeView"), Measure("SALES"));
                 Pick(F<TreeView>(f, "RecTreeView"), Measure("COSTS"));
@@ -176,9 +169,9 @@ namespace ElveBex.Tests
                 file = Create(MSHGnTypes.FileImport, rates);
                 Assert.Equal(0, Repo.Model.General.GnValueEditDescription(new ZenviVoObject { ObjCode = file.ValCode, ObjName = "Rates file", ObjFullName = "Rates file", FormulaIdent = "RATESFILE" }, out _).ErrCode);
                 File.WriteAllLines(csv, new[] { "REGION,RATE", "N,1.5", "N1,2.25", "N2,3", "S,4.75" });
-                WorkbookJobsTests.Run(Repo, Ops.GetEditPropertiesOperationCode(MSHGnTypes.FileImport), file,
+                TestAddIn.Run(Repo, Ops.GetEditPropertiesOperationCode(MSHGnTypes.FileImport), file,
                     "{'objectProperties':{'InFile':'" + csv.Replace("\\", "/") + "','FlDataFormat':'CSV','TxtEncoding':'utf-8'}}");
-                WorkbookJobsTests.Run(Repo, Ops.GetConfigureExternalDataMappingOperationCode(MSHGnTypes.FileImport), file,
+                TestAddIn.Run(Repo, Ops.GetConfigureExternalDataMappingOperationCode(MSHGnTypes.FileImport), file,
                     "{'mapping':{'isMeasMapping':true,'measureMappings':[{'areaCode':'" + rates.ValCode + "','measureCode':'" + Measure("RATE").ValCode +
                     "','measureIdnt':'RATE','fieldName':'RATE'}],'dimensions':[{'dictionaryCode':'" + reg + "','fieldName':'REGION'}]}}");
             });
@@ -187,11 +180,11 @@ namespace ElveBex.Tests
             file = Dev(file.GetGnIdnt());
             string load = Ops.GetLoadTableDataValuesOperationCode(MSHGnTypes.FileImport);
             Assert.True(F<Dictionary<MSHGnTypes, List<DraroTro.MenuItemConfig>>>(panel, "SetupGnMenu")[MSHGnTypes.FileImport].Single(m => m.OperationCode == load).IsVisibleFor(file));
-            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => Menu(file, load)));
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Menu(file, load)));
             SaveAllAndReload();
 
             // opened after the reload: the values read from the file, kept in the repository
-            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => Menu(Dev("RATES"), Ops.GetOpenTableDataOperationCode())));
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Menu(Dev("RATES"), Ops.GetOpenTableDataOperationCode())));
             Excel.Worksheet ws = addIn.Application.ActiveSheet;
             Assert.Equal("RATES", ws.Name);
             object[,] cells = ws.UsedRange.Value2;

@@ -42,51 +42,6 @@ namespace ElveBex.Tests
         private static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
         /// <summary>
-        /// Runs act; a modal window whose type is named in answers is handed to its answer (once, after the window
-        /// shows), a message box is answered with box. Returns "caption|text" of each message box; an answer's failure
-        /// cancels its window and is thrown after act.
-        /// </summary>
-        private static List<string> Dialogs(Action act, DialogResult box, params (string Type, Action<Form> Answer)[] answers)
-        {
-            var shown = new List<string>();
-            var answered = new HashSet<Form>();
-            Exception failed = null;
-            var timer = new Timer { Interval = 30 };
-            timer.Tick += (s, e) =>
-            {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToList())
-                    if (f.GetType().Name == "MessageBoxForm")
-                    {
-                        shown.Add(f.Text + "|" + f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f));
-                        f.DialogResult = box;
-                    }
-                    else if (answered.Add(f))
-                    {
-                        Action<Form> answer = answers.FirstOrDefault(a => a.Type == f.GetType().Name).Answer;
-                        // outside the tick, so that message boxes the answer brings up are answered too
-                        f.BeginInvoke((Action)(() =>
-                        {
-                            try { if (answer != null) answer(f); else f.DialogResult = DialogResult.Cancel; }
-                            catch (Exception ex) { failed = failed ?? ex; f.DialogResult = DialogResult.Cancel; }
-                        }));
-                    }
-            };
-            timer.Start();
-            try { act(); }
-            finally { timer.Dispose(); }
-            if (failed != null) throw new Exception("answering a window", failed);
-            return shown;
-        }
-
-        /// <summary>Runs a development operation as the navigator's operation manager runs it.</summary>
-        private void Run(string code, MShDicValue target, string input)
-        {
-            var manager = new GeneralObjects.MShOperationManager(addIn.RepositoryDev.registryOperations, null, addIn.RepositoryDev);
-            GeneralObjects.MShOperationResult r = manager.StartFromAi(code, new GeneralObjects.MShOperationTarget { ObjectType = GeneralObjects.MShGnOperationsRegistrar.GetObjectTypeKey((MSHGnTypes)target.GetGnType()), ObjectId = target.ValCode }, input);
-            Assert.True(r.Success, code + ": " + r.ErrorText);
-        }
-
-        /// <summary>
         /// A new repository with BOOK/SHEET/AREA, measure SALES and the user dictionary REG (values R1, R2) put on the
         /// area by "Определение справочников", saved; the navigator opened from the ribbon and version 1 "План 2027"
         /// made with its management toolbar.
@@ -103,20 +58,19 @@ namespace ElveBex.Tests
             Assert.Equal(0, general.GnValueEditDescription(new ZenviVoObject { ObjCode = dic.ValCode, ObjName = "Регионы", ObjFullName = "Регионы", FormulaIdent = "REG" }, out _).ErrCode);
             Assert.True(0 == general.SaveAllGnObjectsOpn(out err), err);
             dic = general.Values.Single(v => v.GetGnIdnt() == "REG");
-            Run(GeneralObjects.MShGnOperationsRegistrar.GetEditValuesOperationCode(), dic, "{'values':[{'ValCode':'R1'},{'ValCode':'R2'}]}");
-            Run(GeneralObjects.MShGnOperationsRegistrar.GetDefineAreaDictionariesOperationCode(), general.Values.Single(v => v.GetGnIdnt() == "AREA"), "{'areaDictionaries':['" + dic.ValCode + "']}");
+            TestAddIn.Run(addIn.RepositoryDev, GeneralObjects.MShGnOperationsRegistrar.GetEditValuesOperationCode(), dic, "{'values':[{'ValCode':'R1'},{'ValCode':'R2'}]}");
+            TestAddIn.Run(addIn.RepositoryDev, GeneralObjects.MShGnOperationsRegistrar.GetDefineAreaDictionariesOperationCode(), general.Values.Single(v => v.GetGnIdnt() == "AREA"), "{'areaDictionaries':['" + dic.ValCode + "']}");
             Assert.True(0 == general.SaveAllGnObjectsOpn(out err), err);
 
-            foreach (var saved in GeneralObjects.MShOperationManager.GetAllPendingOperations()) // saved with the model above
-                GeneralObjects.MShOperationManager.RemovePendingOperation(saved.ExecutionId);
-            typeof(ThisAddIn).GetField("CTP2", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(addIn, null);
-            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => ribbon.ModPanelButton.PerformClick()));
+            TestAddIn.PurgePendingOperations(); // saved with the model above
+            TestAddIn.ResetTaskPanes(addIn);
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => ribbon.ModPanelButton.PerformClick()));
             host.Controls.Add(panel = addIn.ModelPanel2);
             host.Show();
             F<TabControl>(panel, "ModelPanelTabControl").SelectedTab = F<TabPage>(panel, "ManagmentTabPage");
             F<ToolStripButton>(panel, "NewVersionToolStripButton").PerformClick();
             F<TextBox>(panel, "VersionNameTextBox").Text = "План 2027";
-            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => F<ToolStripButton>(panel, "NewVersionToolStripButton").PerformClick()));
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => F<ToolStripButton>(panel, "NewVersionToolStripButton").PerformClick()));
         }
 
         /// <summary>The version's workbook made by "Подготовка расчетных модулей" → "Создать" (job 17), active.</summary>
@@ -126,7 +80,7 @@ namespace ElveBex.Tests
             F<RadioButton>(panel, "FileCreateRadioButton").Checked = true;
             Assert.Single(F<ListView>(panel, "FilesListView").Items.Cast<ListViewItem>()).Checked = true;
             Assert.Equal(new[] { "Подтверждение|Создать файлы: BOOK_1.xlsx?", "Сообщение|Создано 1 файлов успешно!" },
-                WorkbookJobsTests.Answering(DialogResult.Yes, () => F<Button>(panel, "ExecuteButton").PerformClick()));
+                TestAddIn.Driving(DialogResult.Yes, () => F<Button>(panel, "ExecuteButton").PerformClick()));
             return addIn.Application.ActiveWorkbook;
         }
 
@@ -146,13 +100,13 @@ namespace ElveBex.Tests
         public void Job14_VersionsEditor_RenamesTheVersion()
         {
             Version();
-            List<string> shown = Dialogs(() => F<ToolStripButton>(panel, "VersionEditorToolStripButton").PerformClick(), DialogResult.OK, ("VersionsEditor2", f =>
+            List<string> shown = TestAddIn.Driving(DialogResult.OK, () => F<ToolStripButton>(panel, "VersionEditorToolStripButton").PerformClick(), f =>
             {
                 Button ok = F<Button>(f, "OkButton");
                 Assert.Same(ok, f.AcceptButton);
                 F<DataGridView>(f, "VersionsDataGridView").Rows.Cast<DataGridViewRow>().Single(r => ((MShDicValue)r.Tag).ValCode == "1").Cells[1].Value = "План 2028";
                 ok.PerformClick();
-            }));
+            });
             Assert.Empty(shown);
             // the version list read again from the repository: the name table and the version's parameters (its JSON)
             Assert.Equal(0, addIn.RepositoryAdmin.Versions.VersionsLoad("RUS", out string err));
@@ -160,7 +114,7 @@ namespace ElveBex.Tests
             Assert.Equal(("План 2028", "План 2028"), (version.ValName, (string)version.AttrVals[0]));
             // the development version's dictionaries (REG among them) read for the management tab
             ToolStripComboBox versions = F<ToolStripComboBox>(panel, "VersionStripComboBox");
-            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => versions.SelectedItem = versions.Items.Cast<MShDicValue>().Single(v => v.ValCode == "0")));
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => versions.SelectedItem = versions.Items.Cast<MShDicValue>().Single(v => v.ValCode == "0")));
             Assert.Equal("0", addIn.RepositoryAdmin.VerCodeLoaded);
         }
 
@@ -191,12 +145,12 @@ namespace ElveBex.Tests
         {
             Excel.Workbook wb = Workbook();
             int books = addIn.Application.Workbooks.Cast<Excel.Workbook>().Count();
-            List<string> shown = Dialogs(() => ribbon.ChangeVersionMenu.Items.OfType<RibbonButton>().Single(b => b.Label == "Новая книга").PerformClick(), DialogResult.OK, ("Versions", f =>
+            List<string> shown = TestAddIn.Driving(DialogResult.OK, () => ribbon.ChangeVersionMenu.Items.OfType<RibbonButton>().Single(b => b.Label == "Новая книга").PerformClick(), f =>
             {
                 ListBox list = F<ListBox>(f, "VersionsListBox");
                 list.SelectedItem = list.Items.Cast<object>().Single(i => i.ToString() == "Базовая версия");
                 F<Button>(f, "OkButton").PerformClick();
-            }));
+            });
             Assert.Equal(new[] { "Сообщение|Новая книга для версии 'Базовая версия' создана успешно!" }, shown);
             // the book itself saved under the version's name and filled again, no other book made
             Assert.Same(wb, addIn.Application.ActiveWorkbook);
@@ -212,29 +166,28 @@ namespace ElveBex.Tests
         {
             Excel.Workbook wb = Workbook();
             // "Состав" of the general parameters: parameter 2 (a date) editable, parameter 1 before it left inactive
-            Assert.Empty(Dialogs(() => typeof(ZENVIVONavigator.Versions.VersionParametersUserControl).GetMethod("StructureConstructorLabel_Click", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(F<ZENVIVONavigator.Versions.VersionParametersUserControl>(panel, "VersionParametersUserControl"), new object[] { null, EventArgs.Empty }), DialogResult.OK,
-                ("VersionParameterConstructorForm", f =>
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => typeof(ZENVIVONavigator.Versions.VersionParametersUserControl).GetMethod("StructureConstructorLabel_Click", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(F<ZENVIVONavigator.Versions.VersionParametersUserControl>(panel, "VersionParametersUserControl"), new object[] { null, EventArgs.Empty }), f =>
                 {
                     F<DataGridView>(f, "ParametersDataGridView").Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[0].Value) == "Par2").Cells[4].Value = "2";
                     F<Button>(f, "OkButton").PerformClick();
-                })));
+                }));
             Assert.Equal(new[] { "Подтверждение|Установить связь с репозиторием и сихронизировать структуру данных?", "Сообщение|Синхронизация файла произведена успешно!" },
-                WorkbookJobsTests.Answering(DialogResult.Yes, () => ribbon.SyncButton.PerformClick()));
+                TestAddIn.Driving(DialogResult.Yes, () => ribbon.SyncButton.PerformClick()));
             MShDicValue version = addIn.ActiveWrkBook.WrkBook.Model.Vers;
             string Date(object oa) => DateTime.FromOADate(Convert.ToDouble(oa)).ToString("dd/MM/yyyy");
             List<string> Menu() => ribbon.VerEdParametersMenu.Items.Select(i => i.Label).ToList();
             Assert.Equal(new[] { "Наименование версии: План 2027", "Дата учета изменений: " + Date(version.AttrVals[1]), ">Параметр 2 (дата): <" }, Menu());
 
             var day = new DateTime(2027, 3, 31);
-            List<string> shown = Dialogs(() => ribbon.VerEdParametersMenu.Items.OfType<RibbonButton>().Last().PerformClick(), DialogResult.No, ("NewName", f =>
+            List<string> shown = TestAddIn.Driving(DialogResult.No, () => ribbon.VerEdParametersMenu.Items.OfType<RibbonButton>().Last().PerformClick(), f =>
             {
                 Assert.Equal("Параметр 2 (дата)", f.Controls.OfType<Label>().Single().Text);
                 DateTimePicker picker = F<DateTimePicker>(f, "ValueDateTimePicker");
                 picker.Checked = true;
                 picker.Value = day;
                 F<Button>(f, "OkButton").PerformClick();
-            }));
+            });
             Assert.Equal(new[] { "Подтверждение|Значение параметра 'Параметр 2 (дата)' изменено успешно. Пересоздать книгу?" }, shown);
             Assert.Equal(new object[] { null, day }, version.AttrVals.Skip(2).Take(2));
             Assert.Equal(">Параметр 2 (дата): " + day.ToString("dd/MM/yyyy") + "<", Menu().Last());

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using ElveBex.DraroTro;
 using Xunit;
+using static ElveBex.Tests.TestAddIn;
 using Excel = Microsoft.Office.Interop.Excel;
 using MSHRepository = ElveBex.DraroTro.ZENVIVORepository;
 using MShSheet = ElveBex.DraroTro.ZenviVoSheet;
@@ -19,54 +20,6 @@ namespace ElveBex.Tests
     [Collection("ThisAddIn")]
     public class WorkbookJobsTests : IDisposable
     {
-        /// <summary>Runs act, answering every message box it shows with answer; returns "caption|text" of each (with cancelWindows, other modal windows too: cancelled, "window Type").</summary>
-        internal static List<string> Answering(DialogResult answer, Action act, bool cancelWindows = false)
-        {
-            var shown = new List<string>();
-            var timer = new Timer { Interval = 30 };
-            timer.Tick += (s, e) =>
-            {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && (cancelWindows || f.GetType().Name == "MessageBoxForm")).ToList())
-                {
-                    object text = f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(f);
-                    // with cancelWindows another modal window (a person's choice) is cancelled and noted as "window Type"
-                    shown.Add(f.GetType().Name == "MessageBoxForm" ? f.Text + "|" + text : "window " + f.GetType().Name);
-                    f.DialogResult = f.GetType().Name == "MessageBoxForm" ? answer : DialogResult.Cancel;
-                }
-            };
-            timer.Start();
-            try { act(); }
-            finally { timer.Dispose(); }
-            return shown;
-        }
-
-        /// <summary>Runs act, answering its message boxes with answer and handing the other windows it opens, in turn, to steps; returns the message boxes as Answering does.</summary>
-        internal static List<string> Driving(DialogResult answer, Action act, params Action<Form>[] steps)
-        {
-            var driven = new List<Form>();
-            Exception failed = null;
-            var timer = new Timer { Interval = 50 };
-            timer.Tick += (s, e) =>
-            {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal && f.GetType().Name != "MessageBoxForm" && !driven.Contains(f)).ToList())
-                    if (driven.Count < steps.Length)
-                    {
-                        driven.Add(f);
-                        try { steps[driven.Count - 1](f); }
-                        catch (Exception ex) { failed = failed ?? ex; f.DialogResult = DialogResult.Cancel; }
-                    }
-            };
-            timer.Start();
-            try
-            {
-                List<string> shown = Answering(answer, act);
-                if (failed != null) throw new Exception("a step failed", failed);
-                Assert.True(driven.Count == steps.Length, "windows driven: " + driven.Count + " of " + steps.Length);
-                return shown;
-            }
-            finally { timer.Dispose(); }
-        }
-
         internal static T F<T>(Control owner, string name) where T : Control => (T)owner.Controls.Find(name, true).Single();
 
         /// <summary>The dialog's OK as a user reaches it: its AcceptButton, shown inside the window.</summary>
@@ -263,14 +216,7 @@ namespace ElveBex.Tests
             if (storage == "PostgreSQL")
             {
                 // the database of the storage tests, in a schema of its own, connected as the storage manager connects one
-                string pg = ServicesTests.Pg;
-                using (var con = new Npgsql.NpgsqlConnection(pg))
-                using (var cmd = new Npgsql.NpgsqlCommand("DROP SCHEMA IF EXISTS elvebex_test CASCADE; CREATE SCHEMA elvebex_test", con))
-                {
-                    con.Open();
-                    cmd.ExecuteNonQuery();
-                }
-                addIn.ClntParameters.DBConParameters.Add(new ZenviVoBDConnectParameters { DBCode = "MSHDataStorage_ElveBexRepo_PG", TypeDB = "PostgreSQL", ConString = pg + ";Search Path=elvebex_test" });
+                addIn.ClntParameters.DBConParameters.Add(new ZenviVoBDConnectParameters { DBCode = "MSHDataStorage_ElveBexRepo_PG", TypeDB = "PostgreSQL", ConString = ResetPgSchema() });
                 MSHData.MSHStorage pgStorage = addIn.RepositoryDev.Storage;
                 pgStorage.DBCode = "MSHDataStorage_ElveBexRepo_PG";
                 Assert.True(0 == pgStorage.SaveStorageSetup(out string perr), perr);
@@ -279,17 +225,9 @@ namespace ElveBex.Tests
             Assert.True(0 == addIn.RepositoryAdmin.ModelLoad("1", "RUS", out string err, true), err);
             var books = addIn.RepositoryAdmin.Model.General.Values.Where(v => v.GetGnType() == (int)MSHGnTypes.Workbook).Select(b => (b, (MShDicValue)null)).ToList();
             int i = 0;
-            List<string> shown = Answering(DialogResult.OK, () => i = addIn.WorkBooks.CreateWorkBooks(addIn.RepositoryAdmin, books, out err));
+            List<string> shown = Driving(DialogResult.OK, () => i = addIn.WorkBooks.CreateWorkBooks(addIn.RepositoryAdmin, books, out err));
             Assert.True(i == 0, i + " " + err + string.Join(";", shown));
             return addIn.Application.ActiveWorkbook;
-        }
-
-        /// <summary>Runs a development operation on the repository's model the way the navigator's operation manager runs it.</summary>
-        internal static void Run(MSHRepository repo, string code, MShDicValue target, string input)
-        {
-            var manager = new GeneralObjects.MShOperationManager(repo.registryOperations, null, repo);
-            GeneralObjects.MShOperationResult r = manager.StartFromAi(code, new GeneralObjects.MShOperationTarget { ObjectType = GeneralObjects.MShGnOperationsRegistrar.GetObjectTypeKey((MSHGnTypes)target.GetGnType()), ObjectId = target.ValCode }, input);
-            Assert.True(r.Success, code + ": " + r.ErrorText);
         }
 
         private static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(o);
@@ -298,10 +236,8 @@ namespace ElveBex.Tests
         public void Job17_NavigatorCreatesTheVersionsWorkbookFiles()
         {
             MShDicValue version = WithVersion();
-            // a pane left by another test in another window (or with its control disposed) is dropped, as closing its workbook does
-            if (addIn.ModelPanel2 != null && (addIn.ModelPanel2.IsDisposed || Field<int>(addIn, "CTPWndHwnd2") != addIn.Application.ActiveWindow.Hwnd))
-                typeof(ThisAddIn).GetField("CTP2", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(addIn, null);
-            Assert.Empty(Answering(DialogResult.OK, () => ribbon.ModPanelButton.PerformClick()));
+            ResetTaskPanes(addIn); // a pane left by another test: this test opens its own
+            Assert.Empty(Driving(DialogResult.OK, () => ribbon.ModPanelButton.PerformClick()));
             ZENVIVORepModel.ModelPanel2 panel = addIn.ModelPanel2;
             using (var pane = new Form()) // the host docks the task pane in Excel's window
             {
@@ -317,7 +253,7 @@ namespace ElveBex.Tests
             Assert.Equal(("BOOK_1.xlsx", "Файл не создан"), (file.SubItems[3].Text, file.SubItems[2].Text));
             file.Checked = true;
 
-            List<string> shown = Answering(DialogResult.Yes, () => Field<Button>(panel, "ExecuteButton").PerformClick());
+            List<string> shown = Driving(DialogResult.Yes, () => Field<Button>(panel, "ExecuteButton").PerformClick());
 
             Assert.Equal(new[] { "Подтверждение|Создать файлы: BOOK_1.xlsx?", "Сообщение|Создано 1 файлов успешно!" }, shown);
             Excel.Workbook wb = addIn.Application.ActiveWorkbook;
@@ -328,8 +264,7 @@ namespace ElveBex.Tests
             finally
             {
                 // the pane closed with this window: the next test opens a new one
-                typeof(ThisAddIn).GetField("CTP2", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(addIn, null);
-                addIn.ModelPanel2 = null;
+                ResetTaskPanes(addIn);
             }
             }
         }
@@ -369,9 +304,9 @@ namespace ElveBex.Tests
             Excel.Workbook wb = ModelWorkbook();
             ((Excel.Worksheet)wb.Sheets["SHEET"]).Activate();
             Assert.Equal(new[] { "Подтверждение|Пересоздать структуру данных листа?", "Сообщение|Пересоздание структуры листа выполнено успешно!" },
-                Answering(DialogResult.Yes, () => ribbon.RefreshMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Лист").PerformClick()));
+                Driving(DialogResult.Yes, () => ribbon.RefreshMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Лист").PerformClick()));
             Assert.Equal(new[] { "Подтверждение|Пересоздать структуру листов книги?", "Сообщение|Пересоздание структуры листов книги выполнено успешно!" },
-                Answering(DialogResult.Yes, () => ribbon.RefreshMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Книга").PerformClick()));
+                Driving(DialogResult.Yes, () => ribbon.RefreshMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Книга").PerformClick()));
             Assert.Equal("AREA", Assert.Single(addIn.ActiveSheet.Sheet.Areas).FormulaIdent);
         }
 
@@ -380,7 +315,7 @@ namespace ElveBex.Tests
         {
             Excel.Workbook wb = ModelWorkbook();
             Assert.Equal(new[] { "Подтверждение|Установить связь с репозиторием и сихронизировать структуру данных?", "Сообщение|Синхронизация файла произведена успешно!" },
-                Answering(DialogResult.Yes, () => ribbon.SyncButton.PerformClick()));
+                Driving(DialogResult.Yes, () => ribbon.SyncButton.PerformClick()));
             Assert.Same(wb, addIn.ActiveWrkBook.GetExclWorkBook());
             Assert.NotNull(wb.Sheets["SHEET"]);
         }
@@ -487,7 +422,7 @@ namespace ElveBex.Tests
 
             // synchronised again: the report sheet is found under its name and filled anew
             Assert.Equal(new[] { "Подтверждение|Установить связь с репозиторием и сихронизировать структуру данных?", "Сообщение|Синхронизация файла произведена успешно!" },
-                Answering(DialogResult.Yes, () => ribbon.SyncButton.PerformClick()));
+                Driving(DialogResult.Yes, () => ribbon.SyncButton.PerformClick()));
             Assert.Equal("1|План 2027|1|План|12.5", Row(wb.Sheets["REP"], 2, 5));
         }
 
@@ -499,7 +434,7 @@ namespace ElveBex.Tests
             ((Excel.Worksheet)wb.Sheets["SHEET"]).Cells[2, 2].Value2 = 12.5;
             var item = ribbon.TaskMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single();
             Assert.Equal("Выгрузка продаж", item.Label);
-            string shown = Assert.Single(Answering(DialogResult.OK, () => item.PerformClick()));
+            string shown = Assert.Single(Driving(DialogResult.OK, () => item.PerformClick()));
             Assert.StartsWith("Информация|Задание выполнено", shown);
             Assert.Contains("BOOK : SHEET", shown);
             // the measure's column and its value, written in the add-in's culture
@@ -516,7 +451,7 @@ namespace ElveBex.Tests
             Assert.False(ribbon.SheetTaskButton.Enabled);
             ws.Activate();
             Assert.True(ribbon.SheetTaskButton.Enabled);
-            Assert.StartsWith("Информация|Задание листа выполнено", Assert.Single(Answering(DialogResult.OK, () => ribbon.SheetTaskButton.PerformClick())));
+            Assert.StartsWith("Информация|Задание листа выполнено", Assert.Single(Driving(DialogResult.OK, () => ribbon.SheetTaskButton.PerformClick())));
             Assert.True(File.Exists(outFile));
         }
     
@@ -531,7 +466,7 @@ namespace ElveBex.Tests
             Properties.Settings.Default.PathExchange = Path.Combine(Properties.Settings.Default.PathSpreadsheets, "EXCHANGE");
             Directory.CreateDirectory(Properties.Settings.Default.PathExchange);
             ((Excel.Worksheet)book.Sheets["SHEET"]).Cells[2, 2].Value2 = 12.5;
-            Assert.StartsWith("Информация|Задание выполнено", Assert.Single(Answering(DialogResult.OK,
+            Assert.StartsWith("Информация|Задание выполнено", Assert.Single(Driving(DialogResult.OK,
                 () => ribbon.TaskMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Передача продаж").PerformClick())));
             // the file the receiver's "Проверить поступление данных" looks for: named after it, with the action and the values
             string sent = Assert.Single(Directory.GetFiles(Properties.Settings.Default.PathExchange));
@@ -540,7 +475,7 @@ namespace ElveBex.Tests
             Assert.Equal(new[] { 12.5 }, json["Item2"]["ListSndAreaData"][0].SelectTokens("$..*").Where(t => t.Type == Newtonsoft.Json.Linq.JTokenType.Float).Select(t => (double)t));
             // the receiver opened: its "Проверить поступление данных" puts the value into AREA2 (no column dictionary: one column)
             book2 = addIn.Application.Workbooks.Open(path2);
-            Assert.EndsWith("|Получены и загружены данные 1/1 файлов", Assert.Single(Answering(DialogResult.OK,
+            Assert.EndsWith("|Получены и загружены данные 1/1 файлов", Assert.Single(Driving(DialogResult.OK,
                 () => ribbon.CopyLoadMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Проверить поступление данных").PerformClick())));
             Assert.Equal(12.5, ((Excel.Worksheet)book2.Sheets["SHEET2"]).Cells[2, 2].Value2);
         }
