@@ -63,7 +63,7 @@ namespace ElveBex.DraroTro
         Distribution = DicAttribute, // значок узла дерева (GnTreeView2)
         DicAttribute = 15,
         Period = DicAttribute, // редактор объекта (ModelPanel2)
-        DicExternalDataTable,
+        DicExternalDataTable = TableData, // источник табличных данных (AvailableOperations)
         TableData = 16,
         DataTableByArea = TableData, // MShModel
         Display = TableData, // редактор объекта (ModelPanel2)

@@ -496,7 +496,7 @@ namespace ElveBex.ZENVIVONavigator.GnDescription
 
             try
             {
-                return currentDictionaryGn.GetGnType() == (int)MSHGnTypes.TableData;
+                return currentDictionaryGn.GetGnType() == (int)MSHGnTypes.DicExternalDataTable;
             }
             catch
             {
