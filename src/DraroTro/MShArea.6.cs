@@ -19,6 +19,16 @@ namespace ElveBex.DraroTro
         /// Глубокая копия области (для отправки на сервер)
         /// </summary>
         /// <returns>Глубокая копия области</returns>
+        public MShArea Clone()
+        {
+            MShArea ma = new MShArea();
+            
+            // Copy fills the new instance from this one.
+            Copy(ma);
+
+            return ma;
+        }
+
         /// <summary>
         /// Копирует область в указанную (оси, формулы и форматы, параметры, данные исполнения, связь с моделью)
         /// </summary>
@@ -37,16 +47,6 @@ namespace ElveBex.DraroTro
             Dest.WrkBkDic = WrkBkDic;
             Dest.ShtIdnt = ShtIdnt;
             Dest.ShtDic = ShtDic;
-        }
-
-        public MShArea Clone()
-        {
-            MShArea ma = new MShArea();
-            
-            // Copy fills the new instance from this one.
-            Copy(ma);
-
-            return ma;
         }
 
         /// <summary>

@@ -417,7 +417,8 @@ namespace ElveBex.Tests
             Assert.Equal(loaded.DescFieldName, attribute.AttrVals[12]);
             Assert.Equal("Север", Stored("select [" + loaded.DescFieldName + "] from [" + table + "] where [" + loaded.AddDvTables.Single(t => t.TableName == table).CodeFieldName + "] = 'N'"));
         }
-            /// <summary>Short and full name typed into the object's description editor, saved with the toolbar's save.</summary>
+
+        /// <summary>Short and full name typed into the object's description editor, saved with the toolbar's save.</summary>
         private void Describe(MShDicValue value, string name, string fullName)
         {
             Select(value.ValCode);
