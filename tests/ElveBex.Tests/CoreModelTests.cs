@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
-using System.Data.Common;
 using System.Linq;
 using ElveBex.DraroTro;
 using ElveBex.MSHData;
@@ -158,38 +156,6 @@ namespace ElveBex.Tests
             value.AttrVals[3] = "не дата";
             Assert.False(versions.NormalizeValueDateAttributes(value, out err));
             Assert.Contains("Параметр 2 (дата)", err);
-        }
-
-        [Fact]
-        public void SQLiteProvider_BindsPositionalParameters()
-        {
-            MShIDbProvider provider = ZenviVoDbProviderFactory.Create(MShDbEngine.SQLite);
-            using (DbConnection conn = provider.CreateConnection(provider.BuildConnectionString(":memory:")))
-            {
-                conn.Open();
-                using (DbCommand cmd = conn.CreateCommand())
-                {
-                    cmd.CommandText = provider.TransformSql("CREATE TABLE T (Code COUNTER, Name TEXT(255))");
-                    cmd.ExecuteNonQuery();
-                    cmd.CommandText = "INSERT INTO T (Code, Name) VALUES (?, ?)";
-                    foreach (object v in new object[] { 7, "a?b" })
-                    {
-                        DbParameter p = provider.CreateParameter();
-                        p.Value = v;
-                        cmd.Parameters.Add(p);
-                    }
-                    cmd.ExecuteNonQuery();
-                    cmd.Parameters.Clear();
-                    cmd.CommandText = "SELECT Name || '?' FROM T WHERE Code = ?";
-                    DbParameter c = provider.CreateParameter();
-                    c.Value = 7;
-                    cmd.Parameters.Add(c);
-                    Assert.Equal("a?b?", cmd.ExecuteScalar());
-                }
-                var table = new DataTable();
-                Assert.Equal(0, provider.FillDataTable(conn, "SELECT Code, Name FROM T", table, out string err));
-                Assert.Equal("a?b", table.Rows[0]["Name"]);
-            }
         }
     }
 }

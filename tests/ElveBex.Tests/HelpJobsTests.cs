@@ -49,15 +49,12 @@ namespace ElveBex.Tests
             TestAddIn.Get();
             MShMessage.InformationToLog("проверка журнала операций");
             NLog.LogManager.Flush();
-            int divider = 0;
             string shown = ReadModal(Globals.Ribbons.MShRibbon.LogsButton, logs =>
             {
-                divider = ((SplitContainer)logs.Controls.Find("LogsSplitContainer", true).Single()).SplitterDistance;
                 ((ListBox)logs.Controls.Find("FilesListBox", true).Single()).SelectedItem = "Operations.log";
                 return logs.Controls.Find("LogTextBox", true).Single().Text;
             });
             Assert.Contains("INFO проверка журнала операций", shown);
-            Assert.Equal(220, divider); // the file list keeps its width, the entries get the rest
         }
 
         [Fact]

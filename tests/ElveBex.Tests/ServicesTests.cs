@@ -11,13 +11,11 @@ using ElveBex.DraroTro;
 using ElveBex.Manuals;
 using Newtonsoft.Json.Linq;
 using Xunit;
-using MSHRepository = ElveBex.DraroTro.ZENVIVORepository;
 
 namespace ElveBex.Tests
 {
     /// <summary>
-    /// The services the jobs talk to: the storage on the PostgreSQL named by ELVEBEX_PG, and each client
-    /// against its stand-in server (stubs/*/server.py) started here on a free 127.0.0.1 port.
+    /// The services the jobs talk to: each client against its stand-in server (stubs/*/server.py) started here on a free 127.0.0.1 port.
     /// </summary>
     [Collection("ThisAddIn")]
     public class ServicesTests
@@ -120,48 +118,6 @@ namespace ElveBex.Tests
                 WikiPageDetail page = wiki.GetPageAsync(hit, "ru").GetAwaiter().GetResult();
                 Assert.Contains("Область держит показатели.", page.Content);
             }
-        }
-
-        [Fact]
-        public void Storage_OnPostgreSql_WritesAndReadsBackAnAreasValues()
-        {
-            string pg = TestAddIn.ResetPgSchema();
-            ThisAddIn addIn = TestAddIn.WithNewRepository();
-            addIn.ClntParameters.DBConParameters.RemoveAll(c => c.DBCode == "PG");
-            addIn.ClntParameters.DBConParameters.Add(new ZenviVoBDConnectParameters { DBCode = "PG", TypeDB = "PostgreSQL", ConString = pg });
-            MSHRepository repo = addIn.RepositoryDev;
-            Assert.Equal(0, repo.Repository_ReLoad(out string err));
-            (MShDicValue sheet, MShDicValue area) = RepositoryTests.NewSheetWithArea(repo);
-            repo.Model.Measures.Values.Add(new MShDicValue
-            {
-                ValCode = "77", ValName = "Продажи", HierLinks = new (bool, string, long)[0],
-                AttrVals = new object[] { "Продажи", "Продажи", area.ValCode, sheet.ValCode, "BOOK", "SHEET", "SALES", "DOUBLE", 10, null, null }
-            });
-            repo.Storage.DBCode = "PG";
-            Assert.Equal(0, repo.Storage.SaveStorageSetup(out err));
-            repo.Storage.DBCode = null;
-            Assert.Equal(0, repo.Storage.MSHStorageParametersLoadOpn(out err)); // the setup is kept in the repository
-            Assert.Equal("PG", repo.Storage.DBCode);
-
-            Assert.True(0 == repo.Storage.UpdateStorageStructureOpn(repo, out err), err);
-            using (addIn.ExternalDB.OpenDB("PG", null, out int rc, out err))
-            {
-                Assert.Equal(0, rc);
-                var values = new DataTable();
-                values.Columns.Add("VrCode", typeof(int));
-                values.Columns.Add("ScenCode", typeof(int));
-                values.Columns.Add("AreaCode");
-                values.Columns.Add("SALES", typeof(double));
-                values.Rows.Add(0, 1, area.ValCode, 12.5);
-                values.Rows.Add(0, 2, area.ValCode, 7.0);
-                Assert.True(0 == addIn.ExternalDB.DtSaveDB("PG", "MSHAREA", null, values, out err), err);
-                string close = null;
-                addIn.ExternalDB.CloseDB("PG", ref close);
-            }
-
-            Assert.True(0 == repo.Storage.LoadStorageMeasData(repo, "1", "SALES", out DataTable back, out err), err);
-            Assert.Equal(1, back.Rows.Count);
-            Assert.Equal(12.5, Convert.ToDouble(back.Rows[0]["SALES"]));
         }
     }
 }

@@ -226,17 +226,13 @@ namespace ElveBex.Tests
             Assert.Equal("DOUBLE", versions.DicTableFields.Single(f => f.FieldName == "Par3").TypeValue);
             Assert.Equal(0, versions.AttrList[5].ObjType);
 
-            // The list editor marks the table of each changed field: name 1 and 0 (its ParametersJson keeps the name too), date 0.
+            // The list editor's date (its name: VersionJobsTests): not a date is refused; a date is kept, its table 0 marked.
             var version = new MShDicValue { ValCode = "1", ValName = "План", AttrVals = new object[15] };
-            version.AttrVals[0] = "План";
-            Assert.True(VersionsEditor2.ApplyRow(version, "План 2", null, out _));
-            Assert.Equal("План 2", version.AttrVals[0]);
-            Assert.Equal(10 + DefaultFunctions.SetBinDigit(DefaultFunctions.SetBinDigit(0, 1), 0), version.State);
-            Assert.False(VersionsEditor2.ApplyRow(version, "План 2", "не дата", out string err));
+            Assert.False(VersionsEditor2.ApplyRow(version, "План", "не дата", out string err));
             Assert.NotNull(err);
-            Assert.True(VersionsEditor2.ApplyRow(version, "План 2", new DateTime(2025, 1, 1).ToShortDateString(), out _));
+            Assert.True(VersionsEditor2.ApplyRow(version, "План", new DateTime(2025, 1, 1).ToShortDateString(), out _));
             Assert.Equal(new DateTime(2025, 1, 1).ToOADate(), version.AttrVals[1]);
-            Assert.Equal(10 + DefaultFunctions.SetBinDigit(DefaultFunctions.SetBinDigit(0, 1), 0), version.State);
+            Assert.Equal(10 + DefaultFunctions.SetBinDigit(0, 0), version.State);
         }
 
         [Fact]

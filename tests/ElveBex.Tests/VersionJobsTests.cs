@@ -78,7 +78,9 @@ namespace ElveBex.Tests
         {
             Version();
             F<RadioButton>(panel, "FileCreateRadioButton").Checked = true;
-            Assert.Single(F<ListView>(panel, "FilesListView").Items.Cast<ListViewItem>()).Checked = true;
+            ListViewItem file = Assert.Single(F<ListView>(panel, "FilesListView").Items.Cast<ListViewItem>());
+            Assert.Equal(("BOOK_1.xlsx", "Файл не создан"), (file.SubItems[3].Text, file.SubItems[2].Text));
+            file.Checked = true;
             Assert.Equal(new[] { "Подтверждение|Создать файлы: BOOK_1.xlsx?", "Сообщение|Создано 1 файлов успешно!" },
                 TestAddIn.Driving(DialogResult.Yes, () => F<Button>(panel, "ExecuteButton").PerformClick()));
             return addIn.Application.ActiveWorkbook;
@@ -89,11 +91,13 @@ namespace ElveBex.Tests
             Enumerable.Range(1, 4).Select(r => string.Join("|", Enumerable.Range(1, 3).Select(c => Convert.ToString(ws.Cells[r, c].Value2)))).ToList();
 
         [Fact]
-        public void Job17_CreatedWorkbook_ShowsTheValuesOfTheAreasDictionary()
+        public void Job17_CreatedWorkbook_IsSavedAndShowsTheValuesOfTheAreasDictionary()
         {
-            Excel.Worksheet ws = Workbook().Sheets["SHEET"];
+            Excel.Workbook wb = Workbook();
+            Assert.Equal(Path.Combine(Properties.Settings.Default.PathSpreadsheets, "1", "BOOK_1.xlsx"), wb.FullName);
+            Assert.True(File.Exists(wb.FullName));
             // the measure's code and the regions, one row each (the dictionaries' default displayed field: the code)
-            Assert.Equal(new[] { "||", "1|R1|", "1|R2|", "||" }, Cells(ws));
+            Assert.Equal(new[] { "||", "1|R1|", "1|R2|", "||" }, Cells(wb.Sheets["SHEET"]));
         }
 
         [Fact]
@@ -102,10 +106,8 @@ namespace ElveBex.Tests
             Version();
             List<string> shown = TestAddIn.Driving(DialogResult.OK, () => F<ToolStripButton>(panel, "VersionEditorToolStripButton").PerformClick(), f =>
             {
-                Button ok = F<Button>(f, "OkButton");
-                Assert.Same(ok, f.AcceptButton);
                 F<DataGridView>(f, "VersionsDataGridView").Rows.Cast<DataGridViewRow>().Single(r => ((MShDicValue)r.Tag).ValCode == "1").Cells[1].Value = "План 2028";
-                ok.PerformClick();
+                WorkbookJobsTests.Ok(f);
             });
             Assert.Empty(shown);
             // the version list read again from the repository: the name table and the version's parameters (its JSON)
@@ -116,28 +118,6 @@ namespace ElveBex.Tests
             ToolStripComboBox versions = F<ToolStripComboBox>(panel, "VersionStripComboBox");
             Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => versions.SelectedItem = versions.Items.Cast<MShDicValue>().Single(v => v.ValCode == "0")));
             Assert.Equal("0", addIn.RepositoryAdmin.VerCodeLoaded);
-        }
-
-        [Fact]
-        public void AddedDialogs_ShowTheirRightAnchoredButtonsInsideTheWindow()
-        {
-            TestAddIn.WithNewRepository();
-            Assert.Equal(0, addIn.RepositoryDev.Repository_ReLoad(out string err));
-            MSHVersions versions = addIn.RepositoryAdmin.Versions;
-            Assert.Equal(0, versions.VersionsLoad("RUS", out err));
-            MShArea area = RepositoryTests.NewSheetWithArea(addIn.RepositoryDev).Area.Area.Item1;
-            foreach (Form f in new Form[] { new ZENVIVONavigator.Versions.VersionsEditor2(versions), new ZENVIVONavigator.Versions.VersionParameterConstructorForm(versions),
-                new ZENVIVONavigator.Versions.VersionParametersEditorForm(versions.AttrList, versions.Values[0]), new ZENVIVONavigator.GnArea.QDRForm(addIn.RepositoryDev),
-                new ZENVIVONavigator.GnArea.FormatRuleForm(addIn.RepositoryDev, area, null, null) })
-                using (f)
-                {
-                    f.Show();
-                    foreach (string name in new[] { "OkButton", "CancelButton2" })
-                    {
-                        Button b = F<Button>(f, name);
-                        Assert.True(f.ClientRectangle.Contains(f.RectangleToClient(b.RectangleToScreen(b.ClientRectangle))), f.Name + "." + name + " " + b.Bounds + " in " + f.ClientSize);
-                    }
-                }
         }
 
         [Fact]
@@ -170,7 +150,7 @@ namespace ElveBex.Tests
                 .Invoke(F<ZENVIVONavigator.Versions.VersionParametersUserControl>(panel, "VersionParametersUserControl"), new object[] { null, EventArgs.Empty }), f =>
                 {
                     F<DataGridView>(f, "ParametersDataGridView").Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[0].Value) == "Par2").Cells[4].Value = "2";
-                    F<Button>(f, "OkButton").PerformClick();
+                    WorkbookJobsTests.Ok(f);
                 }));
             Assert.Equal(new[] { "Подтверждение|Установить связь с репозиторием и сихронизировать структуру данных?", "Сообщение|Синхронизация файла произведена успешно!" },
                 TestAddIn.Driving(DialogResult.Yes, () => ribbon.SyncButton.PerformClick()));

@@ -22,11 +22,12 @@ namespace ElveBex.Tests
     {
         internal static T F<T>(Control owner, string name) where T : Control => (T)owner.Controls.Find(name, true).Single();
 
-        /// <summary>The dialog's OK as a user reaches it: its AcceptButton, shown inside the window.</summary>
+        /// <summary>The dialog's OK as a user reaches it: its AcceptButton (else its OkButton), shown inside the window.</summary>
         internal static void Ok(Form f)
         {
-            Control ok = (Control)f.AcceptButton;
-            Assert.True(f.ClientRectangle.Contains(ok.Bounds), f.GetType().Name + ": OK at " + ok.Bounds + " outside " + f.ClientRectangle);
+            Control ok = (Control)f.AcceptButton ?? F<Button>(f, "OkButton");
+            var at = f.RectangleToClient(ok.RectangleToScreen(ok.ClientRectangle));
+            Assert.True(f.ClientRectangle.Contains(at), f.GetType().Name + ": OK at " + at + " outside " + f.ClientRectangle);
             ((IButtonControl)ok).PerformClick();
         }
 
@@ -228,45 +229,6 @@ namespace ElveBex.Tests
             List<string> shown = Driving(DialogResult.OK, () => i = addIn.WorkBooks.CreateWorkBooks(addIn.RepositoryAdmin, books, out err));
             Assert.True(i == 0, i + " " + err + string.Join(";", shown));
             return addIn.Application.ActiveWorkbook;
-        }
-
-        private static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(o);
-
-        [Fact]
-        public void Job17_NavigatorCreatesTheVersionsWorkbookFiles()
-        {
-            MShDicValue version = WithVersion();
-            ResetTaskPanes(addIn); // a pane left by another test: this test opens its own
-            Assert.Empty(Driving(DialogResult.OK, () => ribbon.ModPanelButton.PerformClick()));
-            ZENVIVORepModel.ModelPanel2 panel = addIn.ModelPanel2;
-            using (var pane = new Form()) // the host docks the task pane in Excel's window
-            {
-            pane.Controls.Add(panel);
-            pane.Show();
-            try
-            {
-            Field<TabControl>(panel, "ModelPanelTabControl").SelectedTab = Field<TabPage>(panel, "ManagmentTabPage");
-            Field<ToolStripComboBox>(panel, "VersionStripComboBox").SelectedItem = Field<ToolStripComboBox>(panel, "VersionStripComboBox").Items.Cast<MShDicValue>().Single(v => v.ValCode == "1");
-            Field<RadioButton>(panel, "FileCreateRadioButton").Checked = true;
-            ListView files = Field<ListView>(panel, "FilesListView");
-            ListViewItem file = Assert.Single(files.Items.Cast<ListViewItem>());
-            Assert.Equal(("BOOK_1.xlsx", "Файл не создан"), (file.SubItems[3].Text, file.SubItems[2].Text));
-            file.Checked = true;
-
-            List<string> shown = Driving(DialogResult.Yes, () => Field<Button>(panel, "ExecuteButton").PerformClick());
-
-            Assert.Equal(new[] { "Подтверждение|Создать файлы: BOOK_1.xlsx?", "Сообщение|Создано 1 файлов успешно!" }, shown);
-            Excel.Workbook wb = addIn.Application.ActiveWorkbook;
-            Assert.Equal(Path.Combine(Properties.Settings.Default.PathSpreadsheets, "1", "BOOK_1.xlsx"), wb.FullName);
-            Assert.True(File.Exists(wb.FullName));
-            Assert.NotNull(wb.Sheets["SHEET"]);
-            }
-            finally
-            {
-                // the pane closed with this window: the next test opens a new one
-                ResetTaskPanes(addIn);
-            }
-            }
         }
 
         [Fact]
