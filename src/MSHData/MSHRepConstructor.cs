@@ -227,8 +227,9 @@ namespace ElveBex.MSHData
             ClientSize = new Size(624, 660);
             MinimumSize = new Size(500, 560);
 
-            Label NameLabel = new Label { Text = "Наименование:", Location = new Point(12, 15), AutoSize = true };
-            NameTextBox = new TextBox { Name = "NameTextBox", Location = new Point(130, 12), Size = new Size(482, 22), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
+            // a model report takes its object's name (edited in the object's description): not shown there
+            Label NameLabel = new Label { Text = "Наименование:", Location = new Point(12, 15), AutoSize = true, Visible = IsWrkBk };
+            NameTextBox = new TextBox { Name = "NameTextBox", Location = new Point(130, 12), Size = new Size(482, 22), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, Visible = IsWrkBk };
             Label IdentLabel = new Label { Text = "Идентификатор:", Location = new Point(12, 43), AutoSize = true };
             IdentTextBox = new TextBox { Name = "IdentTextBox", Location = new Point(130, 40), Size = new Size(250, 22) };
 
