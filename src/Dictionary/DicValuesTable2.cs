@@ -860,6 +860,9 @@ namespace ElveBex.Dictionary
             {
                 case 1:
                     changed = ApplyCodeValue(dv, row, Convert.ToString(normalizedValue));
+                    // Every table of the value is keyed by its code, so a code change marks them
+                    // all (table 0 below): each row is closed off and inserted under the new code.
+                    if (changed) for (int t = 1; t < Dic.AddDvTables.Count; t++) MarkValueChanged(dv, t);
                     break;
                 case 2:
                 case 5:
