@@ -420,11 +420,13 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job08_DictionaryWithAHierarchy_ValuesTypedInItsEditor_AreSavedAndReloadedWithTheirNames()
+        public void Job08_20_DictionaryValues_TypedInItsEditor_AndACodeChangedInItsAdministration_KeepTheirNamesAndParents()
         {
             Open(false);
             Click("DevAddDictionaryToolStripButton");
             MShDicValue dic = addIn.RepositoryDev.Model.General.Values.Last();
+            Select(dic.ValCode); // a new object opens in edit mode: shown in the management tab's list
+            GridSet(F<PropertyGrid>(Editor, "DictionaryPropertyGrid"), "IsManageFileVisible", true);
             Describe(dic, "Регионы", ""); // its identifier and tables are named after it
             Menu(dic, MShGnOperationsRegistrarCode(MSHGnTypes.DicAttribute)); // the values' name
             Menu(dic, MShGnOperationsRegistrarCode(MSHGnTypes.UserHierarchy));
@@ -452,6 +454,19 @@ namespace ElveBex.Tests
             string table = (string)attribute.AttrVals[11];
             Assert.Equal(loaded.DescFieldName, attribute.AttrVals[12]);
             Assert.Equal("Север", Stored("select [" + loaded.DescFieldName + "] from [" + table + "] where [" + loaded.AddDvTables.Single(t => t.TableName == table).CodeFieldName + "] = 'N'"));
+
+            // job 20: the management tab's values editor, N1's code changed to N2, saved at OK; it keeps its name and parent
+            F<TabControl>(panel, "ModelPanelTabControl").SelectedTab = F<TabPage>(panel, "ManagmentTabPage");
+            ListBox list = F<ListBox>(panel, "DictionaryListBox");
+            list.SelectedValue = dic.ValCode;
+            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => InModal<MSHNavigator.GnDictionary.DicDVValuesEditor>(() => Call(panel, "DictionaryListBox_DoubleClick", list, EventArgs.Empty), editor =>
+            {
+                F<ElveBex.Dictionary.DicValuesTable2>(editor, "ValuesTable").Rows.Cast<DataGridViewRow>().Single(r => "N1".Equals(r.Cells["CodeDV"].Value)).Cells["CodeDV"].Value = "N2";
+                F<Button>(editor, "OkButton").PerformClick();
+            })));
+            Click("ReloadToolStripButton");
+            Select(dic.ValCode);
+            Assert.Equal(new[] { "N|Север|", "N2|Мурманск|N" }, addIn.RepositoryDev.Model.Dictionaries[dic.ValCode].Values.Select(v => v.ValCode + "|" + v.ValName + "|" + v.HierLinks[0].Item2).OrderBy(t => t));
         }
             /// <summary>Short and full name typed into the object's description editor, saved with the toolbar's save.</summary>
         private void Describe(MShDicValue value, string name, string fullName)
