@@ -683,6 +683,7 @@ namespace ElveBex.AI
             panel.StopRequested += Panel_StopRequested;
             panel.NewThemeRequested += Panel_NewThemeRequested;
             panel.ClearContextRequested += Panel_ClearContextRequested;
+            panel.LLMSetupRequested += Panel_LLMSetupRequested;
             panel.ModelChanged += Panel_ModelChanged;
             panel.ThinkingModeChanged += Panel_ThinkingModeChanged;
         }
@@ -699,6 +700,7 @@ namespace ElveBex.AI
             panel.StopRequested -= Panel_StopRequested;
             panel.NewThemeRequested -= Panel_NewThemeRequested;
             panel.ClearContextRequested -= Panel_ClearContextRequested;
+            panel.LLMSetupRequested -= Panel_LLMSetupRequested;
             panel.ModelChanged -= Panel_ModelChanged;
             panel.ThinkingModeChanged -= Panel_ThinkingModeChanged;
         }
@@ -716,6 +718,7 @@ namespace ElveBex.AI
             panel.EditThemeRequested += Panel_EditThemeRequested;
             panel.DeleteThemeRequested += Panel_DeleteThemeRequested;
             panel.ClearContextRequested += Panel_ClearContextRequested;
+            panel.LLMSetupRequested += Panel_LLMSetupRequested;
             panel.ModelChanged += Panel_ModelChanged;
             panel.ThinkingModeChanged += Panel_ThinkingModeChanged;
             panel.CompactRequested += FullPanel_CompactRequested;

@@ -37,6 +37,7 @@ namespace ElveBex.AI
             this.BottomCommandsPanel = new System.Windows.Forms.FlowLayoutPanel();
             this.NewThemeLabel = new System.Windows.Forms.Label();
             this.ClearContextLabel = new System.Windows.Forms.Label();
+            this.LLMSetupLabel = new System.Windows.Forms.Label();
             this.ModelAndThinkingLayoutPanel = new System.Windows.Forms.TableLayoutPanel();
             this.ActiveLLMCaptionLabel = new System.Windows.Forms.Label();
             this.ActiveLLMComboBox = new System.Windows.Forms.ComboBox();
@@ -338,6 +339,7 @@ namespace ElveBex.AI
             // 
             this.BottomCommandsPanel.Controls.Add(this.NewThemeLabel);
             this.BottomCommandsPanel.Controls.Add(this.ClearContextLabel);
+            this.BottomCommandsPanel.Controls.Add(this.LLMSetupLabel);
             this.BottomCommandsPanel.Dock = System.Windows.Forms.DockStyle.Bottom;
             this.BottomCommandsPanel.Location = new System.Drawing.Point(0, 464);
             this.BottomCommandsPanel.Name = "BottomCommandsPanel";
@@ -373,6 +375,20 @@ namespace ElveBex.AI
             this.ClearContextLabel.TabIndex = 1;
             this.ClearContextLabel.Text = "Очистить контекст";
             this.ClearContextLabel.Click += new System.EventHandler(this.ClearContextLabel_Click);
+
+            // 
+            // LLMSetupLabel
+            // 
+            this.LLMSetupLabel.AutoSize = true;
+            this.LLMSetupLabel.Location = new System.Drawing.Point(253, 4);
+            this.LLMSetupLabel.Cursor = System.Windows.Forms.Cursors.Hand;
+            this.LLMSetupLabel.ForeColor = System.Drawing.Color.RoyalBlue;
+            this.LLMSetupLabel.Name = "LLMSetupLabel";
+            this.LLMSetupLabel.Padding = new System.Windows.Forms.Padding(4);
+            this.LLMSetupLabel.Size = new System.Drawing.Size(110, 24);
+            this.LLMSetupLabel.TabIndex = 2;
+            this.LLMSetupLabel.Text = "Настройка LLM";
+            this.LLMSetupLabel.Click += new System.EventHandler(this.LLMSetupLabel_Click);
             // ThinkingCheckBox
             this.ThinkingCheckBox.AutoSize = true;
             this.ThinkingCheckBox.Checked = true;
@@ -560,6 +576,7 @@ namespace ElveBex.AI
         private System.Windows.Forms.FlowLayoutPanel BottomCommandsPanel;
         private System.Windows.Forms.Label NewThemeLabel;
         private System.Windows.Forms.Label ClearContextLabel;
+        private System.Windows.Forms.Label LLMSetupLabel;
         private System.Windows.Forms.TableLayoutPanel ModelAndThinkingLayoutPanel;
         private System.Windows.Forms.Label ActiveLLMCaptionLabel;
         private System.Windows.Forms.ComboBox ActiveLLMComboBox;

@@ -26,6 +26,7 @@ namespace ElveBex.AI
             ConfigureCommandLabel(StopLabel);
             ConfigureCommandLabel(NewThemeLabel);
             ConfigureCommandLabel(ClearContextLabel);
+            ConfigureCommandLabel(LLMSetupLabel);
 
             RequestTextBox.Enter += RequestTextBox_Enter;
             RequestTextBox.Leave += RequestTextBox_Leave;
@@ -67,6 +68,7 @@ namespace ElveBex.AI
         public event EventHandler StopRequested;
         public event EventHandler NewThemeRequested;
         public event EventHandler ClearContextRequested;
+        public event EventHandler LLMSetupRequested;
         public event Action<object, bool> ThinkingModeChanged;
         public event Action<object, string> ModelChanged;
 
@@ -483,6 +485,11 @@ namespace ElveBex.AI
         private void ClearContextLabel_Click(object sender, EventArgs e)
         {
             if (ClearContextRequested != null) ClearContextRequested(this, EventArgs.Empty);
+        }
+
+        private void LLMSetupLabel_Click(object sender, EventArgs e)
+        {
+            if (LLMSetupRequested != null) LLMSetupRequested(this, EventArgs.Empty);
         }
     }
 }

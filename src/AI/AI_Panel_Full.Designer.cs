@@ -26,6 +26,7 @@ namespace ElveBex.AI
         private System.Windows.Forms.Label EditThemeLabel;
         private System.Windows.Forms.Label DeleteThemeLabel;
         private System.Windows.Forms.Label ClearContextLabel;
+        private System.Windows.Forms.Label LLMSetupLabel;
         private System.Windows.Forms.SplitContainer MainSplitContainer;
         private System.Windows.Forms.Panel ConversationPanel;
         private System.Windows.Forms.RichTextBox ConversationRichTextBox;
@@ -96,6 +97,7 @@ namespace ElveBex.AI
             this.EditThemeLabel = new System.Windows.Forms.Label();
             this.DeleteThemeLabel = new System.Windows.Forms.Label();
             this.ClearContextLabel = new System.Windows.Forms.Label();
+            this.LLMSetupLabel = new System.Windows.Forms.Label();
             this.ActiveLLMCaptionLabel = new System.Windows.Forms.Label();
             this.ActiveLLMComboBox = new System.Windows.Forms.ComboBox();
             this.LLMAndThinkingPanel = new System.Windows.Forms.TableLayoutPanel();
@@ -449,6 +451,7 @@ namespace ElveBex.AI
             this.TopicCommandsPanel.Controls.Add(this.EditThemeLabel);
             this.TopicCommandsPanel.Controls.Add(this.DeleteThemeLabel);
             this.TopicCommandsPanel.Controls.Add(this.ClearContextLabel);
+            this.TopicCommandsPanel.Controls.Add(this.LLMSetupLabel);
             this.TopicCommandsPanel.Dock = System.Windows.Forms.DockStyle.Bottom;
             this.TopicCommandsPanel.Location = new System.Drawing.Point(0, 642);
             this.TopicCommandsPanel.Margin = new System.Windows.Forms.Padding(0);
@@ -501,6 +504,17 @@ namespace ElveBex.AI
             this.ClearContextLabel.TabIndex = 3;
             this.ClearContextLabel.Text = "Очистить контекст";
             this.ClearContextLabel.Click += new System.EventHandler(this.ClearContextLabel_Click);
+            // 
+            // LLMSetupLabel
+            // 
+            this.LLMSetupLabel.AutoSize = true;
+            this.LLMSetupLabel.Location = new System.Drawing.Point(377, 0);
+            this.LLMSetupLabel.Name = "LLMSetupLabel";
+            this.LLMSetupLabel.Padding = new System.Windows.Forms.Padding(4, 6, 4, 4);
+            this.LLMSetupLabel.Size = new System.Drawing.Size(110, 26);
+            this.LLMSetupLabel.TabIndex = 4;
+            this.LLMSetupLabel.Text = "Настройка LLM";
+            this.LLMSetupLabel.Click += new System.EventHandler(this.LLMSetupLabel_Click);
             // 
             // ActiveLLMCaptionLabel
             // 

@@ -47,6 +47,7 @@ namespace ElveBex.AI
             ConfigureCommandLabel(EditThemeLabel);
             ConfigureCommandLabel(DeleteThemeLabel);
             ConfigureCommandLabel(ClearContextLabel);
+            ConfigureCommandLabel(LLMSetupLabel);
             ThemeCaptionLabel.Font = SystemFonts.DefaultFont;
             ClearContextLabel.Font = new Font(SystemFonts.DefaultFont, FontStyle.Bold);
             ConfigureCommandLabel(CopyCurrentLabel);
@@ -81,6 +82,7 @@ namespace ElveBex.AI
         public event EventHandler EditThemeRequested;
         public event EventHandler DeleteThemeRequested;
         public event EventHandler ClearContextRequested;
+        public event EventHandler LLMSetupRequested;
         public event Action<object, bool> ThinkingModeChanged;
         public event Action<object, string> ModelChanged;
 
@@ -588,6 +590,11 @@ namespace ElveBex.AI
         private void ClearContextLabel_Click(object sender, EventArgs e)
         {
             if (ClearContextRequested != null) ClearContextRequested(this, EventArgs.Empty);
+        }
+
+        private void LLMSetupLabel_Click(object sender, EventArgs e)
+        {
+            if (LLMSetupRequested != null) LLMSetupRequested(this, EventArgs.Empty);
         }
 
         private void CopyCurrentLabel_Click(object sender, EventArgs e)
