@@ -75,8 +75,8 @@ namespace ElveBex.AI
         Prepared,
         Ready,
         Executing,
-        Executed,
-        ResultChecked = Executed, // a checked result (execution package) and a completed step are executed items
+        ResultChecked, // a checked result (execution package) and a completed step are executed items
+        Executed = ResultChecked, // between its aliases, where Enum.ToString's binary search over the values (equal ones in declared order) meets it: prints "Executed"
         Completed = Executed,
         Failed,
         SkippedByDependency,
