@@ -168,36 +168,42 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void LLMSetup_AddedProfile_IsSavedInSettings_AndBecomesTheActiveProfile()
+        public void LLMSetup_OpenedFromThePanel_AddedProfile_IsSaved_AndAnswersTheNextQuestion()
         {
             ThisAddIn addIn = WithAi();
+            CloseNavigator(addIn);
             string saved = Properties.Settings.Default.AIParameters;
+            var toggle = Globals.Ribbons.MShRibbon.AIToggleButton;
+            toggle.PerformClick();
             try
             {
-                // as ThisAddIn.ShowAISettings opens it (there modal)
-                var store = new LLMProfileStore();
-                store.LoadForSetup(addIn.ClntParameters.IsAI);
-                using (var setup = new LLMSetup(store))
+                // the panel's "Настройка LLM" opens the setup (modal)
+                WorkbookJobsTests.Driving(DialogResult.OK, () => Click(addIn.AIPanel, "LLMSetupLabel"), setup =>
                 {
-                    setup.Show();
                     ((Button)setup.Controls.Find("AddProfileButton", true).Single()).PerformClick();
                     setup.Controls.Find("NameTextBox", true).Single().Text = " Локальная ";
                     setup.Controls.Find("BaseUrlTextBox", true).Single().Text = llmUrl;
                     setup.Controls.Find("ModelTextBox", true).Single().Text = "local-model";
                     setup.Controls.Find("ApiKeyEnvironmentTextBox", true).Single().Text = "";
-                    setup.AcceptButton.PerformClick();
-                    Assert.Equal(DialogResult.OK, setup.DialogResult);
-                }
+                    WorkbookJobsTests.Ok(setup);
+                });
 
-                addIn.ClntParameters.ReloadAIParameters();
                 Assert.True(addIn.ClntParameters.HasConfiguredAIParameters());
                 Assert.Equal(new[] { "Stand-in", "Локальная" }, addIn.ClntParameters.AIParameters.Profiles.Select(p => p.Name));
                 Assert.Equal(kbPath, addIn.ClntParameters.AIParameters.KnowledgeBasePath);
                 LLMProfile active = addIn.ClntParameters.GetActiveAIProfile();
                 Assert.Equal(("Локальная", llmUrl, "chat/completions", "local-model", ""), (active.Name, active.BaseUrl, active.ApiUrl, active.Model, active.ApiKeyEnvironmentVariable));
+                Assert.Equal("Локальная", addIn.AIPanel.Controls.Find("ActiveLLMComboBox", true).Single().Text);
+
+                // the next question reaches the stand-in, which quotes it back into the panel
+                AIPanelHistoryEntry entry = Ask(addIn, "Что такое справочник? {\"relation\":\"new_request\",\"request_type\":\"information\",\"history_required\":false,\"history_query\":\"\",\"context_request\":\"none\"," +
+                    "\"lanmero_knowledge_required\":false,\"internet_required\":false,\"required_read\":\"none\",\"concept_ids\":[],\"kb_queries\":[],\"kb_document_ids\":[]}");
+                Assert.True(entry.State == AIRequestState.Completed, entry.State + ": " + entry.ErrorText);
+                Assert.Contains("You said: Вопрос пользователя:\nЧто такое справочник?", addIn.AIPanel.Controls.Find("ConversationRichTextBox", true).Single().Text);
             }
             finally
             {
+                toggle.PerformClick();
                 Properties.Settings.Default.AIParameters = saved;
                 addIn.ClntParameters.ReloadAIParameters();
             }

@@ -117,5 +117,12 @@ namespace ElveBex.Tests
             Assert.DoesNotContain("Area.Object", AIDesignExecutionManifestLowering.GetAdditionalObjectTargetKinds());
             Assert.Contains("TableData.Object", AIDesignExecutionManifestLowering.GetAdditionalObjectTargetKinds());
         }
+
+        [Fact]
+        public void ExecutedPlanStep_ReachesTheModelByItsName()
+        {
+            // the model tools send a step's state as State.ToString(); its aliases ResultChecked and Completed share the value
+            Assert.Equal("Executed", AIOperationPlanItemState.Executed.ToString());
+        }
     }
 }
