@@ -405,9 +405,11 @@ namespace ElveBex.DraroTro
                 if ((selSnd = DicSender_DicReciever[i].Item6) != null) selSnd.ChangeCodes(GnMp, MeasMp);
                 if ((selRec = DicSender_DicReciever[i].Item7) != null) selRec.ChangeCodes(GnMp, MeasMp);
                 // Tuples are value types, so the updated element must be stored back into the
-                // list. The selections themselves were changed in place.
-                DicSender_DicReciever[i] = (DicSender_DicReciever[i].Item1, DicSender_DicReciever[i].Item2, DicSender_DicReciever[i].Item3, 
-                    DicSender_DicReciever[i].Item4, DicSender_DicReciever[i].Item5, selSnd, selRec);
+                // list, with the sender and receiver dictionary codes mapped. The selections
+                // themselves were changed in place.
+                string dicSnd = DicSender_DicReciever[i].Item2, dicRec = DicSender_DicReciever[i].Item3;
+                DicSender_DicReciever[i] = (DicSender_DicReciever[i].Item1, dicSnd != null && GnMp.TryGetValue(dicSnd, out NewGn) ? NewGn : dicSnd,
+                    dicRec != null && GnMp.TryGetValue(dicRec, out NewGn) ? NewGn : dicRec, DicSender_DicReciever[i].Item4, DicSender_DicReciever[i].Item5, selSnd, selRec);
             }
         }
     }
