@@ -14,8 +14,8 @@ using Ops = ElveBex.GeneralObjects.MShGnOperationsRegistrar;
 namespace ElveBex.Tests
 {
     /// <summary>
-    /// Task actions and table data (jobs.md §4 C, jobs 9 and 11) from the navigator's tree menu: the field mapping and the copy
-    /// profile dialogs the operations open by name, and table data loaded from a file.
+    /// Task actions and table data (jobs.md §4 C, jobs 9 and 11) from the navigator's tree menu: the field mapping dialog the
+    /// operation opens by name (the copy profile dialog: WorkbookJobsTests.Job28), and table data loaded from a file.
     /// </summary>
     [Collection("ThisAddIn")]
     public class TaskJobsTests : IDisposable
@@ -138,28 +138,6 @@ namespace ElveBex.Tests
             MshTaskAction action = Repo.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.FileExport).TaskAction;
             Assert.Equal((Dev("AREA").ValCode, "COSTS", "COSTS"), (action.AreaMeasDataMapping.Single().Item1, action.AreaMeasDataMapping.Single().Item3, action.AreaMeasDataMapping.Single().Item4));
             Assert.Equal("REG", action.DimsMapping[reg].Item1);
-        }
-
-        [Fact]
-        public void Job09_CopyProfileDialog_PairsMeasuresAndDictionaries_ByFile()
-        {
-            Open();
-            MShDicValue copy = NewAction(MSHGnTypes.Copy);
-            List<string> shown = SetupJobsTests.Driving(() => Menu(copy, Ops.GetConfigureCopyProfileOperationCode()), f =>
-            {
-                Pick(F<TreeView>(f, "SndTreeView"), Measure("SALES"));
-                Pick(F<TreeView>(f, "RecTreeView"), Measure("COSTS"));
-                F<Button>(f, "AddButton").PerformClick();
-                F<CheckBox>(f, "OnLineCheckBox").Checked = false; // to closed receivers by exchange file
-                ((Button)f.AcceptButton).PerformClick();
-            });
-            Assert.Empty(shown);
-            SaveAllAndReload();
-            MshMeasCopy profile = Repo.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.Copy).MeasCopy;
-            Assert.Equal((Dev("AREA").ValCode, Dev("AREA").ValCode, false), (profile.AreaCodeSender, profile.AreaCodeReceiver, profile.IsOnLineCopy));
-            Assert.Equal((Measure("SALES").ValCode, Measure("COSTS").ValCode), profile.MeasSender_MeasReceiver.Single());
-            // the areas' dictionary paired with itself, untransformed
-            Assert.Equal((true, reg, reg, "0"), profile.DicSender_DicReciever.Select(d => (d.Item1, d.Item2, d.Item3, d.Item4)).Single());
         }
 
         [Fact]

@@ -153,6 +153,15 @@ namespace ElveBex.Tests
             TestAddIn.WithNewRepository();
             MSHRepository repo = addIn.RepositoryDev;
             Assert.Equal(0, repo.Repository_ReLoad(out string err));
+            // with copy the model is made with the navigator open: its "Сохранить все" saves it (see below)
+            Form pane = copy ? new Form() : null; // the host docks the task pane in Excel's window
+            if (copy)
+            {
+                typeof(ThisAddIn).GetField("CTP2", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(addIn, null);
+                Assert.Empty(Answering(DialogResult.OK, () => ribbon.ModPanelButton.PerformClick()));
+                pane.Controls.Add(addIn.ModelPanel2);
+                pane.Show();
+            }
             (string reg, string regh) = regions ? Regions(repo) : (null, null);
             (MShDicValue sheet, MShDicValue area) = RepositoryTests.NewSheetWithArea(repo);
             if (dims)
@@ -203,19 +212,42 @@ namespace ElveBex.Tests
             }
             if (copy)
             {
-                // workbook BOOK2 (sheet SHEET2, area AREA2 with measure SALES2) and "Передача продаж": SALES sent to SALES2 by file
-                // when BOOK2 is not open
+                // workbook BOOK2 (sheet SHEET2, area AREA2 with measures SALES2, COSTS2) and dictionary DEPT, new too, down the rows of AREA and AREA2
                 MShDicValue book2 = general.GnValueCreate(MSHGnTypes.Workbook, out MShError ce), sheet2 = general.GnValueCreate(MSHGnTypes.Worksheet, out ce, book2.ValCode),
-                    area2 = general.GnValueCreate(MSHGnTypes.Area, out ce, sheet2.ValCode);
+                    area2 = general.GnValueCreate(MSHGnTypes.Area, out ce, sheet2.ValCode), dept = general.GnValueCreate(MSHGnTypes.UserDictionary, out ce, Properties.Settings.Default.DictionaryCode);
                 general.UpdateStatuses.SetUpdate(area2.ValCode, MSHUpdateObject.GeneralObject, MSHUpdateObject.AreaParameters, MSHUpdateObject.AreaDictionaries, MSHUpdateObject.Measures);
-                foreach ((MShDicValue v, string name) in new[] { (book2, "BOOK2"), (sheet2, "SHEET2"), (area2, "AREA2") })
+                general.UpdateStatuses.SetUpdate(dept.ValCode, MSHUpdateObject.GeneralObject);
+                foreach ((MShDicValue v, string name) in new[] { (book2, "BOOK2"), (sheet2, "SHEET2"), (area2, "AREA2"), (dept, "DEPT") })
                     Assert.Equal(0, general.GnValueEditDescription(new ZenviVoObject { ObjCode = v.ValCode, ObjName = name, ObjFullName = name, FormulaIdent = name }, out _).ErrCode);
                 Measures(area2, sheet2, "BOOK2", "SALES2", "COSTS2");
-                string sales2 = repo.Model.Measures.Values.Single(m => m.ValName == "SALES2").ValCode;
-                Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditAreaDisplayedFieldsOperationCode(), area2, "{'dicFields':{'Item1':'" + Properties.Settings.Default.MeasuresCode + "','Item2':[{'FieldType':'CODE'}]}}");
+                foreach (MShDicValue a in new[] { area, area2 })
+                {
+                    Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetDefineAreaDictionariesOperationCode(), a, "{'areaDictionaries':['" + dept.ValCode + "']}");
+                    Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetMoveAreaDictionaryOperationCode(), a, "{'areaDictionaryMove':{'Item1':false,'Item2':'" + Properties.Settings.Default.MeasuresCode + "','Item3':null}}");
+                    foreach (string dic in new[] { dept.ValCode, Properties.Settings.Default.MeasuresCode })
+                        Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditAreaDisplayedFieldsOperationCode(), a, "{'dicFields':{'Item1':'" + dic + "','Item2':[{'FieldType':'CODE'}]}}");
+                }
                 NewTask("Передача продаж", MSHGnTypes.Copy, out MShDicValue send);
-                Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetConfigureCopyProfileOperationCode(), send,
-                    "{'copyProfile':{'areaCodeSender':'" + area.ValCode + "','areaCodeReceiver':'" + area2.ValCode + "','isOnLineCopy':false,'measureMappings':[{'senderMeasureCode':'" + sales + "','receiverMeasureCode':'" + sales2 + "'}]}}");
+                // its copy profile in the dialog of the task's tree menu (SALES to SALES2, by file; DEPT paired with itself), then the navigator's "Сохранить все"
+                ZENVIVORepModel.ModelPanel2 panel = addIn.ModelPanel2;
+                void Pick(Form f, string tree, string measure) => F<TreeView>(f, tree).SelectedNode = F<TreeView>(f, tree).Nodes.Find("#MSHMeas#" + repo.Model.Measures.Values.Single(m => m.ValName == measure).ValCode, true).Single();
+                Assert.Empty(SetupJobsTests.Driving(() => panel.GetType().GetMethod("ExecuteDevelopmentTreeOperationFromMenu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(panel, new object[] { send, GeneralObjects.MShGnOperationsRegistrar.GetConfigureCopyProfileOperationCode() }), f =>
+                {
+                    Pick(f, "SndTreeView", "SALES");
+                    Pick(f, "RecTreeView", "SALES2");
+                    F<Button>(f, "AddButton").PerformClick();
+                    F<CheckBox>(f, "OnLineCheckBox").Checked = false;
+                    Ok(f);
+                }));
+                Field<ToolStripButton>(panel, "DevSaveAllToolStripButton").PerformClick();
+                typeof(ThisAddIn).GetField("CTP2", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(addIn, null);
+                addIn.ModelPanel2 = null;
+                pane.Dispose();
+                // the departments D1, D2 given to the saved dictionary
+                Assert.Equal(0, repo.Repository_ReLoad(out err));
+                general = repo.Model.General;
+                Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditValuesOperationCode(), general.Values.Single(v => v.GetGnIdnt() == "DEPT"), "{'values':[{'valCode':'D1','valName':'D1'},{'valCode':'D2','valName':'D2'}]}");
             }
             if (report)
             {
@@ -521,7 +553,7 @@ namespace ElveBex.Tests
         }
     
         [Fact]
-        public void Job28_CopyTask_SendsTheDataByFileToTheClosedReceiver_WhichReceivesItWhenOpened()
+        public void Job28_CopyTask_SendsTheDataByFileToTheClosedReceiver_WhichReceivesItByTheDictionaryRows()
         {
             Excel.Workbook book2 = ModelWorkbook(copy: true), book = addIn.Application.Workbooks["BOOK_1.xlsx"];
             Assert.Equal("BOOK2_1.xlsx", book2.Name);
@@ -530,19 +562,21 @@ namespace ElveBex.Tests
             book.Activate();
             Properties.Settings.Default.PathExchange = Path.Combine(Properties.Settings.Default.PathSpreadsheets, "EXCHANGE");
             Directory.CreateDirectory(Properties.Settings.Default.PathExchange);
-            ((Excel.Worksheet)book.Sheets["SHEET"]).Cells[2, 2].Value2 = 12.5;
+            Excel.Worksheet ws = book.Sheets["SHEET"];
+            Assert.Equal("|1|2;D1||;D2||", Row(ws, 2, 3) + ";" + Row(ws, 3, 3) + ";" + Row(ws, 4, 3)); // SALES, COSTS across, DEPT down
+            ws.Cells[3, 2].Value2 = 12.5; // SALES, D1
+            ws.Cells[4, 2].Value2 = 30.0; // SALES, D2
             Assert.StartsWith("Информация|Задание выполнено", Assert.Single(Answering(DialogResult.OK,
                 () => ribbon.TaskMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Передача продаж").PerformClick())));
             // the file the receiver's "Проверить поступление данных" looks for: named after it, with the action and the values
             string sent = Assert.Single(Directory.GetFiles(Properties.Settings.Default.PathExchange));
             Assert.StartsWith("BOOK2_1", Path.GetFileName(sent));
-            var json = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(sent));
-            Assert.Equal(new[] { 12.5 }, json["Item2"]["ListSndAreaData"][0].SelectTokens("$..*").Where(t => t.Type == Newtonsoft.Json.Linq.JTokenType.Float).Select(t => (double)t));
-            // the receiver opened: its "Проверить поступление данных" puts the value into AREA2 (no column dictionary: one column)
+            // the receiver opened: its "Проверить поступление данных" puts the values into AREA2's SALES2 by the departments' rows
             book2 = addIn.Application.Workbooks.Open(path2);
             Assert.EndsWith("|Получены и загружены данные 1/1 файлов", Assert.Single(Answering(DialogResult.OK,
                 () => ribbon.CopyLoadMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Проверить поступление данных").PerformClick())));
-            Assert.Equal(12.5, ((Excel.Worksheet)book2.Sheets["SHEET2"]).Cells[2, 2].Value2);
+            ws = book2.Sheets["SHEET2"];
+            Assert.Equal("D1|12.5|;D2|30|", Row(ws, 3, 3) + ";" + Row(ws, 4, 3));
         }
     
         [Fact]
