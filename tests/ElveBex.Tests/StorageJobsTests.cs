@@ -102,6 +102,7 @@ namespace ElveBex.Tests
             MShDicValue report = repo.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.Report);
             Assert.Empty(Driving(DialogResult.OK, () => Menu(report, GeneralObjects.MShGnOperationsRegistrar.GetConfigureReportOperationCode()), f =>
             {
+                Assert.False(F<TextBox>(f, "NameTextBox").Visible); // the report's name is its object's
                 F<CheckedListBox>(f, "MeasuresListBox").SetItemChecked(0, true);
                 F<RadioButton>(f, "PivotRadioButton").Checked = true;
                 F<TextBox>(f, "SheetTextBox").Text = "PIV";
