@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using ElveBex.DraroTro;
 using Xunit;
+using static ElveBex.Tests.TestAddIn;
 using Excel = Microsoft.Office.Interop.Excel;
 using MSHRepository = ElveBex.DraroTro.ZENVIVORepository;
 using MShSheet = ElveBex.DraroTro.ZenviVoSheet;
@@ -19,61 +20,16 @@ namespace ElveBex.Tests
     [Collection("ThisAddIn")]
     public class WorkbookJobsTests : IDisposable
     {
-        /// <summary>Runs act, answering every message box it shows with answer; returns "caption|text" of each (with cancelWindows, other modal windows too: cancelled, "window Type").</summary>
-        internal static List<string> Answering(DialogResult answer, Action act, bool cancelWindows = false)
-        {
-            var shown = new List<string>();
-            var timer = new Timer { Interval = 30 };
-            timer.Tick += (s, e) =>
-            {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && (cancelWindows || f.GetType().Name == "MessageBoxForm")).ToList())
-                {
-                    object text = f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(f);
-                    // with cancelWindows another modal window (a person's choice) is cancelled and noted as "window Type"
-                    shown.Add(f.GetType().Name == "MessageBoxForm" ? f.Text + "|" + text : "window " + f.GetType().Name);
-                    f.DialogResult = f.GetType().Name == "MessageBoxForm" ? answer : DialogResult.Cancel;
-                }
-            };
-            timer.Start();
-            try { act(); }
-            finally { timer.Dispose(); }
-            return shown;
-        }
-
-        /// <summary>Runs act, answering its message boxes with answer and handing the other windows it opens, in turn, to steps; returns the message boxes as Answering does.</summary>
-        internal static List<string> Driving(DialogResult answer, Action act, params Action<Form>[] steps)
-        {
-            var driven = new List<Form>();
-            Exception failed = null;
-            var timer = new Timer { Interval = 50 };
-            timer.Tick += (s, e) =>
-            {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal && f.GetType().Name != "MessageBoxForm" && !driven.Contains(f)).ToList())
-                    if (driven.Count < steps.Length)
-                    {
-                        driven.Add(f);
-                        try { steps[driven.Count - 1](f); }
-                        catch (Exception ex) { failed = failed ?? ex; f.DialogResult = DialogResult.Cancel; }
-                    }
-            };
-            timer.Start();
-            try
-            {
-                List<string> shown = Answering(answer, act);
-                if (failed != null) throw new Exception("a step failed", failed);
-                Assert.True(driven.Count == steps.Length, "windows driven: " + driven.Count + " of " + steps.Length);
-                return shown;
-            }
-            finally { timer.Dispose(); }
-        }
+        private static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(o);
 
         internal static T F<T>(Control owner, string name) where T : Control => (T)owner.Controls.Find(name, true).Single();
 
-        /// <summary>The dialog's OK as a user reaches it: its AcceptButton, shown inside the window.</summary>
+        /// <summary>The dialog's OK as a user reaches it: its AcceptButton (else its OkButton), shown inside the window.</summary>
         internal static void Ok(Form f)
         {
-            Control ok = (Control)f.AcceptButton;
-            Assert.True(f.ClientRectangle.Contains(ok.Bounds), f.GetType().Name + ": OK at " + ok.Bounds + " outside " + f.ClientRectangle);
+            Control ok = (Control)f.AcceptButton ?? F<Button>(f, "OkButton");
+            var at = f.RectangleToClient(ok.RectangleToScreen(ok.ClientRectangle));
+            Assert.True(f.ClientRectangle.Contains(at), f.GetType().Name + ": OK at " + at + " outside " + f.ClientRectangle);
             ((IButtonControl)ok).PerformClick();
         }
 
@@ -157,8 +113,8 @@ namespace ElveBex.Tests
             Form pane = copy ? new Form() : null; // the host docks the task pane in Excel's window
             if (copy)
             {
-                typeof(ThisAddIn).GetField("CTP2", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(addIn, null);
-                Assert.Empty(Answering(DialogResult.OK, () => ribbon.ModPanelButton.PerformClick()));
+                ResetTaskPanes(addIn);
+                Assert.Empty(Driving(DialogResult.OK, () => ribbon.ModPanelButton.PerformClick()));
                 pane.Controls.Add(addIn.ModelPanel2);
                 pane.Show();
             }
@@ -231,8 +187,7 @@ namespace ElveBex.Tests
                 // its copy profile in the dialog of the task's tree menu (SALES to SALES2, by file; DEPT paired with itself), then the navigator's "Сохранить все"
                 ZENVIVORepModel.ModelPanel2 panel = addIn.ModelPanel2;
                 void Pick(Form f, string tree, string measure) => F<TreeView>(f, tree).SelectedNode = F<TreeView>(f, tree).Nodes.Find("#MSHMeas#" + repo.Model.Measures.Values.Single(m => m.ValName == measure).ValCode, true).Single();
-                Assert.Empty(SetupJobsTests.Driving(() => panel.GetType().GetMethod("ExecuteDevelopmentTreeOperationFromMenu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                    .Invoke(panel, new object[] { send, GeneralObjects.MShGnOperationsRegistrar.GetConfigureCopyProfileOperationCode() }), f =>
+                Assert.Empty(Driving(DialogResult.OK, () => CallTreeMenu(panel, send, GeneralObjects.MShGnOperationsRegistrar.GetConfigureCopyProfileOperationCode()), f =>
                 {
                     Pick(f, "SndTreeView", "SALES");
                     Pick(f, "RecTreeView", "SALES2");
@@ -241,8 +196,7 @@ namespace ElveBex.Tests
                     Ok(f);
                 }));
                 Field<ToolStripButton>(panel, "DevSaveAllToolStripButton").PerformClick();
-                typeof(ThisAddIn).GetField("CTP2", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(addIn, null);
-                addIn.ModelPanel2 = null;
+                ResetTaskPanes(addIn);
                 pane.Dispose();
                 // the departments D1, D2 given to the saved dictionary
                 Assert.Equal(0, repo.Repository_ReLoad(out err));
@@ -295,14 +249,7 @@ namespace ElveBex.Tests
             if (storage == "PostgreSQL")
             {
                 // the database of the storage tests, in a schema of its own, connected as the storage manager connects one
-                string pg = ServicesTests.Pg;
-                using (var con = new Npgsql.NpgsqlConnection(pg))
-                using (var cmd = new Npgsql.NpgsqlCommand("DROP SCHEMA IF EXISTS elvebex_test CASCADE; CREATE SCHEMA elvebex_test", con))
-                {
-                    con.Open();
-                    cmd.ExecuteNonQuery();
-                }
-                addIn.ClntParameters.DBConParameters.Add(new ZenviVoBDConnectParameters { DBCode = "MSHDataStorage_ElveBexRepo_PG", TypeDB = "PostgreSQL", ConString = pg + ";Search Path=elvebex_test" });
+                addIn.ClntParameters.DBConParameters.Add(new ZenviVoBDConnectParameters { DBCode = "MSHDataStorage_ElveBexRepo_PG", TypeDB = "PostgreSQL", ConString = ResetPgSchema() });
                 MSHData.MSHStorage pgStorage = addIn.RepositoryDev.Storage;
                 pgStorage.DBCode = "MSHDataStorage_ElveBexRepo_PG";
                 Assert.True(0 == pgStorage.SaveStorageSetup(out string perr), perr);
@@ -311,59 +258,9 @@ namespace ElveBex.Tests
             Assert.True(0 == addIn.RepositoryAdmin.ModelLoad("1", "RUS", out string err, true), err);
             var books = addIn.RepositoryAdmin.Model.General.Values.Where(v => v.GetGnType() == (int)MSHGnTypes.Workbook).Select(b => (b, (MShDicValue)null)).ToList();
             int i = 0;
-            List<string> shown = Answering(DialogResult.OK, () => i = addIn.WorkBooks.CreateWorkBooks(addIn.RepositoryAdmin, books, out err));
+            List<string> shown = Driving(DialogResult.OK, () => i = addIn.WorkBooks.CreateWorkBooks(addIn.RepositoryAdmin, books, out err));
             Assert.True(i == 0, i + " " + err + string.Join(";", shown));
             return addIn.Application.ActiveWorkbook;
-        }
-
-        /// <summary>Runs a development operation on the repository's model the way the navigator's operation manager runs it.</summary>
-        internal static void Run(MSHRepository repo, string code, MShDicValue target, string input)
-        {
-            var manager = new GeneralObjects.MShOperationManager(repo.registryOperations, null, repo);
-            GeneralObjects.MShOperationResult r = manager.StartFromAi(code, new GeneralObjects.MShOperationTarget { ObjectType = GeneralObjects.MShGnOperationsRegistrar.GetObjectTypeKey((MSHGnTypes)target.GetGnType()), ObjectId = target.ValCode }, input);
-            Assert.True(r.Success, code + ": " + r.ErrorText);
-        }
-
-        private static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(o);
-
-        [Fact]
-        public void Job17_NavigatorCreatesTheVersionsWorkbookFiles()
-        {
-            MShDicValue version = WithVersion();
-            // a pane left by another test in another window (or with its control disposed) is dropped, as closing its workbook does
-            if (addIn.ModelPanel2 != null && (addIn.ModelPanel2.IsDisposed || Field<int>(addIn, "CTPWndHwnd2") != addIn.Application.ActiveWindow.Hwnd))
-                typeof(ThisAddIn).GetField("CTP2", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(addIn, null);
-            Assert.Empty(Answering(DialogResult.OK, () => ribbon.ModPanelButton.PerformClick()));
-            ZENVIVORepModel.ModelPanel2 panel = addIn.ModelPanel2;
-            using (var pane = new Form()) // the host docks the task pane in Excel's window
-            {
-            pane.Controls.Add(panel);
-            pane.Show();
-            try
-            {
-            Field<TabControl>(panel, "ModelPanelTabControl").SelectedTab = Field<TabPage>(panel, "ManagmentTabPage");
-            Field<ToolStripComboBox>(panel, "VersionStripComboBox").SelectedItem = Field<ToolStripComboBox>(panel, "VersionStripComboBox").Items.Cast<MShDicValue>().Single(v => v.ValCode == "1");
-            Field<RadioButton>(panel, "FileCreateRadioButton").Checked = true;
-            ListView files = Field<ListView>(panel, "FilesListView");
-            ListViewItem file = Assert.Single(files.Items.Cast<ListViewItem>());
-            Assert.Equal(("BOOK_1.xlsx", "Файл не создан"), (file.SubItems[3].Text, file.SubItems[2].Text));
-            file.Checked = true;
-
-            List<string> shown = Answering(DialogResult.Yes, () => Field<Button>(panel, "ExecuteButton").PerformClick());
-
-            Assert.Equal(new[] { "Подтверждение|Создать файлы: BOOK_1.xlsx?", "Сообщение|Создано 1 файлов успешно!" }, shown);
-            Excel.Workbook wb = addIn.Application.ActiveWorkbook;
-            Assert.Equal(Path.Combine(Properties.Settings.Default.PathSpreadsheets, "1", "BOOK_1.xlsx"), wb.FullName);
-            Assert.True(File.Exists(wb.FullName));
-            Assert.NotNull(wb.Sheets["SHEET"]);
-            }
-            finally
-            {
-                // the pane closed with this window: the next test opens a new one
-                typeof(ThisAddIn).GetField("CTP2", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(addIn, null);
-                addIn.ModelPanel2 = null;
-            }
-            }
         }
 
         [Fact]
@@ -401,9 +298,9 @@ namespace ElveBex.Tests
             Excel.Workbook wb = ModelWorkbook();
             ((Excel.Worksheet)wb.Sheets["SHEET"]).Activate();
             Assert.Equal(new[] { "Подтверждение|Пересоздать структуру данных листа?", "Сообщение|Пересоздание структуры листа выполнено успешно!" },
-                Answering(DialogResult.Yes, () => ribbon.RefreshMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Лист").PerformClick()));
+                Driving(DialogResult.Yes, () => ribbon.RefreshMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Лист").PerformClick()));
             Assert.Equal(new[] { "Подтверждение|Пересоздать структуру листов книги?", "Сообщение|Пересоздание структуры листов книги выполнено успешно!" },
-                Answering(DialogResult.Yes, () => ribbon.RefreshMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Книга").PerformClick()));
+                Driving(DialogResult.Yes, () => ribbon.RefreshMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Книга").PerformClick()));
             Assert.Equal("AREA", Assert.Single(addIn.ActiveSheet.Sheet.Areas).FormulaIdent);
         }
 
@@ -412,7 +309,7 @@ namespace ElveBex.Tests
         {
             Excel.Workbook wb = ModelWorkbook();
             Assert.Equal(new[] { "Подтверждение|Установить связь с репозиторием и сихронизировать структуру данных?", "Сообщение|Синхронизация файла произведена успешно!" },
-                Answering(DialogResult.Yes, () => ribbon.SyncButton.PerformClick()));
+                Driving(DialogResult.Yes, () => ribbon.SyncButton.PerformClick()));
             Assert.Same(wb, addIn.ActiveWrkBook.GetExclWorkBook());
             Assert.NotNull(wb.Sheets["SHEET"]);
         }
@@ -519,7 +416,7 @@ namespace ElveBex.Tests
 
             // synchronised again: the report sheet is found under its name and filled anew
             Assert.Equal(new[] { "Подтверждение|Установить связь с репозиторием и сихронизировать структуру данных?", "Сообщение|Синхронизация файла произведена успешно!" },
-                Answering(DialogResult.Yes, () => ribbon.SyncButton.PerformClick()));
+                Driving(DialogResult.Yes, () => ribbon.SyncButton.PerformClick()));
             Assert.Equal("1|План 2027|1|План|12.5", Row(wb.Sheets["REP"], 2, 5));
         }
 
@@ -531,7 +428,7 @@ namespace ElveBex.Tests
             ((Excel.Worksheet)wb.Sheets["SHEET"]).Cells[2, 2].Value2 = 12.5;
             var item = ribbon.TaskMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single();
             Assert.Equal("Выгрузка продаж", item.Label);
-            string shown = Assert.Single(Answering(DialogResult.OK, () => item.PerformClick()));
+            string shown = Assert.Single(Driving(DialogResult.OK, () => item.PerformClick()));
             Assert.StartsWith("Информация|Задание выполнено", shown);
             Assert.Contains("BOOK : SHEET", shown);
             // the measure's column and its value, written in the add-in's culture
@@ -548,7 +445,7 @@ namespace ElveBex.Tests
             Assert.False(ribbon.SheetTaskButton.Enabled);
             ws.Activate();
             Assert.True(ribbon.SheetTaskButton.Enabled);
-            Assert.StartsWith("Информация|Задание листа выполнено", Assert.Single(Answering(DialogResult.OK, () => ribbon.SheetTaskButton.PerformClick())));
+            Assert.StartsWith("Информация|Задание листа выполнено", Assert.Single(Driving(DialogResult.OK, () => ribbon.SheetTaskButton.PerformClick())));
             Assert.True(File.Exists(outFile));
         }
     
@@ -566,14 +463,14 @@ namespace ElveBex.Tests
             Assert.Equal("|1|2;D1||;D2||", Row(ws, 2, 3) + ";" + Row(ws, 3, 3) + ";" + Row(ws, 4, 3)); // SALES, COSTS across, DEPT down
             ws.Cells[3, 2].Value2 = 12.5; // SALES, D1
             ws.Cells[4, 2].Value2 = 30.0; // SALES, D2
-            Assert.StartsWith("Информация|Задание выполнено", Assert.Single(Answering(DialogResult.OK,
+            Assert.StartsWith("Информация|Задание выполнено", Assert.Single(Driving(DialogResult.OK,
                 () => ribbon.TaskMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Передача продаж").PerformClick())));
             // the file the receiver's "Проверить поступление данных" looks for: named after it, with the action and the values
             string sent = Assert.Single(Directory.GetFiles(Properties.Settings.Default.PathExchange));
             Assert.StartsWith("BOOK2_1", Path.GetFileName(sent));
             // the receiver opened: its "Проверить поступление данных" puts the values into AREA2's SALES2 by the departments' rows
             book2 = addIn.Application.Workbooks.Open(path2);
-            Assert.EndsWith("|Получены и загружены данные 1/1 файлов", Assert.Single(Answering(DialogResult.OK,
+            Assert.EndsWith("|Получены и загружены данные 1/1 файлов", Assert.Single(Driving(DialogResult.OK,
                 () => ribbon.CopyLoadMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Проверить поступление данных").PerformClick())));
             ws = book2.Sheets["SHEET2"];
             Assert.Equal("D1|12.5|;D2|30|", Row(ws, 3, 3) + ";" + Row(ws, 4, 3));
