@@ -429,7 +429,7 @@ namespace ElveBex.ZENVIVONavigator.GnArea
             var columnName = DimFieldsDataGridView.Columns[e.ColumnIndex].Name;
             if (string.Equals(columnName, FieldTypeColumn.Name, StringComparison.Ordinal))
             {
-                var fieldType = Convert.ToString(row.Cells[FieldTypeColumn.Name].Value);
+                var fieldType = FieldTypeCode(row.Cells[FieldTypeColumn.Name].Value);
                 // For CODE types the index is forced to -1, so the attribute cell is cleared even
                 // if it held a value.
                 var attrInd = ResolveAttributeIndex(Convert.ToString(row.Cells[AttribyteColumn.Name].Value), currentDimFieldsDictionary);
@@ -619,7 +619,7 @@ namespace ElveBex.ZENVIVONavigator.GnArea
                 DimFieldsDataGridView.Rows.Insert(targetRowIndex, values);
                 var insertedRow = DimFieldsDataGridView.Rows[targetRowIndex];
                 insertedRow.Tag = tag;
-                var fieldType = Convert.ToString(insertedRow.Cells[FieldTypeColumn.Name].Value);
+                var fieldType = FieldTypeCode(insertedRow.Cells[FieldTypeColumn.Name].Value);
                 var attrInd = ResolveAttributeIndex(Convert.ToString(insertedRow.Cells[AttribyteColumn.Name].Value), currentDimFieldsDictionary);
                 // Read-only and display style are set per cell and are lost with the removed row,
                 // so they are applied again.

@@ -31,7 +31,7 @@ namespace ElveBex.ZENVIVONavigator.GnArea
                 if (f == null)
                     continue;
 
-                f.FieldType = Convert.ToString(row.Cells[FieldTypeColumn.Name].Value);
+                f.FieldType = FieldTypeCode(row.Cells[FieldTypeColumn.Name].Value);
                 // An empty attribute code, or one missing from the current dictionary, gives -1
                 // here.
                 f.AttrInd = ResolveAttributeIndex(Convert.ToString(row.Cells[AttribyteColumn.Name].Value), currentDimFieldsDictionary);
@@ -50,6 +50,13 @@ namespace ElveBex.ZENVIVONavigator.GnArea
             }
 
             return result;
+        }
+
+        /// <summary>The field type code a cell of FieldTypeColumn holds: a shown name of the column's list (Mono's combo-box cell keeps it) is read as its code.</summary>
+        static string FieldTypeCode(object cellValue)
+        {
+            string value = Convert.ToString(cellValue);
+            return MSHFixesValues.DimFieldTypeList.FirstOrDefault(t => t.ObjName == value)?.ObjCode ?? value;
         }
 
         static bool AreDicFieldsEqual(List<ZenviVoDicField> left, List<ZenviVoDicField> right)
@@ -77,7 +84,9 @@ namespace ElveBex.ZENVIVONavigator.GnArea
             if (string.IsNullOrEmpty(attrCode) || dictionary == null || dictionary.AttrList == null)
                 return -1;
 
-            return dictionary.AttrList.FindIndex(x => string.Equals(x.ObjCode, attrCode, StringComparison.Ordinal));
+            // A shown name (Mono's combo-box cell keeps it) is read as its attribute.
+            int index = dictionary.AttrList.FindIndex(x => string.Equals(x.ObjCode, attrCode, StringComparison.Ordinal));
+            return index >= 0 ? index : dictionary.AttrList.FindIndex(x => string.Equals(x.ObjName, attrCode, StringComparison.Ordinal));
         }
 
         void DimFieldsDataGridView_DataError(object sender, DataGridViewDataErrorEventArgs e)
