@@ -406,17 +406,30 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job07_MeasureTypedInTheAreaMeasuresEditor_IsSaved()
+        public void Job07_AreaAddedToTheSheet_MeasureTypedAndNameChosenForItsFields_AreSaved()
         {
             Open();
-            InModal<ZENVIVONavigator.GnArea.MeasValueEditor>(() => Menu(Dev("AREA"), GeneralObjects.MShGnOperationsRegistrar.GetEditAreaMeasuresOperationCode()), editor =>
+            string area = Menu(Dev("SHEET"), MShGnOperationsRegistrarCode(MSHGnTypes.Area)).GetGnIdnt(); // "Добавление области данных"
+            InModal<ZENVIVONavigator.GnArea.MeasValueEditor>(() => Menu(Dev(area), GeneralObjects.MShGnOperationsRegistrar.GetEditAreaMeasuresOperationCode()), editor =>
             {
                 TypeRow(F<ElveBex.Dictionary.DicValuesTable2>(editor, "MeasDicValuesTable2"),
                     ("ATTR_ShName", "Затраты"), ("ATTR_MeasureIdnt", "COSTS"), ("ATTR_MeasType", "DOUBLE"), ("ATTR_SortNum", "20"));
                 F<Button>(editor, "EnterButton").PerformClick();
             });
-            Click("DevSaveAllToolStripButton");
+            // "Отображаемые поля": the code changed to the short name in the combo boxes (Mono's cells keep the shown names), the grid left
+            Application.DoEvents();
+            DataGridView fields = F<DataGridView>(Editor.Controls.Find("AreaTabControl", true).Single(), "DimFieldsDataGridView");
+            host.ActiveControl = fields;
+            foreach (var (column, item) in new[] { ("FieldTypeColumn", "Атрибут"), ("AttribyteColumn", "Короткое наименование") })
+            {
+                fields.CurrentCell = fields.Rows[0].Cells[column];
+                fields.BeginEdit(false);
+                ((ComboBox)fields.EditingControl).Text = item;
+            }
+            host.ActiveControl = outside;
+            Assert.Empty(WorkbookJobsTests.Answering(DialogResult.OK, () => { Application.DoEvents(); Click("DevSaveAllToolStripButton"); }));
             Assert.Equal("Затраты", Stored("select ShtFldAttrShName from MSHShtFieldsLD where VrCode = 0 and ShtFieldFrmlIdnt = 'COSTS'"));
+            Assert.StartsWith("{\"DicFields\":[{\"FieldType\":\"ATTRIBUTE\",\"AttrInd\":0,", (string)Stored("select ShtArLinkDicFormat from MSHShtArLinks where ShtArLinkRef = " + Dev(area).ValCode));
         }
 
         [Fact]
