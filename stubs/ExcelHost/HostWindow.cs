@@ -245,6 +245,7 @@ namespace ExcelHost
                     }
                 }
             ribbonBar.ResumeLayout();
+            ribbonBar.PerformLayout(); // the new items get their sizes in the first layout; this one places and wraps them by those
         }
 
         private ToolStripItem RibbonItem(RibbonControl control)
