@@ -150,10 +150,14 @@ namespace ElveBex.Tests
             {
                 Button ok = F<Button>(f, "OkButton");
                 Assert.Same(ok, f.AcceptButton);
-                F<DataGridView>(f, "VersionsDataGridView").Rows.Cast<DataGridViewRow>().Single(r => ((MShDicValue)r.Tag).ValCode == "1").Cells[1].Value = "План 2028";
+                DataGridViewCell name = F<DataGridView>(f, "VersionsDataGridView").Rows.Cast<DataGridViewRow>().Single(r => ((MShDicValue)r.Tag).ValCode == "1").Cells[1];
+                name.Value = ""; // an emptied name is refused as for a new version, the editor stays open
+                ok.PerformClick();
+                Assert.Equal(DialogResult.None, f.DialogResult);
+                name.Value = "План 2028";
                 ok.PerformClick();
             }));
-            Assert.Empty(shown);
+            Assert.Equal(new[] { "Ошибка 7007|Введите наименование версии 1!" }, shown);
             // the version list read again from the repository: the name table and the version's parameters (its JSON)
             Assert.Equal(0, addIn.RepositoryAdmin.Versions.VersionsLoad("RUS", out string err));
             MShDicValue version = addIn.RepositoryAdmin.Versions.Values.Single(v => v.ValCode == "1");

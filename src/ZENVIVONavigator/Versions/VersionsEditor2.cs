@@ -52,11 +52,16 @@ namespace ElveBex.ZENVIVONavigator.Versions
         /// <summary>
         /// Writes a row into its version: a changed name marks the name table (1) and the version
         /// table (0), whose ParametersJson keeps the name too; a changed date the version table (0).
-        /// Returns false when the date cannot be read.
+        /// Returns false when the name is empty (as for a new version) or the date cannot be read.
         /// </summary>
         public static bool ApplyRow(ZenviVoDicValue Version, string Name, string DateText, out string ErrMessage)
         {
             ErrMessage = null;
+            if (string.IsNullOrWhiteSpace(Name))
+            {
+                ErrMessage = "Введите наименование версии " + Version.ValCode;
+                return false;
+            }
             if (Version.AttrVals == null || Version.AttrVals.Length < 2)
             {
                 object[] attrs = new object[15];
