@@ -2363,6 +2363,7 @@ namespace ElveBex.DraroTro
                                                      }) { FinSort = 9 },
                         DicFormat = new MShArDicFormat() { DicFields = { new MShDicField() } }
                     });
+                    MShAreaDim.AxisX.MeasIndSet(); // as the loader does: the measures' place on the axis, read by the preview and the save
 
                     // AttrVals[10] is the objects JSON attribute; it holds the brief area
                     // description.
