@@ -35,6 +35,9 @@ namespace ExcelHost
         [STAThread]
         private static void Main()
         {
+            // Excel goes on when an add-in's handler throws (here the error goes to the console); without this Mono ends the host
+            System.Windows.Forms.Application.SetUnhandledExceptionMode(System.Windows.Forms.UnhandledExceptionMode.CatchException);
+            System.Windows.Forms.Application.ThreadException += (s, e) => Console.Error.WriteLine(e.Exception);
             System.Windows.Forms.Application.EnableVisualStyles();
             Host host = Host.Start();
             System.Windows.Forms.Application.Run(new HostWindow(host));
