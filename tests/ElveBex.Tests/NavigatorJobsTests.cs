@@ -370,7 +370,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job07_AreaAddedToTheSheet_MeasureTypedAndNameChosenForItsFields_AreSaved()
+        public void Job07_AreaAddedToTheSheet_MeasureTypedAndNameChosenForItsFields_AreSavedAndShown()
         {
             Open();
             string area = Menu(Dev("SHEET"), MShGnOperationsRegistrarCode(MSHGnTypes.Area)).GetGnIdnt(); // "Добавление области данных"
@@ -394,6 +394,10 @@ namespace ElveBex.Tests
             Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => { Application.DoEvents(); Click("DevSaveAllToolStripButton"); }));
             Assert.Equal("Затраты", Stored("select ShtFldAttrShName from MSHShtFieldsLD where VrCode = 0 and ShtFieldFrmlIdnt = 'COSTS'"));
             Assert.StartsWith("{\"DicFields\":[{\"FieldType\":\"ATTRIBUTE\",\"AttrInd\":0,", (string)Stored("select ShtArLinkDicFormat from MSHShtArLinks where ShtArLinkRef = " + Dev(area).ValCode));
+            // right after the save the area is shown on the sheet, its measure by the name
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Click("AreaPreviewToolStripButton")));
+            Microsoft.Office.Interop.Excel.Worksheet shown = addIn.Application.ActiveSheet;
+            Assert.Equal("Затраты", shown.Cells[2, 1].Value2);
         }
 
         [Fact]
