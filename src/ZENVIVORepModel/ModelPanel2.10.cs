@@ -264,6 +264,10 @@ namespace ElveBex.ZENVIVORepModel
             ClearAllDevelopmentUpdateStatuses();
             SetAllDevelopmentObjectsEditMode(false);
             ClearAllPendingDevelopmentOperations();
+            // The tree knows its nodes by the codes they had when it was built: after new objects
+            // got their codes, it is built again, or their nodes keep the temporary ones.
+            if (Globals.ThisAddIn.RepositoryDev.Model.General.GetLastGnMapping().Count > 0)
+                DevelopmentGnTreeView.GTVRefresh(true);
             RefreshDevelopmentStateAfterMassPendingOperationsCleanup();
             RefreshManagementDictionariesList();
             return true;

@@ -120,6 +120,8 @@ namespace ElveBex.Tests
             Click("DevSaveAllToolStripButton");
             book = addIn.RepositoryDev.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.Workbook);
             Assert.True(long.Parse(book.ValCode) > 0, book.ValCode);
+            Assert.Contains($"<{book.ValCode}>", TreeTexts); // its node shows and is found by the code the save gave it
+            Assert.Same(book, Tree.GetGN(book.ValCode));
             Assert.Empty(GeneralObjects.MShOperationManager.GetAllPendingOperations());
 
             Click("ReloadToolStripButton");
