@@ -266,9 +266,7 @@ namespace ElveBex.ZENVIVORepModel
             ClearAllPendingDevelopmentOperations();
             // The tree knows its nodes by the codes they had when it was built: after new objects
             // got their codes, it is built again, or their nodes keep the temporary ones.
-            if (Globals.ThisAddIn.RepositoryDev.Model.General.GetLastGnMapping().Count > 0)
-                DevelopmentGnTreeView.GTVRefresh(true);
-            RefreshDevelopmentStateAfterMassPendingOperationsCleanup();
+            RefreshDevelopmentStateAfterMassPendingOperationsCleanup(Globals.ThisAddIn.RepositoryDev.Model.General.GetLastGnMapping().Count > 0);
             RefreshManagementDictionariesList();
             return true;
         }
@@ -474,17 +472,17 @@ namespace ElveBex.ZENVIVORepModel
         }
 
         /// <summary>
-        /// Only the current node is refreshed when an object is shown; otherwise the whole tree is
-        /// rebuilt. The object is reloaded by code even if selecting it in the tree fails. With no
+        /// Only the current node is refreshed when an object is shown; otherwise, or when asked
+        /// (rebuildTree), the whole tree is rebuilt. The object is reloaded by code even if selecting it in the tree fails. With no
         /// current code, developmentGnValue is left as it is.
         /// </summary>
-        private void RefreshDevelopmentStateAfterMassPendingOperationsCleanup()
+        private void RefreshDevelopmentStateAfterMassPendingOperationsCleanup(bool rebuildTree = false)
         {
             string currentGnCode = GetCurrentDevelopmentGnCode();
 
             if (DevelopmentGnTreeView != null)
             {
-                if (!string.IsNullOrWhiteSpace(currentGnCode))
+                if (!rebuildTree && !string.IsNullOrWhiteSpace(currentGnCode))
                     DevelopmentGnTreeView.GnNodeRefresh(currentGnCode);
                 else
                     DevelopmentGnTreeView.GTVRefresh(true);
