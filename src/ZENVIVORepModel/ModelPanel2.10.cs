@@ -826,6 +826,9 @@ namespace ElveBex.ZENVIVORepModel
                 SetCurrentDevelopmentEditMode(false);
                 RefreshDevelopmentExecutedOperationsView();
                 RefreshDevelopmentUndoToolStripButtonState();
+                // New objects got their codes: the tree is built again, as after "Сохранить все".
+                if (gnMapping.Count > 0)
+                    RefreshDevelopmentStateAfterMassPendingOperationsCleanup(true);
             }
             else
                 ZenviVoMessage.ZenviVoError(result, message, "ERROR");

@@ -469,6 +469,7 @@ namespace ElveBex.Tests
             Open(false);
             MShDicValue folder = Menu(addIn.RepositoryDev.Model.General.Values.Single(v => v.ValCode == Properties.Settings.Default.ModelCode), MShGnOperationsRegistrarCode(MSHGnTypes.UserFolder));
             Describe(folder, "Папка", "");
+            Assert.Same(folder, Tree.GetGN(folder.ValCode)); // found by the code its own save gave it
             Click("DevAddBookToolStripButton");
             Describe(addIn.RepositoryDev.Model.General.Values.Last(), "Бюджет", "Бюджет на год");
             Click("DevSaveAllToolStripButton");
