@@ -650,6 +650,8 @@ namespace ElveBex.ZENVIVORepModel
         private bool RoleRightsRefresh(ZENVIVOModelRegime Regime = ZENVIVOModelRegime.Development)
         {
             Role = Globals.ThisAddIn?.ClntParameters?.Role;
+            // The focus is taken off the pages before they are cleared: Mono's TabControl throws when the focused page goes.
+            ModelPanelTabControl.Select();
 
             string modellerRole = ZENVIVOFixesValues
                 .Roles[(int)Convert.ToInt16(ZENVIVORoles.Modeller)]

@@ -57,18 +57,14 @@ namespace ElveBex.Tests
             return panel;
         }
 
-        /// <summary>The pane's control in the host window, focus outside it (Mono moves focus badly when the panel rebuilds its tabs).</summary>
+        /// <summary>The pane's control in the host window, focus outside it.</summary>
         private void Host(ModelPanel2 control)
         {
             host.Controls.Add(control);
             host.ActiveControl = outside;
         }
 
-        private void Click(string button)
-        {
-            if (button == "ReloadToolStripButton") host.ActiveControl = outside;
-            F<ToolStripButton>(panel, button).PerformClick();
-        }
+        private void Click(string button) => F<ToolStripButton>(panel, button).PerformClick();
 
         private GnTreeView2 Tree => F<GnTreeView2>(panel, "DevelopmentGnTreeView");
 
@@ -124,6 +120,7 @@ namespace ElveBex.Tests
             Assert.Same(book, Tree.GetGN(book.ValCode));
             Assert.Empty(GeneralObjects.MShOperationManager.GetAllPendingOperations());
 
+            Editor.Controls.Find("NameTextBox", true).Single().Select(); // the reload with the focus in the editor
             Click("ReloadToolStripButton");
             Assert.Contains(Tree.AllNodes(Tree.Nodes), n => ((MShDicValue)n.Tag)?.ValCode == book.ValCode);
         }
