@@ -107,11 +107,13 @@ namespace ElveBex.Tests
             List<string> shown = TestAddIn.Driving(DialogResult.OK, () => F<ToolStripButton>(panel, "VersionEditorToolStripButton").PerformClick(), f =>
             {
                 Button ok = F<Button>(f, "OkButton");
-                DataGridViewCell name = F<DataGridView>(f, "VersionsDataGridView").Rows.Cast<DataGridViewRow>().Single(r => ((MShDicValue)r.Tag).ValCode == "1").Cells[1];
-                name.Value = ""; // an emptied name is refused as for a new version, the editor stays open
+                List<DataGridViewCell> names = F<DataGridView>(f, "VersionsDataGridView").Rows.Cast<DataGridViewRow>().Select(r => r.Cells[1]).ToList(); // versions 0 and 1
+                names[0].Value = "Факт";
+                names[1].Value = ""; // an emptied name is refused as for a new version, the editor stays open, the row before it not applied
                 ok.PerformClick();
-                Assert.Equal(DialogResult.None, f.DialogResult);
-                name.Value = "План 2028";
+                Assert.Equal((DialogResult.None, "Базовая версия"), (f.DialogResult, ((MShDicValue)names[0].OwningRow.Tag).ValName));
+                names[0].Value = "Базовая версия";
+                names[1].Value = "План 2028";
                 WorkbookJobsTests.Ok(f);
             });
             Assert.Equal(new[] { "Ошибка 7007|Введите наименование версии 1!" }, shown);

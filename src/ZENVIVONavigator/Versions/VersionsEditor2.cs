@@ -52,9 +52,10 @@ namespace ElveBex.ZENVIVONavigator.Versions
         /// <summary>
         /// Writes a row into its version: a changed name marks the name table (1) and the version
         /// table (0), whose ParametersJson keeps the name too; a changed date the version table (0).
-        /// Returns false when the name is empty (as for a new version) or the date cannot be read.
+        /// Returns false when the name is empty (as for a new version) or the date cannot be read;
+        /// with Apply false the row is only checked.
         /// </summary>
-        public static bool ApplyRow(ZenviVoDicValue Version, string Name, string DateText, out string ErrMessage)
+        public static bool ApplyRow(ZenviVoDicValue Version, string Name, string DateText, out string ErrMessage, bool Apply = true)
         {
             ErrMessage = null;
             if (string.IsNullOrWhiteSpace(Name))
@@ -78,6 +79,7 @@ namespace ElveBex.ZENVIVONavigator.Versions
                 }
                 date = parsed.ToOADate();
             }
+            if (!Apply) return true;
             if (!string.Equals(Version.ValName ?? string.Empty, Name ?? string.Empty, StringComparison.Ordinal))
             {
                 Version.ValName = Name;
@@ -113,13 +115,14 @@ namespace ElveBex.ZENVIVONavigator.Versions
                 MShMessage.MShError(rc, err, "ERROR");
                 return;
             }
-            foreach (DataGridViewRow row in VersionsDataGridView.Rows)
-                if (row.Tag is ZenviVoDicValue version &&
-                    !ApplyRow(version, Convert.ToString(row.Cells[1].Value), Convert.ToString(row.Cells[2].Value), out err))
-                {
-                    MShMessage.MShError(7007, err, "ERROR");
-                    return;
-                }
+            for (int pass = 0; pass < 2; pass++) // every row checked before any is applied
+                foreach (DataGridViewRow row in VersionsDataGridView.Rows)
+                    if (row.Tag is ZenviVoDicValue version &&
+                        !ApplyRow(version, Convert.ToString(row.Cells[1].Value), Convert.ToString(row.Cells[2].Value), out err, pass == 1))
+                    {
+                        MShMessage.MShError(7007, err, "ERROR");
+                        return;
+                    }
             foreach (ZenviVoDicValue version in DeletedVersions)
             {
                 if (version.State == ZenviVoDicValue.DicValueState.New) Versions.Values.Remove(version);
