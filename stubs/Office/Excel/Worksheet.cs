@@ -99,7 +99,19 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
-        public XlSheetVisibility Visible { get; set; } = XlSheetVisibility.xlSheetVisible;
+        private XlSheetVisibility visible = XlSheetVisibility.xlSheetVisible;
+        /// <summary>Hiding the active sheet activates the next visible one (the one before when none follows), as Excel does.</summary>
+        public XlSheetVisibility Visible
+        {
+            get => visible;
+            set
+            {
+                visible = value;
+                int idx = book.sheets.IndexOf(this);
+                if (value != XlSheetVisibility.xlSheetVisible && book.activeSheet == this)
+                    book.sheets.Skip(idx + 1).Concat(book.sheets.Take(idx).Reverse()).FirstOrDefault(s => s.visible == XlSheetVisibility.xlSheetVisible)?.Activate();
+            }
+        }
         public Tab Tab { get; }
         public CustomProperties CustomProperties { get; }
         public ListObjects ListObjects { get; }
