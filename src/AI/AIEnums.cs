@@ -75,8 +75,8 @@ namespace ElveBex.AI
         Prepared,
         Ready,
         Executing,
-        ResultChecked, // a checked result (execution package) and a completed step are executed items
-        Executed = ResultChecked, // between its aliases, where Enum.ToString's binary search over the values (equal ones in declared order) meets it: prints "Executed"
+        ResultChecked, // a step whose result has been checked
+        Executed = ResultChecked, // a step that has run
         Completed = Executed,
         Failed,
         SkippedByDependency,

@@ -473,8 +473,8 @@ namespace ElveBex.ZENVIVORepModel
 
         /// <summary>
         /// Only the current node is refreshed when an object is shown; otherwise, or when asked
-        /// (rebuildTree), the whole tree is rebuilt. The object is reloaded by code even if selecting it in the tree fails. With no
-        /// current code, developmentGnValue is left as it is.
+        /// (rebuildTree), the whole tree is rebuilt. The object is reloaded by code even if selecting
+        /// it in the tree fails. With no current code, developmentGnValue is left as it is.
         /// </summary>
         private void RefreshDevelopmentStateAfterMassPendingOperationsCleanup(bool rebuildTree = false)
         {
