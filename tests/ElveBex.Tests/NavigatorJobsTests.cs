@@ -32,8 +32,6 @@ namespace ElveBex.Tests
             Properties.Settings.Default.Role = addIn.ClntParameters.Role = role;
         }
 
-        private static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-
         private static object Call(object o, string name, params object[] args) =>
             o.GetType().GetMethods(BindingFlags.NonPublic | BindingFlags.Instance).Single(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(o, args);
 
@@ -67,10 +65,10 @@ namespace ElveBex.Tests
         private void Click(string button)
         {
             if (button == "ReloadToolStripButton") host.ActiveControl = outside;
-            F<ToolStripButton>(panel, button).PerformClick();
+            TestAddIn.Field<ToolStripButton>(panel, button).PerformClick();
         }
 
-        private GnTreeView2 Tree => F<GnTreeView2>(panel, "DevelopmentGnTreeView");
+        private GnTreeView2 Tree => TestAddIn.Field<GnTreeView2>(panel, "DevelopmentGnTreeView");
 
         private List<string> TreeTexts => Tree.AllNodes(Tree.Nodes).Select(n => n.Text).ToList();
 
@@ -82,7 +80,7 @@ namespace ElveBex.Tests
             Application.DoEvents();
         }
 
-        private Control Editor => F<SplitContainer>(panel, "DevelopmentSplitContainer").Panel1.Controls.Cast<Control>().Single();
+        private Control Editor => TestAddIn.Field<SplitContainer>(panel, "DevelopmentSplitContainer").Panel1.Controls.Cast<Control>().Single();
 
         [Fact]
         public void Job05_RibbonOpensTheNavigatorPane_WithBothTabsForTheModeller()
@@ -91,7 +89,7 @@ namespace ElveBex.Tests
             Assert.True(addIn.ModelPanelIsOpen());
             Assert.Contains(addIn.CustomTaskPanes, p => p.Control == panel && p.Title == "Навигатор АЭТ" && p.Visible);
             Assert.Equal(new[] { "DevelopmentTabPage", "ManagmentTabPage" },
-                F<TabControl>(panel, "ModelPanelTabControl").TabPages.Cast<TabPage>().Select(t => t.Name));
+                TestAddIn.Field<TabControl>(panel, "ModelPanelTabControl").TabPages.Cast<TabPage>().Select(t => t.Name));
             Assert.Contains("area", TreeTexts);
             // the node images of the stored types (MSHGnTypes' names of the tree's icon switch)
             Assert.Equal(new[] { "Folder", "WorkBook", "Sheet", "Area", "Dictionary" },
@@ -165,7 +163,7 @@ namespace ElveBex.Tests
             Select(action.ValCode);
             Control editor = Editor; // a new object opens in edit mode
             Assert.IsType<ZENVIVONavigator.GnTask.GnTaskControl>(editor);
-            PropertyGrid grid = F<PropertyGrid>(editor, "TaskActionPropertyGrid");
+            PropertyGrid grid = TestAddIn.Field<PropertyGrid>(editor, "TaskActionPropertyGrid");
             List<string> shown = GridNames(grid);
             Assert.Contains("TableName", shown);
             Assert.Contains("TskActnFieldScenId", shown);
@@ -189,7 +187,7 @@ namespace ElveBex.Tests
             MShDicValue action = Menu(task, MShGnOperationsRegistrarCode(MSHGnTypes.FileExport));
             string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "navjobs_task_" + Guid.NewGuid().ToString("N") + ".json");
             Select(action.ValCode);
-            PropertyGrid grid = F<PropertyGrid>(Editor, "TaskActionPropertyGrid");
+            PropertyGrid grid = TestAddIn.Field<PropertyGrid>(Editor, "TaskActionPropertyGrid");
             GridSet(grid, "OutFile", file);
             GridSet(grid, "FlDataFormat", "JSON");
             Call(Editor, "TaskActionPropertyGrid_PropertyValueChanged", grid, null);
@@ -197,7 +195,7 @@ namespace ElveBex.Tests
             Click("DevSaveAllToolStripButton");
             Assert.Empty(NewVersion(DialogResult.OK));
 
-            FlowLayoutPanel labels = F<FlowLayoutPanel>(panel, "taskOperationsFlowLayoutPanel");
+            FlowLayoutPanel labels = TestAddIn.Field<FlowLayoutPanel>(panel, "taskOperationsFlowLayoutPanel");
             Label label = labels.Controls.OfType<Label>().Single();
             List<string> shown = TestAddIn.Driving(DialogResult.OK, () => Call(panel, "ManagementTaskLabel_Click", label, EventArgs.Empty));
             Assert.StartsWith("Информация|Задание выполнено", Assert.Single(shown));
@@ -214,7 +212,7 @@ namespace ElveBex.Tests
             Click("DevEditSaveToolStripButton"); // edit mode
             var areaTab = (ZENVIVONavigator.GnArea.AreaTabControl)Editor.Controls.Find("AreaTabControl", true).Single();
             areaTab.SelectFormula("SALES", 0);
-            DataGridView formulas = F<DataGridView>(areaTab, "FormulasDataGridView");
+            DataGridView formulas = TestAddIn.Field<DataGridView>(areaTab, "FormulasDataGridView");
             int row = formulas.Rows.Add();
             formulas.Rows[row].Cells["Formula"].Value = formula;
             Call(areaTab, "SaveFormulaGridRowIfNeeded", row);
@@ -241,16 +239,16 @@ namespace ElveBex.Tests
             Click("DevFormulaSearchToolStripButton");
             using (var search = Application.OpenForms.OfType<FrmlSrch>().Single())
             {
-                F<TextBox>(search, "SrchTextBox").Text = "*2";
-                F<Button>(search, "SrchButton").PerformClick();
-                FrmlSchLst found = F<FrmlSchLst>(search, "FrmlSchLst");
+                TestAddIn.Field<TextBox>(search, "SrchTextBox").Text = "*2";
+                TestAddIn.Field<Button>(search, "SrchButton").PerformClick();
+                FrmlSchLst found = TestAddIn.Field<FrmlSchLst>(search, "FrmlSchLst");
                 Assert.Equal((Dev("AREA").ValCode, "SALES", 0), Assert.Single(found.SchResult));
                 found.Items[0].Selected = true;
-                F<Button>(search, "GoButton").PerformClick();
+                TestAddIn.Field<Button>(search, "GoButton").PerformClick();
             }
             var areaTab = (ZENVIVONavigator.GnArea.AreaTabControl)Editor.Controls.Find("AreaTabControl", true).Single();
-            Assert.Equal("SALES", F<string>(areaTab, "currentFormMeasureIdnt"));
-            Assert.Equal("[SALES]*2", Assert.Single(F<DataGridView>(areaTab, "FormulasDataGridView").SelectedRows.Cast<DataGridViewRow>()).Cells["Formula"].Value);
+            Assert.Equal("SALES", TestAddIn.Field<string>(areaTab, "currentFormMeasureIdnt"));
+            Assert.Equal("[SALES]*2", Assert.Single(TestAddIn.Field<DataGridView>(areaTab, "FormulasDataGridView").SelectedRows.Cast<DataGridViewRow>()).Cells["Formula"].Value);
         }
 
         /// <summary>
@@ -265,7 +263,7 @@ namespace ElveBex.Tests
             Select(dic.ValCode);
             Control editor = Editor;
             Assert.IsType<ZENVIVONavigator.GnDictionary.DictionaryControl>(editor);
-            PropertyGrid grid = F<PropertyGrid>(editor, "DictionaryPropertyGrid");
+            PropertyGrid grid = TestAddIn.Field<PropertyGrid>(editor, "DictionaryPropertyGrid");
             Assert.Contains(property, GridNames(grid));
             GridSet(grid, property, value);
             Call(editor, "DictionaryPropertyGrid_PropertyValueChanged", grid, null);
@@ -287,9 +285,9 @@ namespace ElveBex.Tests
         /// <summary>Version "План 2027" made with the management toolbar; the messages it showed, answered with answer.</summary>
         private List<string> NewVersion(DialogResult answer)
         {
-            F<TabControl>(panel, "ModelPanelTabControl").SelectedTab = F<TabPage>(panel, "ManagmentTabPage");
+            TestAddIn.Field<TabControl>(panel, "ModelPanelTabControl").SelectedTab = TestAddIn.Field<TabPage>(panel, "ManagmentTabPage");
             Click("NewVersionToolStripButton");
-            F<TextBox>(panel, "VersionNameTextBox").Text = "План 2027";
+            TestAddIn.Field<TextBox>(panel, "VersionNameTextBox").Text = "План 2027";
             return TestAddIn.Driving(answer, () => Click("NewVersionToolStripButton"));
         }
 
@@ -319,7 +317,7 @@ namespace ElveBex.Tests
         {
             Open();
             Assert.Empty(NewVersion(DialogResult.OK));
-            ToolStripComboBox versions = F<ToolStripComboBox>(panel, "VersionStripComboBox");
+            ToolStripComboBox versions = TestAddIn.Field<ToolStripComboBox>(panel, "VersionStripComboBox");
             MShDicValue version = versions.Items.Cast<MShDicValue>().Single(v => v.ValName == "План 2027");
             Assert.Equal("1", version.ValCode);
             Assert.Equal("1", addIn.RepositoryAdmin.VerCodeLoaded);
@@ -378,13 +376,13 @@ namespace ElveBex.Tests
             string area = Menu(Dev("SHEET"), MShGnOperationsRegistrarCode(MSHGnTypes.Area)).GetGnIdnt(); // "Добавление области данных"
             Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Menu(Dev(area), GeneralObjects.MShGnOperationsRegistrar.GetEditAreaMeasuresOperationCode()), editor =>
             {
-                TypeRow(F<ElveBex.Dictionary.DicValuesTable2>(editor, "MeasDicValuesTable2"),
+                TypeRow(TestAddIn.Field<ElveBex.Dictionary.DicValuesTable2>(editor, "MeasDicValuesTable2"),
                     ("ATTR_ShName", "Затраты"), ("ATTR_MeasureIdnt", "COSTS"), ("ATTR_MeasType", "DOUBLE"), ("ATTR_SortNum", "20"));
-                F<Button>(editor, "EnterButton").PerformClick();
+                TestAddIn.Field<Button>(editor, "EnterButton").PerformClick();
             }));
             // "Отображаемые поля": the code changed to the short name in the combo boxes (Mono's cells keep the shown names), the grid left
             Application.DoEvents();
-            DataGridView fields = F<DataGridView>(Editor.Controls.Find("AreaTabControl", true).Single(), "DimFieldsDataGridView");
+            DataGridView fields = TestAddIn.Field<DataGridView>(Editor.Controls.Find("AreaTabControl", true).Single(), "DimFieldsDataGridView");
             host.ActiveControl = fields;
             foreach (var (column, item) in new[] { ("FieldTypeColumn", "Атрибут"), ("AttribyteColumn", "Короткое наименование") })
             {
@@ -409,7 +407,7 @@ namespace ElveBex.Tests
             Click("DevAddDictionaryToolStripButton");
             MShDicValue dic = addIn.RepositoryDev.Model.General.Values.Last();
             Select(dic.ValCode); // a new object opens in edit mode: shown in the management tab's list
-            GridSet(F<PropertyGrid>(Editor, "DictionaryPropertyGrid"), "IsManageFileVisible", true);
+            GridSet(TestAddIn.Field<PropertyGrid>(Editor, "DictionaryPropertyGrid"), "IsManageFileVisible", true);
             Describe(dic, "Регионы", ""); // its identifier and tables are named after it
             Menu(dic, MShGnOperationsRegistrarCode(MSHGnTypes.DicAttribute)); // the values' name
             Menu(dic, MShGnOperationsRegistrarCode(MSHGnTypes.UserHierarchy));
@@ -420,12 +418,12 @@ namespace ElveBex.Tests
 
             Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Menu(dic, GeneralObjects.MShGnOperationsRegistrar.GetEditValuesOperationCode()), editor =>
             {
-                foreach (Button button in new[] { F<Button>(editor, "OkButton"), F<Button>(editor, "CancelButton2") }) // inside the window
+                foreach (Button button in new[] { TestAddIn.Field<Button>(editor, "OkButton"), TestAddIn.Field<Button>(editor, "CancelButton2") }) // inside the window
                     Assert.True(editor.ClientRectangle.Contains(editor.RectangleToClient(button.Parent.RectangleToScreen(button.Bounds))), button.Text);
-                var grid = F<ElveBex.Dictionary.DicValuesTable2>(editor, "ValuesTable");
+                var grid = TestAddIn.Field<ElveBex.Dictionary.DicValuesTable2>(editor, "ValuesTable");
                 TypeRow(grid, ("CodeDV", "N"), (name, "Север"));
                 TypeRow(grid, ("CodeDV", "N1"), (name, "Мурманск"), (parent, "N"));
-                F<Button>(editor, "OkButton").PerformClick();
+                TestAddIn.Field<Button>(editor, "OkButton").PerformClick();
             }));
             Click("DevSaveAllToolStripButton");
             Click("ReloadToolStripButton");
@@ -439,13 +437,13 @@ namespace ElveBex.Tests
             Assert.Equal("Север", Stored("select [" + loaded.DescFieldName + "] from [" + table + "] where [" + loaded.AddDvTables.Single(t => t.TableName == table).CodeFieldName + "] = 'N'"));
 
             // job 20: the management tab's values editor, N1's code changed to N2, saved at OK; it keeps its name and parent
-            F<TabControl>(panel, "ModelPanelTabControl").SelectedTab = F<TabPage>(panel, "ManagmentTabPage");
-            ListBox list = F<ListBox>(panel, "DictionaryListBox");
+            TestAddIn.Field<TabControl>(panel, "ModelPanelTabControl").SelectedTab = TestAddIn.Field<TabPage>(panel, "ManagmentTabPage");
+            ListBox list = TestAddIn.Field<ListBox>(panel, "DictionaryListBox");
             list.SelectedValue = dic.ValCode;
             Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Call(panel, "DictionaryListBox_DoubleClick", list, EventArgs.Empty), editor =>
             {
-                F<ElveBex.Dictionary.DicValuesTable2>(editor, "ValuesTable").Rows.Cast<DataGridViewRow>().Single(r => "N1".Equals(r.Cells["CodeDV"].Value)).Cells["CodeDV"].Value = "N2";
-                F<Button>(editor, "OkButton").PerformClick();
+                TestAddIn.Field<ElveBex.Dictionary.DicValuesTable2>(editor, "ValuesTable").Rows.Cast<DataGridViewRow>().Single(r => "N1".Equals(r.Cells["CodeDV"].Value)).Cells["CodeDV"].Value = "N2";
+                TestAddIn.Field<Button>(editor, "OkButton").PerformClick();
             }));
             Click("ReloadToolStripButton");
             Select(dic.ValCode);
@@ -515,14 +513,14 @@ namespace ElveBex.Tests
             MShDicValue dic = addIn.RepositoryDev.Model.General.Values.Single(v => v.GetGnType() == (int)MSHGnTypes.UserDictionary);
             void SavedSelection(string operationCode, string name) => Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Menu(dic, operationCode), form =>
             {
-                F<TextBox>(form, "IdentificatorTextBox").Text = "ALL";
-                F<TextBox>(form, "NameTextBox").Text = name;
-                F<Button>(form, "EnterButton").PerformClick();
+                TestAddIn.Field<TextBox>(form, "IdentificatorTextBox").Text = "ALL";
+                TestAddIn.Field<TextBox>(form, "NameTextBox").Text = name;
+                TestAddIn.Field<Button>(form, "EnterButton").PerformClick();
             }));
             SavedSelection(GeneralObjects.MShGnOperationsRegistrar.GetAddSavedSelectionOperationCode(), "Все");
             Click("DevSaveAllToolStripButton");
             Select(dic.ValCode);
-            F<ComboBox>(Editor, "SavedSelectionComboBox").SelectedIndex = 0; // the selection to edit
+            TestAddIn.Field<ComboBox>(Editor, "SavedSelectionComboBox").SelectedIndex = 0; // the selection to edit
             SavedSelection(GeneralObjects.MShGnOperationsRegistrar.GetEditSavedSelectionOperationCode(), "Все значения");
             Assert.Equal("Все значения", addIn.RepositoryDev.Model.Dictionaries[dic.ValCode].SavedSelection.Single().ObjName);
 

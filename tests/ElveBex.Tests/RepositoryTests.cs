@@ -190,6 +190,9 @@ namespace ElveBex.Tests
             return Globals.ThisAddIn.RepositoryDev.Model.General.Values.Except(before).SingleOrDefault();
         }
 
+        /// <summary>The object's private field (a window's control, a panel's state).</summary>
+        public static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
         /// <summary>Drops the unsaved operations earlier tests left.</summary>
         public static void PurgePendingOperations()
         {
@@ -258,6 +261,24 @@ namespace ElveBex.Tests
             addIn.RepositoryDev.Storage = new MSHData.MSHStorage();
             addIn.RepositoryAdmin.Storage = new MSHData.MSHStorage();
             return addIn;
+        }
+
+        /// <summary>
+        /// The development model copied to a new version "План 2027", made as the administrator's panel makes it
+        /// (SaveNewManagementVersion); returns the versions read again.
+        /// </summary>
+        public static MSHVersions NewVersion()
+        {
+            MSHVersions versions = Globals.ThisAddIn.RepositoryAdmin.Versions;
+            Assert.Equal(0, versions.VersionsLoad("RUS", out string err));
+            var version = new MShDicValue { ValName = "План 2027", State = 1, AttrVals = new object[15], HierLinks = new (bool, string, long)[0] };
+            version.AttrVals[0] = version.ValName;
+            MSHVersions saving = versions.Clone();
+            saving.Values = new List<MShDicValue> { version };
+            Assert.True(0 == saving.VersionsSaveOpn(null, out err), err);
+            Assert.True(0 == versions.CopyDevModelToVersion(version, out err), err);
+            Assert.Equal(0, versions.VersionsLoad("RUS", out err));
+            return versions;
         }
     }
 
@@ -355,16 +376,7 @@ namespace ElveBex.Tests
             Assert.True(0 == repo.Model.General.SaveAllGnObjectsOpn(out err), err);
 
             // a new version as the administrator's panel makes it (SaveNewManagementVersion), then the copy
-            MSHVersions versions = addIn.RepositoryAdmin.Versions;
-            Assert.Equal(0, versions.VersionsLoad("RUS", out err));
-            var version = new MShDicValue { ValName = "План 2027", State = 1, AttrVals = new object[15], HierLinks = new (bool, string, long)[0] };
-            version.AttrVals[0] = version.ValName;
-            MSHVersions saving = versions.Clone();
-            saving.Values = new List<MShDicValue> { version };
-            Assert.True(0 == saving.VersionsSaveOpn(null, out err), err);
-            Assert.True(0 == versions.CopyDevModelToVersion(version, out err), err);
-
-            Assert.Equal(0, versions.VersionsLoad("RUS", out err));
+            MSHVersions versions = TestAddIn.NewVersion();
             Assert.Equal(new[] { "1|План 2027", "0|Базовая версия" }, versions.Values.Select(v => v.ValCode + "|" + v.ValName));
             Assert.NotNull(versions.Values[0].AttrVals[1]);
             Assert.True(0 == addIn.RepositoryAdmin.ModelLoad("1", "RUS", out err, true), err);

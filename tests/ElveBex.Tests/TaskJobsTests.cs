@@ -38,8 +38,6 @@ namespace ElveBex.Tests
             File.Delete(csv);
         }
 
-        private static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-
         private static void Call(object o, string name) =>
             o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, new object[] { null, EventArgs.Empty });
 
@@ -95,9 +93,9 @@ namespace ElveBex.Tests
 
         private void SaveAllAndReload()
         {
-            F<ToolStripButton>(panel, "DevSaveAllToolStripButton").PerformClick();
+            TestAddIn.Field<ToolStripButton>(panel, "DevSaveAllToolStripButton").PerformClick();
             host.ActiveControl = null; // (Mono moves focus badly when the panel rebuilds its tabs)
-            F<ToolStripButton>(panel, "ReloadToolStripButton").PerformClick();
+            TestAddIn.Field<ToolStripButton>(panel, "ReloadToolStripButton").PerformClick();
         }
 
         private MShDicValue NewAction(MSHGnTypes kind)
@@ -117,12 +115,12 @@ namespace ElveBex.Tests
             {
                 // the mapping dialog's own controls: the measure picked in the tree, added, its field copied from its identifier;
                 // then the area's dictionary, its field copied too (the rows' menu items)
-                MSHRepModel.TaskFieldsMapping mapping = F<MSHRepModel.TaskFieldsMapping>(f, "Mapping");
-                Pick(F<TreeView>(mapping, "MeasTreeView"), Measure("COSTS"));
-                F<Button>(mapping, "AddButton").PerformClick();
-                F<ListView>(mapping, "AreaMeasListView").Items[0].Selected = true;
+                MSHRepModel.TaskFieldsMapping mapping = TestAddIn.Field<MSHRepModel.TaskFieldsMapping>(f, "Mapping");
+                Pick(TestAddIn.Field<TreeView>(mapping, "MeasTreeView"), Measure("COSTS"));
+                TestAddIn.Field<Button>(mapping, "AddButton").PerformClick();
+                TestAddIn.Field<ListView>(mapping, "AreaMeasListView").Items[0].Selected = true;
                 Call(mapping, "AreaMeasCopyFld_Click");
-                F<ListView>(mapping, "TskDimsListView").Items.Cast<ListViewItem>().Single(i => i.Text == reg).Selected = true;
+                TestAddIn.Field<ListView>(mapping, "TskDimsListView").Items.Cast<ListViewItem>().Single(i => i.Text == reg).Selected = true;
                 Call(mapping, "DimsCopyFld_Click");
                 ((Button)f.AcceptButton).PerformClick();
             });
@@ -157,7 +155,7 @@ namespace ElveBex.Tests
             // the file import under the table data offers "Загрузить табличные данные" in its tree menu
             file = Dev(file.GetGnIdnt());
             string load = Ops.GetLoadTableDataValuesOperationCode(MSHGnTypes.FileImport);
-            Assert.True(F<Dictionary<MSHGnTypes, List<DraroTro.MenuItemConfig>>>(panel, "SetupGnMenu")[MSHGnTypes.FileImport].Single(m => m.OperationCode == load).IsVisibleFor(file));
+            Assert.True(TestAddIn.Field<Dictionary<MSHGnTypes, List<DraroTro.MenuItemConfig>>>(panel, "SetupGnMenu")[MSHGnTypes.FileImport].Single(m => m.OperationCode == load).IsVisibleFor(file));
             Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Menu(file, load)));
             SaveAllAndReload();
 

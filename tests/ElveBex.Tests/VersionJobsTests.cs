@@ -39,8 +39,6 @@ namespace ElveBex.Tests
             foreach (Excel.Workbook wb in addIn.Application.Workbooks.Cast<Excel.Workbook>().ToList()) if (wb.FullName.Contains("ElveBexBooks_")) wb.Close(false);
         }
 
-        private static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-
         /// <summary>
         /// A new repository with BOOK/SHEET/AREA, measure SALES and the user dictionary REG (values R1, R2) put on the
         /// area by "Определение справочников", saved; the navigator opened from the ribbon and version 1 "План 2027"
@@ -67,22 +65,22 @@ namespace ElveBex.Tests
             Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => ribbon.ModPanelButton.PerformClick()));
             host.Controls.Add(panel = addIn.ModelPanel2);
             host.Show();
-            F<TabControl>(panel, "ModelPanelTabControl").SelectedTab = F<TabPage>(panel, "ManagmentTabPage");
-            F<ToolStripButton>(panel, "NewVersionToolStripButton").PerformClick();
-            F<TextBox>(panel, "VersionNameTextBox").Text = "План 2027";
-            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => F<ToolStripButton>(panel, "NewVersionToolStripButton").PerformClick()));
+            TestAddIn.Field<TabControl>(panel, "ModelPanelTabControl").SelectedTab = TestAddIn.Field<TabPage>(panel, "ManagmentTabPage");
+            TestAddIn.Field<ToolStripButton>(panel, "NewVersionToolStripButton").PerformClick();
+            TestAddIn.Field<TextBox>(panel, "VersionNameTextBox").Text = "План 2027";
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => TestAddIn.Field<ToolStripButton>(panel, "NewVersionToolStripButton").PerformClick()));
         }
 
         /// <summary>The version's workbook made by "Подготовка расчетных модулей" → "Создать" (job 17), active.</summary>
         private Excel.Workbook Workbook()
         {
             Version();
-            F<RadioButton>(panel, "FileCreateRadioButton").Checked = true;
-            ListViewItem file = Assert.Single(F<ListView>(panel, "FilesListView").Items.Cast<ListViewItem>());
+            TestAddIn.Field<RadioButton>(panel, "FileCreateRadioButton").Checked = true;
+            ListViewItem file = Assert.Single(TestAddIn.Field<ListView>(panel, "FilesListView").Items.Cast<ListViewItem>());
             Assert.Equal(("BOOK_1.xlsx", "Файл не создан"), (file.SubItems[3].Text, file.SubItems[2].Text));
             file.Checked = true;
             Assert.Equal(new[] { "Подтверждение|Создать файлы: BOOK_1.xlsx?", "Сообщение|Создано 1 файлов успешно!" },
-                TestAddIn.Driving(DialogResult.Yes, () => F<Button>(panel, "ExecuteButton").PerformClick()));
+                TestAddIn.Driving(DialogResult.Yes, () => TestAddIn.Field<Button>(panel, "ExecuteButton").PerformClick()));
             return addIn.Application.ActiveWorkbook;
         }
 
@@ -104,10 +102,10 @@ namespace ElveBex.Tests
         public void Job14_VersionsEditor_RenamesTheVersion()
         {
             Version();
-            List<string> shown = TestAddIn.Driving(DialogResult.OK, () => F<ToolStripButton>(panel, "VersionEditorToolStripButton").PerformClick(), f =>
+            List<string> shown = TestAddIn.Driving(DialogResult.OK, () => TestAddIn.Field<ToolStripButton>(panel, "VersionEditorToolStripButton").PerformClick(), f =>
             {
-                Button ok = F<Button>(f, "OkButton");
-                DataGridViewCell name = F<DataGridView>(f, "VersionsDataGridView").Rows.Cast<DataGridViewRow>().Single(r => ((MShDicValue)r.Tag).ValCode == "1").Cells[1];
+                Button ok = TestAddIn.Field<Button>(f, "OkButton");
+                DataGridViewCell name = TestAddIn.Field<DataGridView>(f, "VersionsDataGridView").Rows.Cast<DataGridViewRow>().Single(r => ((MShDicValue)r.Tag).ValCode == "1").Cells[1];
                 name.Value = ""; // an emptied name is refused as for a new version, the editor stays open
                 ok.PerformClick();
                 Assert.Equal(DialogResult.None, f.DialogResult);
@@ -120,7 +118,7 @@ namespace ElveBex.Tests
             MShDicValue version = addIn.RepositoryAdmin.Versions.Values.Single(v => v.ValCode == "1");
             Assert.Equal(("План 2028", "План 2028"), (version.ValName, (string)version.AttrVals[0]));
             // the development version's dictionaries (REG among them) read for the management tab
-            ToolStripComboBox versions = F<ToolStripComboBox>(panel, "VersionStripComboBox");
+            ToolStripComboBox versions = TestAddIn.Field<ToolStripComboBox>(panel, "VersionStripComboBox");
             Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => versions.SelectedItem = versions.Items.Cast<MShDicValue>().Single(v => v.ValCode == "0")));
             Assert.Equal("0", addIn.RepositoryAdmin.VerCodeLoaded);
         }
@@ -132,9 +130,9 @@ namespace ElveBex.Tests
             int books = addIn.Application.Workbooks.Cast<Excel.Workbook>().Count();
             List<string> shown = TestAddIn.Driving(DialogResult.OK, () => ribbon.ChangeVersionMenu.Items.OfType<RibbonButton>().Single(b => b.Label == "Новая книга").PerformClick(), f =>
             {
-                ListBox list = F<ListBox>(f, "VersionsListBox");
+                ListBox list = TestAddIn.Field<ListBox>(f, "VersionsListBox");
                 list.SelectedItem = list.Items.Cast<object>().Single(i => i.ToString() == "Базовая версия");
-                F<Button>(f, "OkButton").PerformClick();
+                TestAddIn.Field<Button>(f, "OkButton").PerformClick();
             });
             Assert.Equal(new[] { "Сообщение|Новая книга для версии 'Базовая версия' создана успешно!" }, shown);
             // the book itself saved under the version's name and filled again, no other book made
@@ -152,9 +150,9 @@ namespace ElveBex.Tests
             Excel.Workbook wb = Workbook();
             // "Состав" of the general parameters: parameter 2 (a date) editable, parameter 1 before it left inactive
             Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => typeof(ZENVIVONavigator.Versions.VersionParametersUserControl).GetMethod("StructureConstructorLabel_Click", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(F<ZENVIVONavigator.Versions.VersionParametersUserControl>(panel, "VersionParametersUserControl"), new object[] { null, EventArgs.Empty }), f =>
+                .Invoke(TestAddIn.Field<ZENVIVONavigator.Versions.VersionParametersUserControl>(panel, "VersionParametersUserControl"), new object[] { null, EventArgs.Empty }), f =>
                 {
-                    F<DataGridView>(f, "ParametersDataGridView").Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[0].Value) == "Par2").Cells[4].Value = "2";
+                    TestAddIn.Field<DataGridView>(f, "ParametersDataGridView").Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[0].Value) == "Par2").Cells[4].Value = "2";
                     WorkbookJobsTests.Ok(f);
                 }));
             Assert.Equal(new[] { "Подтверждение|Установить связь с репозиторием и сихронизировать структуру данных?", "Сообщение|Синхронизация файла произведена успешно!" },
@@ -168,10 +166,10 @@ namespace ElveBex.Tests
             List<string> shown = TestAddIn.Driving(DialogResult.No, () => ribbon.VerEdParametersMenu.Items.OfType<RibbonButton>().Last().PerformClick(), f =>
             {
                 Assert.Equal("Параметр 2 (дата)", f.Controls.OfType<Label>().Single().Text);
-                DateTimePicker picker = F<DateTimePicker>(f, "ValueDateTimePicker");
+                DateTimePicker picker = TestAddIn.Field<DateTimePicker>(f, "ValueDateTimePicker");
                 picker.Checked = true;
                 picker.Value = day;
-                F<Button>(f, "OkButton").PerformClick();
+                TestAddIn.Field<Button>(f, "OkButton").PerformClick();
             });
             Assert.Equal(new[] { "Подтверждение|Значение параметра 'Параметр 2 (дата)' изменено успешно. Пересоздать книгу?" }, shown);
             Assert.Equal(new object[] { null, day }, version.AttrVals.Skip(2).Take(2));

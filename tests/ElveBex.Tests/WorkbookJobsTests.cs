@@ -20,8 +20,6 @@ namespace ElveBex.Tests
     [Collection("ThisAddIn")]
     public class WorkbookJobsTests : IDisposable
     {
-        private static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(o);
-
         internal static T F<T>(Control owner, string name) where T : Control => (T)owner.Controls.Find(name, true).Single();
 
         /// <summary>The dialog's OK as a user reaches it: its AcceptButton (else its OkButton), shown inside the window.</summary>
@@ -228,16 +226,7 @@ namespace ElveBex.Tests
                 Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditAreaSelectionOperationCode(), areaH, "{'dicSelection':{'DicCode':'" + reg + "','HierCode':'" + regh + "','Rules':[{'Action':'TO','OperationType':'HIERARCHY','HierCode':'" + regh + "'}]}}");
             }
             Assert.True(0 == general.SaveAllGnObjectsOpn(out err), err);
-            MSHVersions versions = addIn.RepositoryAdmin.Versions;
-            Assert.Equal(0, versions.VersionsLoad("RUS", out err));
-            var version = new MShDicValue { ValName = "План 2027", State = 1, AttrVals = new object[15], HierLinks = new (bool, string, long)[0] };
-            version.AttrVals[0] = version.ValName;
-            MSHVersions saving = versions.Clone();
-            saving.Values = new List<MShDicValue> { version };
-            Assert.True(0 == saving.VersionsSaveOpn(null, out err), err);
-            Assert.True(0 == versions.CopyDevModelToVersion(version, out err), err);
-            Assert.Equal(0, versions.VersionsLoad("RUS", out err));
-            return versions.Values.Single(v => v.ValCode == "1");
+            return NewVersion().Values.Single(v => v.ValCode == "1");
         }
 
         /// <summary>The workbook BOOK_1 of version 1, created as the navigator's "Создать" creates it (job 17), active.</summary>
