@@ -14,8 +14,9 @@ using Ops = ElveBex.GeneralObjects.MShGnOperationsRegistrar;
 namespace ElveBex.Tests
 {
     /// <summary>
-    /// Task actions and table data (jobs.md §4 C, jobs 9 and 11) from the navigator's tree menu: the field mapping dialog the
-    /// operation opens by name (the copy profile dialog: WorkbookJobsTests.Job28), and table data loaded from a file.
+    /// Task actions and table data (jobs.md §4 C, jobs 9, 11 and 19) from the navigator's tree menu: the field mapping dialog the
+    /// operation opens by name (the copy profile dialog: WorkbookJobsTests.Job28), and table data loaded from a file; and table
+    /// data from the Management tab's list.
     /// </summary>
     [Collection("ThisAddIn")]
     public class TaskJobsTests : IDisposable
@@ -91,10 +92,36 @@ namespace ElveBex.Tests
             return created;
         }
 
+        /// <summary>Table data RATES (RATE by REG) and a CSV file import under it, mapped: made by the operations the navigator runs.</summary>
+        private (MShDicValue rates, MShDicValue file) Rates()
+        {
+            MShDicValue rates = Create(MSHGnTypes.TableData, Repo.Model.General.Values.Single(v => v.ValCode == Properties.Settings.Default.GnTableDataGroupCode));
+            Assert.Equal(0, Repo.Model.General.GnValueEditDescription(new ZenviVoObject { ObjCode = rates.ValCode, ObjName = "Rates", ObjFullName = "Rates", FormulaIdent = "RATES" }, out _).ErrCode);
+            Measures(rates, "RATE");
+            WithRegions(rates);
+            MShDicValue file = Create(MSHGnTypes.FileImport, rates);
+            Assert.Equal(0, Repo.Model.General.GnValueEditDescription(new ZenviVoObject { ObjCode = file.ValCode, ObjName = "Rates file", ObjFullName = "Rates file", FormulaIdent = "RATESFILE" }, out _).ErrCode);
+            File.WriteAllLines(csv, new[] { "REGION,RATE", "N,1.5", "N1,2.25", "N2,3", "S,4.75" });
+            TestAddIn.Run(Repo, Ops.GetEditPropertiesOperationCode(MSHGnTypes.FileImport), file,
+                "{'objectProperties':{'InFile':'" + csv.Replace("\\", "/") + "','FlDataFormat':'CSV','TxtEncoding':'utf-8'}}");
+            TestAddIn.Run(Repo, Ops.GetConfigureExternalDataMappingOperationCode(MSHGnTypes.FileImport), file,
+                "{'mapping':{'isMeasMapping':true,'measureMappings':[{'areaCode':'" + rates.ValCode + "','measureCode':'" + Measure("RATE").ValCode +
+                "','measureIdnt':'RATE','fieldName':'RATE'}],'dimensions':[{'dictionaryCode':'" + reg + "','fieldName':'REGION'}]}}");
+            return (rates, file);
+        }
+
+        /// <summary>A row per region of the active sheet RATES: its code, then its rate.</summary>
+        private string RatesShown()
+        {
+            Excel.Worksheet ws = addIn.Application.ActiveSheet;
+            Assert.Equal("RATES", ws.Name);
+            object[,] cells = ws.UsedRange.Value2;
+            return string.Join(";", Enumerable.Range(1, cells.GetLength(0)).Select(r => FormattableString.Invariant($"{cells[r, cells.GetLength(1) - 1]}|{cells[r, cells.GetLength(1)]}")));
+        }
+
         private void SaveAllAndReload()
         {
             TestAddIn.Field<ToolStripButton>(panel, "DevSaveAllToolStripButton").PerformClick();
-            host.ActiveControl = null; // (Mono moves focus badly when the panel rebuilds its tabs)
             TestAddIn.Field<ToolStripButton>(panel, "ReloadToolStripButton").PerformClick();
         }
 
@@ -134,23 +161,8 @@ namespace ElveBex.Tests
         [Fact]
         public void Job11_TableData_LoadedFromACsv_IsStoredAndShownAfterAReload()
         {
-            // table data RATES (RATE by REG) and a CSV file import under it, mapped: made by the operations the navigator runs
-            MShDicValue rates = null, file = null;
-            Open(() =>
-            {
-                rates = Create(MSHGnTypes.TableData, Repo.Model.General.Values.Single(v => v.ValCode == Properties.Settings.Default.GnTableDataGroupCode));
-                Assert.Equal(0, Repo.Model.General.GnValueEditDescription(new ZenviVoObject { ObjCode = rates.ValCode, ObjName = "Rates", ObjFullName = "Rates", FormulaIdent = "RATES" }, out _).ErrCode);
-                Measures(rates, "RATE");
-                WithRegions(rates);
-                file = Create(MSHGnTypes.FileImport, rates);
-                Assert.Equal(0, Repo.Model.General.GnValueEditDescription(new ZenviVoObject { ObjCode = file.ValCode, ObjName = "Rates file", ObjFullName = "Rates file", FormulaIdent = "RATESFILE" }, out _).ErrCode);
-                File.WriteAllLines(csv, new[] { "REGION,RATE", "N,1.5", "N1,2.25", "N2,3", "S,4.75" });
-                TestAddIn.Run(Repo, Ops.GetEditPropertiesOperationCode(MSHGnTypes.FileImport), file,
-                    "{'objectProperties':{'InFile':'" + csv.Replace("\\", "/") + "','FlDataFormat':'CSV','TxtEncoding':'utf-8'}}");
-                TestAddIn.Run(Repo, Ops.GetConfigureExternalDataMappingOperationCode(MSHGnTypes.FileImport), file,
-                    "{'mapping':{'isMeasMapping':true,'measureMappings':[{'areaCode':'" + rates.ValCode + "','measureCode':'" + Measure("RATE").ValCode +
-                    "','measureIdnt':'RATE','fieldName':'RATE'}],'dimensions':[{'dictionaryCode':'" + reg + "','fieldName':'REGION'}]}}");
-            });
+            MShDicValue file = null;
+            Open(() => file = Rates().file);
 
             // the file import under the table data offers "Загрузить табличные данные" in its tree menu
             file = Dev(file.GetGnIdnt());
@@ -161,12 +173,33 @@ namespace ElveBex.Tests
 
             // opened after the reload: the values read from the file, kept in the repository
             Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Menu(Dev("RATES"), Ops.GetOpenTableDataOperationCode())));
-            Excel.Worksheet ws = addIn.Application.ActiveSheet;
-            Assert.Equal("RATES", ws.Name);
-            object[,] cells = ws.UsedRange.Value2;
-            // a row per region: its code, then its rate
-            var shown = Enumerable.Range(1, cells.GetLength(0)).ToDictionary(r => cells[r, cells.GetLength(1) - 1] as string, r => cells[r, cells.GetLength(1)]);
-            Assert.Equal(new Dictionary<string, object> { ["N"] = 1.5, ["N1"] = 2.25, ["N2"] = 3.0, ["S"] = 4.75 }, shown);
+            Assert.Equal("N|1.5;N1|2.25;N2|3;S|4.75", RatesShown());
+        }
+
+        [Fact]
+        public void Job19_TableData_LoadedFromItsFileInTheList_IsSavedAndOpenedFromTheRepository()
+        {
+            Open(() => Rates());
+            // the navigator's Management tab
+            TestAddIn.Field<TabControl>(panel, "ModelPanelTabControl").SelectedTab = TestAddIn.Field<TabPage>(panel, "ManagmentTabPage");
+            ListBox list = TestAddIn.Field<ListBox>(panel, "TDataListBox");
+            // the user's right click on Rates, then a click on an item of its menu (closed after it: Mono's stays open)
+            List<string> Choose(DialogResult answer, Func<ContextMenuStrip, ToolStripItem> item)
+            {
+                list.SelectedIndex = list.FindStringExact("Rates");
+                list.ContextMenuStrip.Show(list, 1, 1);
+                try { return TestAddIn.Driving(answer, () => item(list.ContextMenuStrip).PerformClick()); }
+                finally { list.ContextMenuStrip.Close(); }
+            }
+            // "Загрузить табличные данные" > "Rates file": the file's rows in the table's sheet
+            Assert.Empty(Choose(DialogResult.OK, m => ((ToolStripMenuItem)m.Items[1]).DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == "Rates file")));
+            Assert.Equal("N|1.5;N1|2.25;N2|3;S|4.75", RatesShown());
+            // "Сохранить табличные данные": kept in the repository; after a reload "Открыть табличные данные" shows them
+            Assert.Equal(new[] { "Подтверждение|Сохранить табличные данные Rates?" }, Choose(DialogResult.Yes, m => m.Items[2]));
+            TestAddIn.Field<ToolStripButton>(panel, "ReloadToolStripButton").PerformClick();
+            ((Excel.Worksheet)addIn.Application.ActiveWorkbook.Sheets["RATES"]).Delete(); // the loaded sheet gone: the opened one is made anew
+            Assert.Empty(Choose(DialogResult.OK, m => m.Items[0]));
+            Assert.Equal("N|1.5;N1|2.25;N2|3;S|4.75", RatesShown());
         }
     }
 }
