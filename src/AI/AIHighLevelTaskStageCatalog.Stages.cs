@@ -40,6 +40,26 @@ namespace ElveBex.AI
             ["final_validation"] = "Итоговая проверка"
         };
 
+        // The contracts the stages take (the knowledge base's long_tasks map); task_definition and design_completion
+        // choose theirs by stage id, under the two-round design's own contract.
+        private static readonly Dictionary<string, string> StageIntents = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["task_definition"] = "long_task_two_level_synthesis",
+            ["design_completion"] = "long_task_two_level_synthesis",
+            ["scope"] = "long_task_scope_stage",
+            ["general_parameters"] = "long_task_general_parameters_stage",
+            ["time_periods"] = "long_task_time_periods_stage",
+            ["dictionaries"] = "long_task_dictionaries_stage",
+            ["workbooks_and_sheets"] = "long_task_workbooks_sheets_stage",
+            ["area_structure"] = "long_task_area_structure_stage",
+            ["area_formulas"] = "long_task_area_formulas_stage",
+            ["data_population"] = "long_task_data_population_stage",
+            ["area_formatting"] = "long_task_area_formatting_preview_stage",
+            ["jobs"] = "long_task_jobs_stage",
+            ["reports"] = "long_task_reports_stage",
+            ["final_validation"] = "long_task_final_validation_stage"
+        };
+
         /// <summary>
         /// A new task starts with task definition only; the rest follows from the core project.
         /// </summary>
@@ -50,10 +70,8 @@ namespace ElveBex.AI
 
         public static List<AIHighLevelTaskStageDefinition> CreateFromCoreProject(AIDesignCoreProject coreProject, string prompt)
         {
-            var ids = new List<string> { "task_definition", "design_completion" };
-            if (coreProject != null) ids.AddRange(AIDesignCompletionStageCatalog.DeriveRequiredStages(coreProject));
-            ids.Add("final_validation");
-            return Number(ids);
+            // The required stages DeriveRequiredStages gives choose design_completion's contracts; they are no stages.
+            return Number(new[] { "task_definition", "design_completion", "final_validation" });
         }
 
         public static List<AIHighLevelTaskStageDefinition> CreateFromScope(AIHighLevelTaskExecutionPlan plan, string prompt)
@@ -162,16 +180,10 @@ namespace ElveBex.AI
 
         private static List<AIHighLevelTaskStageDefinition> Number(IEnumerable<string> stageIds)
         {
-            var ids = stageIds.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            return ids.Select((id, index) => new AIHighLevelTaskStageDefinition
-            {
-                StageId = id,
-                StageName = StageNames.TryGetValue(id, out string name) ? name : id,
-                StageIndex = index + 1,
-                StageCount = ids.Count,
-                AllowNoMutation = !id.StartsWith("execution_", StringComparison.OrdinalIgnoreCase),
-                RequiredCompletionCriteria = new List<string>()
-            }).ToList();
+            return NumberStages(stageIds.Distinct(StringComparer.OrdinalIgnoreCase).Select(id => Stage(id,
+                StageNames.TryGetValue(id, out string name) ? name : id,
+                StageIntents.TryGetValue(id, out string intent) ? intent : null,
+                !id.StartsWith("execution_", StringComparison.OrdinalIgnoreCase))).ToList());
         }
     }
 }
