@@ -60,7 +60,9 @@ namespace ElveBex.Tests
             Directory.CreateDirectory(Path.Combine(folder, "ai", "contracts"));
             Directory.CreateDirectory(Path.Combine(folder, "docs"));
             File.WriteAllText(Path.Combine(folder, "ai", "contracts", "contract_registry.json"),
-                "{\"registry_version\":\"1\",\"contracts\":[{\"contract_id\":\"guide\",\"document_id\":\"docs_guide\"}]}");
+                "{\"registry_version\":\"1\",\"contracts\":[{\"contract_id\":\"guide\",\"document_id\":\"docs_guide\"}," +
+                "{\"contract_id\":\"design_planned_objects_core\",\"document_id\":\"docs_guide\"},{\"contract_id\":\"workbook_sheet_architecture_reference\",\"document_id\":\"docs_guide\"}," +
+                "{\"contract_id\":\"planning_from_fact\",\"document_id\":\"docs_guide\"}]}");
             File.WriteAllText(Path.Combine(folder, "docs", "guide.md"),
                 "---\naudience: human_ai\n---\n# Справочники\n\nСправочник хранит значения измерения. Ключевое слово: квазиоборот.\n\n# Области\n\nОбласть связывает справочники и переменные.\n");
             Assert.True(SQLiteAIKnowledgeBase.RebuildIndex(folder, "gpt37_20260623", out string err), err);
@@ -302,7 +304,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void EditingMode_BookCreatedThroughThePanel_ShowsInTheNavigatorTree()
+        public void EditingMode_BooksCreatedThroughThePanel_DirectlyAndByStagedDesign_ShowInTheNavigatorTree()
         {
             ThisAddIn addIn = WithAi();
             WithNavigatorAndAi(addIn, "DevelopmentTabPage", () =>
@@ -338,6 +340,40 @@ namespace ElveBex.Tests
                 Assert.Equal(new[] { "window AIOperationPlanForm" }, shown);
                 var tree = (DraroTro.GnTreeView2)addIn.ModelPanel2.Controls.Find("DevelopmentGnTreeView", true).Single();
                 Assert.Contains("План", tree.AllNodes(tree.Nodes).Select(n => n.Text));
+
+                // a design request: the staged design (task definition, design completion) with the stage contracts of the
+                // knowledge base, its project lowered to a new book with its sheet
+                var core = JObject.FromObject(new
+                {
+                    schema_version = 1, project_phase = "core", goal = "Книга урожая с листом секций", solution_kind = "design_and_execute", requires_user_input = false,
+                    data_requirements = new { }, dictionaries = new object[0], areas = new object[0],
+                    workbooks = new[] { new { design_id = "wb", target_kind = "Workbook.Object", action = "create", name = "Урожай", formula_ident = "HARVEST",
+                        parent_object_id = Properties.Settings.Default.ModelCode, worksheets = new[] { new {
+                            design_id = "ws", target_kind = "Worksheet.Object", action = "create", name = "Секции", formula_ident = "SECTIONS", parent_design_id = "wb" } } } }
+                });
+                var completed = (JObject)core.DeepClone();
+                completed["project_phase"] = "completed";
+                script["Определи, как выполнить запрос на изменение модели"] = JObject.FromObject(new { request_type = "execution", execution_kind = "DESIGN_EXECUTION" });
+                script["Этап: task_definition"] = JObject.FromObject(new { tool_call = "model_complete_stage", arguments = new { completion_check = new { }, core_project = core } });
+                script["Этап: design_completion"] = JObject.FromObject(new { tool_call = "model_complete_stage", arguments = new { completion_check = new { }, completed_project = completed } });
+                script["Сформируй пакет операций группы выполнения"] = JObject.FromObject(new
+                {
+                    complete_without_mutation = false, items = new object[]
+                    {
+                        new { step_id = "s1", target_id = "wb", satisfies_target_ids = new string[0], operation_code = "GnCreate_2", temp_code = "t1", arguments = new { } },
+                        new { step_id = "s2", target_id = "wb", satisfies_target_ids = new[] { "wb" }, operation_code = "GnEditDescription_2", object_id = "t1", depends_on = new[] { "s1" },
+                            arguments = new { objectDescription = new { objName = "Урожай", objFullName = "Урожай", formulaIdent = "HARVEST" } } },
+                        new { step_id = "s3", target_id = "ws", satisfies_target_ids = new string[0], operation_code = "GnCreate_4", temp_code = "t2", depends_on = new[] { "s1" }, arguments = new { parentCode = "t1" } },
+                        new { step_id = "s4", target_id = "ws", satisfies_target_ids = new[] { "ws" }, operation_code = "GnEditDescription_4", object_id = "t2", depends_on = new[] { "s3" },
+                            arguments = new { objectDescription = new { objName = "Секции", objFullName = "Секции", formulaIdent = "SECTIONS" } } }
+                    }
+                });
+                shown = TestAddIn.Driving(DialogResult.OK, () => entry = Ask(addIn, "Спроектируй книгу урожая HARVEST с листом секций SECTIONS", script));
+                Assert.True(entry.State == AIRequestState.Completed, entry.State + ": " + entry.ErrorText);
+                Assert.StartsWith("Проект реализован. Завершено execution-групп: 1.", entry.Response);
+                Assert.Equal(new[] { "window AIOperationPlanForm" }, shown);
+                TreeNode book = tree.AllNodes(tree.Nodes).Single(n => n.Text == "Урожай");
+                Assert.Equal(new[] { "Секции" }, book.Nodes.Cast<TreeNode>().Select(n => n.Text));
             });
         }
 

@@ -1,7 +1,8 @@
 #!/usr/bin/env python3
 """The LLM stand-in (stubs/LLM/server.py) for the AI job tests, with the answers a test scripts: a request whose
 system prompt contains a key of the JSON object in ANSWERS (when that file exists) is answered with that key's
-value as the assistant's JSON text; any other request as the stand-in answers it.
+value as the assistant's JSON text (a value {"tool_call": NAME, "arguments": {...}} as that tool call); any other
+request as the stand-in answers it.
 
 Start: python3 llm_script.py PORT ANSWERS
 """
@@ -21,6 +22,9 @@ def reply(request):
     if os.path.exists(answers_file) and messages and messages[-1].get("role") != "tool":
         with open(answers_file, encoding="utf-8") as f:
             for key, answer in json.load(f).items():
+                if key in system and "tool_call" in answer:
+                    call = {"id": "call_1", "type": "function", "function": {"name": answer["tool_call"], "arguments": json.dumps(answer["arguments"], ensure_ascii=False)}}
+                    return {"role": "assistant", "content": None, "tool_calls": [call]}, "tool_calls"
                 if key in system:
                     return {"role": "assistant", "content": json.dumps(answer, ensure_ascii=False)}, "stop"
     return quoting(request)
