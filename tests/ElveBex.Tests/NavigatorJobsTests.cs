@@ -400,6 +400,15 @@ namespace ElveBex.Tests
             Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Click("AreaPreviewToolStripButton")));
             Microsoft.Office.Interop.Excel.Worksheet shown = addIn.Application.ActiveSheet;
             Assert.Equal("Затраты", shown.Cells[2, 1].Value2);
+            // reloaded, the area opened, "Редактировать", the grid entered and left unchanged: its fields stay as stored
+            Click("ReloadToolStripButton");
+            Select(Dev(area).ValCode);
+            Click("DevEditSaveToolStripButton");
+            Application.DoEvents();
+            host.ActiveControl = fields = F<DataGridView>(Editor.Controls.Find("AreaTabControl", true).Single(), "DimFieldsDataGridView");
+            host.ActiveControl = outside;
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => { Application.DoEvents(); Click("DevSaveAllToolStripButton"); }));
+            Assert.StartsWith("{\"DicFields\":[{\"FieldType\":\"ATTRIBUTE\",\"AttrInd\":0,", (string)Stored("select ShtArLinkDicFormat from MSHShtArLinks where ShtArLinkRef = " + Dev(area).ValCode));
         }
 
         [Fact]

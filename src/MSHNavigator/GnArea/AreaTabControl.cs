@@ -29,6 +29,8 @@ namespace ElveBex.ZENVIVONavigator.GnArea
             // never attaches a handler twice.
             DimFieldsDataGridView.CurrentCellDirtyStateChanged -= DimFieldsDataGridView_CurrentCellDirtyStateChanged;
             DimFieldsDataGridView.CurrentCellDirtyStateChanged += DimFieldsDataGridView_CurrentCellDirtyStateChanged;
+            DimFieldsDataGridView.EditingControlShowing -= DimFieldsDataGridView_EditingControlShowing;
+            DimFieldsDataGridView.EditingControlShowing += DimFieldsDataGridView_EditingControlShowing;
             DimFieldsDataGridView.CellValueChanged -= DimFieldsDataGridView_CellValueChanged;
             DimFieldsDataGridView.CellValueChanged += DimFieldsDataGridView_CellValueChanged;
             DimFieldsDataGridView.UserDeletingRow -= DimFieldsDataGridView_UserDeletingRow;
@@ -298,6 +300,9 @@ namespace ElveBex.ZENVIVONavigator.GnArea
                     row.Tag = dicField;
                     UpdateAttributeCellState(row, dicField.FieldType, dicField.AttrInd);
                 }
+                // Mono opens the first row's editor when the row is added, before the row has its
+                // values: it is opened again on them.
+                if (DimFieldsDataGridView.IsCurrentCellInEditMode && DimFieldsDataGridView.CancelEdit()) DimFieldsDataGridView.BeginEdit(false);
             }
             finally
             {
@@ -417,6 +422,19 @@ namespace ElveBex.ZENVIVONavigator.GnArea
             {
                 DimFieldsDataGridView.CommitEdit(DataGridViewDataErrorContexts.Commit);
             }
+        }
+
+        private void DimFieldsDataGridView_EditingControlShowing(object sender, DataGridViewEditingControlShowingEventArgs e)
+        {
+            // Mono's combo editor opens on its list's current item whatever the cell holds, and
+            // Mono's grid writes the editor into the cell when it is left, changed or not. The
+            // editor is set to the cell's value (a code, or a shown name Mono's cell keeps).
+            var combo = e.Control as ComboBox;
+            var cell = DimFieldsDataGridView.CurrentCell;
+            if (combo == null || cell == null) return;
+            combo.SelectedIndex = cell.OwningColumn == FieldTypeColumn
+                ? MSHFixesValues.DimFieldTypeList.FindIndex(t => t.ObjCode == FieldTypeCode(cell.Value))
+                : ResolveAttributeIndex(Convert.ToString(cell.Value), currentDimFieldsDictionary);
         }
 
         private void DimFieldsDataGridView_CellValueChanged(object sender, DataGridViewCellEventArgs e)
