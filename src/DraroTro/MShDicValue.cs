@@ -177,7 +177,8 @@ namespace ElveBex.DraroTro
                 AttrVals[0] = value.ObjName;
                 AttrVals[1] = value.ObjFullName;
                 AttrVals[3] = value.FormulaIdent;
-                AttrVals[4] = value.DicCode;
+                // An empty dictionary code (the getter's for none) is kept as null, as the loader has it.
+                AttrVals[4] = string.IsNullOrEmpty(value.DicCode) ? null : value.DicCode;
                 // Both table marks are set because the code goes to ValCode and the names go to
                 // AttrVals.
                 SetEditionState(1);

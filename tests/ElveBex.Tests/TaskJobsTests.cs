@@ -112,6 +112,12 @@ namespace ElveBex.Tests
         public void Job09_FieldsMappingDialog_MapsAMeasureAndADictionaryToFields()
         {
             Open();
+            // the sheet renamed in its description first ("Редактировать", its name, "Сохранить")
+            F<GnTreeView2>(panel, "DevelopmentGnTreeView").SetSelectedGN(Dev("SHEET").ValCode);
+            Application.DoEvents();
+            F<ToolStripButton>(panel, "DevEditSaveToolStripButton").PerformClick();
+            F<SplitContainer>(panel, "DevelopmentSplitContainer").Panel1.Controls.Find("NameTextBox", true).Single().Text = "sheet2";
+            F<ToolStripButton>(panel, "DevEditSaveToolStripButton").PerformClick();
             MShDicValue export = NewAction(MSHGnTypes.FileExport);
             List<string> shown = TestAddIn.Driving(DialogResult.OK, () => Menu(export, Ops.GetConfigureExternalDataMappingOperationCode(MSHGnTypes.FileExport)), f =>
             {
