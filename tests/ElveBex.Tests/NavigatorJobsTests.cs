@@ -400,7 +400,7 @@ namespace ElveBex.Tests
             Select(Dev(area).ValCode);
             Click("DevEditSaveToolStripButton");
             Application.DoEvents();
-            host.ActiveControl = fields = F<DataGridView>(Editor.Controls.Find("AreaTabControl", true).Single(), "DimFieldsDataGridView");
+            host.ActiveControl = fields = TestAddIn.Field<DataGridView>(Editor.Controls.Find("AreaTabControl", true).Single(), "DimFieldsDataGridView");
             host.ActiveControl = outside;
             Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => { Application.DoEvents(); Click("DevSaveAllToolStripButton"); }));
             Assert.StartsWith("{\"DicFields\":[{\"FieldType\":\"ATTRIBUTE\",\"AttrInd\":0,", (string)Stored("select ShtArLinkDicFormat from MSHShtArLinks where ShtArLinkRef = " + Dev(area).ValCode));

@@ -138,11 +138,11 @@ namespace ElveBex.Tests
         {
             Open();
             // the sheet renamed in its description first ("Редактировать", its name, "Сохранить")
-            F<GnTreeView2>(panel, "DevelopmentGnTreeView").SetSelectedGN(Dev("SHEET").ValCode);
+            TestAddIn.Field<GnTreeView2>(panel, "DevelopmentGnTreeView").SetSelectedGN(Dev("SHEET").ValCode);
             Application.DoEvents();
-            F<ToolStripButton>(panel, "DevEditSaveToolStripButton").PerformClick();
-            F<SplitContainer>(panel, "DevelopmentSplitContainer").Panel1.Controls.Find("NameTextBox", true).Single().Text = "sheet2";
-            F<ToolStripButton>(panel, "DevEditSaveToolStripButton").PerformClick();
+            TestAddIn.Field<ToolStripButton>(panel, "DevEditSaveToolStripButton").PerformClick();
+            TestAddIn.Field<SplitContainer>(panel, "DevelopmentSplitContainer").Panel1.Controls.Find("NameTextBox", true).Single().Text = "sheet2";
+            TestAddIn.Field<ToolStripButton>(panel, "DevEditSaveToolStripButton").PerformClick();
             MShDicValue export = NewAction(MSHGnTypes.FileExport);
             List<string> shown = TestAddIn.Driving(DialogResult.OK, () => Menu(export, Ops.GetConfigureExternalDataMappingOperationCode(MSHGnTypes.FileExport)), f =>
             {
