@@ -92,8 +92,8 @@ namespace ElveBex.Tests
             return created;
         }
 
-        /// <summary>Table data RATES (RATE by REG) and a CSV file import under it, mapped: made by the operations the navigator runs.</summary>
-        private (MShDicValue rates, MShDicValue file) Rates()
+        /// <summary>Table data RATES (RATE by REG) and a CSV file import under it, mapped: made by the operations the navigator runs; returns the import.</summary>
+        private MShDicValue Rates()
         {
             MShDicValue rates = Create(MSHGnTypes.TableData, Repo.Model.General.Values.Single(v => v.ValCode == Properties.Settings.Default.GnTableDataGroupCode));
             Assert.Equal(0, Repo.Model.General.GnValueEditDescription(new ZenviVoObject { ObjCode = rates.ValCode, ObjName = "Rates", ObjFullName = "Rates", FormulaIdent = "RATES" }, out _).ErrCode);
@@ -107,7 +107,7 @@ namespace ElveBex.Tests
             TestAddIn.Run(Repo, Ops.GetConfigureExternalDataMappingOperationCode(MSHGnTypes.FileImport), file,
                 "{'mapping':{'isMeasMapping':true,'measureMappings':[{'areaCode':'" + rates.ValCode + "','measureCode':'" + Measure("RATE").ValCode +
                 "','measureIdnt':'RATE','fieldName':'RATE'}],'dimensions':[{'dictionaryCode':'" + reg + "','fieldName':'REGION'}]}}");
-            return (rates, file);
+            return file;
         }
 
         /// <summary>A row per region of the active sheet RATES: its code, then its rate.</summary>
@@ -168,7 +168,7 @@ namespace ElveBex.Tests
         public void Job11_TableData_LoadedFromACsv_IsStoredAndShownAfterAReload()
         {
             MShDicValue file = null;
-            Open(() => file = Rates().file);
+            Open(() => file = Rates());
 
             // the file import under the table data offers "Загрузить табличные данные" in its tree menu
             file = Dev(file.GetGnIdnt());
