@@ -88,40 +88,24 @@ namespace ElveBex.DraroTro
                     // AllData is built lazily, so nothing is read from Data until the result is
                     // enumerated, and each enumeration runs the query again. Its shape depends on
                     // the axes. With dictionaries on both axes it yields NElemX times NElemY
-                    // cells. With only X it yields one column, with YInd fixed at 0. With neither
-                    // it yields a single cell. Each item is the cell value, with null replaced by
-                    // the type default, followed by five X and five Y header positions.
-                    // A position past the axis's dictionaries is -1, as in Data_XHead/Data_YHead.
+                    // cells. With only X it yields one column, with YInd fixed at 0. With only Y
+                    // it yields one row, with XInd fixed at 0 (an area always has the measures).
+                    // Each item is the cell value, with null replaced by the type default,
+                    // followed by five X and five Y header positions: the cell's own entries of
+                    // Data_XHead/Data_YHead (the sheet's order), or -1s for an axis without
+                    // dictionaries. A position past the axis's dictionaries is -1 too.
                     var AllData = ((ExecData.ArData.NDicX > 0) && (ExecData.ArData.NDicY > 0)) ?
                              Enumerable.Range(0, DataTbl.NElemX).SelectMany(XInd => Enumerable.Range(0, DataTbl.NElemY).Select(YInd =>
                        (
                                  Data[IndStart1 + (XInd * 1), IndStart1 + (YInd * 1)] ?? MDataArea.DefValueForFixed(ArType.Arithmetic, Ar.DataType),
-                                 (
-                                     (AxisX.Dics.Count() > 0 ? XInd / AxisX.Dics.Count() / 1 % AxisX.Dics[0].Selection.Status.Count() : -1),
-                                     (AxisX.Dics.Count() > 1 ? XInd / AxisX.Dics.Count() / 2 % AxisX.Dics[1].Selection.Status.Count() : -1),
-                                     (AxisX.Dics.Count() > 2 ? XInd / AxisX.Dics.Count() / 4 % AxisX.Dics[2].Selection.Status.Count() : -1),
-                                     (AxisX.Dics.Count() > 3 ? XInd / AxisX.Dics.Count() / 8 % AxisX.Dics[3].Selection.Status.Count() : -1),
-                                     (AxisX.Dics.Count() > 4 ? XInd / AxisX.Dics.Count() / 16 % AxisX.Dics[4].Selection.Status.Count() : -1)
-                                 ),
-                                 (
-                                     (AxisY.Dics.Count() > 0 ? YInd / AxisY.Dics.Count() / 1 % AxisY.Dics[0].Selection.Status.Count() : -1),
-                                     (AxisY.Dics.Count() > 1 ? YInd / AxisY.Dics.Count() / 2 % AxisY.Dics[1].Selection.Status.Count() : -1),
-                                     (AxisY.Dics.Count() > 2 ? YInd / AxisY.Dics.Count() / 4 % AxisY.Dics[2].Selection.Status.Count() : -1),
-                                     (AxisY.Dics.Count() > 3 ? YInd / AxisY.Dics.Count() / 8 % AxisY.Dics[3].Selection.Status.Count() : -1),
-                                     (AxisY.Dics.Count() > 4 ? YInd / AxisY.Dics.Count() / 16 % AxisY.Dics[4].Selection.Status.Count() : -1)
-                                 )
+                                 DataTbl.Data_XHead[XInd],
+                                 DataTbl.Data_YHead[YInd]
                         ))) :
                      ((ExecData.ArData.NDicX > 0) ?
                              Enumerable.Range(0, DataTbl.NElemX).SelectMany(XInd => Enumerable.Range(0, 1).Select(YInd =>
                        (
                                  Data[IndStart1 + (XInd * 1), IndStart1 + (YInd * 1)] ?? MDataArea.DefValueForFixed(ArType.Arithmetic, Ar.DataType),
-                                 (
-                                     (AxisX.Dics.Count() > 0 ? XInd / AxisX.Dics.Count() / 1 % AxisX.Dics[0].Selection.Status.Count() : -1),
-                                     (AxisX.Dics.Count() > 1 ? XInd / AxisX.Dics.Count() / 2 % AxisX.Dics[1].Selection.Status.Count() : -1),
-                                     (AxisX.Dics.Count() > 2 ? XInd / AxisX.Dics.Count() / 4 % AxisX.Dics[2].Selection.Status.Count() : -1),
-                                     (AxisX.Dics.Count() > 3 ? XInd / AxisX.Dics.Count() / 8 % AxisX.Dics[3].Selection.Status.Count() : -1),
-                                     (AxisX.Dics.Count() > 4 ? XInd / AxisX.Dics.Count() / 16 % AxisX.Dics[4].Selection.Status.Count() : -1)
-                                 ),
+                                 DataTbl.Data_XHead[XInd],
                                  (
                                      (AxisY.Dics.Count() > 0 ? YInd / AxisY.Dics.Count() / 1 % AxisY.Dics[0].Selection.Status.Count() : -1),
                                      (AxisY.Dics.Count() > 1 ? YInd / AxisY.Dics.Count() / 2 % AxisY.Dics[1].Selection.Status.Count() : -1),
@@ -129,7 +113,7 @@ namespace ElveBex.DraroTro
                                      (AxisY.Dics.Count() > 3 ? YInd / AxisY.Dics.Count() / 8 % AxisY.Dics[3].Selection.Status.Count() : -1),
                                      (AxisY.Dics.Count() > 4 ? YInd / AxisY.Dics.Count() / 16 % AxisY.Dics[4].Selection.Status.Count() : -1)
                                  )
-                        ))) : Enumerable.Range(0, 1).SelectMany(XInd => Enumerable.Range(0, 1).Select(YInd =>
+                        ))) : Enumerable.Range(0, 1).SelectMany(XInd => Enumerable.Range(0, DataTbl.NElemY).Select(YInd =>
                        (
                                  Data[IndStart1 + (XInd * 1), IndStart1 + (YInd * 1)] ?? MDataArea.DefValueForFixed(ArType.Arithmetic, Ar.DataType),
                                  (
@@ -139,13 +123,7 @@ namespace ElveBex.DraroTro
                                      (AxisX.Dics.Count() > 3 ? XInd / AxisX.Dics.Count() / 8 % AxisX.Dics[3].Selection.Status.Count() : -1),
                                      (AxisX.Dics.Count() > 4 ? XInd / AxisX.Dics.Count() / 16 % AxisX.Dics[4].Selection.Status.Count() : -1)
                                  ),
-                                 (
-                                     (AxisY.Dics.Count() > 0 ? YInd / AxisY.Dics.Count() / 1 % AxisY.Dics[0].Selection.Status.Count() : -1),
-                                     (AxisY.Dics.Count() > 1 ? YInd / AxisY.Dics.Count() / 2 % AxisY.Dics[1].Selection.Status.Count() : -1),
-                                     (AxisY.Dics.Count() > 2 ? YInd / AxisY.Dics.Count() / 4 % AxisY.Dics[2].Selection.Status.Count() : -1),
-                                     (AxisY.Dics.Count() > 3 ? YInd / AxisY.Dics.Count() / 8 % AxisY.Dics[3].Selection.Status.Count() : -1),
-                                     (AxisY.Dics.Count() > 4 ? YInd / AxisY.Dics.Count() / 16 % AxisY.Dics[4].Selection.Status.Count() : -1)
-                                 )
+                                 DataTbl.Data_YHead[YInd]
                         ))));
 
                     int ShtDicValId;

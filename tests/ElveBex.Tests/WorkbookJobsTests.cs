@@ -131,7 +131,8 @@ namespace ElveBex.Tests
                 Assert.True(0 == repo.Model.General.SaveAllGnObjectsOpn(out err), err);
                 Assert.True(0 == addIn.Loader.LoadSheetOpn2(repo, sheet.ValCode, out MShSheet _, out err), err);
                 Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetDefineAreaDictionariesOperationCode(), area, "{'areaDictionaries':['" + dic.ValCode + "']}");
-                Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetMoveAreaDictionaryOperationCode(), area, "{'areaDictionaryMove':{'Item1':false,'Item2':'" + dic.ValCode + "','Item3':null}}");
+                if (task == null) // (with the task DEPT stays down the rows beside the measures, where the area puts it)
+                    Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetMoveAreaDictionaryOperationCode(), area, "{'areaDictionaryMove':{'Item1':false,'Item2':'" + dic.ValCode + "','Item3':null}}");
                 Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditAreaDisplayedFieldsOperationCode(), area, "{'dicFields':{'Item1':'" + dic.ValCode + "','Item2':[{'FieldType':'CODE'}]}}");
             }
             // measures of an area, as the measures editor adds them (RepositoryTests)
@@ -161,7 +162,7 @@ namespace ElveBex.Tests
                 Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditPropertiesOperationCode(MSHGnTypes.FileExport), export,
                     "{'objectProperties':{'OutFile':'" + task.Replace("\\", "/") + "','FlDataFormat':'CSV','TxtEncoding':'utf-8'}}");
                 Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetConfigureExternalDataMappingOperationCode(MSHGnTypes.FileExport), export,
-                    "{'mapping':{'isMeasMapping':true,'measureMappings':[{'areaCode':'" + area.ValCode + "','measureCode':'" + sales + "','measureIdnt':'SALES','fieldName':'SALES'}]}}");
+                    "{'mapping':{'isMeasMapping':true,'measureMappings':[{'areaCode':'" + area.ValCode + "','measureCode':'" + sales + "','measureIdnt':'SALES','fieldName':'SALES'}]" + (dims ? ",'dimensions':[{'dictionaryCode':'" + general.Values.Single(v => v.GetGnIdnt() == "DEPT").ValCode + "','fieldName':'DEPT'}]" : "") + "}}");
                 Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditPropertiesOperationCode(MSHGnTypes.Worksheet), sheet, "{'objectProperties':{'RunList':['" + tsk.ValCode + "']}}");
             }
             if (copy)
@@ -413,15 +414,18 @@ namespace ElveBex.Tests
         public void Job26_TaskMenu_RunsTheWorkbooksTask()
         {
             string outFile = Path.Combine(Properties.Settings.Default.PathSpreadsheets, "sales.csv");
-            Excel.Workbook wb = ModelWorkbook(task: outFile);
-            ((Excel.Worksheet)wb.Sheets["SHEET"]).Cells[2, 2].Value2 = 12.5;
+            Excel.Workbook wb = ModelWorkbook(task: outFile, dims: true);
+            Excel.Worksheet ws = wb.Sheets["SHEET"];
+            Assert.Equal("1|D1|;1|D2|", Row(ws, 2, 3) + ";" + Row(ws, 3, 3)); // SALES and DEPT down the rows
+            ws.Cells[2, 3].Value2 = 12.5; // SALES, D1
+            ws.Cells[3, 3].Value2 = 30.0; // SALES, D2
             var item = ribbon.TaskMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single();
             Assert.Equal("Выгрузка продаж", item.Label);
             string shown = Assert.Single(Driving(DialogResult.OK, () => item.PerformClick()));
             Assert.StartsWith("Информация|Задание выполнено", shown);
             Assert.Contains("BOOK : SHEET", shown);
-            // the measure's column and its value, written in the add-in's culture
-            Assert.Equal(new[] { "SALES", 12.5.ToString() }, File.ReadAllLines(outFile).Where(l => l.Trim().Length > 0).Select(l => l.Trim()));
+            // the measure's and the department's columns, each value with its department, written in the add-in's culture
+            Assert.Equal(new[] { "SALES,DEPT", 12.5.ToString() + ",D1", "30,D2" }, File.ReadAllLines(outFile).Where(l => l.Trim().Length > 0).Select(l => l.Trim()));
         }
     
         [Fact]
