@@ -138,10 +138,12 @@ namespace ElveBex.AI
                     ? (activePlan.RequiredStageIds ?? new List<string>()).Where(AIExecutionGroupCatalog.Contains).Distinct(StringComparer.OrdinalIgnoreCase).ToList()
                     : (activePlan.RequiredStageIds ?? new List<string>());
 
-                // Design-only plans check a fixed stage pair and ignore RequiredStageIds. Other
-                // plans skip final_validation because this call completes that stage further down.
+                // Design-only plans check a fixed stage pair and ignore RequiredStageIds: the design
+                // plan's pair when the plan is schema 5 or holds a design core project, else the
+                // older pair. Other plans skip final_validation because this call completes that
+                // stage further down.
                 List<string> unfinishedRequiredStages = isModelDesignOnlyResult
-                    ? (isSnapshotV5
+                    ? (isSnapshotV5 || activePlan.DesignCoreProject != null
                         ? new List<string> { "task_definition", "design_completion" }
                         : new List<string> { "scope", "design_validation" })
                       .Where(stageId => !activePlan.StageStates.ContainsKey(stageId) || !activePlan.StageStates[stageId].IsCompleted)

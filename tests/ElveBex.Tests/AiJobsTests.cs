@@ -62,7 +62,7 @@ namespace ElveBex.Tests
             File.WriteAllText(Path.Combine(folder, "ai", "contracts", "contract_registry.json"),
                 "{\"registry_version\":\"1\",\"contracts\":[{\"contract_id\":\"guide\",\"document_id\":\"docs_guide\"}," +
                 "{\"contract_id\":\"design_planned_objects_core\",\"document_id\":\"docs_guide\"},{\"contract_id\":\"workbook_sheet_architecture_reference\",\"document_id\":\"docs_guide\"}," +
-                "{\"contract_id\":\"planning_from_fact\",\"document_id\":\"docs_guide\"}]}");
+                "{\"contract_id\":\"planning_from_fact\",\"document_id\":\"docs_guide\"},{\"contract_id\":\"long_task_final_validation_stage\",\"document_id\":\"docs_guide\"}]}");
             File.WriteAllText(Path.Combine(folder, "docs", "guide.md"),
                 "---\naudience: human_ai\n---\n# Справочники\n\nСправочник хранит значения измерения. Ключевое слово: квазиоборот.\n\n# Области\n\nОбласть связывает справочники и переменные.\n");
             Assert.True(SQLiteAIKnowledgeBase.RebuildIndex(folder, "gpt37_20260623", out string err), err);
@@ -374,6 +374,17 @@ namespace ElveBex.Tests
                 Assert.Equal(new[] { "window AIOperationPlanForm" }, shown);
                 TreeNode book = tree.AllNodes(tree.Nodes).Single(n => n.Text == "Урожай");
                 Assert.Equal(new[] { "Секции" }, book.Nodes.Cast<TreeNode>().Select(n => n.Text));
+
+                // a design-only request: the same stages, nothing lowered, and the last stage completes the task
+                core["solution_kind"] = completed["solution_kind"] = "design_only";
+                script["Этап: task_definition"]["arguments"]["core_project"] = core;
+                script["Этап: design_completion"]["arguments"]["completed_project"] = completed;
+                script["Этап: final_validation"] = JObject.FromObject(new { tool_call = "model_complete_task", arguments = new { completion_check = new { result_matches_user_request = true } } });
+                int nodes = tree.AllNodes(tree.Nodes).Count();
+                entry = Ask(addIn, "Только спроектируй книгу роёв SWARM с листом маток QUEENS, ничего не создавая", script);
+                Assert.True(entry.State == AIRequestState.Completed, entry.State + ": " + entry.ErrorText);
+                Assert.Equal("completed", new AIHighLevelTaskStateRepository(Path.Combine(Path.GetDirectoryName(kbPath), "ai_long_tasks")).Load(entry.Id).Status);
+                Assert.Equal(nodes, tree.AllNodes(tree.Nodes).Count());
             });
         }
 
