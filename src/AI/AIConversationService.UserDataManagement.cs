@@ -470,6 +470,7 @@ namespace ElveBex.AI
                                 if (clarification != null)
                                     break;
                                 error = "Для уточнения нужны question и missing";
+                                prepared = null;
                                 continue;
                             }
                             // ArgumentException marks an answer the AI can correct. Its message
