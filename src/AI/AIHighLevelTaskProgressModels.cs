@@ -189,7 +189,8 @@ public static partial class AIHighLevelTaskStageCatalog
             return "general_parameters";
         if (ContainsAnyNormalized(normalized, "dictionary value", "значение справочника", "элемент справочника"))
             return "dictionary_values";
-        if (ContainsAnyNormalized(normalized, "saved selection", "сохраненн отбор", "сохранен отбор"))
+        if (ContainsAnyNormalized(normalized, "saved selection", "сохраненн отбор", "сохранен отбор")
+            || Regex.IsMatch(normalized, @"сохранен\w* отбор"))
             return "saved_selection";
         // Attribute and hierarchy must come before the plain "dictionary" test, or "dictionary
         // attribute" would map to "dictionary".
