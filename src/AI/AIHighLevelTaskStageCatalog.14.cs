@@ -397,7 +397,7 @@ private static AIHighLevelTaskArchitecture NormalizeArchitecture(AIHighLevelTask
                 // The workbook just added is the last entry, so its ref becomes ParentRef for each
                 // of its worksheets.
                 string workbookRef = result.LastOrDefault() == null ? null : result.Last().ObjectRef;
-                foreach (AIHighLevelTaskWorksheetArchitecture worksheet in workbook.Worksheets ?? new List<AIHighLevelTaskWorksheetArchitecture>())
+                foreach (AIHighLevelTaskWorksheetArchitecture worksheet in workbook?.Worksheets ?? new List<AIHighLevelTaskWorksheetArchitecture>())
                     add("workbooks_and_sheets", "worksheet", worksheet, workbookRef);
             }
 
