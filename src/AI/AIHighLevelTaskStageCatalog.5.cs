@@ -179,7 +179,7 @@ namespace ElveBex.AI
                 if (!string.IsNullOrWhiteSpace(measureRef) && !variablesByRef.TryGetValue(measureRef, out measure)) errors.Add(prefix + ".measure_ref не найден в architecture.variables: " + measureRef + ".");
                 // Only dependencies that are strings and non-blank are resolved. The array shape
                 // is already checked by ValidateStringArray.
-                foreach (var dependencyRef in (rule["depends_on"] as JArray ?? new JArray()).Values<string>())
+                foreach (var dependencyRef in (rule["depends_on"] as JArray ?? new JArray()).OfType<JValue>().Where(token => token.Type == JTokenType.String).Select(token => (string)token))
                     if (!string.IsNullOrWhiteSpace(dependencyRef) && !variablesByRef.ContainsKey(dependencyRef)) errors.Add(prefix + ".depends_on содержит неизвестный measure_ref: " + dependencyRef + ".");
                 var scopeRef = rule.Value<string>("scope_ref");
                 JObject scope = null;
