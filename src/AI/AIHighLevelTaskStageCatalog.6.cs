@@ -178,8 +178,7 @@ namespace ElveBex.AI
                     }
                 }
 
-                var areaUsage = horizon["area_usage"] as JArray;
-                if (areaUsage == null) continue;
+                var areaUsage = horizon["area_usage"] as JArray ?? new JArray();
                 for (int usageIndex = 0;
                      usageIndex < areaUsage.Count;
                      usageIndex++)
