@@ -135,7 +135,7 @@ namespace ElveBex.AI
             RequireNonEmptyString(totals, "reason", path + ".totals", errors);
             // A missing, null or non-boolean required counts as false here. The meaning and
             // system_days rules then apply only to an explicit true.
-            var totalsRequired = totals.Value<bool?>("required") == true;
+            var totalsRequired = totals["required"]?.Type == JTokenType.Boolean && totals.Value<bool>("required");
             if (totalsRequired && string.IsNullOrWhiteSpace(totals.Value<string>("meaning")))
                 errors.Add($"{path}.totals.meaning обязателен при totals.required=true.");
             // system_days never allows group totals, even when totals.meaning is filled in.
@@ -169,7 +169,7 @@ namespace ElveBex.AI
 
             // A missing or non-boolean required is treated as false after the error above. The
             // "not required" rules still run, so one design can collect both kinds of message.
-            var required = timeDesign.Value<bool?>("required") == true;
+            var required = timeDesign["required"]?.Type == JTokenType.Boolean && timeDesign.Value<bool>("required");
             if (!required)
             {
                 if (timeDesign.Value<bool?>("general_parameters_required") == true)
