@@ -239,7 +239,8 @@ namespace ElveBex.AI
 
                     // The rule only applies when aggregation_required is true. In that case a
                     // missing or empty hierarchy_requirements is an error.
-                    if (designDetails.Value<bool?>("aggregation_required") == true
+                    if (designDetails["aggregation_required"]?.Type == JTokenType.Boolean
+                        && designDetails.Value<bool>("aggregation_required")
                         && (hierarchyReqs == null || hierarchyReqs.Count == 0))
                         errors.Add($"Dictionary '{objectRef}' требует агрегацию/итоги, но hierarchy_requirements пуст. Сформулируй хотя бы одно семантическое требование к иерархии итогов.");
                 }
