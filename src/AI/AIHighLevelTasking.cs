@@ -409,8 +409,15 @@ namespace ElveBex.AI
                     // Swaps the new file in and keeps the previous one as .bak only until the swap
                     // succeeds.
                     File.Replace(temp, path, backup, true);
-                    if (File.Exists(backup))
-                        File.Delete(backup);
+                    try
+                    {
+                        if (File.Exists(backup))
+                            File.Delete(backup);
+                    }
+                    catch
+                    {
+                        // The new file is already in place; a leftover backup is harmless.
+                    }
                 }
                 catch
                 {
