@@ -468,7 +468,7 @@ namespace ElveBex.AI
                 batch_processed = true,
                 pending_user_confirmation = false,
                 stop_on_error = optionalBoolean,
-                contains_successful_changes = value3,
+                contains_successful_changes = num3 > 0,
                 total_items = jArray.Count,
                 processed_items = num,
                 successful_items = num3,
