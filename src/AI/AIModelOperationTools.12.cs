@@ -209,7 +209,7 @@ namespace ElveBex.AI
                     AddNormalizationNotice(notices, "Call 1: duplicate planned wrapper системного справочника '" + canonicalName + "' объединен runtime в object_ref='" + canonicalRef + "'.");
                 }
 
-                foreach (var alias in aliases) alias.Replace(canonicalRef);
+                foreach (var alias in aliases.Where(token => token.Parent != null)) alias.Replace(canonicalRef);
                 // Rewrites parent_ref and related_object_refs that still use an old ref, which the
                 // alias tokens alone do not cover.
                 foreach (var oldRef in oldRefs) RewriteDesignObjectRef(plan, oldRef, canonicalRef);
