@@ -99,7 +99,6 @@ namespace ElveBex.AI
                                     || (name.Contains("план") && (name.Contains("перв") || name.Contains("начал"))));
                         })
                         .ThenBy(candidate => candidate.ParameterCode)
-                        .Take(ValidationCandidateInlineLimit)
                         .ToList();
                     // The indexes come from the raw arrays, counting skipped non-object entries,
                     // so the pointer addresses the exact spec in the plan.
@@ -144,7 +143,7 @@ namespace ElveBex.AI
                     };
                     // data_type_compatible is always true because every candidate passed the
                     // compatibility filter above.
-                    issue.Candidates = candidates.Select(candidate => new AIValidationCandidate
+                    issue.Candidates = candidates.Take(ValidationCandidateInlineLimit).Select(candidate => new AIValidationCandidate
                     {
                         Value = candidate.ParameterCode,
                         Code = candidate.ParameterCode,
