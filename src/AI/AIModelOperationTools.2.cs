@@ -214,7 +214,9 @@ namespace ElveBex.AI
 
                 if (!string.IsNullOrWhiteSpace(operationCode) && satisfiesTargetIds != null)
                 {
-                    foreach (string satisfiedTargetId in satisfiesTargetIds.Values<string>()
+                    foreach (string satisfiedTargetId in satisfiesTargetIds
+                                 .Where(token => token != null && token.Type == JTokenType.String)
+                                 .Select(token => (string)token)
                                  .Where(value => !string.IsNullOrWhiteSpace(value))
                                  .Distinct(StringComparer.OrdinalIgnoreCase))
                     {
