@@ -103,7 +103,7 @@ namespace ElveBex.AI
                 {
                     errors.Add(binding + ".worksheet должен ссылаться на worksheet_ref и содержать фактический object_code.");
                 }
-                var workbookExpected = workbookBindings?[workbookRef] as JObject;
+                var workbookExpected = workbookRef == null ? null : workbookBindings?[workbookRef] as JObject;
                 if (workbookExpected == null)
                 {
                     errors.Add(binding + ": отсутствует workbook_runtime binding для " + workbookRef + ".");
@@ -118,7 +118,7 @@ namespace ElveBex.AI
                         errors.Add(binding + ".workbook.object_code не совпадает с workbook_runtime.");
                     }
                     var worksheetBindings = workbookExpected["worksheets"] as JObject;
-                    var worksheetExpected = worksheetBindings?[worksheetRef] as JObject;
+                    var worksheetExpected = worksheetRef == null ? null : worksheetBindings?[worksheetRef] as JObject;
                     if (worksheetExpected == null)
                     {
                         errors.Add(binding + ": отсутствует worksheet runtime binding для " + worksheetRef + ".");
