@@ -553,10 +553,10 @@ namespace ElveBex.AI
                     // The verification time is set only once no pending ids remain.
                     if (plan.PendingVerificationObjectIds == null || plan.PendingVerificationObjectIds.Count == 0)
                         plan.LastVerificationReadUtc = DateTime.UtcNow;
-                    // The stage reuses the plan's timestamp when there is one, so the two match.
+                    // The stage reuses the plan's timestamp when this read set it, so the two match.
                     // The stage is updated only if it has had a mutation of its own.
                     if (stage != null && stage.LastMutationUtc.HasValue && (stage.PendingVerificationObjectIds == null || stage.PendingVerificationObjectIds.Count == 0))
-                        stage.LastVerificationReadUtc = plan.LastVerificationReadUtc ?? DateTime.UtcNow;
+                        stage.LastVerificationReadUtc = (plan.PendingVerificationObjectIds == null || plan.PendingVerificationObjectIds.Count == 0) && plan.LastVerificationReadUtc.HasValue ? plan.LastVerificationReadUtc.Value : DateTime.UtcNow;
                 }
             }
         }
