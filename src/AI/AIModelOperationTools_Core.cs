@@ -289,14 +289,16 @@ namespace ElveBex.AI
 
                 if (rows != null && configuredDisplayNameIsText && displayNameDefinition != null)
                 {
-                    // Only formulaIdent, objCode, name and fullName of the display attribute are
-                    // accepted as keys here.
+                    // Only formulaIdent, objCode, name, objName, fullName and objFullName of the
+                    // display attribute are accepted as keys here.
                     var displayNameKeys = new[]
                     {
                         GetOptionalStrictString(displayNameDefinition, "formulaIdent"),
                         GetOptionalStrictString(displayNameDefinition, "objCode"),
                         GetOptionalStrictString(displayNameDefinition, "name"),
-                        GetOptionalStrictString(displayNameDefinition, "fullName")
+                        GetOptionalStrictString(displayNameDefinition, "objName"),
+                        GetOptionalStrictString(displayNameDefinition, "fullName"),
+                        GetOptionalStrictString(displayNameDefinition, "objFullName")
                     }.Where(value => !string.IsNullOrWhiteSpace(value))
                      .Distinct(StringComparer.OrdinalIgnoreCase)
                      .ToList();
