@@ -97,7 +97,7 @@ namespace ElveBex.AI
             var savedKnowledgeBasePath = parameters?.KnowledgeBasePath;
             var editorKnowledgeBasePath = (KnowledgeBasePathTextBox.Text ?? string.Empty).Trim();
             if (!string.Equals(savedKnowledgeBasePath ?? string.Empty, editorKnowledgeBasePath, StringComparison.Ordinal)
-                || !string.Equals(parameters.ActiveProfileId ?? string.Empty, _activeProfileId ?? string.Empty,
+                || !string.Equals(parameters?.ActiveProfileId ?? string.Empty, _activeProfileId ?? string.Empty,
                     StringComparison.OrdinalIgnoreCase))
                 return true;
 
