@@ -472,7 +472,8 @@ namespace ElveBex.AI
                             }
                             // A manifest already passed through NormalizeCanonicalGroups meets
                             // this whenever the catalog gives the kind a default group.
-                            if (!string.Equals(targetDefinition.DefaultGroupId, group.GroupId, StringComparison.OrdinalIgnoreCase))
+                            if (!string.IsNullOrWhiteSpace(targetDefinition.DefaultGroupId) &&
+                                !string.Equals(targetDefinition.DefaultGroupId, group.GroupId, StringComparison.OrdinalIgnoreCase))
                                 AddIssue(result, "target_group_mismatch", targetPath + ".target_kind",
                                     "target_kind '" + target.TargetKind + "' должен находиться в canonical execution group '" + targetDefinition.DefaultGroupId + "'.",
                                     new JValue(targetDefinition.DefaultGroupId));
