@@ -591,7 +591,7 @@ namespace ElveBex.AI
 
         private static bool HasStrongMetadataFilter(AIKnowledgeBaseSearchRequest request)
         {
-            return request != null && (!string.IsNullOrWhiteSpace(request.OperationCode) ||
+            return request != null && (
                 !string.IsNullOrWhiteSpace(request.Intent) || !string.IsNullOrWhiteSpace(request.Topic) ||
                 !string.IsNullOrWhiteSpace(request.SectionId) || !string.IsNullOrWhiteSpace(request.ContentKind) ||
                 !string.IsNullOrWhiteSpace(request.Module) || !string.IsNullOrWhiteSpace(request.ObjectType));
