@@ -755,6 +755,7 @@ namespace ElveBex.Dictionary
             if (!DicValuesWrk.Contains(dv)) DicValuesWrk.Add(dv);
             SelectedValues.Add(dv);
             SetRowDicValue(rowIndex, dv);
+            ZenviVoDicValue createdValue = dv;
 
             bool previousIsEvent = IsEvent;
             IsEvent = false;
@@ -781,14 +782,19 @@ namespace ElveBex.Dictionary
             }
             catch
             {
-                // On any failure the item is taken out of every list and the row is unbound, then
-                // the exception goes on to the caller, which reports it.
-                if (Dic.Values.Contains(dv)) Dic.Values.Remove(dv);
-                DicValuesWrk.Remove(dv);
-                SelectedValues.Remove(dv);
-                SessionNewValues.Remove(dv);
-                RebuildNewValuesCode();
-                SetRowDicValue(rowIndex, null);
+                // On failure the created item is taken out of every list and the row is unbound;
+                // a restored deleted item stays bound and its row is repainted. Then the exception
+                // goes on to the caller, which reports it.
+                if (ReferenceEquals(dv, createdValue))
+                {
+                    if (Dic.Values.Contains(dv)) Dic.Values.Remove(dv);
+                    DicValuesWrk.Remove(dv);
+                    SelectedValues.Remove(dv);
+                    SessionNewValues.Remove(dv);
+                    RebuildNewValuesCode();
+                    SetRowDicValue(rowIndex, null);
+                }
+                else FillRowFromValue(rowIndex, dv);
                 throw;
             }
             finally
@@ -1222,7 +1228,7 @@ namespace ElveBex.Dictionary
                 string[] lines = clippy.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 int NBufRows = lines.Count();
                 // количество колонок в буфере
-                int NBufColumns = NBufRows > 0 ? lines[0].TrimStart().Split('\t').Length : 0;
+                int NBufColumns = NBufRows > 0 ? StripRowHeaderField(lines[0]).Split('\t').Length : 0;
                 // начало вставки
                 int BufColumns = 0;
                 int NRowIndex = NewRowIndex; // индекс новой строки на момент вставки
@@ -1254,7 +1260,7 @@ namespace ElveBex.Dictionary
                                 // Rows at or past the new-row index do not exist yet, so they are
                                 // added first.
                                 if (rIndex >= NRowIndex) Rows.Add();
-                                DicValuesTable_Fill(rIndex, BufColumns, lines[k].TrimStart());
+                                DicValuesTable_Fill(rIndex, BufColumns, StripRowHeaderField(lines[k]));
                             }
                             else
                             {
@@ -1339,7 +1345,7 @@ namespace ElveBex.Dictionary
                         // used.
                         if (!CmbsSource.TryGetValue(rcol, out var Cmb) || Cmb == null)
                             Cmb = GetHierarchyComboboxSource(inf.Item2);
-                        if (rawValue == null || Cmb.Any(v => v.ValCode.Equals(rawValue)))
+                        if (rawValue == null || Cmb.Any(v => string.Equals(v.ValCode, rawValue)))
                             this[rcol, row].Value = rawValue;
                         else if ((dIndex = Cmb.FindIndex(v => v.ValName != null && v.ValName.Equals(rawValue))) >= 0)
                             this[rcol, row].Value = Cmb[dIndex].ValCode;
@@ -1369,6 +1375,15 @@ namespace ElveBex.Dictionary
             if (IsEvent)
                 MaterializeRowFromGrid(row);
         }
+        /// <summary>
+        /// Drops the empty row-header field that a whole-row copy from the grid puts before the
+        /// cells; other lines are kept as they are, so an empty first cell still counts.
+        /// </summary>
+        private string StripRowHeaderField(string line)
+        {
+            return line.StartsWith("\t") && line.Split('\t').Length == NTblColumnsVisible + 1 ? line.Substring(1) : line;
+        }
+
         // Обновление заливаемых значений для комбобоксов иерархий
         public void ParentComboboxesRefresh()
         {
@@ -2338,6 +2353,13 @@ namespace ElveBex.Dictionary
             {
                 bool directValue = (bool)value;
                 boolValue = directValue;
+                return true;
+            }
+
+            if (value is CheckState)
+            {
+                CheckState checkState = (CheckState)value;
+                boolValue = checkState == CheckState.Indeterminate ? (bool?)null : checkState == CheckState.Checked;
                 return true;
             }
 
