@@ -205,7 +205,7 @@ namespace ElveBex.DraroTro
                             // the server sends it. Lines are handed to the status window through
                             // BeginInvoke because this runs off the UI thread. Empty lines are
                             // dropped.
-                            using (var reader = new System.IO.StreamReader(stream))
+                            using (var reader = new System.IO.StreamReader(stream, System.Text.Encoding.UTF8, true, 1024, true))
                             {
                                 while (!reader.EndOfStream)
                                 {
@@ -704,7 +704,7 @@ namespace ElveBex.DraroTro
                 try
                 {
                     dynamic obj = JsonConvert.DeserializeObject(responseCont);
-                    JsonObj = JObject.Parse(obj);
+                    JsonObj = obj is JObject ? (JObject)obj : JObject.Parse((string)obj);
                 }
                 catch (Exception ex)
                 {
@@ -740,8 +740,9 @@ namespace ElveBex.DraroTro
             {
                 foreach (JObject rowData in JArr)
                 {
-                    // CollsSt only grows and holds the width of the widest row so far.
-                    CollsSt = CollsSt < rowData.Count ? rowData.Count : CollsSt;
+                    // CollsSt only grows and holds the number of columns known so far, this row included.
+                    int rowWidth = colCounter + rowData.Properties().Count(p => !indexes.ContainsKey(p.Name));
+                    CollsSt = CollsSt < rowWidth ? rowWidth : CollsSt;
                     Colls.Add(CollsSt);
                     rowObj = new object[CollsSt];
                     foreach (JProperty column in rowData.Properties())
@@ -762,7 +763,7 @@ namespace ElveBex.DraroTro
                     RecievedData.Add(rowObj);
                     jArrCnt++;
                 }
-                // Each row is sized by the widest row seen so far at the time it is read, so
+                // Each row is sized by the number of columns known at the time it is read, so
                 // earlier rows can be narrower. This pass widens them to the final width, keeping
                 // their values and padding with null. Example: property counts 2 and 3 give Colls
                 // [2, 3], and the first row is copied into a 3-element array.
