@@ -40,8 +40,7 @@ namespace ElveBex.DraroTro
             GnSel = null;
         }
         /// <summary>
-        /// Rebuilds the menus from SetupGnMenu. Nodes get the new menus only on the next
-        /// GTVRefresh.
+        /// Rebuilds the menus from SetupGnMenu and gives the existing nodes the new menus.
         /// </summary>
         public void GnTreeViewInit(int Vid)
         {
@@ -49,6 +48,8 @@ namespace ElveBex.DraroTro
             HideSelection = false;
             EnsureImageList();
             RebuildContextMenus();
+            foreach (KeyValuePair<TreeNode, ZenviVoDicValue> kvp in NodeToGn)
+                ApplyNodeMenuAndImage(kvp.Key, FModel?.Model?.General, kvp.Value);
         }
 
         public void GnTreeView2Set(ZenviVoFullModel FMdl, Dictionary<ZENVIVOGnTypes, List<MenuItemConfig>> SetupGnMenu = null, ZenviVoSelection GnSel = null)
