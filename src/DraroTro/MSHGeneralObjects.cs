@@ -715,8 +715,7 @@ namespace ElveBex.DraroTro
                 if (IsRecurcive)
                 {
                     foreach (MShDicValue dv in NewGn)
-                        if (ListDV.FindIndex(ldv => ldv.ValCode.Equals(dv.ValCode)) < 0)
-                            DependentGnForLoad_Recursive(dv, ref ListDV, true, OnlyUnloaded);
+                        DependentGnForLoad_Recursive(dv, ref ListDV, true, OnlyUnloaded);
 
 
                 }
