@@ -435,7 +435,7 @@ namespace ElveBex.DraroTro
             // The measures selection for this area is always replaced with MeasCodeList. That list
             // already carries any measures replacement applied in DataGetInit.
             ReplDcCodeSel[(RArea.RArea.ObjCode, MeasuresDicCode)] = new MShSelection(MeasuresDicCode, new SelectionRule { Action="TO", OperationType = "LIST", Values = MeasCodeList});
-            MeasArrData = RArea.RArea.GetMeasureData(RArea.WrkSheet, this.IsNullValue, ReplDcCodeSel.Where(w => w.Key.AreaCode.Equals(RArea.RArea.ObjCode)).ToDictionary(d => d.Key.DicCode, d => d.Value), this.DimList.Select(d => d.DicCode).ToList(), RArea.ShtDic, RArea.WrkBkDic, false).ToList();
+            MeasArrData = RArea.RArea.GetMeasureData(RArea.WrkSheet, this.IsNullValue, ReplDcCodeSel.Where(w => string.Equals(w.Key.AreaCode, RArea.RArea.ObjCode)).ToDictionary(d => d.Key.DicCode, d => d.Value), this.DimList.Select(d => d.DicCode).ToList(), RArea.ShtDic, RArea.WrkBkDic, false).ToList();
 
             AddAreaDataToOutTable(MeasArrData, RArea.RArea.ObjCode);
           }
@@ -452,7 +452,7 @@ namespace ElveBex.DraroTro
       {
         string ConvErrStr;
         // Set before NewRow so every row of this area takes the area code as its default.
-        if (this.TskAction != null && this.TskAction.AreaFieldName != null)
+        if (this.TskAction != null && this.TskAction.AreaFieldName != null && OutDtTable.Columns.Contains(this.TskAction.AreaFieldName))
           OutDtTable.Columns[this.TskAction.AreaFieldName].DefaultValue=AreaCode;
         if(this.IsMeasMapping)
         {
