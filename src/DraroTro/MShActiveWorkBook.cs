@@ -796,7 +796,7 @@ namespace ElveBex.DraroTro
             if (GetExclWorkBook() != null && WrkBook != null)
             {
                 MShSheet sheet;
-                foreach(Excel.Worksheet wrkSheet in GetExclWorkBook().Sheets)
+                foreach(Excel.Worksheet wrkSheet in GetExclWorkBook().Worksheets)
                 {
                     // Very hidden sheets are skipped. MSHInitSheet switches the shared ActiveSheet
                     // to each sheet it examines, and its previous sheet is not restored here.
