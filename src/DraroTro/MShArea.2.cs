@@ -22,7 +22,7 @@ namespace ElveBex.DraroTro
             }
             // Formulas without a session key get one here, so later calls can still address them
             // by key after their positions change.
-            for (Int32 i = 0; i < Formulas.Count; i++)
+            for (Int32 i = 0; Formulas != null && i < Formulas.Count; i++)
                 if (Formulas[i].SessionUniqueKey < 0)
                     Formulas[i].SessionUniqueKey = Globals.ThisAddIn.GetTemporySequenceOther();
 
@@ -301,7 +301,7 @@ namespace ElveBex.DraroTro
                     MShSelection Slct;
                     MShDicValue General = FModel.Model.GetGnByCode(ShtCode);
 
-                    if (General.GetGnType() == Convert.ToInt32(MSHGnTypes.WorksheetWithDic) && this.DicCode.Equals(General.GetGnDicCode())
+                    if (General.GetGnType() == Convert.ToInt32(MSHGnTypes.WorksheetWithDic) && DicCode.Equals(General.GetGnDicCode())
                         && (Slct = FModel.Model.GetGnSelection(General)) != null)
                     {
                         Slct.limit(FModel, true, null);
@@ -312,8 +312,8 @@ namespace ElveBex.DraroTro
                         // HierLinks[0].Item2 is read as the workbook code, as in GetWorkBookCode
                         // and AreaSetWrkBkShtIdnt.
                         MShDicValue ParentGen = FModel.Model.GetGnByCode(General.HierLinks[0].Item2);
-                        if (ParentGen.GetGnType() == Convert.ToInt32(MSHGnTypes.WorkbookWithDic) && this.DicCode.Equals(ParentGen.GetGnDicCode())
-                            && (Slct = FModel.Model.GetGnSelection(General)) != null)
+                        if (ParentGen.GetGnType() == Convert.ToInt32(MSHGnTypes.WorkbookWithDic) && DicCode.Equals(ParentGen.GetGnDicCode())
+                            && (Slct = FModel.Model.GetGnSelection(ParentGen)) != null)
                         {
                             Slct.limit(FModel, true, null);
                             quantity = Slct.Status.Count;
@@ -383,7 +383,7 @@ namespace ElveBex.DraroTro
 
         public void AreaSetWrkBkShtIdnt((String DicCode, String DicIdnt) WrkBkDic, (String DicCode, String DicIdnt) ShtDic)
         {
-            FormulaIdent = FModel.Model.GetGnIdntByCode(ObjCode);
+            FormulaIdent = FModel?.Model.GetGnIdntByCode(ObjCode);
             if (FModel != null && ShtCode != null)
             {
                 Int32 iSht = FModel.Model.GetGnIdByCode(ShtCode);
@@ -420,7 +420,7 @@ namespace ElveBex.DraroTro
                     jAr.Insert(Dest_Ind_1, val);
                 else
                     jAr.Add(val);
-                iAr.Remove(val);
+                iAr.RemoveAt(iAr == jAr && Dest_Ind_1 >= 0 && Dest_Ind_1 <= Src_Ind ? Src_Ind + 1 : Src_Ind);
 
                 for (Int32 i = 0; i < iAr.Count; i++)
                     iAr[i].IsRefresh = true;
