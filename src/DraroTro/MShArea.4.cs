@@ -26,8 +26,8 @@ namespace ElveBex.DraroTro
                 var DtRng = Rng.DataRange(ExlSht);
                 // Origin for placing header cells that are written one at a time; FillFormulas
                 // gives 1-based offsets from it.
-                var kX = AxisX.MeasInd >= 0 ? Rng.XData : Rng.X + Rng.HeaderYCount;
-                var kY = AxisX.MeasInd >= 0 ? Rng.Y + Rng.HeaderXCount : Rng.YData;
+                var kX = AxisX.MeasInd >= 0 ? Rng.X + Rng.HeaderYCount : Rng.XData;
+                var kY = AxisX.MeasInd >= 0 ? Rng.YData : Rng.Y + Rng.HeaderXCount;
 
                 Range ExclHeadRng;
                 int n;
