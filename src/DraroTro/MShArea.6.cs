@@ -286,7 +286,7 @@ namespace ElveBex.DraroTro
             // Only the first measure dictionary found is handled, with X searched before Y. The
             // second argument of its first rule's filter holds a code that is remapped through
             // GnMp.
-            for (int i = 0; !IsFound && i < AxisX.Dics.Count; i++)
+            for (int i = 0; !IsFound && AxisX != null && i < AxisX.Dics.Count; i++)
                 if ((Selection = AxisX.Dics[i].Selection).DicCode.Equals(s))
                 {
                     string p = Selection.Rules[0].FltrExpression.ExprArg[1].Value;
@@ -297,7 +297,7 @@ namespace ElveBex.DraroTro
                     }
                     IsFound = true;
                 }
-            for (int i = 0; !IsFound && i < AxisY.Dics.Count; i++)
+            for (int i = 0; !IsFound && AxisY != null && i < AxisY.Dics.Count; i++)
                 if ((Selection = AxisY.Dics[i].Selection).DicCode.Equals(s))
                 {
                     string p = Selection.Rules[0].FltrExpression.ExprArg[1].Value;
