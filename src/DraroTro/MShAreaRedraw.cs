@@ -86,8 +86,8 @@ namespace ElveBex.DraroTro
                     rng_lab.Font.Underline = ArParameters.AreaLabelFont.Underline;
                 }
                 // Color.Empty means the colour was not set, so the existing one is kept.
-                if (ArParameters.AreaLabelFontColor != Color.Empty) rng_lab.Font.Color = ArParameters.AreaLabelFontColor as object;
-                if (ArParameters.AreaLabelBackColor != Color.Empty) rng_lab.Interior.Color = ArParameters.AreaLabelBackColor as object;
+                if (ArParameters.AreaLabelFontColor != Color.Empty) rng_lab.Font.Color = ColorTranslator.ToOle(ArParameters.AreaLabelFontColor);
+                if (ArParameters.AreaLabelBackColor != Color.Empty) rng_lab.Interior.Color = ColorTranslator.ToOle(ArParameters.AreaLabelBackColor);
             }
         }
 
