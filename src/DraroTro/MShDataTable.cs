@@ -676,7 +676,7 @@ namespace ElveBex.DraroTro
                 }
                 Data_XInd = Hs;
             }
-            else
+            else if (MeasInd.Item2 >= 0)
             {
                 var Hs = new Dictionary<(string, string, string, string, string), int>();
                 foreach (var h in Data_YInd)
@@ -714,6 +714,7 @@ namespace ElveBex.DraroTro
             Dest.Data_YInd = Data_YInd == null ? null : Data_YInd.ToDictionary(x => x.Key, x => x.Value);
             Dest.IsMshFormula = IsMshFormula == null ? null : IsMshFormula.Select(f => (f.Item1, f.Item2)).ToList();
             Dest.Data = Data == null ? null : Data.Clone() as object[,];
+            Dest.DicValsPrepair = DicValsPrepair == null ? null : ((bool, int, int)[])DicValsPrepair.Clone();
         }
         public MShDataTable Clone()
         {
