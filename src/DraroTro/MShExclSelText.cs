@@ -218,7 +218,7 @@ namespace ElveBex.DraroTro
                                         System.Drawing.Color cfont = (System.Drawing.Color)pars[i_1 + 1];
                                         // Color.Empty means no colour chosen and leaves the cell
                                         // colour unchanged.
-                                        if (cfont != System.Drawing.Color.Empty) Rng_1.Font.Color = cfont;
+                                        if (cfont != System.Drawing.Color.Empty) Rng_1.Font.Color = ColorTranslator.ToOle(cfont);
                                     }
                                     i_1 += 2;
                                     break;
@@ -226,7 +226,7 @@ namespace ElveBex.DraroTro
                                     if (pars[i_1 + 1] != null)
                                     {
                                         System.Drawing.Color cfon = (System.Drawing.Color)pars[i_1 + 1];
-                                        if (cfon != System.Drawing.Color.Empty) Rng_1.Interior.Color = cfon;
+                                        if (cfon != System.Drawing.Color.Empty) Rng_1.Interior.Color = ColorTranslator.ToOle(cfon);
                                     }
                                     i_1 += 2;
                                     break;
