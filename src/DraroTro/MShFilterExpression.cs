@@ -226,7 +226,7 @@ namespace ElveBex.DraroTro
 								{
 									// The (index, code) pair of the selected item is passed only
 									// for DimValParInd 1, the position in the dictionary.
-									Res = GetDVResult(Dic, DV, DimValParInd == 1 ? IncomeDics.IncomeDicsSels[DicIndInit].Status[SelStInd[DicIndInit]] : (0, null));
+									Res = GetDVResult(Dic, DV, DimValParInd == 1 ? ((DicIndInit == 10 || DicIndInit == 11) ? (Dic.Values.FindIndex(v => v.ValCode.Equals(DV.ValCode)), DV.ValCode) : IncomeDics.IncomeDicsSels[DicIndInit].Status[SelStInd[DicIndInit]]) : (0, null));
 								}
 							}
 							break;
@@ -494,20 +494,21 @@ namespace ElveBex.DraroTro
 				case 2:
 					if (IncomeDics != null && DicIndInit >= 0)
 					{
+						MShDictionary IDic = DicIndInit == 10 ? IncomeDics.ShtDic.Item3 : DicIndInit == 11 ? IncomeDics.WrkBkDic.Item3 : IncomeDics.IncomeDics[DicIndInit];
 						if (DimValParInd == 0)
-							Desc = IncomeDics.IncomeDics[DicIndInit].ObjName + ": Код";
+							Desc = IDic.ObjName + ": Код";
 						else if (DimValParInd == 1)
-							Desc = IncomeDics.IncomeDics[DicIndInit].ObjName + ": Номер в справочнике";
+							Desc = IDic.ObjName + ": Номер в справочнике";
 						else if (DimValParInd >= 5000)
-							Desc = IncomeDics.IncomeDics[DicIndInit].ObjName + ": Прародитель: " + IncomeDics.IncomeDics[DicIndInit].HierList[DimValParInd - 5000].ObjName;
+							Desc = IDic.ObjName + ": Прародитель: " + IDic.HierList[DimValParInd - 5000].ObjName;
 						else if (DimValParInd >= 4000)
-							Desc = IncomeDics.IncomeDics[DicIndInit].ObjName + ": Родитель: " + IncomeDics.IncomeDics[DicIndInit].HierList[DimValParInd - 4000].ObjName;
+							Desc = IDic.ObjName + ": Родитель: " + IDic.HierList[DimValParInd - 4000].ObjName;
 						else if (DimValParInd >= 3000)
-							Desc = IncomeDics.IncomeDics[DicIndInit].ObjName + ": Признак узлового элемента по справочнику для иерархии: " + IncomeDics.IncomeDics[DicIndInit].HierList[DimValParInd - 3000].ObjName;
+							Desc = IDic.ObjName + ": Признак узлового элемента по справочнику для иерархии: " + IDic.HierList[DimValParInd - 3000].ObjName;
 						else if (DimValParInd >= 2000)
-							Desc = IncomeDics.IncomeDics[DicIndInit].ObjName + ": Признак узлового элемента по выборке для иерархии: " + IncomeDics.IncomeDics[DicIndInit].HierList[DimValParInd - 2000].ObjName;
+							Desc = IDic.ObjName + ": Признак узлового элемента по выборке для иерархии: " + IDic.HierList[DimValParInd - 2000].ObjName;
 						else if (DimValParInd >= 1000)
-							Desc = IncomeDics.IncomeDics[DicIndInit].ObjName + ": Атрибут: " + IncomeDics.IncomeDics[DicIndInit].AttrList[DimValParInd - 1000].ObjName;
+							Desc = IDic.ObjName + ": Атрибут: " + IDic.AttrList[DimValParInd - 1000].ObjName;
 						else
 							Desc = "";
 					}
@@ -681,7 +682,7 @@ namespace ElveBex.DraroTro
 						}
 						else if (x.ExprType == 1)
 						{
-							if ((ValType == "BOOL" && !Op.IsForBool && !Op.IsForText) || (ValType == "NUMBER" && !Op.IsForNumber && !Op.IsForText))
+							if ((x.ValType == "BOOL" && !Op.IsForBool && !Op.IsForText) || (x.ValType == "NUMBER" && !Op.IsForNumber && !Op.IsForText))
 							{
 								Res = 3007;
 								ErrMessage = "Не соответствие типов данных";
@@ -698,7 +699,7 @@ namespace ElveBex.DraroTro
 							}
 							if (Ind >= 1000)
 							{
-								MShObjectAttributeHierarchy Attr = IncomeDics.IncomeDics[DicIndInit].AttrList[Ind - 1000];
+								MShObjectAttributeHierarchy Attr = x.__Dic.AttrList[Ind - 1000];
 								if ((Attr.ObjectValType == "TEXT" && !Op.IsForText) || (Attr.ObjectValType == "RELATION" && !Op.IsForText) || (Attr.ObjectValType == "BOOL" && !Op.IsForBool && !Op.IsForText) || (Attr.ObjectValType == "INTEGER" && !Op.IsForNumber && !Op.IsForText) || (Attr.ObjectValType == "LONG" && !Op.IsForNumber && !Op.IsForText) || (Attr.ObjectValType == "DOUBLE" && !Op.IsForNumber && !Op.IsForText) || (Attr.ObjectValType == "DATE" && !Op.IsForNumber && !Op.IsForText))
 								{
 									Res = 3007;
