@@ -560,7 +560,10 @@ namespace ElveBex.DraroTro
                         }
                     }
                     else
+                    {
                         ret = RunGroup(WrkBk, Action, false, PrgsBar, out ErrMessage);
+                        if (ret != MshNoErrorCode) break;
+                    }
                 }
                 else
                 {
@@ -703,7 +706,8 @@ namespace ElveBex.DraroTro
                                     if (PrgsBar != null && PrgsBar.IsCanceling())
                                     {
                                         ErrMessage = "Задание прервано";
-                                        return 7044;
+                                        ret = 7044;
+                                        break;
                                     }
                                     ret = TasksArray[j].MeasCopy.MeasCopy_Run(false, i.Item2, out ErrMessage);
                                 }
