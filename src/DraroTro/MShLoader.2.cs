@@ -599,9 +599,10 @@ namespace ElveBex.DraroTro
                             result = Globals.ThisAddIn.Loader.LoadModelPanelObjectData(FModel, ListDV, out ErrMessage);
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
-
+                        result = 1001;
+                        ErrMessage = ex.Message;
                     }
 
                     Globals.ThisAddIn.Loader.CloseDB(ref ErrMessage);
@@ -980,7 +981,8 @@ namespace ElveBex.DraroTro
                                                     {
                                                         for (int j = 0; j < g; j++)
                                                         {
-                                                            int poi = HierField[tn][j];
+                                                            int poi = tf.HierIndList[j];
+                                                            if (poi < 0) continue;
                                                             switch (tf.HierLinkParam[j])
                                                             {
                                                                 case 0:
