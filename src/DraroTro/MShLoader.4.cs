@@ -481,13 +481,16 @@ namespace ElveBex.DraroTro
             {
                 ret = 1003;
                 ErrMessage = ex.Message;
-                RollbackLoaderTransaction(out string RollbackErr);
-                AppendRollbackError(ref ErrMessage, RollbackErr);
+                if (OwnsTransaction)
+                {
+                    RollbackLoaderTransaction(out string RollbackErr);
+                    AppendRollbackError(ref ErrMessage, RollbackErr);
+                }
             }
             finally
             {
-                // Any failure that leaves a transaction open is rolled back here.
-                if (ret != 0 && CurrentTransaction != null)
+                // Any failure that leaves this call's own transaction open is rolled back here.
+                if (OwnsTransaction && ret != 0 && CurrentTransaction != null)
                 {
                     RollbackLoaderTransaction(out string RollbackErr);
                     AppendRollbackError(ref ErrMessage, RollbackErr);
@@ -631,12 +634,15 @@ namespace ElveBex.DraroTro
             {
                 ret = 1004;
                 ErrMessage = ex.Message;
-                RollbackLoaderTransaction(out string RollbackErr);
-                AppendRollbackError(ref ErrMessage, RollbackErr);
+                if (OwnsTransaction)
+                {
+                    RollbackLoaderTransaction(out string RollbackErr);
+                    AppendRollbackError(ref ErrMessage, RollbackErr);
+                }
             }
             finally
             {
-                if (ret != 0 && CurrentTransaction != null)
+                if (OwnsTransaction && ret != 0 && CurrentTransaction != null)
                 {
                     RollbackLoaderTransaction(out string RollbackErr);
                     AppendRollbackError(ref ErrMessage, RollbackErr);
