@@ -605,8 +605,17 @@ namespace ElveBex.DraroTro
                         if (Result != (int)EnumDbErrors.NoError) return Result;
                     }
                 }
-                // Obsolete columns are dropped only after every new column exists and its data has
-                // been copied. Dropping earlier would lose the values of renamed or moved fields.
+            }
+            // Obsolete columns are dropped only after every table has its new columns and its data
+            // has been copied. Dropping earlier would lose the values of renamed or moved fields.
+            for (int TableIndex = 0; TableIndex < Schema.Tables.Count && Result == (int)EnumDbErrors.NoError; TableIndex++)
+            {
+                MShDicTableName DicTable = Schema.Tables[TableIndex];
+                List<DicTableSet2Field> NewFields = Schema.Fields
+                    .Where(f => f != null && f.TableName != null && f.TableName.Equals(DicTable.TableName, StringComparison.OrdinalIgnoreCase))
+                    .GroupBy(f => f.FieldName, StringComparer.OrdinalIgnoreCase)
+                    .Select(g => g.First())
+                    .ToList();
                 Result = DropDicTableSet2ObsoleteColumns(DicTable.TableName, OldFields, NewFields, out ErrMessage);
                 if (Result != (int)EnumDbErrors.NoError) return Result;
             }
