@@ -56,7 +56,7 @@ namespace ElveBex.DraroTro
                     Columns.Add(Q(DicTable.EndDateFieldName) + " DATE DEFAULT " + GetDicTableSet2EndDateDefaultSql());
                 Code = RunSQL("CREATE TABLE " + Q(DicTable.TableName) + "(" + string.Join(", ", Columns) + ")", out ErrMessage);
                 if (Code == 0)
-                    Code = RunSQL("CREATE INDEX RefIndex ON " + Q(DicTable.TableName) + "(" + Q(DicTable.CodeFieldName) + ")", out ErrMessage);
+                    Code = RunSQL("CREATE INDEX " + (DbEngine == MShDbEngine.SQLite ? Q(DicTable.TableName + "_RefIndex") : "RefIndex") + " ON " + Q(DicTable.TableName) + "(" + Q(DicTable.CodeFieldName) + ")", out ErrMessage);
             }
             return Code;
         }
@@ -341,7 +341,7 @@ namespace ElveBex.DraroTro
                 // SQLite gets a correlated subquery in place of the joined UPDATE. The EXISTS
                 // clause limits the update to target rows with at least one matching source row
                 // whose value is not NULL.
-                string ValueSql = "SELECT " + AC("S", OldField.FieldName) + " FROM " + Q(OldTable.TableName) + " AS S WHERE " + Condition + " LIMIT 1";
+                string ValueSql = "SELECT " + AC("S", OldField.FieldName) + " FROM " + Q(OldTable.TableName) + " AS S WHERE " + AssignCondition + " LIMIT 1";
                 UpdateSql = "UPDATE " + Q(NewTable.TableName) + " AS T SET " + Q(NewField.FieldName) + " = (" + ValueSql + ")" +
                             " WHERE " + AC("T", NewField.FieldName) + " IS NULL AND EXISTS (SELECT 1 FROM " + Q(OldTable.TableName) + " AS S WHERE " + AssignCondition + ")";
             }
@@ -457,6 +457,22 @@ namespace ElveBex.DraroTro
                 if (!string.IsNullOrWhiteSpace(DefaultValue))
                     Def += " DEFAULT " + DefaultValue;
                 ColumnDefs.Add(Def);
+            }
+
+            System.Data.DataTable IdxDt;
+            if (SQLToDataTable("PRAGMA index_list(" + Q(TableName) + ")", out IdxDt, out _) == 0 && IdxDt != null)
+            {
+                foreach (DataRow IdxRow in IdxDt.Rows)
+                {
+                    if (Convert.ToString(IdxRow["unique"]) != "1" || Convert.ToString(IdxRow["origin"]) != "u")
+                        continue;
+                    System.Data.DataTable ColDt;
+                    if (SQLToDataTable("PRAGMA index_info(" + Q(Convert.ToString(IdxRow["name"])) + ")", out ColDt, out _) != 0 || ColDt == null)
+                        continue;
+                    List<string> UniqueColumns = ColDt.Rows.Cast<DataRow>().OrderBy(r => Convert.ToInt32(r["seqno"])).Select(r => Convert.ToString(r["name"])).ToList();
+                    if (UniqueColumns.Count > 0 && !UniqueColumns.Any(c => c.Equals(FieldName, StringComparison.OrdinalIgnoreCase)))
+                        ColumnDefs.Add("UNIQUE (" + string.Join(", ", UniqueColumns.Select(c => Q(c))) + ")");
+                }
             }
 
             // A table cannot be left with no columns.
