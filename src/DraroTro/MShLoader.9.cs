@@ -223,10 +223,16 @@ namespace ElveBex.DraroTro
             if (IsOpen && GnValue != null)
             {
                 // The BD is open and gneral object value not empty
+                DbTransaction LocalTran = null;
                 try
                 {
                     using (DbCommand LDbCom = LoaderDbConnection.CreateCommand())
                     {
+                        if (CurrentTransaction == null)
+                        {
+                            LocalTran = LoaderDbConnection.BeginTransaction();
+                            LDbCom.Transaction = LocalTran;
+                        }
                         // Update of the old value
                         LDbCom.CommandText = "Update MSHGnAttributes Set GnAttrEndDate = ? Where GnAttrEndDate>= ? and GnCodeRef = ?";
                         DbParameter Par0 = CreateParameter(); // Date
@@ -332,12 +338,21 @@ namespace ElveBex.DraroTro
                         LDbCom.Parameters.Add(Par20);
 
                         LDbCom.ExecuteNonQuery();
+                        if (LocalTran != null) LocalTran.Commit();
                     }
                 }
                 catch (Exception Ex)
                 {
+                    if (LocalTran != null)
+                    {
+                        try { LocalTran.Rollback(); } catch (Exception) { }
+                    }
                     ret = 1005; // Error writing BD
                     ErrMessage = Ex.Message;
+                }
+                finally
+                {
+                    if (LocalTran != null) LocalTran.Dispose();
                 }
             }
             else
