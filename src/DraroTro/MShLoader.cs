@@ -514,7 +514,7 @@ namespace ElveBex.DraroTro
             {
                 try
                 {
-                    using (DbCommand cmd = AccOleDbCon.CreateCommand())
+                    using (DbCommand cmd = CreateCommand())
                     {
                         cmd.CommandText = _dbProvider.TransformSql(SQL);
                         res = cmd.ExecuteScalar();
