@@ -736,8 +736,10 @@ namespace ElveBex.DraroTro
 					if (Result == 0)
 						Result = Globals.ThisAddIn.Loader.SaveGnAttr(Model, GnInd, DtSave, out ErrMessage);
 				}
-				catch
+				catch (Exception ex)
 				{
+					Result = -1;
+					ErrMessage = ex.Message;
 				}
 
 				Globals.ThisAddIn.Loader.CloseDB(ref ErrMessage);
