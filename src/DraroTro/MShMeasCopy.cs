@@ -340,7 +340,7 @@ namespace ElveBex.DraroTro
             {
                 for (int i = 0; i < Sels.Count; i++) if (Sels[i] != null)
                     {
-                        if (Sels[i].Status != null) Sels[i].limit(FModel, true, null);
+                        if (Sels[i].Status == null) Sels[i].limit(FModel, true, null);
                         // Each non-null selection narrows the list by intersection. If the
                         // intersection is empty, the method returns an empty list rather than the
                         // single fallback name, and the caller then reports error 7052.
