@@ -592,7 +592,7 @@ namespace ElveBex.DraroTro
                                         if (SndData != null) ListSndAreaData[SndAreaInd] = SndData;
                                     }
                                 }
-                                if (this.ListSndAreaData[SndAreaInd] != null)
+                                if (this.ListSndAreaData[SndAreaInd] != null && Data != null)
                                 {
                                     CopySndDataToArea(SndAreaInd, RecArea.ExecData.ArData, Data, RowsUsed, ColumnsUsed, GroupForDV);
                                     if (this.IsAreaReceiverObjDataRefresh)
