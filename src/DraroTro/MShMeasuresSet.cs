@@ -133,6 +133,7 @@ namespace ElveBex.DraroTro
                 }
 
                 // Формирование для каждой колонки кода измерения (DimCode) или признака поля переменной из выгружаемых данных с учетом особенностей (индекса данной DataInd и идентификатора показателя - столбец 'MeasuresCode')
+                LdColumns.Clear();
                 for (int l = 0; l < Data.Columns.Count; l++)
                     if (l == DataInd) LdColumns.Add((Data.Columns[l], "#MSHDataField#"));
                     else 
@@ -240,6 +241,7 @@ namespace ElveBex.DraroTro
                         // lists every loaded measure of that area, so the write is limited to the
                         // imported measures. A selection already supplied by the caller for (area,
                         // MeasuresCode) is kept as is.
+                        if (ExtReplSels == null) ExtReplSels = new Dictionary<(string, string), MShSelection>();
                         if (!ExtReplSels.TryGetValue((AreaCode, MeasuresCode), out MShSelection ExtMeasSel))
                             ExtReplSels[(AreaCode, MeasuresCode)] = new MShSelection(MeasuresCode, new SelectionRule
                             {
@@ -488,9 +490,9 @@ namespace ElveBex.DraroTro
                 // the comparison with pWBook skips repeated workbook initialization. Every entry
                 // needs non-null Wbk and Wsht here.
                 Cur = Cur.OrderBy(odb => odb.Wbk.Name).ThenBy(thb => thb.Wsht.Name).ToList();
-                // LoadedAreas collects the areas of every call, in call order.
-                if (LoadedAreas == null) LoadedAreas = Cur;
-                else LoadedAreas.AddRange(Cur);
+                // LoadedAreas collects the written areas of every call, in call order.
+                if (LoadedAreas == null) LoadedAreas = new List<(MShArea Area, MShSheet Sheet, MShWrkBook WrkBook, Excel.Worksheet Wsht, Excel.Workbook Wbk,
+                           (List<object[]> MeasData, List<(object DimCode, MShDicValue Meas)> DimCmbDataMapping) Data)>();
 
                 Excel.Workbook pWBook = null;
                 Excel.Worksheet pWSheet = null;
@@ -513,13 +515,20 @@ namespace ElveBex.DraroTro
                             // Error-cell rows are collected only on this path, and only with
                             // IsErrCellsKeep.
                             Globals.ThisAddIn.ActiveSheet.ShtEditStart();
-                            (int NCellExistsErrors, int NCellFrmErrors, int NCellSelErrors, int Extra) ErrorStat
-                                = LoadArea.Area.SetMeasureData(LoadArea.Wsht, IsClean, ExtReplSels, LoadArea.Data, LdColumns.Select(ld => ld.FormCode).ToList(),
-                                                               IsErrLog, out ErrMessage, IsErrCellsKeep ? ExistsCells : null, IsErrCellsKeep ? FrmCells : null, IsErrCellsKeep ? SelCells : null);
-                            NCellExistsErr.Add(ErrorStat.NCellExistsErrors);
-                            NCellFrmErr.Add(ErrorStat.NCellFrmErrors);
-                            NCellSelErr.Add(ErrorStat.NCellSelErrors);
-                            Globals.ThisAddIn.ActiveSheet.ShtEditStop();
+                            try
+                            {
+                                (int NCellExistsErrors, int NCellFrmErrors, int NCellSelErrors, int Extra) ErrorStat
+                                    = LoadArea.Area.SetMeasureData(LoadArea.Wsht, IsClean, ExtReplSels, LoadArea.Data, LdColumns.Select(ld => ld.FormCode).ToList(),
+                                                                   IsErrLog, out ErrMessage, IsErrCellsKeep ? ExistsCells : null, IsErrCellsKeep ? FrmCells : null, IsErrCellsKeep ? SelCells : null);
+                                NCellExistsErr.Add(ErrorStat.NCellExistsErrors);
+                                NCellFrmErr.Add(ErrorStat.NCellFrmErrors);
+                                NCellSelErr.Add(ErrorStat.NCellSelErrors);
+                                LoadedAreas.Add(LoadArea);
+                            }
+                            finally
+                            {
+                                Globals.ThisAddIn.ActiveSheet.ShtEditStop();
+                            }
                         }
                         else if (!IsWrkBook)
                         {
@@ -532,20 +541,26 @@ namespace ElveBex.DraroTro
                             var CalcModeSave = Globals.ThisAddIn.Application.Calculation;
                             Globals.ThisAddIn.Application.Calculation = Microsoft.Office.Interop.Excel.XlCalculation.xlCalculationManual;
 
-                            (int NCellExistsErrors, int NCellFrmErrors, int NCellSelErrors, int Extra) ErrorStat
-                                = LoadArea.Area.SetMeasureData(LoadArea.Wsht, IsClean, ExtReplSels, LoadArea.Data, LdColumns.Select(ld => ld.FormCode).ToList(),
-                                                               IsErrLog, out ErrMessage, null, null, null);
-                            NCellExistsErr.Add(ErrorStat.NCellExistsErrors);
-                            NCellFrmErr.Add(ErrorStat.NCellFrmErrors);
-                            NCellSelErr.Add(ErrorStat.NCellSelErrors);
-
-                            Globals.ThisAddIn.Application.ScreenUpdating = true;
-                            Globals.ThisAddIn.Application.DisplayAlerts = true;
-                            Globals.ThisAddIn.Application.EnableEvents = true;
-                            // Calculation is restored to automatic when the client parameter asks
-                            // for it, otherwise to the mode saved before the write.
-                            Globals.ThisAddIn.Application.Calculation = Globals.ThisAddIn.ClntParameters.IsExcelAutoCalculation 
-                                ? Microsoft.Office.Interop.Excel.XlCalculation.xlCalculationAutomatic : CalcModeSave;
+                            try
+                            {
+                                (int NCellExistsErrors, int NCellFrmErrors, int NCellSelErrors, int Extra) ErrorStat
+                                    = LoadArea.Area.SetMeasureData(LoadArea.Wsht, IsClean, ExtReplSels, LoadArea.Data, LdColumns.Select(ld => ld.FormCode).ToList(),
+                                                                   IsErrLog, out ErrMessage, null, null, null);
+                                NCellExistsErr.Add(ErrorStat.NCellExistsErrors);
+                                NCellFrmErr.Add(ErrorStat.NCellFrmErrors);
+                                NCellSelErr.Add(ErrorStat.NCellSelErrors);
+                                LoadedAreas.Add(LoadArea);
+                            }
+                            finally
+                            {
+                                Globals.ThisAddIn.Application.ScreenUpdating = true;
+                                Globals.ThisAddIn.Application.DisplayAlerts = true;
+                                Globals.ThisAddIn.Application.EnableEvents = true;
+                                // Calculation is restored to automatic when the client parameter asks
+                                // for it, otherwise to the mode saved before the write.
+                                Globals.ThisAddIn.Application.Calculation = Globals.ThisAddIn.ClntParameters.IsExcelAutoCalculation 
+                                    ? Microsoft.Office.Interop.Excel.XlCalculation.xlCalculationAutomatic : CalcModeSave;
+                            }
                         }
                     }
                     // Only the workbook is remembered. It lets the next area in the same workbook
