@@ -515,6 +515,7 @@ namespace ElveBex.DraroTro
                                     DV.AttrVals[(int)MSHGnAttrs.DefaultValue] = Globals.ThisAddIn.Loader.GetTableDataDATAJsonOpn(Vers.ValCode, DV.ValCode, out CurError);
                                     Err = CurError.ErrCode; ErrMessage = CurError.ErrMessage;
                                 }
+                                if (Err != 0) break;
                                 if (Err == 0) TmpData = DV.TableDataDATA;
                                 // Only data with a formula identifier is registered. It is keyed
                                 // by the object's identifier, not by its code.
