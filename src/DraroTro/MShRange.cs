@@ -732,6 +732,8 @@ namespace ElveBex.DraroTro
             Dest.YData = YData;
             Dest.HeaderXCount = HeaderXCount;
             Dest.HeaderYCount = HeaderYCount;
+            Dest.ExtHeaderXCount = ExtHeaderXCount;
+            Dest.ExtHeaderYCount = ExtHeaderYCount;
             Dest.XDataCount = XDataCount;
             Dest.YDataCount = YDataCount;
             Dest.XCount = XCount;
