@@ -362,7 +362,9 @@ namespace ElveBex.DraroTro
                                         // dictionary the attribute refers to. Values are kept
                                         // where the attribute value equals the code of a value in
                                         // that selection.
-                                        if (__Dic.AttrList[sr.ArgInd].DicCode != null && FModel.Model.Dictionaries.TryGetValue(__Dic.AttrList[sr.ArgInd].DicCode, out MShDictionary DicRel))
+                                        if (sr.ArgInd < 0 && sr.ArgCode != null)
+                                            sr.ArgInd = __Dic.AttrList.FindIndex(a => sr.ArgCode.Equals(a.ObjCode));
+                                        if (sr.ArgInd >= 0 && __Dic.AttrList[sr.ArgInd].DicCode != null && FModel.Model.Dictionaries.TryGetValue(__Dic.AttrList[sr.ArgInd].DicCode, out MShDictionary DicRel))
                                         {
                                             HierInd = DicRel.SavedSelection.FindIndex(svsl => svsl.ObjCode.Equals(sr.SelCode));
                                             if (HierInd >= 0)
@@ -387,7 +389,7 @@ namespace ElveBex.DraroTro
                                         sr.FltrExpression.FilterExpressionInit(FModel, new MSHIncomeDics(FModel, new List<MShSelection> { SlTemp }, (null, null), (null, null)), FirstError, false);
                                         try
                                         {
-                                            val = __Dic.Values.Select((dv, index) => (index, dv)).Where(dv2 => dv2.dv.State != 2 && (obj = sr.FltrExpression.Result(new int[] { dv2.index })) != null && obj is bool && (bool)obj).Select(dv3 => dv3.index);
+                                            val = __Dic.Values.Select((dv, index) => (index, dv)).Where(dv2 => dv2.dv.State != 2 && (obj = sr.FltrExpression.Result(new int[] { dv2.index })) != null && obj is bool && (bool)obj).Select(dv3 => dv3.index).ToList();
                                         }
                                         catch(Exception ex)
                                         {
@@ -421,13 +423,13 @@ namespace ElveBex.DraroTro
                                     // Takes the first QuanElements of the running result in its
                                     // current order. A count larger than the result keeps
                                     // everything.
-                                    val = actval.Take(sr.QuanElements);
+                                    val = actval?.Take(sr.QuanElements);
                                     break;
                                 case "LAST":
                                     // Keeps the last QuanElements items. For example, with 10
                                     // items and QuanElements 3 it skips 7. Math.Max keeps the skip
                                     // at 0 when fewer items exist.
-                                    val = actval.Skip(Math.Max(0, actval.Count() - sr.QuanElements));
+                                    val = actval?.Skip(Math.Max(0, actval.Count() - sr.QuanElements));
                                     break;
                             }
                             // TO replaces the running result. ADD unites it with the rule result,
