@@ -389,7 +389,7 @@ namespace ElveBex.DraroTro
                             // A master state of 1 stays 1, a master state of 0 or 2 takes the
                             // incoming state, and any other master state is merged bitwise with
                             // the incoming one.
-                            int StNo = Master[InStArr].State == 1 ? 1 : Master[InStArr].State == 0 || Master[InStArr].State == 2 ? value[i].State : Master[InStArr].State - 10 | (value[i].State - 10 + 10);  // добавленый новый или модифицированный - действие применяется как последнее; удаленный - 2 - действие применяется как последнее; все остальное - применяется сумма состояний(флагов)
+                            int StNo = Master[InStArr].State == 1 ? 1 : Master[InStArr].State == 0 || Master[InStArr].State == 2 ? value[i].State : ((Master[InStArr].State - 10) | (value[i].State - 10)) + 10;  // добавленый новый или модифицированный - действие применяется как последнее; удаленный - 2 - действие применяется как последнее; все остальное - применяется сумма состояний(флагов)
                             value[i].Copy(Master[InStArr]);
                             // State is assigned after Copy, so the computed state is the one kept
                             // whatever Copy writes.
