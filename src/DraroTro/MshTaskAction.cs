@@ -813,6 +813,8 @@ namespace ElveBex.DraroTro
                                         rowsList = null;
                                         cNames = null;
                                     }
+                                    if (ernmb == 0)
+                                    {
                                     //Загрузка в память в одну таблицу
                                     msrSet = new MShMeasuresSet();
                                     // IsMeasMapping is always false in this branch. fInd1 is
@@ -833,6 +835,7 @@ namespace ElveBex.DraroTro
 
                                     if (ernmb == 0)
                                         SummaryExecute = $"{ObjName}:{Environment.NewLine}{msrSet.GetSummarySet()}";
+                                    }
                                 }
                                 else
                                 {
@@ -1025,7 +1028,7 @@ namespace ElveBex.DraroTro
                                                 // Concatenating a null string in C# adds nothing, so
                                                 // fltrAdr2 can start as null. A placeholder at the
                                                 // very start (start == cutNext) also adds no prefix.
-                                                fltrAdr2 += (item.start > cutNext ? fltrRsrsAdr2.Substring(cutNext, item.start - cutNext) : null) + Convert.ToString(fromDic.GetDVVal(i, item.subString));
+                                                fltrAdr2 += (item.start > cutNext ? fltrRsrsAdr2.Substring(cutNext, item.start - cutNext) : null) + Convert.ToString(fromDic.GetDVVal(suitableFromIds[i], item.subString));
                                                 cutNext = item.end + 1;
                                             }
                                             // totalLen is the length of the whole template. Text
@@ -1046,7 +1049,7 @@ namespace ElveBex.DraroTro
                                         // with the request.
                                         ernmb = APIClient.GetDataCascade(ResourceAddress1 + fltrAdr2 + fltrRsrsAdr3 + ResourceAddress4,
                                             (VersionFieldName, vr.ValCode), WebResponseTableVal,
-                                            ref findFlds, !isAll && fromDic is not null ? fromDic.Values[i].ValCode : null,
+                                            ref findFlds, !isAll && fromDic is not null ? fromDic.Values[suitableFromIds[i]].ValCode : null,
                                             rowsList, out ErrMessage);
                                         // Clearing isAll after the first pass is what stops the
                                         // unfiltered mode from looping forever. In that mode
@@ -1068,7 +1071,8 @@ namespace ElveBex.DraroTro
                                     }
                                     if (PrgsBar != null)
                                         PrgsBar.SetAction(this, "запись в область данных");
-                                    ernmb = msrSet.MeasDataSet(PrgsBar, AreasRefs, out ErrMessage, false, false, false, this);
+                                    if (ernmb == 0)
+                                        ernmb = msrSet.MeasDataSet(PrgsBar, AreasRefs, out ErrMessage, false, false, false, this);
 
                                     if (ernmb == 0)
                                         SummaryExecute = $"{ObjName}:{Environment.NewLine}{msrSet.GetSummarySet()}";
@@ -1547,8 +1551,11 @@ namespace ElveBex.DraroTro
             {
                 MShSelection selct = select.Value;
                 selct.ChangeCodes(GnMp, MeasMp);
-                newReplSels[select.Key] = selct;
+                string newGoal = select.Key.GoalCode != null && GnMp.TryGetValue(select.Key.GoalCode, out NewGn) ? NewGn : select.Key.GoalCode;
+                string newDic = select.Key.DicCode != null && GnMp.TryGetValue(select.Key.DicCode, out NewGn) ? NewGn : select.Key.DicCode;
+                newReplSels[(newGoal, newDic)] = selct;
             }
+            ReplSels = newReplSels;
 
             if (MeasCopy != null)
                 MeasCopy.ChangeCodes(GnMp, MeasMp);
