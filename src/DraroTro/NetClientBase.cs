@@ -74,7 +74,10 @@ namespace ElveBex.DraroTro
                     // These headers go into DefaultRequestHeaders, so they stay on the client for
                     // all later requests.
                     foreach (var header in headers)
+                    {
+                        client.DefaultRequestHeaders.Remove(header.Key);
                         client.DefaultRequestHeaders.Add(header.Key, header.Value);
+                    }
                 }
 
                 if (method.Trim().ToUpper().Equals("GET"))
@@ -105,7 +108,10 @@ namespace ElveBex.DraroTro
             if (headers != null)
             {
                 foreach (var header in headers)
+                {
+                    client.DefaultRequestHeaders.Remove(header.Key);
                     client.DefaultRequestHeaders.Add(header.Key, header.Value);
+                }
             }
 
             // ResponseHeadersRead completes once the headers arrive and leaves the body
