@@ -85,7 +85,7 @@ namespace ElveBex.DraroTro
                         {
                             // ClientInit also replaces NetClientBase's shared base URL, which
                             // every later request path is built from.
-                            client = NetClientBase.ClientInit(baseUrl, username, password);
+                            client = NetClientBase.ClientInit(url, username, password);
 
                             // An empty resource requests the base URL plus "/", which checks the
                             // credentials at once. A non-success status throws and ends in the
