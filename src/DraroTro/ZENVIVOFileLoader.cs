@@ -147,7 +147,7 @@ namespace ElveBex.DraroTro
                             // so the first pass reuses Cols as the first data row instead of
                             // reading again.
                             var FirsRowretY = !IsFirstRowHeader;
-                            while (!reader.EndOfStream)
+                            while (FirsRowretY || !reader.EndOfStream)
                             {
                                 if (FirsRowretY)
                                     RowIn = Cols;
@@ -209,7 +209,7 @@ namespace ElveBex.DraroTro
                             }
                          
                             var FirsRowretY = !IsFirstRowHeader;
-                            while (!reader.EndOfStream)
+                            while (FirsRowretY || !reader.EndOfStream)
                             {
                                 if (FirsRowretY)
                                     RowIn = Cols;
