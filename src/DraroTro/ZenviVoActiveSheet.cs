@@ -117,6 +117,7 @@ namespace ElveBex.DraroTro
                 // 9020 is the code for any failure while rebuilding the sheet.
                 res = 9020;
                 ErrMessage = "Ошибка пересоздания листа: " + EX.Message;
+                Globals.ThisAddIn.ExcelReactionOn(false);
             }
 
             return res;
