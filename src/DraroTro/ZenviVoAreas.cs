@@ -198,7 +198,7 @@ namespace ElveBex.DraroTro
                         // This call passes the data table before the flag, so it goes to another
                         // overload, not back into this method.
                         if (irc == 0)
-                            AreaRedraw_ReLocation(ExlSht, ProgsBar, IsX, MData, false, out ErrMessage);
+                            irc = AreaRedraw_ReLocation(ExlSht, ProgsBar, IsX, MData, false, out ErrMessage);
 
                    
 
