@@ -189,8 +189,8 @@ namespace ElveBex.DraroTro
                                     }
 
                                     // isnd[h] is true when any hierarchical dictionary marks row h
-                                    // as a node. It is read only during the pass for the last
-                                    // dictionary (i == c - 1).
+                                    // as a node. It is read during the pass for the last
+                                    // dictionary (i == c - 1) and after all passes.
                                     isnd[h] = isnd[h] || !(IsNodeDic[i][h] < 0);
 
                                     // Per-row flags become inclusive (start, end) spans of
@@ -237,9 +237,16 @@ namespace ElveBex.DraroTro
                                     }
                                 }
                             }
-                            if (is_node) DicsNodeSelText[i].Span.Add((nstart, a - 1));
+                            if (hier_ind >= 0 && is_node) DicsNodeSelText[i].Span.Add((nstart, a - 1));
                             p += o;
                         }
+                    }
+                    NodeSelText.Span.Clear();
+                    isnr = false;
+                    for (int h = 0; h < a; h++)
+                    {
+                        if (!isnr && isnd[h]) { nrstart = h; isnr = true; }
+                        else if (isnr && !isnd[h]) { NodeSelText.Span.Add((nrstart, h - 1)); isnr = false; }
                     }
                     if (isnr) NodeSelText.Span.Add((nrstart, a-1));
                 }
@@ -258,9 +265,10 @@ namespace ElveBex.DraroTro
                     int hind;
                     object res;
                     ZenviVoError err;
-                    // RulesSelText is built only when null, so column starts and widths stay as
-                    // first computed. Later calls only clear and refill the spans.
-                    if (RulesSelText == null)
+                    // RulesSelText is built only when null or when the rule count changes, so
+                    // otherwise column starts and widths stay as first computed. Later calls only
+                    // clear and refill the spans.
+                    if (RulesSelText == null || RulesSelText.Count() != r)
                     {
                         RulesSelText = new ZenviVoExclSelText[r];
                         for (int k = 0; k < r; k++)
