@@ -79,9 +79,12 @@ namespace ElveBex.DraroTro
                             {
                                 // ConString itself gains the trailing semicolon, so the change
                                 // persists in the parameters. Example: "Host=h" becomes "Host=h;"
-                                // and ConS becomes "Host=h; User Id = u; Password = p;".
+                                // and ConS becomes "Host=h; User Id=u;Password=p;", values quoted as needed.
                                 if (!ConString.Trim().EndsWith(";")) ConString += ";";
-                                ConS = ConString + " User Id = " + LastUser + "; Password = " + DBCon.Password + ";";
+                                System.Text.StringBuilder CredS = new System.Text.StringBuilder();
+                                System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(CredS, "User Id", LastUser);
+                                System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(CredS, "Password", DBCon.Password);
+                                ConS = ConString + " " + CredS.ToString() + ";";
                             }
                             else
                                 ConS = ConString;
