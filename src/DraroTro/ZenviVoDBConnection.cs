@@ -522,6 +522,7 @@ namespace ElveBex.DraroTro
         public String MapColumnType(String SourceType)
         {
             String NormalizedType = String.IsNullOrWhiteSpace(SourceType) ? "TEXT" : SourceType.ToUpper().Trim();
+            if (NormalizedType.Equals("STRING")) NormalizedType = "TEXT";
 
             // TypeDB must be set; a null TypeDB throws here.
             if (TypeDB.Equals("MSSQL"))
@@ -1954,10 +1955,10 @@ namespace ElveBex.DraroTro
             }
             else if (FldType.Equals("DECIMAL"))
             {
-                // On PostgreSQL, DECIMAL values are sent typed as double precision.
+                // On PostgreSQL, DECIMAL values are sent typed as numeric.
                 if (TypeDB.Equals("MSAccess12.0")) SqlTp = System.Data.OleDb.OleDbType.Decimal;
                 else if (TypeDB.Equals("MSSQL")) SqlTp = System.Data.SqlDbType.Decimal;
-                else if (TypeDB.Equals("PostgreSQL")) SqlTp = NpgsqlTypes.NpgsqlDbType.Double;
+                else if (TypeDB.Equals("PostgreSQL")) SqlTp = NpgsqlTypes.NpgsqlDbType.Numeric;
                 else if (TypeDB.Equals("SQLite")) SqlTp = System.Data.DbType.Decimal;
                 FldVal = p.Value ?? DBNull.Value;
             }
