@@ -88,7 +88,7 @@ using ElveBex.OthForms;
                 // A parse exception leaves an empty parameter map, so StartPythonProcess falls
                 // back to its default program name.
                 PyParameters = JsonConvert.DeserializeObject<Dictionary<string, string>>(
-                    Properties.Settings.Default.PyParameters);
+                    Properties.Settings.Default.PyParameters) ?? new Dictionary<string, string>();
             }
             catch
             {
@@ -737,41 +737,41 @@ using ElveBex.OthForms;
                                         if (NDims == 1)
                                             ((Dictionary<string, decimal>)Dict)[(string)row[Inds[0]]] =
                                                     decimal.TryParse(Convert.ToString(row[DataFieldName]), out decimal dDecVal0)
-                                                    ? dDecVal0 : ((decimal)Convert.ToDouble(row[DataFieldName], 
+                                                    ? dDecVal0 / 100 : ((decimal)Convert.ToDouble(row[DataFieldName], 
                                                         CultureInfo.InvariantCulture) / 100);
                                         else if (NDims == 2)
                                             ((Dictionary<(string, string), decimal>)Dict)
                                                 [((string)row[Inds[0]], (string)row[Inds[1]])] =
                                                     decimal.TryParse(Convert.ToString(row[DataFieldName]), out decimal dDecVal1)
-                                                    ? dDecVal1 : ((decimal)Convert.ToDouble(row[DataFieldName], 
+                                                    ? dDecVal1 / 100 : ((decimal)Convert.ToDouble(row[DataFieldName], 
                                                         CultureInfo.InvariantCulture) / 100);
                                         else if (NDims == 3)
                                             ((Dictionary<(string, string, string), decimal>)Dict)
                                                 [((string)row[Inds[0]], (string)row[Inds[1]],
                                                 (string)row[Inds[2]])] =
                                                     decimal.TryParse(Convert.ToString(row[DataFieldName]), out decimal dDecVal2)
-                                                    ? dDecVal2 : ((decimal)Convert.ToDouble(row[DataFieldName], 
+                                                    ? dDecVal2 / 100 : ((decimal)Convert.ToDouble(row[DataFieldName], 
                                                         CultureInfo.InvariantCulture) / 100);
                                         else if (NDims == 4)
                                             ((Dictionary<(string, string, string, string), decimal>)Dict)
                                                 [((string)row[Inds[0]], (string)row[Inds[1]],
                                                 (string)row[Inds[2]], (string)row[Inds[3]])] =
                                                     decimal.TryParse(Convert.ToString(row[DataFieldName]), out decimal dDecVal3)
-                                                    ? dDecVal3 : ((decimal)Convert.ToDouble(row[DataFieldName], 
+                                                    ? dDecVal3 / 100 : ((decimal)Convert.ToDouble(row[DataFieldName], 
                                                         CultureInfo.InvariantCulture) / 100);
                                         else if (NDims == 5)
                                             ((Dictionary<(string, string, string, string, string), decimal>)Dict)
                                                 [((string)row[Inds[0]], (string)row[Inds[1]],
                                                 (string)row[Inds[2]], (string)row[Inds[3]], (string)row[Inds[4]])] =
                                                     decimal.TryParse(Convert.ToString(row[DataFieldName]), out decimal dDecVal4)
-                                                    ? dDecVal4 : ((decimal)Convert.ToDouble(row[DataFieldName], 
+                                                    ? dDecVal4 / 100 : ((decimal)Convert.ToDouble(row[DataFieldName], 
                                                         CultureInfo.InvariantCulture) / 100);
                                         else if (NDims == 6)
                                             ((Dictionary<(string, string, string, string, string, string), decimal>)Dict)
                                                 [((string)row[Inds[0]], (string)row[Inds[1]],
                                                 (string)row[Inds[2]], (string)row[Inds[3]], (string)row[Inds[4]], (string)row[Inds[5]])] =
                                                     decimal.TryParse(Convert.ToString(row[DataFieldName]), out decimal dDecVal5)
-                                                    ? dDecVal5 : ((decimal)Convert.ToDouble(row[DataFieldName], 
+                                                    ? dDecVal5 / 100 : ((decimal)Convert.ToDouble(row[DataFieldName], 
                                                         CultureInfo.InvariantCulture) / 100);
                                         else if (NDims == 7)
                                             ((Dictionary<(string, string, string, string, string, string, string), decimal>)Dict)
@@ -779,7 +779,7 @@ using ElveBex.OthForms;
                                                 (string)row[Inds[2]], (string)row[Inds[3]], (string)row[Inds[4]], (string)row[Inds[5]],
                                                 (string)row[Inds[6]])] =
                                                     decimal.TryParse(Convert.ToString(row[DataFieldName]), out decimal dDecVal6)
-                                                    ? dDecVal6 : ((decimal)Convert.ToDouble(row[DataFieldName], 
+                                                    ? dDecVal6 / 100 : ((decimal)Convert.ToDouble(row[DataFieldName], 
                                                         CultureInfo.InvariantCulture) / 100);
                                         else if (NDims == 8)
                                             ((Dictionary<(string, string, string, string, string, string, string, string), decimal>)Dict)
@@ -787,7 +787,7 @@ using ElveBex.OthForms;
                                                 (string)row[Inds[2]], (string)row[Inds[3]], (string)row[Inds[4]], (string)row[Inds[5]],
                                                 (string)row[Inds[6]], (string)row[Inds[7]])] =
                                                     decimal.TryParse(Convert.ToString(row[DataFieldName]), out decimal dDecVal7)
-                                                    ? dDecVal7 : ((decimal)Convert.ToDouble(row[DataFieldName], 
+                                                    ? dDecVal7 / 100 : ((decimal)Convert.ToDouble(row[DataFieldName], 
                                                         CultureInfo.InvariantCulture) / 100);
                                         else if (NDims == 9)
                                             ((Dictionary<(string, string, string, string, string, string, string, string, string), 
@@ -796,7 +796,7 @@ using ElveBex.OthForms;
                                                 (string)row[Inds[2]], (string)row[Inds[3]], (string)row[Inds[4]], (string)row[Inds[5]],
                                                 (string)row[Inds[6]], (string)row[Inds[7]], (string)row[Inds[8]])] =
                                                     decimal.TryParse(Convert.ToString(row[DataFieldName]), out decimal dDecVal8)
-                                                    ? dDecVal8 : ((decimal)Convert.ToDouble(row[DataFieldName], 
+                                                    ? dDecVal8 / 100 : ((decimal)Convert.ToDouble(row[DataFieldName], 
                                                         CultureInfo.InvariantCulture) / 100);
                                         else if (NDims == 10)
                                             ((Dictionary<(string, string, string, string, string, string, string, string, string, 
@@ -805,7 +805,7 @@ using ElveBex.OthForms;
                                                 (string)row[Inds[2]], (string)row[Inds[3]], (string)row[Inds[4]], (string)row[Inds[5]],
                                                 (string)row[Inds[6]], (string)row[Inds[7]], (string)row[Inds[8]], (string)row[Inds[9]])] =
                                                     decimal.TryParse(Convert.ToString(row[DataFieldName]), out decimal dDecVal9)
-                                                    ? dDecVal9 : ((decimal)Convert.ToDouble(row[DataFieldName], 
+                                                    ? dDecVal9 / 100 : ((decimal)Convert.ToDouble(row[DataFieldName], 
                                                         CultureInfo.InvariantCulture) / 100);
                                         else if (NDims == 11)
                                             ((Dictionary<(string, string, string, string, string, string, string, string, string, 
@@ -815,7 +815,7 @@ using ElveBex.OthForms;
                                                 (string)row[Inds[6]], (string)row[Inds[7]], (string)row[Inds[8]], (string)row[Inds[9]],
                                                 (string)row[Inds[10]])] =
                                                     decimal.TryParse(Convert.ToString(row[DataFieldName]), out decimal dDecVal10)
-                                                    ? dDecVal10 : ((decimal)Convert.ToDouble(row[DataFieldName], 
+                                                    ? dDecVal10 / 100 : ((decimal)Convert.ToDouble(row[DataFieldName], 
                                                         CultureInfo.InvariantCulture) / 100);
                                     }
                                     else
@@ -1559,9 +1559,9 @@ using ElveBex.OthForms;
                             if (tKey.Length > 2 && tKey.Substring(0, 1).Equals("("))
                             {
                                 // Substring drops the first and last character, taken to be the
-                                // parentheses. The parts are not trimmed, so "(R1, 2020)" yields
-                                // "R1" and " 2020".
-                                sKey = tKey.Substring(1, tKey.Length - 2).Split(',');
+                                // parentheses. The parts are trimmed, so "(R1, 2020)" yields
+                                // "R1" and "2020".
+                                sKey = tKey.Substring(1, tKey.Length - 2).Split(',').Select(p => p.Trim()).ToArray();
                                 NDims = sKey.Count();
                             }
                             else
@@ -1569,7 +1569,7 @@ using ElveBex.OthForms;
                         // Every record of a multi-part measure is split the same way, the first
                         // one included.
                         if (NDims > 1)
-                            sKey = tKey.Substring(1, tKey.Length - 2).Split(',');
+                            sKey = tKey.Substring(1, tKey.Length - 2).Split(',').Select(p => p.Trim()).ToArray();
                         dtNewRow = OutDtTable.NewRow();
                         // ToObject with a nullable type turns a JSON null into null. A token that
                         // cannot be read as the type, such as letters for an INTEGER measure,
@@ -2056,7 +2056,7 @@ using ElveBex.OthForms;
                     // under "(areaIdent,V)".
                     if (!AreaAxisElemForPy.TryGetValue("(" + AreaFormIdnt + ",V)", out List<string> Elems))
                         AreaAxisElemForPy["(" + AreaFormIdnt + ",V)"] = Elems = new List<string>();
-                    if (!MeasInd.HasMeas)
+                    if (MeasInd.HasMeas)
                     {
                         MeasCodeToIdnt = new Dictionary<string, string>();
                         foreach (ZenviVoDicValue vl in FModel.Model.Measures.Values)
