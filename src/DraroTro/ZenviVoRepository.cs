@@ -278,7 +278,7 @@ namespace ElveBex.DraroTro
                 // Sheets missing from the cache are loaded together with their dependent objects
                 // before layout. The loader's return code replaces any earlier code.
                 List<ZenviVoDicValue> ShtDVsToLoad = ShtDVs.Where(w => !Sheets.TryGetValue(w.GetGnIdnt(), out (ZenviVoSheet, int) Sht_i)).ToList();
-                if (ShtDVsToLoad.Count > 0)
+                if (zenvivoRC == 0 && ShtDVsToLoad.Count > 0)
                 {
                     zenvivoRC = Globals.ThisAddIn.Loader.LoadModelPanelObjectDataOpn(Globals.ThisAddIn.RepositoryDev, Globals.ThisAddIn.RepositoryDev.Model.General.GetDependentGns (ShtDVsToLoad), out ErrMessage);
                 }
@@ -329,7 +329,7 @@ namespace ElveBex.DraroTro
                         // stops because selection is null. A type 5 sheet instead gets one
                         // worksheet per selected value. For example, FormulaIdent "Plan" with
                         // values "01" and "02" yields "Plan_01" and "Plan_02".
-                        for (int k = 0; clearsel || (selection != null && k < selection.Status.Count); k++)
+                        for (int k = 0; zenvivoRC == 0 && (clearsel || (selection != null && k < selection.Status.Count)); k++)
                         {
                             (string DicCode, string DVCode) SheetSelDV;
                             if (clearsel)
@@ -591,8 +591,13 @@ namespace ElveBex.DraroTro
                         {
                             // The JSON round trip turns the 1-based array that Excel returns into
                             // a zero-based object[,] for table.Data.
-                            string s = Newtonsoft.Json.JsonConvert.SerializeObject(Rng.Value);
-                            table.Data = Newtonsoft.Json.JsonConvert.DeserializeObject<object[,]>(s);
+                            if (Rng.Rows.Count == 1 && Rng.Columns.Count == 1)
+                                table.Data = new object[1, 1] { { Rng.Value } };
+                            else
+                            {
+                                string s = Newtonsoft.Json.JsonConvert.SerializeObject(Rng.Value);
+                                table.Data = Newtonsoft.Json.JsonConvert.DeserializeObject<object[,]>(s);
+                            }
 
                         }
                         catch (Exception e)
