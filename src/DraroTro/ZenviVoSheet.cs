@@ -288,6 +288,7 @@ namespace ElveBex.DraroTro {
             base.Copy(Dest);
             Dest.WorkBookCode = WorkBookCode;
             Dest.ShtDicDataCode = ShtDicDataCode;
+            Dest.ShtDicDVCode = ShtDicDVCode;
             // Areas are cloned, so the copy can be edited without touching this sheet.
             Dest.Areas = Areas.Select(a => a.Clone()).ToList();
             Dest.IsProtect = IsProtect;
