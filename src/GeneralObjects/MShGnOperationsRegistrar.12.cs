@@ -91,6 +91,8 @@ namespace ElveBex.GeneralObjects
                     value.AttrVals != null &&
                     DisplayNameAttributeIndex >= 0 &&
                     DisplayNameAttributeIndex < value.AttrVals.Length &&
+                    AttrContainer != null &&
+                    AttrContainer.Properties().Any(Item => FindDictionaryStructureIndex(dictionary.AttrList, Item.Name) == DisplayNameAttributeIndex) &&
                     value.AttrVals[DisplayNameAttributeIndex] != null &&
                     !string.IsNullOrWhiteSpace(Convert.ToString(value.AttrVals[DisplayNameAttributeIndex]));
 
