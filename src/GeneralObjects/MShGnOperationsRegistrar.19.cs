@@ -353,10 +353,11 @@ namespace ElveBex.GeneralObjects
 
             foreach (string senderCode in senderDims.Where(code => !measuresCode.Contains(code)))
             {
-                // The sender code is looked up first as an old sender, then as an old receiver.
-                // This lets a row that was stored from the receiver side keep its selection.
+                // The sender code is looked up first as an old sender, then as the receiver of an
+                // old row with no sender. This lets a row that was stored from the receiver side
+                // keep its selection.
                 int oldIndex = old.FindIndex(item => string.Equals(item.Item2, senderCode, StringComparison.OrdinalIgnoreCase));
-                if (oldIndex < 0) oldIndex = old.FindIndex(item => string.Equals(item.Item3, senderCode, StringComparison.OrdinalIgnoreCase));
+                if (oldIndex < 0) oldIndex = old.FindIndex(item => string.IsNullOrWhiteSpace(item.Item2) && string.Equals(item.Item3, senderCode, StringComparison.OrdinalIgnoreCase));
                 if (oldIndex >= 0)
                 {
                     var current = old[oldIndex];
