@@ -342,9 +342,9 @@ namespace ElveBex.MSHData
                                     AttrRelationInd = ErrCode = DicRel.AttrList.FindIndex(attr => Args[0][1].Equals(attr.FormulaIdent));
                                     if (ErrCode < 0)
                                     {
-                                        if (c > 2) ErrDefValue = Args[0][2].Trim();
+                                        if (c > 2) ErrDefValue = Args[0][2].Trim(); else ErrDefValue = Args[0][1].Trim();
                                     }
-                                    else ErrDefValue = Args[0][1].Trim();
+                                    else if (c > 2) ErrDefValue = Args[0][2].Trim();
                                 }
                                 else ErrDefValue = Args[0][1].Trim();
                             }
@@ -411,7 +411,7 @@ namespace ElveBex.MSHData
                     {
                         if (AttrInd < 0)
                         {
-                            Res = "\"" + IncomeDics.ShtDic.Item2.ValCode + "\"";
+                            if (IncomeDics.ShtDic.Item2 != null) Res = "\"" + IncomeDics.ShtDic.Item2.ValCode + "\"";
                         }
                         else
                         {
@@ -423,11 +423,11 @@ namespace ElveBex.MSHData
                     {
                         if (AttrInd < 0)
                         {
-                            Res = "\"" + IncomeDics.WrkBkDic.Item2.ValCode + "\"";
+                            if (IncomeDics.WrkBkDic.Item2 != null) Res = "\"" + IncomeDics.WrkBkDic.Item2.ValCode + "\"";
                         }
                         else
                         {
-                            dvind = Dic.Values.FindIndex(v => v.ValCode.Equals(IncomeDics.WrkBkDic.Item2.ValCode));
+                            dvind = Dic.Values.FindIndex(v => IncomeDics.WrkBkDic.Item2 != null && v.ValCode.Equals(IncomeDics.WrkBkDic.Item2.ValCode));
                             if (dvind >= 0) Res = Dic.Values[dvind].AttrVals[AttrInd];
                         }
                     }
@@ -653,6 +653,7 @@ namespace ElveBex.MSHData
                         {
                             break;
                         }
+                        oi[i] = 0;
                         if (i == ndim - 1) endOneRow = true;
                     }
                 }
