@@ -533,6 +533,12 @@ namespace ElveBex.MSHData
                                 break;
                         }
 
+                        if (Err.ErrCode != 0)
+                        {
+                            ErrMessage = Err.ErrMessage;
+                            return Err.ErrCode;
+                        }
+
                         if (_e == 0 & IsToken == true)
                         {
                             // Length of the token text, counted from the first piece of the word.
@@ -635,6 +641,10 @@ namespace ElveBex.MSHData
         // Формирует информацию о возможных несоответствия расчётов области данных, чтоб не гонять по ним при построении формул
         private void FormulaInit_Selections()
         {
+            IsShtWrkBkApply = true;
+            CheckDimIndX = null;
+            CheckDimIndY = null;
+
             if (Selections != null)
             {
                 MShDataTable FrmlAreaData = FrmlArea.ExecData.ArData;
@@ -925,10 +935,10 @@ namespace ElveBex.MSHData
                                 if (FormulasExtHd != null && iExtHeader > 0 && iExtHeader <= ms)
                                 {
                                     // Вывести на лист формулу как ExternalHeader - если определено размещение формулы в экселевском массиве
-                                    if (FrmlAreaData.NDicX <= 0)
-                                        ValsInd = FrmlAreaData.GetDicsSelsInd(FrmlArea, ValsInd, new (int, int, int, int, int)[] { (-1, -1, -1, -1, -1), FrmlAreaData.Data_YHead[i_a] }); // Если размерностей нет
+                                    if (FrmlAreaData.NDicX > 0)
+                                        ValsInd = FrmlAreaData.GetDicsSelsInd(FrmlArea, ValsInd, new (int, int, int, int, int)[] { (-1, -1, -1, -1, -1), FrmlAreaData.Data_YHead[i_a] }); // Если размерности по X есть - их индексы не определены
                                     else
-                                        ValsInd = FrmlAreaData.GetDicsSelsInd( FrmlArea, ValsInd, new (int, int, int, int, int)[] { FrmlAreaData.Data_YHead[i_a] });   // Если размерности есть - из X Dimensions, а из Y Dimensions идёт размножение формулы
+                                        ValsInd = FrmlAreaData.GetDicsSelsInd( FrmlArea, ValsInd, new (int, int, int, int, int)[] { FrmlAreaData.Data_YHead[i_a] });   // Если размерностей по X нет
 
                                     if ((mStr = GetResFormula(-1, i_a, ref Err, ValsInd)) != null)
                                     {
@@ -1111,6 +1121,8 @@ namespace ElveBex.MSHData
             Dest.CheckSelsY = (CheckSelsY == null ? null : CheckSelsY.Select(ch => ch).ToList());
 
             Dest.SessionUniqueKey = SessionUniqueKey;
+            Dest.N_Tokens = N_Tokens;
+            Dest.IsShtWrkBkApply = IsShtWrkBkApply;
         }
         public MShMeasFormula Clone()
         {
