@@ -448,28 +448,36 @@ namespace ElveBex.MSHNavigator.GnArea
 
         private void RefreshSelDicsComboBoxAfterAxisChanged()
         {
-            // Read before refilling, because assigning DataSource raises SelectedIndexChanged
-            // outside the loading guard, and that handler can replace RuleSelection with a bare
-            // selection for whichever item lands first.
+            // Read before refilling. The refill and the reselection run under the loading guard,
+            // so SelectedIndexChanged does not replace RuleSelection with a bare selection for
+            // whichever item lands first.
             var currentDicCode = AxisFormatRule == null || AxisFormatRule.RuleSelection == null
                 ? null
                 : AxisFormatRule.RuleSelection.DicCode;
 
-            FillSelDicsComboBox();
-
-            if (!string.IsNullOrWhiteSpace(currentDicCode) &&
-                ComboBoxContainsDictionaryCode(currentDicCode))
+            isControlLoading = true;
+            try
             {
-                SelDicsComboBox.SelectedValue = currentDicCode;
+                FillSelDicsComboBox();
+
+                if (!string.IsNullOrWhiteSpace(currentDicCode) &&
+                    ComboBoxContainsDictionaryCode(currentDicCode))
+                {
+                    SelDicsComboBox.SelectedValue = currentDicCode;
+                }
+                else
+                {
+                    SelDicsComboBox.SelectedIndex = -1;
+
+                    // Only in selection mode is a selection for a dictionary that the new axis lacks
+                    // dropped. In expression mode the rule's condition is left as it is.
+                    if (SelectionRadioButton.Checked && AxisFormatRule != null)
+                        AxisFormatRule.RuleSelection = null;
+                }
             }
-            else
+            finally
             {
-                SelDicsComboBox.SelectedIndex = -1;
-
-                // Only in selection mode is a selection for a dictionary that the new axis lacks
-                // dropped. In expression mode the rule's condition is left as it is.
-                if (SelectionRadioButton.Checked && AxisFormatRule != null)
-                    AxisFormatRule.RuleSelection = null;
+                isControlLoading = false;
             }
 
             FillSelectionSavedComboBox();
