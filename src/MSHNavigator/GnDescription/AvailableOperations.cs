@@ -121,7 +121,10 @@ namespace ElveBex.ZENVIVONavigator.GnDescription
             OperationsFlowLayoutPanel.SuspendLayout();
             try
             {
+                List<Control> oldLabels = OperationsFlowLayoutPanel.Controls.Cast<Control>().ToList();
                 OperationsFlowLayoutPanel.Controls.Clear();
+                foreach (Control oldLabel in oldLabels)
+                    oldLabel.Dispose();
 
                 foreach (AvailableOperationAction action in GetAllowedOperations())
                     OperationsFlowLayoutPanel.Controls.Add(CreateOperationLabel(action));
