@@ -422,7 +422,10 @@ namespace ElveBex.MSHRepModel
                                 if (x.Item1 == null && y.Item2 == null) return 0;
                                 if (x.Item1 == null) return -1;
                                 if (y.Item1 == null) return 1;
-                                return SeqNumber[x.Item1] - SeqNumber[y.Item1];
+                                int xNumber, yNumber;
+                                SeqNumber.TryGetValue(x.Item1, out xNumber);
+                                SeqNumber.TryGetValue(y.Item1, out yNumber);
+                                return xNumber - yNumber;
                             });
                             isAdded = true;
                         }
@@ -629,7 +632,7 @@ namespace ElveBex.MSHRepModel
 
         private void DimsSelEdit_Click(object sender, EventArgs e)
         {
-            if (TskDimsListView.SelectedItems == null || TskDimsListView.SelectedItems.Count == 0 || AreaMeasListView.SelectedItems == null || AreaMeasListView.SelectedItems.Count < 0 || DimsList == null)
+            if (TskDimsListView.SelectedItems == null || TskDimsListView.SelectedItems.Count == 0 || AreaMeasListView.SelectedItems == null || AreaMeasListView.SelectedItems.Count == 0 || DimsList == null)
                 return;
 
             ListViewItem areaItem = AreaMeasListView.SelectedItems[0];
@@ -666,7 +669,7 @@ namespace ElveBex.MSHRepModel
 
         private void DimsSelDel_Click(object sender, EventArgs e)
         {
-            if (TskDimsListView.SelectedItems == null || TskDimsListView.SelectedItems.Count == 0 || AreaMeasListView.SelectedItems == null || AreaMeasListView.SelectedItems.Count < 0)
+            if (TskDimsListView.SelectedItems == null || TskDimsListView.SelectedItems.Count == 0 || AreaMeasListView.SelectedItems == null || AreaMeasListView.SelectedItems.Count == 0)
                 return;
 
             ListViewItem areaItem = AreaMeasListView.SelectedItems[0];
