@@ -283,6 +283,11 @@ namespace ElveBex.Manuals
                 BindPages(pages);
                 SetStatus($"Загружено страниц: {pages.Count}");
             });
+
+            if (PagesListView.SelectedItems.Count > 0)
+            {
+                await LoadPageContentAsync(PagesListView.SelectedItems[0].Tag as WikiPageListItem);
+            }
         }
 
         private async Task SearchAsync()
@@ -308,6 +313,11 @@ namespace ElveBex.Manuals
                 BindPages(pages);
                 SetStatus($"Найдено страниц: {pages.Count}");
             });
+
+            if (PagesListView.SelectedItems.Count > 0)
+            {
+                await LoadPageContentAsync(PagesListView.SelectedItems[0].Tag as WikiPageListItem);
+            }
         }
 
         private async Task LoadPageContentAsync(WikiPageListItem page)
