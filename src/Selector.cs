@@ -268,6 +268,10 @@ namespace ElveBex
             HierParentRadioButton.Enabled = isHierDefValueCheckBox.Checked;
             DefValueDataRadioButton.Enabled = isHierDefValueCheckBox.Checked;
             AddDVParentComboBox.Enabled = isHierDefValueCheckBox.Checked && HierParentRadioButton.Checked;
+            DefValueDataComboBox.Enabled = isHierDefValueCheckBox.Checked && DefValueDataRadioButton.Checked;
+            int hierInx = HierarchyListBox.SelectedIndex;
+            if (!isHierDefValueCheckBox.Checked && hierInx >= 0 && DicAddValues.IsAddDV && DicAddValues.HierParents != null && DicAddValues.HierParents.TryGetValue(Dic.HierList[hierInx].ObjCode, out var HierPar))
+                DicAddValues.HierParents[Dic.HierList[hierInx].ObjCode] = (HierPar.Item1, (-1, null), null);
         }
 
         private void HierParentRadioButton_CheckedChanged(object sender, EventArgs e)
@@ -281,7 +285,7 @@ namespace ElveBex
                 if (hierInx >= 0 && DicAddValues.IsAddDV && DicAddValues.HierParents.TryGetValue(Dic.HierList[hierInx].ObjCode, out var HierPar))
                 {
                     DicAddValues.HierParents[Dic.HierList[hierInx].ObjCode] = (HierPar.Item1, (HierPar.Item2.Item1, HierPar.Item2.Item2), HierPar.Item3);
-                    if (HierPar.Item2.Item1 >= 0) AddDVParentComboBox.SelectedIndex = HierPar.Item2.Item1;
+                    if (HierPar.Item2.Item1 >= 0) AddDVParentComboBox.SelectedIndex = Dic.GetDicValInd(HierPar.Item2);
                     else AddDVParentComboBox.SelectedItem = null;
                 }
                 else AddDVParentComboBox.SelectedItem = null;
@@ -367,15 +371,18 @@ namespace ElveBex
         }
 
         /// <summary>
-        /// Only switches and reloads the editor. The stored expression is written by
-        /// AddDVAttrExprDV_OnChangeExprRef.
+        /// Switches and reloads the editor, and clears the stored expression when unchecked.
+        /// Edited expressions are written by AddDVAttrExprDV_OnChangeExprRef.
         /// </summary>
         private void IsAttrDefValeuCheckBox_CheckedChanged(object sender, EventArgs e)
         {
             AddDVAttrExprDV.Enabled = IsAttrDefValeuCheckBox.Checked;
             int attrInx = AttributesListBox.SelectedIndex;
             if (attrInx >= 0 && DicAddValues.IsAddDV && DicAddValues.AttrValues.TryGetValue(Dic.AttrList[attrInx].ObjCode, out var AttrPar))
+            {
+                if (!IsAttrDefValeuCheckBox.Checked) DicAddValues.AttrValues[Dic.AttrList[attrInx].ObjCode] = (AttrPar.Item1, null);
                 AddDVAttrExprDV.ExprDVSet(FModel, true, null, null, AttrPar.Item2);
+            }
             else AddDVAttrExprDV.ExprDVSet(FModel, true, null, null, new DraroTro.MShFilterExpression());
         }
 
