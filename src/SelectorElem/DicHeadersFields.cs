@@ -166,7 +166,7 @@ using ElveBex.SelectorElem;
                     // Keeps the list aligned with the rows by removing the entry at the same
                     // index.
                     int ind=e.RowIndex;
-                    if (ind >= 0)
+                    if ((ind >= 0) && (HeadersDicFields != null) && (ind < HeadersDicFields.Count))
                         HeadersDicFields.RemoveAt(ind);
                     }
                 }
