@@ -106,7 +106,7 @@ namespace ElveBex.SelectorElem
                     // An unknown code stops setup at this point, before the tree and data list are
                     // rebuilt.
                     if (FModel.Model.Dictionaries.TryGetValue(Dc, out D)) ExprDics.Add(D);
-                    else return;
+                    else { IsEvent = true; return; }
                 }
             }
 
@@ -569,6 +569,9 @@ namespace ElveBex.SelectorElem
                 {
                     // For the measures dictionary, the value kind defaults to attribute.
                     DicValueComboBox1.SelectedIndex = 2;
+                    IsEvent = saveIsEvent;
+                    DicValueComboBox1_SelectedIndexChanged(DicValueComboBox1, EventArgs.Empty);
+                    IsEvent = false;
                 }
                 else DicValueComboBox1.SelectedItem = null;
 
