@@ -92,8 +92,8 @@ namespace ElveBex.SelectorElem
                     Values = new List<string>();
             else
                 Values.Clear();
-            // Dic must have been set by SetDVList before this runs.
-            int Length = Dic.Values.Count();
+            // Without a dictionary the walk is bounded by the tree's own node count.
+            int Length = Dic != null ? Dic.Values.Count() : DVTreeView.GetNodeCount(true);
             // Preorder walk. Roots and children are pushed in reverse so they pop top to bottom:
             // the tree A(B, C), D yields A, B, C, D.
             Stack<TreeNode> Trav = new Stack<TreeNode>(DVTreeView.Nodes.Cast<TreeNode>().Reverse());
@@ -139,6 +139,7 @@ namespace ElveBex.SelectorElem
                             else
                             {
                                 Count = 0;
+                                TNCh = new TreeNode[DVTreeView.Nodes.Count];
                                 // Only root nodes are checked. Roots whose hierarchy parent is the
                                 // new value are collected before it is added, then moved under it.
                                 foreach(TreeNode Tns in DVTreeView.Nodes)
