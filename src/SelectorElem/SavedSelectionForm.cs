@@ -38,7 +38,10 @@ namespace ElveBex.SelectorElem
 
       this.WrkBkCode = WrkBkCode;
       if(!FModel.Model.Dictionaries.TryGetValue(DicCode, out Dic))
-        Close();
+      {
+        Dispose();
+        throw new ArgumentException($@"Справочник '{DicCode}' не найден.", nameof(DicCode));
+      }
 
       SavedSelectionSelectEditorControl.OnSelectionChanged += ResultListboxRefresh;
 
