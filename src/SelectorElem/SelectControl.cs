@@ -689,7 +689,7 @@ namespace ElveBex.SelectorElem
         {
             // Values go to whichever rule is selected now. This relies on the list editor being
             // reloaded whenever the selection changes.
-            Sel.Rules[RulesListBox.SelectedIndex].Values = Values;
+            if (RulesListBox.SelectedIndex >= 0) Sel.Rules[RulesListBox.SelectedIndex].Values = Values;
         }
 
         private void SelComboBox_SelectedIndexChanged(object sender, EventArgs e)
