@@ -448,7 +448,8 @@ namespace ElveBex.SelectorElem
     private void RListDV_OnUpdate(List<string> Values)
     {
       // The rule takes the list supplied by the list editor as its Values.
-      Sel.Rules[RulesListBox.SelectedIndex].Values = Values;
+      int ind;
+      if ((ind = RulesListBox.SelectedIndex) >= 0) Sel.Rules[ind].Values = Values;
 
       OnSelectionChanged(RuleSelectedInd);
     }
