@@ -1055,7 +1055,8 @@ namespace ElveBex
                     //Оптимизация процесса открытия через отключение автоматического пересчёта Excel
                     Excel.XlCalculation oldCalcMode = Globals.ThisAddIn.Application.Calculation;
                     Globals.ThisAddIn.Application.Calculation = Excel.XlCalculation.xlCalculationManual;
-                    try { Globals.ThisAddIn.Application.Workbooks.Open(PathBooks + "\\" + FileName, true, IsReadOnly); } catch { }
+                    try { Globals.ThisAddIn.Application.Workbooks.Open(PathBooks + "\\" + FileName, true, IsReadOnly); }
+                    catch (Exception Ex) { FErr = 8001; ErrMessage = "Ошибка открытия файла: " + Ex.Message; }
                     Globals.ThisAddIn.Application.DisplayAlerts = true;
                     Globals.ThisAddIn.Application.Calculation = Globals.ThisAddIn.ClntParameters.IsExcelAutoCalculation ? Excel.XlCalculation.xlCalculationAutomatic : oldCalcMode;
                 }
