@@ -254,7 +254,7 @@ namespace ElveBex.ZENVIVOData
                 }
                 else if (DVPar_str.Count() > 5 & DVPP_last.Equals("}") &&
                          ((fst = DVPar_str.Substring(0, 6).ToUpper().Equals("FIRST{")) ||
-                         DVPar_str.Substring(0, 7).ToUpper().Equals("ПЕРВЫЙ{")))
+                         (DVPar_str.Count() > 6 && DVPar_str.Substring(0, 7).ToUpper().Equals("ПЕРВЫЙ{"))))
                 {
                     // fst tells which keyword matched, so the id starts right after it. FIRST{Q1}
                     // gives offset 6 and the id Q1 (9 - 6 - 1 = 2 characters).
@@ -609,8 +609,7 @@ namespace ElveBex.ZENVIVOData
                                 {
                                     // Если в начале смещение вперед в той же области формулы, то будем это считать опорными ключами
                                     // К примеру при сдвиге вперед по несколким векторам одновременно
-                                    if (FrmlArea == RefArea_)
-                                        LastInd = _fnd_CurValCode + ((int)DV_span_obj1.Item2);
+                                    LastInd = _fnd_CurValCode + ((int)DV_span_obj1.Item2);
                                     // Item3 is the selection size here, so a shifted position must
                                     // lie in 0 to Item3 - 1.
                                     if (LastInd < 0 || LastInd >= DV_span_obj1.Item3
@@ -710,7 +709,7 @@ namespace ElveBex.ZENVIVOData
                                 }
                                 else if (DV_span_obj1.Item1 == 3)
                                 {
-                                    j_ind = Selection[_fnd_CurValCode].Item1 + ((int)DV_span_obj1.Item2);
+                                    j_ind = (DicInd_Fnd >= 0 ? DicInd_Fnd : 0) + ((int)DV_span_obj1.Item2);
                                     if (j_ind < 0 || j_ind >= DV_span_obj1.Item4)
                                         { Err.ErrCode = 5015; Err.ErrMessage = "Ошибка сдвига данных: выход за диапазон"; return null; }
                                 }
@@ -718,7 +717,7 @@ namespace ElveBex.ZENVIVOData
                                 {
                                     if (Int32.TryParse(Convert.ToString(FrmlArea.FModel.Model.ComFormulas[(string)DV_span_obj1.Item2].Expr.Result(SelStInd)), out _DV_par))
                                     {
-                                        j_ind = Selection[_fnd_CurValCode].Item1 + _DV_par;
+                                        j_ind = (DicInd_Fnd >= 0 ? DicInd_Fnd : 0) + _DV_par;
                                         if (j_ind < 0 || j_ind >= DV_span_obj1.Item4)
                                             { Err.ErrCode = 5015; Err.ErrMessage = "Ошибка сдвига данных: выход за диапазон"; return null; }
                                     }
@@ -748,7 +747,7 @@ namespace ElveBex.ZENVIVOData
                                 }
                                 else if (DV_span_obj2.Item1 == 3)
                                 {
-                                    LastInd = Selection[_fnd_CurValCode].Item1 + ((int)DV_span_obj2.Item2);
+                                    LastInd = (DicInd_Fnd >= 0 ? DicInd_Fnd : 0) + ((int)DV_span_obj2.Item2);
                                     if (LastInd < 0 || LastInd >= DV_span_obj2.Item4)
                                         { Err.ErrCode = 5015; Err.ErrMessage = "Ошибка сдвига данных: выход за диапазон"; return null; }
                                     if (LastInd < j_ind)
