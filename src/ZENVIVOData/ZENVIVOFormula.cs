@@ -173,7 +173,7 @@ namespace ElveBex.ZENVIVOData
                 _w++;
             }
 
-            if (_w < NW)
+            if (_w < NW && Span[_w].End < NChars)
             {                // Все в порядке!
                 // With IsIncl false and nothing between the delimiters, "" is returned, because
                 // null is reserved for the error.
