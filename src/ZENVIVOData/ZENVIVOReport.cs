@@ -422,7 +422,7 @@ namespace ElveBex.ZENVIVOData
                             // Selections with several values are not put into the SQL. They become
                             // row filters applied after loading. Single-value selections are
                             // already in the WHERE part built by SetQueryBlocksSQL.
-                            if (Selection.Status.Count > 1) LF.Add(Selection);
+                            if (Selection.Status.Count > 1 && DimPair.Item2 == null && !LF.Contains(Selection)) LF.Add(Selection);
                           }
                             if (MeasDicsFields.TryGetValue(DimPair.Item1, out ListDims)) // есть дополнительные аттрибуты по таблицам
                         { if (DimPair.Item2 == null)
@@ -439,7 +439,7 @@ namespace ElveBex.ZENVIVOData
                                      // value.
                                      BasePart = BasePart + Environment.NewLine + " inner join MSH" + (DimSrc ?? Dim).FormulaIdent + " as " + Dim.FormulaIdent +
                                      " on ("+ DefPart + "." + Storage.FieldVersCode + "=" + Dim.FormulaIdent + "." + Storage.FieldVersCode + 
-                                     " and " + DefPart +"."+ Dim.FormulaIdent + "=" + Dim.FormulaIdent +"." + (DimSrc ?? Dim).KeyCodeFieldName +" )";
+                                     " and " + (Selection != null && Selection.Status.Count == 1 ? "'" + (Selection.Status[0].Item2 ?? "").Replace("'", "''") + "'" : DefPart +"."+ Dim.FormulaIdent) + "=" + Dim.FormulaIdent +"." + (DimSrc ?? Dim).KeyCodeFieldName +" )";
                                     // Marked only once joined, so a dictionary is joined at most
                                     // once even when several blocks share it.
                                     QueryDics[DimPair.Item1] = true;
@@ -495,7 +495,7 @@ namespace ElveBex.ZENVIVOData
                         foreach ((int, string) FCascode in Fl.Status) Filter[FCascode.Item2] = true;
                         Dim = FModel.Model.Dictionaries[Fl.DicCode];
                         ZenviVoDictionary SrcDim = Dim.ObjType == 3 ? FModel.Model.Dictionaries[FModel.Model.GetGnDicCodeById(FModel.Model.GetGnIdByCode(Fl.DicCode))] : null;
-                        FilterPart = FilterPart + (FilterPart == null ? " " : ", ") + " " + Dim .FormulaIdent + "." + (SrcDim == null ? Dim.KeyCodeFieldName : SrcDim.KeyCodeFieldName) + " as \"MSHFLTR_" + Dim.FormulaIdent + "\"";
+                        FilterPart = FilterPart + (FilterPart == null ? " " : ", ") + " " + DefPart + "." + Dim.FormulaIdent + " as \"MSHFLTR_" + Dim.FormulaIdent + "\"";
                         _i_Flt++;
                       }
                   }
