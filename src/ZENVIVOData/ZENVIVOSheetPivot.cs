@@ -80,7 +80,7 @@ namespace ElveBex.ZENVIVOData
                 // wins.
                 if (!string.IsNullOrWhiteSpace(PreviousTableName))
                 {
-                    foreach (Excel.Worksheet SourceSheet in WBook.Sheets)
+                    foreach (Excel.Worksheet SourceSheet in WBook.Worksheets)
                     {
                         foreach (dynamic TableItem in SourceSheet.PivotTables())
                         {
@@ -102,7 +102,7 @@ namespace ElveBex.ZENVIVOData
 
                 if (PvtSheet == null)
                 {
-                    foreach (Excel.Worksheet SourceSheet in WBook.Sheets)
+                    foreach (Excel.Worksheet SourceSheet in WBook.Worksheets)
                     {
                         if (SourceSheet.Name.Equals(PivotSheetName))
                         {
@@ -304,7 +304,7 @@ namespace ElveBex.ZENVIVOData
                 // Sets indexes 1 through 12 to false on every field, so together with the grand
                 // totals above the new table starts with no totals.
                 for (int funcIdx = 1; funcIdx <= 12; funcIdx++)
-                    Field[funcIdx] = false;
+                    Field.Subtotals[funcIdx] = false;
             }
         }
 
@@ -450,7 +450,7 @@ namespace ElveBex.ZENVIVOData
 
                 Excel.Workbook WBook = Globals.ThisAddIn.Application.ActiveWorkbook;
 
-                foreach (Excel.Worksheet sheet in WBook.Sheets)
+                foreach (Excel.Worksheet sheet in WBook.Worksheets)
                 {
                     if (sheet.Name.Equals(ChartSheetName))
                     {
