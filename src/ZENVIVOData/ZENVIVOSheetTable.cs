@@ -127,7 +127,8 @@ namespace ElveBex.ZENVIVOData
             
             Excel.Range range1 = ExcelSheet.Range [ExcelSheet.Cells [X + 1, Y], ExcelSheet.Cells [X + RowCount, Y + ColumnCount - 1]];
 
-            range1.Value = array;
+            if (RowCount > 0)
+              range1.Value = array;
 
             if (FieldFormats != null)
             {
