@@ -95,7 +95,7 @@ namespace ElveBex.ZENVIVOData
             // A measure placed on a sheet whose group code equals the table-data setting is
             // returned as a computed value rather than a cell address, unless it lies in the
             // formula's own area. If GetArguments fails, the method returns before this point.
-            if (Convert.ToString(FModel.Model.General.Values[FModel.Model.GetSheetIdByIdnt(MeasShtIdnt)].ValCode).Equals(Properties.Settings.Default.GnTableDataGroupCode) && FrmlArea != MeasAreaFix)
+            if (FModel.Model.GetSheetIdByIdnt(MeasShtIdnt) >= 0 && Convert.ToString(FModel.Model.General.Values[FModel.Model.GetSheetIdByIdnt(MeasShtIdnt)].ValCode).Equals(Properties.Settings.Default.GnTableDataGroupCode) && FrmlArea != MeasAreaFix)
                 IsTableDataFormula = true;
         }
 
@@ -126,7 +126,7 @@ namespace ElveBex.ZENVIVOData
             // The hierarchy area is passed as the fixed area, so it serves as both template and
             // target.
             MeasDimsSet(FrmlArea, MeasCode, HierMeasArea, false, null, IncomeDics, Err);
-            if (Convert.ToString(FModel.Model.General.Values[FModel.Model.GetSheetIdByIdnt(MeasShtIdnt)].ValCode).Equals(Properties.Settings.Default.GnTableDataGroupCode) && FrmlArea != MeasAreaFix)
+            if (FModel.Model.GetSheetIdByIdnt(MeasShtIdnt) >= 0 && Convert.ToString(FModel.Model.General.Values[FModel.Model.GetSheetIdByIdnt(MeasShtIdnt)].ValCode).Equals(Properties.Settings.Default.GnTableDataGroupCode) && FrmlArea != MeasAreaFix)
                 IsTableDataFormula = true;
         }
 
@@ -410,6 +410,7 @@ namespace ElveBex.ZENVIVOData
                                                 {
                                                     ZenviVoDictionary D = FModel.Model.Dictionaries[DicCode];
                                                     int i_SelDic2 = IncomeDics.IncomeDicsSels.FindIndex(sl => sl.DicCode.Equals(DicCode));
+                                                    if (i_SelDic2 < 0) { Err.ErrCode = 5032; Err.ErrMessage = "Нет соответствующего справочнника в области, где расположена формула" + Arg[0]; return; }
                                                     int j = 1; while (j < nchars && cArg2[j] != '}') j++;
                                                     string Idnt = string.Join("", cArg2.Skip(1).Take(nchars - 2));
                                                     // PARENT needs the closing brace as the last
@@ -423,6 +424,7 @@ namespace ElveBex.ZENVIVOData
                                                 {
                                                     ZenviVoDictionary D = FModel.Model.Dictionaries[DicCode];
                                                     int i_SelDic2 = IncomeDics.IncomeDicsSels.FindIndex(sl => sl.DicCode.Equals(DicCode));
+                                                    if (i_SelDic2 < 0) { Err.ErrCode = 5032; Err.ErrMessage = "Нет соответствующего справочнника в области, где расположена формула" + Arg[0]; return; }
                                                     int j = 1; while (j < nchars && cArg2[j] != '}') j++;
                                                     string Idnt = string.Join("", cArg2.Skip(1).Take(nchars - 2));
                                                     if (j == nchars - 1 && (p = D.GetAttrIndByIdnt(Idnt)) >= 0)
@@ -471,6 +473,8 @@ namespace ElveBex.ZENVIVOData
                                     }
                                 }
 
+
+                            if (Err.ErrCode != 0) return;
 
                             // Precedence per X slot: measure position, then explicit argument
                             // action, then the same dictionary's income selection, then the
