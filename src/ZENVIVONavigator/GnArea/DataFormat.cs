@@ -60,7 +60,18 @@ namespace ElveBex.ZENVIVONavigator.GnArea
             // When dictionary mode is already on, the list loads now. Otherwise it waits until
             // dictionary mode is chosen.
             if (MeasFrmDictionaryRadioButton.Checked)
-                EnsureDictionariesComboBoxInitialized();
+            {
+                bool previousSuppressEvents = suppressEvents;
+                suppressEvents = true;
+                try
+                {
+                    EnsureDictionariesComboBoxInitialized();
+                }
+                finally
+                {
+                    suppressEvents = previousSuppressEvents;
+                }
+            }
         }
 
         public void SetDataFormat(ZenviVoMeasDataFormat dataFormat)
