@@ -48,12 +48,14 @@ namespace ElveBex.ZENVIVONavigator.GnDescription
 
         public void Control_Set(ZenviVoFullModel FModel, bool EditMode = true, ZenviVoDicValue GnDV = null)
         {
+            SavePropertyChangesIfNeeded();
             this.FModel = FModel;
             this.GnDV = EnsureGnValue(GnDV);
             // The field is set directly so that RefreshControls runs exactly once, even when the
             // mode has not changed.
             _editMode = EditMode;
-            // Switching to another element drops any edits not yet saved.
+            // Pending edits are saved above first; switching to another element drops any that
+            // could not be saved.
             _hasPendingPropertyChanges = false;
             RefreshControls();
         }
