@@ -97,8 +97,8 @@ public class DictionaryControl : UserControl
         this.FModel = FModel;
         ConfigureControls();
         SubscribeEvents();
-        // This overrides the font-based tree ItemHeight that ConfigureControls set.
-        DicValuesTreeView.ItemHeight = 24;
+        // This keeps the tree ItemHeight equal to the list row height that ConfigureControls set.
+        DicValuesTreeView.ItemHeight = dicValuesRowHeightImageList.ImageSize.Height;
         DictionaryControl_Refresh(out var Err, editMode, GnDV);
         if (Err.ErrCode != 0) ZenviVoMessage.ZenviVoError(Err);
     }
