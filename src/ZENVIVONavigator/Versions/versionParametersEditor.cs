@@ -159,7 +159,10 @@ namespace ElveBex.ZENVIVONavigator.Versions
             VersionParametersValueFlowLayoutPanel.SuspendLayout();
             try
             {
+                Control[] oldControls = VersionParametersValueFlowLayoutPanel.Controls.Cast<Control>().ToArray();
                 VersionParametersValueFlowLayoutPanel.Controls.Clear();
+                VersionParametersValueErrorProvider.Clear();
+                foreach (Control oldControl in oldControls) DisposeEditorBlock(oldControl);
                 // With no attributes or no value object, the panel is left empty, without the
                 // empty-state label.
                 if (AttrList == null || AttrList.Count == 0 || VersionParametersValue == null) return;
@@ -228,6 +231,24 @@ namespace ElveBex.ZENVIVONavigator.Versions
             itemPanel.Controls.Add(editor);
             LayoutParameterEditorBlock(itemPanel);
             return itemPanel;
+        }
+
+        /// <summary>
+        /// Освобождает удалённый блок редактора вместе с созданными для него шрифтами.
+        /// </summary>
+        private static void DisposeEditorBlock(Control control)
+        {
+            List<Font> fonts = new List<Font>();
+            if (control is Panel)
+            {
+                foreach (Control child in control.Controls) fonts.Add(child.Font);
+            }
+            else
+            {
+                fonts.Add(control.Font);
+            }
+            control.Dispose();
+            foreach (Font font in fonts) font.Dispose();
         }
 
         /// <summary>
