@@ -22,10 +22,11 @@ namespace ElveBex.ZENVIVORepModel
                 : string.Empty;
 
             // Counts as changed when the text differs from either stored copy. If ValName and
-            // AttrVals[0] already disagree, this is always true. With no AttrVals, any non-empty
-            // text counts as changed.
+            // AttrVals[0] already disagree, this is always true. With no AttrVals, only ValName
+            // is compared.
             return !string.Equals(currentText, storedName, StringComparison.Ordinal) ||
-                   !string.Equals(currentText, storedAttributeName, StringComparison.Ordinal);
+                   (version.AttrVals != null && version.AttrVals.Length > 0 &&
+                    !string.Equals(currentText, storedAttributeName, StringComparison.Ordinal));
         }
 
         private void SyncVersionNameFromTextBox(ZenviVoDicValue version)
