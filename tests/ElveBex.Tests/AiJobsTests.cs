@@ -414,6 +414,13 @@ namespace ElveBex.Tests
                     Assert.True(entry.State == AIRequestState.Completed, entry.State + ": " + entry.ErrorText);
                     Assert.Contains("УСПЕШНО. Переменные: " + sales + ". Передано строк: 1", entry.Response);
                     Assert.Equal(12.5, sheet.Cells[2, 2].Value2);
+
+                    // a read whose every preparation asks for clarification without a question: the part fails, nothing is read
+                    script["Составь план работы с данными"] = JObject.FromObject(new { status = "ok", tasks = new[] { new {
+                        name = "Чтение", instruction = "Прочитать продажи", action = "read", source = "excel", depends_on = new string[0], measure_codes = new[] { sales }, internet_required = false, internet_query = "" } } });
+                    script["Подготовь чтение данных"] = JObject.FromObject(new { status = "needs_clarification", source = "excel" });
+                    entry = Ask(addIn, "Прочитай продажи", script);
+                    Assert.Contains("ОШИБКА: ИИ не подготовил параметры считывания", entry.Response);
                 }
                 finally
                 {
