@@ -88,5 +88,25 @@ namespace ElveBex.Tests
             Assert.True(a.State >= 10);
             Assert.Equal(0, dic.Values.Single(v => v.ValCode == "B").State);
         }
+
+        [Fact]
+        public void DicAddValue_TickedBooleanAttribute_IsApplied()
+        {
+            var model = RegModel();
+            var dic = model.Model.Dictionaries["REG"];
+            dic.AttrList.Add(new ZenviVoObjectAttributeHierarchy { ObjCode = "Flag", ObjName = "Признак", ObjType = 2, ObjectValType = "BOOL" });
+            foreach (MShDicValue v in dic.Values) v.AttrVals = new object[] { v.AttrVals[0], null };
+            var dicSel = new DicSelFrm { Selection = new MShSelection("REG", new SelectionRule { OperationType = "LIST", Values = new List<string> { "A" } }) };
+
+            using (var dlg = new DicAddValue(model, dicSel, false))
+            {
+                dlg.Show();
+                var grid = Find<DataGridView>(dlg);
+                // a three-state checkbox cell holds a CheckState once the user ticks it
+                Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => grid.Rows[0].Cells["ATTR_Flag"].Value = CheckState.Checked));
+                Click(dlg, "ОК");
+            }
+            Assert.Equal(true, dic.Values.Single(v => v.ValCode == "A").AttrVals[1]);
+        }
     }
 }
