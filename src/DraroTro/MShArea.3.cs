@@ -71,8 +71,8 @@ namespace ElveBex.DraroTro
                             Rg.Font.Strikethrough = ExtXHdr.ExtHeaderFont.Strikeout;
                             Rg.Font.Underline = ExtXHdr.ExtHeaderFont.Underline;
                         }
-                        if (ExtXHdr.ExtHeaderFontColor != Color.Empty) Rg.Font.Color = ExtXHdr.ExtHeaderFontColor;
-                        if (ExtXHdr.ExtHeaderBackColor != Color.Empty) Rg.Interior.Color = ExtXHdr.ExtHeaderBackColor;
+                        if (ExtXHdr.ExtHeaderFontColor != Color.Empty) Rg.Font.Color = ColorTranslator.ToOle(ExtXHdr.ExtHeaderFontColor);
+                        if (ExtXHdr.ExtHeaderBackColor != Color.Empty) Rg.Interior.Color = ColorTranslator.ToOle(ExtXHdr.ExtHeaderBackColor);
 
                         if (ExtXHdr.ExtHeaderNumberFormat != null) Rg.NumberFormat = ExtXHdr.ExtHeaderNumberFormat;
 
@@ -171,8 +171,8 @@ namespace ElveBex.DraroTro
                     rng.Font.Underline = ArParameters.DataFont.Underline;
                 }
                 // Color.Empty means the colour is not set, so the cell keeps its current colour.
-                if (ArParameters.DataFontColor != Color.Empty) rng.Font.Color = ArParameters.DataFontColor;
-                if (ArParameters.DataBackColor != Color.Empty) rng.Interior.Color = ArParameters.DataBackColor;
+                if (ArParameters.DataFontColor != Color.Empty) rng.Font.Color = ColorTranslator.ToOle(ArParameters.DataFontColor);
+                if (ArParameters.DataBackColor != Color.Empty) rng.Interior.Color = ColorTranslator.ToOle(ArParameters.DataBackColor);
                 if (!String.IsNullOrEmpty(ArParameters.DataNumberFormat)) rng.NumberFormat = ArParameters.DataNumberFormat;
 
 
