@@ -90,9 +90,9 @@ namespace ElveBex.DraroTro
                                 PrevHeader.Font.Underline = ArParameters.LabelFont.Underline;
                             }
                             if (ArParameters.LabelFontColor != Color.Empty)
-                                PrevHeader.Font.Color = ArParameters.LabelFontColor;
+                                PrevHeader.Font.Color = ColorTranslator.ToOle(ArParameters.LabelFontColor);
                             if (ArParameters.LabelBackColor != Color.Empty)
-                                PrevHeader.Interior.Color = ArParameters.LabelBackColor;
+                                PrevHeader.Interior.Color = ColorTranslator.ToOle(ArParameters.LabelBackColor);
                         }
                         else
                         {
@@ -111,9 +111,9 @@ namespace ElveBex.DraroTro
                                 PrevHeader2.Font.Underline = ArParameters.LabelFont.Underline;
                             }
                             if (ArParameters.LabelFontColor != Color.Empty)
-                                PrevHeader2.Font.Color = ArParameters.LabelFontColor;
+                                PrevHeader2.Font.Color = ColorTranslator.ToOle(ArParameters.LabelFontColor);
                             if (ArParameters.LabelBackColor != Color.Empty)
-                                PrevHeader2.Interior.Color = ArParameters.LabelBackColor;
+                                PrevHeader2.Interior.Color = ColorTranslator.ToOle(ArParameters.LabelBackColor);
                         }
 
                         // sk is the running field offset across dictionaries, i is the dictionary
@@ -139,7 +139,7 @@ namespace ElveBex.DraroTro
                                     HeadRn.Font.Underline = dc.DicFormat.HeaderFont.Underline;
                                 }
                                 if (dc.DicFormat.HeaderFontColor != Color.Empty)
-                                    HeadRn.Font.Color = dc.DicFormat.HeaderFontColor;
+                                    HeadRn.Font.Color = ColorTranslator.ToOle(dc.DicFormat.HeaderFontColor);
                             }
 
                             string NumFmt, FT;
