@@ -134,6 +134,9 @@ namespace ElveBex.Tests
             Assert.Equal(new[] { "REG", "'A1'" }, args[0]);
             Assert.Equal(new[] { "Year", "{2020;2021}" }, args[1]);
             Assert.Equal(new[] { "\"x y\"" }, args[2]);
+            // a quote or brace never closed is refused, not taken up to the end of the argument
+            Assert.Equal(5007, new MShMeasFormula().GetArguments("REG 'A1", out args, out err));
+            Assert.Equal(5007, new MShMeasFormula().GetArguments("Year {2020;2021", out args, out err));
         }
 
         [Fact]
