@@ -168,7 +168,7 @@ namespace ElveBex
         {
             int iRow = e.RowIndex;
             // Drops the matching field so that field indices keep matching row indices.
-            if (iRow >= 0) DicFrm.DicFields.RemoveAt(iRow);
+            if (iRow >= 0 && DicFrm != null && iRow < DicFrm.DicFields.Count) DicFrm.DicFields.RemoveAt(iRow);
         }
 
         private void IdAddDicValueCheckBox_CheckedChanged(object sender, EventArgs e)
