@@ -122,6 +122,22 @@ namespace ElveBex.Tests
                 rel.Values.Add("Y");
                 Assert.Equal(new[] { "A1", "A11" }, Limit(model, rel));
             }
+
+            // An area's format rule on REG's values: moved to the other axis, which holds REG too, it keeps them.
+            model.Model.General.Values.Add(new MShDicValue { ValCode = "REG", ValName = "Регионы", AttrVals = new object[10], HierLinks = new (bool, string, long)[0] });
+            var area = new MShArea { ObjCode = "AR", FModel = model };
+            area.AxisX.Dics.Add(new DicSelFrm { Selection = new MShSelection("REG", new SelectionRule()) });
+            area.AxisY.Dics.Add(new DicSelFrm { Selection = new MShSelection("REG", new SelectionRule()) });
+            var formatRule = new ZenviVoAxisFormatRule { RuleSelection = new MShSelection("REG", new SelectionRule { OperationType = "LIST", Values = new List<string> { "A1" } }) };
+            using (var form = new Form())
+            using (var ruleControl = new MSHNavigator.GnArea.AxisFormatRuleControl())
+            {
+                form.Controls.Add(ruleControl);
+                ruleControl.AxisFormatRuleControl_Set(model, formatRule, area);
+                Find<RadioButton>(ruleControl, "FormatRuleYRadioButton").Checked = true;
+                Assert.False(formatRule.IsX);
+                Assert.Equal(new[] { "A1" }, Assert.Single(formatRule.RuleSelection.Rules).Values);
+            }
         }
 
         [Fact]
