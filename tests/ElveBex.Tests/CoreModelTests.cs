@@ -58,6 +58,11 @@ namespace ElveBex.Tests
                 new SelectionRule { OperationType = "ANCESTORS", HierCode = "H" },
                 new SelectionRule { Action = "KEEP", OperationType = "LIST", Values = new List<string> { "A1", "A2" } }));
             Assert.Empty(Limit(model, new SelectionRule { OperationType = "CHILDS", HierCode = "NOHIER", Values = new List<string> { "A" } }));
+            // FIRST after a KEEP whose side is empty takes from an empty result.
+            Assert.Empty(Limit(model,
+                new SelectionRule { OperationType = "LIST", Values = new List<string> { "A", "B" } },
+                new SelectionRule { Action = "KEEP", OperationType = "CHILDS", HierCode = "NOHIER", Values = new List<string> { "A" } },
+                new SelectionRule { OperationType = "FIRST", QuanElements = 1 }));
         }
 
         private static MShFilterExpression Op(string op, params MShFilterExpression[] args) =>
