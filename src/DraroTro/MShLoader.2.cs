@@ -700,8 +700,10 @@ namespace ElveBex.DraroTro
                             result = Globals.ThisAddIn.Loader.LoadDictionaryData(VrCode, Lang, Dic, TypeOperation, out ErrMessage, AddWhere);
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        result = 1001;
+                        ErrMessage = ex.Message;
                     }
 
                     Globals.ThisAddIn.Loader.CloseDB(ref ErrMessage);
@@ -1181,8 +1183,10 @@ namespace ElveBex.DraroTro
                             result = Globals.ThisAddIn.Loader.LoadSheet2(FModel, ShtCode, out Sht, out ErrMessage);
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        result = 1001;
+                        ErrMessage = ex.Message;
                     }
 
                     Globals.ThisAddIn.Loader.CloseDB(ref ErrMessage);
