@@ -516,14 +516,17 @@ namespace ElveBex.DraroTro
                 // ExecSQL.
                 if (Result == (int)EnumDbErrors.NoError) Result = (int)EnumDbErrors.ExecSQL;
                 ErrMessage = string.IsNullOrWhiteSpace(ErrMessage) ? Ex.Message : ErrMessage;
-                string RollbackErrMessage;
-                RollbackLoaderTransaction(out RollbackErrMessage);
-                AppendRollbackError(ref ErrMessage, RollbackErrMessage);
+                if (OwnsTransaction)
+                {
+                    string RollbackErrMessage;
+                    RollbackLoaderTransaction(out RollbackErrMessage);
+                    AppendRollbackError(ref ErrMessage, RollbackErrMessage);
+                }
             }
             finally
             {
-                // Any unsuccessful exit that still leaves a transaction open is rolled back here.
-                if (Result != (int)EnumDbErrors.NoError && CurrentTransaction != null)
+                // Any unsuccessful exit that still leaves this call's own transaction open is rolled back here.
+                if (OwnsTransaction && Result != (int)EnumDbErrors.NoError && CurrentTransaction != null)
                 {
                     string RollbackErrMessage;
                     RollbackLoaderTransaction(out RollbackErrMessage);
