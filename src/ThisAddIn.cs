@@ -780,7 +780,7 @@ namespace ElveBex
                             if (ActiveSheet.ActSheet != null && ActiveSheet.ActSheet.Name.Length >= Code.Length && ActiveSheet.ActSheet.Name.Substring(0, Code.Length).Equals(Code)) ExcelSheet = ActiveSheet.ActSheet;
                             else
                             {
-                                foreach (Microsoft.Office.Interop.Excel.Worksheet Sht in ActiveWrkBook.GetExclWorkBook().Sheets) //конкатенация имени через подчерк
+                                foreach (Microsoft.Office.Interop.Excel.Worksheet Sht in ActiveWrkBook.GetExclWorkBook().Worksheets) //конкатенация имени через подчерк
                                 {
                                     if (Sht.Name.Length >= Code.Length && Sht.Name.Substring(0, Code.Length).Equals(Code))
                                     {
@@ -801,7 +801,7 @@ namespace ElveBex
                                 if (!Book_i.Value.Item1.Sheets.TryGetValue(Code, out Sht_i) && !Book_i.Value.Item1.GetSheetByIdnt(Code, out Sht_i) && Book_i.Value.Item1.GetExclWrkBk() != null)
                                 {
                                 //Хотя бы ищем в книге
-                                foreach (Microsoft.Office.Interop.Excel.Worksheet Sht in Book_i.Value.Item1.GetExclWrkBk().Sheets)
+                                foreach (Microsoft.Office.Interop.Excel.Worksheet Sht in Book_i.Value.Item1.GetExclWrkBk().Worksheets)
                                     {
                                         if (Sht.Visible != Excel.XlSheetVisibility.xlSheetVeryHidden && Sht.Name.Length >= Code.Length && Sht.Name.Substring(0, Code.Length).Equals(Code))
                                         {
@@ -901,7 +901,7 @@ namespace ElveBex
         public bool IsSheetExists(Excel.Workbook ExcelWrkBk, string ShtName)
         {
             bool FIsSheetExists = false;
-            foreach (Excel.Worksheet Excel_i in ExcelWrkBk.Sheets)
+            foreach (Excel.Worksheet Excel_i in ExcelWrkBk.Worksheets)
                 if (Excel_i.Name.Equals(ShtName)) { FIsSheetExists = true; break; }
             return FIsSheetExists;
         }
@@ -913,7 +913,7 @@ namespace ElveBex
         public Excel.Worksheet GetSheet(Excel.Workbook ExcelWrkBk, string ShtName)
         {
             Excel.Worksheet FSheet = null;
-            foreach (Excel.Worksheet Excel_i in ExcelWrkBk.Sheets)
+            foreach (Excel.Worksheet Excel_i in ExcelWrkBk.Worksheets)
                 if (Excel_i.Name.Equals(ShtName)) { FSheet = Excel_i; break; }
             return FSheet;
         }
@@ -1189,7 +1189,7 @@ namespace ElveBex
         {
             if (OldExcelTableNames == null)
             {
-                foreach (Excel.Worksheet S in ExclWrkBk.Sheets)
+                foreach (Excel.Worksheet S in ExclWrkBk.Worksheets)
                 {
                     foreach (Excel.PivotTable P in S.PivotTables())
                     {
@@ -1199,7 +1199,7 @@ namespace ElveBex
             }
             else
             {
-                foreach (Excel.Worksheet S in ExclWrkBk.Sheets)
+                foreach (Excel.Worksheet S in ExclWrkBk.Worksheets)
                 {
                     foreach (Excel.PivotTable P in S.PivotTables())
                     {

@@ -287,7 +287,7 @@ namespace ElveBex.DraroTro
                         // sheet is no longer open, the entry is skipped.
                         if (WB.Name.Equals(objAr.Key.Item1))
                         {
-                            foreach (Worksheet Ws in WB.Sheets)
+                            foreach (Worksheet Ws in WB.Worksheets)
                             {
                                 if (Ws.Name.Equals(objAr.Key.Item2))
                                 {
