@@ -183,6 +183,24 @@ namespace ElveBex.Tests
         }
 
         [Fact]
+        public void Job11_TableData_LoadedFromAOneLineCsvWithoutHeader_ShowsThatLine()
+        {
+            MShDicValue file = null;
+            Open(() =>
+            {
+                file = Rates();
+                // one data line and no header row: the fields are named by their place
+                File.WriteAllLines(csv, new[] { "N,1.5" });
+                TestAddIn.Run(Repo, Ops.GetEditPropertiesOperationCode(MSHGnTypes.FileImport), file, "{'objectProperties':{'IsFieldsFirstRow':false}}");
+                TestAddIn.Run(Repo, Ops.GetConfigureExternalDataMappingOperationCode(MSHGnTypes.FileImport), file,
+                    "{'mapping':{'isMeasMapping':true,'measureMappings':[{'areaCode':'" + Dev("RATES").ValCode + "','measureCode':'" + Measure("RATE").ValCode +
+                    "','measureIdnt':'RATE','fieldName':'Поле1'}],'dimensions':[{'dictionaryCode':'" + reg + "','fieldName':'Поле0'}]}}");
+            });
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Menu(Dev(file.GetGnIdnt()), Ops.GetLoadTableDataValuesOperationCode(MSHGnTypes.FileImport))));
+            Assert.StartsWith("N|1.5;", RatesShown());
+        }
+
+        [Fact]
         public void Job19_TableData_LoadedFromItsFileInTheList_IsSavedAndOpenedFromTheRepository()
         {
             Open(() => Rates());
