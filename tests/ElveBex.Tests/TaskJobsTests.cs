@@ -201,6 +201,37 @@ namespace ElveBex.Tests
         }
 
         [Fact]
+        public void Job19_TableData_OfOneCell_TypedInItsSheet_IsSavedAndOpenedFromTheRepository()
+        {
+            Open(() =>
+            {
+                MShDicValue one = Create(MSHGnTypes.TableData, Repo.Model.General.Values.Single(v => v.ValCode == Properties.Settings.Default.GnTableDataGroupCode));
+                Assert.Equal(0, Repo.Model.General.GnValueEditDescription(new ZenviVoObject { ObjCode = one.ValCode, ObjName = "One", ObjFullName = "One", FormulaIdent = "ONE" }, out _).ErrCode);
+                Measures(one, "RATE");
+            });
+            TestAddIn.Field<TabControl>(panel, "ModelPanelTabControl").SelectedTab = TestAddIn.Field<TabPage>(panel, "ManagmentTabPage");
+            ListBox list = TestAddIn.Field<ListBox>(panel, "TDataListBox");
+            List<string> Choose(DialogResult answer, int item)
+            {
+                list.SelectedIndex = list.FindStringExact("One");
+                list.ContextMenuStrip.Show(list, 1, 1);
+                try { return TestAddIn.Driving(answer, () => list.ContextMenuStrip.Items[item].PerformClick()); }
+                finally { list.ContextMenuStrip.Close(); }
+            }
+            Assert.Empty(Choose(DialogResult.OK, 0));
+            Excel.Worksheet ws = addIn.Application.ActiveSheet;
+            Assert.Equal("ONE", ws.Name);
+            // the table's data range: its one cell
+            Excel.Range Data(Excel.Worksheet sheet) => Repo.Sheets.Values.SelectMany(s => s.Item1.Areas).Single(a => a.FormulaIdent == "ONE").ExecData.Rng.DataRange(sheet);
+            Data(ws).Value = 7.5;
+            Assert.Equal(new[] { "Подтверждение|Сохранить табличные данные One?" }, Choose(DialogResult.Yes, 2));
+            TestAddIn.Field<ToolStripButton>(panel, "ReloadToolStripButton").PerformClick();
+            ws.Delete();
+            Assert.Empty(Choose(DialogResult.OK, 0));
+            Assert.Equal(7.5, (double)Data(addIn.Application.ActiveSheet).Value2);
+        }
+
+        [Fact]
         public void Job19_TableData_LoadedFromItsFileInTheList_IsSavedAndOpenedFromTheRepository()
         {
             Open(() => Rates());
