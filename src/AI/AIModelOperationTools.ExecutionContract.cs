@@ -135,9 +135,9 @@ namespace ElveBex.AI
                     ApplyPlannedObjectTechnicalIdentity(plannedObjects, executedIdentities, areaRef, binding);
                     string workbookRef = GetStringAlias(area, "workbook_ref");
                     string worksheetRef = GetStringAlias(area, "worksheet_ref");
-                    JObject workbookBinding = workbookBindings == null ? null : workbookBindings[workbookRef] as JObject;
+                    JObject workbookBinding = workbookBindings == null || workbookRef == null ? null : workbookBindings[workbookRef] as JObject;
                     JObject worksheets = workbookBinding == null ? null : workbookBinding["worksheets"] as JObject;
-                    JObject worksheetBinding = worksheets == null ? null : worksheets[worksheetRef] as JObject;
+                    JObject worksheetBinding = worksheets == null || worksheetRef == null ? null : worksheets[worksheetRef] as JObject;
                     // The link keeps the design reference with a JSON null code when the workbook
                     // binding has no object_code yet.
                     if (workbookBinding != null && !string.IsNullOrWhiteSpace(workbookRef))
