@@ -428,5 +428,38 @@ namespace ElveBex.Tests
                 }
             }
         }
+
+        [Fact]
+        public void DataWork_FillRowWithADepartmentTheAreaHasNot_IsNotReportedAsWritten()
+        {
+            using (var books = new WorkbookJobsTests())
+            {
+                ThisAddIn addIn = WithAi();
+                Excel.Worksheet sheet = books.ModelWorkbook(dims: true).Sheets["SHEET"];
+                sheet.Activate();
+                string sales = addIn.ActiveWrkBook.WrkBook.Model.Measures.Values.Single(m => m.ValName == "SALES").ValCode;
+                var toggle = Globals.Ribbons.MShRibbon.AIToggleButton;
+                toggle.PerformClick();
+                try
+                {
+                    // the table names department D3, which the area (departments D1, D2) has not
+                    var script = JObject.FromObject(new Dictionary<string, object>
+                    {
+                        ["Определи связь текущего запроса"] = new { relation = "new_request", request_type = "user_data", history_required = false, history_query = (string)null, context_request = "none" },
+                        ["Составь план работы с данными"] = new { status = "ok", tasks = new[] { new {
+                            name = "Продажи", instruction = "Записать продажи D3 12,5", action = "fill", source = "excel", depends_on = new string[0], measure_codes = new[] { sales }, internet_required = false, internet_query = "" } } },
+                        ["Подготовь таблицу данных для записи"] = new { status = "ok", measure_codes = new[] { sales }, columns = new[] { "Value", "MEASURES", "DEPT" }, rows = new[] { new object[] { 12.5, sales, "D3" } } }
+                    });
+                    AIPanelHistoryEntry entry = Ask(addIn, "Запиши продажи отдела D3 12,5", script);
+                    Assert.DoesNotContain("УСПЕШНО", entry.Response ?? string.Empty);
+                    Assert.Contains("D3", entry.Response + entry.ErrorText); // the user is told which code the area has not
+                    Assert.Equal("1||", WorkbookJobsTests.Row(sheet, 3, 3));
+                }
+                finally
+                {
+                    toggle.PerformClick();
+                }
+            }
+        }
     }
 }

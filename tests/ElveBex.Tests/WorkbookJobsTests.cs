@@ -352,7 +352,7 @@ namespace ElveBex.Tests
             Assert.Equal(new object[] { "OK", 20.0 }, new AddinAutomation().GetValue(wb.Name, "1", "SALES", "D1").Select(v => v is string ? v : Convert.ToDouble(v)));
         }
 
-        private static string Row(Excel.Worksheet ws, int row, int columns) =>
+        internal static string Row(Excel.Worksheet ws, int row, int columns) =>
             string.Join("|", Enumerable.Range(1, columns).Select(c => Convert.ToString(((Excel.Range)ws.Cells[row, c]).Value2, System.Globalization.CultureInfo.InvariantCulture)));
 
         [Fact]
