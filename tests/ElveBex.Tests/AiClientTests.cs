@@ -48,6 +48,7 @@ namespace ElveBex.Tests
         [Fact]
         public void KnowledgeBase_IndexesSourceFolderAndSearchesIt()
         {
+            File.WriteAllText(Path.Combine(folder, "ai", "edit_dictionary_values.yaml"), "title: Значения справочника\nsteps: заполнить строки справочника\n");
             var kb = BuildKnowledgeBase();
             Assert.True(kb.IsAvailable);
             Assert.True(kb.IsOperationContractCompatible);
@@ -59,6 +60,10 @@ namespace ElveBex.Tests
             Assert.Contains("квазиоборот", chunk.Content);
             Assert.Empty(kb.Search(new AIKnowledgeBaseSearchRequest { Query = "несуществующийтермин" }));
             Assert.NotEmpty(kb.GetDocumentChunks("docs_guide"));
+            // A search by operation code alone gives the chunks of that operation, and no others.
+            var byCode = kb.Search(new AIKnowledgeBaseSearchRequest { OperationCode = "GnEditValues_8" });
+            Assert.NotEmpty(byCode);
+            Assert.All(byCode, hit => Assert.Equal("GnEditValues_8", hit.OperationCode));
 
             // Without the contract registry the rebuild is refused.
             File.Delete(Path.Combine(folder, "ai", "contracts", "contract_registry.json"));
