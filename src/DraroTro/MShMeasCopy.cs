@@ -287,7 +287,7 @@ namespace ElveBex.DraroTro
                         // sheet is no longer open, the entry is skipped.
                         if (WB.Name.Equals(objAr.Key.Item1))
                         {
-                            foreach (Worksheet Ws in WB.Sheets)
+                            foreach (Worksheet Ws in WB.Worksheets)
                             {
                                 if (Ws.Name.Equals(objAr.Key.Item2))
                                 {
@@ -340,7 +340,7 @@ namespace ElveBex.DraroTro
             {
                 for (int i = 0; i < Sels.Count; i++) if (Sels[i] != null)
                     {
-                        if (Sels[i].Status != null) Sels[i].limit(FModel, true, null);
+                        if (Sels[i].Status == null) Sels[i].limit(FModel, true, null);
                         // Each non-null selection narrows the list by intersection. If the
                         // intersection is empty, the method returns an empty list rather than the
                         // single fallback name, and the caller then reports error 7052.

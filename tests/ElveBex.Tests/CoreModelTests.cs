@@ -58,6 +58,11 @@ namespace ElveBex.Tests
                 new SelectionRule { OperationType = "ANCESTORS", HierCode = "H" },
                 new SelectionRule { Action = "KEEP", OperationType = "LIST", Values = new List<string> { "A1", "A2" } }));
             Assert.Empty(Limit(model, new SelectionRule { OperationType = "CHILDS", HierCode = "NOHIER", Values = new List<string> { "A" } }));
+            // FIRST after a KEEP whose side is empty takes from an empty result.
+            Assert.Empty(Limit(model,
+                new SelectionRule { OperationType = "LIST", Values = new List<string> { "A", "B" } },
+                new SelectionRule { Action = "KEEP", OperationType = "CHILDS", HierCode = "NOHIER", Values = new List<string> { "A" } },
+                new SelectionRule { OperationType = "FIRST", QuanElements = 1 }));
         }
 
         private static MShFilterExpression Op(string op, params MShFilterExpression[] args) =>
@@ -134,6 +139,9 @@ namespace ElveBex.Tests
             Assert.Equal(new[] { "REG", "'A1'" }, args[0]);
             Assert.Equal(new[] { "Year", "{2020;2021}" }, args[1]);
             Assert.Equal(new[] { "\"x y\"" }, args[2]);
+            // a quote or brace never closed is refused, not taken up to the end of the argument
+            Assert.Equal(5007, new MShMeasFormula().GetArguments("REG 'A1", out args, out err));
+            Assert.Equal(5007, new MShMeasFormula().GetArguments("Year {2020;2021", out args, out err));
         }
 
         [Fact]

@@ -183,6 +183,55 @@ namespace ElveBex.Tests
         }
 
         [Fact]
+        public void Job11_TableData_LoadedFromAOneLineCsvWithoutHeader_ShowsThatLine()
+        {
+            MShDicValue file = null;
+            Open(() =>
+            {
+                file = Rates();
+                // one data line and no header row: the fields are named by their place
+                File.WriteAllLines(csv, new[] { "N,1.5" });
+                TestAddIn.Run(Repo, Ops.GetEditPropertiesOperationCode(MSHGnTypes.FileImport), file, "{'objectProperties':{'IsFieldsFirstRow':false}}");
+                TestAddIn.Run(Repo, Ops.GetConfigureExternalDataMappingOperationCode(MSHGnTypes.FileImport), file,
+                    "{'mapping':{'isMeasMapping':true,'measureMappings':[{'areaCode':'" + Dev("RATES").ValCode + "','measureCode':'" + Measure("RATE").ValCode +
+                    "','measureIdnt':'RATE','fieldName':'Поле1'}],'dimensions':[{'dictionaryCode':'" + reg + "','fieldName':'Поле0'}]}}");
+            });
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Menu(Dev(file.GetGnIdnt()), Ops.GetLoadTableDataValuesOperationCode(MSHGnTypes.FileImport))));
+            Assert.StartsWith("N|1.5;", RatesShown());
+        }
+
+        [Fact]
+        public void Job19_TableData_OfOneCell_TypedInItsSheet_IsSavedAndOpenedFromTheRepository()
+        {
+            Open(() =>
+            {
+                MShDicValue one = Create(MSHGnTypes.TableData, Repo.Model.General.Values.Single(v => v.ValCode == Properties.Settings.Default.GnTableDataGroupCode));
+                Assert.Equal(0, Repo.Model.General.GnValueEditDescription(new ZenviVoObject { ObjCode = one.ValCode, ObjName = "One", ObjFullName = "One", FormulaIdent = "ONE" }, out _).ErrCode);
+                Measures(one, "RATE");
+            });
+            TestAddIn.Field<TabControl>(panel, "ModelPanelTabControl").SelectedTab = TestAddIn.Field<TabPage>(panel, "ManagmentTabPage");
+            ListBox list = TestAddIn.Field<ListBox>(panel, "TDataListBox");
+            List<string> Choose(DialogResult answer, int item)
+            {
+                list.SelectedIndex = list.FindStringExact("One");
+                list.ContextMenuStrip.Show(list, 1, 1);
+                try { return TestAddIn.Driving(answer, () => list.ContextMenuStrip.Items[item].PerformClick()); }
+                finally { list.ContextMenuStrip.Close(); }
+            }
+            Assert.Empty(Choose(DialogResult.OK, 0));
+            Excel.Worksheet ws = addIn.Application.ActiveSheet;
+            Assert.Equal("ONE", ws.Name);
+            // the table's data range: its one cell
+            Excel.Range Data(Excel.Worksheet sheet) => Repo.Sheets.Values.SelectMany(s => s.Item1.Areas).Single(a => a.FormulaIdent == "ONE").ExecData.Rng.DataRange(sheet);
+            Data(ws).Value = 7.5;
+            Assert.Equal(new[] { "Подтверждение|Сохранить табличные данные One?" }, Choose(DialogResult.Yes, 2));
+            TestAddIn.Field<ToolStripButton>(panel, "ReloadToolStripButton").PerformClick();
+            ws.Delete();
+            Assert.Empty(Choose(DialogResult.OK, 0));
+            Assert.Equal(7.5, (double)Data(addIn.Application.ActiveSheet).Value2);
+        }
+
+        [Fact]
         public void Job19_TableData_LoadedFromItsFileInTheList_IsSavedAndOpenedFromTheRepository()
         {
             Open(() => Rates());
