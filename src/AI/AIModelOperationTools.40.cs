@@ -1,6 +1,0 @@
-namespace ElveBex.AI
-{
-    public sealed partial class AIModelOperationTools
-    {
-    }
-}
