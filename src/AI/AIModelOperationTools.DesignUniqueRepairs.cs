@@ -10,7 +10,7 @@ namespace ElveBex.AI
     /// </summary>
     public sealed partial class AIModelOperationTools
     {
-        // Шаг 1150-1.3: Normalize the design call1 unique repairs and mutate in-memory state.
+        // Normalize the design call1 unique repairs and mutate in-memory state.
         private void NormalizeDesignCall1UniqueRepairs(JObject plan, IList<string> notices)
         {
             // A null plan or a plan without a planned_objects array is left untouched and produces
@@ -265,7 +265,7 @@ namespace ElveBex.AI
             NormalizeDesignCall1UniqueParents(plan, items, notices);
         }
 
-        // Шаг 1150-1.5: Приводит technical type hierarchy planned_object к типу, подтвержденному существующим объектом или его Dictionary-владельцем.
+        // Приводит technical type hierarchy planned_object к типу, подтвержденному существующим объектом или его Dictionary-владельцем.
         private void NormalizeDesignHierarchyTypeByOwner(JObject plan, IList<string> notices)
         {
             JArray plannedObjects = plan == null ? null : plan["planned_objects"] as JArray;
