@@ -10,7 +10,7 @@ using Xunit;
 namespace ElveBex.Tests
 {
     /// <summary>
-    /// The model navigator jobs (jobs.md §4 B, C), started from the ribbon's ModPanelButton and driven
+    /// The model navigator jobs, started from the ribbon's ModPanelButton and driven
     /// through the panel's own toolbar handlers, the operations they start and the editors' methods.
     /// </summary>
     [Collection("ThisAddIn")]
@@ -79,7 +79,7 @@ namespace ElveBex.Tests
         private Control Editor => TestAddIn.Field<SplitContainer>(panel, "DevelopmentSplitContainer").Panel1.Controls.Cast<Control>().Single();
 
         [Fact]
-        public void Job05_RibbonOpensTheNavigatorPane_WithBothTabsForTheModeller()
+        public void RibbonOpensTheNavigatorPane_WithBothTabsForTheModeller()
         {
             Open();
             Assert.True(addIn.ModelPanelIsOpen());
@@ -98,7 +98,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job06_AddBook_Undo_AddAgain_SaveAll_Reload()
+        public void AddBook_Undo_AddAgain_SaveAll_Reload()
         {
             Open(false);
             int count = addIn.RepositoryDev.Model.General.Values.Count;
@@ -149,7 +149,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job09_TaskActionProperties_ShownByStoredType_AndSaved()
+        public void TaskActionProperties_ShownByStoredType_AndSaved()
         {
             Open(false);
             MShDicValue task = Menu(addIn.RepositoryDev.Model.General.Values.Single(v => v.ValCode == Properties.Settings.Default.TaskCode), MShGnOperationsRegistrarCode(MSHGnTypes.Task));
@@ -177,7 +177,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job18_TaskLabelOfTheVersion_RunsTheTask()
+        public void TaskLabelOfTheVersion_RunsTheTask()
         {
             Open();
             MShDicValue task = Menu(addIn.RepositoryDev.Model.General.Values.Single(v => v.ValCode == Properties.Settings.Default.TaskCode), MShGnOperationsRegistrarCode(MSHGnTypes.Task));
@@ -217,7 +217,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job07_AreaFormula_TypedInTheEditor_IsSavedWithTheArea()
+        public void AreaFormula_TypedInTheEditor_IsSavedWithTheArea()
         {
             Open();
             AreaWithFormula("[SALES]*2");
@@ -227,7 +227,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job13_FormulaSearch_OpensTheAreaOnTheFoundFormula()
+        public void FormulaSearch_OpensTheAreaOnTheFoundFormula()
         {
             Open();
             AreaWithFormula("[SALES]*2");
@@ -271,7 +271,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job08_NewDictionary_PropertiesEditedInItsControl_AreSaved()
+        public void NewDictionary_PropertiesEditedInItsControl_AreSaved()
         {
             Open(false);
             MShDicValue dic = SavedDictionary("IsManageFileVisible", true);
@@ -289,7 +289,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job16_VersionDictionaries_WrittenToTheSQLiteStorage()
+        public void VersionDictionaries_WrittenToTheSQLiteStorage()
         {
             Open();
             Assert.True(0 == addIn.RepositoryDev.Storage.CreateSQLiteStorageConnection(out string err), err);
@@ -310,7 +310,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job14_15_NewVersion_ThenDevelopmentEdit_ReachesTheVersionOnlyByUpdate()
+        public void NewVersion_ThenDevelopmentEdit_ReachesTheVersionOnlyByUpdate()
         {
             Open();
             Assert.Empty(NewVersion(DialogResult.OK));
@@ -367,7 +367,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job07_AreaAddedToTheSheet_MeasureTypedAndNameChosenForItsFields_AreSavedAndShown()
+        public void AreaAddedToTheSheet_MeasureTypedAndNameChosenForItsFields_AreSavedAndShown()
         {
             Open();
             string area = Menu(Dev("SHEET"), MShGnOperationsRegistrarCode(MSHGnTypes.Area)).GetGnIdnt(); // "Добавление области данных"
@@ -407,7 +407,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job08_20_DictionaryValues_TypedInItsEditor_AndACodeChangedInItsAdministration_KeepTheirNamesAndParents()
+        public void DictionaryValues_TypedInItsEditor_AndACodeChangedInItsAdministration_KeepTheirNamesAndParents()
         {
             Open(false);
             Click("DevAddDictionaryToolStripButton");
@@ -442,7 +442,7 @@ namespace ElveBex.Tests
             Assert.Equal(loaded.DescFieldName, attribute.AttrVals[12]);
             Assert.Equal("Север", Stored("select [" + loaded.DescFieldName + "] from [" + table + "] where [" + loaded.AddDvTables.Single(t => t.TableName == table).CodeFieldName + "] = 'N'"));
 
-            // job 20: the management tab's values editor, N1's code changed to N2, saved at OK; it keeps its name and parent
+            // the management tab's values editor, N1's code changed to N2, saved at OK; it keeps its name and parent
             TestAddIn.Field<TabControl>(panel, "ModelPanelTabControl").SelectedTab = TestAddIn.Field<TabPage>(panel, "ManagmentTabPage");
             ListBox list = TestAddIn.Field<ListBox>(panel, "DictionaryListBox");
             list.SelectedValue = dic.ValCode;
@@ -468,7 +468,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job06_NamesTypedInTheDescription_AreShownTheSameAfterSaveAndReload()
+        public void NamesTypedInTheDescription_AreShownTheSameAfterSaveAndReload()
         {
             Open(false);
             MShDicValue folder = Menu(addIn.RepositoryDev.Model.General.Values.Single(v => v.ValCode == Properties.Settings.Default.ModelCode), MShGnOperationsRegistrarCode(MSHGnTypes.UserFolder));
@@ -497,7 +497,7 @@ namespace ElveBex.Tests
             }));
 
         [Fact]
-        public void Job07_AreaDictionaries_WithANewDictionary_AfterTheSheetIsRenamed_AreSavedByTheirCodes()
+        public void AreaDictionaries_WithANewDictionary_AfterTheSheetIsRenamed_AreSavedByTheirCodes()
         {
             Open();
             Describe(Dev("SHEET"), "sheet2", "Лист 2"); // the description editor passes no dictionary code
@@ -512,7 +512,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job08_SavedSelectionEdit_IsUndone()
+        public void SavedSelectionEdit_IsUndone()
         {
             Open(false);
             Click("DevAddDictionaryToolStripButton");

@@ -12,7 +12,7 @@ using ParametersSetup = ElveBex.ZenviVoSetup.ZenviVoParametersSetup;
 namespace ElveBex.Tests
 {
     /// <summary>
-    /// The setup jobs (jobs.md §4 A, F) started from the ribbon: workplace setup, repository file, folder of
+    /// The setup jobs started from the ribbon: workplace setup, repository file, folder of
     /// workbooks, storage manager, calendar periods. Dialogs are driven as a user does: values typed into their
     /// boxes and grids, their buttons pressed (under Mono the file and folder dialogs are forms too).
     /// </summary>

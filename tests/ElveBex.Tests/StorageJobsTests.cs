@@ -81,7 +81,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job10_ModelReport_PivotAndChartSheetsSetInTheConstructor_AreSaved()
+        public void ModelReport_PivotAndChartSheetsSetInTheConstructor_AreSaved()
         {
             TestAddIn.WithNewRepository();
             ZENVIVORepository repo = addIn.RepositoryDev;

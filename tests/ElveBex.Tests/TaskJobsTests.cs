@@ -14,8 +14,8 @@ using Ops = ElveBex.GeneralObjects.MShGnOperationsRegistrar;
 namespace ElveBex.Tests
 {
     /// <summary>
-    /// Task actions and table data (jobs.md §4 C, jobs 9, 11 and 19) from the navigator's tree menu: the field mapping dialog the
-    /// operation opens by name (the copy profile dialog: WorkbookJobsTests.Job28), and table data loaded from a file; and table
+    /// Task actions and table data from the navigator's tree menu: the field mapping dialog the
+    /// operation opens by name (the copy profile dialog: WorkbookJobsTests.CopyTask_SendsTheDataByFileToTheClosedReceiver_WhichReceivesItByTheDictionaryRows), and table data loaded from a file; and table
     /// data from the Management tab's list.
     /// </summary>
     [Collection("ThisAddIn")]
@@ -134,7 +134,7 @@ namespace ElveBex.Tests
         private static void Pick(TreeView tree, MShDicValue measure) => tree.SelectedNode = tree.Nodes.Find("#MSHMeas#" + measure.ValCode, true).Single();
 
         [Fact]
-        public void Job09_FieldsMappingDialog_MapsAMeasureAndADictionaryToFields()
+        public void FieldsMappingDialog_MapsAMeasureAndADictionaryToFields()
         {
             Open();
             // the sheet renamed in its description first ("Редактировать", its name, "Сохранить")
@@ -165,7 +165,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job11_TableData_LoadedFromACsv_IsStoredAndShownAfterAReload()
+        public void TableData_LoadedFromACsv_IsStoredAndShownAfterAReload()
         {
             MShDicValue file = null;
             Open(() => file = Rates());
@@ -183,7 +183,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job11_TableData_LoadedFromAOneLineCsvWithoutHeader_ShowsThatLine()
+        public void TableData_LoadedFromAOneLineCsvWithoutHeader_ShowsThatLine()
         {
             MShDicValue file = null;
             Open(() =>
@@ -201,7 +201,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job19_TableData_OfOneCell_TypedInItsSheet_IsSavedAndOpenedFromTheRepository()
+        public void TableData_OfOneCell_TypedInItsSheet_IsSavedAndOpenedFromTheRepository()
         {
             Open(() =>
             {
@@ -232,7 +232,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job19_TableData_LoadedFromItsFileInTheList_IsSavedAndOpenedFromTheRepository()
+        public void TableData_LoadedFromItsFileInTheList_IsSavedAndOpenedFromTheRepository()
         {
             Open(() => Rates());
             // the navigator's Management tab

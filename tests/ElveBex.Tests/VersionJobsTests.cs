@@ -14,7 +14,7 @@ using MShError = ElveBex.DraroTro.ZenviVoError;
 namespace ElveBex.Tests
 {
     /// <summary>
-    /// The version jobs (jobs.md 14, 17, 22, 23) on a model whose area has a user dictionary (made by the program's
+    /// The version jobs on a model whose area has a user dictionary (made by the program's
     /// table generator, as a new user's dictionaries are): the navigator's versions editor and "Подготовка расчетных
     /// модулей", the ribbon's "Сменить версию" and "Параметры версии".
     /// </summary>
@@ -71,7 +71,7 @@ namespace ElveBex.Tests
             Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => TestAddIn.Field<ToolStripButton>(panel, "NewVersionToolStripButton").PerformClick()));
         }
 
-        /// <summary>The version's workbook made by "Подготовка расчетных модулей" → "Создать" (job 17), active.</summary>
+        /// <summary>The version's workbook made by "Подготовка расчетных модулей" → "Создать", active.</summary>
         private Excel.Workbook Workbook()
         {
             Version();
@@ -89,7 +89,7 @@ namespace ElveBex.Tests
             Enumerable.Range(1, 4).Select(r => string.Join("|", Enumerable.Range(1, 3).Select(c => Convert.ToString(ws.Cells[r, c].Value2)))).ToList();
 
         [Fact]
-        public void Job17_CreatedWorkbook_IsSavedAndShowsTheValuesOfTheAreasDictionary()
+        public void CreatedWorkbook_IsSavedAndShowsTheValuesOfTheAreasDictionary()
         {
             Excel.Workbook wb = Workbook();
             Assert.Equal(Path.Combine(Properties.Settings.Default.PathSpreadsheets, "1", "BOOK_1.xlsx"), wb.FullName);
@@ -99,7 +99,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job14_VersionsEditor_RenamesTheVersion()
+        public void VersionsEditor_RenamesTheVersion()
         {
             Version();
             List<string> shown = TestAddIn.Driving(DialogResult.OK, () => TestAddIn.Field<ToolStripButton>(panel, "VersionEditorToolStripButton").PerformClick(), f =>
@@ -126,7 +126,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job22_ChangeVersion_NewWorkbook_IsMadeFromTheOpenBook()
+        public void ChangeVersion_NewWorkbook_IsMadeFromTheOpenBook()
         {
             Excel.Workbook wb = Workbook();
             int books = addIn.Application.Workbooks.Cast<Excel.Workbook>().Count();
@@ -147,7 +147,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job23_VersionParameters_EditsTheClickedParameter_AndShowsDates()
+        public void VersionParameters_EditsTheClickedParameter_AndShowsDates()
         {
             Excel.Workbook wb = Workbook();
             // "Состав" of the general parameters: parameter 2 (a date) editable, parameter 1 before it left inactive

@@ -14,7 +14,7 @@ using MShError = ElveBex.DraroTro.ZenviVoError;
 namespace ElveBex.Tests
 {
     /// <summary>
-    /// The jobs of a model workbook (jobs.md §4 D, E), started from the ribbon, the Excel events and the navigator.
+    /// The jobs of a model workbook, started from the ribbon, the Excel events and the navigator.
     /// The program's message boxes are answered by the test (they run their own modal loop, in which a timer ticks).
     /// </summary>
     [Collection("ThisAddIn")]
@@ -230,7 +230,7 @@ namespace ElveBex.Tests
             return NewVersion().Values.Single(v => v.ValCode == "1");
         }
 
-        /// <summary>The workbook BOOK_1 of version 1, created as the navigator's "Создать" creates it (job 17), active.</summary>
+        /// <summary>The workbook BOOK_1 of version 1, created as the navigator's "Создать" creates it, active.</summary>
         internal Excel.Workbook ModelWorkbook(string storage = null, string task = null, bool copy = false, bool report = false, bool dims = false, bool regions = false)
         {
             WithVersion(task, copy, report, dims, regions);
@@ -254,7 +254,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job21_ActivatingAModelWorkbook_SetsRibbonAndActiveSheet()
+        public void ActivatingAModelWorkbook_SetsRibbonAndActiveSheet()
         {
             Excel.Workbook model = ModelWorkbook();
             Excel.Workbook plain = addIn.Application.Workbooks.Add();
@@ -283,7 +283,7 @@ namespace ElveBex.Tests
         }
     
         [Fact]
-        public void Job24_RefreshMenu_RebuildsSheetAndWorkbook()
+        public void RefreshMenu_RebuildsSheetAndWorkbook()
         {
             Excel.Workbook wb = ModelWorkbook();
             ((Excel.Worksheet)wb.Sheets["SHEET"]).Activate();
@@ -295,7 +295,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job25_SyncButton_RebuildsTheWorkbookFromTheRepository()
+        public void SyncButton_RebuildsTheWorkbookFromTheRepository()
         {
             Excel.Workbook wb = ModelWorkbook();
             Assert.Equal(new[] { "Подтверждение|Установить связь с репозиторием и сихронизировать структуру данных?", "Сообщение|Синхронизация файла произведена успешно!" },
@@ -305,7 +305,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job30_RightClickInTheArea_FillsTheCellMenu()
+        public void RightClickInTheArea_FillsTheCellMenu()
         {
             Excel.Workbook wb = ModelWorkbook();
             Excel.Worksheet ws = wb.Sheets["SHEET"];
@@ -327,7 +327,7 @@ namespace ElveBex.Tests
         [Theory]
         [InlineData("SQLite")]
         [InlineData("PostgreSQL")]
-        public void Job31_32_35_ExportIntoAScenarioMadeInTheDialog_ImportAndGetValueReadTheStorage(string db)
+        public void ExportIntoAScenarioMadeInTheDialog_ImportAndGetValueReadTheStorage(string db)
         {
             Excel.Workbook wb = ModelWorkbook(db, dims: true);
             Assert.True(ribbon.ReportingGroup.Visible);
@@ -356,7 +356,7 @@ namespace ElveBex.Tests
             string.Join("|", Enumerable.Range(1, columns).Select(c => Convert.ToString(((Excel.Range)ws.Cells[row, c]).Value2, System.Globalization.CultureInfo.InvariantCulture)));
 
         [Fact]
-        public void Job34_31_33_ReportMadeInTheConstructor_ShowsTheStorage_AndItsRefreshesShowNewNumbers()
+        public void ReportMadeInTheConstructor_ShowsTheStorage_AndItsRefreshesShowNewNumbers()
         {
             Excel.Workbook wb = ModelWorkbook("SQLite");
             Excel.Worksheet ws = wb.Sheets["SHEET"];
@@ -394,7 +394,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job17_25_WorkbookOfAVersionWithAReport_IsCreatedWithTheReportSheet_AndSynchronised()
+        public void WorkbookOfAVersionWithAReport_IsCreatedWithTheReportSheet_AndSynchronised()
         {
             // created as the navigator's "Создать" creates it: the report's sheet made from the storage of the book being built
             Excel.Workbook wb = ModelWorkbook("SQLite", report: true);
@@ -411,7 +411,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void Job26_TaskMenu_RunsTheWorkbooksTask()
+        public void TaskMenu_RunsTheWorkbooksTask()
         {
             string outFile = Path.Combine(Properties.Settings.Default.PathSpreadsheets, "sales.csv");
             Excel.Workbook wb = ModelWorkbook(task: outFile, dims: true);
@@ -429,7 +429,7 @@ namespace ElveBex.Tests
         }
     
         [Fact]
-        public void Job27_SheetTaskButton_RunsTheSheetsTask()
+        public void SheetTaskButton_RunsTheSheetsTask()
         {
             string outFile = Path.Combine(Properties.Settings.Default.PathSpreadsheets, "sales.csv");
             Excel.Workbook wb = ModelWorkbook(task: outFile);
@@ -443,7 +443,7 @@ namespace ElveBex.Tests
         }
     
         [Fact]
-        public void Job28_CopyTask_SendsTheDataByFileToTheClosedReceiver_WhichReceivesItByTheDictionaryRows()
+        public void CopyTask_SendsTheDataByFileToTheClosedReceiver_WhichReceivesItByTheDictionaryRows()
         {
             Excel.Workbook book2 = ModelWorkbook(copy: true), book = addIn.Application.Workbooks["BOOK_1.xlsx"];
             Assert.Equal("BOOK2_1.xlsx", book2.Name);
@@ -470,7 +470,7 @@ namespace ElveBex.Tests
         }
     
         [Fact]
-        public void Job29_DoubleClickInTheRowHeader_CollapsesAndExpandsTheHierarchy()
+        public void DoubleClickInTheRowHeader_CollapsesAndExpandsTheHierarchy()
         {
             Excel.Workbook wb = ModelWorkbook(regions: true);
             Excel.Worksheet ws = wb.Sheets["SHEETH"];
