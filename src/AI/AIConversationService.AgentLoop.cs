@@ -39,7 +39,7 @@ namespace ElveBex.AI
             internal string GetModelValCode(Newtonsoft.Json.Linq.JObject m) =>
                 m.Value<string>("val_code");
             internal Newtonsoft.Json.Linq.JToken CloneModel(Newtonsoft.Json.Linq.JObject m) =>
-                (Newtonsoft.Json.Linq.JToken)m.DeepClone();
+                m.DeepClone();
             internal bool IsNotStringToken(Newtonsoft.Json.Linq.JToken v) =>
                 v.Type != Newtonsoft.Json.Linq.JTokenType.String;
             internal bool IsNotStringValue(Newtonsoft.Json.Linq.JToken v) =>

@@ -164,7 +164,7 @@ public JObject BuildCommonExecutionGroupContext(
         ["user_prompt"] = userPrompt == null ? JValue.CreateNull() : new JValue(userPrompt),
         ["group"] = groupNode,
         ["project_refs"] = manifest.ProjectRefs == null ? new JArray() : JArray.FromObject(manifest.ProjectRefs),
-        ["created_objects_compact"] = createdObjectsCompact == null ? new JArray() : (JToken)createdObjectsCompact.DeepClone(),
+        ["created_objects_compact"] = createdObjectsCompact == null ? new JArray() : createdObjectsCompact.DeepClone(),
         ["previous_group_results"] = previous,
         ["model_facts"] = commonModelFacts,
         ["operation_schema_groups"] = commonOperationSchemaGroups

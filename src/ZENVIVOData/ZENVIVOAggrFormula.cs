@@ -224,7 +224,7 @@ namespace ElveBex.ZENVIVOData
             {
                 DVPar_str = DVPar_str.Trim();
                 string DVPP0 = DVPar_str.Substring(0, 1);
-                string DVPP_last = DVPar_str.Substring((int)DVPar_str.Count() - 1, 1);
+                string DVPP_last = DVPar_str.Substring(DVPar_str.Count() - 1, 1);
                 int DVPP_start_pos;
                 int i;
                 int ind;
