@@ -156,8 +156,7 @@ namespace ElveBex.AI
                 {
                     try
                     {
-                        JObject parsed = JObject.Parse(json);
-                        return parsed;
+                        return JObject.Parse(json);
                     }
                     catch (JsonException ex) { lastError = "Некорректный JSON: " + ex.Message; }
                 }

@@ -57,8 +57,7 @@ namespace ElveBex.AI
                 }
             }
             // Trim removes the trailing newline left by the last AppendLine.
-            string result = builder.ToString().Trim();
-            return result;
+            return builder.ToString().Trim();
         }
 
         /// <summary>

@@ -365,8 +365,7 @@ namespace ElveBex.AI {
                 if (result.Count >= maximum) break;
             }
             // Entries are gathered by priority and returned oldest first.
-            var ordered = result.OrderBy(item => item.CreatedAt).ToList();
-            return ordered;
+            return result.OrderBy(item => item.CreatedAt).ToList();
         }
 
         private static void AppendCompactInformationHistory(StringBuilder target, IList<AIPanelHistoryEntry> history) {

@@ -1369,8 +1369,7 @@ namespace ElveBex.AI
             foreach (string id in graph.Keys)
                 ValidateContractRegistryNode(id, graph, visiting, visited, new List<string>());
 
-            string version = Convert.ToString(root["registry_version"] ?? (JToken)"1");
-            return version;
+            return Convert.ToString(root["registry_version"] ?? (JToken)"1");
         }
 
         /// <summary>

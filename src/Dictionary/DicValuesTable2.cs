@@ -2328,8 +2328,7 @@ namespace ElveBex.Dictionary
 
             if (value is bool)
             {
-                bool boolValue = (bool)value;
-                return boolValue;
+                return (bool)value;
             }
 
             bool parsedValue;

@@ -114,8 +114,7 @@ namespace ElveBex.DraroTro
 				}
 			}
 
-			var Final = Result ?? new List<MShDicTableName>();
-			return Final;
+			return Result ?? new List<MShDicTableName>();
 		}
 
 		private List<DicTableSet2Field> CollectDicTableSet2ManagedFields(MShFullModel FModel, MShDictionary Dic,
