@@ -314,15 +314,15 @@ namespace ElveBex.AI
 
         private static bool IsTaskActionGnTypeForAi(int gnType)
         {
-            return gnType == 13
-                || gnType == 14
-                || gnType == 17
-                || gnType == 19
-                || gnType == 20
-                || gnType == 22
-                || gnType == 23
-                || gnType == 24
-                || gnType == 25;
+            return gnType == (int)MSHGnTypes.DBImport
+                || gnType == (int)MSHGnTypes.DBExport
+                || gnType == (int)MSHGnTypes.PythonProgramm
+                || gnType == (int)MSHGnTypes.WebImport
+                || gnType == (int)MSHGnTypes.WebExport
+                || gnType == (int)MSHGnTypes.Copy
+                || gnType == (int)MSHGnTypes.FileImport
+                || gnType == (int)MSHGnTypes.FileExport
+                || gnType == (int)MSHGnTypes.ExcelImport;
         }
 
         /// <summary>
