@@ -14,7 +14,7 @@ namespace ElveBex.MSHData
     /// workbook dictionary, or an incoming dictionary with its selection, and returns formula-ready
     /// text or a cell address.
     /// </summary>
-    public class MShDimFormula : MSHFormulasRarser
+    public class MShDimFormula : MSHFormulasParser
     {
         private MSHIncomeDics IncomeDics = null;
         private MShArea FrmlArea = null;

@@ -14,7 +14,7 @@ namespace ElveBex.MSHData
     /// serialized. Tokens, Formulas, the area binding and the selection checks are NonSerialized.
     /// </summary>
     [Serializable]
-    public class MShMeasFormula: MSHFormulasRarser
+    public class MShMeasFormula: MSHFormulasParser
     {
         // поля, которые заполняются при парсинге
 

@@ -36,7 +36,7 @@ namespace ElveBex.ZENVIVOData
     }
 
     // Формулы
-    public class ZENVIVOFormulasRarser
+    public class ZENVIVOFormulasParser
     {
         /// <summary>
         /// Splits ArgString into arguments at ',' or ';' outside braces, then splits each argument

@@ -14,7 +14,7 @@ namespace ElveBex.ZENVIVOData
     /// parent; 8 = attribute of the selected value; 9 = value of a nested table-data measure; 10 =
     /// the measure's own code.
     /// </summary>
-    public class ZenviVoMeasDims : ZENVIVOFormulasRarser
+    public class ZenviVoMeasDims : ZENVIVOFormulasParser
     {
 
         public ZENVIVOIncomeDics IncomeDics;
