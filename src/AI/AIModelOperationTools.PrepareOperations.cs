@@ -311,7 +311,6 @@ namespace ElveBex.AI
             int num3;
             bool value;
             bool value2;
-            bool value3;
             lock (planSync)
             {
                 AIExecutionPlan activePlanUnsafe = GetActivePlanUnsafe();
@@ -336,7 +335,6 @@ namespace ElveBex.AI
             num3 = 0;
             value = false;
             value2 = false;
-            value3 = false;
             try
             {
                 for (int i = 0; i < jArray.Count; i++)
@@ -355,7 +353,6 @@ namespace ElveBex.AI
                         });
                         if (optionalBoolean)
                         {
-                            value3 = true;
                             break;
                         }
                         continue;
@@ -434,7 +431,6 @@ namespace ElveBex.AI
                     jArray2.Add(item3);
                     if (!value6 && optionalBoolean)
                     {
-                        value3 = true;
                         break;
                     }
                 }
