@@ -170,7 +170,7 @@ namespace ElveBex.AI
                     unavailableSavedSelectionCodes.Add(dictionary.ObjectId);
                     continue;
                 }
-                var selectionTargetKind = dictionary.GnType == 6 ? "SystemDictionary.SavedSelection" : "UserDictionary.SavedSelection";
+                var selectionTargetKind = dictionary.GnType == (int)MSHGnTypes.SystemDictionary ? "SystemDictionary.SavedSelection" : "UserDictionary.SavedSelection";
                 foreach (var selection in (dictionaryPayload["saved_selections"] as JArray ?? new JArray()).OfType<JObject>())
                 {
                     var selectionCode = selection.Value<string>("selection_code");

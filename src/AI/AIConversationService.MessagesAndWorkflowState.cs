@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using ElveBex.DraroTro;
 
 namespace ElveBex.AI
 {
@@ -80,7 +81,7 @@ namespace ElveBex.AI
             entry.LastWorkingObjectId = compact.ObjectId;
             // Dictionary fields are set only for GnType 6, 8 or 26. For any other type they keep
             // their earlier values instead of being cleared.
-            if (compact.GnType == 6 || compact.GnType == 8 || compact.GnType == 26)
+            if (compact.GnType == (int)MSHGnTypes.SystemDictionary || compact.GnType == (int)MSHGnTypes.UserDictionary || compact.GnType == (int)MSHGnTypes.UserDictionaryAlias)
             {
                 entry.LastWorkingDictionaryType = compact.ObjectType;
                 entry.LastWorkingDictionaryName = compact.Name;

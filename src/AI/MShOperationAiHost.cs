@@ -588,7 +588,7 @@ namespace ElveBex.AI
                     if (hasEncodedObjectType &&
                         (currentGnType == MSHGnTypes.DicAttribute || currentGnType == MSHGnTypes.UserHierarchy) &&
                         currentObject?.Parent != null &&
-                        currentObject.Parent.GnType == 8)
+                        currentObject.Parent.GnType == (int)MSHGnTypes.UserDictionary)
                     {
                         delegatedParent = currentObject.Parent;
                         string[] delegatedCodes =

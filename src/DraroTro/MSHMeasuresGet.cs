@@ -93,7 +93,7 @@ namespace ElveBex.DraroTro
       // Task type 14 puts up to four key columns first, always in the order version, scenario,
       // area, task action. The scenario default is set only when ScenCode parses as an integer.
       // The area default is set per area when rows are added.
-      if (TskAction != null && TskAction.GnType == 14)
+      if (TskAction != null && TskAction.GnType == (int)MSHGnTypes.DBExport)
       {
         DataColumn DtClmn;
 

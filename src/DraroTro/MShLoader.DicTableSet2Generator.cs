@@ -419,7 +419,7 @@ namespace ElveBex.DraroTro
 
 			if (Dic != null)
 			{
-				if (GnType == 11 && Dic.HierList != null)
+				if (GnType == (int)MSHGnTypes.UserHierarchy && Dic.HierList != null)
 				{
 					// Here codes are compared case-insensitively, unlike FindAttributeIndex and
 					// FindHierarchyIndex.

@@ -120,7 +120,7 @@ namespace ElveBex.MSHRepModel
             this.TaskAction = TaskAction.Clone();
             this.Lang = Lang;
             this.AreaCodeForMeas = AreaCodeForMeas;
-            IsTblDataView = TaskAction.GnType == 14 || TaskAction.GnType == 17 || TaskAction.GnType == 20 || TaskAction.GnType == 24;
+            IsTblDataView = TaskAction.GnType == (int)MSHGnTypes.DBExport || TaskAction.GnType == (int)MSHGnTypes.PythonProgramm || TaskAction.GnType == (int)MSHGnTypes.WebExport || TaskAction.GnType == (int)MSHGnTypes.FileExport;
             IsEvent = false;
             // When this changes the value, CheckedChanged runs; with IsEvent false it only
             // refreshes the views and keeps AreaMeasDataMapping.
@@ -480,7 +480,7 @@ namespace ElveBex.MSHRepModel
                 result = TskDimsListView_Refresh(areaId, out errMessage);
                 // Axis filters apply only to GnType 17 and are keyed by area ident, not area code;
                 // IsEvent is false so loading the checkboxes does not write back.
-                if (TaskAction.GnType == 17)
+                if (TaskAction.GnType == (int)MSHGnTypes.PythonProgramm)
                 {
                     XFltrCheckBox.Enabled = true;
                     YFltrCheckBox.Enabled = true;
@@ -726,7 +726,7 @@ namespace ElveBex.MSHRepModel
             string dicCode = null;
             // Saved selections are shown only for GnType 17; for other types the list is not
             // refreshed.
-            if (TaskAction.GnType == 17 && TskDimsListView.SelectedItems != null && TskDimsListView.SelectedItems.Count > 0)
+            if (TaskAction.GnType == (int)MSHGnTypes.PythonProgramm && TskDimsListView.SelectedItems != null && TskDimsListView.SelectedItems.Count > 0)
                 dicCode = TskDimsListView.SelectedItems[0].Text;
             if (!string.IsNullOrEmpty(dicCode))
             {
