@@ -110,7 +110,7 @@ namespace ElveBex.AI{
   if(source!="excel"&&source!="storage")throw new System.ArgumentException("source должен быть excel или storage.");
   // Null entries and entries with State 2 are dropped, so their codes fail the membership check
   // below.
-  var modelMeasures=source=="storage"?MSHMeasuresGet.GetStorageMeasuresList(model):access.GetActiveMeasuresList();diagnostic?.Invoke("active_measures_completed","ok","operation="+code);if(modelMeasures==null)modelMeasures=new List<MShDicValue>();var knownMeasures=modelMeasures.Where(m=>m!=null&&m.State!=2).ToList();
+  var modelMeasures=source=="storage"?MSHMeasuresGet.GetStorageMeasuresList(model):access.GetActiveMeasuresList();diagnostic?.Invoke("active_measures_completed","ok","operation="+code);if(modelMeasures==null)modelMeasures=new List<MShDicValue>();var knownMeasures=modelMeasures.Where(m=>m!=null&&m.State!=MShDicValue.DicValueState.Deleted).ToList();
   if(code!=DescribeMeasuresCode&&code!=FillCode&&code!=ValidateCode&&code!=ReadCode)throw new InvalidOperationException("Неизвестная операция данных: "+code);
   var measureCodesToken=args["measure_codes"] as JArray??throw new ArgumentException("measure_codes должен быть массивом кодов переменных.");
   // Blank codes are ignored and repeats are removed using ordinal comparison. Every remaining code

@@ -457,7 +457,7 @@ namespace ElveBex.Dictionary
                     AttrCol = new System.Windows.Forms.DataGridViewComboBoxColumn();
                     {
                         AttrCol.HeaderText = Attr.ObjName;
-                        AttrCol.DataSource =  d.Values.Where(v => v.State != 2).ToList();
+                        AttrCol.DataSource =  d.Values.Where(v => v.State != ZenviVoDicValue.DicValueState.Deleted).ToList();
                         AttrCol.ValueMember = "ValCode";
                         AttrCol.DisplayMember = "ValName";
                         // Only attributes with ObjType other than 0 that are allowed for editing
@@ -673,7 +673,7 @@ namespace ElveBex.Dictionary
             else
             {
                 CaptureOriginalValueIfNeeded(dv);
-                dv.State = 2;
+                dv.State = ZenviVoDicValue.DicValueState.Deleted;
                 RebuildValuesBeforeChanged();
             }
 
@@ -995,7 +995,7 @@ namespace ElveBex.Dictionary
             if (string.IsNullOrWhiteSpace(newCode)) return true;
 
             ZenviVoDicValue activeDuplicate = Dic.Values
-                .FirstOrDefault(v => !ReferenceEquals(v, currentValue) && v.State != 2
+                .FirstOrDefault(v => !ReferenceEquals(v, currentValue) && v.State != ZenviVoDicValue.DicValueState.Deleted
                                      && string.Equals(v.ValCode, newCode, StringComparison.Ordinal));
             if (activeDuplicate != null)
             {
@@ -1039,7 +1039,7 @@ namespace ElveBex.Dictionary
         /// </summary>
         private void MarkValueChanged(ZenviVoDicValue dv, int tableIndex)
         {
-            if (dv == null || dv.State == 1 || dv.State == 2) return;
+            if (dv == null || dv.State == ZenviVoDicValue.DicValueState.New || dv.State == ZenviVoDicValue.DicValueState.Deleted) return;
 
             MarkValueChangedCore(dv, tableIndex);
         }
@@ -1051,8 +1051,8 @@ namespace ElveBex.Dictionary
         private void MarkDeletedValueRestoredAsChanged(ZenviVoDicValue dv)
         {
             if (dv == null) return;
-            if (dv.State == 2) dv.State = 0;
-            if (dv.State == 1) return;
+            if (dv.State == ZenviVoDicValue.DicValueState.Deleted) dv.State = ZenviVoDicValue.DicValueState.Normal;
+            if (dv.State == ZenviVoDicValue.DicValueState.New) return;
 
             MarkValueChangedCore(dv, 0);
         }
@@ -1120,7 +1120,7 @@ namespace ElveBex.Dictionary
         private bool IsCurrentlyChanged(ZenviVoDicValue currentValue, ZenviVoDicValue originalValue)
         {
             if (currentValue == null || originalValue == null || IsCreatedInCurrentSession(currentValue)) return false;
-            if (currentValue.State == 2 || (originalValue.State == 2 && currentValue.State != 2)) return true;
+            if (currentValue.State == ZenviVoDicValue.DicValueState.Deleted || (originalValue.State == ZenviVoDicValue.DicValueState.Deleted && currentValue.State != ZenviVoDicValue.DicValueState.Deleted)) return true;
 
             return !AreBusinessValuesEqual(currentValue, originalValue);
         }
@@ -1134,9 +1134,9 @@ namespace ElveBex.Dictionary
         {
             if (dv == null || IsCreatedInCurrentSession(dv)) return;
             if (!OriginalSnapshots.TryGetValue(dv, out ZenviVoDicValue originalValue)) return;
-            if (originalValue.State == 2 && dv.State != 2) return;
+            if (originalValue.State == ZenviVoDicValue.DicValueState.Deleted && dv.State != ZenviVoDicValue.DicValueState.Deleted) return;
 
-            if (dv.State != 2 && AreBusinessValuesEqual(dv, originalValue))
+            if (dv.State != ZenviVoDicValue.DicValueState.Deleted && AreBusinessValuesEqual(dv, originalValue))
             {
                 dv.State = originalValue.State;
                 dv.LoadedValCode = originalValue.LoadedValCode;
@@ -1333,10 +1333,10 @@ namespace ElveBex.Dictionary
                     {
                         // Referenced-table values may be given as a code or as a name, and a name
                         // is turned into its code. Any other value leaves the cell unchanged.
-                        if (rawValue == null || d.Values.Any(v => v.State != 2 && v.ValCode.Equals(rawValue)))
+                        if (rawValue == null || d.Values.Any(v => v.State != ZenviVoDicValue.DicValueState.Deleted && v.ValCode.Equals(rawValue)))
                             this[rcol, row].Value = rawValue;
                         else if ((dIndex = d.Values.FindIndex(v =>
-                                     v.State != 2 && v.ValName != null && v.ValName.Equals(rawValue))) >= 0)
+                                     v.State != ZenviVoDicValue.DicValueState.Deleted && v.ValName != null && v.ValName.Equals(rawValue))) >= 0)
                             this[rcol, row].Value = d.Values[dIndex].ValCode;
                     }
                     else if (inf.Item1 == 3)
@@ -1391,7 +1391,7 @@ namespace ElveBex.Dictionary
             // every active item. DataSource is set to null first so the column rebinds to the new
             // list.
             CmbsSource.Clear();
-            List<ZenviVoDicValue> activeRefs = Dic == null ? new List<ZenviVoDicValue>() : Dic.Values.Where(v => v.State != 2).ToList();
+            List<ZenviVoDicValue> activeRefs = Dic == null ? new List<ZenviVoDicValue>() : Dic.Values.Where(v => v.State != ZenviVoDicValue.DicValueState.Deleted).ToList();
 
             for (int i = 0; i < NColumnIndexes; i++)
             {
@@ -1519,10 +1519,10 @@ namespace ElveBex.Dictionary
                     // An active item with this code is updated; failing that, a deleted one is
                     // restored; failing that, a new item is created.
                     ZenviVoDicValue dv = Dic.Values.FirstOrDefault(v =>
-                            v != null && v.State != 2
+                            v != null && v.State != ZenviVoDicValue.DicValueState.Deleted
                             && string.Equals(DVCode, v.ValCode, StringComparison.Ordinal)) ??
                         Dic.Values.FirstOrDefault(v =>
-                            v != null && v.State == 2
+                            v != null && v.State == ZenviVoDicValue.DicValueState.Deleted
                             && string.Equals(DVCode, v.ValCode, StringComparison.Ordinal));
 
                     if (dv == null)
@@ -1534,7 +1534,7 @@ namespace ElveBex.Dictionary
                         SelectedValues.Add(dv);
                         RebuildNewValuesCode();
                     }
-                    else if (dv.State == 2)
+                    else if (dv.State == ZenviVoDicValue.DicValueState.Deleted)
                     {
                         CaptureOriginalValueIfNeeded(dv);
                         MarkDeletedValueRestoredAsChanged(dv);
@@ -1590,7 +1590,7 @@ namespace ElveBex.Dictionary
                                 if (!Dic.RefKeyToCode.TryGetValue(ParentExternal, out plainStr))
                                 {
                                     ZenviVoDicValue parentVal = Dic.Values.FirstOrDefault(x =>
-                                        x != null && x.State != 2 &&
+                                        x != null && x.State != ZenviVoDicValue.DicValueState.Deleted &&
                                         x.AttrVals != null && Dic.NAttrWithRefKey < x.AttrVals.Length &&
                                         ParentExternal.Equals(Convert.ToString(x.AttrVals[Dic.NAttrWithRefKey])));
                                     if (parentVal != null)
@@ -1613,7 +1613,7 @@ namespace ElveBex.Dictionary
                                 // Without a reference-key attribute the parent is looked up by
                                 // code.
                                 ZenviVoDicValue parentVal = Dic.Values.FirstOrDefault(x =>
-                                    x != null && x.State != 2 && string.Equals(ParentExternal, x.ValCode, StringComparison.Ordinal));
+                                    x != null && x.State != ZenviVoDicValue.DicValueState.Deleted && string.Equals(ParentExternal, x.ValCode, StringComparison.Ordinal));
                                 if (parentVal != null) plainStr = parentVal.ValCode;
                                 else
                                 {
@@ -1654,7 +1654,7 @@ namespace ElveBex.Dictionary
                     {
                         if (string.IsNullOrEmpty(SyncCode) || ImportedCodes.Contains(SyncCode)) continue;
                         ZenviVoDicValue dv = Dic.Values.FirstOrDefault(v =>
-                            v != null && v.State != 2 && string.Equals(SyncCode, v.ValCode, StringComparison.Ordinal));
+                            v != null && v.State != ZenviVoDicValue.DicValueState.Deleted && string.Equals(SyncCode, v.ValCode, StringComparison.Ordinal));
                         if (dv == null)
                         {
                            continue;
@@ -1669,7 +1669,7 @@ namespace ElveBex.Dictionary
                         else
                         {
                             CaptureOriginalValueIfNeeded(dv);
-                            dv.State = 2;
+                            dv.State = ZenviVoDicValue.DicValueState.Deleted;
                         }
 
                         int row = FindRowByValue(dv);
@@ -1688,20 +1688,20 @@ namespace ElveBex.Dictionary
                 {
                     foreach ((ZenviVoDicValue pending, string ParentRef, int col) in PendingRefs)
                     {
-                        if (pending == null || pending.State == 2 || !Dic.Values.Contains(pending)) continue;
+                        if (pending == null || pending.State == ZenviVoDicValue.DicValueState.Deleted || !Dic.Values.Contains(pending)) continue;
 
                         ZenviVoDicValue parentVal;
 
                         if (Dic.NAttrWithRefKey < 0)
                         {
                             parentVal = Dic.Values.FirstOrDefault(v =>
-                                v != null && v.State != 2 &&
+                                v != null && v.State != ZenviVoDicValue.DicValueState.Deleted &&
                                 string.Equals(ParentRef, v.ValCode, StringComparison.Ordinal));
                         }
                         else
                         {
                             parentVal = Dic.Values.FirstOrDefault(v =>
-                                v != null && v.State != 2 &&
+                                v != null && v.State != ZenviVoDicValue.DicValueState.Deleted &&
                                 v.AttrVals != null && Dic.NAttrWithRefKey < v.AttrVals.Length &&
                                 ParentRef.Equals(Convert.ToString(v.AttrVals[Dic.NAttrWithRefKey])));
                         }
@@ -1761,7 +1761,7 @@ namespace ElveBex.Dictionary
 
             foreach (ZenviVoDicValue dv in Dic.Values)
             {
-                if (dv == null || dv.State == 2) continue;
+                if (dv == null || dv.State == ZenviVoDicValue.DicValueState.Deleted) continue;
                 EnsureDicValueStructure(dv, false);
 
                 for (int hierarchyIndex = 0; hierarchyIndex < NHier; hierarchyIndex++)
@@ -1794,7 +1794,7 @@ namespace ElveBex.Dictionary
             var Cmb = new List<ZenviVoDicValue>();
             foreach (var dv in Dic.Values)
             {
-                if (dv == null || dv.State == 2) continue;
+                if (dv == null || dv.State == ZenviVoDicValue.DicValueState.Deleted) continue;
                 EnsureDicValueStructure(dv, false);
                 if (dv.HierLinks.Length > hierIndex && dv.HierLinks[hierIndex].Item3 >= 0) Cmb.Add(dv);
             }
@@ -1903,7 +1903,7 @@ namespace ElveBex.Dictionary
                 return false;
             }
 
-            ZenviVoDicValue parentValue = Dic.Values.FirstOrDefault(v => v != null && v.State != 2
+            ZenviVoDicValue parentValue = Dic.Values.FirstOrDefault(v => v != null && v.State != ZenviVoDicValue.DicValueState.Deleted
                 && string.Equals(v.ValCode, newParentCode, StringComparison.OrdinalIgnoreCase));
             if (parentValue == null)
             {
@@ -1953,7 +1953,7 @@ namespace ElveBex.Dictionary
                 string currentParentCode = NormalizeHierarchyParentCode(currentValue.HierLinks[hierarchyIndex].Parent);
                 if (string.IsNullOrEmpty(currentParentCode)) return true;
 
-                currentValue = Dic.Values.FirstOrDefault(v => v != null && v.State != 2
+                currentValue = Dic.Values.FirstOrDefault(v => v != null && v.State != ZenviVoDicValue.DicValueState.Deleted
                     && string.Equals(v.ValCode, currentParentCode, StringComparison.OrdinalIgnoreCase));
                 if (currentValue == null)
                 {
@@ -1982,7 +1982,7 @@ namespace ElveBex.Dictionary
         {
             ZenviVoDicValue dv = new ZenviVoDicValue
             {
-                State = 1,
+                State = ZenviVoDicValue.DicValueState.New,
                 LastValCode = null
             };
 
@@ -2071,7 +2071,7 @@ namespace ElveBex.Dictionary
 
         private bool ShouldDisplayValue(ZenviVoDicValue dv)
         {
-            return dv != null && dv.State != 2 && (ShowAllValues || SelectedValues.Contains(dv));
+            return dv != null && dv.State != ZenviVoDicValue.DicValueState.Deleted && (ShowAllValues || SelectedValues.Contains(dv));
         }
 
         private object GetStoredValueFromDicValue(ZenviVoDicValue dv, int col)
@@ -2392,7 +2392,7 @@ namespace ElveBex.Dictionary
             if (string.IsNullOrEmpty(code) || Dic?.Values == null) return null;
 
             return Dic.Values.FirstOrDefault(v => !ReferenceEquals(v, excludeValue)
-                && (deletedOnly ? v.State == 2 : v.State != 2)
+                && (deletedOnly ? v.State == ZenviVoDicValue.DicValueState.Deleted : v.State != ZenviVoDicValue.DicValueState.Deleted)
                 && string.Equals(v.ValCode, code, StringComparison.Ordinal));
         }
 
@@ -2402,7 +2402,7 @@ namespace ElveBex.Dictionary
         /// </summary>
         private bool IsTransientNewValue(ZenviVoDicValue dv)
         {
-            return dv != null && dv.State == 1 && string.IsNullOrEmpty(GetLoadedCode(dv));
+            return dv != null && dv.State == ZenviVoDicValue.DicValueState.New && string.IsNullOrEmpty(GetLoadedCode(dv));
         }
 
         private bool IsCreatedInCurrentSession(ZenviVoDicValue dv)

@@ -1065,7 +1065,7 @@ namespace ElveBex.DraroTro
                 if (GnMapping.Count > 0 || MeasMapping.Count > 0)
                 {
                     for (int k = 0; Res == 0 && k < GnUpdates.Count; k++)
-                        if (GnUpdates[k].State != 0 || UpdateStatuses.IsGnValUpdate(GnUpdates[k].ValCode))
+                        if (GnUpdates[k].State != MShDicValue.DicValueState.Normal || UpdateStatuses.IsGnValUpdate(GnUpdates[k].ValCode))
                             GnUpdates[k].ChangeCodes(GnMapping, MeasMapping); // переопределяем идентификаторы мер и областей в обновлённых объектов
                 }
                 #endregion
@@ -1135,7 +1135,7 @@ namespace ElveBex.DraroTro
                     Dictionary<string, string> updateCodes = new Dictionary<string, string>();
                     foreach (MShDicValue d in GnUpdates)
                     {
-                        if (d.State != 0 || UpdateStatuses.IsGnValUpdate(d.ValCode))
+                        if (d.State != MShDicValue.DicValueState.Normal || UpdateStatuses.IsGnValUpdate(d.ValCode))
                             updateCodes[d.ValCode] = d.ValCode;
                     }
                     // All General rows are written in one call, with the current time as the

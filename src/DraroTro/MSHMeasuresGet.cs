@@ -808,7 +808,7 @@ namespace ElveBex.DraroTro
         return new List<MShDicValue>();
 
       // Values with State 2 are left out.
-      return fullModel.Model.Measures.Values.Where(m => m != null && m.State != 2).ToList();
+      return fullModel.Model.Measures.Values.Where(m => m != null && m.State != MShDicValue.DicValueState.Deleted).ToList();
     }
 
     public static List<(string ValCode, string ValName, string MeasIdnt, string AreaCode, string AreaName)>
@@ -891,7 +891,7 @@ namespace ElveBex.DraroTro
 
           // Values with State 2 are excluded; a fixed dimension narrows the list to that one
           // value.
-          var valuesQuery = dictionary.Values.Where(v => v != null && v.State != 2 && (string.IsNullOrEmpty(fixedDimensionValue) || v.ValCode == fixedDimensionValue));
+          var valuesQuery = dictionary.Values.Where(v => v != null && v.State != MShDicValue.DicValueState.Deleted && (string.IsNullOrEmpty(fixedDimensionValue) || v.ValCode == fixedDimensionValue));
           List<MShDicValue> values = valuesQuery.ToList();
           List<string> valueCodes = values.Select(v => v.ValCode).ToList();
           int codesIndex = areaParameters.DicsValueCodes.FindIndex(d => d.DicCode == dicCode);

@@ -338,7 +338,7 @@ namespace ElveBex.DraroTro
                 // Entries in state 2 are exempt from needing an identifier and from the uniqueness
                 // check.
                 var missingMeasureIdentifiers = TargetMeasures
-                    .Where(w => w.State != 2 && string.IsNullOrWhiteSpace(Convert.ToString(w.AttrVals[6])))
+                    .Where(w => w.State != MShDicValue.DicValueState.Deleted && string.IsNullOrWhiteSpace(Convert.ToString(w.AttrVals[6])))
                     .Select(w => w.ValCode)
                     .ToList();
                 if (missingMeasureIdentifiers.Count > 0)
@@ -349,9 +349,9 @@ namespace ElveBex.DraroTro
                 // left out because they are about to be replaced. Comparison trims and ignores
                 // case, so " Rev" and "rev" count as duplicates.
                 var duplicateMeasureIdentifiers = Master
-                    .Where(w => w != null && w.State != 2 && w.AttrVals != null && w.AttrVals.Length > 6 && !this.ObjCode.Equals(Convert.ToString(w.AttrVals[2])))
+                    .Where(w => w != null && w.State != MShDicValue.DicValueState.Deleted && w.AttrVals != null && w.AttrVals.Length > 6 && !this.ObjCode.Equals(Convert.ToString(w.AttrVals[2])))
                     .Select(w => Convert.ToString(w.AttrVals[6]))
-                    .Concat(TargetMeasures.Where(w => w.State != 2).Select(w => Convert.ToString(w.AttrVals[6])))
+                    .Concat(TargetMeasures.Where(w => w.State != MShDicValue.DicValueState.Deleted).Select(w => Convert.ToString(w.AttrVals[6])))
                     .Where(idnt => !string.IsNullOrWhiteSpace(idnt))
                     .GroupBy(idnt => idnt.Trim(), StringComparer.OrdinalIgnoreCase)
                     .Where(group => group.Count() > 1)
@@ -383,13 +383,13 @@ namespace ElveBex.DraroTro
                 // Only entries of this area that are not in state 2 are matched. The master list
                 // itself is not changed here.
                 for (i =0; i < value.Count; i++)
-                    if (this.ObjCode.Equals(Convert.ToString(value[i].AttrVals[2])) && value[i].State != 2)
+                    if (this.ObjCode.Equals(Convert.ToString(value[i].AttrVals[2])) && value[i].State != MShDicValue.DicValueState.Deleted)
                         if ((InStArr = Master.FindIndex(mv => value[i].ValCode.Equals(mv.ValCode) || (value[i].AttrVals[6] != null && Convert.ToString(value[i].AttrVals[6]).Equals(Convert.ToString(mv.AttrVals[6]))))) >= 0)
                         {
                             // A master state of 1 stays 1, a master state of 0 or 2 takes the
                             // incoming state, and any other master state is merged bitwise with
                             // the incoming one.
-                            int StNo = Master[InStArr].State == 1 ? 1 : Master[InStArr].State == 0 || Master[InStArr].State == 2 ? value[i].State : ((Master[InStArr].State - 10) | (value[i].State - 10)) + 10;  // добавленый новый или модифицированный - действие применяется как последнее; удаленный - 2 - действие применяется как последнее; все остальное - применяется сумма состояний(флагов)
+                            int StNo = Master[InStArr].State == MShDicValue.DicValueState.New ? 1 : Master[InStArr].State == MShDicValue.DicValueState.Normal || Master[InStArr].State == MShDicValue.DicValueState.Deleted ? value[i].State : ((Master[InStArr].State - 10) | (value[i].State - 10)) + 10;  // добавленый новый или модифицированный - действие применяется как последнее; удаленный - 2 - действие применяется как последнее; все остальное - применяется сумма состояний(флагов)
                             value[i].Copy(Master[InStArr]);
                             // State is assigned after Copy, so the computed state is the one kept
                             // whatever Copy writes.

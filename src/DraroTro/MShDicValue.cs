@@ -42,7 +42,7 @@ namespace ElveBex.DraroTro
         /// <summary>
         /// Состояние объекта
         /// </summary>
-        public int State { get; set; } = 0;
+        public int State { get; set; } = DicValueState.Normal;
         /// <summary>
         /// Код ранее загруженного объекта
         /// </summary>
@@ -765,7 +765,7 @@ namespace ElveBex.DraroTro
             {
                 var Repository = Globals.ThisAddIn.RepositoryDev;
                 var rs = new List<MShSheet>();
-                var Shts = Repository.Model.General.Values.Where(w => w.State != 2 &&
+                var Shts = Repository.Model.General.Values.Where(w => w.State != DicValueState.Deleted &&
                                                                      (w.GetGnType() == (int)MSHGnTypes.Worksheet || w.GetGnType() == (int)MSHGnTypes.WorksheetWithDic) &&
                                                                      ValCode.Equals(w.GetGnParent())).ToList();
                 foreach (var shMshw in Shts)
@@ -1825,13 +1825,13 @@ namespace ElveBex.DraroTro
         {
             // States 1 and 2 are never overwritten here, so marking an edit on an object in either
             // state has no effect.
-            if (State == 1) return;
-            if (State == 2) return;
+            if (State == DicValueState.New) return;
+            if (State == DicValueState.Deleted) return;
             // The stored State is 10 plus a value built by DefaultFunctions.SetBinDigit from the
             // previous value and TableNum. State 0 starts from 0, so the first edit of table 2
             // gives 10 + SetBinDigit(0, 2). A later edit of another table passes State - 10 back
             // in, so earlier marks are carried forward.
-            State = 10 + DefaultFunctions.SetBinDigit(State == 0 ? 0 : State - 10, TableNum);
+            State = 10 + DefaultFunctions.SetBinDigit(State == DicValueState.Normal ? 0 : State - 10, TableNum);
         }
 
         /// <summary>

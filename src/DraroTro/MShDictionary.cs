@@ -615,7 +615,7 @@ namespace ElveBex.DraroTro
                 foreach (var dv in Values)
                 {
                     // Null entries and entries with State 2 are left out of the table.
-                    if (dv == null || dv.State == 2)
+                    if (dv == null || dv.State == MShDicValue.DicValueState.Deleted)
                         continue;
 
                     DataRow row = Res.NewRow();

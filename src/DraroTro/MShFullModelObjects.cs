@@ -374,7 +374,7 @@ namespace ElveBex.DraroTro
                             }
                         }
                     }
-                    else ExpGeneral[i].State = 0;
+                    else ExpGeneral[i].State = MShDicValue.DicValueState.Normal;
                 }
             }
         }

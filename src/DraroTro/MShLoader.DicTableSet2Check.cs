@@ -676,7 +676,7 @@ namespace ElveBex.DraroTro
             {
                 // The dictionary's own value, values without a code and values in State 2 add no
                 // fields.
-                if (DV == null || DV.ValCode == null || DV.ValCode.Equals(Dic.ObjCode) || DV.State == 2)
+                if (DV == null || DV.ValCode == null || DV.ValCode.Equals(Dic.ObjCode) || DV.State == MShDicValue.DicValueState.Deleted)
                     continue;
 
                 // Entity type 11 adds a parent field and a sort field. Every other type adds one

@@ -113,7 +113,7 @@ namespace ElveBex.DraroTro
             foreach (var ElValue in Schema.GnChild.Status)
             {
                 MShDicValue ChildDV = General.GetDicVal(ElValue);
-                if (ChildDV == null || ChildDV.State == 2) continue;
+                if (ChildDV == null || ChildDV.State == MShDicValue.DicValueState.Deleted) continue;
                 if (ChangedGnValue != null && IsSameCode(ChangedGnValue.ValCode, ChildDV.ValCode)) ChildDV = ChangedGnValue;
                 ChildValues.Add(ChildDV);
                 // The dictionary's own value stays in ChildValues, but every later loop skips it,

@@ -1869,7 +1869,7 @@ namespace ElveBex.DraroTro
             {
                 // Unlike GetMeasIdByIdnt, this match ignores case and skips values with State 2.
                 // So a measure can be found there and still be rejected here.
-                MeasInd = Measures.Values.FindIndex(m => m.State != 2 && m.AttrVals[6] != null && ((string)m.AttrVals[6]).ToUpper().Equals(MeasIdnt.ToUpper()));
+                MeasInd = Measures.Values.FindIndex(m => m.State != MShDicValue.DicValueState.Deleted && m.AttrVals[6] != null && ((string)m.AttrVals[6]).ToUpper().Equals(MeasIdnt.ToUpper()));
                 if (MeasInd >= 0) MeasDV = Measures.Values[MeasInd];
                 else MeasDV = null;
             }

@@ -143,7 +143,7 @@ namespace ElveBex.DraroTro
                                     {
                                         // Alternative mapping: finds each code among values whose
                                         // State isn't 2.
-                                        actval = Status.Select(st => __Dic.Values.FindIndex(dv => dv.State != 2 && dv.ValCode.Equals(st.Item2))).Where(w => w >= 0);
+                                        actval = Status.Select(st => __Dic.Values.FindIndex(dv => dv.State != MShDicValue.DicValueState.Deleted && dv.ValCode.Equals(st.Item2))).Where(w => w >= 0);
                                     }
                                 }
                                 else
@@ -169,7 +169,7 @@ namespace ElveBex.DraroTro
                                 for (int i = 0; i < __Dic.Values.Count; i++)
                                 {
                                     dv = __Dic.Values[i];
-                                    if (dv.State != 2 && dv.HierLinks[HierInd].HierLink)
+                                    if (dv.State != MShDicValue.DicValueState.Deleted && dv.HierLinks[HierInd].HierLink)
                                         hierChildrenCache[HierInd].Add((i, dv.HierLinks[HierInd].Parent, dv.HierLinks[HierInd].Sort, dv.HierLinks[HierInd].HierLink));
                                 }
                             }
@@ -195,7 +195,7 @@ namespace ElveBex.DraroTro
                                     if (HierInd >= 0)
                                     {
                                         if (sr.Values != null)
-                                            val = AncestorsMany(HierInd, sr.Values.Where(v => __Dic.Values.FindIndex(x => x.State != 2 && x.ValCode.Equals(v)) >= 0).Select(v => __Dic.Values.FindIndex(x => x.State != 2 && x.ValCode.Equals(v))).Where(w => w >= 0), sr.IsIcl, false, true, hierChildrenCache[HierInd]);
+                                            val = AncestorsMany(HierInd, sr.Values.Where(v => __Dic.Values.FindIndex(x => x.State != MShDicValue.DicValueState.Deleted && x.ValCode.Equals(v)) >= 0).Select(v => __Dic.Values.FindIndex(x => x.State != MShDicValue.DicValueState.Deleted && x.ValCode.Equals(v))).Where(w => w >= 0), sr.IsIcl, false, true, hierChildrenCache[HierInd]);
                                         else if (sr.SelCode != null)
                                         {
                                             int SelInd = __Dic.SavedSelection.FindIndex(svsl => svsl.ObjCode.Equals(sr.SelCode));
@@ -215,7 +215,7 @@ namespace ElveBex.DraroTro
                                     if (HierInd >= 0)
                                     {
                                         if (sr.Values != null)
-                                            val = AncestorsMany(HierInd, sr.Values.Where(v => __Dic.Values.FindIndex(x => x.State != 2 && x.ValCode.Equals(v)) >= 0).Select(v => __Dic.Values.FindIndex(x => x.State != 2 && x.ValCode.Equals(v))).Where(w => w >= 0), sr.IsIcl, false, false, hierChildrenCache[HierInd]);
+                                            val = AncestorsMany(HierInd, sr.Values.Where(v => __Dic.Values.FindIndex(x => x.State != MShDicValue.DicValueState.Deleted && x.ValCode.Equals(v)) >= 0).Select(v => __Dic.Values.FindIndex(x => x.State != MShDicValue.DicValueState.Deleted && x.ValCode.Equals(v))).Where(w => w >= 0), sr.IsIcl, false, false, hierChildrenCache[HierInd]);
                                         else if (sr.SelCode != null)
                                         {
                                             int SelInd = __Dic.SavedSelection.FindIndex(svsl => svsl.ObjCode.Equals(sr.SelCode));
@@ -235,7 +235,7 @@ namespace ElveBex.DraroTro
                                     if (HierInd >= 0)
                                     {
                                         if (sr.Values != null)
-                                            val = AncestorsMany(HierInd, sr.Values.Where(v => __Dic.Values.FindIndex(x => x.State != 2 && x.ValCode.Equals(v)) >= 0).Select(v => __Dic.Values.FindIndex(x => x.State != 2 && x.ValCode.Equals(v))).Where(w => w >= 0), sr.IsIcl, true, false, hierChildrenCache[HierInd]);
+                                            val = AncestorsMany(HierInd, sr.Values.Where(v => __Dic.Values.FindIndex(x => x.State != MShDicValue.DicValueState.Deleted && x.ValCode.Equals(v)) >= 0).Select(v => __Dic.Values.FindIndex(x => x.State != MShDicValue.DicValueState.Deleted && x.ValCode.Equals(v))).Where(w => w >= 0), sr.IsIcl, true, false, hierChildrenCache[HierInd]);
                                         else if (sr.SelCode != null)
                                         {
                                             int SelInd = __Dic.SavedSelection.FindIndex(svsl => svsl.ObjCode.Equals(sr.SelCode));
@@ -258,7 +258,7 @@ namespace ElveBex.DraroTro
                                          * direct descendants/children only; grandchildren must not be included.
                                          */
                                         if (sr.Values != null)
-                                            val = Descendants(hierChildrenCache[HierInd], sr.Values.Where(x => __Dic.Values.FindIndex(v => v.State != 2 && v.ValCode.Equals(x)) >= 0).Select(x => __Dic.Values.FindIndex(v => v.State != 2 && v.ValCode.Equals(x))).Where(w => w >= 0), sr.IsIcl, false, true, sr.SortAD);
+                                            val = Descendants(hierChildrenCache[HierInd], sr.Values.Where(x => __Dic.Values.FindIndex(v => v.State != MShDicValue.DicValueState.Deleted && v.ValCode.Equals(x)) >= 0).Select(x => __Dic.Values.FindIndex(v => v.State != MShDicValue.DicValueState.Deleted && v.ValCode.Equals(x))).Where(w => w >= 0), sr.IsIcl, false, true, sr.SortAD);
                                         else if (sr.SelCode != null)
                                         {
                                             int SelInd = __Dic.SavedSelection.FindIndex(s => s.ObjCode.Equals(sr.SelCode));
@@ -281,7 +281,7 @@ namespace ElveBex.DraroTro
                                          * full descendants, including direct children.
                                          */
                                         if (sr.Values != null)
-                                            val = Descendants(hierChildrenCache[HierInd], sr.Values.Where(x => __Dic.Values.FindIndex(v => v.State != 2 && v.ValCode.Equals(x)) >= 0).Select(x => __Dic.Values.FindIndex(v => v.State != 2 && v.ValCode.Equals(x))).Where(w => w >= 0), sr.IsIcl, false, false, sr.SortAD);
+                                            val = Descendants(hierChildrenCache[HierInd], sr.Values.Where(x => __Dic.Values.FindIndex(v => v.State != MShDicValue.DicValueState.Deleted && v.ValCode.Equals(x)) >= 0).Select(x => __Dic.Values.FindIndex(v => v.State != MShDicValue.DicValueState.Deleted && v.ValCode.Equals(x))).Where(w => w >= 0), sr.IsIcl, false, false, sr.SortAD);
                                         else if (sr.SelCode != null)
                                         {
                                             int SelInd = __Dic.SavedSelection.FindIndex(s => s.ObjCode.Equals(sr.SelCode));
@@ -305,7 +305,7 @@ namespace ElveBex.DraroTro
                                          * leaf descendants only.
                                          */
                                         if (sr.Values != null)
-                                            val = Descendants(hierChildrenCache[HierInd], sr.Values.Where(x => __Dic.Values.FindIndex(v => v.State != 2 && v.ValCode.Equals(x)) >= 0).Select(x => __Dic.Values.FindIndex(v => v.State != 2 && v.ValCode.Equals(x))).Where(w => w >= 0), sr.IsIcl, true, false, sr.SortAD);
+                                            val = Descendants(hierChildrenCache[HierInd], sr.Values.Where(x => __Dic.Values.FindIndex(v => v.State != MShDicValue.DicValueState.Deleted && v.ValCode.Equals(x)) >= 0).Select(x => __Dic.Values.FindIndex(v => v.State != MShDicValue.DicValueState.Deleted && v.ValCode.Equals(x))).Where(w => w >= 0), sr.IsIcl, true, false, sr.SortAD);
                                         else if (sr.SelCode != null)
                                         {
                                             int SelInd = __Dic.SavedSelection.FindIndex(s => s.ObjCode.Equals(sr.SelCode));
@@ -332,12 +332,12 @@ namespace ElveBex.DraroTro
                                         if (sr.ArgInd < __Dic.AttrList.Count())
                                         {
                                             if (sr.ArgCode == null || sr.ArgCode.Equals(__Dic.AttrList[sr.ArgInd].ObjCode))
-                                                val = __Dic.Values.Where(w => w.State != 2).Join(sr.Values, dv => Convert.ToString(dv.AttrVals[sr.ArgInd]), rl => rl, (dv, rl) => __Dic.Values.IndexOf(dv));
+                                                val = __Dic.Values.Where(w => w.State != MShDicValue.DicValueState.Deleted).Join(sr.Values, dv => Convert.ToString(dv.AttrVals[sr.ArgInd]), rl => rl, (dv, rl) => __Dic.Values.IndexOf(dv));
                                             else
                                             {
                                                 sr.ArgInd = HierInd = __Dic.AttrList.FindIndex(a => sr.ArgCode.Equals(a.ObjCode));
                                                 if (HierInd >= 0)
-                                                    val = __Dic.Values.Where(w => w.State != 2).Join(sr.Values, dv => Convert.ToString(dv.AttrVals[sr.ArgInd]), rl => rl, (dv, rl) => __Dic.Values.IndexOf(dv));
+                                                    val = __Dic.Values.Where(w => w.State != MShDicValue.DicValueState.Deleted).Join(sr.Values, dv => Convert.ToString(dv.AttrVals[sr.ArgInd]), rl => rl, (dv, rl) => __Dic.Values.IndexOf(dv));
                                                 else
                                                     val = null;
                                             }
@@ -348,7 +348,7 @@ namespace ElveBex.DraroTro
                                             {
                                                 sr.ArgInd = HierInd = __Dic.AttrList.FindIndex(a => sr.ArgCode.Equals(a.ObjCode));
                                                 if (HierInd >= 0)
-                                                    val = __Dic.Values.Where(w => w.State != 2).Join(sr.Values, dv => Convert.ToString(dv.AttrVals[sr.ArgInd]), rl => rl, (dv, rl) => __Dic.Values.IndexOf(dv));
+                                                    val = __Dic.Values.Where(w => w.State != MShDicValue.DicValueState.Deleted).Join(sr.Values, dv => Convert.ToString(dv.AttrVals[sr.ArgInd]), rl => rl, (dv, rl) => __Dic.Values.IndexOf(dv));
                                                 else
                                                     val = null;
                                             }
@@ -370,7 +370,7 @@ namespace ElveBex.DraroTro
                                             if (HierInd >= 0)
                                             {
                                                 DicRel.SavedSelection[HierInd].limit(FModel);
-                                                val = __Dic.Values.Where(w => w.State != 2).Join(DicRel.SavedSelection[HierInd].Status, dv => Convert.ToString(dv.AttrVals[sr.ArgInd]), rl => DicRel.Values[rl.Item1].ValCode, (dv, rl) => __Dic.Values.IndexOf(dv));
+                                                val = __Dic.Values.Where(w => w.State != MShDicValue.DicValueState.Deleted).Join(DicRel.SavedSelection[HierInd].Status, dv => Convert.ToString(dv.AttrVals[sr.ArgInd]), rl => DicRel.Values[rl.Item1].ValCode, (dv, rl) => __Dic.Values.IndexOf(dv));
                                             }
                                         }
                                     }
@@ -389,7 +389,7 @@ namespace ElveBex.DraroTro
                                         sr.FltrExpression.FilterExpressionInit(FModel, new MSHIncomeDics(FModel, new List<MShSelection> { SlTemp }, (null, null), (null, null)), FirstError, false);
                                         try
                                         {
-                                            val = __Dic.Values.Select((dv, index) => (index, dv)).Where(dv2 => dv2.dv.State != 2 && (obj = sr.FltrExpression.Result(new int[] { dv2.index })) != null && obj is bool && (bool)obj).Select(dv3 => dv3.index).ToList();
+                                            val = __Dic.Values.Select((dv, index) => (index, dv)).Where(dv2 => dv2.dv.State != MShDicValue.DicValueState.Deleted && (obj = sr.FltrExpression.Result(new int[] { dv2.index })) != null && obj is bool && (bool)obj).Select(dv3 => dv3.index).ToList();
                                         }
                                         catch(Exception ex)
                                         {
@@ -553,7 +553,7 @@ namespace ElveBex.DraroTro
                     for (int i = 0; i < __Dic.Values.Count; i++)
                     {
                         dv = __Dic.Values[i];
-                        if (dv != null && dv.State != 2 && dv.ValCode != null && !ActiveValueIndex.ContainsKey(dv.ValCode))
+                        if (dv != null && dv.State != MShDicValue.DicValueState.Deleted && dv.ValCode != null && !ActiveValueIndex.ContainsKey(dv.ValCode))
                             ActiveValueIndex.Add(dv.ValCode, i);
                     }
                 }
@@ -627,7 +627,7 @@ namespace ElveBex.DraroTro
                 yield break;
             for (int i = 0; i < values.Count; i++)
             {
-                if (values[i].State != 2)
+                if (values[i].State != MShDicValue.DicValueState.Deleted)
                     yield return i;
             }
         }
@@ -738,7 +738,7 @@ namespace ElveBex.DraroTro
                 // Parent is cleared when the parent is inactive or isn't linked in this hierarchy.
                 // That only affects the IsTop test. The walk still moves to ParentInd when it was
                 // found.
-                if (!(ParentInd >= 0 && __Dic.Values[ParentInd].State != 2) || !__Dic.Values[ParentInd].HierLinks[HierInd].HierLink)
+                if (!(ParentInd >= 0 && __Dic.Values[ParentInd].State != MShDicValue.DicValueState.Deleted) || !__Dic.Values[ParentInd].HierLinks[HierInd].HierLink)
                     Parent = null;
 
                 if (IsChld)

@@ -56,7 +56,7 @@ namespace ElveBex.DraroTro
                 Dic1 = (Dic == null) ? item.Value : Dic;
                 // The database is opened only for a dictionary that has at least one value with a
                 // nonzero State. When nothing has changed, no connection is made and Rez stays 0.
-                if (Dic1.Values.FindIndex(d => d.State != 0) >= 0)
+                if (Dic1.Values.FindIndex(d => d.State != ZenviVoDicValue.DicValueState.Normal) >= 0)
                 {
                     using (Globals.ThisAddIn.Loader.OpenDB(out Rez, out ErrMessage))
                     {
@@ -70,7 +70,7 @@ namespace ElveBex.DraroTro
                             // After a successful save only values with State 1 are reset. Values
                             // with any other nonzero State keep it.
                             foreach (ZenviVoDicValue mdv in Dic1.Values)
-                                if (mdv.State == 1) mdv.State = 0;
+                                if (mdv.State == ZenviVoDicValue.DicValueState.New) mdv.State = ZenviVoDicValue.DicValueState.Normal;
                         }
                         else
                         {

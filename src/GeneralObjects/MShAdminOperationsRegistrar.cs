@@ -368,7 +368,7 @@ namespace ElveBex.GeneralObjects
                 // selected by code or by name.
                 List<MShDicValue> tasks = (Globals.ThisAddIn.WorkBooks.GetTaskList(repositoryAdmin) ?? new List<MShDicValue>())
                     .Where(item => item != null
-                        && item.State != 2
+                        && item.State != MShDicValue.DicValueState.Deleted
                         && item.GetGnType() == Convert.ToInt32(MSHGnTypes.Task))
                     .ToList();
                 // An exact ValCode match (ordinal, case-insensitive) always wins, and name

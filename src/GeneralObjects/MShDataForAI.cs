@@ -296,7 +296,7 @@ namespace ElveBex.GeneralObjects
             {
                 // The area code must match the area's ObjCode exactly, with a case-sensitive
                 // comparison. Measures whose State equals 2 are left out.
-                if (MeasDV.State != 2 && AreasRefs.FindIndex((a) => MeasDV.GetMeasAreaCode().Equals(a.Area.ObjCode)) >= 0)
+                if (MeasDV.State != MShDicValue.DicValueState.Deleted && AreasRefs.FindIndex((a) => MeasDV.GetMeasAreaCode().Equals(a.Area.ObjCode)) >= 0)
                     Result.Add(MeasDV);
 
             }
@@ -319,7 +319,7 @@ namespace ElveBex.GeneralObjects
             AreasRefs = Globals.ThisAddIn.WorkBooks.GetActiveAreas(ObjFModel, true);
             foreach (MShDicValue MeasDV in Model.Measures.Values)
             {
-                if (MeasDV.State != 2 && AreasRefs.FindIndex((a) => MeasDV.GetMeasAreaCode().Equals(a.Area.ObjCode)) >= 0)
+                if (MeasDV.State != MShDicValue.DicValueState.Deleted && AreasRefs.FindIndex((a) => MeasDV.GetMeasAreaCode().Equals(a.Area.ObjCode)) >= 0)
                 {
                     string sMeasAreaCode = MeasDV.GetMeasAreaCode();
                     Result.Add((MeasCode: MeasDV.ValCode, MeasName: MeasDV.ValName,

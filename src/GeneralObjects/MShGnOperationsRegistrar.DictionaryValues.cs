@@ -124,7 +124,7 @@ namespace ElveBex.GeneralObjects
 
             List<DraroTro.MShDicValue> children = general.Values
                 .Where(v => v != null
-                    && v.State != 2
+                    && v.State != MShDicValue.DicValueState.Deleted
                     && string.Equals(v.GetGnParent(), gnCode, StringComparison.OrdinalIgnoreCase))
                 .ToList();
 

@@ -17,7 +17,7 @@ namespace ElveBex.GeneralObjects
 
             MShDicValue CurrentValue = dictionary.Values?.FirstOrDefault(Item =>
                 Item != null &&
-                Item.State != 2 &&
+                Item.State != MShDicValue.DicValueState.Deleted &&
                 (string.Equals(Item.ValCode, LookupCode, StringComparison.OrdinalIgnoreCase) ||
                  string.Equals(Item.LoadedValCode, LookupCode, StringComparison.OrdinalIgnoreCase) ||
                  string.Equals(Item.LastValCode, LookupCode, StringComparison.OrdinalIgnoreCase)));
@@ -36,7 +36,7 @@ namespace ElveBex.GeneralObjects
             if (CurrentValue != null &&
                 !string.IsNullOrWhiteSpace(ResultCode) &&
                 !string.Equals(CurrentValue.ValCode, ResultCode, StringComparison.OrdinalIgnoreCase) &&
-                dictionary.Values.Any(Item => Item != null && !object.ReferenceEquals(Item, CurrentValue) && Item.State != 2 && string.Equals(Item.ValCode, ResultCode, StringComparison.OrdinalIgnoreCase)))
+                dictionary.Values.Any(Item => Item != null && !object.ReferenceEquals(Item, CurrentValue) && Item.State != MShDicValue.DicValueState.Deleted && string.Equals(Item.ValCode, ResultCode, StringComparison.OrdinalIgnoreCase)))
             {
                 errorMessage = "В values[" + rowIndex.ToString() + "] новый valCode='" + ResultCode + "' уже используется другим элементом справочника.";
                 value = null;
@@ -289,7 +289,7 @@ namespace ElveBex.GeneralObjects
                 if (CurrentValue == null)
                 {
                     MShDicValue AddedValue = requestedValue.Clone();
-                    AddedValue.State = 1;
+                    AddedValue.State = MShDicValue.DicValueState.New;
                     AddedValue.LoadedValCode = null;
                     AddedValue.LastValCode = null;
                     dictionary.Values.Add(AddedValue);
@@ -297,11 +297,11 @@ namespace ElveBex.GeneralObjects
                 }
                 else
                 {
-                    bool PreserveRequestedState = preserveRequestedState && requestedValue.State == 2;
+                    bool PreserveRequestedState = preserveRequestedState && requestedValue.State == MShDicValue.DicValueState.Deleted;
                     // An unchanged active value records nothing, so it neither enters oldValues
                     // nor gets its state touched. A deleted match or a preserved delete request
                     // always goes through.
-                    if (!PreserveRequestedState && AreDictionaryValuesEqual(CurrentValue, requestedValue) && CurrentValue.State != 2)
+                    if (!PreserveRequestedState && AreDictionaryValuesEqual(CurrentValue, requestedValue) && CurrentValue.State != MShDicValue.DicValueState.Deleted)
                         continue;
 
                     // The clone is added to oldValues before the value is modified, so a rollback
@@ -327,7 +327,7 @@ namespace ElveBex.GeneralObjects
                     CurrentValue.IsTablesConfigured = OldTablesConfigured;
                     if (OldState == 1)
                     {
-                        CurrentValue.State = 1;
+                        CurrentValue.State = MShDicValue.DicValueState.New;
                     }
                     else if (preserveRequestedState)
                     {
@@ -341,7 +341,7 @@ namespace ElveBex.GeneralObjects
                         // tables this edit touches.
                         CurrentValue.State = OldState >= 10 ? OldState : 0;
                         if (OldState == 2)
-                            CurrentValue.State = 0;
+                            CurrentValue.State = MShDicValue.DicValueState.Normal;
 
                         if (!TryMarkDictionaryValueDifferencesChanged(dictionary, OldValue, CurrentValue, out errorMessage))
                         {
@@ -351,7 +351,7 @@ namespace ElveBex.GeneralObjects
 
                         // A revived value that the difference pass left at state 0 still gets
                         // edition state 0.
-                        if (OldState == 2 && CurrentValue.State == 0)
+                        if (OldState == 2 && CurrentValue.State == MShDicValue.DicValueState.Normal)
                             CurrentValue.SetEditionState(0);
                     }
                 }
@@ -366,15 +366,15 @@ namespace ElveBex.GeneralObjects
                 {
                     MShDicValue ExistingValue = dictionary.Values[ValueIndex];
                     if (ExistingValue == null ||
-                        ExistingValue.State == 2 ||
+                        ExistingValue.State == MShDicValue.DicValueState.Deleted ||
                         DesiredValueCodes.Contains(ExistingValue.ValCode))
                         continue;
 
                     oldValues.Add(ExistingValue.Clone());
-                    if (ExistingValue.State == 1)
+                    if (ExistingValue.State == MShDicValue.DicValueState.New)
                         dictionary.Values.RemoveAt(ValueIndex);
                     else
-                        ExistingValue.State = 2;
+                        ExistingValue.State = MShDicValue.DicValueState.Deleted;
                 }
             }
 
@@ -595,14 +595,14 @@ namespace ElveBex.GeneralObjects
                 return true;
 
             HashSet<string> RequestedParentScopeCodes = new HashSet<string>(
-                requestedValues.Where(value => value != null && value.State != 2).Select(value => value.ValCode),
+                requestedValues.Where(value => value != null && value.State != MShDicValue.DicValueState.Deleted).Select(value => value.ValCode),
                 StringComparer.OrdinalIgnoreCase);
 
             for (int HierarchyIndex = 0; HierarchyIndex < dictionary.HierList.Count; HierarchyIndex++)
             {
                 foreach (MShDicValue value in requestedValues)
                 {
-                    if (value == null || value.State == 2 ||
+                    if (value == null || value.State == MShDicValue.DicValueState.Deleted ||
                         value.HierLinks == null || HierarchyIndex >= value.HierLinks.Length || !value.HierLinks[HierarchyIndex].HierLink)
                         continue;
 
@@ -612,7 +612,7 @@ namespace ElveBex.GeneralObjects
 
                     bool ExistsActivePersistentValue = dictionary.Values != null && dictionary.Values.Any(existing =>
                         existing != null &&
-                        existing.State != 2 &&
+                        existing.State != MShDicValue.DicValueState.Deleted &&
                         string.Equals(existing.ValCode, parentCode, StringComparison.OrdinalIgnoreCase));
                     if (ExistsActivePersistentValue)
                         continue;
@@ -633,7 +633,7 @@ namespace ElveBex.GeneralObjects
             // Active values are keyed by code. With duplicate codes, the first in list order is
             // used.
             Dictionary<string, MShDicValue> ActiveValues = dictionary.Values
-                .Where(value => value != null && value.State != 2 && !string.IsNullOrWhiteSpace(value.ValCode))
+                .Where(value => value != null && value.State != MShDicValue.DicValueState.Deleted && !string.IsNullOrWhiteSpace(value.ValCode))
                 .GroupBy(value => value.ValCode, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
 

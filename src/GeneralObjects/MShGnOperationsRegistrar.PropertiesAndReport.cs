@@ -631,13 +631,13 @@ namespace ElveBex.GeneralObjects
                 return null;
 
             DraroTro.MShDicValue byCode = repository.Model.Measures.Values.FirstOrDefault(
-                value => value != null && value.State != 2
+                value => value != null && value.State != MShDicValue.DicValueState.Deleted
                     && string.Equals(value.ValCode, measureCode, StringComparison.OrdinalIgnoreCase));
             if (byCode != null)
                 return byCode;
 
             List<DraroTro.MShDicValue> byName = repository.Model.Measures.Values.Where(value =>
-                    value != null && value.State != 2
+                    value != null && value.State != MShDicValue.DicValueState.Deleted
                     && value.AttrVals != null && value.AttrVals.Length > 6
                     && string.Equals(
                         Convert.ToString(value.AttrVals[6]),

@@ -268,7 +268,7 @@ namespace ElveBex.GeneralObjects
                 return null;
             string parentCode = gnValue.HierLinks[0].Item2;
             List<MShDicValue> siblings = Globals.ThisAddIn.RepositoryDev.Model.General.Values
-                .Where(value => value != null && value.State != 2 && value.HierLinks != null && value.HierLinks.Length > 0 &&
+                .Where(value => value != null && value.State != MShDicValue.DicValueState.Deleted && value.HierLinks != null && value.HierLinks.Length > 0 &&
                                 string.Equals(value.HierLinks[0].Item2, parentCode, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(value => value.HierLinks[0].Item3)
                 .ToList();

@@ -356,7 +356,7 @@ namespace ElveBex.GeneralObjects
 
             // A general value with State 1 means no load is attempted, even if the dictionary
             // reports IsLoaded false.
-            bool valuesAlreadyLoadedOrAbsent = dictionaryGnValue != null && dictionaryGnValue.State == 1;
+            bool valuesAlreadyLoadedOrAbsent = dictionaryGnValue != null && dictionaryGnValue.State == ZenviVoDicValue.DicValueState.New;
             if (dictionary.IsLoaded || valuesAlreadyLoadedOrAbsent)
                 return true;
 
@@ -397,16 +397,16 @@ namespace ElveBex.GeneralObjects
             // which count as deleted. A code present both as active and as deleted in the same
             // spelling passes as active.
             HashSet<string> activeCodes = new HashSet<string>(values
-                .Where(value => value.State != 2 && !string.IsNullOrWhiteSpace(value.ValCode))
+                .Where(value => value.State != ZenviVoDicValue.DicValueState.Deleted && !string.IsNullOrWhiteSpace(value.ValCode))
                 .Select(value => value.ValCode), StringComparer.Ordinal);
 
             Dictionary<string, string> activeCodesCaseInsensitive = values
-                .Where(value => value.State != 2 && !string.IsNullOrWhiteSpace(value.ValCode))
+                .Where(value => value.State != ZenviVoDicValue.DicValueState.Deleted && !string.IsNullOrWhiteSpace(value.ValCode))
                 .GroupBy(value => value.ValCode, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(group => group.Key, group => group.First().ValCode, StringComparer.OrdinalIgnoreCase);
 
             HashSet<string> deletedCodes = new HashSet<string>(values
-                .Where(value => value.State == 2 && !string.IsNullOrWhiteSpace(value.ValCode))
+                .Where(value => value.State == ZenviVoDicValue.DicValueState.Deleted && !string.IsNullOrWhiteSpace(value.ValCode))
                 .Select(value => value.ValCode), StringComparer.Ordinal);
 
             // A null code list passes. The first bad code stops the check, so only one error is

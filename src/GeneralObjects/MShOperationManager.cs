@@ -1676,7 +1676,7 @@ namespace ElveBex.GeneralObjects
                         ? general.Values
                             .Where(value =>
                                 value != null &&
-                                value.State != 2 &&
+                                value.State != MShDicValue.DicValueState.Deleted &&
                                 value.GetGnType() == Convert.ToInt32(DraroTro.MSHGnTypes.WorksheetWithDic) &&
                                 string.Equals(value.GetGnParent(), targetValue.ValCode, StringComparison.OrdinalIgnoreCase))
                             .Select(value => value.ValCode)
@@ -1741,7 +1741,7 @@ namespace ElveBex.GeneralObjects
             return general.Values
                 .Where(value =>
                     value != null &&
-                    value.State != 2 &&
+                    value.State != MShDicValue.DicValueState.Deleted &&
                     value.GetGnType() == Convert.ToInt32(DraroTro.MSHGnTypes.Area) &&
                     string.Equals(value.GetGnParent(), parentCode, StringComparison.OrdinalIgnoreCase))
                 .Select(value => value.Clone())
@@ -1792,7 +1792,7 @@ namespace ElveBex.GeneralObjects
                 // Items that are not MShDicValue are skipped. A value whose State is 2 is
                 // excluded, so for such a value the index lookup below fails and null is returned.
                 DraroTro.MShDicValue candidate = item as DraroTro.MShDicValue;
-                if (candidate == null || candidate.State == 2 ||
+                if (candidate == null || candidate.State == MShDicValue.DicValueState.Deleted ||
                     candidate.HierLinks == null || candidate.HierLinks.Length == 0)
                 {
                     continue;

@@ -75,7 +75,7 @@ namespace ElveBex.MSHData
             ScenVerTypeComboBox.SelectedIndex = this.Report.ScenVerType >= 1 && this.Report.ScenVerType <= 3 ? this.Report.ScenVerType - 1 : 0;
 
             Measures = FModel.Model.Measures != null && FModel.Model.Measures.Values != null
-                ? FModel.Model.Measures.Values.Where(m => m.State != 2).ToList()
+                ? FModel.Model.Measures.Values.Where(m => m.State != MShDicValue.DicValueState.Deleted).ToList()
                 : new List<MShDicValue>();
             HashSet<string> RepMeasCodes = new HashSet<string>(this.Report.RepMeasures.Select(m => m.ValCode));
             foreach (MShDicValue m in Measures)

@@ -837,7 +837,7 @@ namespace ElveBex.MSHData
                     return 9048;
                 }
 
-                if (ModelVersion.State == 2)
+                if (ModelVersion.State == MShDicValue.DicValueState.Deleted)
                 {
                     // Удалённая вкладка не является новой версией и не может вставляться
                     // автоматически. Удалять её без подтверждения тоже нельзя, потому что
@@ -1340,7 +1340,7 @@ namespace ElveBex.MSHData
             MSHVersions ModelVersions = Globals.ThisAddIn != null && Globals.ThisAddIn.RepositoryAdmin != null
                                         ? Globals.ThisAddIn.RepositoryAdmin.Versions : null;
             MShDicValue ModelVersion = ModelVersions != null && ModelVersions.Values != null
-                ? ModelVersions.Values.FirstOrDefault(v => v != null && v.State != 2
+                ? ModelVersions.Values.FirstOrDefault(v => v != null && v.State != MShDicValue.DicValueState.Deleted
                                                  && string.Equals(v.ValCode, Version.ValCode, StringComparison.Ordinal))
                 : null;
 

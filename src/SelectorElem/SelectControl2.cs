@@ -481,7 +481,7 @@ namespace ElveBex.SelectorElem
         /// </summary>
         private static bool IsActiveValue(DraroTro.MShDicValue value)
         {
-            return value != null && value.State != 2 && !string.IsNullOrEmpty(value.ValCode);
+            return value != null && value.State != ZenviVoDicValue.DicValueState.Deleted && !string.IsNullOrEmpty(value.ValCode);
         }
 
         /// <summary>

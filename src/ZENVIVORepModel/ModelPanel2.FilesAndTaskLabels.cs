@@ -45,7 +45,7 @@ namespace ElveBex.ZENVIVORepModel
         {
             // Versions in State 1 or 2 keep their state. If both flags are set, SetEditionState(1)
             // runs last.
-            if (version == null || version.State == 1 || version.State == 2)
+            if (version == null || version.State == ZenviVoDicValue.DicValueState.New || version.State == ZenviVoDicValue.DicValueState.Deleted)
                 return;
 
             if (parametersChanged)
@@ -368,7 +368,7 @@ namespace ElveBex.ZENVIVORepModel
 
                 // Tasks in State 2 are not shown, as with versions in State 2 elsewhere in this
                 // class.
-                foreach (var task in tasks.Where(t => t != null && t.State != 2))
+                foreach (var task in tasks.Where(t => t != null && t.State != ZenviVoDicValue.DicValueState.Deleted))
                     taskOperationsFlowLayoutPanel.Controls.Add(CreateManagementTaskLabel(task));
 
                 RefreshManagementTaskLabelLayout();
@@ -833,7 +833,7 @@ namespace ElveBex.ZENVIVORepModel
             var versionValuesForBaseCombo = allVersionValues
                 .Where(v =>
                     v != null &&
-                    v.State != 2 &&
+                    v.State != ZenviVoDicValue.DicValueState.Deleted &&
                     !string.IsNullOrWhiteSpace(v.ValCode) &&
                     !string.Equals(v.ValCode, currentVersionCode, StringComparison.OrdinalIgnoreCase))
                 .ToList();
@@ -896,7 +896,7 @@ namespace ElveBex.ZENVIVORepModel
             // Versions in State 2 are excluded, and a missing repository gives an empty list.
             var versions = GetRepositoryVersionsForManagement();
             return versions != null && versions.Values != null
-                ? versions.Values.Where(v => v != null && v.State != 2).ToList()
+                ? versions.Values.Where(v => v != null && v.State != ZenviVoDicValue.DicValueState.Deleted).ToList()
                 : new List<ZenviVoDicValue>();
         }
     }

@@ -112,7 +112,7 @@ namespace ElveBex.ZENVIVORepModel
                 return ZenviVoOperationResult.Fail(saveErrorCode + ": " + saveError, saveError);
             }
 
-            version.State = 0;
+            version.State = ZenviVoDicValue.DicValueState.Normal;
             version.LoadedValCode = version.ValCode;
             int syncErrorCode = SyncManagementVersionsToStorage(out string syncError);
             if (syncErrorCode != 0)
@@ -440,7 +440,7 @@ namespace ElveBex.ZENVIVORepModel
             int originalState = version.State;
             version.ValCode = null;
             version.LoadedValCode = null;
-            version.State = 1;
+            version.State = ZenviVoDicValue.DicValueState.New;
 
             ZENVIVOVersions savedVersions = versions.Clone();
             savedVersions.Values = new List<ZenviVoDicValue>() { version };
@@ -491,7 +491,7 @@ namespace ElveBex.ZENVIVORepModel
                 ValCode = null,
                 ValName = string.Empty,
                 AttrVals = new object[attrCount],
-                State = 1
+                State = ZenviVoDicValue.DicValueState.New
             };
             if (version.AttrVals.Length > 0)
                 version.AttrVals[0] = string.Empty;
@@ -714,7 +714,7 @@ namespace ElveBex.ZENVIVORepModel
             int errorCode = versions.VersionsSaveOpn(changedVersionCodes, out errMessage);
             if (errorCode == 0)
             {
-                version.State = 0;
+                version.State = ZenviVoDicValue.DicValueState.Normal;
                 version.LoadedValCode = version.ValCode;
                 RefreshManagementVersionsComboBox(version.ValCode);
                 int syncErrorCode = SyncManagementVersionsToStorage(out errMessage);

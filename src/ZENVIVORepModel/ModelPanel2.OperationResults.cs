@@ -573,7 +573,7 @@ namespace ElveBex.ZENVIVORepModel
             // Values with State 2 are skipped. The code comparison ignores case.
             DraroTro.MShDicValue gnValue = RepositoryDev.Model.General.Values.FirstOrDefault(
                 value => value != null
-                    && value.State != 2
+                    && value.State != MShDicValue.DicValueState.Deleted
                     && string.Equals(value.ValCode, gnCode, StringComparison.OrdinalIgnoreCase));
             if (gnValue == null || gnValue.GetGnType() != Convert.ToInt32(DraroTro.MSHGnTypes.Report)) return false;
 

@@ -321,7 +321,7 @@ namespace ElveBex.ZENVIVONavigator.GnArea
                 // 64-bit integer: a null value sorts as 0, and a non-numeric string throws a
                 // FormatException.
                 foreach (ZenviVoDicValue measure in measures
-                    .Where(w => w != null && w.State != 2)
+                    .Where(w => w != null && w.State != ZenviVoDicValue.DicValueState.Deleted)
                     .OrderBy(o => Convert.ToInt64(o.AttrVals[8])))
                 {
                     // The sub-items must follow the column order: name, identifier, type. The Tag

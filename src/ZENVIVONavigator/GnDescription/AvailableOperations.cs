@@ -417,7 +417,7 @@ namespace ElveBex.ZENVIVONavigator.GnDescription
             }
 
             MShDicValue dictionaryGn = Globals.ThisAddIn.RepositoryDev.Model.GetGnByCode(dictionaryCode);
-            if (dictionaryGn == null || dictionaryGn.State == 2)
+            if (dictionaryGn == null || dictionaryGn.State == MShDicValue.DicValueState.Deleted)
                 return null;
 
             try
@@ -451,7 +451,7 @@ namespace ElveBex.ZENVIVONavigator.GnDescription
             MShDicValue dictionaryGn = Globals.ThisAddIn.RepositoryDev.Model.GetGnByCode(dictionaryCode);
             MShDictionary dictionary;
             if (dictionaryGn == null ||
-                dictionaryGn.State == 2 ||
+                dictionaryGn.State == MShDicValue.DicValueState.Deleted ||
                 !Globals.ThisAddIn.RepositoryDev.Model.Dictionaries.TryGetValue(dictionaryCode, out dictionary) ||
                 dictionary == null ||
                 !dictionary.IsInMemoryValueStructureReady())
@@ -467,7 +467,7 @@ namespace ElveBex.ZENVIVONavigator.GnDescription
                 return false;
             }
 
-            return dictionaryGn.State == 1 ||
+            return dictionaryGn.State == MShDicValue.DicValueState.New ||
                 dictionaryGn.IsTablesConfigured;
         }
 
@@ -494,7 +494,7 @@ namespace ElveBex.ZENVIVONavigator.GnDescription
 
             MShDicValue currentDictionaryGn = Globals.ThisAddIn.RepositoryDev.Model.GetGnByCode(currentGnOperation.HierLinks[0].Item2);
 
-            if (currentDictionaryGn == null || currentDictionaryGn.State == 2)
+            if (currentDictionaryGn == null || currentDictionaryGn.State == MShDicValue.DicValueState.Deleted)
                 return false;
 
             try
@@ -905,7 +905,7 @@ namespace ElveBex.ZENVIVONavigator.GnDescription
                 gnCode = targetGnCode;
 
             MShDicValue reportGn = Globals.ThisAddIn.RepositoryDev.Model.General.Values.FirstOrDefault(value => value != null &&
-                value.State != 2 &&
+                value.State != MShDicValue.DicValueState.Deleted &&
                 string.Equals(value.ValCode, gnCode, StringComparison.OrdinalIgnoreCase));
             if (reportGn == null || reportGn.GetGnType() != Convert.ToInt32(MSHGnTypes.Report))
                 return false;
