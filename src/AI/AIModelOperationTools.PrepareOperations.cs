@@ -19,97 +19,97 @@ namespace ElveBex.AI
         /// </summary>
         private object PrepareFromToolInternal(JObject args, string userRole, AIModelContext modelContext, bool consumeOperationInputTicket)
         {
-            string text = GetOptionalString(args, "operation_input_id");
-            string text2 = GetOptionalString(args, "operation_code");
+            string operationInputId = GetOptionalString(args, "operation_input_id");
+            string operationCode = GetOptionalString(args, "operation_code");
             // At least one of operation_input_id or operation_code is required. With only
             // operation_code, the operation is built from operation_code plus target, and no
             // ticket is involved.
-            if (string.IsNullOrWhiteSpace(text) && string.IsNullOrWhiteSpace(text2))
+            if (string.IsNullOrWhiteSpace(operationInputId) && string.IsNullOrWhiteSpace(operationCode))
             {
                 throw new AIModelOperationValidationException("operation_input_id", "идентификатор из model_get_operation_input", null, "Передай operation_input_id. Устаревший путь operation_code+target допускается только для обратной совместимости.");
             }
-            string optionalString = GetOptionalString(args, "step_id");
+            string stepId = GetOptionalString(args, "step_id");
             List<string> dependencies = GetDependencies(args);
-            AIExecutionPlan aIExecutionPlan;
-            AIExecutionStageState aIExecutionStageState;
-            AIOperationInputTicket aIOperationInputTicket;
-            JToken value2;
-            JObject jObject2;
+            AIExecutionPlan activePlan;
+            AIExecutionStageState currentStage;
+            AIOperationInputTicket ticket;
+            JToken resolvedArguments;
+            JObject effectiveArguments;
             Dictionary<string, AIPreparedModelOperation> workflowSteps;
-            MShOperationTarget mShOperationTarget;
+            MShOperationTarget operationTarget;
             JObject model;
-            string text3;
-            string text4 = null;
-            string text5;
+            string parentCode;
+            string explicitObjectType = null;
+            string argumentsJson;
             AIOperationDescriptor descriptor;
-            List<string> list = new List<string>();
+            List<string> ignoredArguments = new List<string>();
             lock (planSync)
             {
-                aIExecutionPlan = GetActivePlanUnsafe();
-                aIExecutionStageState = GetCurrentStageUnsafe(aIExecutionPlan);
-                aIOperationInputTicket = null;
-                if (!string.IsNullOrWhiteSpace(text))
+                activePlan = GetActivePlanUnsafe();
+                currentStage = GetCurrentStageUnsafe(activePlan);
+                ticket = null;
+                if (!string.IsNullOrWhiteSpace(operationInputId))
                 {
-                    if (!operationInputTickets.TryGetValue(text, out aIOperationInputTicket) || aIOperationInputTicket == null)
+                    if (!operationInputTickets.TryGetValue(operationInputId, out ticket) || ticket == null)
                     {
-                        throw new AIModelOperationValidationException("operation_input_id", "действующий идентификатор текущего этапа", new JValue(text), "Сначала вызови model_get_operation_input для этой операции и используй возвращенный operation_input_id.");
+                        throw new AIModelOperationValidationException("operation_input_id", "действующий идентификатор текущего этапа", new JValue(operationInputId), "Сначала вызови model_get_operation_input для этой операции и используй возвращенный operation_input_id.");
                     }
                     // A ticket is valid only for the plan and stage it was issued in. The plan id
                     // is compared case-sensitively and the stage id ignoring case. A null current
                     // stage matches only a ticket whose StageId is also null.
-                    if (!string.Equals(aIOperationInputTicket.PlanId, aIExecutionPlan.Id, StringComparison.Ordinal) || !string.Equals(aIOperationInputTicket.StageId, (aIExecutionStageState != null) ? aIExecutionStageState.StageId : null, StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(ticket.PlanId, activePlan.Id, StringComparison.Ordinal) || !string.Equals(ticket.StageId, (currentStage != null) ? currentStage.StageId : null, StringComparison.OrdinalIgnoreCase))
                     {
-                        throw new AIModelOperationValidationException("operation_input_id", "идентификатор текущего плана и этапа", new JValue(text), "operation_input_id нельзя переносить между запросами или этапами.");
+                        throw new AIModelOperationValidationException("operation_input_id", "идентификатор текущего плана и этапа", new JValue(operationInputId), "operation_input_id нельзя переносить между запросами или этапами.");
                     }
                     // With a ticket, the target always comes from the ticket. A caller-supplied
                     // target is dropped and reported back in ignored_arguments.
                     if (args["target"] != null && args["target"].Type != JTokenType.Null)
                     {
-                        list.Add("target");
+                        ignoredArguments.Add("target");
                         args.Remove("target");
                     }
                     // Repeating operation_code is allowed only if it equals the ticket's code,
                     // ignoring case.
-                    if (!string.IsNullOrWhiteSpace(text2) && !string.Equals(text2, aIOperationInputTicket.OperationCode, StringComparison.OrdinalIgnoreCase))
+                    if (!string.IsNullOrWhiteSpace(operationCode) && !string.Equals(operationCode, ticket.OperationCode, StringComparison.OrdinalIgnoreCase))
                     {
-                        throw new AIModelOperationValidationException("operation_code", aIOperationInputTicket.OperationCode, new JValue(text2), "operation_code нельзя изменять после model_get_operation_input.");
+                        throw new AIModelOperationValidationException("operation_code", ticket.OperationCode, new JValue(operationCode), "operation_code нельзя изменять после model_get_operation_input.");
                     }
-                    text2 = aIOperationInputTicket.OperationCode;
+                    operationCode = ticket.OperationCode;
                 }
                 // The catalog check runs twice. ResolveCanonicalOperationCode can change the code,
                 // so the check is repeated after it.
-                ValidateOperationInCurrentStageCatalog(aIExecutionPlan, text2);
-                if (IsMutationForbiddenStage(aIExecutionPlan, aIExecutionStageState))
+                ValidateOperationInCurrentStageCatalog(activePlan, operationCode);
+                if (IsMutationForbiddenStage(activePlan, currentStage))
                 {
-                    throw new AIModelOperationValidationException("operation_code", "read-only этап без операций", new JValue(text2), "Текущий этап '" + ((aIExecutionStageState != null) ? aIExecutionStageState.StageId : string.Empty) + "' не разрешает mutation текущего execution package.");
+                    throw new AIModelOperationValidationException("operation_code", "read-only этап без операций", new JValue(operationCode), "Текущий этап '" + ((currentStage != null) ? currentStage.StageId : string.Empty) + "' не разрешает mutation текущего execution package.");
                 }
-                workflowSteps = GetWorkflowStepsUnsafe(aIExecutionPlan.Id);
+                workflowSteps = GetWorkflowStepsUnsafe(activePlan.Id);
                 // A step_id can be reused only to retry a step that is Failed or
                 // SkippedByDependency. This throws InvalidOperationException, not a validation
                 // exception, so in a batch it is reported as a technical failure.
-                if (!string.IsNullOrWhiteSpace(optionalString) && workflowSteps.TryGetValue(optionalString, out var value) && value != null && value.State != AIOperationPlanItemState.Failed && value.State != AIOperationPlanItemState.SkippedByDependency)
+                if (!string.IsNullOrWhiteSpace(stepId) && workflowSteps.TryGetValue(stepId, out var existingStep) && existingStep != null && existingStep.State != AIOperationPlanItemState.Failed && existingStep.State != AIOperationPlanItemState.SkippedByDependency)
                 {
-                    throw new InvalidOperationException("Шаг workflow '" + optionalString + "' уже существует и не является неуспешной попыткой. Повтор того же step_id разрешен только для исправления Failed/SkippedByDependency.");
+                    throw new InvalidOperationException("Шаг workflow '" + stepId + "' уже существует и не является неуспешной попыткой. Повтор того же step_id разрешен только для исправления Failed/SkippedByDependency.");
                 }
                 EnsureDependenciesSucceeded(dependencies, workflowSteps);
-                value2 = ResolvePlaceholders(args["arguments"], workflowSteps);
+                resolvedArguments = ResolvePlaceholders(args["arguments"], workflowSteps);
                 // A missing "arguments" field also ends here. The batch path passes an explicit
                 // null in that case.
-                if (value2 == null || value2.Type != JTokenType.Object)
+                if (resolvedArguments == null || resolvedArguments.Type != JTokenType.Object)
                 {
                     throw new InvalidOperationException("Аргументы операции должны передаваться в поле arguments как JSON-объект.");
                 }
-                JObject jObject = (JObject)value2;
-                if (aIOperationInputTicket != null)
+                JObject callerArguments = (JObject)resolvedArguments;
+                if (ticket != null)
                 {
                     // The target and template are deep-cloned so per-call changes cannot reach the
                     // ticket. In a batch the same ticket serves every item.
-                    mShOperationTarget = ((aIOperationInputTicket.ExecutionTarget != null) ? aIOperationInputTicket.ExecutionTarget.DeepClone() : null);
-                    jObject2 = ((aIOperationInputTicket.ArgumentTemplate != null) ? ((JObject)((JToken)aIOperationInputTicket.ArgumentTemplate).DeepClone()) : new JObject());
+                    operationTarget = ((ticket.ExecutionTarget != null) ? ticket.ExecutionTarget.DeepClone() : null);
+                    effectiveArguments = ((ticket.ArgumentTemplate != null) ? ((JObject)((JToken)ticket.ArgumentTemplate).DeepClone()) : new JObject());
                     // Caller arguments override the template. Arrays are replaced whole, and an
                     // explicit null overwrites the template value. Example: template
                     // {"a":[1,2],"b":1} merged with {"a":[3],"b":null} gives {"a":[3],"b":null}.
-                    jObject2.Merge(jObject, new JsonMergeSettings
+                    effectiveArguments.Merge(callerArguments, new JsonMergeSettings
                     {
                         MergeArrayHandling = MergeArrayHandling.Replace,
                         MergeNullValueHandling = MergeNullValueHandling.Merge
@@ -117,159 +117,159 @@ namespace ElveBex.AI
                 }
                 else
                 {
-                    mShOperationTarget = ParseTarget(ResolvePlaceholders(args["target"], workflowSteps));
-                    // On the path without a ticket, jObject2 is the resolved argument object
+                    operationTarget = ParseTarget(ResolvePlaceholders(args["target"], workflowSteps));
+                    // On the path without a ticket, effectiveArguments is the resolved argument object
                     // itself, not a copy.
-                    jObject2 = jObject;
+                    effectiveArguments = callerArguments;
                 }
-                ValidateResolvedOperationTarget(mShOperationTarget);
-                text2 = ResolveCanonicalOperationCode(text2, mShOperationTarget, userRole);
-                EnsureAreaDisplayedFieldReplacementDefaults(text2, jObject2);
-                ValidateOperationInCurrentStageCatalog(aIExecutionPlan, text2);
+                ValidateResolvedOperationTarget(operationTarget);
+                operationCode = ResolveCanonicalOperationCode(operationCode, operationTarget, userRole);
+                EnsureAreaDisplayedFieldReplacementDefaults(operationCode, effectiveArguments);
+                ValidateOperationInCurrentStageCatalog(activePlan, operationCode);
                 MShOperationTarget target;
                 // Service operations get a canonical target. Any supplied target must agree with
                 // it and is then replaced. Only targets of other operations go through the
                 // per-object availability check.
-                if (TryCreateCanonicalServiceOperationTarget(text2, out target))
+                if (TryCreateCanonicalServiceOperationTarget(operationCode, out target))
                 {
-                    ValidateSuppliedCanonicalServiceTarget(text2, mShOperationTarget, target);
-                    mShOperationTarget = target;
+                    ValidateSuppliedCanonicalServiceTarget(operationCode, operationTarget, target);
+                    operationTarget = target;
                 }
-                else if (mShOperationTarget != null && !string.IsNullOrWhiteSpace(mShOperationTarget.ObjectId))
+                else if (operationTarget != null && !string.IsNullOrWhiteSpace(operationTarget.ObjectId))
                 {
-                    ValidateObjectAvailableForCurrentStage(aIExecutionPlan, mShOperationTarget.ObjectId, "target.objectId");
+                    ValidateObjectAvailableForCurrentStage(activePlan, operationTarget.ObjectId, "target.objectId");
                 }
-                // model and jObject2 are the same object. The normalizations below therefore also
+                // model and effectiveArguments are the same object. The normalizations below therefore also
                 // change the arguments later passed to RegisterMutationVerificationRequirements.
-                model = jObject2;
-                text3 = GetOptionalStrictString(model, "parentCode");
-                if (!string.IsNullOrWhiteSpace(text3))
+                model = effectiveArguments;
+                parentCode = GetOptionalStrictString(model, "parentCode");
+                if (!string.IsNullOrWhiteSpace(parentCode))
                 {
-                    ValidateObjectAvailableForCurrentStage(aIExecutionPlan, text3, "arguments.parentCode");
+                    ValidateObjectAvailableForCurrentStage(activePlan, parentCode, "arguments.parentCode");
                 }
-                descriptor = operationHost.GetOperation(text2, mShOperationTarget, userRole);
-                ValidateOperationForInterface(aIExecutionPlan, descriptor);
-                JObject jObject4 = BuildEffectiveOperationSchema(text2, (descriptor != null) ? descriptor.JsonSchema : null);
-                // Names of removed arguments accumulate in list. The same list is returned to the
+                descriptor = operationHost.GetOperation(operationCode, operationTarget, userRole);
+                ValidateOperationForInterface(activePlan, descriptor);
+                JObject effectiveSchema = BuildEffectiveOperationSchema(operationCode, (descriptor != null) ? descriptor.JsonSchema : null);
+                // Names of removed arguments accumulate in ignoredArguments. The same list is returned to the
                 // caller as ignored_arguments.
-                RemoveUnusedTopLevelOperationArguments(model, jObject4, list);
-                RemoveUnusedArgumentsBySchema(model, jObject4, "arguments", list);
-                RegisterIgnoredArguments(list);
-                ValidateCreatePermission(aIExecutionPlan, text2);
-                ValidateResolvedAreaDictionaryCodes(text2, model);
-                NormalizeDictionaryCreateParent(text2, model);
-                NormalizeDictionaryValuesTarget(text2, mShOperationTarget, model);
-                NormalizeAndValidateDictionaryValueAttributeKeysBeforeValues(text2, mShOperationTarget, model);
-                ValidateHighLevelArchitectureScope(aIExecutionPlan, text2, mShOperationTarget);
-                text4 = ResolveExplicitOperationObjectType(text2, mShOperationTarget);
-                ValidateExplicitOperationScope(aIExecutionPlan, text2, text4);
-                ValidateExplicitOperationSequenceOrder(aIExecutionPlan, text4);
-                ValidateSelectionRulesFromAiCommand(ResolveCanonicalScopeOperationObjectType(text2, aIExecutionPlan.InterfaceRole), model, list);
-                RegisterIgnoredArguments(list);
-                ValidateTimePeriodsDynamicSelection(aIExecutionPlan, aIExecutionStageState, text2, model);
-                ValidateDictionaryDisplayNameAttributeBeforeValues(aIExecutionPlan, text2, mShOperationTarget, model);
-                ValidateDictionaryTableColumnCoverageBeforeValues(aIExecutionPlan, text2, mShOperationTarget, model);
+                RemoveUnusedTopLevelOperationArguments(model, effectiveSchema, ignoredArguments);
+                RemoveUnusedArgumentsBySchema(model, effectiveSchema, "arguments", ignoredArguments);
+                RegisterIgnoredArguments(ignoredArguments);
+                ValidateCreatePermission(activePlan, operationCode);
+                ValidateResolvedAreaDictionaryCodes(operationCode, model);
+                NormalizeDictionaryCreateParent(operationCode, model);
+                NormalizeDictionaryValuesTarget(operationCode, operationTarget, model);
+                NormalizeAndValidateDictionaryValueAttributeKeysBeforeValues(operationCode, operationTarget, model);
+                ValidateHighLevelArchitectureScope(activePlan, operationCode, operationTarget);
+                explicitObjectType = ResolveExplicitOperationObjectType(operationCode, operationTarget);
+                ValidateExplicitOperationScope(activePlan, operationCode, explicitObjectType);
+                ValidateExplicitOperationSequenceOrder(activePlan, explicitObjectType);
+                ValidateSelectionRulesFromAiCommand(ResolveCanonicalScopeOperationObjectType(operationCode, activePlan.InterfaceRole), model, ignoredArguments);
+                RegisterIgnoredArguments(ignoredArguments);
+                ValidateTimePeriodsDynamicSelection(activePlan, currentStage, operationCode, model);
+                ValidateDictionaryDisplayNameAttributeBeforeValues(activePlan, operationCode, operationTarget, model);
+                ValidateDictionaryTableColumnCoverageBeforeValues(activePlan, operationCode, operationTarget, model);
                 // This string is what Prepare receives. Any change to model after this point does
                 // not reach the operation.
-                text5 = model.ToString(Newtonsoft.Json.Formatting.None);
+                argumentsJson = model.ToString(Newtonsoft.Json.Formatting.None);
             }
-            AIPreparedModelOperation aIPreparedModelOperation2 = operationHost.Prepare(text2, mShOperationTarget, text5, userRole);
+            AIPreparedModelOperation preparedOperation = operationHost.Prepare(operationCode, operationTarget, argumentsJson, userRole);
             // The ticket is consumed only after Prepare returns. If Prepare throws, the ticket
             // stays usable for a retry. The batch passes false so that one ticket serves all
             // items.
-            if (consumeOperationInputTicket && !string.IsNullOrWhiteSpace(text))
+            if (consumeOperationInputTicket && !string.IsNullOrWhiteSpace(operationInputId))
             {
                 lock (planSync)
                 {
-                    operationInputTickets.Remove(text);
+                    operationInputTickets.Remove(operationInputId);
                 }
             }
             // This checks the prepared result, in addition to the descriptor checked earlier. A
             // rejection here throws after the ticket has already been consumed.
-            if (!IsPreparedOperationAllowedForInterface(aIExecutionPlan, aIPreparedModelOperation2))
+            if (!IsPreparedOperationAllowedForInterface(activePlan, preparedOperation))
             {
-                throw new AIModelOperationValidationException("operation_code", (aIExecutionPlan.InterfaceRole == AIRoleGroup.Administration) ? "административная операция" : "операция разработки модели", new JValue(text2), "Подготовленная операция не соответствует режиму интерфейса текущего запроса.");
+                throw new AIModelOperationValidationException("operation_code", (activePlan.InterfaceRole == AIRoleGroup.Administration) ? "административная операция" : "операция разработки модели", new JValue(operationCode), "Подготовленная операция не соответствует режиму интерфейса текущего запроса.");
             }
-            aIPreparedModelOperation2.StepId = optionalString;
+            preparedOperation.StepId = stepId;
             // Maps each depends_on step id to the Id of that step's operation. A step id missing
             // from workflowSteps would throw KeyNotFoundException here.
-            aIPreparedModelOperation2.DependsOnOperationIds = dependencies.Select((string x) => workflowSteps[x].Id).ToList();
+            preparedOperation.DependsOnOperationIds = dependencies.Select((string dependencyStepId) => workflowSteps[dependencyStepId].Id).ToList();
             // Operations that need no confirmation run now. They pass through Executing and end as
             // Completed or Failed.
-            if (!aIPreparedModelOperation2.RequiresConfirmation)
+            if (!preparedOperation.RequiresConfirmation)
             {
-                aIPreparedModelOperation2.IsConfirmed = true;
-                aIPreparedModelOperation2.State = AIOperationPlanItemState.Executing;
-                aIPreparedModelOperation2.ExecutionResult = operationHost.Execute(aIPreparedModelOperation2, userRole);
-                aIPreparedModelOperation2.State = ((!aIPreparedModelOperation2.ExecutionResult.Success) ? AIOperationPlanItemState.Failed : AIOperationPlanItemState.Completed);
+                preparedOperation.IsConfirmed = true;
+                preparedOperation.State = AIOperationPlanItemState.Executing;
+                preparedOperation.ExecutionResult = operationHost.Execute(preparedOperation, userRole);
+                preparedOperation.State = ((!preparedOperation.ExecutionResult.Success) ? AIOperationPlanItemState.Failed : AIOperationPlanItemState.Completed);
                 lock (planSync)
                 {
                     // The operation is stored even when execution failed, so the same step_id can
                     // later be retried under the rule above.
-                    GetRequestOperationsUnsafe(aIExecutionPlan.Id).Add(aIPreparedModelOperation2);
-                    StoreWorkflowStepUnsafe(aIExecutionPlan.Id, optionalString, aIPreparedModelOperation2);
-                    if (aIPreparedModelOperation2.ExecutionResult.Success)
+                    GetRequestOperationsUnsafe(activePlan.Id).Add(preparedOperation);
+                    StoreWorkflowStepUnsafe(activePlan.Id, stepId, preparedOperation);
+                    if (preparedOperation.ExecutionResult.Success)
                     {
                         // An explicit object type is recorded only after a successful run. It is
                         // recorded once, compared ignoring case.
-                        if (!string.IsNullOrWhiteSpace(text4))
+                        if (!string.IsNullOrWhiteSpace(explicitObjectType))
                         {
-                            if (aIExecutionPlan.CompletedExplicitObjectTypes == null)
+                            if (activePlan.CompletedExplicitObjectTypes == null)
                             {
-                                aIExecutionPlan.CompletedExplicitObjectTypes = new List<string>();
+                                activePlan.CompletedExplicitObjectTypes = new List<string>();
                             }
-                            if (!aIExecutionPlan.CompletedExplicitObjectTypes.Contains(text4, StringComparer.OrdinalIgnoreCase))
+                            if (!activePlan.CompletedExplicitObjectTypes.Contains(explicitObjectType, StringComparer.OrdinalIgnoreCase))
                             {
-                                aIExecutionPlan.CompletedExplicitObjectTypes.Add(text4);
+                                activePlan.CompletedExplicitObjectTypes.Add(explicitObjectType);
                             }
                         }
                         // A successful mutation clears the last verification read on both plan and
                         // stage. A read made before this change no longer counts.
-                        aIExecutionPlan.LastMutationUtc = DateTime.UtcNow;
-                        aIExecutionPlan.LastVerificationReadUtc = null;
-                        AIExecutionStageState currentStageUnsafe = GetCurrentStageUnsafe(aIExecutionPlan);
-                        if (currentStageUnsafe != null)
+                        activePlan.LastMutationUtc = DateTime.UtcNow;
+                        activePlan.LastVerificationReadUtc = null;
+                        AIExecutionStageState refreshedStage = GetCurrentStageUnsafe(activePlan);
+                        if (refreshedStage != null)
                         {
-                            currentStageUnsafe.LastMutationUtc = aIExecutionPlan.LastMutationUtc;
-                            currentStageUnsafe.LastVerificationReadUtc = null;
+                            refreshedStage.LastMutationUtc = activePlan.LastMutationUtc;
+                            refreshedStage.LastVerificationReadUtc = null;
                         }
-                        RegisterMutationVerificationRequirements(aIExecutionPlan, currentStageUnsafe, aIPreparedModelOperation2, jObject2);
+                        RegisterMutationVerificationRequirements(activePlan, refreshedStage, preparedOperation, effectiveArguments);
                     }
                 }
                 // A failed execution is returned as a result with success=false, not thrown.
-                return aIPreparedModelOperation2.ExecutionResult.Success ? ((object)new
+                return preparedOperation.ExecutionResult.Success ? ((object)new
                 {
                     success = true,
                     executed_immediately = true,
-                    step_id = optionalString,
-                    prepared_operation = ClonePrepared(aIPreparedModelOperation2),
-                    execution_result = aIPreparedModelOperation2.ExecutionResult,
-                    result_payload = ParseOutput(aIPreparedModelOperation2.ExecutionResult),
-                    ignored_arguments = list,
-                    validation_warnings = BuildIgnoredOperationArgumentWarnings(list),
-                    message = aIPreparedModelOperation2.IsAdministratorOperation ? "Административная операция выполнена сразу и сохранена без создания Undo." : ((aIPreparedModelOperation2.PersistsImmediately && !aIPreparedModelOperation2.AllowRollback) ? "Операция разработки выполнена сразу, сохранена и не имеет Undo." : "Операция разработки выполнена и добавлена в список несохраненных операций АЭТ.")
+                    step_id = stepId,
+                    prepared_operation = ClonePrepared(preparedOperation),
+                    execution_result = preparedOperation.ExecutionResult,
+                    result_payload = ParseOutput(preparedOperation.ExecutionResult),
+                    ignored_arguments = ignoredArguments,
+                    validation_warnings = BuildIgnoredOperationArgumentWarnings(ignoredArguments),
+                    message = preparedOperation.IsAdministratorOperation ? "Административная операция выполнена сразу и сохранена без создания Undo." : ((preparedOperation.PersistsImmediately && !preparedOperation.AllowRollback) ? "Операция разработки выполнена сразу, сохранена и не имеет Undo." : "Операция разработки выполнена и добавлена в список несохраненных операций АЭТ.")
                 }) : ((object)new
                 {
                     success = false,
                     error_code = "operation_execution_failed",
-                    operation_code = text2,
+                    operation_code = operationCode,
                     executed_immediately = true,
-                    step_id = optionalString,
-                    prepared_operation = ClonePrepared(aIPreparedModelOperation2),
-                    execution_result = aIPreparedModelOperation2.ExecutionResult,
-                    error = (!string.IsNullOrWhiteSpace(aIPreparedModelOperation2.ExecutionResult.ErrorText)) ? aIPreparedModelOperation2.ExecutionResult.ErrorText : aIPreparedModelOperation2.ExecutionResult.Message,
+                    step_id = stepId,
+                    prepared_operation = ClonePrepared(preparedOperation),
+                    execution_result = preparedOperation.ExecutionResult,
+                    error = (!string.IsNullOrWhiteSpace(preparedOperation.ExecutionResult.ErrorText)) ? preparedOperation.ExecutionResult.ErrorText : preparedOperation.ExecutionResult.Message,
                     pending_user_confirmation = false,
-                    ignored_arguments = list,
-                    validation_warnings = BuildIgnoredOperationArgumentWarnings(list),
-                    next_step = string.Equals(text2, MShGnOperationsRegistrar.GetEditValuesOperationCode(), StringComparison.OrdinalIgnoreCase) ? "GnEditValues_8 не открывает DicDVValuesEditor. Проверь target.objectType=8, target.objectId/arguments.gnCode; ключ attributes должен быть фактическим FormulaIdent/ObjCode/ObjName/ObjFullName конкретного DicAttribute, а не литералом с названием метаполя." : (string.Equals(text2, MShGnOperationsRegistrar.GetConfigureReportOperationCode(), StringComparison.OrdinalIgnoreCase) ? "GnConfigureReport_27 не открывает MSHRepConstructor. Перечитай relatedData.reportConfiguration, проверь target.objectType=27, target.objectId/arguments.gnCode и semantic report patch по живой схеме." : "Проверь живую схему операции, target и аргументы.")
+                    ignored_arguments = ignoredArguments,
+                    validation_warnings = BuildIgnoredOperationArgumentWarnings(ignoredArguments),
+                    next_step = string.Equals(operationCode, MShGnOperationsRegistrar.GetEditValuesOperationCode(), StringComparison.OrdinalIgnoreCase) ? "GnEditValues_8 не открывает DicDVValuesEditor. Проверь target.objectType=8, target.objectId/arguments.gnCode; ключ attributes должен быть фактическим FormulaIdent/ObjCode/ObjName/ObjFullName конкретного DicAttribute, а не литералом с названием метаполя." : (string.Equals(operationCode, MShGnOperationsRegistrar.GetConfigureReportOperationCode(), StringComparison.OrdinalIgnoreCase) ? "GnConfigureReport_27 не открывает MSHRepConstructor. Перечитай relatedData.reportConfiguration, проверь target.objectType=27, target.objectId/arguments.gnCode и semantic report patch по живой схеме." : "Проверь живую схему операции, target и аргументы.")
                 });
             }
             // Operations that need confirmation are only queued. They are not executed here, and
             // their state stays as Prepare left it.
             lock (planSync)
             {
-                GetRequestOperationsUnsafe(aIExecutionPlan.Id).Add(aIPreparedModelOperation2);
-                StoreWorkflowStepUnsafe(aIExecutionPlan.Id, optionalString, aIPreparedModelOperation2);
+                GetRequestOperationsUnsafe(activePlan.Id).Add(preparedOperation);
+                StoreWorkflowStepUnsafe(activePlan.Id, stepId, preparedOperation);
             }
 
             return new
@@ -277,10 +277,10 @@ namespace ElveBex.AI
                 success = true,
                 executed_immediately = false,
                 pending_user_confirmation = true,
-                step_id = optionalString,
-                prepared_operation = ClonePrepared(aIPreparedModelOperation2),
-                ignored_arguments = list,
-                validation_warnings = BuildIgnoredOperationArgumentWarnings(list),
+                step_id = stepId,
+                prepared_operation = ClonePrepared(preparedOperation),
+                ignored_arguments = ignoredArguments,
+                validation_warnings = BuildIgnoredOperationArgumentWarnings(ignoredArguments),
                 message = "Операция добавлена в видимый пользователю план и ожидает подтверждения."
             };
         }
