@@ -291,145 +291,145 @@ namespace ElveBex.AI
         /// </summary>
         private object PrepareBatchFromTool(JObject args, string userRole, AIModelContext modelContext)
         {
-            string text = GetRequiredString(args, "operation_input_id");
-            JArray jArray = args["items"] as JArray;
-            if (jArray == null || jArray.Count < 2)
+            string operationInputId = GetRequiredString(args, "operation_input_id");
+            JArray items = args["items"] as JArray;
+            if (items == null || items.Count < 2)
             {
                 throw new AIModelOperationValidationException("items", "массив минимум из двух однотипных операций", args["items"], "Для одного изменения используй model_prepare_operation; batch предназначен для двух и более items.");
             }
-            if (jArray.Count > 50)
+            if (items.Count > 50)
             {
-                throw new AIModelOperationValidationException("items", "не более 50 элементов", new JValue(jArray.Count), "Разбей слишком большой пакет на несколько последовательных batch-вызовов.");
+                throw new AIModelOperationValidationException("items", "не более 50 элементов", new JValue(items.Count), "Разбей слишком большой пакет на несколько последовательных batch-вызовов.");
             }
             // stop_on_error defaults to true.
-            bool optionalBoolean = GetOptionalBoolean(args, "stop_on_error", defaultValue: true);
-            string text2;
-            JArray jArray2;
-            string item;
-            int num;
-            int num2;
-            int num3;
-            bool value;
-            bool value2;
+            bool stopOnError = GetOptionalBoolean(args, "stop_on_error", defaultValue: true);
+            string operationCode;
+            JArray results;
+            string stageId;
+            int processedCount;
+            int failedCount;
+            int successfulCount;
+            bool executedImmediately;
+            bool hasPendingOperations;
             lock (planSync)
             {
-                AIExecutionPlan activePlanUnsafe = GetActivePlanUnsafe();
-                AIExecutionStageState currentStageUnsafe = GetCurrentStageUnsafe(activePlanUnsafe);
+                AIExecutionPlan activePlan = GetActivePlanUnsafe();
+                AIExecutionStageState currentStage = GetCurrentStageUnsafe(activePlan);
                 // The stage id is captured here. It later decides the verification mode of the
                 // whole batch.
-                item = ((currentStageUnsafe != null) ? currentStageUnsafe.StageId : null);
-                if (!operationInputTickets.TryGetValue(text, out var value4) || value4 == null)
+                stageId = ((currentStage != null) ? currentStage.StageId : null);
+                if (!operationInputTickets.TryGetValue(operationInputId, out var ticket) || ticket == null)
                 {
-                    throw new AIModelOperationValidationException("operation_input_id", "действующий идентификатор текущего этапа", new JValue(text), "Сначала вызови model_get_operation_input один раз для операции пакета.");
+                    throw new AIModelOperationValidationException("operation_input_id", "действующий идентификатор текущего этапа", new JValue(operationInputId), "Сначала вызови model_get_operation_input один раз для операции пакета.");
                 }
-                if (!string.Equals(value4.PlanId, activePlanUnsafe.Id, StringComparison.Ordinal) || !string.Equals(value4.StageId, (currentStageUnsafe != null) ? currentStageUnsafe.StageId : null, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(ticket.PlanId, activePlan.Id, StringComparison.Ordinal) || !string.Equals(ticket.StageId, (currentStage != null) ? currentStage.StageId : null, StringComparison.OrdinalIgnoreCase))
                 {
-                    throw new AIModelOperationValidationException("operation_input_id", "идентификатор текущего плана и этапа", new JValue(text), "operation_input_id нельзя переносить между запросами или этапами.");
+                    throw new AIModelOperationValidationException("operation_input_id", "идентификатор текущего плана и этапа", new JValue(operationInputId), "operation_input_id нельзя переносить между запросами или этапами.");
                 }
-                text2 = value4.OperationCode;
+                operationCode = ticket.OperationCode;
             }
 
-            jArray2 = new JArray();
-            num = 0;
-            num2 = 0;
-            num3 = 0;
-            value = false;
-            value2 = false;
+            results = new JArray();
+            processedCount = 0;
+            failedCount = 0;
+            successfulCount = 0;
+            executedImmediately = false;
+            hasPendingOperations = false;
             try
             {
-                for (int i = 0; i < jArray.Count; i++)
+                for (int i = 0; i < items.Count; i++)
                 {
                     // An item that is not an object counts as both processed and failed.
-                    if (!(jArray[i] is JObject jObject))
+                    if (!(items[i] is JObject batchItem))
                     {
-                        num2++;
-                        num++;
-                        jArray2.Add(new JObject
+                        failedCount++;
+                        processedCount++;
+                        results.Add(new JObject
                         {
                             ["index"] = i,
                             ["success"] = false,
                             ["error_code"] = "batch_item_invalid",
                             ["error"] = "Элемент batch должен быть JSON-объектом с полем arguments."
                         });
-                        if (optionalBoolean)
+                        if (stopOnError)
                         {
                             break;
                         }
                         continue;
                     }
-                    List<string> list = new List<string>();
+                    List<string> ignoredArguments = new List<string>();
                     // Only arguments, step_id and depends_on are kept. Anything else, including a
                     // per-item target or operation_code, is removed from the caller's item and
                     // reported as "items[i].name". The operation always comes from the ticket.
                     HashSet<string> allowed = new HashSet<string>(new string[3] { "arguments", "step_id", "depends_on" }, StringComparer.OrdinalIgnoreCase);
                     // The properties are copied to a list so they can be removed while iterating.
-                    foreach (JProperty item2 in jObject.Properties().ToList())
+                    foreach (JProperty property in batchItem.Properties().ToList())
                     {
-                        if (allowed.Contains(item2.Name))
+                        if (allowed.Contains(property.Name))
                         {
                             continue;
                         }
-                        list.Add("items[" + i + "]." + item2.Name);
-                        item2.Remove();
+                        ignoredArguments.Add("items[" + i + "]." + property.Name);
+                        property.Remove();
                     }
-                    RegisterIgnoredArguments(list);
-                    JObject jObject2 = new JObject
+                    RegisterIgnoredArguments(ignoredArguments);
+                    JObject itemArguments = new JObject
                     {
-                        ["operation_input_id"] = text,
-                        ["arguments"] = ((jObject["arguments"] == null) ? ((JToken)JValue.CreateNull()) : jObject["arguments"].DeepClone())
+                        ["operation_input_id"] = operationInputId,
+                        ["arguments"] = ((batchItem["arguments"] == null) ? ((JToken)JValue.CreateNull()) : batchItem["arguments"].DeepClone())
                     };
-                    if (jObject["step_id"] != null)
+                    if (batchItem["step_id"] != null)
                     {
-                        jObject2["step_id"] = jObject["step_id"].DeepClone();
+                        itemArguments["step_id"] = batchItem["step_id"].DeepClone();
                     }
-                    if (jObject["depends_on"] != null)
+                    if (batchItem["depends_on"] != null)
                     {
-                        jObject2["depends_on"] = jObject["depends_on"].DeepClone();
+                        itemArguments["depends_on"] = batchItem["depends_on"].DeepClone();
                     }
-                    JObject jsonificationSource;
+                    JObject itemResponse;
                     try
                     {
                         // Exceptions are turned into per-item results. A failing item then follows
                         // the same stop_on_error rule as an item whose result reports failure.
-                        object value5 = PrepareFromToolInternal(jObject2, userRole, modelContext, consumeOperationInputTicket: false);
-                        jsonificationSource = ((value5 == null) ? new JObject() : JObject.FromObject(value5));
+                        object prepared = PrepareFromToolInternal(itemArguments, userRole, modelContext, consumeOperationInputTicket: false);
+                        itemResponse = ((prepared == null) ? new JObject() : JObject.FromObject(prepared));
                     }
                     catch (AIModelOperationValidationException validation)
                     {
-                        jsonificationSource = BuildValidationErrorResponse(validation, "model_prepare_operations_batch", jObject2, userRole);
+                        itemResponse = BuildValidationErrorResponse(validation, "model_prepare_operations_batch", itemArguments, userRole);
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
-                        jsonificationSource = BuildTechnicalFailureResponse(ex3, "model_prepare_operations_batch", jObject2);
+                        itemResponse = BuildTechnicalFailureResponse(ex, "model_prepare_operations_batch", itemArguments);
                     }
-                    if (list.Count > 0)
+                    if (ignoredArguments.Count > 0)
                     {
-                        jsonificationSource = (JObject)AttachIgnoredArgumentWarnings(jsonificationSource, list);
+                        itemResponse = (JObject)AttachIgnoredArgumentWarnings(itemResponse, ignoredArguments);
                     }
-                    num++;
+                    processedCount++;
                     // Success is read strictly from the item result. A missing value counts as
                     // false.
-                    bool value6 = ReadInternalBooleanStrict(jsonificationSource.GetValue("success", StringComparison.OrdinalIgnoreCase), "batch.result.success", false);
-                    if (value6)
+                    bool itemSucceeded = ReadInternalBooleanStrict(itemResponse.GetValue("success", StringComparison.OrdinalIgnoreCase), "batch.result.success", false);
+                    if (itemSucceeded)
                     {
-                        num3++;
+                        successfulCount++;
                         // Each flag is set if any successful item reported it.
-                        value = value || ReadInternalBooleanStrict(jsonificationSource.GetValue("executed_immediately", StringComparison.OrdinalIgnoreCase), "batch.result.executed_immediately", false);
-                        value2 = value2 || ReadInternalBooleanStrict(jsonificationSource.GetValue("pending_user_confirmation", StringComparison.OrdinalIgnoreCase), "batch.result.pending_user_confirmation", false);
+                        executedImmediately = executedImmediately || ReadInternalBooleanStrict(itemResponse.GetValue("executed_immediately", StringComparison.OrdinalIgnoreCase), "batch.result.executed_immediately", false);
+                        hasPendingOperations = hasPendingOperations || ReadInternalBooleanStrict(itemResponse.GetValue("pending_user_confirmation", StringComparison.OrdinalIgnoreCase), "batch.result.pending_user_confirmation", false);
                     }
                     else
                     {
-                        num2++;
+                        failedCount++;
                     }
-                    JObject item3 = new JObject
+                    JObject itemResult = new JObject
                     {
                         ["index"] = i,
-                        ["step_id"] = ((jObject["step_id"] == null) ? ((JToken)JValue.CreateNull()) : jObject["step_id"].DeepClone()),
-                        ["success"] = value6,
-                        ["result"] = jsonificationSource
+                        ["step_id"] = ((batchItem["step_id"] == null) ? ((JToken)JValue.CreateNull()) : batchItem["step_id"].DeepClone()),
+                        ["success"] = itemSucceeded,
+                        ["result"] = itemResponse
                     };
-                    jArray2.Add(item3);
-                    if (!value6 && optionalBoolean)
+                    results.Add(itemResult);
+                    if (!itemSucceeded && stopOnError)
                     {
                         break;
                     }
@@ -439,43 +439,43 @@ namespace ElveBex.AI
             {
                 lock (planSync)
                 {
-                    operationInputTickets.Remove(text);
+                    operationInputTickets.Remove(operationInputId);
                 }
             }
 
             // The batch succeeds only if no item failed and every item was processed. Example: 3
             // items with stop_on_error, where item 2 fails, gives processed 2, successful 1,
             // failed 1, and success false.
-            bool flag = num2 == 0 && num == jArray.Count;
+            bool batchSucceeded = failedCount == 0 && processedCount == items.Count;
             // Stages whose id starts with "execution_" (any case) use stage-specific verification.
             // Verification is then required only if at least one item succeeded.
-            bool value7 = !string.IsNullOrWhiteSpace(item) && item.StartsWith("execution_", StringComparison.OrdinalIgnoreCase);
+            bool isExecutionStage = !string.IsNullOrWhiteSpace(stageId) && stageId.StartsWith("execution_", StringComparison.OrdinalIgnoreCase);
             // executed_immediately and pending_user_confirmation are fixed values at batch level.
             // Items that were queued show up in has_pending_operations and
             // all_processed_operations_executed_immediately.
             return new
             {
-                success = flag,
-                error_code = flag ? null : "batch_item_failed",
+                success = batchSucceeded,
+                error_code = batchSucceeded ? null : "batch_item_failed",
                 validation_revision = RuntimeValidationRevision,
-                operation_input_id = text,
+                operation_input_id = operationInputId,
                 executed_immediately = true,
-                operation_code = text2,
+                operation_code = operationCode,
                 batch_processed = true,
                 pending_user_confirmation = false,
-                stop_on_error = optionalBoolean,
-                contains_successful_changes = num3 > 0,
-                total_items = jArray.Count,
-                processed_items = num,
-                successful_items = num3,
-                failed_items = num2,
-                all_processed_operations_executed_immediately = value && !value2,
-                has_pending_operations = value2,
-                results = jArray2,
-                mutation_verification_required = value7 && num3 > 0,
-                verification_mode = (!value7) ? "direct_native_success_no_mandatory_post_read" : "stage_specific_runtime_evidence_and_optional_ai_review",
-                next_step = (num3 <= 0) ? null : (value7 ? "Runtime автоматически подготовит verification evidence согласно policy текущего execution-stage. Не перечитывай цель только из-за результата batch; следуй следующему authoritative EXECUTION_STAGE_STATE." : "DIRECT: successful native result является техническим completion evidence explicit target_id. Post-read выполняй только если фактическое состояние нужно следующему решению/операции; обязательного semantic reread нет."),
-                message = flag ? "Пакет однотипных операций обработан полностью." : "Пакет обработан частично; уже успешные операции не откатывались автоматически. Исправь ошибочный item и сформируй новый ticket для продолжения."
+                stop_on_error = stopOnError,
+                contains_successful_changes = successfulCount > 0,
+                total_items = items.Count,
+                processed_items = processedCount,
+                successful_items = successfulCount,
+                failed_items = failedCount,
+                all_processed_operations_executed_immediately = executedImmediately && !hasPendingOperations,
+                has_pending_operations = hasPendingOperations,
+                results = results,
+                mutation_verification_required = isExecutionStage && successfulCount > 0,
+                verification_mode = (!isExecutionStage) ? "direct_native_success_no_mandatory_post_read" : "stage_specific_runtime_evidence_and_optional_ai_review",
+                next_step = (successfulCount <= 0) ? null : (isExecutionStage ? "Runtime автоматически подготовит verification evidence согласно policy текущего execution-stage. Не перечитывай цель только из-за результата batch; следуй следующему authoritative EXECUTION_STAGE_STATE." : "DIRECT: successful native result является техническим completion evidence explicit target_id. Post-read выполняй только если фактическое состояние нужно следующему решению/операции; обязательного semantic reread нет."),
+                message = batchSucceeded ? "Пакет однотипных операций обработан полностью." : "Пакет обработан частично; уже успешные операции не откатывались автоматически. Исправь ошибочный item и сформируй новый ticket для продолжения."
             };
         }
     }
