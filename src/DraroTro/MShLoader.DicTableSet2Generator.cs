@@ -114,8 +114,7 @@ namespace ElveBex.DraroTro
 				}
 			}
 
-			var Final = Result ?? new List<MShDicTableName>();
-			return Final;
+			return Result ?? new List<MShDicTableName>();
 		}
 
 		private List<DicTableSet2Field> CollectDicTableSet2ManagedFields(MShFullModel FModel, MShDictionary Dic,
@@ -420,7 +419,7 @@ namespace ElveBex.DraroTro
 
 			if (Dic != null)
 			{
-				if (GnType == 11 && Dic.HierList != null)
+				if (GnType == (int)MSHGnTypes.UserHierarchy && Dic.HierList != null)
 				{
 					// Here codes are compared case-insensitively, unlike FindAttributeIndex and
 					// FindHierarchyIndex.
