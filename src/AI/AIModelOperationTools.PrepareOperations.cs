@@ -105,7 +105,7 @@ namespace ElveBex.AI
                     // The target and template are deep-cloned so per-call changes cannot reach the
                     // ticket. In a batch the same ticket serves every item.
                     operationTarget = ((ticket.ExecutionTarget != null) ? ticket.ExecutionTarget.DeepClone() : null);
-                    effectiveArguments = ((ticket.ArgumentTemplate != null) ? ((JObject)((JToken)ticket.ArgumentTemplate).DeepClone()) : new JObject());
+                    effectiveArguments = ((ticket.ArgumentTemplate != null) ? ((JObject)ticket.ArgumentTemplate.DeepClone()) : new JObject());
                     // Caller arguments override the template. Arrays are replaced whole, and an
                     // explicit null overwrites the template value. Example: template
                     // {"a":[1,2],"b":1} merged with {"a":[3],"b":null} gives {"a":[3],"b":null}.
@@ -376,7 +376,7 @@ namespace ElveBex.AI
                     JObject itemArguments = new JObject
                     {
                         ["operation_input_id"] = operationInputId,
-                        ["arguments"] = ((batchItem["arguments"] == null) ? ((JToken)JValue.CreateNull()) : batchItem["arguments"].DeepClone())
+                        ["arguments"] = ((batchItem["arguments"] == null) ? JValue.CreateNull() : batchItem["arguments"].DeepClone())
                     };
                     if (batchItem["step_id"] != null)
                     {
@@ -424,7 +424,7 @@ namespace ElveBex.AI
                     JObject itemResult = new JObject
                     {
                         ["index"] = i,
-                        ["step_id"] = ((batchItem["step_id"] == null) ? ((JToken)JValue.CreateNull()) : batchItem["step_id"].DeepClone()),
+                        ["step_id"] = ((batchItem["step_id"] == null) ? JValue.CreateNull() : batchItem["step_id"].DeepClone()),
                         ["success"] = itemSucceeded,
                         ["result"] = itemResponse
                     };
