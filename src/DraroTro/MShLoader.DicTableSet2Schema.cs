@@ -572,6 +572,7 @@ namespace ElveBex.DraroTro
         {
             int Result = (int)EnumDbErrors.NoError;
             ErrMessage = null;
+            List<List<DicTableSet2Field>> NewFieldsByTable = new List<List<DicTableSet2Field>>();
             for (int TableIndex = 0; TableIndex < Schema.Tables.Count && Result == (int)EnumDbErrors.NoError; TableIndex++)
             {
                 MShDicTableName DicTable = Schema.Tables[TableIndex];
@@ -591,6 +592,7 @@ namespace ElveBex.DraroTro
                     .GroupBy(f => f.FieldName, StringComparer.OrdinalIgnoreCase)
                     .Select(g => g.First())
                     .ToList();
+                NewFieldsByTable.Add(NewFields);
                 foreach (DicTableSet2Field NewField in NewFields)
                 {
                     // The target column is added before any copy, so the copy statements can write
@@ -614,11 +616,7 @@ namespace ElveBex.DraroTro
             for (int TableIndex = 0; TableIndex < Schema.Tables.Count && Result == (int)EnumDbErrors.NoError; TableIndex++)
             {
                 MShDicTableName DicTable = Schema.Tables[TableIndex];
-                List<DicTableSet2Field> NewFields = Schema.Fields
-                    .Where(f => f != null && f.TableName != null && f.TableName.Equals(DicTable.TableName, StringComparison.OrdinalIgnoreCase))
-                    .GroupBy(f => f.FieldName, StringComparer.OrdinalIgnoreCase)
-                    .Select(g => g.First())
-                    .ToList();
+                List<DicTableSet2Field> NewFields = NewFieldsByTable[TableIndex];
                 Result = DropDicTableSet2ObsoleteColumns(DicTable.TableName, OldFields, NewFields, out ErrMessage);
                 if (Result != (int)EnumDbErrors.NoError) return Result;
             }
