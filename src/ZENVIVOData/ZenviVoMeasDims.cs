@@ -95,7 +95,8 @@ namespace ElveBex.ZENVIVOData
             // A measure placed on a sheet whose group code equals the table-data setting is
             // returned as a computed value rather than a cell address, unless it lies in the
             // formula's own area. If GetArguments fails, the method returns before this point.
-            if (FModel.Model.GetSheetIdByIdnt(MeasShtIdnt) >= 0 && Convert.ToString(FModel.Model.General.Values[FModel.Model.GetSheetIdByIdnt(MeasShtIdnt)].ValCode).Equals(Properties.Settings.Default.GnTableDataGroupCode) && FrmlArea != MeasAreaFix)
+            int MeasShtId = FModel.Model.GetSheetIdByIdnt(MeasShtIdnt);
+            if (MeasShtId >= 0 && Convert.ToString(FModel.Model.General.Values[MeasShtId].ValCode).Equals(Properties.Settings.Default.GnTableDataGroupCode) && FrmlArea != MeasAreaFix)
                 IsTableDataFormula = true;
         }
 
@@ -126,7 +127,8 @@ namespace ElveBex.ZENVIVOData
             // The hierarchy area is passed as the fixed area, so it serves as both template and
             // target.
             MeasDimsSet(FrmlArea, MeasCode, HierMeasArea, false, null, IncomeDics, Err);
-            if (FModel.Model.GetSheetIdByIdnt(MeasShtIdnt) >= 0 && Convert.ToString(FModel.Model.General.Values[FModel.Model.GetSheetIdByIdnt(MeasShtIdnt)].ValCode).Equals(Properties.Settings.Default.GnTableDataGroupCode) && FrmlArea != MeasAreaFix)
+            int MeasShtId = FModel.Model.GetSheetIdByIdnt(MeasShtIdnt);
+            if (MeasShtId >= 0 && Convert.ToString(FModel.Model.General.Values[MeasShtId].ValCode).Equals(Properties.Settings.Default.GnTableDataGroupCode) && FrmlArea != MeasAreaFix)
                 IsTableDataFormula = true;
         }
 
