@@ -289,7 +289,7 @@ namespace ElveBex.GeneralObjects
             List<DraroTro.MShDicValue> loadedValues = null;
             string loadStatus = null;
             int loadReturnCode;
-            bool suppressDialogs = !(context != null && context.Request != null && context.Request.Source == MShOperationLaunchSource.AI);
+            bool suppressDialogs = !(context != null && context.Request != null && context.Request.Source == MShOperationLaunchSource.UI);
             using (MSHNavigator.GnDictionary.DicDVValuesEditor dialog = new MSHNavigator.GnDictionary.DicDVValuesEditor())
             {
                 dialog.ApplyToOriginalOnConfirm = false;

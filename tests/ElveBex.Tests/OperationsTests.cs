@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Windows.Forms;
 using ElveBex.DraroTro;
 using ElveBex.GeneralObjects;
 using Newtonsoft.Json.Linq;
@@ -85,6 +86,39 @@ namespace ElveBex.Tests
                 Assert.Equal(1, result.OutputData.Value<int>("changedValuesCount"));
                 Assert.Equal("Альфа", repository.Model.Dictionaries["D1"].Values.Single(v => v.ValCode == "A").ValName);
                 manager.ClearPendingOperationsAfterSave(MShGnOperationsRegistrar.GetObjectTypeKey(MSHGnTypes.UserDictionary), "D1");
+            });
+        }
+
+        [Fact]
+        public void Dictionaries_LoadValues_AsksForTheFileOnlyWhenTheUserLaunchesIt()
+        {
+            WithModel(repository =>
+            {
+                var manager = new MShOperationManager(repository.registryOperations, null, repository);
+                string typeKey = MShGnOperationsRegistrar.GetObjectTypeKey(MSHGnTypes.UserDictionary);
+                repository.Model.Dictionaries["D1"].WebResourcesDB.Add(new MShDicWebResourceDb { WebResponseFieldNameKeyCode = "code", WebResponseFieldNameDesc = "name", FlDataFormat = "JSON" });
+                string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ops_load_" + Guid.NewGuid().ToString("N") + ".json");
+                System.IO.File.WriteAllText(file, "[{\"code\":\"A\",\"name\":\"Альфа\"}]");
+                try
+                {
+                    // the agent's launch without a file path fails at once, with no window
+                    MShOperationResult result = null;
+                    Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => result = manager.StartFromAi(MShGnOperationsRegistrar.GetLoadValuesOperationCode(), Target(typeKey, "D1"), "{}")));
+                    Assert.False(result.Success);
+                    Assert.Contains("Не задан файл", result.ErrorText);
+
+                    // the user's launch asks for the file (its file name box) and loads it
+                    Assert.Empty(TestAddIn.Driving(DialogResult.OK,
+                        () => result = manager.StartFromUi(MShGnOperationsRegistrar.GetLoadValuesOperationCode(), Target(typeKey, "D1"), new JObject { ["gnCode"] = "D1" }, null, null),
+                        dialog => { dialog.Controls.OfType<ComboBox>().Single(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file; dialog.AcceptButton.PerformClick(); }));
+                    Assert.True(result.Success, result.ErrorText);
+                    Assert.Contains(repository.Model.Dictionaries["D1"].Values, v => v.ValCode == "A");
+                    manager.ClearPendingOperationsAfterSave(typeKey, "D1");
+                }
+                finally
+                {
+                    System.IO.File.Delete(file);
+                }
             });
         }
 
