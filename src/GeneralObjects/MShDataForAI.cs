@@ -465,9 +465,9 @@ namespace ElveBex.GeneralObjects
                         AreasGeneralParameters[Ind].MeasCodes.Add(MeasCode);
 
                     // This list is rebuilt for every measure found: it keeps all earlier headers
-                    // and appends the identifiers of every dictionary collected so far, except the
-                    // measures dictionary.
-                    AreaHeaders = AreaHeaders.Concat(DicValues.Where(w => !(MeasuresCode.Equals(w.DicCode))).Select(d => d.DicIdnt)).ToList();
+                    // and appends the identifiers of the dictionaries collected so far that it
+                    // does not name yet, except the measures dictionary.
+                    AreaHeaders = AreaHeaders.Concat(DicValues.Where(w => !(MeasuresCode.Equals(w.DicCode))).Select(d => d.DicIdnt)).Distinct().ToList();
                 }
             }
             return (AreasGeneralParameters, DicValues, AreaHeaders);

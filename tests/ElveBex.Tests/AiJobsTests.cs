@@ -461,5 +461,21 @@ namespace ElveBex.Tests
                 }
             }
         }
+
+        [Fact]
+        public void DataWork_AreaParametersOfTwoMeasures_NameEachDictionaryOnceInTheHeaders()
+        {
+            using (var books = new WorkbookJobsTests())
+            {
+                ThisAddIn addIn = WithAi();
+                Excel.Worksheet sheet = books.ModelWorkbook(dims: true).Sheets["SHEET"];
+                sheet.Activate();
+                var model = addIn.ActiveWrkBook.WrkBook.Model;
+                List<string> codes = new[] { "SALES", "COSTS" }.Select(name => model.Measures.Values.Single(m => m.ValName == name).ValCode).ToList();
+                // the headers of the data the AI writes, as the data operations take them for both measures of the area
+                var areas = GeneralObjects.MShUserOperationsRegistrar.GetInitializedDataForAI(false).GetAreasGeneralParameters(codes);
+                Assert.Equal(new[] { "Value", model.Measures.FormulaIdent, "DEPT" }, areas.AreaHeaders);
+            }
+        }
     }
 }
