@@ -1212,7 +1212,7 @@ namespace ElveBex
                     {
 
                     }
-                    i = Globals.ThisAddIn.ActiveSheet.Sht_Refresh(PrgsBar, out Err);
+                    if (i == 0) i = Globals.ThisAddIn.ActiveSheet.Sht_Refresh(PrgsBar, out Err);
                 }
 
                 PrgsBar.Stop();

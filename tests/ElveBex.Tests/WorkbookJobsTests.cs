@@ -102,7 +102,7 @@ namespace ElveBex.Tests
         }
 
         /// <summary>A new repository with version 1 of the model of RepositoryTests.NewSheetWithArea.</summary>
-        private MShDicValue WithVersion(string task = null, bool copy = false, bool report = false, bool dims = false, bool regions = false)
+        private MShDicValue WithVersion(string task = null, bool copy = false, bool report = false, bool dims = false, bool regions = false, bool rebuild = false)
         {
             TestAddIn.WithNewRepository();
             MSHRepository repo = addIn.RepositoryDev;
@@ -141,6 +141,8 @@ namespace ElveBex.Tests
                 foreach (string idnt in idnts) RepositoryTests.AddMeasure(repo, sh, a, idnt, idnt, book);
             }
             Measures(area, sheet, "BOOK", "SALES", "COSTS");
+            // the sheet made anew on each refresh (its "RebuildSheet")
+            if (rebuild) Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditPropertiesOperationCode(MSHGnTypes.Worksheet), sheet, "{'objectProperties':{'RebuildSheet':true}}");
             // the measures shown by their codes, as the area's "displayed fields" operation sets them
             Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditAreaDisplayedFieldsOperationCode(), area, "{'dicFields':{'Item1':'" + Properties.Settings.Default.MeasuresCode + "','Item2':[{'FieldType':'CODE'}]}}");
             MSHGeneralObjects general = repo.Model.General;
@@ -231,9 +233,9 @@ namespace ElveBex.Tests
         }
 
         /// <summary>The workbook BOOK_1 of version 1, created as the navigator's "Создать" creates it, active.</summary>
-        internal Excel.Workbook ModelWorkbook(string storage = null, string task = null, bool copy = false, bool report = false, bool dims = false, bool regions = false)
+        internal Excel.Workbook ModelWorkbook(string storage = null, string task = null, bool copy = false, bool report = false, bool dims = false, bool regions = false, bool rebuild = false)
         {
-            WithVersion(task, copy, report, dims, regions);
+            WithVersion(task, copy, report, dims, regions, rebuild);
             // the results storage: a SQLite file beside the repository, as the storage manager makes it
             if (storage == "SQLite") Assert.True(0 == addIn.RepositoryDev.Storage.CreateSQLiteStorageConnection(out string serr), serr);
             if (storage == "PostgreSQL")
@@ -292,6 +294,17 @@ namespace ElveBex.Tests
             Assert.Equal(new[] { "Подтверждение|Пересоздать структуру листов книги?", "Сообщение|Пересоздание структуры листов книги выполнено успешно!" },
                 Driving(DialogResult.Yes, () => ribbon.RefreshMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Книга").PerformClick()));
             Assert.Equal("AREA", Assert.Single(addIn.ActiveSheet.Sheet.Areas).FormulaIdent);
+        }
+
+        [Fact]
+        public void RefreshMenu_SheetRebuildRefused_IsReportedAsAnError()
+        {
+            Excel.Workbook wb = ModelWorkbook(rebuild: true);
+            ((Excel.Worksheet)wb.Sheets["SHEET"]).Activate();
+            // the workbook's structure protected: Excel adds no sheet, so the sheet can't be made anew
+            wb.Protect(Structure: true);
+            Assert.Equal(new[] { "Подтверждение|Пересоздать структуру данных листа?", "Ошибка 9044|Ошибка вставки листа: Add method of Sheets class failed!" },
+                Driving(DialogResult.Yes, () => ribbon.RefreshMenu.Items.OfType<Microsoft.Office.Tools.Ribbon.RibbonButton>().Single(b => b.Label == "Лист").PerformClick()));
         }
 
         [Fact]

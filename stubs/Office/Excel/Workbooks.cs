@@ -107,6 +107,10 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic ActiveSheet => activeSheet;
         internal bool Saved = true;
         internal bool ReadOnly;
+        /// <summary>Protect with Structure true: as in Excel, no sheet can then be added.</summary>
+        public bool ProtectStructure { get; private set; }
+        public void Protect([Optional] object Password, [Optional] object Structure, [Optional] object Windows) => ProtectStructure = !Errors.IsMissing(Structure) && Convert.ToBoolean(Structure);
+        public void Unprotect([Optional] object Password) => ProtectStructure = false;
         /// <summary>Office DocumentProperties, late-bound in the add-in as in Excel.</summary>
         public dynamic CustomDocumentProperties { get; }
         public Microsoft.Office.Core.CustomXMLParts CustomXMLParts { get; }
@@ -219,6 +223,7 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>Adds Count new sheets before Before, after After, or else before the active sheet; each becomes active (SheetActivate), then WorkbookNewSheet.</summary>
         public dynamic Add([Optional] object Before, [Optional] object After, [Optional] object Count, [Optional] object Type)
         {
+            if (book.ProtectStructure) throw Errors.Failed("Add method of Sheets class failed");
             int n = Errors.IsMissing(Count) ? 1 : Convert.ToInt32(Count);
             int pos;
             if (Before is Worksheet b) pos = book.sheets.IndexOf(b);
