@@ -1428,7 +1428,7 @@ namespace ElveBex
                         PrgsBar.Start(8, "Загрузка описания из репозитория");
                         i = Globals.ThisAddIn.RepositoryAdmin.Model.AllSheetsDictionariesLoadOpn(Globals.ThisAddIn.RepositoryAdmin, new List<string> { WrkBk.WrkBookCode }, out Err);
                         Globals.ThisAddIn.ExcelReactionOff(true);
-                        i = Globals.ThisAddIn.RepositoryAdmin.SyncWrkBk(PrgsBar, Tsk, DicDataCode, false, false, out Err);
+                        if (i == 0) i = Globals.ThisAddIn.RepositoryAdmin.SyncWrkBk(PrgsBar, Tsk, DicDataCode, false, false, out Err);
                         PrgsBar.Stop();
                         Globals.ThisAddIn.ExcelReactionOn(true);
                     }

@@ -318,6 +318,23 @@ namespace ElveBex.Tests
         }
 
         [Fact]
+        public void SyncButton_DictionaryNotLoaded_IsReportedAndTheSheetKept()
+        {
+            Excel.Workbook wb = ModelWorkbook(dims: true);
+            // the table of the dictionary DEPT gone from the repository: its values can't be read
+            using (var con = new MShSQLiteDbProvider().CreateConnection("Data Source=" + addIn.ClntParameters.RepositoryFile))
+            {
+                con.Open();
+                var cmd = con.CreateCommand();
+                cmd.CommandText = "drop table DEPT";
+                cmd.ExecuteNonQuery();
+            }
+            Assert.Equal(new[] { "Подтверждение|Установить связь с репозиторием и сихронизировать структуру данных?", "Ошибка 1001|SQLite Error 1: 'no such table: main.DEPT'.!" },
+                Driving(DialogResult.Yes, () => ribbon.SyncButton.PerformClick()));
+            Assert.Equal("|D1|D2", Row(wb.Sheets["SHEET"], 2, 3));
+        }
+
+        [Fact]
         public void RightClickInTheArea_FillsTheCellMenu()
         {
             Excel.Workbook wb = ModelWorkbook();
