@@ -135,7 +135,7 @@ namespace ElveBex.DraroTro
                     // used and stays 0.
                     if (IsId && ShtDic.Item1 != null)
                     {
-                        ShtDicValId = FModel.Model.Dictionaries[ShtDic.Item1].Values.FindIndex(y => y.ValCode == ShtDicVal.Item1);
+                        ShtDicValId = FModel.Model.Dictionaries[ShtDic.Item1].Values.FindIndex(y => y.ValCode == ShtDicVal.Item2);
                         if (ShtDicValId < 0)
                             ShtDicValId = 0;
                     }
@@ -146,7 +146,7 @@ namespace ElveBex.DraroTro
                     // dictionary.
                     if (IsId && WrkBkDic.Item1 != null)
                     {
-                        WrkBkDicValId = FModel.Model.Dictionaries[WrkBkDic.Item1].Values.FindIndex(y => y.ValCode == WrkBkDicVal.Item1);
+                        WrkBkDicValId = FModel.Model.Dictionaries[WrkBkDic.Item1].Values.FindIndex(y => y.ValCode == WrkBkDicVal.Item2);
                         if (WrkBkDicValId < 0)
                             WrkBkDicValId = 0;
                     }
