@@ -1183,7 +1183,7 @@ namespace ElveBex.DraroTro
         /// </summary>
         /// <param name="AreaCode"></param>
         /// <returns></returns>
-        public List<(string MeasCode, string Unit, string Fltr)> GetAreaMeasIdnts(string AreaCode)
+        public List<(string MeasCode, string MeasIdent, string MeasValType)> GetAreaMeasIdnts(string AreaCode)
         {
             // AreaCode must not be null, because Equals is called on it. Area codes are compared
             // as strings.
