@@ -313,7 +313,7 @@ namespace ElveBex.AI
                 if (call == null || !String.Equals(call.Name, "model_complete_stage", StringComparison.OrdinalIgnoreCase))
                     continue;
                 JObject result = TryParseObject(call.ResultJson);
-                JObject project = result["completed_project"] as JObject;
+                JObject project = result["design_completed_project"] as JObject;
                 if (result.Value<bool?>("success") == true && project != null)
                     return project;
                 // Same fallback as for core_project: the arguments count only when the result

@@ -385,6 +385,24 @@ namespace ElveBex.Tests
                 Assert.True(entry.State == AIRequestState.Completed, entry.State + ": " + entry.ErrorText);
                 Assert.Equal("completed", new AIHighLevelTaskStateRepository(Path.Combine(Path.GetDirectoryName(kbPath), "ai_long_tasks")).Load(entry.Id).Status);
                 Assert.Equal(nodes, tree.AllNodes(tree.Nodes).Count());
+
+                // a completed project that renames the approved book and drops its sheet: the approved core, as the stage took it, is built
+                Func<JToken, JObject> apiary = token => JObject.Parse(token.ToString().Replace("Урожай", "Пасека").Replace("HARVEST", "APIARY").Replace("Секции", "Ульи").Replace("SECTIONS", "HIVES"));
+                core = apiary(core);
+                core["solution_kind"] = "design_and_execute";
+                completed = (JObject)core.DeepClone();
+                completed["project_phase"] = "completed";
+                completed["workbooks"][0]["design_id"] = "wb2";
+                completed["workbooks"][0]["name"] = "Другая";
+                completed["workbooks"][0]["worksheets"] = new JArray();
+                script.Remove("Этап: final_validation");
+                script["Этап: task_definition"]["arguments"]["core_project"] = core;
+                script["Этап: design_completion"]["arguments"]["completed_project"] = completed;
+                script["Сформируй пакет операций группы выполнения"] = apiary(script["Сформируй пакет операций группы выполнения"]);
+                shown = TestAddIn.Driving(DialogResult.OK, () => entry = Ask(addIn, "Спроектируй книгу пасеки APIARY с листом ульев HIVES", script));
+                Assert.True(entry.State == AIRequestState.Completed, entry.State + ": " + entry.ErrorText);
+                book = tree.AllNodes(tree.Nodes).Single(n => n.Text == "Пасека");
+                Assert.Equal(new[] { "Ульи" }, book.Nodes.Cast<TreeNode>().Select(n => n.Text));
             });
         }
 
