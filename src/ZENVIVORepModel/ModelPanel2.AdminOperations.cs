@@ -491,7 +491,7 @@ namespace ElveBex.ZENVIVORepModel
                     dictionary);
 
                 returnCode = loader.PrepareLoadedDictionaryValues(
-                    false,
+                    !(context != null && context.Request != null && context.Request.Source == ZenviVoOperationLaunchSource.UI),
                     filePathOverride,
                     out loadedValues,
                     out errInfo);

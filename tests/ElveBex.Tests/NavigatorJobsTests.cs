@@ -279,6 +279,20 @@ namespace ElveBex.Tests
             Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Select(dic.ValCode))); // shown again without an error
         }
 
+        [Fact]
+        public void DictionaryLoadedByTheAgentInAdministration_WithoutAFile_FailsWithoutAFileDialog()
+        {
+            Open(false);
+            MShDicValue dic = SavedDictionary("IsManageFileVisible", true);
+            addIn.RepositoryDev.Model.Dictionaries[dic.ValCode].WebResourcesDB.Add(new MShDicWebResourceDb { WebResponseFieldNameKeyCode = "code", FlDataFormat = "JSON" });
+            var manager = new GeneralObjects.MShOperationManager(addIn.RepositoryDev.registryOperations, null, panel);
+            GeneralObjects.MShOperationResult result = null;
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => result = manager.StartFromAi(GeneralObjects.MShAdminOperationsRegistrar.AdminDictionaryValuesLoadSaveOperationCode,
+                GeneralObjects.MShAdminOperationsRegistrar.CreateDictionariesTarget("Dictionaries"), "{\"dictionaryCode\":\"" + dic.ValCode + "\"}")));
+            Assert.False(result.Success);
+            Assert.Contains("Не задан файл", result.ErrorText);
+        }
+
         /// <summary>Version "План 2027" made with the management toolbar; the messages it showed, answered with answer.</summary>
         private List<string> NewVersion(DialogResult answer)
         {
