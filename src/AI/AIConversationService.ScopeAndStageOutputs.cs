@@ -293,11 +293,11 @@ namespace ElveBex.AI
                 if (call == null || !String.Equals(call.Name, "model_complete_stage", StringComparison.OrdinalIgnoreCase))
                     continue;
                 JObject result = TryParseObject(call.ResultJson);
-                JObject project = result["core_project"] as JObject;
+                JObject project = result["design_core_project"] as JObject;
                 if (result.Value<bool?>("success") == true && project != null)
                     return project;
                 // Falls back to the arguments only when the tool reported success but returned no
-                // core_project. A failed call is never used, even if its arguments carry a
+                // design_core_project. A failed call is never used, even if its arguments carry a
                 // project.
                 JObject arguments = TryParseObject(call.ArgumentsJson);
                 project = arguments["core_project"] as JObject;
@@ -316,7 +316,7 @@ namespace ElveBex.AI
                 JObject project = result["design_completed_project"] as JObject;
                 if (result.Value<bool?>("success") == true && project != null)
                     return project;
-                // Same fallback as for core_project: the arguments count only when the result
+                // Same fallback as for the core project: the arguments count only when the result
                 // itself reports success.
                 JObject arguments = TryParseObject(call.ArgumentsJson);
                 project = arguments["completed_project"] as JObject;

@@ -403,6 +403,24 @@ namespace ElveBex.Tests
                 Assert.True(entry.State == AIRequestState.Completed, entry.State + ": " + entry.ErrorText);
                 book = tree.AllNodes(tree.Nodes).Single(n => n.Text == "Пасека");
                 Assert.Equal(new[] { "Ульи" }, book.Nodes.Cast<TreeNode>().Select(n => n.Text));
+
+                // a design-only dictionary whose core lists its values by name, a field the core schema has not: the stage
+                // drops it, and the design goes on from the core project the stage took
+                core = JObject.FromObject(new
+                {
+                    schema_version = 1, project_phase = "core", goal = "Справочник регионов", solution_kind = "design_only", requires_user_input = false,
+                    data_requirements = new { }, workbooks = new object[0], areas = new object[0],
+                    dictionaries = new[] { new { design_id = "regions", target_kind = "UserDictionary.Object", action = "create", name = "Регионы", formula_ident = "REGIONS", values = new[] { "Север", "Юг" } } }
+                });
+                completed = (JObject)core.DeepClone();
+                completed["project_phase"] = "completed";
+                ((JObject)completed["dictionaries"][0]).Remove("values");
+                script["Этап: task_definition"]["arguments"]["core_project"] = core;
+                script["Этап: design_completion"]["arguments"]["completed_project"] = completed;
+                script["Этап: final_validation"] = JObject.FromObject(new { tool_call = "model_complete_task", arguments = new { completion_check = new { result_matches_user_request = true } } });
+                entry = Ask(addIn, "Только спроектируй справочник регионов REGIONS со значениями Север и Юг, ничего не создавая", script);
+                Assert.True(entry.State == AIRequestState.Completed, entry.State + ": " + entry.ErrorText);
+                Assert.Equal("completed", new AIHighLevelTaskStateRepository(Path.Combine(Path.GetDirectoryName(kbPath), "ai_long_tasks")).Load(entry.Id).Status);
             });
         }
 
