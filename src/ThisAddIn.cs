@@ -1111,11 +1111,8 @@ namespace ElveBex
             {
                 if (Globals.ThisAddIn.ActiveWrkBook.SetActiveWorkBook(Version, FileName))
                 {
-                    if ((FErr = SaveExclWorkBk(Application.ActiveWorkbook, out ErrMessage)) == 0)
-                    {
-                        try { Globals.ThisAddIn.WorkBooks.WrkBooks.Remove(FileName); } catch { }
-                    }
-                    else break;
+                    if ((FErr = SaveExclWorkBk(Application.ActiveWorkbook, out ErrMessage)) != 0)
+                        break;
                 }
             }
             Globals.ThisAddIn.Application.Calculation = Globals.ThisAddIn.ClntParameters.IsExcelAutoCalculation ? Excel.XlCalculation.xlCalculationAutomatic : oldCalcMode;

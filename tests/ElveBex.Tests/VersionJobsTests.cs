@@ -99,6 +99,22 @@ namespace ElveBex.Tests
         }
 
         [Fact]
+        public void SavedWorkbook_StaysOpenForTheNextFileJob()
+        {
+            Excel.Workbook wb = Workbook();
+            // "Сохранить", then "Синхронизировать" on the same, still open file
+            void Execute(string mode, params string[] expected)
+            {
+                TestAddIn.Field<RadioButton>(panel, mode).Checked = true;
+                Assert.Single(TestAddIn.Field<ListView>(panel, "FilesListView").Items.Cast<ListViewItem>()).Checked = true;
+                Assert.Equal(expected, TestAddIn.Driving(DialogResult.Yes, () => TestAddIn.Field<Button>(panel, "ExecuteButton").PerformClick()));
+            }
+            Execute("FileSaveRadioButton");
+            Assert.Same(wb, addIn.Application.Workbooks["BOOK_1.xlsx"]);
+            Execute("FileSyncRadioButton", "Подтверждение|Синхронизировать описание модели в файлах: BOOK_1.xlsx?", "Сообщение|Синхронизация файлов выполнена успешно!");
+        }
+
+        [Fact]
         public void VersionsEditor_RenamesTheVersion()
         {
             Version();
