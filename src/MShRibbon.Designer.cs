@@ -706,6 +706,7 @@ namespace ElveBex
             if (i == 0)
             {
                 WrkBk.SetCurVersion(FrmV.ResultVersionInd);
+                Globals.ThisAddIn.ActiveWrkBook.ExcelWorkBook = ExclWrkBk; // the book under its new name, where the model is saved
                 Globals.ThisAddIn.ActiveWrkBook.SaveWorkBook();
 
                 PrgsBar.Start(9, null);

@@ -101,7 +101,7 @@ namespace ElveBex.DraroTro
         {
             if (WrkBk != null)
             {
-                // Errors while saving are caught and dropped; nothing is reported to the caller.
+                // Errors while saving are caught and shown to the user; the caller is not told.
                 try
                 {
                     DocumentProperties DocProps = GetExclWorkBook().CustomDocumentProperties;
@@ -146,8 +146,9 @@ namespace ElveBex.DraroTro
                         DocProps[IndProp].Value = id;
                     }
                 }
-                catch (Exception )
+                catch (Exception Ex)
                 {
+                    MShMessage.MShError(9018, "Ошибка сохранения описания книги: " + Ex.Message, "ERROR");
                 }
             }
         }

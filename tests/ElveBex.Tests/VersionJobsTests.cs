@@ -115,6 +115,32 @@ namespace ElveBex.Tests
         }
 
         [Fact]
+        public void VersionParameter_NotSavedIntoTheBook_IsShownAsAnError()
+        {
+            Excel.Workbook wb = Workbook();
+            // parameter 2 (a date) made editable and the book synchronised, as in the test above
+            TestAddIn.Driving(DialogResult.OK, () => typeof(ZENVIVONavigator.Versions.VersionParametersUserControl).GetMethod("StructureConstructorLabel_Click", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(TestAddIn.Field<ZENVIVONavigator.Versions.VersionParametersUserControl>(panel, "VersionParametersUserControl"), new object[] { null, EventArgs.Empty }), f =>
+                {
+                    TestAddIn.Field<DataGridView>(f, "ParametersDataGridView").Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[0].Value) == "Par2").Cells[4].Value = "2";
+                    WorkbookJobsTests.Ok(f);
+                });
+            TestAddIn.Driving(DialogResult.Yes, () => ribbon.SyncButton.PerformClick());
+            // saved under another name in Excel ("Сохранить как"), then the parameter edited from "Параметры версии"
+            wb.SaveAs(Path.Combine(Path.GetDirectoryName(wb.FullName), "BOOK_1_copy.xlsx"));
+            List<string> shown = TestAddIn.Driving(DialogResult.No, () => ribbon.VerEdParametersMenu.Items.OfType<RibbonButton>().Last().PerformClick(), f =>
+            {
+                DateTimePicker picker = TestAddIn.Field<DateTimePicker>(f, "ValueDateTimePicker");
+                picker.Checked = true;
+                picker.Value = new DateTime(2027, 3, 31);
+                TestAddIn.Field<Button>(f, "OkButton").PerformClick();
+            });
+            Assert.Equal(2, shown.Count);
+            Assert.StartsWith("Ошибка 9018|Ошибка сохранения описания книги: ", shown[0]);
+            Assert.StartsWith("Подтверждение|Значение параметра", shown[1]);
+        }
+
+        [Fact]
         public void VersionsEditor_RenamesTheVersion()
         {
             Version();
