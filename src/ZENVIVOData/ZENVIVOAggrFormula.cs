@@ -924,7 +924,6 @@ namespace ElveBex.ZENVIVOData
                                             if (sh)
                                             {
                                                 s.Append(",");
-                                                s.Append(AggrFunction);
                                             }
                                             s.Append("(");
                                             fst = false;
@@ -943,10 +942,11 @@ namespace ElveBex.ZENVIVOData
                                                 s.Append(Hdr + DefaultFunctions.GetABCExcAdr(RefArea_.ExecData.Rng.YData + (bk < 0 ? 0 : bk)) + (RefArea_.ExecData.Rng.XData + curNEq + step).ToString());
                                             }
                                             // After 250 references the current group is closed,
-                                            // and the next reference opens a new AggrFunction
-                                            // call. The whole is wrapped once more at the end,
-                                            // e.g. SUM(SUM(...),SUM(...)), so no call exceeds
-                                            // Excel's 255-argument limit.
+                                            // and the next reference opens a new group, a
+                                            // parenthesised union. The first group loses its
+                                            // AggrFunction and the whole is wrapped once at the
+                                            // end, e.g. AVERAGE((...),(...)), so every cell counts
+                                            // once and no call exceeds Excel's 255-argument limit.
                                             if (++cnt_sh > 250)
                                             {
                                                 sh = true;
@@ -985,7 +985,6 @@ namespace ElveBex.ZENVIVOData
                                         if (sh)
                                         {
                                             s.Append(",");
-                                            s.Append(AggrFunction);
                                         }
                                         s.Append("(");
                                         fst = false;
@@ -1030,7 +1029,7 @@ namespace ElveBex.ZENVIVOData
                                 {
                                     Formula.Append(AggrFunction);
                                     Formula.Append("(");
-                                    Formula.Append(s);
+                                    Formula.Append(s.Remove(0, AggrFunction.Length));
                                     Formula.Append(")");
                                 }
                                 else

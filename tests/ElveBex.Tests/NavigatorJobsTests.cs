@@ -548,5 +548,44 @@ namespace ElveBex.Tests
             Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Click("DevUndoOperationToolStripButton")));
             Assert.Equal("Все", addIn.RepositoryDev.Model.Dictionaries[dic.ValCode].SavedSelection.Single().ObjName);
         }
+
+        /// <summary>
+        /// REG with P over C1..C252, each Ci over Gi (so the Ci lie every other row); area AREAH: REG in its hierarchy down the rows,
+        /// SALESH and AVGH across, AVGH averaging SALESH over the children of its row; the area's "Просмотр" clicked.
+        /// </summary>
+        [Fact]
+        public void AreaPreview_RangeAverageOverMoreThan250Ranges_AveragesAllTheCells()
+        {
+            Open(false);
+            ZENVIVORepository repo = addIn.RepositoryDev;
+            (string reg, string regh) = WorkbookJobsTests.Regions(repo);
+            MSHGeneralObjects general = repo.Model.General;
+            string Val(string code, string parent, int sort) => "{'valCode':'" + code + "','valName':'" + code + "','hierarchies':{'" + regh + "':{'isIncluded':true,'parentCode':" + (parent == null ? "null" : "'" + parent + "'") + ",'sortNumber':" + sort + "}}}";
+            var values = new List<string> { Val("P", null, 10) };
+            for (int i = 1; i <= 252; i++) values.AddRange(new[] { Val("C" + i, "P", 10 + i), Val("G" + i, "C" + i, 1) });
+            TestAddIn.Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditValuesOperationCode(), general.Values.Single(v => v.ValCode == reg), "{'values':[" + string.Join(",", values) + "]}");
+            MShDicValue book = general.GnValueCreate(MSHGnTypes.Workbook, out ZenviVoError e);
+            MShDicValue sheet = general.GnValueCreate(MSHGnTypes.Worksheet, out e, book.ValCode), area = general.GnValueCreate(MSHGnTypes.Area, out e, sheet.ValCode);
+            general.UpdateStatuses.SetUpdate(area.ValCode, MSHUpdateObject.GeneralObject, MSHUpdateObject.AreaParameters, MSHUpdateObject.AreaDictionaries, MSHUpdateObject.Measures);
+            foreach ((MShDicValue v, string name) in new[] { (book, "BOOK"), (sheet, "SHEETH"), (area, "AREAH") })
+                Assert.Equal(0, general.GnValueEditDescription(new ZenviVoObject { ObjCode = v.ValCode, ObjName = name, ObjFullName = name, FormulaIdent = name }, out _).ErrCode);
+            RepositoryTests.AddMeasure(repo, sheet, area, "SALESH", "SALESH");
+            RepositoryTests.AddMeasure(repo, sheet, area, "AVGH", "AVGH");
+            TestAddIn.Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetDefineAreaDictionariesOperationCode(), area, "{'areaDictionaries':['" + reg + "']}");
+            foreach (string dic in new[] { reg, Properties.Settings.Default.MeasuresCode })
+                TestAddIn.Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditAreaDisplayedFieldsOperationCode(), area, "{'dicFields':{'Item1':'" + dic + "','Item2':[{'FieldType':'CODE'}]}}");
+            TestAddIn.Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetMoveAreaDictionaryOperationCode(), area, "{'areaDictionaryMove':{'Item1':false,'Item2':'" + Properties.Settings.Default.MeasuresCode + "','Item3':null}}");
+            TestAddIn.Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditAreaSelectionOperationCode(), area, "{'dicSelection':{'DicCode':'" + reg + "','HierCode':'" + regh + "','Rules':[{'Action':'TO','OperationType':'HIERARCHY','HierCode':'" + regh + "'}]}}");
+            TestAddIn.Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetCreateAreaMeasureFormulaOperationCode(), area, "{'measIdnt':'AVGH','formula':'=RANGE{AVERAGE, SALESH, REG REGH}'}");
+            Assert.True(0 == general.SaveAllGnObjectsOpn(out string err), err);
+            Click("ReloadToolStripButton");
+            Select(Dev("AREAH").ValCode);
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Click("AreaPreviewToolStripButton")));
+            Microsoft.Office.Interop.Excel.Worksheet shown = addIn.Application.ActiveSheet;
+            Assert.Equal("P", shown.Cells[7, 1].Value2);
+            // P's children C1..C252 in rows 8, 10, ..., 510: one AVERAGE over all of them, in groups of 251 references
+            string Cells(int from, int to) => string.Join(",", Enumerable.Range(from, to - from + 1).Select(i => "B" + (6 + 2 * i)));
+            Assert.Equal("=iferror(AVERAGE((" + Cells(1, 251) + "),(" + Cells(252, 252) + ")), 0)", shown.Cells[7, 3].Formula);
+        }
     }
 }
