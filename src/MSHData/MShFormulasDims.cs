@@ -407,7 +407,7 @@ namespace ElveBex.MSHData
                     {
                         if (ValsIndRef >= 0) Res = Sel.GetAttributeHierValue(this, SelStInd[ValsIndRef]);
                     }
-                    else if (IncomeDics.ShtDic.Item1.Equals(Dic.ObjCode))
+                    else if (Dic.ObjCode.Equals(IncomeDics.ShtDic.Item1))
                     {
                         if (AttrInd < 0)
                         {

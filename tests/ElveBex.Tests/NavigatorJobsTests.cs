@@ -550,6 +550,50 @@ namespace ElveBex.Tests
         }
 
         /// <summary>
+        /// Dictionary REG (hierarchy REGH: N over N1, N2; S) bound to the sheet SHEETD (onSheet) or to its book, the value N1
+        /// chosen; area AREAD with DEPT (D1) and measures SALESD, COSTSD, SALESD's formula given; the area's "Просмотр" clicked.
+        /// </summary>
+        private Microsoft.Office.Interop.Excel.Worksheet PreviewOnADictionary(bool onSheet, string formula)
+        {
+            Open(false);
+            ZENVIVORepository repo = addIn.RepositoryDev;
+            string reg = WorkbookJobsTests.Regions(repo).Dic;
+            MSHGeneralObjects general = repo.Model.General;
+            MShDicValue dept = general.GnValueCreate(MSHGnTypes.UserDictionary, out ZenviVoError e, Properties.Settings.Default.DictionaryCode);
+            Assert.Equal(0, general.GnValueEditDescription(new ZenviVoObject { ObjCode = dept.ValCode, ObjName = "Отделы", ObjFullName = "Отделы", FormulaIdent = "DEPT" }, out _).ErrCode);
+            Assert.True(0 == general.SaveAllGnObjectsOpn(out string err), err);
+            Assert.Equal(0, repo.Repository_ReLoad(out err));
+            general = repo.Model.General;
+            dept = Dev("DEPT");
+            TestAddIn.Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditValuesOperationCode(), dept, "{'values':[{'valCode':'D1','valName':'D1'}]}");
+            MShDicValue book = general.GnValueCreate(onSheet ? MSHGnTypes.Workbook : MSHGnTypes.WorkbookWithDic, out e);
+            MShDicValue sheet = general.GnValueCreate(onSheet ? MSHGnTypes.WorksheetWithDic : MSHGnTypes.Worksheet, out e, book.ValCode), area = general.GnValueCreate(MSHGnTypes.Area, out e, sheet.ValCode);
+            general.UpdateStatuses.SetUpdate(area.ValCode, MSHUpdateObject.GeneralObject, MSHUpdateObject.AreaParameters, MSHUpdateObject.AreaDictionaries, MSHUpdateObject.Measures);
+            foreach ((MShDicValue v, string name, string dic) in new[] { (book, "BOOK", onSheet ? null : reg), (sheet, "SHEETD", onSheet ? reg : null), (area, "AREAD", null) })
+                Assert.Equal(0, general.GnValueEditDescription(new ZenviVoObject { ObjCode = v.ValCode, ObjName = name, ObjFullName = name, FormulaIdent = name, DicCode = dic }, out _).ErrCode);
+            Assert.Equal(0, general.GnValueEditSelection((onSheet ? sheet : book).ValCode, new MShSelection(reg, new SelectionRule { OperationType = "LIST", Values = new List<string> { "N1" } })).ErrCode);
+            RepositoryTests.AddMeasure(repo, sheet, area, "SALESD", "SALESD");
+            RepositoryTests.AddMeasure(repo, sheet, area, "COSTSD", "COSTSD");
+            TestAddIn.Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetDefineAreaDictionariesOperationCode(), area, "{'areaDictionaries':['" + dept.ValCode + "']}");
+            foreach (string dic in new[] { dept.ValCode, Properties.Settings.Default.MeasuresCode })
+                TestAddIn.Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetEditAreaDisplayedFieldsOperationCode(), area, "{'dicFields':{'Item1':'" + dic + "','Item2':[{'FieldType':'CODE'}]}}");
+            TestAddIn.Run(repo, GeneralObjects.MShGnOperationsRegistrar.GetCreateAreaMeasureFormulaOperationCode(), area, "{'measIdnt':'SALESD','formula':'" + formula + "'}");
+            Assert.True(0 == general.SaveAllGnObjectsOpn(out err), err);
+            Click("ReloadToolStripButton");
+            Select(Dev("AREAD").ValCode);
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Click("AreaPreviewToolStripButton")));
+            Microsoft.Office.Interop.Excel.Worksheet shown = addIn.Application.ActiveSheet;
+            Assert.Equal("1|D1", shown.Cells[2, 1].Value2 + "|" + shown.Cells[2, 2].Value2); // SALESD, D1: its formula in C2
+            return shown;
+        }
+
+        [Fact]
+        public void AreaPreview_FormulaWithTheBooksDictionary_OnASheetWithoutOne_ShowsTheBooksValue()
+        {
+            Assert.Equal("=\"N1\"", PreviewOnADictionary(false, "=REG").Cells[2, 3].Formula);
+        }
+
+        /// <summary>
         /// REG with P over C1..C252, each Ci over Gi (so the Ci lie every other row); area AREAH: REG in its hierarchy down the rows,
         /// SALESH and AVGH across, AVGH averaging SALESH over the children of its row; the area's "Просмотр" clicked.
         /// </summary>
