@@ -416,7 +416,7 @@ namespace ElveBex.MSHData
                         else
                         {
                             dvind = Dic.Values.FindIndex(v => IncomeDics.ShtDic.Item2 != null && v.ValCode.Equals(IncomeDics.ShtDic.Item2.ValCode));
-                            if (dvind >= 0) Res = Dic.Values[dvind].AttrVals[AttrInd];
+                            if (dvind >= 0) Res = DicParType == 2 ? Dic.Values[dvind].HierLinks[AttrInd].Parent : Dic.Values[dvind].AttrVals[AttrInd];
                         }
                     }
                     else if (IncomeDics.WrkBkDic.Item1.Equals(Dic.ObjCode))
@@ -428,7 +428,7 @@ namespace ElveBex.MSHData
                         else
                         {
                             dvind = Dic.Values.FindIndex(v => IncomeDics.WrkBkDic.Item2 != null && v.ValCode.Equals(IncomeDics.WrkBkDic.Item2.ValCode));
-                            if (dvind >= 0) Res = Dic.Values[dvind].AttrVals[AttrInd];
+                            if (dvind >= 0) Res = DicParType == 2 ? Dic.Values[dvind].HierLinks[AttrInd].Parent : Dic.Values[dvind].AttrVals[AttrInd];
                         }
                     }
                     MShDicValue dv;

@@ -593,6 +593,14 @@ namespace ElveBex.Tests
             Assert.Equal("=\"N1\"", PreviewOnADictionary(false, "=REG").Cells[2, 3].Formula);
         }
 
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void AreaPreview_FormulaWithTheHierarchyOfTheSheetsOrBooksDictionary_ShowsTheParent(bool onSheet)
+        {
+            Assert.Equal("=\"N\"", PreviewOnADictionary(onSheet, "=REG{REGH}").Cells[2, 3].Formula);
+        }
+
         /// <summary>
         /// REG with P over C1..C252, each Ci over Gi (so the Ci lie every other row); area AREAH: REG in its hierarchy down the rows,
         /// SALESH and AVGH across, AVGH averaging SALESH over the children of its row; the area's "Просмотр" clicked.
