@@ -364,8 +364,13 @@ namespace ElveBex.ZENVIVORepModel
                     MessageBox.Show("Не удалось определить исходную позицию формулы для восстановления.", "Отмена операции", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return false;
                 }
-                // Moves the formula back to the index recorded before the move.
-                area.MoveMeasFormula(measuresCode, -1, sessionKeyToken.Value<long>(), iListToken.Value<int>());
+                // Moves the formula back to the index recorded before the move. That index is the
+                // final one; it is converted with the current index into the argument
+                // MoveMeasFormula takes, as for axis format rules.
+                long sessionKey = sessionKeyToken.Value<long>();
+                int currentIndex = area.MeasFrmlsDtFrmts.TryGetValue(measuresCode, out var measFormulas)
+                    ? measFormulas.MeasFormulas.FindIndex(mf => mf.SessionUniqueKey == sessionKey) : -1;
+                area.MoveMeasFormula(measuresCode, -1, sessionKey, ConvertAxisFormatRuleFinalIndexToMoveArgument(currentIndex, iListToken.Value<int>()));
             }
             else if (IsAreaSetMeasureFormulaSelectionsOperationCode(operation.OperationCode)
                 || IsAreaToggleMeasureFormulaHierarchyCalculationOperationCode(operation.OperationCode))

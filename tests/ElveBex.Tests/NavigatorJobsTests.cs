@@ -227,6 +227,27 @@ namespace ElveBex.Tests
         }
 
         [Fact]
+        public void AreaFormula_MovedUpWithTheRowMenu_IsUndoneToItsPlace()
+        {
+            Open();
+            var areaTab = AreaWithFormula("1");
+            DataGridView formulas = TestAddIn.Field<DataGridView>(areaTab, "FormulasDataGridView");
+            foreach (string f in new[] { "2", "3", "4" })
+            {
+                int row = formulas.Rows.Add();
+                formulas.Rows[row].Cells["Formula"].Value = f;
+                Call(areaTab, "SaveFormulaGridRowIfNeeded", row);
+            }
+            string Saved() => string.Join(",", TestAddIn.Field<MShArea>(areaTab, "area").MeasFrmlsDtFrmts["SALES"].MeasFormulas.Select(f => f.Formula));
+            // "3" moved up one row with the row's context menu, then the move undone
+            Call(areaTab, "FormulasDataGridView_CellMouseDown", formulas, new DataGridViewCellMouseEventArgs(0, 2, 1, 1, new MouseEventArgs(MouseButtons.Right, 1, 1, 1, 0)));
+            TestAddIn.Field<ToolStripMenuItem>(areaTab, "moveFormulaUpMenuItem").PerformClick();
+            Assert.Equal("1,3,2,4", Saved());
+            Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Click("DevUndoOperationToolStripButton")));
+            Assert.Equal("1,2,3,4", Saved());
+        }
+
+        [Fact]
         public void FormulaSearch_OpensTheAreaOnTheFoundFormula()
         {
             Open();
