@@ -286,7 +286,7 @@ namespace ElveBex.GeneralObjects
             if ( liOldList < 0 )
                 return MShOperationResult.Fail( "Не найдена исходная формула для перемещения.", "Некорректные аргументы операции." );
 
-            loArea.MoveMeasFormula( lsMeasIdnt, liSourceList, liTargetSessionUniqueKey, liNewList );
+            loArea.MoveMeasFormula( lsMeasIdnt, liSourceList, liTargetSessionUniqueKey, ConvertAxisFormatRuleFinalIndexToMoveArgument( liOldList, liNewList ) );
 
             int liActualIList = FindAreaMeasureFormulaIndex( loArea, lsMeasIdnt, liTargetSessionUniqueKey );
             if ( liActualIList < 0 )

@@ -227,7 +227,7 @@ namespace ElveBex.Tests
         }
 
         [Fact]
-        public void AreaFormula_MovedUpWithTheRowMenu_IsUndoneToItsPlace()
+        public void AreaFormula_Moved_LandsAtTheRowShownAndIsUndoneToItsPlace()
         {
             Open();
             var areaTab = AreaWithFormula("1");
@@ -245,6 +245,17 @@ namespace ElveBex.Tests
             Assert.Equal("1,3,2,4", Saved());
             Assert.Empty(TestAddIn.Driving(DialogResult.OK, () => Click("DevUndoOperationToolStripButton")));
             Assert.Equal("1,2,3,4", Saved());
+            // "1" dragged onto the row of "3" (the drop moves the grid's row 0 to row 2), then "2" moved by the agent to the final position 2
+            Call(areaTab, "MoveFormulaGridRowByOperation", 0, 2);
+            Assert.Equal("2,3,1,4", Saved());
+            Assert.Equal(Saved(), string.Join(",", formulas.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow).Select(r => r.Cells["Formula"].Value)));
+            MShArea area = TestAddIn.Field<MShArea>(areaTab, "area");
+            long first = area.MeasFrmlsDtFrmts["SALES"].MeasFormulas[0].SessionUniqueKey;
+            var manager = new GeneralObjects.MShOperationManager(addIn.RepositoryDev.registryOperations, null, addIn.RepositoryDev);
+            GeneralObjects.MShOperationResult moved = manager.StartFromAi(GeneralObjects.MShGnOperationsRegistrar.GetMoveAreaMeasureFormulaOperationCode(), new GeneralObjects.MShOperationTarget { ObjectType = GeneralObjects.MShGnOperationsRegistrar.GetObjectTypeKey(MSHGnTypes.Area), ObjectId = area.ObjCode },
+                "{'measIdnt':'SALES','iList':0,'sessionUniqueKey':" + first + ",'iNewList':2}");
+            Assert.True(moved.Success, moved.ErrorText);
+            Assert.Equal("3,1,2,4", Saved());
         }
 
         [Fact]

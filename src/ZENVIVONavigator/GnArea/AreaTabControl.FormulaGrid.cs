@@ -250,13 +250,10 @@ namespace ElveBex
                 if (sourceRowState == null || destinationRowState == null)
                     return -1;
 
-                // The index is translated as if the source item is removed first and then
-                // reinserted. Moving down from IList 1 onto IList 4 sends 3, because items 2 to 4
-                // each shift up one slot once 1 is taken out. Moving up from IList 6 onto IList 4
-                // sends 4 unchanged.
-                return sourceRowState.IList < destinationRowState.IList
-                    ? destinationRowState.IList - 1
-                    : destinationRowState.IList;
+                // The move operation takes the final position, where the grid places the row:
+                // moving from IList 1 onto IList 4 sends 4, as moving from IList 6 onto IList 4
+                // does.
+                return destinationRowState.IList;
             }
 
             private void MoveFormulaGridRowInUi(int sourceRowIndex, int destinationRowIndex)
