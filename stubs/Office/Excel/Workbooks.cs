@@ -107,10 +107,9 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic ActiveSheet => activeSheet;
         internal bool Saved = true;
         internal bool ReadOnly;
+        internal bool ProtectStructure;
         /// <summary>Protect with Structure true: as in Excel, no sheet can then be added.</summary>
-        public bool ProtectStructure { get; private set; }
         public void Protect([Optional] object Password, [Optional] object Structure, [Optional] object Windows) => ProtectStructure = !Errors.IsMissing(Structure) && Convert.ToBoolean(Structure);
-        public void Unprotect([Optional] object Password) => ProtectStructure = false;
         /// <summary>Office DocumentProperties, late-bound in the add-in as in Excel.</summary>
         public dynamic CustomDocumentProperties { get; }
         public Microsoft.Office.Core.CustomXMLParts CustomXMLParts { get; }
